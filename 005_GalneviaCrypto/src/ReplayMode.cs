@@ -1,0 +1,6 @@
+/*
+ * Declares ReplayMode, whose two values are Window and Ordered.
+ */
+namespace Galnevia.Crypto;
+
+public enum ReplayMode { Window, Ordered }

@@ -1,0 +1,4 @@
+using System.Buffers.Binary;
+using System.IO.MemoryMappedFiles;
+
+namespace Galnevia.Media.Camera;

@@ -1,0 +1,9 @@
+using System;
+
+namespace Galnevia.Protocol.Session;
+
+/// <summary>
+/// viewer → host: ask one monitor to repair one frame.
+/// </summary>
+public sealed record RequestRepairMessage(byte StreamId, RepairFlags Flags, uint FrameId)
+    : SessionMessage(SessionMessageType.RequestRepair);

@@ -1,0 +1,11 @@
+/*
+ * Defines wheel scroll messages and a parameterless request for the host's Ctrl+Alt+Del.
+ */
+namespace Galnevia.Protocol.Session;
+
+public sealed record WheelMessage(short Delta, bool Horizontal)
+    : SessionMessage(SessionMessageType.Wheel);
+
+/// <summary>Requests the host activate Secure Attention Sequence (Ctrl+Alt+Del).</summary>
+public sealed record SendSasMessage()
+    : SessionMessage(SessionMessageType.SendSas);

@@ -1,0 +1,17 @@
+/*
+ * Lifecycle states of a device offered to a session, from Offered and Pending to Ready,
+ * Unsupported, Failed or Closed.
+ */
+using Galnevia.Protocol.Ice;
+
+namespace Galnevia.Client.Core.Devices;
+
+public enum DeviceState
+{
+    Offered,
+    Pending,
+    Ready,
+    Unsupported,
+    Failed,
+    Closed,
+}

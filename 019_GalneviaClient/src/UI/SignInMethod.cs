@@ -1,0 +1,10 @@
+/*
+ * Unknown comes first, so an unset method reads Unknown.
+ */
+namespace Galnevia.Client.UI;
+
+internal enum SignInMethod
+{
+    Unknown,
+    Identity
+}

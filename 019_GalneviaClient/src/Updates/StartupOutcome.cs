@@ -1,0 +1,10 @@
+/*
+ * Two outcomes are listed; Continue comes first, so it is the default value.
+ */
+namespace Galnevia.Client.Updates;
+
+internal enum StartupOutcome
+{
+    Continue,
+    HandedOver
+}
