@@ -505,28 +505,28 @@ public sealed class AudioJitterBuffer
                 // Built inside the lock so every counter, the depth and the target come from the
                 // same instant.
                 return new AudioJitterBufferStatistics(
-                    Received: _received,
-                    Rejected: _rejected,
+                    PacketsReceived: _received,
+                    PacketsRejected: _rejected,
                     Pulls: _pulls,
-                    Played: _played,
-                    Concealed: _concealed,
-                    Recovered: _recovered,
-                    Inserted: _inserted,
-                    Removed: _removed,
-                    Silent: _silent,
-                    Late: _late,
-                    Duplicate: _duplicate,
-                    QueuedFlushed: _flushed,
-                    Undecodable: _undecodable,
-                    Skipped: _skipped,
-                    Queued: _count,
+                    FramesPlayed: _played,
+                    FramesConcealed: _concealed,
+                    FramesRecovered: _recovered,
+                    FramesInserted: _inserted,
+                    FramesRemoved: _removed,
+                    FramesSilent: _silent,
+                    DroppedLate: _late,
+                    DroppedDuplicate: _duplicate,
+                    PacketsFlushed: _flushed,
+                    PacketsUndecodable: _undecodable,
+                    FramesSkipped: _skipped,
+                    PacketsQueued: _count,
                     Resyncs: _resyncs,
                     Underruns: _underruns,
                     DecoderFaults: _faults,
-                    Depth: CurrentDepth(),
-                    Target: _target,
-                    SmoothedDepth: _smoothed,
-                    _state == State.Playing);
+                    DepthFrames: CurrentDepth(),
+                    TargetDepthFrames: _target,
+                    SmoothedDepthFrames: _smoothed,
+                    IsPlaying: _state == State.Playing);
             }
         }
     }
