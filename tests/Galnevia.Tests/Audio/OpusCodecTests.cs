@@ -84,6 +84,9 @@ public class OpusCodecTests
         for (int i = 0; i < 3; i++)
             Assert.True(decoder.TryDecode(packets[i].Payload, frame));
 
+        // The first packet has nothing before it to carry.
+        Assert.False(decoder.HasRedundancy(packets[0].Payload));
+
         // Packet 3 is lost: its frame comes from the copy in packet 4, then packet 4 plays itself.
         Assert.True(decoder.HasRedundancy(packets[4].Payload));
         Assert.True(decoder.TryDecodeRedundant(packets[4].Payload, frame));
