@@ -6,9 +6,6 @@
  * parameter bytes must be compared by content.
  */
 using System;
-using Galnevia.Protocol.Codec;
-using Galnevia.Protocol.Constants;
-using Galnevia.Protocol.Error;
 
 namespace Galnevia.Protocol.Session;
 
@@ -26,7 +23,10 @@ public sealed record DeviceCloseMessage(
     DeviceCloseReason Reason,
     DeviceFailureCode Detail,
     string Text)
-    : SessionMessage(SessionMessageType.DeviceClose);
+    : SessionMessage(SessionMessageType.DeviceClose)
+{
+    public override DeviceCloseMessage Copy() => this with { };
+}
 
 /// <summary>
 /// Starts the non-cascading occupant close conversation. Server closes the current
@@ -36,7 +36,10 @@ public sealed record DeviceOccupantCloseMessage(
     byte RedirectId,
     uint Token,
     DeviceOccupantCloseFlags Flags)
-    : SessionMessage(SessionMessageType.DeviceOccupantClose);
+    : SessionMessage(SessionMessageType.DeviceOccupantClose)
+{
+    public override DeviceOccupantCloseMessage Copy() => this with { };
+}
 
 /// <summary>
 /// Server result for an occupant close. A successful close-and-exit result is sent
@@ -48,7 +51,10 @@ public sealed record DeviceOccupantResultMessage(
     DeviceOccupantCloseStatus Status,
     DeviceFailureCode Detail,
     string Text)
-    : SessionMessage(SessionMessageType.DeviceOccupantResult);
+    : SessionMessage(SessionMessageType.DeviceOccupantResult)
+{
+    public override DeviceOccupantResultMessage Copy() => this with { };
+}
 
 /// <summary>
 /// Sets the Device demand state; <see cref="IsWanted"/> reflects the Wanted flag.
@@ -64,6 +70,8 @@ public sealed record DeviceDemandMessage(
     /// flags still gives true, and flags without Wanted give false.
     /// </summary>
     public bool IsWanted => (Flags & DeviceDemandFlags.Wanted) != 0;
+
+    public override DeviceDemandMessage Copy() => this with { };
 }
 
 /// <summary>
@@ -121,4 +129,6 @@ public sealed record PrintJobBeginMessage(
         hash.AddBytes(Parameters.Span);
         return hash.ToHashCode();
     }
+
+    public override PrintJobBeginMessage Copy() => this with { };
 }

@@ -30,6 +30,8 @@ public sealed record DeviceOfferMessage(
         hash.AddBytes(Parameters.Span);
         return hash.ToHashCode();
     }
+
+    public override DeviceOfferMessage Copy() => this with { };
 }
 
 public sealed record DeviceAnswerMessage(
@@ -53,4 +55,6 @@ public sealed record DeviceAnswerMessage(
         hash.AddBytes(Parameters.Span);
         return hash.ToHashCode();
     }
+
+    public override DeviceAnswerMessage Copy() => this with { };
 }

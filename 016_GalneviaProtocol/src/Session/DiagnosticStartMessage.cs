@@ -10,4 +10,6 @@ public sealed record DiagnosticStartMessage(System.Guid PairId, DiagnosticStartP
 {
     /// <summary>Largest requestable duration in seconds.</summary>
     public const byte MaximumDurationSeconds = 30;
+
+    public override DiagnosticStartMessage Copy() => this with { };
 }

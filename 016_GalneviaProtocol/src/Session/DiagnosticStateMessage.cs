@@ -8,4 +8,7 @@ public sealed record DiagnosticStateMessage(
 	DiagnosticRecordingState State,
 	long ClientOriginMicros,
 	long HostOriginMicros,
-	DiagnosticStopReason Reason) : SessionMessage(SessionMessageType.DiagnosticState);
+	DiagnosticStopReason Reason) : SessionMessage(SessionMessageType.DiagnosticState)
+{
+	public override DiagnosticStateMessage Copy() => this with { };
+}

@@ -8,4 +8,7 @@ namespace Galnevia.Protocol.Session;
 
 public sealed record HostFeaturesMessage(
     HostFeatures Features
-) : SessionMessage(SessionMessageType.HostFeatures);
+) : SessionMessage(SessionMessageType.HostFeatures)
+{
+    public override HostFeaturesMessage Copy() => this with { };
+}

@@ -31,6 +31,8 @@ public sealed record KeyboardLayoutMessage(ushort Serial, KeyboardLayoutFlags Fl
         hash.AddBytes(Table.Span);
         return hash.ToHashCode();
     }
+
+    public override KeyboardLayoutMessage Copy() => this with { };
 }
 
 /// <summary>Viewer-to-host keyboard layout acknowledgement or rejection. Fields: type (1 byte = 63), serial, result, reason, host_layout.</summary>
@@ -38,4 +40,7 @@ public sealed record KeyboardLayoutStateMessage(
     ushort Serial,
     KeyboardLayoutResult Result,
     KeyboardLayoutReason Reason,
-    string HostLayout) : SessionMessage(SessionMessageType.KeyboardLayoutState);
+    string HostLayout) : SessionMessage(SessionMessageType.KeyboardLayoutState)
+{
+    public override KeyboardLayoutStateMessage Copy() => this with { };
+}

@@ -18,6 +18,8 @@ public sealed record KeyMessage(ushort ScanCode, KeyFlags Flags) : SessionMessag
 
     /// <summary>Whether this is a key release (<see cref="KeyFlags.Up"/>) rather than a key press.</summary>
     public bool IsUp => (Flags & KeyFlags.Up) != 0;
+
+    public override KeyMessage Copy() => this with { };
 }
 
 /// <summary>
@@ -27,4 +29,7 @@ public sealed record KeyMessage(ushort ScanCode, KeyFlags Flags) : SessionMessag
 /// match, with no host round trip (design.md §17).
 /// </summary>
 public sealed record KeyboardIndicatorsMessage(LockKeys Known, LockKeys On)
-    : SessionMessage(SessionMessageType.KeyboardIndicators);
+    : SessionMessage(SessionMessageType.KeyboardIndicators)
+{
+    public override KeyboardIndicatorsMessage Copy() => this with { };
+}

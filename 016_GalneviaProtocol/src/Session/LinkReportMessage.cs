@@ -30,4 +30,6 @@ public sealed record LinkReportMessage(
     /// 30 gives 15.
     /// </summary>
     public int QueueMs => Math.Max(0, DelayMs - DelayFloorMs);
+
+    public override LinkReportMessage Copy() => this with { };
 }

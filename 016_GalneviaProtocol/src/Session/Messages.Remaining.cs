@@ -17,12 +17,18 @@ namespace Galnevia.Protocol.Session;
 public sealed record TunnelWindowMessage(
     ushort TunnelId,
     uint Bytes
-) : SessionMessage(SessionMessageType.TunnelWindow);
+) : SessionMessage(SessionMessageType.TunnelWindow)
+{
+    public override TunnelWindowMessage Copy() => this with { };
+}
 
 public sealed record SshAccessMessage(
     string User,
     string PublicKey
-) : SessionMessage(SessionMessageType.SshAccess);
+) : SessionMessage(SessionMessageType.SshAccess)
+{
+    public override SshAccessMessage Copy() => this with { };
+}
 
 /// <summary>
 /// The fleet console's add-key request (M26): Galnevia appends <paramref name="PublicKey"/> to
@@ -31,7 +37,10 @@ public sealed record SshAccessMessage(
 /// </summary>
 public sealed record SshKeyAttachMessage(
     string PublicKey
-) : SessionMessage(SessionMessageType.SshKeyAttach);
+) : SessionMessage(SessionMessageType.SshKeyAttach)
+{
+    public override SshKeyAttachMessage Copy() => this with { };
+}
 
 /// <summary>
 /// The fleet console's remove-key request (M26): Galnevia drops the matching authorized-keys
@@ -41,7 +50,10 @@ public sealed record SshKeyAttachMessage(
 public sealed record SshKeyDetachMessage(
     string User,
     string PublicKey
-) : SessionMessage(SessionMessageType.SshKeyDetach);
+) : SessionMessage(SessionMessageType.SshKeyDetach)
+{
+    public override SshKeyDetachMessage Copy() => this with { };
+}
 
 /// <summary>
 /// Galnevia's authoritative answer to an M26 request: the outcome, the target's message and the
@@ -79,6 +91,8 @@ public sealed record SshKeysMessage(
         hash.AddBytes(Keys.Span);
         return hash.ToHashCode();
     }
+
+    public override SshKeysMessage Copy() => this with { };
 }
 
 /// <summary>
@@ -89,4 +103,7 @@ public sealed record SshKeysMessage(
 /// </summary>
 public sealed record SshKeyListMessage(
     byte Flags
-) : SessionMessage(SessionMessageType.SshKeyList);
+) : SessionMessage(SessionMessageType.SshKeyList)
+{
+    public override SshKeyListMessage Copy() => this with { };
+}

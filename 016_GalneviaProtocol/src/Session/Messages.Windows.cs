@@ -34,10 +34,15 @@ public sealed record WindowsSignInMessage(
         hash.AddBytes(Password.Span);
         return hash.ToHashCode();
     }
+
+    public override WindowsSignInMessage Copy() => this with { };
 }
 
 /// <summary>The outcome of a Windows sign-in attempt, returned to the requesting Galnevia process.</summary>
 public sealed record SignInResultMessage(
     WindowsSignInStatus Status,
     string Text
-) : SessionMessage(SessionMessageType.SignInResult);
+) : SessionMessage(SessionMessageType.SignInResult)
+{
+    public override SignInResultMessage Copy() => this with { };
+}

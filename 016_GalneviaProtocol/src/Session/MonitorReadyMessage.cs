@@ -8,4 +8,7 @@ namespace Galnevia.Protocol.Session;
 /// </para>
 /// </summary>
 public sealed record MonitorReadyMessage(uint RequestId, ulong InputEpoch)
-    : SessionMessage(SessionMessageType.MonitorReady);
+    : SessionMessage(SessionMessageType.MonitorReady)
+{
+    public override MonitorReadyMessage Copy() => this with { };
+}

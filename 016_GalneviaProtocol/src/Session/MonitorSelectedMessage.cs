@@ -23,4 +23,6 @@ public sealed record MonitorSelectedMessage(
     /// </summary>
     public bool AwaitsFrame => Status is MonitorSelectionStatus.Activated
         or MonitorSelectionStatus.Superseded;
+
+    public override MonitorSelectedMessage Copy() => this with { };
 }

@@ -43,4 +43,6 @@ public sealed record PhysicalMonitorsMessage(
 
         return hash.ToHashCode();
     }
+
+    public override PhysicalMonitorsMessage Copy() => this with { };
 }

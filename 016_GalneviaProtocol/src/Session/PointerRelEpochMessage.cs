@@ -8,4 +8,7 @@ namespace Galnevia.Protocol.Session;
 /// </para>
 /// </summary>
 public sealed record PointerRelEpochMessage(ulong Epoch, short Dx, short Dy)
-    : SessionMessage(SessionMessageType.PointerRelEpoch);
+    : SessionMessage(SessionMessageType.PointerRelEpoch)
+{
+    public override PointerRelEpochMessage Copy() => this with { };
+}

@@ -118,4 +118,6 @@ public sealed record PointerShapeMessage(
         hash.AddBytes(Pixels.Span);
         return hash.ToHashCode();
     }
+
+    public override PointerShapeMessage Copy() => this with { };
 }

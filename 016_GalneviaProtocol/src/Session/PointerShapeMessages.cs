@@ -38,4 +38,6 @@ public sealed record PointerStateMessage(
         MonitorId,
         X,
         Y);
+
+    public override PointerStateMessage Copy() => this with { };
 }

@@ -35,9 +35,14 @@ public sealed record PrintJobEndMessage(
         hash.AddBytes(Sha256.Span);
         return hash.ToHashCode();
     }
+
+    public override PrintJobEndMessage Copy() => this with { };
 }
 
 public sealed record PrintJobResultMessage(
     uint JobId,
     PrintJobResultStatus Status,
-    string Text) : SessionMessage(SessionMessageType.PrintJobResult);
+    string Text) : SessionMessage(SessionMessageType.PrintJobResult)
+{
+    public override PrintJobResultMessage Copy() => this with { };
+}

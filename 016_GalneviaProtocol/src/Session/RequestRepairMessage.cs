@@ -6,4 +6,7 @@ namespace Galnevia.Protocol.Session;
 /// viewer → host: ask one monitor to repair one frame.
 /// </summary>
 public sealed record RequestRepairMessage(byte StreamId, RepairFlags Flags, uint FrameId)
-    : SessionMessage(SessionMessageType.RequestRepair);
+    : SessionMessage(SessionMessageType.RequestRepair)
+{
+    public override RequestRepairMessage Copy() => this with { };
+}

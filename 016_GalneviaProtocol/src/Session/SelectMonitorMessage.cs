@@ -10,4 +10,7 @@ namespace Galnevia.Protocol.Session;
 /// </para>
 /// </summary>
 public sealed record SelectMonitorMessage(uint RequestId, uint Revision, byte MonitorId)
-    : SessionMessage(SessionMessageType.SelectMonitor);
+    : SessionMessage(SessionMessageType.SelectMonitor)
+{
+    public override SelectMonitorMessage Copy() => this with { };
+}

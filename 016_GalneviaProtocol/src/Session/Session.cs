@@ -10,10 +10,16 @@ namespace Galnevia.Protocol.Session;
 /// (design.md §8.6).
 /// </summary>
 public sealed record PongMessage(ulong EchoSentAtMicros, ulong ReceiverNowMicros)
-    : SessionMessage(SessionMessageType.Pong);
+    : SessionMessage(SessionMessageType.Pong)
+{
+    public override PongMessage Copy() => this with { };
+}
 
 /// <summary>
 /// Orderly session end (session.md §7.3, messages.md section 4.6.3), sent by the client on the
 /// Control stream. Not itself an error.
 /// </summary>
-public sealed record ByeMessage(EndReason Reason, string? Text) : SessionMessage(SessionMessageType.Bye);
+public sealed record ByeMessage(EndReason Reason, string? Text) : SessionMessage(SessionMessageType.Bye)
+{
+    public override ByeMessage Copy() => this with { };
+}

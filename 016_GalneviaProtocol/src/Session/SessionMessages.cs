@@ -9,7 +9,10 @@ namespace Galnevia.Protocol.Session;
 
 /// <summary>host → viewer: the session changed state, with a reason and a text.</summary>
 public sealed record SessionStateMessage(SessionStateKind State, EndReason Reason, string Text)
-    : SessionMessage(SessionMessageType.SessionState);
+    : SessionMessage(SessionMessageType.SessionState)
+{
+    public override SessionStateMessage Copy() => this with { };
+}
 
 /// <summary>Host → viewer: this Host ID is being served elsewhere; reconnect shortly.</summary>
 public sealed record SessionMovedMessage(ReadOnlyMemory<byte> Token, byte WaitSeconds)
@@ -34,11 +37,19 @@ public sealed record SessionMovedMessage(ReadOnlyMemory<byte> Token, byte WaitSe
         hash.AddBytes(Token.Span);
         return hash.ToHashCode();
     }
+
+    public override SessionMovedMessage Copy() => this with { };
 }
 
 /// <summary>viewer → host: ask one monitor for a fresh image.</summary>
 public sealed record RequestKeyframeMessage(byte StreamId)
-    : SessionMessage(SessionMessageType.RequestKeyframe);
+    : SessionMessage(SessionMessageType.RequestKeyframe)
+{
+    public override RequestKeyframeMessage Copy() => this with { };
+}
 
 /// <summary>viewer ↔ host: liveness, stamped with the send time in microseconds.</summary>
-public sealed record PingMessage(ulong SentAtMicros) : SessionMessage(SessionMessageType.Ping);
+public sealed record PingMessage(ulong SentAtMicros) : SessionMessage(SessionMessageType.Ping)
+{
+    public override PingMessage Copy() => this with { };
+}

@@ -29,4 +29,6 @@ public sealed record SessionStartedMessage(IReadOnlyList<StartedMonitor> Monitor
             hash.Add(monitor);
         return hash.ToHashCode();
     }
+
+    public override SessionStartedMessage Copy() => this with { };
 }

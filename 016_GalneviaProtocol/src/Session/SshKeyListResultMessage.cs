@@ -31,4 +31,6 @@ public sealed record SshKeyListResultMessage(
         hash.AddBytes(Entries.Span);
         return hash.ToHashCode();
     }
+
+    public override SshKeyListResultMessage Copy() => this with { };
 }

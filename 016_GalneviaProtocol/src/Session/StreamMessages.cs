@@ -6,9 +6,15 @@
  */
 namespace Galnevia.Protocol.Session;
 
-public sealed record StartLinkMessage(LinkFlags Flags) : SessionMessage(SessionMessageType.StartLink);
+public sealed record StartLinkMessage(LinkFlags Flags) : SessionMessage(SessionMessageType.StartLink)
+{
+    public override StartLinkMessage Copy() => this with { };
+}
 
-public sealed record LinkStartedMessage(LinkFeatures Features) : SessionMessage(SessionMessageType.LinkStarted);
+public sealed record LinkStartedMessage(LinkFeatures Features) : SessionMessage(SessionMessageType.LinkStarted)
+{
+    public override LinkStartedMessage Copy() => this with { };
+}
 
 public sealed record TunnelOpenMessage(
     ushort TunnelId,
@@ -43,6 +49,8 @@ public sealed record TunnelOpenMessage(
         hash.AddBytes(Parameters.Span);
         return hash.ToHashCode();
     }
+
+    public override TunnelOpenMessage Copy() => this with { };
 }
 
 public sealed record TunnelOpenedMessage(
@@ -73,9 +81,14 @@ public sealed record TunnelOpenedMessage(
         hash.AddBytes(Parameters.Span);
         return hash.ToHashCode();
     }
+
+    public override TunnelOpenedMessage Copy() => this with { };
 }
 
 public sealed record TunnelCloseMessage(
     ushort TunnelId,
     TunnelCloseReason Reason,
-    string Text) : SessionMessage(SessionMessageType.TunnelClose);
+    string Text) : SessionMessage(SessionMessageType.TunnelClose)
+{
+    public override TunnelCloseMessage Copy() => this with { };
+}

@@ -11,4 +11,6 @@ public sealed record StreamStalledMessage(
 ) : SessionMessage(SessionMessageType.StreamStalled)
 {
     public const int MaxTextBytes = 256;
+
+    public override StreamStalledMessage Copy() => this with { };
 }

@@ -52,4 +52,6 @@ public sealed record TextInputMessage(string Text) : SessionMessage(SessionMessa
         // need 1200 bytes and are refused here.
         return bytes <= MaxTextBytes;
     }
+
+    public override TextInputMessage Copy() => this with { };
 }

@@ -7,7 +7,10 @@ namespace Galnevia.Protocol.Session;
 
 // TrustList (0x48): asks for the trust entries; Flags selects which view
 // the reply carries.
-public sealed record TrustListMessage(byte Flags) : SessionMessage(SessionMessageType.TrustList);
+public sealed record TrustListMessage(byte Flags) : SessionMessage(SessionMessageType.TrustList)
+{
+    public override TrustListMessage Copy() => this with { };
+}
 
 // TrustListResult (0x49): the trust policy as seen by the requester. Entries
 // carries the encoded entry blob, at most MaxEntriesBytes; the user flags
@@ -49,6 +52,8 @@ public sealed record TrustListResultMessage(
         hash.AddBytes(Entries.Span);
         return hash.ToHashCode();
     }
+
+    public override TrustListResultMessage Copy() => this with { };
 }
 
 // TrustAdd (0x4A): adds one client key for an account under a Windows user
@@ -61,6 +66,8 @@ public sealed record TrustAddMessage(string AccountKey, string WindowsUser, Trus
     /// AccountKey, WindowsUser and ClientKey.
     /// </summary>
     public override string ToString() => "TrustAddMessage";
+
+    public override TrustAddMessage Copy() => this with { };
 }
 
 // TrustRemove (0x4B): removes a client key from an account in the given
@@ -71,8 +78,13 @@ public sealed record TrustRemoveMessage(string AccountKey, TrustScope Scope, str
     /// Likewise prints no field values, including the nullable ClientKey.
     /// </summary>
     public override string ToString() => "TrustRemoveMessage";
+
+    public override TrustRemoveMessage Copy() => this with { };
 }
 
 // TrustResult (0x4C): the outcome of TrustAdd / TrustRemove, with the
 // affected account and the resulting counts.
-public sealed record TrustResultMessage(TrustStatus Status, string Text, string Account, ushort Closed, ushort Keys) : SessionMessage(SessionMessageType.TrustResult);
+public sealed record TrustResultMessage(TrustStatus Status, string Text, string Account, ushort Closed, ushort Keys) : SessionMessage(SessionMessageType.TrustResult)
+{
+    public override TrustResultMessage Copy() => this with { };
+}

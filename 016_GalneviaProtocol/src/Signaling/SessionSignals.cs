@@ -5,7 +5,6 @@
  * values in the same order, and each value is stored in an init property. A SessionAsk can travel
  * inside an offer. The yield and answer records stay positional.
  */
-using Galnevia.Protocol.PortForwarding;
 
 namespace Galnevia.Protocol.Signaling;
 
