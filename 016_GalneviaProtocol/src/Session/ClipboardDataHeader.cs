@@ -51,7 +51,7 @@ public readonly record struct ClipboardDataHeader(
         payload = default;
 
         var reader = new SpanReader(message);
-        if (!reader.TryU8(out var tag) || tag != (byte)ClipboardMessageType.ClipboardData
+        if (!reader.TryU8(out var tag) || tag != (byte)SessionMessageType.ClipboardData
             || !reader.TryU32(out var serial) || !reader.TryU32(out var offset)
             || !reader.TryU32(out var totalLength))
         {
@@ -97,7 +97,7 @@ public readonly record struct ClipboardDataHeader(
 
         // The checks above guarantee room for every byte written here.
         var writer = new SpanWriter(destination);
-        writer.U8((byte)ClipboardMessageType.ClipboardData);
+        writer.U8((byte)SessionMessageType.ClipboardData);
         writer.U32(Serial);
         writer.U32(Offset);
         writer.U32(TotalLength);

@@ -5,6 +5,9 @@ namespace Galnevia.Protocol.Session;
 
 public enum DeviceKind : byte
 {
+    /// <summary>No kind; an offer never carries it.</summary>
+    Unspecified = 0,
+
     Microphone = 1,
     Camera = 2,
     Speaker = 3,

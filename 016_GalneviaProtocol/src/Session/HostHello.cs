@@ -52,7 +52,7 @@ public sealed class HostHello
         SpanReader reader = new(data);
         // A single byte after the signature makes the whole read fail, so one buffer holds exactly
         // one message.
-        if (!reader.TryU8(out byte type) || type != (byte)SessionMessageType.HostHello
+        if (!reader.TryU8(out byte type) || type != HandshakeFormat.HostHelloType
             || !reader.TryBlob(1, MaxBlobBytes, out ReadOnlySpan<byte> hostEphemeral)
             || !reader.TryBlob(1, MaxBlobBytes, out ReadOnlySpan<byte> hostIdentity)
             || !reader.TryBlob(1, MaxBlobBytes, out ReadOnlySpan<byte> signature)
@@ -71,7 +71,7 @@ public sealed class HostHello
     public int Write(Span<byte> destination)
     {
         SpanWriter writer = new(destination);
-        writer.U8((byte)SessionMessageType.HostHello);
+        writer.U8(HandshakeFormat.HostHelloType);
         writer.Blob(HostEphemeral.Span);
         writer.Blob(HostIdentity.Span);
         writer.Blob(Signature.Span);

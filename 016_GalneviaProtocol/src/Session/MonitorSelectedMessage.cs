@@ -18,11 +18,11 @@ public sealed record MonitorSelectedMessage(
     ulong InputEpoch) : SessionMessage(SessionMessageType.MonitorSelected)
 {
     /// <summary>
-    /// True when the status is Activated or Superseded, so the answer should be followed
+    /// True when the status is Changed or Restored, so the answer should be followed
     /// by frames.
     /// </summary>
-    public bool AwaitsFrame => Status is MonitorSelectionStatus.Activated
-        or MonitorSelectionStatus.Superseded;
+    public bool AwaitsFrame => Status is MonitorSelectionStatus.Changed
+        or MonitorSelectionStatus.Restored;
 
     public override MonitorSelectedMessage Copy() => this with { };
 }

@@ -39,7 +39,7 @@ public sealed record PointerShapeMessage(
     public const int MaxPixelBytes = 49152;
 
     /// <summary>The empty (Arrow) shape, shared.</summary>
-    public static PointerShapeMessage Arrow { get; } = new(PointerShapeKind.Arrow,
+    public static PointerShapeMessage Arrow { get; } = new(PointerShapeKind.None,
         0, 0, 0, 0, 0, ReadOnlyMemory<byte>.Empty);
 
     /// <summary>The narrowest legal pitch for <paramref name="kind"/> at width <paramref name="width"/>.</summary>
@@ -62,7 +62,7 @@ public sealed record PointerShapeMessage(
     public static bool SizesAgree(PointerShapeKind kind, int width, int height,
         int hotX, int hotY, int pitch, int pixelBytes)
     {
-        if (kind == PointerShapeKind.Arrow)
+        if (kind == PointerShapeKind.None)
         {
             // The empty shape is exactly that and nothing else.
             return width == 0 && height == 0 && hotX == 0 && hotY == 0 && pitch == 0 && pixelBytes == 0;

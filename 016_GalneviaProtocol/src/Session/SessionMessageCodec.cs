@@ -590,11 +590,11 @@ public static class SessionMessageCodec
                 writer.U16(shape.Pitch);
                 writer.Blob(shape.Pixels.Span);
                 break;
-            // Only IgnoreClientModifiers and Committed may be set. GetSize does not test this, so
+            // Only Extended and Up may be set. GetSize does not test this, so
             // the check runs here, before the scan code is written, matching the mask ReadKey
             // uses.
             case KeyMessage key:
-                if ((key.Flags & ~(KeyFlags.IgnoreClientModifiers | KeyFlags.Committed)) != 0)
+                if ((key.Flags & ~(KeyFlags.Extended | KeyFlags.Up)) != 0)
                 {
                     throw new ArgumentException("Unknown key flags.", nameof(message));
                 }
@@ -619,7 +619,7 @@ public static class SessionMessageCodec
                 writer.String(text.Text);
                 break;
             // CheckedKeyboardLayoutLength has required a nonzero serial, no flag but
-            // TransferUnicode, and a table of 1 to 1024 bytes.
+            // Select, and a table of 1 to 1024 bytes.
             case KeyboardLayoutMessage layout:
                 writer.U16(layout.Serial);
                 writer.U8((byte)layout.Flags);
@@ -1148,7 +1148,7 @@ public static class SessionMessageCodec
         // Unknown flags are refused.
         if (!reader.TryU16(out var scanCode) ||
             !reader.TryU8(out var flags) ||
-            ((KeyFlags)flags & ~(KeyFlags.IgnoreClientModifiers | KeyFlags.Committed)) != 0)
+            ((KeyFlags)flags & ~(KeyFlags.Extended | KeyFlags.Up)) != 0)
         {
             return null;
         }
@@ -1308,11 +1308,11 @@ public static class SessionMessageCodec
     }
 
     /// <summary>
-    /// Serial 0 is refused, and TransferUnicode is the only flag allowed. Both ReadKeyboardLayout
+    /// Serial 0 is refused, and Select is the only flag allowed. Both ReadKeyboardLayout
     /// and CheckedKeyboardLayoutLength call this.
     /// </summary>
     private static bool IsKeyboardLayoutHeaderValid(ushort serial, KeyboardLayoutFlags flags)
-        => serial != 0 && (flags & ~(KeyboardLayoutFlags.TransferUnicode)) == 0;
+        => serial != 0 && (flags & ~(KeyboardLayoutFlags.Select)) == 0;
 
     /// <summary>
     /// The redirect id and flags accept any byte. The name is capped at MaxNameBytes and the

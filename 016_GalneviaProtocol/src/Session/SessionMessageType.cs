@@ -1,7 +1,9 @@
 /*
  * One-byte type codes of the messages inside a session, starting at 16. Related types sit on
  * neighbouring numbers: session control from 16, input from 32, links and tunnels from 40, media
- * from 48, devices from 64, trust from 72, printing from 80 and diagnostics from 89.
+ * from 48, devices from 64, trust from 72, printing from 80 and diagnostics from 89. The swarm
+ * messages from 97 travel only in the JSON contract of SessionMessage, so the codec has no arm for
+ * them and refuses their bytes.
  */
 namespace Galnevia.Protocol.Session;
 
@@ -133,4 +135,12 @@ public enum SessionMessageType : byte
     /// ClipboardData sits apart at 96, and codes 92 to 95 are not assigned.
     /// </summary>
     ClipboardData = 96,
+
+    Hotplug = 97,
+    Auth = 98,
+    AuthResult = 99,
+    Room = 100,
+    RoomResult = 101,
+    ServerInfo = 102,
+    RemapSession = 103,
 }

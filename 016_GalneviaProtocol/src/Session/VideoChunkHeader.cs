@@ -12,7 +12,7 @@ using Galnevia.Protocol.Internal;
 namespace Galnevia.Protocol.Session;
 
 /// <summary>
-/// Payload of one <see cref="MessageType.VideoChunk"/>: the 23-byte header, starting with the type byte, followed
+/// Payload of one <see cref="SessionMessageType.VideoChunk"/>: the 23-byte header, starting with the type byte, followed
 /// by the chunk's media data.
 /// </summary>
 /// <remarks>
@@ -66,7 +66,7 @@ public readonly record struct VideoChunkHeader(
 
         // The type byte is tested before anything else, so a parity datagram or any other message
         // type is refused without its fields being read.
-        if (!reader.TryU8(out var type) || type != (byte)MessageType.VideoChunk)
+        if (!reader.TryU8(out var type) || type != (byte)SessionMessageType.VideoChunk)
         {
             return false;
         }
@@ -93,7 +93,7 @@ public readonly record struct VideoChunkHeader(
         // ChunkCount 4, indexes 0 to 3 pass and 4 is refused. Remaining is the media length, so a
         // datagram longer than 1123 bytes is refused, while a bare 23-byte header with empty media
         // is accepted.
-        if ((flags & ~(byte)VideoChunkFlags.KnownFlags) != 0 ||
+        if ((flags & ~(byte)VideoChunkFlags.All) != 0 ||
             chunkCount == 0 ||
             chunkIndex >= chunkCount ||
             reader.Remaining > MaxPayloadSize)
@@ -118,7 +118,7 @@ public readonly record struct VideoChunkHeader(
     {
         // These are the same header rules TryRead enforces, so a header that is written always
         // decodes again. This overload does not look at any payload length.
-        if ((Flags & ~VideoChunkFlags.KnownFlags) != 0 ||
+        if ((Flags & ~VideoChunkFlags.All) != 0 ||
             ChunkCount == 0 ||
             ChunkIndex >= ChunkCount ||
             Rate == 0)
@@ -129,7 +129,7 @@ public readonly record struct VideoChunkHeader(
         var writer = new SpanWriter(destination);
         // The field order here must stay identical to the reads in TryRead; swapping two writes
         // would make every datagram decode with wrong fields.
-        writer.U8((byte)MessageType.VideoChunk);
+        writer.U8((byte)SessionMessageType.VideoChunk);
         writer.U8(StreamId);
         writer.U32(FrameId);
         writer.U16(ChunkIndex);

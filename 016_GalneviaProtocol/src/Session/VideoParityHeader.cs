@@ -12,7 +12,7 @@ using Galnevia.Protocol.Internal;
 namespace Galnevia.Protocol.Session;
 
 /// <summary>
-/// Payload of one <see cref="MessageType.VideoParity"/>: the 24-byte header followed by the 1102-byte parity
+/// Payload of one <see cref="SessionMessageType.VideoParity"/>: the 24-byte header followed by the 1102-byte parity
 /// symbol that is combined with the group's data chunks. Every datagram is exactly 1126 bytes.
 /// </summary>
 /// <remarks>
@@ -77,7 +77,7 @@ public readonly record struct VideoParityHeader(
 
         // The type byte is tested first, so a data chunk sent to this decoder is refused before
         // its fields are read.
-        if (!reader.TryU8(out var type) || type != (byte)MessageType.VideoParity)
+        if (!reader.TryU8(out var type) || type != (byte)SessionMessageType.VideoParity)
         {
             return false;
         }
@@ -107,7 +107,7 @@ public readonly record struct VideoParityHeader(
         // 1..32 and the parity index below it. Because the remaining length must equal 1102
         // exactly, a datagram of any length other than 1126 is refused, too long as well as too
         // short.
-        if ((flags & ~(byte)VideoChunkFlags.KnownFlags) != 0 ||
+        if ((flags & ~(byte)VideoChunkFlags.All) != 0 ||
             chunkCount == 0 ||
             groupIndex >= GroupCount(chunkCount) ||
             parityCount is 0 or > MaxParityCount ||
@@ -138,7 +138,7 @@ public readonly record struct VideoParityHeader(
         // These checks match TryRead's, so any datagram written here decodes again. As a worked
         // case of DataChunksInGroup for 70 chunks: group 0 holds clamp(70,0,32) = 32 chunks and
         // group 2 holds clamp(70-64,0,32) = 6.
-        if ((Flags & ~VideoChunkFlags.KnownFlags) != 0 ||
+        if ((Flags & ~VideoChunkFlags.All) != 0 ||
             ChunkCount == 0 ||
             GroupIndex >= VideoParityHeader.GroupCount(ChunkCount) ||
             ParityCount is 0 or > MaxParityCount ||
@@ -160,7 +160,7 @@ public readonly record struct VideoParityHeader(
         }
 
         var writer = new SpanWriter(destination);
-        writer.U8((byte)MessageType.VideoParity);
+        writer.U8((byte)SessionMessageType.VideoParity);
         writer.U8(StreamId);
         writer.U32(FrameId);
         writer.U16(ChunkCount);

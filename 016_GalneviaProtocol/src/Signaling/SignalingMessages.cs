@@ -1,6 +1,6 @@
 /*
  * Declares the signalling messages as positional sealed records, each passing its own fixed
- * SignalingMessageType to the SignalingMessage base, so the type tag follows from which record is
+ * SignalingTypes name to the SignalingMessage base, so the type tag follows from which record is
  * built and is never a caller argument. Positional parameters become public properties; only
  * HostTrustSignal's Scope carries an explicit JsonPropertyName. TrustScopes and SessionPurposes
  * hold the string values that those records carry in Scope and Purpose. Their exact,
@@ -28,7 +28,7 @@ public sealed record HostTrustSignal(
         // "device" or "account" (default device). A host that carries this field tells the Worker
         // which allowlist the add/remove targets.
         [property: JsonPropertyName("scope")] string? Scope = null) :
-    SignalingMessage(SignalingMessageType.HostTrust);
+    SignalingMessage(SignalingTypes.HostTrust);
 
 /// <summary>Values for <see cref="HostTrustSignal.Scope"/>; kept as constants so callers can't typo them.</summary>
 public static class TrustScopes
@@ -61,7 +61,7 @@ public sealed record ClientHelloSignal(
         // them by identityKey alone.
         string? DeviceId = null,
         string? AppVersion = null) :
-    SignalingMessage(SignalingMessageType.ClientHello);
+    SignalingMessage(SignalingTypes.ClientHello);
 
 /// <summary>
 /// client.welcome — the Worker's acceptance of a client.hello. Carries <c>UdpEndpoint</c> (the
@@ -77,7 +77,7 @@ public sealed record ClientWelcomeSignal(
         // The Worker's current time, epoch seconds. Optional: present on welcomes from a Worker
         // with token expiry enabled, absent from a legacy Worker that never reads the clock.
         long? Now = null) :
-    SignalingMessage(SignalingMessageType.ClientWelcome);
+    SignalingMessage(SignalingTypes.ClientWelcome);
 
 /// <summary>
 /// client.rejected — the Worker's refusal of a client.hello. ALWAYS sent before the Worker
@@ -91,7 +91,7 @@ public sealed record ClientRejectedSignal(
         string Reason,
         string Minimum,
         string? Latest = null) :
-    SignalingMessage(SignalingMessageType.ClientRejected);
+    SignalingMessage(SignalingTypes.ClientRejected);
 
 /// <summary>
 /// session.request — the client's business: "I want capture from THIS device". A client holds
@@ -116,7 +116,7 @@ public sealed record SessionRequestSignal(
         string RequestId,
         string? Purpose = null,
         string? SshKey = null) :
-    SignalingMessage(SignalingMessageType.SessionRequest);
+    SignalingMessage(SignalingTypes.SessionRequest);
 
 /// <summary>Values for <see cref="SessionRequestSignal.Purpose"/> and the ssh response's purpose field.</summary>
 public static class SessionPurposes

@@ -3,7 +3,7 @@
  */
 namespace Galnevia.Protocol.Session;
 
-public enum ClipboardFormat : byte
+public enum ClipboardContentType : byte
 {
     /// <summary>UTF-8 text.</summary>
     Text = 1,
