@@ -725,6 +725,9 @@ public static class SessionMessageCodec
                 writer.I16(wheel.Delta);
                 writer.Bool(wheel.Horizontal);
                 break;
+            // The type byte is the whole message, as GetSize counted and TryRead reads.
+            case SendSasMessage:
+                break;
             case StartLinkMessage start:
                 writer.U8((byte)start.Flags);
                 break;
