@@ -3,7 +3,7 @@ using System.Net;
 namespace Galnevia.Ipp;
 
 /// <summary>
-/// Options for <see cref="IppPrintServer"/>.
+/// Options for <see cref="IppPrinterServer"/>.
 /// </summary>
 public sealed class IppServerOptions
 {

@@ -5,11 +5,9 @@ namespace SharpIpp.Protocol.Models;
 public enum IppOperation : short
 {
     PrintJob = 0x0002,
-    PrintUri = 0x0003,
     ValidateJob = 0x0004,
     CreateJob = 0x0005,
     SendDocument = 0x0006,
-    SendUri = 0x0007,
     CancelJob = 0x0008,
     GetJobAttributes = 0x0009,
     GetJobs = 0x000A,

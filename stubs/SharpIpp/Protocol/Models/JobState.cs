@@ -5,9 +5,6 @@ namespace SharpIpp.Protocol.Models;
 public enum JobState
 {
     Pending = 3,
-    PendingHeld = 4,
-    Processing = 5,
-    ProcessingStopped = 6,
     Canceled = 7,
     Aborted = 8,
     Completed = 9,

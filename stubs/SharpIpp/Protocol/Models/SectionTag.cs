@@ -8,5 +8,4 @@ public enum SectionTag : byte
     JobAttributes = 0x02,
     EndOfAttributes = 0x03,
     PrinterAttributes = 0x04,
-    UnsupportedAttributes = 0x05,
 }

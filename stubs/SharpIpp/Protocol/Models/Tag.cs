@@ -4,13 +4,10 @@ namespace SharpIpp.Protocol.Models;
 /// <summary>The value tags of RFC 8010 3.5.2 (0x10 and above).</summary>
 public enum Tag : byte
 {
-    Unsupported = 0x10,
-    Unknown = 0x12,
     NoValue = 0x13,
     Integer = 0x21,
     Boolean = 0x22,
     Enum = 0x23,
-    OctetStringWithAnUnspecifiedFormat = 0x30,
     DateTime = 0x31,
     Resolution = 0x32,
     RangeOfInteger = 0x33,
@@ -22,7 +19,6 @@ public enum Tag : byte
     NameWithoutLanguage = 0x42,
     Keyword = 0x44,
     Uri = 0x45,
-    UriScheme = 0x46,
     Charset = 0x47,
     NaturalLanguage = 0x48,
     MimeMediaType = 0x49,
