@@ -1,0 +1,31 @@
+/*
+ * Stands in for the code that Microsoft.Windows.CsWin32 generates for the advapi32.dll functions:
+ * P/Invoke declarations of the service control manager and token information calls. Off Windows
+ * the DLL is absent and each call throws DllNotFoundException.
+ */
+using System.Runtime.InteropServices;
+using Windows.Win32.Foundation;
+using Windows.Win32.Security;
+using Windows.Win32.System.Services;
+
+namespace Windows.Win32;
+
+public static unsafe partial class PInvoke
+{
+    private const string Advapi32 = "ADVAPI32.dll";
+
+    [DllImport(Advapi32, ExactSpelling = true, EntryPoint = "OpenSCManagerW", SetLastError = true)]
+    public static extern SC_HANDLE OpenSCManager(PCWSTR lpMachineName, PCWSTR lpDatabaseName, uint dwDesiredAccess);
+
+    [DllImport(Advapi32, ExactSpelling = true, EntryPoint = "OpenServiceW", SetLastError = true)]
+    public static extern SC_HANDLE OpenService(SC_HANDLE hSCManager, PCWSTR lpServiceName, uint dwDesiredAccess);
+
+    [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL QueryServiceStatusEx(SC_HANDLE hService, SC_STATUS_TYPE InfoLevel, byte* lpBuffer, uint cbBufSize, uint* pcbBytesNeeded);
+
+    [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL CloseServiceHandle(SC_HANDLE hSCObject);
+
+    [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL GetTokenInformation(HANDLE TokenHandle, TOKEN_INFORMATION_CLASS TokenInformationClass, void* TokenInformation, uint TokenInformationLength, uint* ReturnLength);
+}
