@@ -20,8 +20,6 @@ public readonly struct BOOL
     public static implicit operator bool(BOOL value) => value.Value != 0;
 
     public static implicit operator BOOL(bool value) => new(value);
-
-    public override string ToString() => (Value != 0).ToString();
 }
 
 /// <summary>A kernel object handle (HANDLE); -1 is INVALID_HANDLE_VALUE for some calls.</summary>
@@ -34,10 +32,6 @@ public readonly struct HANDLE : IEquatable<HANDLE>
     public static HANDLE Null => default;
 
     public bool IsNull => Value == 0;
-
-    public static explicit operator nint(HANDLE value) => value.Value;
-
-    public static explicit operator HANDLE(nint value) => new(value);
 
     public static bool operator ==(HANDLE left, HANDLE right) => left.Value == right.Value;
 
@@ -59,15 +53,7 @@ public readonly unsafe struct HWND : IEquatable<HWND>
 
     public HWND(nint value) => Value = (void*)value;
 
-    public static HWND Null => default;
-
     public bool IsNull => Value == null;
-
-    public static implicit operator void*(HWND value) => value.Value;
-
-    public static explicit operator HWND(void* value) => new(value);
-
-    public static explicit operator nint(HWND value) => (nint)value.Value;
 
     public static explicit operator HWND(nint value) => new(value);
 
@@ -90,9 +76,6 @@ public readonly unsafe struct PWSTR
     public PWSTR(char* value) => Value = value;
 
     public static implicit operator PWSTR(char* value) => new(value);
-
-    /// <summary>The string up to its terminating null, or null for a null pointer.</summary>
-    public override string? ToString() => Value is null ? null : new string(Value);
 }
 
 /// <summary>A pointer to a null-terminated UTF-16 string that the callee only reads (LPCWSTR).</summary>
@@ -103,8 +86,6 @@ public readonly unsafe struct PCWSTR
     public PCWSTR(char* value) => Value = value;
 
     public static implicit operator PCWSTR(char* value) => new(value);
-
-    public override string? ToString() => Value is null ? null : new string(Value);
 }
 
 /// <summary>A pointer to a list of null-terminated UTF-16 strings ended by an empty one (PZZWSTR).</summary>
@@ -123,8 +104,6 @@ public readonly struct WPARAM
     public WPARAM(nuint value) => Value = value;
 
     public static implicit operator WPARAM(nuint value) => new(value);
-
-    public static implicit operator nuint(WPARAM value) => value.Value;
 }
 
 /// <summary>The second message parameter (LPARAM), pointer-sized and signed.</summary>
@@ -135,8 +114,6 @@ public readonly struct LPARAM
     public LPARAM(nint value) => Value = value;
 
     public static implicit operator LPARAM(nint value) => new(value);
-
-    public static implicit operator nint(LPARAM value) => value.Value;
 }
 
 /// <summary>A window procedure's result (LRESULT).</summary>
@@ -145,8 +122,6 @@ public readonly struct LRESULT
     public readonly nint Value;
 
     public LRESULT(nint value) => Value = value;
-
-    public static implicit operator nint(LRESULT value) => value.Value;
 }
 
 /// <summary>A COM-style result code: negative values are failures.</summary>
@@ -157,10 +132,6 @@ public readonly struct HRESULT
     public HRESULT(int value) => Value = value;
 
     public bool Succeeded => Value >= 0;
-
-    public bool Failed => Value < 0;
-
-    public override string ToString() => $"0x{Value:X8}";
 }
 
 /// <summary>A GDI colour: red in the low byte, then green, then blue (0x00BBGGRR).</summary>

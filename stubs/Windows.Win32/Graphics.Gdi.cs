@@ -28,7 +28,7 @@ public readonly unsafe struct HGDIOBJ
 
     public HGDIOBJ(void* value) => Value = value;
 
-    public static HGDIOBJ Null => default;
+    public HGDIOBJ(nint value) => Value = (void*)value;
 
     public bool IsNull => Value == null;
 }
@@ -40,11 +40,7 @@ public readonly unsafe struct HBITMAP
 
     public HBITMAP(void* value) => Value = value;
 
-    public static HBITMAP Null => default;
-
     public bool IsNull => Value == null;
-
-    public static implicit operator void*(HBITMAP value) => value.Value;
 
     public static implicit operator HGDIOBJ(HBITMAP value) => new(value.Value);
 }
@@ -58,9 +54,7 @@ public readonly unsafe struct HBRUSH
 
     public static HBRUSH Null => default;
 
-    public bool IsNull => Value == null;
-
-    public static implicit operator void*(HBRUSH value) => value.Value;
+    public static implicit operator nint(HBRUSH value) => (nint)value.Value;
 
     public static implicit operator HGDIOBJ(HBRUSH value) => new(value.Value);
 }
@@ -72,11 +66,7 @@ public readonly unsafe struct HFONT
 
     public HFONT(void* value) => Value = value;
 
-    public static HFONT Null => default;
-
-    public bool IsNull => Value == null;
-
-    public static implicit operator void*(HFONT value) => value.Value;
+    public static implicit operator nint(HFONT value) => (nint)value.Value;
 
     public static implicit operator HGDIOBJ(HFONT value) => new(value.Value);
 }
@@ -87,10 +77,6 @@ public readonly unsafe struct HMONITOR : IEquatable<HMONITOR>
     public readonly void* Value;
 
     public HMONITOR(void* value) => Value = value;
-
-    public static HMONITOR Null => default;
-
-    public bool IsNull => Value == null;
 
     public static bool operator ==(HMONITOR left, HMONITOR right) => left.Value == right.Value;
 

@@ -219,7 +219,14 @@ public static unsafe partial class PInvoke
     public static extern BOOL EndPaint(HWND hWnd, PAINTSTRUCT* lpPaint);
 
     [DllImport(User32, ExactSpelling = true)]
-    public static extern BOOL InvalidateRect(HWND hWnd, RECT* lpRect, BOOL bErase);
+    private static extern BOOL InvalidateRect(HWND hWnd, RECT* lpRect, BOOL bErase);
+
+    /// <summary>Adds the rectangle, or the whole client area when there is none, to the update region.</summary>
+    public static BOOL InvalidateRect(HWND hWnd, RECT? lpRect, BOOL bErase)
+    {
+        RECT rect = lpRect.GetValueOrDefault();
+        return InvalidateRect(hWnd, lpRect.HasValue ? &rect : null, bErase);
+    }
 
     [DllImport(User32, ExactSpelling = true)]
     public static extern int FillRect(HDC hDC, RECT* lprc, HBRUSH hbr);

@@ -3,7 +3,7 @@
  * Windows.Win32.System.Diagnostics.ToolHelp: the snapshot flags and the process entry that the
  * Toolhelp calls take, as tlhelp32.h declares them.
  */
-using global::System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 
 namespace Windows.Win32.System.Diagnostics.ToolHelp;
 

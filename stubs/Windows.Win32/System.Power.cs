@@ -2,7 +2,7 @@
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for Windows.Win32.System.Power:
  * the power status GetSystemPowerStatus fills.
  */
-using global::System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 
 namespace Windows.Win32.System.Power;
 

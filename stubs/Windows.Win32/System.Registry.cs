@@ -10,8 +10,4 @@ public readonly unsafe struct HKEY
     public readonly void* Value;
 
     public HKEY(void* value) => Value = value;
-
-    public static HKEY Null => default;
-
-    public bool IsNull => Value == null;
 }

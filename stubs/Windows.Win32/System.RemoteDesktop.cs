@@ -3,7 +3,7 @@
  * Windows.Win32.System.RemoteDesktop: the session information classes, the connect states and the
  * extended session record that WTSQuerySessionInformation returns, as wtsapi32.h declares them.
  */
-using global::System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 
 namespace Windows.Win32.System.RemoteDesktop;
 

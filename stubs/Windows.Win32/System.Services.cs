@@ -13,10 +13,6 @@ public readonly struct SC_HANDLE
     public readonly nint Value;
 
     public SC_HANDLE(nint value) => Value = value;
-
-    public static SC_HANDLE Null => default;
-
-    public bool IsNull => Value == 0;
 }
 
 /// <summary>What QueryServiceStatusEx reports.</summary>

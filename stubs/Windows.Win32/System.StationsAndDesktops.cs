@@ -12,8 +12,6 @@ public readonly struct HDESK
 
     public HDESK(nint value) => Value = value;
 
-    public static HDESK Null => default;
-
     public bool IsNull => Value == 0;
 }
 

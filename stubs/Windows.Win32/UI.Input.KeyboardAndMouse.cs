@@ -19,10 +19,6 @@ public readonly unsafe struct HKL : IEquatable<HKL>
 
     public HKL(nint value) => Value = (void*)value;
 
-    public static HKL Null => default;
-
-    public bool IsNull => Value == null;
-
     public static explicit operator nint(HKL value) => (nint)value.Value;
 
     public static explicit operator HKL(nint value) => new(value);

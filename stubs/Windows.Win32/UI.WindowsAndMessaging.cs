@@ -18,23 +18,19 @@ public readonly unsafe struct HICON
 
     public HICON(void* value) => Value = value;
 
-    public static HICON Null => default;
-
-    public bool IsNull => Value == null;
+    public HICON(nint value) => Value = (void*)value;
 }
 
-/// <summary>A cursor handle (HCURSOR); a cursor is drawn as an icon.</summary>
+/// <summary>A cursor handle (HCURSOR); a cursor is drawn as an icon, so one makes an HICON.</summary>
 public readonly unsafe struct HCURSOR
 {
     public readonly void* Value;
 
     public HCURSOR(void* value) => Value = value;
 
-    public static HCURSOR Null => default;
-
     public bool IsNull => Value == null;
 
-    public static implicit operator void*(HCURSOR value) => value.Value;
+    public static implicit operator nint(HCURSOR value) => (nint)value.Value;
 }
 
 /// <summary>The global cursor: whether it shows, its image and its screen position.</summary>
