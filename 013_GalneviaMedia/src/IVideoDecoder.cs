@@ -7,7 +7,7 @@ namespace Galnevia.Media;
 /// <summary>A video decoder: access units in, frames out.</summary>
 public interface IVideoDecoder : IDisposable
 {
-    VideoFrame Decode(ReadOnlySpan<byte> accessUnit, long captureTimestampMicros);
+    VideoFrame? Decode(ReadOnlySpan<byte> accessUnit, long captureTimestampMicros);
 
     void Reset();
 

@@ -17,9 +17,9 @@ public interface IVideoEncoder : IDisposable
 
     /// <summary>
     /// Encodes <paramref name="frame"/>. <paramref name="forceKeyframe"/>
-    /// requests a self-contained access unit.
+    /// requests a self-contained access unit. Null when the encoder gave nothing for this picture yet.
     /// </summary>
-    EncodedAccessUnit Encode(VideoFrame frame, bool forceKeyframe);
+    EncodedAccessUnit? Encode(VideoFrame frame, bool forceKeyframe);
 
     int FrameWidth => Width;
     int FrameHeight => Height;

@@ -29,7 +29,7 @@ public interface II420VideoEncoder : IVideoEncoder
     /// </summary>
     bool AcceptsI420 { get; }
 
-    EncodedAccessUnit EncodeI420(I420VideoFrame frame, bool forceKeyframe);
+    EncodedAccessUnit? EncodeI420(I420VideoFrame frame, bool forceKeyframe);
 }
 
 /// <summary>
@@ -39,11 +39,11 @@ public interface ITextureVideoEncoder : IVideoEncoder
 {
     nint TextureDevice { get; }
 
-    (nint, int) NextTexture();
+    (nint Texture, int Index) NextTexture();
 
     /// <summary>
     /// Only a timestamp and a keyframe flag are passed; the picture itself travels on the encoder's
     /// textures, not as an argument.
     /// </summary>
-    EncodedAccessUnit EncodeTexture(long captureTimestampMicros, bool forceKeyframe);
+    EncodedAccessUnit? EncodeTexture(long captureTimestampMicros, bool forceKeyframe);
 }

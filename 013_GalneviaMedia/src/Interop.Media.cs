@@ -18,6 +18,7 @@ public enum VideoRateControl
 {
 	Constant = 0,
 	Ceiling = 1,
+	Auto = 2,
 }
 
 /// <summary>

@@ -171,7 +171,7 @@ public sealed partial class VideoToolboxH264Decoder : IHardwareH264Decoder
         if (unit.Width != 0)
             NewParameters(unit);
 
-        Galnevia.Media.Apple.AutoreleasePool? pool = null;
+        Galnevia.Media.Apple.AutoreleasePool pool = default;
         try
         {
             // After a refused picture, pictures that are not keyframes are skipped until a keyframe arrives,
@@ -281,7 +281,7 @@ public sealed partial class VideoToolboxH264Decoder : IHardwareH264Decoder
         }
         finally
         {
-            pool?.Dispose();
+            pool.Dispose();
         }
     }
 

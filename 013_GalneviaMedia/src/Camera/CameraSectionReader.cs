@@ -102,7 +102,7 @@ public sealed class CameraSectionReader
             {
                 // The writer may have moved the table while the frame was copied,
                 // so a retry reads which slot is presented again.
-                present = SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasPresent);
+                present = SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffPresentSlot);
             }
 
             // A slot number at or past SlotCount cannot be used to index the section, so it is
@@ -162,7 +162,7 @@ public sealed class CameraSectionReader
             // Fresh for a live slot, Card for any other slot.
             _tornSince = 0;
             return new CameraReadResult(
-                CameraSectionLayout.IsLiveSlot(slot) ? CameraReadOutcome.Fresh : CameraReadOutcome.Card,
+                CameraSectionLayout.IsLiveSlot(slot) ? CameraReadOutcome.Live : CameraReadOutcome.Card,
                 CameraBlackReason.None,
                 slot);
         }
@@ -195,30 +195,30 @@ public sealed class CameraSectionReader
 
         // The anchor is checked before anything else, so a section the writer is rewriting or has
         // retired stops here.
-        if (SectionAccess.ReadU32(section, CameraSectionLayout.MagicOffset) != CameraSectionLayout.Magic)
+        if (SectionAccess.ReadU32(section, CameraSectionLayout.OffMagic) != CameraSectionLayout.Magic)
         {
             return CameraBlackReason.BadMagic;
         }
 
-        if (SectionAccess.ReadU16(section, CameraSectionLayout.VersionOffset) != CameraSectionLayout.Version)
+        if (SectionAccess.ReadU16(section, CameraSectionLayout.OffVersion) != CameraSectionLayout.ProtocolVersion)
         {
             return CameraBlackReason.BadVersion;
         }
 
         // These fields, offset 20 included, must match what the writer's Initialize stores.
-        if (SectionAccess.ReadU16(section, CameraSectionLayout.HeaderBytesOffset) != CameraSectionLayout.HeaderBytes
-            || SectionAccess.ReadU32(section, CameraSectionLayout.CanvasCountOffset) != 2
+        if (SectionAccess.ReadU16(section, CameraSectionLayout.OffHeaderBytes) != CameraSectionLayout.HeaderBytes
+            || SectionAccess.ReadU32(section, CameraSectionLayout.OffCanvasCount) != 2
             || SectionAccess.ReadU32(section, 20) != 1)
         {
             return CameraBlackReason.BadLayout;
         }
 
         int entry = CameraSectionLayout.CanvasEntryOffset(canvas.Index);
-        bool geometry = SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasWidth) == (uint)canvas.Width
-            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasHeight) == (uint)canvas.Height
-            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasStrideY) == (uint)canvas.StrideY
-            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasSlotBytes) == (uint)canvas.SlotBytes
-            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasFirstSlot) == (uint)canvas.FirstSlot;
+        bool geometry = SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffWidth) == (uint)canvas.Width
+            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffHeight) == (uint)canvas.Height
+            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffStrideY) == (uint)canvas.StrideY
+            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffSlotBytes) == (uint)canvas.SlotBytes
+            && SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffFirstSlot) == (uint)canvas.FirstSlot;
 
         // The whole slot area must fit in the mapped section, so the slices taken later stay in
         // bounds.
@@ -229,12 +229,12 @@ public sealed class CameraSectionReader
 
         // The writer stores its own TimestampFrequency here; stamps and heartbeats are only
         // comparable when both sides count ticks at the same rate.
-        if (SectionAccess.ReadU64(section, CameraSectionLayout.ClockFrequencyOffset) != (ulong)frequency)
+        if (SectionAccess.ReadU64(section, CameraSectionLayout.OffQpcFrequency) != (ulong)frequency)
         {
             return CameraBlackReason.BadClock;
         }
 
-        ulong heartbeat = SectionAccess.ReadU64(section, CameraSectionLayout.HeartbeatOffset);
+        ulong heartbeat = SectionAccess.ReadU64(section, CameraSectionLayout.OffHeartbeatQpc);
         if (heartbeat == 0)
         {
             return CameraBlackReason.Stale;
@@ -262,7 +262,7 @@ public sealed class CameraSectionReader
             return CameraBlackReason.BadClock;
         }
 
-        present = SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasPresent);
+        present = SectionAccess.ReadU32(section, entry + CameraSectionLayout.CanvasOffPresentSlot);
         return CameraBlackReason.None;
     }
 

@@ -112,14 +112,14 @@ public sealed class CameraSectionWriter
             Span<byte> section = _memory.Span;
 
             // The anchor goes: a header that is being rewritten is not one to be read.
-            SectionAccess.U32(section, CameraSectionLayout.MagicOffset) = 0;
+            SectionAccess.U32(section, CameraSectionLayout.OffMagic) = 0;
             // Keeps the zeroed anchor ahead of every rewrite below.
             Interlocked.MemoryBarrier();
 
             // The table first, so no canvas names a slot that is being rewritten.
             foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
             {
-                PresentSlot(section, canvas, CameraSectionLayout.CardNoSignal);
+                PresentSlot(section, canvas, CameraSectionLayout.SlotNoSignalCard);
             }
 
             // Live slots are blanked and their stamps cleared, so no picture from before the
@@ -128,43 +128,43 @@ public sealed class CameraSectionWriter
 
             foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
             {
-                WriteCard(section, canvas, CameraSectionLayout.CardPaused, CameraCard.Paused);
-                WriteCard(section, canvas, CameraSectionLayout.CardNoSignal, CameraCard.NoSignal);
+                WriteCard(section, canvas, CameraSectionLayout.SlotPausedCard, CameraCard.Paused);
+                WriteCard(section, canvas, CameraSectionLayout.SlotNoSignalCard, CameraCard.NoSignal);
             }
 
             // The generation is read before anything else in the header is rewritten, so a
             // reinitialized section carries the next number: 7 becomes 8.
-            ulong generation = SectionAccess.U64(section, CameraSectionLayout.GenerationOffset) + 1;
+            ulong generation = SectionAccess.U64(section, CameraSectionLayout.OffGeneration) + 1;
 
-            BinaryPrimitives.WriteUInt16LittleEndian(section.Slice(CameraSectionLayout.VersionOffset, 2), CameraSectionLayout.Version);
-            BinaryPrimitives.WriteUInt16LittleEndian(section.Slice(CameraSectionLayout.HeaderBytesOffset, 2), CameraSectionLayout.HeaderBytes);
-            BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(CameraSectionLayout.CanvasCountOffset, 4), 2);
+            BinaryPrimitives.WriteUInt16LittleEndian(section.Slice(CameraSectionLayout.OffVersion, 2), CameraSectionLayout.ProtocolVersion);
+            BinaryPrimitives.WriteUInt16LittleEndian(section.Slice(CameraSectionLayout.OffHeaderBytes, 2), CameraSectionLayout.HeaderBytes);
+            BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(CameraSectionLayout.OffCanvasCount, 4), 2);
             // Of these fixed-offset values, the reader compares only the one at offset 20, which
             // must be 1.
             BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(12, 4), 30);
             BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(16, 4), 1);
             BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(20, 4), 1);
-            BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(CameraSectionLayout.CapturePidOffset, 4), writerSessionId);
+            BinaryPrimitives.WriteUInt32LittleEndian(section.Slice(CameraSectionLayout.OffWriterSessionId, 4), writerSessionId);
             // The reader compares this with its own clock's frequency and shows BadClock on a
             // mismatch.
-            BinaryPrimitives.WriteUInt64LittleEndian(section.Slice(CameraSectionLayout.ClockFrequencyOffset, 8), (ulong)_clock.TimestampFrequency);
-            BinaryPrimitives.WriteUInt64LittleEndian(section.Slice(CameraSectionLayout.GenerationOffset, 8), generation);
+            BinaryPrimitives.WriteUInt64LittleEndian(section.Slice(CameraSectionLayout.OffQpcFrequency, 8), (ulong)_clock.TimestampFrequency);
+            BinaryPrimitives.WriteUInt64LittleEndian(section.Slice(CameraSectionLayout.OffGeneration, 8), generation);
 
             // The frame count starts again from zero.
-            BinaryPrimitives.WriteUInt64LittleEndian(section.Slice(CameraSectionLayout.PublishedOffset, 8), 0);
+            BinaryPrimitives.WriteUInt64LittleEndian(section.Slice(CameraSectionLayout.OffFramesPublished, 8), 0);
 
             foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
             {
                 // Each entry repeats, field for field, the geometry the reader's CheckHeader
                 // demands; the word at 24 is the last filled slot that PublishCanvas reads back.
-                Span<byte> entry = section.Slice(CameraSectionLayout.CanvasEntryOffset(canvas.Index), CameraSectionLayout.CanvasBytes);
+                Span<byte> entry = section.Slice(CameraSectionLayout.CanvasEntryOffset(canvas.Index), CameraSectionLayout.CanvasEntryBytes);
 
                 BinaryPrimitives.WriteUInt32LittleEndian(entry[..4], (uint)canvas.Width);
                 BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(4, 4), (uint)canvas.Height);
                 BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(8, 4), (uint)canvas.StrideY);
                 BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(12, 4), (uint)canvas.SlotBytes);
                 BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(16, 4), (uint)canvas.FirstSlot);
-                BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(20, 4), (uint)CameraSectionLayout.CardNoSignal);
+                BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(20, 4), (uint)CameraSectionLayout.SlotNoSignalCard);
                 BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(24, 4), 2);
                 BinaryPrimitives.WriteUInt32LittleEndian(entry.Slice(28, 4), 0);
             }
@@ -176,7 +176,7 @@ public sealed class CameraSectionWriter
             Interlocked.MemoryBarrier();
             // A volatile store, so the anchor cannot become visible before the header writes above
             // it.
-            Volatile.Write(ref SectionAccess.U32(section, CameraSectionLayout.MagicOffset), CameraSectionLayout.Magic);
+            Volatile.Write(ref SectionAccess.U32(section, CameraSectionLayout.OffMagic), CameraSectionLayout.Magic);
 
             // The writer's own state starts at No Signal, matching the table just written.
             _presentation = CameraPresentation.NoSignal;
@@ -276,8 +276,8 @@ public sealed class CameraSectionWriter
 
             // The live slot after the one published last, so the slot on screen is
             // never the one being rewritten.
-            int slot = ((last < CameraSectionLayout.LiveSlots ? (int)last : CameraSectionLayout.LiveSlots - 1) + 1)
-                % CameraSectionLayout.LiveSlots;
+            int slot = ((last < CameraSectionLayout.LiveSlotCount ? (int)last : CameraSectionLayout.LiveSlotCount - 1) + 1)
+                % CameraSectionLayout.LiveSlotCount;
 
             ref ulong seq = ref SectionAccess.U64(section, CameraSectionLayout.SlotSeqOffset(canvas, slot));
             // Forcing the low bit makes the sequence odd even if a write was left open: 4 becomes
@@ -306,7 +306,7 @@ public sealed class CameraSectionWriter
             Volatile.Write(ref SectionAccess.U32(section, entry + 24), (uint)slot);
             // The table moves only after the slot is closed, so the slot a reader is sent to
             // already holds an even sequence.
-            Volatile.Write(ref SectionAccess.U32(section, entry + CameraSectionLayout.CanvasPresent), (uint)slot);
+            Volatile.Write(ref SectionAccess.U32(section, entry + CameraSectionLayout.CanvasOffPresentSlot), (uint)slot);
 
             _presentation = CameraPresentation.Live;
             // Kept in the same ticks as the stamp, which Tick measures against for the two-second
@@ -335,8 +335,8 @@ public sealed class CameraSectionWriter
             // A plain read and a volatile store; the lock keeps two calls from interleaving on the
             // counter.
             Volatile.Write(
-                ref SectionAccess.U64(section, CameraSectionLayout.PublishedOffset),
-                SectionAccess.U64(section, CameraSectionLayout.PublishedOffset) + 1);
+                ref SectionAccess.U64(section, CameraSectionLayout.OffFramesPublished),
+                SectionAccess.U64(section, CameraSectionLayout.OffFramesPublished) + 1);
         }
     }
 
@@ -361,7 +361,7 @@ public sealed class CameraSectionWriter
             {
                 // Both canvases move to the paused card before the live slots are blanked, so
                 // neither shows a slot while it is rewritten.
-                PresentSlot(section, canvas, CameraSectionLayout.CardPaused);
+                PresentSlot(section, canvas, CameraSectionLayout.SlotPausedCard);
             }
 
             WipeLiveSlots(section);
@@ -397,7 +397,7 @@ public sealed class CameraSectionWriter
 
             foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
             {
-                PresentSlot(section, canvas, CameraSectionLayout.CardNoSignal);
+                PresentSlot(section, canvas, CameraSectionLayout.SlotNoSignalCard);
             }
 
             BumpGeneration(section);
@@ -490,12 +490,12 @@ public sealed class CameraSectionWriter
             Span<byte> section = _memory.Span;
             // The anchor drops first, so a reader fails on BadMagic before any of the table and
             // slot rewrites below.
-            Volatile.Write(ref SectionAccess.U32(section, CameraSectionLayout.MagicOffset), 0);
+            Volatile.Write(ref SectionAccess.U32(section, CameraSectionLayout.OffMagic), 0);
             Interlocked.MemoryBarrier();
 
             foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
             {
-                PresentSlot(section, canvas, CameraSectionLayout.CardNoSignal);
+                PresentSlot(section, canvas, CameraSectionLayout.SlotNoSignalCard);
             }
 
             WipeLiveSlots(section);
@@ -515,7 +515,7 @@ public sealed class CameraSectionWriter
 
         foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
         {
-            PresentSlot(section, canvas, CameraSectionLayout.CardNoSignal);
+            PresentSlot(section, canvas, CameraSectionLayout.SlotNoSignalCard);
         }
 
         // The live slots are retired so no old picture stays behind the card.
@@ -533,7 +533,7 @@ public sealed class CameraSectionWriter
         // A volatile store, so earlier writes to the slot it names are visible before the table
         // names it.
         Volatile.Write(
-            ref SectionAccess.U32(section, CameraSectionLayout.CanvasEntryOffset(canvas.Index) + CameraSectionLayout.CanvasPresent),
+            ref SectionAccess.U32(section, CameraSectionLayout.CanvasEntryOffset(canvas.Index) + CameraSectionLayout.CanvasOffPresentSlot),
             (uint)slot);
     }
 
@@ -544,7 +544,7 @@ public sealed class CameraSectionWriter
     {
         foreach (CameraCanvas canvas in CameraSectionLayout.Canvases)
         {
-            for (int slot = 0; slot < CameraSectionLayout.LiveSlots; slot++)
+            for (int slot = 0; slot < CameraSectionLayout.LiveSlotCount; slot++)
             {
                 ref ulong seq = ref SectionAccess.U64(section, CameraSectionLayout.SlotSeqOffset(canvas.Index, slot));
                 // The same sequence discipline as PublishCanvas, so a reader copying a live slot
@@ -594,12 +594,12 @@ public sealed class CameraSectionWriter
     {
         // Now() never returns zero, which a reader takes as a heartbeat that was
         // never written.
-        Volatile.Write(ref SectionAccess.U64(section, CameraSectionLayout.HeartbeatOffset), Now());
+        Volatile.Write(ref SectionAccess.U64(section, CameraSectionLayout.OffHeartbeatQpc), Now());
     }
 
     private static void BumpGeneration(Span<byte> section)
     {
-        ref ulong generation = ref SectionAccess.U64(section, CameraSectionLayout.GenerationOffset);
+        ref ulong generation = ref SectionAccess.U64(section, CameraSectionLayout.OffGeneration);
         // A plain increment, made only under the writer's lock.
         generation++;
     }
