@@ -2,9 +2,10 @@
  * The span forms of SyntheticFrame's Render and TryRead. The marker is a grid of 16 by 6 cells
  * across the top of the picture, each cell 1/16 of the width wide and as tall as it is wide
  * (at least 16 rows), but never taller than a sixth of the picture; a lit cell is white, a dark
- * one black. Render paints the motion band below the grid.
+ * one black. Render paints every row of the picture: the grid's rows, then the motion band below.
  */
 using System.Buffers.Binary;
+using System.Runtime.InteropServices;
 
 namespace Galnevia.Media;
 
@@ -17,18 +18,17 @@ public static partial class SyntheticFrame
         Span<byte> payload = stackalloc byte[PayloadSize];
         Encode(info, payload);
         var (cellWidth, cellHeight) = Cells(width, height);
+        // The grid's rows start opaque black across the whole width, so the columns right of the
+        // last cell are painted too; then the lit cells go white.
+        for (var y = 0; y < Rows * cellHeight; y++)
+            MemoryMarshal.Cast<byte, uint>(bgra.Slice(y * stride, width * 4)).Fill(0xFF000000);
         for (var bit = 0; bit < PayloadSize * 8; bit++)
         {
-            var lit = (payload[bit / 8] >> (7 - bit % 8) & 1) != 0;
-            var value = lit ? (byte)0xFF : (byte)0x00;
+            if ((payload[bit / 8] >> (7 - bit % 8) & 1) == 0) continue;
             var left = bit % Columns * cellWidth;
             var top = bit / Columns * cellHeight;
             for (var y = top; y < top + cellHeight; y++)
-            {
-                var row = bgra.Slice(y * stride + left * 4, cellWidth * 4);
-                row.Fill(value);
-                for (var x = 3; x < row.Length; x += 4) row[x] = 0xFF;
-            }
+                bgra.Slice(y * stride + left * 4, cellWidth * 4).Fill(0xFF);
         }
         RenderMotion(bgra, width, height, stride, Rows * cellHeight, info.FrameCounter);
     }
