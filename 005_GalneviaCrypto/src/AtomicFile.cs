@@ -23,6 +23,14 @@ internal static class AtomicFile
     /// <summary>Longest pause between two attempts, in milliseconds.</summary>
     private const int MaxPauseMilliseconds = 15;
 
+    /// <summary>The mode of a file only its owner may read and write.</summary>
+    private const UnixFileMode OwnerReadWrite = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+
+    /// <summary>The modes that give users other than the owner access.</summary>
+    private const UnixFileMode OthersAccess =
+        UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute |
+        UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute;
+
     /// <summary>
     /// Writes <paramref name="content"/> to <paramref name="path"/>.
     /// </summary>
@@ -30,8 +38,12 @@ internal static class AtomicFile
     /// Whether an existing file may be replaced. Without it the file is only
     /// created if there is none.
     /// </param>
+    /// <param name="ownerOnly">
+    /// Whether only the owner may read and write the file. On Unix the file gets mode 0600; on
+    /// Windows it keeps the access its folder gives it.
+    /// </param>
     /// <returns>Whether the file was written.</returns>
-    public static bool Write(string path, ReadOnlySpan<byte> content, bool overwrite)
+    public static bool Write(string path, ReadOnlySpan<byte> content, bool overwrite = true, bool ownerOnly = false)
     {
         // The random name keeps concurrent writers of the same path from colliding on one
         // temporary. Placing it next to the target keeps the later move on the same volume.
@@ -43,6 +55,12 @@ internal static class AtomicFile
             using (var handle = File.OpenHandle(
                 temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
+                // Set before the content is written, and carried over by the move or link.
+                if (ownerOnly && !OperatingSystem.IsWindows())
+                {
+                    File.SetUnixFileMode(handle, OwnerReadWrite);
+                }
+
                 RandomAccess.Write(handle, content, 0);
                 // Flushing before the move means the name never points at data that is still only
                 // in cache.
@@ -90,14 +108,27 @@ internal static class AtomicFile
     }
 
     /// <summary>Reads a whole file.</summary>
-    /// <exception cref="InvalidDataException">It is longer than the kind of file expects.</exception>
-    public static byte[] Read(string path, int maxSize)
+    /// <param name="requireOwnerOnly">
+    /// Whether a file that other users than its owner may access is refused (Unix modes only).
+    /// </param>
+    /// <exception cref="InvalidDataException">
+    /// It is longer than the kind of file expects, or others may access it when
+    /// <paramref name="requireOwnerOnly"/> is set.
+    /// </exception>
+    public static byte[] Read(string path, int maxSize, bool requireOwnerOnly = false)
     {
         using SafeFileHandle handle = File.OpenHandle(
             path,
             FileMode.Open,
             FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete);
+
+        if (requireOwnerOnly && !OperatingSystem.IsWindows() &&
+            (File.GetUnixFileMode(handle) & OthersAccess) != 0)
+        {
+            throw new InvalidDataException(
+                $"'{path}' may be read or changed by other users than its owner.");
+        }
 
         long length = RandomAccess.GetLength(handle);
 

@@ -85,7 +85,7 @@ public sealed class PinnedHostStore
 
     /// <summary>
     /// Checks a host's signing identity for a device id: <see cref="PinCheckResult.FirstUse"/>
-    /// records the identity, <see cref="PinCheckResult.Matches"/> finds it already pinned, and
+    /// records the identity, <see cref="PinCheckResult.Match"/> finds it already pinned, and
     /// <see cref="PinCheckResult.Mismatch"/> finds a different identity under <paramref name="deviceId"/>
     /// and changes nothing.
     /// </summary>
@@ -110,7 +110,7 @@ public sealed class PinnedHostStore
             {
                 // A mismatch returns without writing, so an unexpected identity never overwrites a
                 // pin; only Replace does that.
-                return pinned.Equals(hostIdentity) ? PinCheckResult.Matches : PinCheckResult.Mismatch;
+                return pinned.Equals(hostIdentity) ? PinCheckResult.Match : PinCheckResult.Mismatch;
             }
 
             // First use is saved before returning, still inside both locks.

@@ -57,4 +57,12 @@ internal static partial class UnixFiles
     /// </summary>
     public static bool LinksUnsupported(int errno) =>
         errno is EPERM or EXDEV or EMLINK || errno == ENOTSUP || errno == EOPNOTSUPP;
+
+    [LibraryImport(AppleLibrary, EntryPoint = "link", SetLastError = true,
+                   StringMarshalling = StringMarshalling.Utf8)]
+    private static partial int AppleLink(string oldPath, string newPath);
+
+    [LibraryImport(Library, EntryPoint = "link", SetLastError = true,
+                   StringMarshalling = StringMarshalling.Utf8)]
+    private static partial int LibcLink(string oldPath, string newPath);
 }

@@ -31,6 +31,41 @@ public static partial class BuildSignature
         => Verify(version, sha256, signature, TicketKeys.BuiltIn);
 
     /// <summary>
+    /// Checks a build's signature against the given authority keys, at most two: the key in use
+    /// and the key after it. A malformed version, digest or signature is not signed.
+    /// </summary>
+    public static bool Verify(string version, string sha256, string signature,
+        IReadOnlyList<IdentityPublicKey> keys)
+    {
+        ArgumentNullException.ThrowIfNull(keys);
+        if (keys.Count > MaxKeys)
+        {
+            throw new ArgumentException($"A build is checked with at most {MaxKeys} keys.", nameof(keys));
+        }
+
+        // The 64-byte signature is 88 characters of Base64; anything else is refused unread.
+        Span<byte> raw = stackalloc byte[IdentityPublicKey.SignatureSize];
+        if (signature is null ||
+            signature.Length != EncodedSignatureSize ||
+            !Convert.TryFromBase64String(signature, raw, out int written) ||
+            written != raw.Length ||
+            !TryBuildSignedTranscript(version, sha256, out byte[] transcript))
+        {
+            return false;
+        }
+
+        foreach (var key in keys)
+        {
+            if (key.Verify(transcript, raw))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    /// <summary>
     /// Signs a build with an authority key and returns the signature in Base64. Internal: a host
     /// only asks whether a build is supported.
     /// </summary>
