@@ -51,7 +51,7 @@ public class ID2D1RenderTarget : ComObject
     /// <summary>
     /// Ends drawing.
     /// </summary>
-    /// <returns>The first failure since <see cref="BeginDraw"/>, or <c>D2DERR_WRONG_STATE</c> without one.</returns>
+    /// <returns>The first failure since <see cref="BeginDraw"/>; <c>D2DERR_WRONG_STATE</c> when drawing was not begun.</returns>
     public Result EndDraw()
     {
         if (!_drawing)

@@ -44,7 +44,8 @@ public static class MediaFactory
     }
 
     /// <summary>
-    /// An empty attribute store with room for <paramref name="initialSize"/> values.
+    /// An empty attribute store; <paramref name="initialSize"/> is a hint of how many values it
+    /// will hold, taken up to 1024.
     /// </summary>
     public static IMFAttributes MFCreateAttributes(uint initialSize) => new((int)Math.Min(initialSize, 1024u));
 
