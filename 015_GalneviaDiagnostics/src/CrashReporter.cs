@@ -92,6 +92,7 @@ public sealed class CrashReporter
                 EnvironmentFacts.UptimeSeconds(),
                 Fatal: fatal,
                 ExitCode: exitCode,
+                DumpBytes: null,
                 Environment: Environment());
             // The headline pairs the short type name with the joined message chain, e.g.
             // "IOException: disk full <- access denied" for a two-level chain, while the report
@@ -120,14 +121,14 @@ public sealed class CrashReporter
         ArgumentException.ThrowIfNullOrEmpty(type);
         try
         {
-            // There is no exception here, so the description is empty, the stack is null and
+            // There is no exception here, so the description is empty, the frame is null and
             // uptime is zero; the caller's type fills the exception-type slot.
             var report = new CrashReport(
                 _process,
                 type,
                 Scrub.Text(message),
                 string.Empty,
-                Stack: null,
+                Where: null,
                 recentLog ?? System.Array.Empty<string>(),
                 UptimeSeconds: 0,
                 Fatal: true,
@@ -137,11 +138,11 @@ public sealed class CrashReporter
             // The type names WHAT died, the message's template names the shape of it, and the exit code tells the
             // failures apart. The message itself is not used, so a wording change doesn't re-group old reports as new.
             var signature = ExceptionSignature.Compute(type, exitCode?.ToString(System.Globalization.CultureInfo.InvariantCulture), LogDigest.Template(message));
-            // No session is attached, and dumpCaptured is false even when a dump path is given;
-            // the hang path instead sets it from whether a dump was passed.
+            // No session is attached, and the dump is copied, never moved, as it stays in its
+            // folder; the hang path moves the dump it was given.
             return _reporter.Write("crash",
-                $"{_process}: " + report.Message, report, sessionId: null, signature, alert: null,
-                at: at, dump: dump, dumpCaptured: false);
+                $"{_process}: " + report.Message, report, sessionId: null, signature,
+                at: at, attachment: dump, moveAttachment: false);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
@@ -182,7 +183,7 @@ public sealed class CrashReporter
             // different signatures.
             signature = ExceptionSignature.Compute("hang", reason, process);
             // The scrubbed detail becomes the headline.
-            return _reporter.Write("hang", report.Detail, report, sessionId, signature, alert: null, dump: dump, dumpCaptured: dump != null);
+            return _reporter.Write("hang", report.Detail, report, sessionId, signature, attachment: dump, moveAttachment: dump != null);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
