@@ -77,10 +77,10 @@ public static class LogArchive
         var included = new List<string>();
         var leftOut = new List<string>();
         var budget = maxBytes;
-        // OrderBy is stable, so within each group the caller's order holds.
         using (var stream = new FileStream(archivePath, FileMode.Create, FileAccess.Write, FileShare.None))
         using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: false))
         {
+            // OrderBy is stable, so within each group the caller's order holds.
             foreach (var entry in entries.OrderBy(e => e.Priority ? 0 : 1))
             {
                 FileStream source;
