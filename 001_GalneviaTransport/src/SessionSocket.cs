@@ -519,10 +519,12 @@ public sealed partial class SessionSocket : IDisposable
         // together.
         lock (_errorGate)
         {
-            statistics.SendErrors = _sendErrors;
-            statistics.LastSendError = _lastSendError;
-            statistics.LastSendErrorAt = _lastSendErrorAt;
-            return statistics;
+            return statistics with
+            {
+                SendErrors = _sendErrors,
+                LastSendError = _lastSendError,
+                LastSendErrorAt = _lastSendErrorAt,
+            };
         }
     }
 

@@ -489,7 +489,7 @@ public sealed class ClipboardSync : IAsyncDisposable
             if (arrived is null) continue;
             ClipboardContent content = default;
             // Decoded outside the gate, so a slow decode never holds up OnData's hand-off.
-            if (!ClipboardContent.TryDecode(arrived, ref content))
+            if (!ClipboardContent.TryDecode(arrived, out content))
             {
                 // A clip that cannot be read is dropped rather than handed over as an empty one.
                 Trace?.Invoke($"clipboard: a clip of {arrived.Length} bytes cannot be read; it is dropped");

@@ -180,8 +180,8 @@ public sealed class TunnelListener : IAsyncDisposable
             return;
         }
 
-        // Every status other than Ok is counted and reported as refused.
-        if (reply.Status == TunnelOpenStatus.Ok)
+        // Every status other than Open is counted and reported as refused.
+        if (reply.Status == TunnelOpenStatus.Open)
         {
             Interlocked.Increment(ref _opened);
             Raise(new TunnelListenerEvent(TunnelListenerEventKind.Opened, from, reply));

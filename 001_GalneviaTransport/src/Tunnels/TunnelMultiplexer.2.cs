@@ -41,21 +41,21 @@ public sealed record TunnelAcceptance(
 {
     /// <summary>
     /// A refusal always has a null stream and empty parameters, so IsOpen is false for it even if
-    /// the status passed in is Accepted.
+    /// the status passed in is Open.
     /// </summary>
     public static TunnelAcceptance Refuse(TunnelOpenStatus status, string text) => new(status, text, null);
     /// <summary>
-    /// An acceptance always has the Accepted status and empty text, and its parameters are empty
+    /// An acceptance always has the Open status and empty text, and its parameters are empty
     /// memory when they are left out.
     /// </summary>
     public static TunnelAcceptance Accept(Stream stream, ReadOnlyMemory<byte> parameters = default) =>
-        new(TunnelOpenStatus.Accepted, string.Empty, stream, parameters);
+        new(TunnelOpenStatus.Open, string.Empty, stream, parameters);
 
     /// <summary>
-    /// Both checks matter: a record built directly with the Accepted status but a null stream still
+    /// Both checks matter: a record built directly with the Open status but a null stream still
     /// reports that it is not open.
     /// </summary>
-    public bool IsOpen => Status == TunnelOpenStatus.Accepted && Stream is not null;
+    public bool IsOpen => Status == TunnelOpenStatus.Open && Stream is not null;
 }
 
 /// <summary>Observable tunnel counters. Identifiers and origins are not exposed as labels.</summary>

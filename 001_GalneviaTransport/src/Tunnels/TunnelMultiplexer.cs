@@ -156,27 +156,27 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
 
         Trace?.Invoke($"tunnel {tunnel.Id}: opening ({kind} {host}:{port})");
         // When the request is not taken, Abandon removes the tunnel and disposes the stream before
-        // the Failed answer is returned.
+        // the Refused answer is returned.
         if (!_port.SendControl(new TunnelOpenMessage(tunnel.Id, kind, host, port, parameters)))
         {
             tunnel.Abandon("the connection could not take the request");
-            return new TunnelOpenedMessage(tunnel.Id, TunnelOpenStatus.Failed, "the connection could not take the request");
+            return new TunnelOpenedMessage(tunnel.Id, TunnelOpenStatus.Refused, "the connection could not take the request");
         }
 
         try
         {
-            // Answer is completed by OnOpened, or with Failed by Abandon, Close or ClosedByPeer;
+            // Answer is completed by OnOpened, or with Refused by Abandon, Close or ClosedByPeer;
             // the timeout and the token only end this wait, which is why the handlers below
             // abandon the tunnel themselves.
             return await tunnel.Answer.Task.WaitAsync(_options.OpenTimeout, cancellationToken).ConfigureAwait(false);
         }
         catch (TimeoutException)
         {
-            // A timeout is returned as Unavailable rather than thrown; the :0 format prints whole
+            // A timeout is returned as Unsupported rather than thrown; the :0 format prints whole
             // seconds, so an OpenTimeout of 10.4 s reads as 10.
             var text = $"no answer within {_options.OpenTimeout.TotalSeconds:0} s: the host knows no tunnels";
             tunnel.Abandon(text);
-            return new TunnelOpenedMessage(tunnel.Id, TunnelOpenStatus.Unavailable, text);
+            return new TunnelOpenedMessage(tunnel.Id, TunnelOpenStatus.Unsupported, text);
         }
         catch (OperationCanceledException)
         {
@@ -205,7 +205,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
         if (_acceptor is null)
         {
             Interlocked.Increment(ref _refused);
-            Answer(open.TunnelId, TunnelOpenStatus.Unavailable, "this side takes no tunnel");
+            Answer(open.TunnelId, TunnelOpenStatus.Unsupported, "this side takes no tunnel");
             return;
         }
 
@@ -220,7 +220,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
             if (_tunnels.ContainsKey(open.TunnelId))
             {
                 Interlocked.Increment(ref _protocolErrors);
-                Answer(open.TunnelId, TunnelOpenStatus.ProtocolError, "the tunnel id is in use");
+                Answer(open.TunnelId, TunnelOpenStatus.Malformed, "the tunnel id is in use");
                 return;
             }
             // The limit counts every entry of the table, including tunnels this side opened and
@@ -252,13 +252,13 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
         {
             // The open was given up before its answer came (the peer is late): the tunnel it
             // answers for is not ours any more, so the half it just opened closes.
-            if (opened.Status == TunnelOpenStatus.Accepted)
-                _port.SendControl(new TunnelCloseMessage(opened.TunnelId, TunnelCloseReason.Cancelled, "the open was given up"));
+            if (opened.Status == TunnelOpenStatus.Open)
+                _port.SendControl(new TunnelCloseMessage(opened.TunnelId, TunnelCloseReason.Closed, "the open was given up"));
             // Nothing else is done for an unknown id: a refusal needs no reply.
             return;
         }
 
-        if (opened.Status == TunnelOpenStatus.Accepted)
+        if (opened.Status == TunnelOpenStatus.Open)
         {
             // TryEstablish fails when an end path already moved the tunnel out of Pending; then no
             // loops start and only the answer below is attempted.
@@ -359,14 +359,14 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
             _disposed = true;
         }
 
-        // Acceptor calls in progress end, and their AcceptAsync refuses with Failed.
+        // Acceptor calls in progress end, and their AcceptAsync refuses with Refused.
         _stopping.Cancel();
 
         // Pending tunnels are in the snapshot too; closing them answers their OpenAsync waits with
-        // Failed.
+        // Refused.
         var tunnels = Snapshot();
         foreach (var tunnel in tunnels)
-            tunnel.Close(TunnelCloseReason.Cancelled, string.Empty, notifyPeer: false);
+            tunnel.Close(TunnelCloseReason.Closed, string.Empty, notifyPeer: false);
 
         try
         {
@@ -401,13 +401,13 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
         catch (OperationCanceledException)
         {
             // Cancellation comes from _stopping during dispose.
-            acceptance = TunnelAcceptance.Refuse(TunnelOpenStatus.Failed, "the connection is ending");
+            acceptance = TunnelAcceptance.Refuse(TunnelOpenStatus.Refused, "the connection is ending");
         }
         catch (Exception ex)
         {
             // Any acceptor exception becomes a refusal carrying its message, which Answer trims to
             // the codec's reason limit.
-            acceptance = TunnelAcceptance.Refuse(TunnelOpenStatus.Failed, ex.Message);
+            acceptance = TunnelAcceptance.Refuse(TunnelOpenStatus.Refused, ex.Message);
         }
 
         if (!acceptance.IsOpen)
@@ -418,9 +418,9 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
             // Removed before the answer goes out, so an open with the same id that follows the
             // refusal is not taken for a duplicate.
             Remove(tunnel);
-            // An acceptance that is not open but says Accepted would tell the peer the tunnel
-            // exists, so it goes out as Failed.
-            var status = acceptance.Status == TunnelOpenStatus.Accepted ? TunnelOpenStatus.Failed : acceptance.Status;
+            // An acceptance that is not open but says Open would tell the peer the tunnel
+            // exists, so it goes out as Refused.
+            var status = acceptance.Status == TunnelOpenStatus.Open ? TunnelOpenStatus.Refused : acceptance.Status;
             Trace?.Invoke($"tunnel {tunnel.Id}: refused ({status}: {acceptance.Text})");
             Answer(tunnel.Id, status, acceptance.Text, acceptance.Parameters);
             return;
@@ -437,11 +437,11 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
 
         // Data the peer sends after reading this answer may arrive before Start below; Receive
         // queues it in the channel until the writer runs.
-        if (!_port.SendControl(new TunnelOpenedMessage(tunnel.Id, TunnelOpenStatus.Accepted, string.Empty, acceptance.Parameters)))
+        if (!_port.SendControl(new TunnelOpenedMessage(tunnel.Id, TunnelOpenStatus.Open, string.Empty, acceptance.Parameters)))
         {
             // The answer does not go out: the side that asked stays waiting, as with any other
             // lost message. This side does not proceed alone: the tunnel ends here.
-            tunnel.Close(TunnelCloseReason.Cancelled, string.Empty, notifyPeer: false);
+            tunnel.Close(TunnelCloseReason.Closed, string.Empty, notifyPeer: false);
             return;
         }
 
@@ -460,7 +460,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
     /// checked.
     /// </summary>
     private void Answer(ushort tunnelId, TunnelOpenStatus status, string text, ReadOnlyMemory<byte> parameters = default)
-        => _port.SendControl(new TunnelOpenedMessage(tunnelId, status, SessionMessageCodec.LimitText(text, SessionMessageCodec.MaxReasonBytes), parameters));
+        => _port.SendControl(new TunnelOpenedMessage(tunnelId, status, SessionMessageCodec.LimitText(text, SessionMessageCodec.MaxNameBytes), parameters));
 
     // Lock held.
     private ushort AllocateIdLocked()
@@ -657,7 +657,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
                 return;
             Owner.Remove(this);
             DisposeStream();
-            Answer.TrySetResult(new TunnelOpenedMessage(Id, TunnelOpenStatus.Failed, text));
+            Answer.TrySetResult(new TunnelOpenedMessage(Id, TunnelOpenStatus.Refused, text));
             Done.TrySetResult();
         }
 
@@ -683,7 +683,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
                 // The peer does not respect what it agreed to read: the tunnel ends rather
                 // than let a badly-coded/compromised peer eat memory.
                 Interlocked.Increment(ref Owner._protocolErrors);
-                Close(TunnelCloseReason.ProtocolError, "data beyond the window", notifyPeer: true);
+                Close(TunnelCloseReason.Protocol, "data beyond the window", notifyPeer: true);
                 return;
             }
 
@@ -720,7 +720,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
 
             // Wakes the open on this side too: a peer that gives it a stream and closes at
             // once does not leave the request waiting until its timeout.
-            Answer.TrySetResult(new TunnelOpenedMessage(Id, TunnelOpenStatus.Failed, "closed by the peer: " + close.Text));
+            Answer.TrySetResult(new TunnelOpenedMessage(Id, TunnelOpenStatus.Refused, "closed by the peer: " + close.Text));
             // Not awaited: the caller returns while the writer drains received bytes into the
             // stream.
             FinishAsync(cancelReader: true);
@@ -758,11 +758,11 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
             // The peer hears of the end before the loops stop, even while the writer still
             // flushes.
             if (notifyPeer)
-                Owner._port.SendControl(new TunnelCloseMessage(Id, reason, SessionMessageCodec.LimitText(text, SessionMessageCodec.MaxReasonBytes)));
+                Owner._port.SendControl(new TunnelCloseMessage(Id, reason, SessionMessageCodec.LimitText(text, SessionMessageCodec.MaxNameBytes)));
 
-            // Answers a still-waiting OpenAsync with Failed; for an open already answered this has
+            // Answers a still-waiting OpenAsync with Refused; for an open already answered this has
             // no effect.
-            Answer.TrySetResult(new TunnelOpenedMessage(Id, TunnelOpenStatus.Failed, text));
+            Answer.TrySetResult(new TunnelOpenedMessage(Id, TunnelOpenStatus.Refused, text));
             FinishAsync(cancelReader: true);
         }
 
@@ -879,7 +879,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
                         // returned here as for a delivery.
                         Owner._budget.Release(read);
                         Delivered(read);
-                        Close(TunnelCloseReason.Failed, "the connection did not take the data", notifyPeer: true);
+                        Close(TunnelCloseReason.Error, "the connection did not take the data", notifyPeer: true);
                         return;
                     }
 
@@ -893,7 +893,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
             catch (Exception ex)
             {
                 // Any other failure, such as from the port, ends the tunnel and tells the peer.
-                Close(TunnelCloseReason.Failed, ex.Message, notifyPeer: true);
+                Close(TunnelCloseReason.Error, ex.Message, notifyPeer: true);
             }
             finally
             {
@@ -930,9 +930,9 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
                 }
             }
 
-            // Completed tells the peer of an orderly end; if another path closed first, this call
+            // Closed tells the peer of an orderly end; if another path closed first, this call
             // does nothing.
-            Close(TunnelCloseReason.Completed, string.Empty, notifyPeer: true);
+            Close(TunnelCloseReason.Closed, string.Empty, notifyPeer: true);
         }
 
         /// <summary>Waits until the peer grants room, up to one data message's worth.</summary>
@@ -1004,7 +1004,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                Close(TunnelCloseReason.Failed, ex.Message, notifyPeer: true);
+                Close(TunnelCloseReason.Error, ex.Message, notifyPeer: true);
             }
         }
     }

@@ -266,7 +266,7 @@ public sealed class VideoPacketizer {
         for (var i = 0; i < count; i++) {
             _offsets[i] = i * ChunkSize;
             _flags[i] = (byte)(flagged
-                ? (i == 0 ? VideoChunkFlags.Start : VideoChunkFlags.None) | (i == count - 1 ? VideoChunkFlags.End : VideoChunkFlags.None)
+                ? (i == 0 ? VideoChunkFlags.NalStart : VideoChunkFlags.None) | (i == count - 1 ? VideoChunkFlags.NalEnd : VideoChunkFlags.None)
                 : VideoChunkFlags.None);
         }
         return count;
@@ -285,7 +285,7 @@ public sealed class VideoPacketizer {
         var partLength = 0;
         // Flags for the part now open; every part begins as a Start, and End is added when it
         // closes.
-        var flags = VideoChunkFlags.Start;
+        var flags = VideoChunkFlags.NalStart;
         for (var start = 0; start < frame.Length;) {
             // Searching from start + 1 skips the start code of the current unit. The unit runs up
             // to the next start code, counting its lead zeros, or to the frame's end.
@@ -293,7 +293,7 @@ public sealed class VideoPacketizer {
             var unit = next - start;
             if (unit > ChunkSize) {
                 // Too big for a chunk: close the part, then cut the unit at chunk intervals.
-                if (partLength > 0 && !Add(partStart, flags | VideoChunkFlags.End, ref count))
+                if (partLength > 0 && !Add(partStart, flags | VideoChunkFlags.NalEnd, ref count))
                     return CutInFullChunks(frame.Length, flagged: true);
                 var inside = start;
                 while (inside < next) {
@@ -301,20 +301,20 @@ public sealed class VideoPacketizer {
                     // Only the unit's first piece carries Start and only its last carries End.
                     // Example: a 2500-byte unit becomes 1100 with Start, 1100 with no flag, and
                     // 300 with End.
-                    var chunkFlags = (inside == start ? VideoChunkFlags.Start : VideoChunkFlags.None)
-                        | (inside + size == next ? VideoChunkFlags.End : VideoChunkFlags.None);
+                    var chunkFlags = (inside == start ? VideoChunkFlags.NalStart : VideoChunkFlags.None)
+                        | (inside + size == next ? VideoChunkFlags.NalEnd : VideoChunkFlags.None);
                     if (!Add(inside, chunkFlags, ref count)) return CutInFullChunks(frame.Length, flagged: true);
                     inside += size;
                 }
                 // The next part begins right after the large unit.
                 partStart = next;
                 partLength = 0;
-                flags = VideoChunkFlags.Start;
+                flags = VideoChunkFlags.NalStart;
             } else if (partLength + unit > ChunkSize) {
                 // The next unit would overflow the open part, so the part closes and a new one
                 // opens holding just this unit. Example: units of 400, 500 and 300 give chunks of
                 // 900 and 300.
-                if (!Add(partStart, flags | VideoChunkFlags.End, ref count))
+                if (!Add(partStart, flags | VideoChunkFlags.NalEnd, ref count))
                     return CutInFullChunks(frame.Length, flagged: true);
                 partStart = start;
                 partLength = unit;
@@ -325,7 +325,7 @@ public sealed class VideoPacketizer {
             start = next;
         }
         // Closes the part still open when the frame ends.
-        if (partLength > 0 && !Add(partStart, flags | VideoChunkFlags.End, ref count))
+        if (partLength > 0 && !Add(partStart, flags | VideoChunkFlags.NalEnd, ref count))
             return CutInFullChunks(frame.Length, flagged: true);
         return count;
     }

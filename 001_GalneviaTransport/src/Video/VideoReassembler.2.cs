@@ -352,7 +352,7 @@ public sealed class VideoReassembler : IDisposable
         // Repair needs the lengths to rebuild symbols, and Compact needs both the lengths and the
         // flags to pack and trim the data.
         slot.Lengths![header.ChunkIndex] = (ushort)payload.Length;
-        slot.Flags![header.ChunkIndex] = (byte)(header.Flags & (VideoChunkFlags.StartsRecord | VideoChunkFlags.EndsRecord));
+        slot.Flags![header.ChunkIndex] = (byte)(header.Flags & (VideoChunkFlags.NalStart | VideoChunkFlags.NalEnd));
         // Each chunk lands at its own fixed offset, so chunks that arrive out of order need no
         // reordering. Compact later closes the gaps that short chunks leave.
         payload.CopyTo(slot.Buffer.AsSpan(header.ChunkIndex * ChunkSize));
@@ -1105,7 +1105,7 @@ public sealed class VideoReassembler : IDisposable
                 // A run that doesn't start at chunk 0 may begin mid-record unless its first chunk
                 // carries the start mark; repaired chunks carry no marks. Such a run is cut to
                 // begin at its first start code, or dropped if it has none.
-                if (runStart > 0 && ((VideoChunkFlags)flags[runStart] & VideoChunkFlags.StartsRecord) == 0)
+                if (runStart > 0 && ((VideoChunkFlags)flags[runStart] & VideoChunkFlags.NalStart) == 0)
                 {
                     int first = run.IndexOf(StartCode);
                     // A zero just before the three-byte start code is kept as part of a four-byte
@@ -1115,7 +1115,7 @@ public sealed class VideoReassembler : IDisposable
                 }
                 // A run that stops before the last chunk, with no end mark on its final chunk,
                 // loses everything from its last start code on, because that record is cut off.
-                if (runEnd < slot.ChunkCount && ((VideoChunkFlags)flags[runEnd - 1] & VideoChunkFlags.EndsRecord) == 0)
+                if (runEnd < slot.ChunkCount && ((VideoChunkFlags)flags[runEnd - 1] & VideoChunkFlags.NalEnd) == 0)
                 {
                     int last = run.LastIndexOf(StartCode);
                     keepTo = last < 0 ? 0 : last > 0 && run[last - 1] == 0 ? last - 1 : last;

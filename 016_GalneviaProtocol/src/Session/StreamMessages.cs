@@ -57,7 +57,7 @@ public sealed record TunnelOpenedMessage(
     ushort TunnelId,
     TunnelOpenStatus Status,
     string Text,
-    ReadOnlyMemory<byte> Parameters) : SessionMessage(SessionMessageType.TunnelOpened)
+    ReadOnlyMemory<byte> Parameters = default) : SessionMessage(SessionMessageType.TunnelOpened)
 {
     /// <summary>
     /// Follows the same content-based rule as TunnelOpenMessage over the fields of this reply, and
