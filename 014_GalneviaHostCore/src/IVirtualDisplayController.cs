@@ -52,14 +52,14 @@ public static class RefreshCap
 public readonly record struct PointerYield(string Name, bool WhenBlind)
 {
     /// <summary>
-    /// Non-gaming sessions get default, with a null name and false. A guest always wins with
+    /// Sessions that are not open (shown) get default, with a null name and false. A guest always wins with
     /// WhenBlind true. Otherwise the owner's account is used, or the client name when there is no
     /// owner, with WhenBlind set unless the console account matches.
     /// </summary>
     public static PointerYield Of(RemoteSessionRequest request, WindowsAccountMatch console = WindowsAccountMatch.Same)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (request.Mode != SessionMode.Gaming) return default;
+        if (request.Mode != SessionMode.Open) return default;
         if (request.Guest is { } guest) return new(guest.Account, true);
         return new(request.Owner?.Account ?? request.ClientName, console != WindowsAccountMatch.Same);
     }

@@ -47,7 +47,7 @@ public interface ISessionEventSink
     void OnRemoteConnect(RemoteSessionRequest request);
 
     /// <summary>Tears the remote client's session down.</summary>
-    void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.ClientDisconnect);
+    void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.ClientRequested);
 
     /// <summary>The single remote-to-local privacy edge for one authoritative span-owner observation.</summary>
     void OnPhysicalInput(PhysicalInputObservation observation);

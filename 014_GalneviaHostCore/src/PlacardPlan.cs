@@ -39,7 +39,7 @@ public static class PlacardPlan
         foreach (var path in paths)
         {
             // Kun aktive GDI-stier med en målt størrelse tæller.
-            if (path.Kind != DisplayPathKind.Gdi || !path.Active || path.Width <= 0 || path.Height <= 0)
+            if (path.Kind != DisplayPathKind.Physical || !path.Active || path.Width <= 0 || path.Height <= 0)
                 continue;
             // The first eligible path wins unless a later one is primary and the current choice is
             // not. With [A, B primary] the result is B; with [A primary, B primary] it stays A.

@@ -32,7 +32,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
 
             StepFailure refused = Fail("show panel",
                 StepResult.Failure("this host has no panel for a client of another account"), false);
-            refused.Reason = EndReason.PanelUnavailable;
+            refused.Reason = EndReason.ModeUnavailable;
 
             return refused;
         }
@@ -59,7 +59,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         }
 
         // Whatever went wrong in the step, the session ends with the panel-unavailable reason.
-        failed.Reason = EndReason.PanelUnavailable;
+        failed.Reason = EndReason.ModeUnavailable;
 
         return failed;
     }

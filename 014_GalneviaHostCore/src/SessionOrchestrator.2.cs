@@ -77,7 +77,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                     && State == HostSessionState.Active:
                 _logger.LogInformation("The person at the PC ended the session of '{Client}' with Disconnect on the panel",
                     s.Request.ClientName);
-                return TerminateAsync(EndReason.PanelDisconnect, LocalDisconnectDetail, false, false, false);
+                return TerminateAsync(EndReason.LocalDisconnect, LocalDisconnectDetail, false, false, false);
             case PanelLostEvent l when _session is { } s && s.Open && s.Request.SessionId == l.SessionId
                     && State == HostSessionState.Active:
                 return KeepPanelAsync(s, l.Why);
@@ -90,16 +90,16 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                 return HandlePointerAsync(s, p.Pointer);
             // The shape is offered only to a client that asked for it, and only while its stream is mounted.
             case PointerShapeEvent s when _session is { } session && s.Epoch == Volatile.Read(ref _streamEpoch)
-                    && (session.Request.Features & StreamFeatures.PointerShape) != 0:
+                    && (session.Request.Features & ClientFeatures.LocalPointer) != 0:
                 return HandlePointerShapeAsync(session, s.Shape);
             // Scale and stall notices go to the client through BestEffortAsync, bounded by
             // NotifyTimeout.
             case StreamScaledEvent s when _session is { } current && s.Epoch == Volatile.Read(ref _streamEpoch):
                 return BestEffortAsync("notify scaled", _options.NotifyTimeout,
-                    ct => current.Streaming!.Client.ScaledAsync(s.Scale, ct));
+                    ct => _client.NotifyScaledAsync(current.Request.SessionId, s.Picture, ct));
             case StreamStalledEvent s when _session is { } current && s.Epoch == Volatile.Read(ref _streamEpoch):
                 return BestEffortAsync("notify stalled", _options.NotifyTimeout,
-                    ct => current.Streaming!.Client.StalledAsync(s.State, ct));
+                    ct => _client.NotifyStalledAsync(current.Request.SessionId, s.Stall, ct));
             case ChallengeTimerEvent c:
                 return HandleChallengeTimerAsync(c.Generation);
             // A late step is cleaned up only when no session exists; otherwise the next case just
@@ -268,7 +268,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (_session is not null)
         {
             // The previous session is fully terminated before the new context is created.
-            await TerminateAsync(EndReason.Takeover, "superseded by another client").ConfigureAwait(false);
+            await TerminateAsync(EndReason.Superseded, "superseded by another client").ConfigureAwait(false);
         }
 
         var session = new SessionContext(request);
@@ -296,7 +296,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         Volatile.Write(ref _sessionKeyAt, -1);
         // A new epoch makes stream events from the previous session stale.
         Interlocked.Increment(ref _streamEpoch);
-        SetState(HostSessionState.Connecting, EndReason.Completed, "remote connect");
+        SetState(HostSessionState.Connecting, EndReason.None, "remote connect");
 
         var failure = await RunConnectStepsAsync(session).ConfigureAwait(false);
         if (failure is { } f)
@@ -306,7 +306,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             return;
         }
 
-        SetState(HostSessionState.Active, EndReason.Completed, "session started");
+        SetState(HostSessionState.Active, EndReason.None, "session started");
 
         // The lock poll runs only for a shown session whose visible person is not Allowed.
         if (session.Open && session.Who != VisibleWho.Allowed)
@@ -320,7 +320,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (session.Open)
         {
             // A shown session takes its own steps; the rest of this method is the private path.
-            return await RunOpenConnectStepsAsync(session).ConfigureAwait(false);
+            return await OpenPhysicalMonitorsAndLockAsync(session).ConfigureAwait(false);
         }
 
         var request = session.Request;
@@ -371,7 +371,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (_options.RequirePlacard && placard is null)
         {
             return Fail("choose placard", StepResult.Failure(
-                "A physical-screen placard is required, but no placard monitor could be chosen."), secure: false);
+                "A physical-screen placard is required, but no placard monitor could be chosen."), isLockStep: false);
         }
 
         // The placard extends the copy handed to the controller: the client's own
@@ -379,7 +379,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var layout = placard is { } chosenPlacard ? PlacardPlan.Extend(clientLayout, chosenPlacard) : clientLayout;
 
         var created = await RunStepAsync(_options.VirtualDisplayTimeout,
-            ct => _displays.CreateAsync(layout, ct), hardware: true).ConfigureAwait(false);
+            ct => _displays.CreateAsync(layout, ct), watchLate: true).ConfigureAwait(false);
         if (!created.Succeeded)
         {
             return Fail("create virtual displays", created.WithoutValue());
@@ -423,7 +423,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // The injector gets the request's own layout, not the capped copy, paired with the video
         // displays.
         if (await StepAsync("configure injector", _options.InputTimeout,
-                ct => _injector.ConfigureAsync(request.Layout, videoDisplays, ct), hardware: true).ConfigureAwait(false) is { } injectorFailure)
+                ct => _injector.ConfigureAsync(request.Layout, videoDisplays, ct), watchLate: true).ConfigureAwait(false) is { } injectorFailure)
         {
             return injectorFailure;
         }

@@ -43,7 +43,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         {
             // For an Allowed session, a PC that reads Locked again makes the report stale, so
             // nothing is recorded.
-            if (ReadPcLock(token: false) == PcLock.Locked)
+            if (ReadPcLock(quiet: false) == PcLock.Locked)
             {
                 return;
             }
@@ -76,16 +76,16 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // desktop while the unlock is decided.
         ShutVideo(sessionId);
 
-        HoldRemoteInput(held: true);
+        HoldRemoteInput(hold: true);
 
-        var pc = ReadPcLock(token: false);
+        var pc = ReadPcLock(quiet: false);
         // Up to three rereads: at most four reads and three waits of LockRereadInterval. A state
         // still Unknown after that becomes UnlockBy.Unclear.
         var reread = 0;
         while (pc == PcLock.Unknown && reread < 3)
         {
             await Task.Delay(LockRereadInterval, _time).ConfigureAwait(false);
-            pc = ReadPcLock(token: false);
+            pc = ReadPcLock(quiet: false);
             reread++;
         }
 
@@ -93,7 +93,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // and video reopens.
         if (pc == PcLock.Locked)
         {
-            HoldRemoteInput(held: false);
+            HoldRemoteInput(hold: false);
             OpenVideoUnlessHeld(sessionId, unlocked.At);
             return;
         }
@@ -134,9 +134,9 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                 session.LockAtEnd = true;
                 LogUnlock(session, by, localConsole, goesOn: false, panel, panelFailed: true);
                 await TerminateAsync(
-                    EndReason.HostError,
+                    EndReason.Error,
                     SessionOrchestrator.PanelNotShownAtUnlockDetail + shown.Error,
-                    lockIfSafe: false, tellClient: false).ConfigureAwait(false);
+                    clientGone: false).ConfigureAwait(false);
                 return;
             }
 
@@ -150,7 +150,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                 await TerminateAsync(
                     EndReason.LocalDisconnect,
                     SessionOrchestrator.LocalDisconnectDetail,
-                    lockIfSafe: false, tellClient: false).ConfigureAwait(false);
+                    clientGone: false).ConfigureAwait(false);
                 return;
             }
         }
@@ -177,13 +177,13 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             // The pointer is handed over according to the console account before input is released
             // and video opens.
             YieldPointer(session, PointerYield.Of(session.Request, localConsole));
-            HoldRemoteInput(held: false);
+            HoldRemoteInput(hold: false);
             OpenVideoUnlessHeld(sessionId, unlocked.At);
             return;
         }
 
         // The session ends without telling the client here, with the reason Disconnected.
-        await TerminateAsync(EndReason.Disconnected, SessionOrchestrator.OpenLocalSignInDetail, lockIfSafe: false, tellClient: false).ConfigureAwait(false);
+        await TerminateAsync(EndReason.LocalSignIn, SessionOrchestrator.OpenLocalSignInDetail, clientGone: false).ConfigureAwait(false);
     }
 
     // Remembers the pointer's side per session and changes it only when it changes.
@@ -281,13 +281,13 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
 
     private void PollLock(SessionOrchestrator.SessionContext session)
     {
-        var pc = ReadPcLock(token: true);
+        var pc = ReadPcLock(quiet: true);
         if (pc == PcLock.Locked)
         {
             // Only the transition into Locked is recorded, so repeated locked reads note nothing.
             if (session.LastPc != PcLock.Locked)
             {
-                NoteLocked(session, between: true);
+                NoteLocked(session, stamp: true);
             }
 
             return;
@@ -322,7 +322,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         WindowsAccountMatch localConsole;
         bool panel;
         long at;
-        switch (ReadPcLock(token: false))
+        switch (ReadPcLock(quiet: false))
         {
             case PcLock.Unlocked:
                 var compared = CompareConsole(session);
@@ -345,13 +345,13 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                 return Fail(
                     step,
                     StepResult.Failure(SessionOrchestrator.OpenStartUnlockedDetail),
-                    lockOnFailureAllowed: session.Guard.CommittedLockAtEnd)
+                    isLockStep: !session.LockAtEnd)
                     with
-                    { Reason = EndReason.Disconnected, Plain = true };
+                    { Reason = EndReason.LocalSignIn, Plain = true };
 
             case PcLock.Unknown:
                 // An unreadable lock state fails the step and never allows a lock on failure.
-                return Fail(step, StepResult.Failure("the lock state could not be read"), lockOnFailureAllowed: false);
+                return Fail(step, StepResult.Failure("the lock state could not be read"), isLockStep: true);
         }
 
         // A locked PC still counts as the client's desktop.
@@ -390,7 +390,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                     _panelLossesAnswered = Math.Max(_panelLossesAnswered, losses);
                 }
 
-                OpenVideoUnlessHeld(sessionId, unlockedAt: -1);
+                OpenVideoUnlessHeld(sessionId, decidedUpTo: -1);
                 return;
             }
         }
@@ -405,7 +405,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             "Session {SessionId}: the panel at the PC could not be kept up: the session ends{Lock}",
             sessionId,
             session.LockAtEnd ? ", and the PC is locked" : "; the PC is not locked for it (the client was let in with Allow)");
-        await TerminateAsync(EndReason.HostError, "the panel at the PC could not be kept up: " + why, lockIfSafe: false, tellClient: false).ConfigureAwait(false);
+        await TerminateAsync(EndReason.Error, "the panel at the PC could not be kept up: " + why, clientGone: false).ConfigureAwait(false);
     }
 
     // Panel Hide, best effort: a failure is not reported as a step failure.
@@ -432,17 +432,17 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var started = await RunStepAsync(
             _options.StreamStartTimeout,
             token => _streams.StartAsync(streamRequest, token),
-            fatal: true).ConfigureAwait(false);
+            watchLate: true).ConfigureAwait(false);
         if (!started.Succeeded)
         {
             // A failed stream start never allows a lock on failure.
-            return Fail("start streams", started.WithoutValue(), lockOnFailureAllowed: false);
+            return Fail("start streams", started.WithoutValue(), isLockStep: true);
         }
 
         var monitors = started.Value;
         if (monitors is null)
         {
-            return Fail("start streams", StepResult.Failure("the stream controller did not report the started monitors"), lockOnFailureAllowed: false);
+            return Fail("start streams", StepResult.Failure("the stream controller did not report the started monitors"), isLockStep: true);
         }
 
         // The session may have ended while the start was in flight.
@@ -489,7 +489,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // touched.
         if (HasMissingDisplay(session, monitors))
         {
-            await TerminateAsync(EndReason.DisplayConfigurationChanged, SessionOrchestrator.MonitorsChangedDetail, lockIfSafe: false, tellClient: false).ConfigureAwait(false);
+            await TerminateAsync(EndReason.MonitorsChanged, SessionOrchestrator.MonitorsChangedDetail, clientGone: false).ConfigureAwait(false);
             return;
         }
 
@@ -538,9 +538,9 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // display, so the failure ends as HostError.
         var displayVanished = await MissingOpenDisplayAsync(session).ConfigureAwait(false);
         await TerminateAsync(
-            displayVanished ? EndReason.DisplayConfigurationChanged : EndReason.HostError,
+            displayVanished ? EndReason.MonitorsChanged : EndReason.Error,
             displayVanished ? SessionOrchestrator.MonitorsChangedDetail : "stream failed: " + error,
-            lockIfSafe: false, tellClient: false).ConfigureAwait(false);
+            clientGone: false).ConfigureAwait(false);
     }
 
     // Whether a display the session is streaming is gone, judged by a fresh read of the physical monitors.
@@ -552,7 +552,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             return false;
         }
 
-        var read = await RunStepAsync(_options.TopologyTimeout, _physicalMonitors.ReadNowAsync, fatal: false).ConfigureAwait(false);
+        var read = await RunStepAsync(_options.TopologyTimeout, _physicalMonitors.ReadNowAsync, watchLate: false).ConfigureAwait(false);
         return read is { Succeeded: true, Value: { } monitors } && HasMissingDisplay(session, monitors);
     }
 
@@ -609,7 +609,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     {
         // Nothing starts without a pointer watcher, without a session, or when the request lacks
         // the PointerOverlay feature.
-        if (_pointer is null || _session is not { } session || (session.Request.Features & Capabilities.PointerOverlay) == 0)
+        if (_pointer is null || _session is not { } session || (session.Request.Features & ClientFeatures.PointerState) == 0)
         {
             return;
         }
@@ -697,13 +697,13 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var sessionId = _session!.Request.SessionId;
         // The state changes before any await, so physical input that arrives meanwhile extends the
         // challenge instead of entering it again.
-        SetState(HostSessionState.LocalChallenge, EndReason.HostChallenge, detail, raw: null);
+        SetState(HostSessionState.LocalChallenge, EndReason.LocalUserPresent, detail, session: null);
         DisableRemoteInput();
         await PauseDevicesBestEffortAsync().ConfigureAwait(false);
         await BestEffortAsync(
             "notify paused",
             _options.NotifyTimeout,
-            token => _client.NotifyPausedAsync(sessionId, EndReason.HostChallenge, "physical input at the host", token)).ConfigureAwait(false);
+            token => _client.NotifyPausedAsync(sessionId, EndReason.LocalUserPresent, "physical input at the host", token)).ConfigureAwait(false);
 
         // Cleared before the lock step. After a successful sequence its value is copied into
         // _unlockMayBeRemote.
@@ -714,20 +714,20 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             "pause streams",
             _options.StreamTimeout,
             _streams.PauseAsync,
-            fatal: true).ConfigureAwait(false);
+            watchLate: true).ConfigureAwait(false);
         // The lock is only attempted after the streams paused. Each later step runs only while
         // failure is still null, and the first failure is rolled back.
         StepFailure? failure = pause ?? await LockAndWaitAsync().ConfigureAwait(false);
         if (failure is null)
         {
             await HidePlacardBestEffortAsync().ConfigureAwait(false);
-            failure = await ApplyPhysicalTopologyAsync(openStream: true).ConfigureAwait(false);
+            failure = await ApplyPhysicalTopologyAsync(requireSecure: true).ConfigureAwait(false);
             failure ??= await SetGuardAsync(InputGuardMode.PassThrough).ConfigureAwait(false);
         }
 
         if (failure is not null)
         {
-            await RollbackAsync(failure).ConfigureAwait(false);
+            await RollbackAsync(failure.Value).ConfigureAwait(false);
             return;
         }
 

@@ -10,7 +10,6 @@
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;
 using Microsoft.Extensions.Logging;
-using static Galnevia.Host.Core.VisibleJournal;
 
 namespace Galnevia.Host.Core;
 
@@ -46,7 +45,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var beforeResume = RequireNothingReported("resume streams") ?? RequireNoLocalSignIn("resume streams");
         if (beforeResume is not null) { await RollbackAsync(beforeResume.Value).ConfigureAwait(false); return; }
         var resumed = await StepAsync("resume streams", _options.StreamTimeout,
-            ct => _streams.ResumeAsync(ct), fatal: true).ConfigureAwait(false);
+            ct => _streams.ResumeAsync(ct), watchLate: true).ConfigureAwait(false);
         if (resumed is not null) { await RollbackAsync(resumed.Value).ConfigureAwait(false); return; }
         // The same two checks run again because a stream failure or a local sign-in may have
         // arrived while the resume was awaited.
@@ -66,7 +65,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         await BestEffortAsync("notify resumed", _options.NotifyTimeout,
             ct => _client.NotifyResumedAsync(sessionId, ct)).ConfigureAwait(false);
         // The state returns to Active, with Expired recorded as the reason for the change.
-        SetState(HostSessionState.Active, EndReason.Expired, "local challenge expired");
+        SetState(HostSessionState.Active, EndReason.None, "local challenge expired");
     }
 
     /// <summary>
@@ -113,7 +112,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                     _logger.LogInformation("The console went to another session of Windows right after input of the remote user: the client is told to come back");
                     // consoleGone is true when this host no longer holds the console, which later
                     // makes TerminateAsync leave the displays to the other session.
-                    return TerminateAsync(EndReason.ConsoleSessionChanged, "console session changed", clientGone: false, comeBack: true, consoleGone: !_lock.HasConsole());
+                    return TerminateAsync(EndReason.LocalSignIn, "console session changed", clientGone: false, comeBack: true, consoleGone: !_lock.HasConsole());
                 }
                 break;
             case HostSessionState.LocalChallenge:
@@ -123,7 +122,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                     ? TerminateAsync(EndReason.LocalSignIn, "console session changed", clientGone: false, consoleGone: true)
                     : EndForLocalSignInAsync();
         }
-        return TerminateAsync(EndReason.ConsoleSessionChanged, "console session changed", clientGone: false, consoleGone: !_lock.HasConsole());
+        return TerminateAsync(EndReason.LocalSignIn, "console session changed", clientGone: false, consoleGone: !_lock.HasConsole());
     }
 
     /// <summary>True while the remote user certainly is the one at the console: within the window of a key of theirs.</summary>
@@ -140,7 +139,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// moved notice with the return wait, and consoleGone decides whether the displays are restored
     /// here or left as they are.
     /// </summary>
-    private async Task TerminateAsync(EndReason reason, string detail, bool clientGone, bool comeBack = false, bool consoleGone = false)
+    private async Task TerminateAsync(EndReason reason, string detail, bool clientGone = false, bool comeBack = false, bool consoleGone = false)
     {
         var session = _session!;
         SetState(HostSessionState.Terminating, reason, detail);
@@ -214,7 +213,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     {
         // Example: a lock timeout with no reason of its own gives StepTimedOut and the text "lock
         // timed out: the session did not reach the locked Winlogon desktop".
-        var reason = failure.Reason ?? (failure.Status == StepStatus.TimedOut ? EndReason.StepTimedOut : EndReason.StepFailed);
+        var reason = failure.Reason ?? (failure.Status == StepStatus.TimedOut ? EndReason.Timeout : EndReason.Error);
         var text = failure.Status == StepStatus.TimedOut ? $"{failure.Step} timed out" : $"{failure.Step} failed";
         if (!string.IsNullOrEmpty(failure.Error)) text += ": " + failure.Error;
         // For a plain failure with an error message, the client gets only that message, while the
@@ -298,7 +297,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         {
             // Without a final lock the flag is set only when the console is here and the PC reads
             // as locked now.
-            _unlockMayBeRemote = !consoleGone && ReadPcLock(current: true) == PcLock.Locked;
+            _unlockMayBeRemote = !consoleGone && ReadPcLock(quiet: true) == PcLock.Locked;
             return;
         }
         // The lock is only tried while the console is this host's own.
@@ -322,7 +321,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // An allowed user's session never counts as undecided, nor does one whose recorded PC
         // value is set but which has not been locked since that decision.
         if (session.Who == VisibleWho.Allowed || session.LastPc != default && !LockedSinceDecided(session)) return false;
-        return ReadPcLock(current: true) != default;
+        return ReadPcLock(quiet: true) != default;
     }
 
     /// <summary>True when the unlock reported during the session is put down to a person at the PC, with evidence.</summary>
@@ -483,7 +482,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // Unknown until it succeeds.
         _topologyState = TopologyState.Unknown;
         var failure = await StepAsync("topology virtual", _options.TopologyTimeout,
-            ct => _topology.ApplyVirtualOnlyAsync(session.TopologyLayout, session.TopologyDisplays, ct), fatal: true).ConfigureAwait(false);
+            ct => _topology.ApplyVirtualOnlyAsync(session.TopologyLayout, session.TopologyDisplays, ct), watchLate: true).ConfigureAwait(false);
         if (failure is null)
         {
             _topologyState = TopologyState.Virtual;
@@ -530,7 +529,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // sign-in.
         if (requireSecure && RequireSecure(PhysicalTopologyStep) is { } unsecure) return unsecure;
         _topologyState = TopologyState.Unknown;
-        var failure = await StepAsync(PhysicalTopologyStep, _options.TopologyTimeout, _topology.ApplyPhysicalAsync, fatal: true).ConfigureAwait(false);
+        var failure = await StepAsync(PhysicalTopologyStep, _options.TopologyTimeout, _topology.ApplyPhysicalAsync, watchLate: true).ConfigureAwait(false);
         if (failure is null) _topologyState = TopologyState.Physical;
         return failure;
     }

@@ -216,7 +216,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             var session = _session;
             // Positioned input is taken only when the session's request carries the
             // PositionedInput feature flag.
-            _takesPositionedInput = session is not null && (session.Request.Features & FeatureFlags.PositionedInput) != 0;
+            _takesPositionedInput = session is not null && (session.Request.Features & ClientFeatures.PositionedInput) != 0;
             _inputSession = sessionId;
             _clientModifiers = ClientModifiers.None;
             _unlockHold = false;
@@ -319,7 +319,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// <summary>
     /// Opens the client's video once nothing is withholding it.
     /// </summary>
-    private void OpenVideoUnlessHeld(SessionId sessionId, long decidedUpTo)
+    private void OpenVideoUnlessHeld(SessionId sessionId, long decidedUpTo = -1)
     {
         // For example, with an unlock held at 120, a decision made up to 100 leaves the video
         // shut, since 120 > 100, while one made up to 130 opens it, unless a disconnect or panel
@@ -459,10 +459,10 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// Logs the failed step and builds the failure. isLockStep is false unless a caller passes it,
     /// and no call in this part does.
     /// </summary>
-    private StepFailure Fail(string step, StepResult result, bool isLockStep = false)
+    private StepFailure Fail(string step, StepResult result, bool isLockStep = false, EndReason? reason = null, bool plain = false)
     {
         _logger.LogWarning("Step '{Step}' {Status}: {Error}", step, result.Status, result.Error);
-        return new StepFailure(step, result.Status, result.Error, IsLockStep: isLockStep);
+        return new StepFailure(step, result.Status, result.Error, IsLockStep: isLockStep, Reason: reason, Plain: plain);
     }
 
     /// <summary>The only writer of the state.</summary>
@@ -509,7 +509,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// </summary>
     public bool CanSelectMonitor(SessionId sessionId) =>
         _streams.CanSwitchSource && _physicalMonitors is not null && _session is { Open: true } session && session.Request is { Layout.Count: 1 } &&
-        session.Displays is { Count: 1 } && session.Request.SessionId == sessionId && (session.Request.Features & (FeatureFlags.MonitorSelection | FeatureFlags.PositionedInput)) == (FeatureFlags.MonitorSelection | FeatureFlags.PositionedInput);
+        session.Displays is { Count: 1 } && session.Request.SessionId == sessionId && (session.Request.Features & (ClientFeatures.MonitorSelection | ClientFeatures.PositionedInput)) == (ClientFeatures.MonitorSelection | ClientFeatures.PositionedInput);
 
     public void OnSelectMonitor(SessionId sessionId, SelectMonitorMessage request)
     {
@@ -601,30 +601,30 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var request = select.Request;
         if (!select.Held || State != HostSessionState.Active || SelectionSuspended)
         {
-            await RefuseMonitorAsync(session, request, select.Held ? MonitorSelectionStatus.StopFailed : MonitorSelectionStatus.Busy, select.Held).ConfigureAwait(false);
+            await RefuseMonitorAsync(session, request, select.Held ? MonitorSelectionStatus.Refused : MonitorSelectionStatus.Busy, select.Held).ConfigureAwait(false);
             return;
         }
         if (request.Revision != session.SelectionRevision || request.MonitorId >= session.SelectionMonitors.Count)
-        { await RefuseMonitorAsync(session, request, MonitorSelectionStatus.SelectionChanged, release: true).ConfigureAwait(false); return; }
+        { await RefuseMonitorAsync(session, request, MonitorSelectionStatus.Stale, release: true).ConfigureAwait(false); return; }
         var chosen = session.SelectionMonitors[request.MonitorId];
         // Reads the outputs afresh, because the published list may no longer match them.
         var fresh = await RunStepAsync(_options.TopologyTimeout, _physicalMonitors!.ReadNowAsync, watchLate: false).ConfigureAwait(false);
         if (fresh.Succeeded is not true
-            || fresh.Value is not { } monitors) { await RefuseMonitorAsync(session, request, MonitorSelectionStatus.StopFailed, true).ConfigureAwait(false); return; }
+            || fresh.Value is not { } monitors) { await RefuseMonitorAsync(session, request, MonitorSelectionStatus.Refused, true).ConfigureAwait(false); return; }
         if (HasMissingDisplay(session, monitors))
-        { await TerminateAsync(EndReason.LoginWaitExpired, MonitorsChangedDetail).ConfigureAwait(false); return; }
+        { await TerminateAsync(EndReason.MonitorsChanged, MonitorsChangedDetail).ConfigureAwait(false); return; }
         if (!session.SelectionMonitors.SequenceEqual(AvailableSources(session, monitors)))
         {
             // The list moved: publish the new revision and refuse this request.
             await PublishPhysicalMonitorsAsync(session, monitors, true).ConfigureAwait(false);
-            await RefuseMonitorAsync(session, request, MonitorSelectionStatus.SelectionChanged, true).ConfigureAwait(false); return;
+            await RefuseMonitorAsync(session, request, MonitorSelectionStatus.Stale, true).ConfigureAwait(false); return;
         }
-        if (SameSource(chosen, session.Displays![0])) { await RefuseMonitorAsync(session, request, MonitorSelectionStatus.SameMonitor, true).ConfigureAwait(false); return; }
+        if (SameSource(chosen, session.Displays![0])) { await RefuseMonitorAsync(session, request, MonitorSelectionStatus.Unchanged, true).ConfigureAwait(false); return; }
         // AvailableSources always puts the streamed source in the list, and the comparison above
         // confirmed that list equals SelectionMonitors, so First finds it. The source streamed now
         // is kept as the rollback target before the switch.
         session.SelectionRollback = session.SelectionMonitors.First(m => SameSource(m, session.Displays[0]));
-        await ReplaceMonitorAsync(session, request.RequestId, chosen, MonitorSelectionStatus.Selected).ConfigureAwait(false);
+        await ReplaceMonitorAsync(session, request.RequestId, chosen, MonitorSelectionStatus.Changed).ConfigureAwait(false);
     }
 
     private async Task RefuseMonitorAsync(SessionContext session, SelectMonitorMessage request, MonitorSelectionStatus status, bool release)
@@ -642,6 +642,6 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // A reply that cannot be delivered ends the session, since the client would otherwise keep
         // waiting for it.
         if (!await BestEffortAsync("notify monitor selection", _options.NotifyTimeout, ct => _client.NotifyMonitorSelectedAsync(session.Request.SessionId, result, ct)).ConfigureAwait(false))
-            await TerminateAsync(EndReason.ConsoleLocked, "the monitor selection response could not be delivered").ConfigureAwait(false);
+            await TerminateAsync(EndReason.Error, "the monitor selection response could not be delivered").ConfigureAwait(false);
     }
 }

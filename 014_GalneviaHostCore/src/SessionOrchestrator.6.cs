@@ -42,7 +42,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                 // A Locked reading while LastPc is still Unknown matches no case and falls through
                 // to null, so nothing is recorded for it.
                 case PcLock.Locked when session.LastPc != PcLock.Unknown:
-                    NoteLocked(session, authoritative: true);
+                    NoteLocked(session, stamp: true);
                     break;
                 // An Unlocked reading counts as an unlock only when no earlier state was known or
                 // a lock has been seen since the last decision; otherwise it is ignored.
@@ -67,7 +67,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var mapped = OpenMonitorSelection.Map(session.Request.Layout, chosen);
         if (CheckMonitorAccess(session) is { } blocked)
         {
-            await TerminateAsync(blocked.Reason ?? EndReason.SomethingWentWrong,
+            await TerminateAsync(blocked.Reason ?? EndReason.Error,
                 blocked.Error ?? "the monitor could not be selected", false, false, false).ConfigureAwait(false);
             return;
         }
@@ -76,15 +76,15 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // dropped.
         if (!mapped.Succeeded || SelectionSuspended)
         {
-            if (status == MonitorSelectionStatus.RolledBack)
+            if (status == MonitorSelectionStatus.Restored)
             {
-                await TerminateAsync(EndReason.SomethingWentWrong, "the desktop changed before rollback",
+                await TerminateAsync(EndReason.Error, "the desktop changed before rollback",
                     false, false, false).ConfigureAwait(false);
                 return;
             }
             await RefuseMonitorAsync(session,
                 new SelectMonitorMessage(requestId, session.SelectionRevision, 0),
-                MonitorSelectionStatus.Unavailable, dropPending: true).ConfigureAwait(false);
+                MonitorSelectionStatus.Refused, release: true).ConfigureAwait(false);
             return;
         }
 
@@ -97,7 +97,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (!await BestEffortAsync("pause stream for monitor", _options.StreamTimeout,
             _streams.PauseAsync).ConfigureAwait(false))
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "the old monitor stream did not pause",
+            await TerminateAsync(EndReason.Error, "the old monitor stream did not pause",
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -105,11 +105,11 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // the capture source is changed.
         if (SelectionSuspended)
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "the monitor switch was interrupted",
+            await TerminateAsync(EndReason.Error, "the monitor switch was interrupted",
                 false, false, false).ConfigureAwait(false);
             return;
         }
-        var switched = await OpenSelectedAsync(session, mapped.Value.Layout, mapped.Value.Displays).ConfigureAwait(false);
+        var switched = await OpenSelectedAsync(session, mapped.Value.Offered, mapped.Value.Mapped).ConfigureAwait(false);
         // A capture that merely failed retreats to the remembered monitor.
         if (!switched.Succeeded && switched.Status != StepStatus.TimedOut
             && session.SelectionRollback is { } remembered)
@@ -118,7 +118,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             var current = await FindPreviousAsync(remembered).ConfigureAwait(false);
             if (current is null || SelectionSuspended)
             {
-                await TerminateAsync(EndReason.NeedsAttention, MonitorsChangedDetail,
+                await TerminateAsync(EndReason.MonitorsChanged, MonitorsChangedDetail,
                     false, false, false).ConfigureAwait(false);
                 return;
             }
@@ -126,13 +126,13 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             if (remapped.Succeeded)
             {
                 chosen = current;
-                status = MonitorSelectionStatus.RolledBack;
-                switched = await OpenSelectedAsync(session, remapped.Value.Layout, remapped.Value.Displays).ConfigureAwait(false);
+                status = MonitorSelectionStatus.Restored;
+                switched = await OpenSelectedAsync(session, remapped.Value.Offered, remapped.Value.Mapped).ConfigureAwait(false);
             }
         }
         if (!switched.Succeeded)
         {
-            await TerminateAsync(EndReason.SomethingWentWrong,
+            await TerminateAsync(EndReason.Error,
                 switched.Status == StepStatus.TimedOut
                     ? "the monitor capture timed out" : "the monitor capture could not be started",
                 false, false, false).ConfigureAwait(false);
@@ -142,7 +142,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // topology it is paired with.
         var revision = Volatile.Read(ref _monitorRevision);
         var topology = await RunStepAsync(_options.TopologyTimeout,
-            _physicalMonitors.ReadNowAsync, critical: false).ConfigureAwait(false);
+            _physicalMonitors.ReadNowAsync, watchLate: false).ConfigureAwait(false);
         var fresh = topology.Value;
         // The switch is accepted only if the fresh topology still has a monitor with the first
         // display's source and the chosen device name and rotation, and the stream reports the
@@ -152,7 +152,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
                 && m.DeviceName == chosen.DeviceName && m.Rotated == chosen.Rotated)
             || switched.Value.Monitor.Id != session.Layout.Primary.Id)
         {
-            await TerminateAsync(EndReason.NeedsAttention, MonitorsChangedDetail,
+            await TerminateAsync(EndReason.MonitorsChanged, MonitorsChangedDetail,
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -162,7 +162,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         session.PcRates[(chosen.AdapterLuid, chosen.TargetId)] = chosen.RefreshHz;
         if (CheckMonitorAccess(session) is { } verified)
         {
-            await TerminateAsync(verified.Reason ?? EndReason.SomethingWentWrong,
+            await TerminateAsync(verified.Reason ?? EndReason.Error,
                 verified.Error ?? "the monitor could not be selected", false, false, false).ConfigureAwait(false);
             return;
         }
@@ -171,7 +171,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (!await BestEffortAsync("configure selected monitor", _options.InputTimeout,
             ct => _injector.ConfigureAsync(session.Layout, session.Displays, ct)).ConfigureAwait(false))
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "the selected monitor input could not be mapped",
+            await TerminateAsync(EndReason.Error, "the selected monitor input could not be mapped",
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -187,7 +187,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // at the presented boundary, then the whole boundary is either accepted or rejected together.
         if (!SelectionSuspended && CheckMonitorAccess(session) is { } racedHere)
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "the desktop changed during monitor selection",
+            await TerminateAsync(EndReason.Error, "the desktop changed during monitor selection",
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -201,7 +201,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (!await BestEffortAsync("notify selected monitor", _options.NotifyTimeout,
             ct => _client.NotifyMonitorSelectedAsync(sessionId, selected, ct)).ConfigureAwait(false))
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "the selected monitor could not be announced",
+            await TerminateAsync(EndReason.Error, "the selected monitor could not be announced",
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -209,7 +209,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (!await BestEffortAsync("resume selected monitor", _options.StreamTimeout,
             _streams.ResumeAsync).ConfigureAwait(false))
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "the selected monitor stream did not resume",
+            await TerminateAsync(EndReason.Error, "the selected monitor stream did not resume",
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -240,8 +240,8 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         => new(session.Request.SessionId, session.Request.Profile,
             session.Open ? OpenRate.Of(session.Request.Fps, session.Layout) : session.Request.Fps,
             session.Request.BitrateKbps, session.Layout, session.Displays, session.Request.Quality,
-            (session.Request.Features & SessionFeatures.AdaptiveQuality) != 0, session.Request.Features,
-            (session.Request.Features & SessionFeatures.HardwareCursor) != 0);
+            (session.Request.Features & ClientFeatures.ResizableStreams) != 0, session.Request.Features,
+            (session.Request.Features & ClientFeatures.ScaledStreams) != 0);
 
     /// <summary>
     /// Reads the topology now and returns the monitor with the same AdapterLuid and TargetId. It
@@ -250,7 +250,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     async Task<PhysicalMonitor?> FindPreviousAsync(PhysicalMonitor previous)
     {
         var topology = await RunStepAsync(_options.TopologyTimeout,
-            _physicalMonitors.ReadNowAsync, critical: false).ConfigureAwait(false);
+            _physicalMonitors.ReadNowAsync, watchLate: false).ConfigureAwait(false);
         return !topology.Succeeded ? null
             : topology.Value?.FirstOrDefault(m => m.AdapterLuid == previous.AdapterLuid && m.TargetId == previous.TargetId);
     }
@@ -267,7 +267,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             || session.AwaitingMonitorRequest != ready.Ready.RequestId || ready.Ready.InputEpoch != InputEpoch) return;
         if (CheckMonitorAccess(session) is { } failure)
         {
-            await TerminateAsync(failure.Reason ?? EndReason.SomethingWentWrong,
+            await TerminateAsync(failure.Reason ?? EndReason.Error,
                 failure.Error ?? "the desktop could not be verified", false, false, false).ConfigureAwait(false);
             return;
         }
@@ -286,7 +286,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         ReleaseMonitorHold(ready.Ready.RequestId);
         if (!await BestEffortAsync("confirm monitor ready", _options.NotifyTimeout,
             ct => _client.NotifyMonitorReadyAsync(ready.SessionId, ready.Ready, ct)).ConfigureAwait(false))
-            await TerminateAsync(EndReason.SomethingWentWrong, "the monitor confirmation could not be delivered",
+            await TerminateAsync(EndReason.Error, "the monitor confirmation could not be delivered",
                 false, false, false).ConfigureAwait(false);
     }
 
@@ -301,7 +301,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // switch's own timer also expires, this branch terminates.
         if (expired.Session.SelectionRollback is not { } previous)
         {
-            await TerminateAsync(EndReason.SomethingWentWrong, "no frame of the restored monitor was presented",
+            await TerminateAsync(EndReason.Error, "no frame of the restored monitor was presented",
                 false, false, false).ConfigureAwait(false);
             return;
         }
@@ -309,11 +309,11 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         var current = await FindPreviousAsync(previous).ConfigureAwait(false);
         if (current is null)
         {
-            await TerminateAsync(EndReason.NeedsAttention, MonitorsChangedDetail, false, false, false)
+            await TerminateAsync(EndReason.MonitorsChanged, MonitorsChangedDetail, false, false, false)
                 .ConfigureAwait(false);
             return;
         }
-        await ReplaceMonitorAsync(expired.Session, expired.RequestId, current, MonitorSelectionStatus.RolledBack)
+        await ReplaceMonitorAsync(expired.Session, expired.RequestId, current, MonitorSelectionStatus.Restored)
             .ConfigureAwait(false);
     }
 
@@ -342,7 +342,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// Describes why a step stopped; Reason and Error are optional, and callers fall back to
     /// defaults when they are null.
     /// </summary>
-    readonly record struct StepFailure(string Step, StepStatus Status, string? Error,
+    record struct StepFailure(string Step, StepStatus Status, string? Error,
         bool IsLockStep = false, EndReason? Reason = null, bool Plain = false);
 
     /// <summary>
@@ -439,5 +439,4 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// Base for the event records queued through Enqueue.
     /// </summary>
     abstract record Event;
-    sealed partial record ConnectEvent(RemoteSessionRequest Request) : Event;
 }

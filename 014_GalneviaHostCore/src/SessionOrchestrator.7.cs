@@ -6,6 +6,7 @@
  */
 using System.Collections.Generic;
 using Galnevia.Protocol;
+using Session = Galnevia.Protocol.Session;
 
 namespace Galnevia.Host.Core;
 

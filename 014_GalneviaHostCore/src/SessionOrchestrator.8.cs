@@ -22,9 +22,6 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     sealed record StreamStalledEvent
             (StreamStalledMessage Stall, long Epoch) : Event;
 
-    sealed partial record PointerShapeEvent
-            (PointerShapeMessage Shape, long Epoch) : Event;
-
     sealed record LateStepEvent (bool Open) : Event;
 
     sealed record PanelDisconnectEvent (SessionId SessionId) : Event;

@@ -8,7 +8,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using Galnevia.Identity;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;
 using Microsoft.Extensions.Logging;
@@ -20,7 +19,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
 {
     private sealed record MonitorReadyTimeoutEvent(SessionContext Session, uint RequestId, ulong InputEpoch) : Event;
 
-    private async ValueTask<StepFailure?> RequireNothingReported(SessionContext session, string step)
+    private async ValueTask<StepFailure?> CheckStreamStartAsync(SessionContext session, string step)
     {
         if (!session.Open) return RequireNoLocalSignIn(step);
         var reported = RequireTheDesktopOfTheClient(session, step);
@@ -29,7 +28,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         if (reported is null || !await MissingOpenDisplayAsync(session).ConfigureAwait(false)) return reported;
         return reported.Value with
         {
-            Reason = EndReason.MonitorChanged,
+            Reason = EndReason.MonitorsChanged,
             Error = MonitorsChangedDetail,
         };
     }
@@ -42,18 +41,18 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         session.Displays = null;
         if (_physicalMonitors == null)
             return Fail("open mode", StepResult.Failure("the host has no physical monitor service"), false)
-                with { Reason = EndReason.MissingStep };
+                with { Reason = EndReason.ModeUnavailable };
         var current = _physicalMonitors.Current;
         // The pattern matches only a non-null empty list, so a null Current goes on to the read
         // below.
         if (current is { Count: 0 })
             return Fail("open mode", StepResult.Failure("the PC has no monitor"), false)
-                with { Reason = EndReason.MissingStep };
+                with { Reason = EndReason.ModeUnavailable };
         // a session of another account needs the session panel; refuse it before
         // locking the PC and opening streams
         if (_panel == null && session.Request.Guest is not null)
             return Fail("open mode", StepResult.Failure("this host has no panel for a client of another account"), false)
-                with { Reason = EndReason.MissingStep };
+                with { Reason = EndReason.ModeUnavailable };
         var lockFailure = await LockAtTheStartAsync(session).ConfigureAwait(false);
         if (lockFailure is not null) return lockFailure;
         // The revision is taken before the read, so a change raised during the read leaves a newer
@@ -68,11 +67,11 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             var detail = monitors.Succeeded
                 ? StepResult.Failure("the physical monitors could not be read")
                 : monitors.WithoutValue();
-            return Fail("open mode", detail, false) with { Reason = EndReason.MissingStep };
+            return Fail("open mode", detail, false) with { Reason = EndReason.ModeUnavailable };
         }
         var layout = OpenLayout.Pair(session.Request.Layout, monitors.Value);
         if (!layout.Succeeded)
-            return Fail("open mode", layout.WithoutValue(), false) with { Reason = EndReason.MissingStep };
+            return Fail("open mode", layout.WithoutValue(), false) with { Reason = EndReason.ModeUnavailable };
         (session.Layout, session.Displays) = layout.Value;
         session.SelectionMonitors = AvailableSources(session, monitors.Value);
         session.SelectionRevision = 1;
@@ -88,7 +87,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         }
         var injector = await StepAsync("configure injector", _options.InputTimeout,
             ct => _injector.ConfigureAsync(session.Layout, session.Displays, ct),
-            transient: true).ConfigureAwait(false);
+            watchLate: true).ConfigureAwait(false);
         if (injector is not null) return injector;
         var panel = await ShowPanelAsync(session).ConfigureAwait(false);
         if (panel is not null) return panel;
@@ -97,7 +96,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         {
             // the guard did not arm: a session of another account does not go on without it
             if (session.Request.Guest is not null)
-                return mode with { Reason = EndReason.MissingStep };
+                return mode.Value with { Reason = EndReason.ModeUnavailable };
             _logger.LogWarning(
                 "Session {SessionId}, shown: the input guard does not watch the PC, and every unlock in the session is unclear",
                 session.Request.SessionId);

@@ -316,7 +316,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// <summary>
     /// Called when the client ends the session, or its connection breaks.
     /// </summary>
-    public void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.ClientRequest)
+    public void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.ClientRequested)
         => Enqueue(new DisconnectEvent(sessionId, reason));
 
     /// <summary>
@@ -719,7 +719,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         // windows, be Active, and the pointer must be watched.
         if (session is null
             || session.Request.SessionId != sessionId
-            || (session.Request.Features & SessionFeatures.PointerWindows) == 0
+            || (session.Request.Features & ClientFeatures.PointerState) == 0
             || State != HostSessionState.Active
             || !Volatile.Read(ref _pointerWatched))
         {
@@ -760,7 +760,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         return flushed.Task;
     }
 
-    public Task StopAsync(EndReason reason = EndReason.HostShutdown)
+    public Task StopAsync(EndReason reason = EndReason.HostShuttingDown)
     {
         // The stop goes in before the writer is completed, so it is the last event queued. A later
         // call finds the writer completed and just returns the same loop task.

@@ -64,7 +64,7 @@ public static class OpenLayout
                 id, (ushort)host.Width, (ushort)host.Height, (ushort)refresh,
                 host.X, host.Y, host.Primary);
             mapped[index] = new VirtualDisplay(
-                id, host.AdapterLuid, host.TargetId, host.DeviceName, Enabled: true, host.Rotated);
+                id, host.AdapterLuid, host.TargetId, host.DeviceName, Physical: true, host.Rotated);
         }
         // Legality is left entirely to TryCreate. A refused layout returns a failure unchanged.
         if (!MonitorLayout.TryCreate(monitors, out offered))
