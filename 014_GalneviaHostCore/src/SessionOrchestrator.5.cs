@@ -458,6 +458,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// <summary>
     /// Logs the failed step and builds the failure. isLockStep is false unless a caller passes it,
     /// and no call in this part does.
+    /// The reason and the plain flag, when given, are what RollbackAsync ends with and tells the client.
     /// </summary>
     private StepFailure Fail(string step, StepResult result, bool isLockStep = false, EndReason? reason = null, bool plain = false)
     {
