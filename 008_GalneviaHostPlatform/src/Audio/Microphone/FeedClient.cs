@@ -27,7 +27,7 @@ public static class MicrophoneCableKinds
         ForeignHardwareIds.Select(row => row.Kind).Distinct().ToList();
 
     /// <summary>
-    /// Any kind without its own case, GalneviaAudio included, gets the default name.
+    /// Any kind without its own case, GalneviaDriver included, gets the default name.
     /// </summary>
     public static string ProductName(MicrophoneCableKind kind) => kind switch
     {
@@ -45,7 +45,7 @@ public static class MicrophoneCableKinds
     /// rows gives an empty list.
     /// </summary>
     public static IReadOnlyList<string> HardwareIds(MicrophoneCableKind kind) =>
-        kind == MicrophoneCableKind.GalneviaAudio
+        kind == MicrophoneCableKind.GalneviaDriver
             ? [@"ROOT\GalneviaAudio"]
             : [.. ForeignHardwareIds.Where(row => row.Kind == kind).Select(row => row.HardwareId)];
 }
