@@ -1,6 +1,6 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for the advapi32.dll functions:
- * P/Invoke declarations of the service control manager and token information calls. Off Windows
+ * P/Invoke declarations of the service control manager, process token and token information calls. Off Windows
  * the DLL is absent and each call throws DllNotFoundException.
  */
 using System.Runtime.InteropServices;
@@ -28,4 +28,7 @@ public static unsafe partial class PInvoke
 
     [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
     public static extern BOOL GetTokenInformation(HANDLE TokenHandle, TOKEN_INFORMATION_CLASS TokenInformationClass, void* TokenInformation, uint TokenInformationLength, uint* ReturnLength);
+
+    [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL OpenProcessToken(HANDLE ProcessHandle, TOKEN_ACCESS_MASK DesiredAccess, HANDLE* TokenHandle);
 }

@@ -112,4 +112,7 @@ public static unsafe partial class PInvoke
 
     [DllImport(Kernel32, ExactSpelling = true, SetLastError = true)]
     public static extern BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX* lpBuffer);
+
+    [DllImport(Kernel32, ExactSpelling = true, EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
+    public static extern BOOL QueryFullProcessImageName(HANDLE hProcess, PROCESS_NAME_FORMAT dwFlags, PWSTR lpExeName, uint* lpdwSize);
 }

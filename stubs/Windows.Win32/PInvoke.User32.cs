@@ -284,4 +284,16 @@ public static unsafe partial class PInvoke
 
     [DllImport(User32, ExactSpelling = true)]
     public static extern int DisplayConfigSetDeviceInfo(DISPLAYCONFIG_DEVICE_INFO_HEADER* setPacket);
+
+    // Window and monitor walks. The callbacks are [UnmanagedCallersOnly] methods passed by address,
+    // as the generator declares WNDENUMPROC and MONITORENUMPROC in unsafe mode.
+
+    [DllImport(User32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL EnumWindows(delegate* unmanaged[Stdcall]<HWND, LPARAM, BOOL> lpEnumFunc, LPARAM lParam);
+
+    [DllImport(User32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL EnumDesktopWindows(HDESK hDesktop, delegate* unmanaged[Stdcall]<HWND, LPARAM, BOOL> lpfn, LPARAM lParam);
+
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern BOOL EnumDisplayMonitors(HDC hdc, RECT* lprcClip, delegate* unmanaged[Stdcall]<HMONITOR, HDC, RECT*, LPARAM, BOOL> lpfnEnum, LPARAM dwData);
 }

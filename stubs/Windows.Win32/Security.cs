@@ -1,6 +1,7 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for Windows.Win32.Security: the
- * token information classes GetTokenInformation reads and the security attributes CreateFile takes.
+ * token information classes GetTokenInformation reads, the token rights OpenProcessToken asks for
+ * and the security attributes CreateFile takes.
  */
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
@@ -23,4 +24,11 @@ public unsafe struct SECURITY_ATTRIBUTES
     public uint nLength;
     public void* lpSecurityDescriptor;
     public BOOL bInheritHandle;
+}
+
+/// <summary>The rights asked for when a token is opened.</summary>
+[Flags]
+public enum TOKEN_ACCESS_MASK : uint
+{
+    TOKEN_QUERY = 0x00000008,
 }

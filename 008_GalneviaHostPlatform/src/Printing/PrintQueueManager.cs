@@ -1094,7 +1094,7 @@ public sealed partial class PrintQueueManager : IDisposable
         return new PrintQueueRemoval(
             removed
                 ? PrintQueueRemovalOutcome.Removed
-                : PrintQueueRemovalOutcome.Nothing,
+                : PrintQueueRemovalOutcome.AlreadyGone,
             queuesRemoved,
             portsRemoved,
             cleared,

@@ -49,7 +49,7 @@ internal static class SpoolerStatus
     /// <returns>
     /// The state of the service. When the service control manager or the service itself cannot
     /// be opened the state is reported as <see cref="SpoolerState.Unknown"/> rather than as an
-    /// exception; a missing service is reported as <see cref="SpoolerState.Absent"/>.
+    /// exception; a missing service is reported as <see cref="SpoolerState.NotInstalled"/>.
     /// </returns>
     public static unsafe SpoolerState Read()
     {
@@ -78,7 +78,7 @@ internal static class SpoolerStatus
                 // platform call can replace it. Only the does-not-exist code is told apart, so a
                 // denied open also reads as Unknown.
                 return Marshal.GetLastPInvokeError() == ErrorServiceDoesNotExist
-                    ? SpoolerState.Absent
+                    ? SpoolerState.NotInstalled
                     : SpoolerState.Unknown;
             }
 

@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galnevia.Audio.Output;
 
 namespace Galnevia.Host.Platform.Audio.Microphone;
 
