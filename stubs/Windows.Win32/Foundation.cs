@@ -1,7 +1,7 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for Windows.Win32.Foundation:
  * the Win32 BOOL, the generic handles, the string pointers, the message parameters, LUID, RECT,
- * POINTL, COLORREF, HRESULT and the error and wait codes, laid out as the Windows headers declare
+ * POINTL, COLORREF, HRESULT, HLOCAL and the error and wait codes, laid out as the Windows headers declare
  * them so that they pass to the Windows DLLs unchanged.
  */
 using System.Runtime.InteropServices;
@@ -195,4 +195,12 @@ public enum WAIT_EVENT : uint
     WAIT_ABANDONED = 0x00000080,
     WAIT_TIMEOUT = 0x00000102,
     WAIT_FAILED = 0xFFFFFFFF,
+}
+
+/// <summary>A local memory handle (HLOCAL), as LocalFree takes it.</summary>
+public readonly unsafe struct HLOCAL
+{
+    public readonly void* Value;
+
+    public HLOCAL(void* value) => Value = value;
 }

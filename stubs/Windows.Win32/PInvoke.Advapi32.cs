@@ -1,6 +1,7 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for the advapi32.dll functions:
- * P/Invoke declarations of the service control manager, process token and token information calls. Off Windows
+ * P/Invoke declarations of the service control manager, process token, token information,
+ * privilege and object security calls. Off Windows
  * the DLL is absent and each call throws DllNotFoundException.
  */
 using System.Runtime.InteropServices;
@@ -31,4 +32,16 @@ public static unsafe partial class PInvoke
 
     [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
     public static extern BOOL OpenProcessToken(HANDLE ProcessHandle, TOKEN_ACCESS_MASK DesiredAccess, HANDLE* TokenHandle);
+
+    [DllImport(Advapi32, ExactSpelling = true, EntryPoint = "LookupPrivilegeValueW", SetLastError = true)]
+    public static extern BOOL LookupPrivilegeValue(PCWSTR lpSystemName, PCWSTR lpName, LUID* lpLuid);
+
+    [DllImport(Advapi32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL AdjustTokenPrivileges(HANDLE TokenHandle, BOOL DisableAllPrivileges, TOKEN_PRIVILEGES* NewState, uint BufferLength, TOKEN_PRIVILEGES* PreviousState, uint* ReturnLength);
+
+    [DllImport(Advapi32, ExactSpelling = true)]
+    public static extern WIN32_ERROR GetSecurityInfo(HANDLE handle, SE_OBJECT_TYPE ObjectType, OBJECT_SECURITY_INFORMATION SecurityInfo, PSID* ppsidOwner, PSID* ppsidGroup, ACL** ppDacl, ACL** ppSacl, PSECURITY_DESCRIPTOR* ppSecurityDescriptor);
+
+    [DllImport(Advapi32, ExactSpelling = true)]
+    public static extern WIN32_ERROR SetSecurityInfo(HANDLE handle, SE_OBJECT_TYPE ObjectType, OBJECT_SECURITY_INFORMATION SecurityInfo, PSID psidOwner, PSID psidGroup, ACL* pDacl, ACL* pSacl);
 }

@@ -1,7 +1,7 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for the kernel32.dll functions:
  * P/Invoke declarations of the process, handle, wait, Toolhelp, file, device I/O, session, time,
- * power and memory calls, with the out overloads that callers use. Off Windows the DLL is absent and
+ * power, memory, section and event calls, with the out overloads that callers use. Off Windows the DLL is absent and
  * each call throws DllNotFoundException.
  */
 using System.Runtime.InteropServices;
@@ -10,6 +10,7 @@ using Windows.Win32.Foundation;
 using Windows.Win32.Security;
 using Windows.Win32.Storage.FileSystem;
 using Windows.Win32.System.Diagnostics.ToolHelp;
+using Windows.Win32.System.Memory;
 using Windows.Win32.System.Power;
 using Windows.Win32.System.SystemInformation;
 using Windows.Win32.System.Threading;
@@ -115,4 +116,27 @@ public static unsafe partial class PInvoke
 
     [DllImport(Kernel32, ExactSpelling = true, EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
     public static extern BOOL QueryFullProcessImageName(HANDLE hProcess, PROCESS_NAME_FORMAT dwFlags, PWSTR lpExeName, uint* lpdwSize);
+
+    // Sections and events, created with a security descriptor.
+
+    [DllImport(Kernel32, ExactSpelling = true)]
+    public static extern HANDLE GetCurrentProcess();
+
+    [DllImport(Kernel32, ExactSpelling = true, EntryPoint = "CreateFileMappingW", SetLastError = true)]
+    public static extern HANDLE CreateFileMapping(HANDLE hFile, SECURITY_ATTRIBUTES* lpFileMappingAttributes, PAGE_PROTECTION_FLAGS flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, PCWSTR lpName);
+
+    [DllImport(Kernel32, ExactSpelling = true, SetLastError = true)]
+    public static extern MEMORY_MAPPED_VIEW_ADDRESS MapViewOfFile(HANDLE hFileMappingObject, FILE_MAP dwDesiredAccess, uint dwFileOffsetHigh, uint dwFileOffsetLow, nuint dwNumberOfBytesToMap);
+
+    [DllImport(Kernel32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL UnmapViewOfFile(MEMORY_MAPPED_VIEW_ADDRESS lpBaseAddress);
+
+    [DllImport(Kernel32, ExactSpelling = true, EntryPoint = "CreateEventW", SetLastError = true)]
+    public static extern HANDLE CreateEvent(SECURITY_ATTRIBUTES* lpEventAttributes, BOOL bManualReset, BOOL bInitialState, PCWSTR lpName);
+
+    [DllImport(Kernel32, ExactSpelling = true, SetLastError = true)]
+    public static extern BOOL SetEvent(HANDLE hEvent);
+
+    [DllImport(Kernel32, ExactSpelling = true, SetLastError = true)]
+    public static extern HLOCAL LocalFree(HLOCAL hMem);
 }

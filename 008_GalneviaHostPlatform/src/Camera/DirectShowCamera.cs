@@ -158,7 +158,7 @@ public static class DirectShowCamera
 /// Adapts the registration inspection to the virtual-camera device interface, where only Precheck
 /// does real work and every other call returns 0.
 /// </summary>
-internal sealed class DirectShowCameraDevice : Backends.IVirtualCameraDevice
+internal sealed class DirectShowCameraDevice : IVirtualCameraDevice
 {
     /// <summary>
     /// The inspection is supplied through the internal constructor, and the public constructor uses

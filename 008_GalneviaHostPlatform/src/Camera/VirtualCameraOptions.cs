@@ -21,7 +21,7 @@ public sealed record VirtualCameraOptions
     public Action<string>? Log { get; init; }
 
     /// <summary>How frames are carried from this host to the filter.</summary>
-    public VirtualCameraKind Kind { get; init; } = VirtualCameraKind.SharedMemory;
+    public VirtualCameraKind Kind { get; init; } = VirtualCameraKind.MediaFoundation;
 
     /// <summary>
     /// Gives where the filter reads the latest frame from. <see langword="null"/> is the default.
