@@ -296,4 +296,12 @@ public static unsafe partial class PInvoke
 
     [DllImport(User32, ExactSpelling = true)]
     public static extern BOOL EnumDisplayMonitors(HDC hdc, RECT* lprcClip, delegate* unmanaged[Stdcall]<HMONITOR, HDC, RECT*, LPARAM, BOOL> lpfnEnum, LPARAM dwData);
+
+    // Display configuration: the sizes of the path and mode arrays, then the arrays themselves.
+
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern WIN32_ERROR GetDisplayConfigBufferSizes(QUERY_DISPLAY_CONFIG_FLAGS flags, uint* numPathArrayElements, uint* numModeInfoArrayElements);
+
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern WIN32_ERROR QueryDisplayConfig(QUERY_DISPLAY_CONFIG_FLAGS flags, uint* numPathArrayElements, DISPLAYCONFIG_PATH_INFO* pathArray, uint* numModeInfoArrayElements, DISPLAYCONFIG_MODE_INFO* modeInfoArray, DISPLAYCONFIG_TOPOLOGY_ID* currentTopologyId);
 }

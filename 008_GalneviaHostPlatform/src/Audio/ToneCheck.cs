@@ -48,7 +48,7 @@ public sealed class ToneCheck : IToneCheck
         _options = options ?? new ToneCheckOptions();
         // The bound keeps FrequencyHz * 2, the top of the band Analyse searches, below half the
         // output sample rate; at a sample rate of 48000 the tone must stay under 12000 Hz.
-        if (_options.FrequencyHz is <= 0 or >= SoundConverter.OutputFormat.SampleRate / 4d)
+        if (_options.FrequencyHz <= 0 || _options.FrequencyHz >= SoundConverter.OutputFormat.SampleRate / 4d)
         {
             throw new ArgumentOutOfRangeException(nameof(options), "The frequency of the tone has to be above 0 and below a quarter of the sample rate.");
         }

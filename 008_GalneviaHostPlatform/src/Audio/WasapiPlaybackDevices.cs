@@ -172,7 +172,7 @@ public sealed class WasapiPlaybackDevices : IPlaybackDevices, IDisposable
 
     private void Subscribe()
     {
-        var client = _enumerator.CreateNotificationClient(registerCallbacks: false);
+        var client = _enumerator.CreateNotificationClient(useSynchronizationContext: false);
         // Default changes are passed on only for render; added, removed and state-changed devices
         // raise Changed whatever their flow.
         client.DefaultDeviceChanged += (_, e) =>

@@ -179,7 +179,7 @@ public sealed class GalneviaMicrophone : IDisposable
 
             // No microphone exists yet, so the catch below disposes the system directly.
             if (!found.IsFound)
-                throw new MicrophoneOpenException(KindOf(found.Problem, status), found.Reason!, null, problem: found.ProblemKind);
+                throw new MicrophoneOpenException(KindOf(found.Problem, status), found.Reason!, null, cableKind: found.ProblemKind);
 
             MicrophoneCable cable = found.Cable!;
             // Only cables whose endpoints are not owned by the driver are checked for other
@@ -375,7 +375,7 @@ public sealed class GalneviaMicrophone : IDisposable
                 Say(options, $"nobody else plays into {cable.ProductName} ({when})");
                 break;
             case CableOccupancyVerdict.Occupied:
-                throw new MicrophoneOpenException(MicrophoneFailureKind.CableOccupied, occupancy.Reason! + " (found " + when + ")", occupancy: occupancy, subject: cable);
+                throw new MicrophoneOpenException(MicrophoneFailureKind.CableOccupied, occupancy.Reason! + " (found " + when + ")", occupancy: occupancy, cable: cable);
             // Any verdict other than Free or Occupied counts as "cannot be told" and refuses the
             // cable. The error is classified when there is one and treated as Other when not.
             default:
@@ -396,7 +396,7 @@ public sealed class GalneviaMicrophone : IDisposable
         // at again to say who
         if (!Cable.OwnsEndpoints && error is COMException com && com.ErrorCode == AudioClientDeviceInUse)
         {
-            CableOccupancy occupancy = MicrophoneCableOccupancy.Check(_system, Cable, Environment.ProcessId, doubt: true);
+            CableOccupancy occupancy = MicrophoneCableOccupancy.Check(_system, Cable, Environment.ProcessId, exclusiveUse: true);
             return new MicrophoneOpenException(MicrophoneFailureKind.CableOccupied,
                 occupancy.Reason! + " (the stream cannot be opened: " + error.Message + ")", error, occupancy, Cable);
         }

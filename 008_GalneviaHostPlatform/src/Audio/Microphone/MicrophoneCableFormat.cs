@@ -94,7 +94,7 @@ public static class MicrophoneCableFormat
             MicrophoneFailureKind.Other,
             $"the playback device and the recording device of {cable.ProductName} work in different formats ({playedAfter} and {recordedAfter}), and Windows "
                 + "gave neither the format of the other: what is played into the one would come out of the other at another pitch. Give both the same default format in the sound settings of Windows",
-            kind: cable.Kind);
+            cableKind: cable.Kind);
     }
 
     private static AudioEndpointFormat Read(IMicrophoneAudioSystem system, MicrophoneCable cable, AudioEndpointInfo endpoint)
@@ -113,7 +113,7 @@ public static class MicrophoneCableFormat
                 MicrophoneErrors.Classify(problem),
                 $"the format that '{endpoint.Name}' of {cable.ProductName} works in could not be read ({problem.Message}), so it is not known whether the two ends of the cable work in one format",
                 problem,
-                kind: cable.Kind);
+                cableKind: cable.Kind);
         }
 
         // A null format is also a failure, because without it the two ends cannot be compared.
@@ -121,7 +121,7 @@ public static class MicrophoneCableFormat
             ?? throw new MicrophoneOpenException(
                 MicrophoneFailureKind.Other,
                 $"Windows keeps no format for '{endpoint.Name}' of {cable.ProductName}, so it is not known whether the two ends of the cable work in one format",
-                kind: cable.Kind);
+                cableKind: cable.Kind);
     }
 
     private static void Copy(IMicrophoneAudioSystem system, AudioEndpointInfo from, AudioEndpointInfo to)

@@ -453,7 +453,7 @@ public sealed class MicrophoneEndpointSwitch
                     $"the cable {cable.ProductName} is switched off in the sound settings of Windows: " +
                     $"its {label} endpoint is {state.ToString()!.ToLowerInvariant()}, and Galnevia" +
                     " does not switch an endpoint that is not its own",
-                    cable: cable.Kind);
+                    cableKind: cable.Kind);
 
             // Reached for NotPresent, for an Unplugged driver endpoint and for a null state, which
             // means Windows does not know the id.

@@ -1,0 +1,29 @@
+/*
+ * The configuration manager calls PnpDriverDeviceReader makes, declared from cfgmgr32.h with
+ * plain integers for device nodes and CONFIGRET results: locating a node, reading its status and
+ * a registry property, and listing the device instance ids under an enumerator.
+ */
+using System.Runtime.InteropServices;
+
+namespace Galnevia.Host.Platform.Audio.Microphone;
+
+internal static unsafe class ConfigManagerNative
+{
+    private const string CfgMgr32 = "cfgmgr32.dll";
+
+    [DllImport(CfgMgr32, EntryPoint = "CM_Locate_DevNodeW", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    public static extern uint LocateDevNode(out uint devInst, string deviceId, uint flags);
+
+    [DllImport(CfgMgr32, EntryPoint = "CM_Get_DevNode_Status", ExactSpelling = true)]
+    public static extern uint GetDevNodeStatus(out uint status, out uint problemNumber, uint devInst, uint flags);
+
+    [DllImport(CfgMgr32, EntryPoint = "CM_Get_Device_ID_List_SizeW", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    public static extern uint GetDeviceIdListSize(out uint length, string filter, uint flags);
+
+    [DllImport(CfgMgr32, EntryPoint = "CM_Get_Device_ID_ListW", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    public static extern uint GetDeviceIdList(string filter, char* buffer, uint length, uint flags);
+
+    [DllImport(CfgMgr32, EntryPoint = "CM_Get_DevNode_Registry_PropertyW", ExactSpelling = true)]
+    public static extern uint GetDevNodeRegistryProperty(uint devInst, uint property, out uint registryDataType,
+        byte* buffer, ref uint length, uint flags);
+}
