@@ -14,6 +14,7 @@ using Windows.Win32.System.Memory;
 using Windows.Win32.System.Power;
 using Windows.Win32.System.SystemInformation;
 using Windows.Win32.System.Threading;
+using Windows.Win32.UI.WindowsAndMessaging;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 
 namespace Windows.Win32;
@@ -139,4 +140,7 @@ public static unsafe partial class PInvoke
 
     [DllImport(Kernel32, ExactSpelling = true, SetLastError = true)]
     public static extern HLOCAL LocalFree(HLOCAL hMem);
+
+    [DllImport(Kernel32, ExactSpelling = true, EntryPoint = "GetModuleHandleW", SetLastError = true)]
+    public static extern HINSTANCE GetModuleHandle(PCWSTR lpModuleName);
 }

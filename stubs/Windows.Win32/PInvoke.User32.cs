@@ -2,8 +2,8 @@
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for the user32.dll functions:
  * P/Invoke declarations of the window, message, cursor, keyboard layout, input, painting, monitor,
  * desktop and display configuration calls, with the friendly overloads (out, ref, in and nullable
- * arguments) that callers use. Off Windows the DLL is absent and each call throws
- * DllNotFoundException.
+ * arguments) that callers use, and the window class, window creation, timer and message loop
+ * calls. Off Windows the DLL is absent and each call throws DllNotFoundException.
  */
 using System.Runtime.InteropServices;
 using Windows.Win32.Devices.Display;
@@ -304,4 +304,27 @@ public static unsafe partial class PInvoke
 
     [DllImport(User32, ExactSpelling = true)]
     public static extern WIN32_ERROR QueryDisplayConfig(QUERY_DISPLAY_CONFIG_FLAGS flags, uint* numPathArrayElements, DISPLAYCONFIG_PATH_INFO* pathArray, uint* numModeInfoArrayElements, DISPLAYCONFIG_MODE_INFO* modeInfoArray, DISPLAYCONFIG_TOPOLOGY_ID* currentTopologyId);
+
+    // A window of one's own: its class, the window and the message loop of its thread.
+
+    [DllImport(User32, ExactSpelling = true, EntryPoint = "RegisterClassExW", SetLastError = true)]
+    public static extern ushort RegisterClassEx(WNDCLASSEXW* param0);
+
+    [DllImport(User32, ExactSpelling = true, EntryPoint = "CreateWindowExW", SetLastError = true)]
+    public static extern HWND CreateWindowEx(WINDOW_EX_STYLE dwExStyle, PCWSTR lpClassName, PCWSTR lpWindowName, WINDOW_STYLE dwStyle, int X, int Y, int nWidth, int nHeight, HWND hWndParent, nint hMenu, HINSTANCE hInstance, void* lpParam);
+
+    [DllImport(User32, ExactSpelling = true, SetLastError = true)]
+    public static extern nuint SetTimer(HWND hWnd, nuint nIDEvent, uint uElapse, delegate* unmanaged[Stdcall]<HWND, uint, nuint, uint, void> lpTimerFunc);
+
+    [DllImport(User32, ExactSpelling = true, EntryPoint = "GetMessageW", SetLastError = true)]
+    public static extern BOOL GetMessage(MSG* lpMsg, HWND hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern BOOL TranslateMessage(MSG* lpMsg);
+
+    [DllImport(User32, ExactSpelling = true, EntryPoint = "DispatchMessageW")]
+    public static extern LRESULT DispatchMessage(MSG* lpMsg);
+
+    [DllImport(User32, ExactSpelling = true, SetLastError = true)]
+    public static extern HWND GetWindow(HWND hWnd, GET_WINDOW_CMD uCmd);
 }

@@ -1,8 +1,9 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for
  * Windows.Win32.UI.WindowsAndMessaging: the cursor and icon handles, the cursor, icon, GUI-thread
- * and placement structures, and the window styles, metrics, show commands and flags that the
- * user32 window calls take, with the values winuser.h gives them.
+ * and placement structures, the window class, message and instance handle, and the window styles,
+ * metrics, show commands and flags that the user32 window calls take, with the values winuser.h
+ * gives them.
  */
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -174,4 +175,57 @@ public enum SYSTEM_PARAMETERS_INFO_UPDATE_FLAGS : uint
 {
     SPIF_UPDATEINIFILE = 0x0001,
     SPIF_SENDCHANGE = 0x0002,
+}
+
+/// <summary>A window class: its procedure, instance and name, as RegisterClassEx takes it.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public unsafe struct WNDCLASSEXW
+{
+    public uint cbSize;
+    public WNDCLASS_STYLES style;
+    public delegate* unmanaged[Stdcall]<HWND, uint, WPARAM, LPARAM, LRESULT> lpfnWndProc;
+    public int cbClsExtra;
+    public int cbWndExtra;
+    public HINSTANCE hInstance;
+    public HICON hIcon;
+    public HCURSOR hCursor;
+    public HBRUSH hbrBackground;
+    public PCWSTR lpszMenuName;
+    public PCWSTR lpszClassName;
+    public HICON hIconSm;
+}
+
+/// <summary>The class styles of a window class.</summary>
+[Flags]
+public enum WNDCLASS_STYLES : uint
+{
+    CS_VREDRAW = 0x0001,
+    CS_HREDRAW = 0x0002,
+}
+
+/// <summary>A message taken from a thread's queue.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct MSG
+{
+    public HWND hwnd;
+    public uint message;
+    public WPARAM wParam;
+    public LPARAM lParam;
+    public uint time;
+    public global::System.Drawing.Point pt;
+}
+
+/// <summary>A module instance handle (HINSTANCE), as GetModuleHandle returns it.</summary>
+public readonly unsafe struct HINSTANCE
+{
+    public readonly void* Value;
+
+    public HINSTANCE(void* value) => Value = value;
+}
+
+/// <summary>Which window GetWindow answers with, relative to the one given.</summary>
+public enum GET_WINDOW_CMD : uint
+{
+    /// <summary>The window above it in the z-order.</summary>
+    GW_HWNDPREV = 3,
 }

@@ -148,7 +148,7 @@ internal sealed class SessionPanelRefusalLog
 
 	private void Say(string line, long now)
 	{
-		_say(new SessionPanelNotice(ForUser: false, Message: line));
+		_say(new SessionPanelNotice(Warning: false, Text: line));
 		// Setting the time here lets Refused and Tick share one throttle window.
 		_saidAt = now;
 		_unsaid = 0;

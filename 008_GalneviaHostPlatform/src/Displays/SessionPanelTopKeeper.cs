@@ -145,7 +145,7 @@ internal sealed class SessionPanelTopKeeper
             if (_givenUp)
             {
                 _notice(new SessionPanelNotice(
-                    Failure: false,
+                    Warning: false,
                     "The panel on the Winlogon desktop is on top again: nothing covers it"));
             }
             _tries = 0;
@@ -163,7 +163,7 @@ internal sealed class SessionPanelTopKeeper
         {
             _givenUp = true;
             _notice(new SessionPanelNotice(
-                Failure: true,
+                Warning: true,
                 $"The panel on the Winlogon desktop stays covered after {MaxTries} tries to put it on top: it is left under until nothing covers it"));
             return;
         }
@@ -172,11 +172,11 @@ internal sealed class SessionPanelTopKeeper
         _triedAt = now;
         // Both counters move before the raise, so a raise Windows refuses still counts as a try
         // and towards MostRaises.
-        bool raised = _raise(SessionPanelStyle.RaiseFlags(holdPlace: true));
+        bool raised = _raise(SessionPanelStyle.RaiseFlags(secure: true));
         if (_raises <= MostLines)
         {
             _notice(new SessionPanelNotice(
-                Failure: false,
+                Warning: false,
                 $"The panel on the Winlogon desktop was covered and is put on top again (try {_tries} of {MaxTries}{(raised ? string.Empty : ", refused")})"));
         }
         else
@@ -192,7 +192,7 @@ internal sealed class SessionPanelTopKeeper
         {
             SayCount(now, force: true);
             _notice(new SessionPanelNotice(
-                Failure: true,
+                Warning: true,
                 $"The panel on the Winlogon desktop was put on top {MostRaises} times in this lock: it is left where it is until the next lock"));
         }
     }
@@ -215,7 +215,7 @@ internal sealed class SessionPanelTopKeeper
             }
         }
         _notice(new SessionPanelNotice(
-            Failure: false,
+            Warning: false,
             $"The panel on the Winlogon desktop was covered and put on top again {_unsaid} more times ({_raises} in this lock)"));
         _unsaid = 0;
         _unsaidSince = now;

@@ -64,13 +64,13 @@ internal sealed class SessionPanelWatch
 		if (_said < MostSaid)
 		{
 			_said++;
-			_notice(new SessionPanelNotice(ForUser: true,
-				Message: $"The panel on the Default desktop: {look.Why}; it is shown again"));
+			_notice(new SessionPanelNotice(Warning: true,
+				Text: $"The panel on the Default desktop: {look.Why}; it is shown again"));
 
 			// The notice that reaches the cap is followed by one saying no more will come.
 			if (_said == MostSaid)
-				_notice(new SessionPanelNotice(ForUser: true,
-					Message: $"The panel on the Default desktop was shown again {MostSaid} times: that is not said any more until it comes up anew"));
+				_notice(new SessionPanelNotice(Warning: true,
+					Text: $"The panel on the Default desktop was shown again {MostSaid} times: that is not said any more until it comes up anew"));
 		}
 
 		return null;
