@@ -12,6 +12,18 @@ public enum NvidiaProfileOutcome
     ToolMissing,
     /// <summary>NVIDIA wouldn't link the profile (driver's allow-list keys off the EXE path).</summary>
     StillOff,
+    /// <summary>The own profile already holds the setting for the program.</summary>
+    AlreadySet,
+    /// <summary>The setting was written to the own profile and saved.</summary>
+    Written,
+    /// <summary>There is no own profile to remove.</summary>
+    Absent,
+    /// <summary>The own profile was removed and the change saved.</summary>
+    Removed,
+    /// <summary>No NVIDIA driver answers on this PC.</summary>
+    NoDriver,
+    /// <summary>A driver call failed; the detail names it and its status.</summary>
+    Failed,
 }
 
 public sealed record NvidiaProfileResult(NvidiaProfileOutcome Outcome, string Detail)

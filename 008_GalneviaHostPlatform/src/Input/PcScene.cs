@@ -108,8 +108,7 @@ public static class PcScene
             var ours = ConsoleSession.CurrentProcessSessionId;
             var info = ConsoleSession.Query(ours);
             return FormattableString.Invariant(
-                $"session {ours} {info.ConnectState}, {info.LockState}, " +
-                $"on the console: session {ConsoleSession.ActiveSessionId}");
+                $"session {ours} {info.ConnectState}, {info.LockState}, on the console: session {ConsoleSession.ActiveSessionId}");
         });
 
     private static string Processes() =>

@@ -40,7 +40,7 @@ public sealed record WindowsLayoutDump(
     /// <returns>The layout as the <see cref="KeyboardLayoutTable"/> that names it to the host and is compared with the one each of its clients offers.</returns>
     public KeyboardLayoutTable ToTable() => KeyboardLayoutTable.Create(
         KeyboardPlatform.Windows,
-        KeyboardShape.Ansi108,
+        KeyboardShape.Ansi,
         Klid,
         Language,
         Name,

@@ -111,7 +111,7 @@ internal sealed partial class WindowsProcessSystem : IProcessSystem
             }
 
             uint sessionId;
-            // When the session id cannot be read, ConsoleSession.NoActiveSession is recorded
+            // When the session id cannot be read, ConsoleSession.NoSession is recorded
             // instead.
             var haveSessionId = PInvoke.ProcessIdToSessionId(processId, out sessionId);
 
@@ -124,7 +124,7 @@ internal sealed partial class WindowsProcessSystem : IProcessSystem
             return new ProcessFacts(
                 new ProgramIdentity(processId, creationTime),
                 executablePath,
-                haveSessionId ? sessionId : ConsoleSession.NoActiveSession,
+                haveSessionId ? sessionId : ConsoleSession.NoSession,
                 accountSid,
                 accountName,
                 critical);
@@ -347,7 +347,7 @@ internal sealed partial class WindowsProcessSystem : IProcessSystem
     /// account's.
     private static string? ConsoleAccountSid(uint session)
     {
-        if (session == ConsoleSession.NoActiveSession)
+        if (session == ConsoleSession.NoSession)
         {
             return null;
         }
