@@ -18,13 +18,9 @@ using Galnevia.Media;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;
 using Galnevia.Crypto;
-using Galnevia.Media.Desktop;
 using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
-using Galnevia.Transport.Quic;
 using Galnevia.Transport.Tunnels;
-using Galnevia.Client.Core.Browser;
-using Galnevia.Client.Core.Camera;
 using Galnevia.Client.Core.Devices;
 
 namespace Galnevia.Client.Core;

@@ -10,22 +10,14 @@
  */
 using System.Runtime.ExceptionServices;
 using System.Threading.Channels;
-using Galnevia.Client.Core.Clipboard;
 using Galnevia.Client.Core.Devices;
-using Galnevia.Client.Core.Tunnels;
 using Galnevia.Crypto;
-using Galnevia.Crypto.Channel;
 using Galnevia.Crypto.Tickets;
 using Galnevia.Diagnostics;
 using Galnevia.Media;
-using Galnevia.Media.Audio;
 using Galnevia.Protocol;
-using Galnevia.Protocol.ClientMux;
-using Galnevia.Protocol.Diagnostics;
-using Galnevia.Protocol.Media;
 using Galnevia.Protocol.Session;
 using Galnevia.Protocol.Signaling;
-using Galnevia.Protocol.Tunnels;
 using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
 using Galnevia.Transport.Tunnels;

@@ -6,32 +6,16 @@
  * and cancellation surface as exceptions.
  */
 using Galnevia.Audio;
-using Galnevia.Client.Core.AudioOut;
 using Galnevia.Client.Core.Devices;
 using Galnevia.Client.Core.Diagnostics;
-using Galnevia.Client.Core.Qualities;
-using Galnevia.Client.Core.Vision;
 using Galnevia.Crypto;
-using Galnevia.Crypto.Keys;
 using Galnevia.Crypto.Tickets;
-using Galnevia.Diagnostics.Logging;
 using Galnevia.Media;
 using Galnevia.Protocol;
-using Galnevia.Protocol.Audio;
-using Galnevia.Protocol.Causes;
-using Galnevia.Protocol.Client;
-using Galnevia.Protocol.Liveness;
-using Galnevia.Protocol.Messages;
-using Galnevia.Protocol.Reassembling;
 using Galnevia.Protocol.Session;
-using Galnevia.Protocol.Transfers;
-using Galnevia.Protocol.Uplink;
 using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
-using Galnevia.Transport.Control;
-using Galnevia.Transport.Fullscreen;
 using Galnevia.Transport.Tunnels;
-using Galnevia.Transport.Uplink;
 using Galnevia.Transport.Video;
 
 namespace Galnevia.Client.Core;

@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Galnevia.Audio;
-using Galnevia.Client.Core.Decoding;
 using Galnevia.Client.Core.Diagnostics;
 using Galnevia.Media;
 using Galnevia.Protocol.Session;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Galnevia.Diagnostics.Logging;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Core;

@@ -7,7 +7,6 @@
  * the retries and deadlines, and ShutdownAsync closes whatever is still live, waits for the
  * devices and printing, and drains the notification queue.
  */
-using Galnevia.Client.Core.Input;
 using Galnevia.Crypto.Tickets;
 using Galnevia.Diagnostics;
 using Galnevia.Audio;

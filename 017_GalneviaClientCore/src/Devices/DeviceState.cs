@@ -2,7 +2,6 @@
  * Lifecycle states of a device offered to a session, from Offered and Pending to Ready,
  * Unsupported, Failed or Closed.
  */
-using Galnevia.Protocol.Ice;
 
 namespace Galnevia.Client.Core.Devices;
 

@@ -8,10 +8,6 @@
  * a Take never sees an End half applied.
  */
 using Galnevia.Client.Core.Diagnostics;
-using Galnevia.Client.Core.Ipc;
-using Galnevia.Client.Core.Transport;
-using Galnevia.Protocol.Frames.Audio;
-using Galnevia.Protocol.Frames.Control;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Core.Diagnostics;

@@ -13,7 +13,6 @@ using System.Threading.Channels;
 using Galnevia.Audio;
 using Galnevia.Media;
 using Galnevia.Media.Diagnostics;
-using Galnevia.Protocol.Control;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Core.Diagnostics;

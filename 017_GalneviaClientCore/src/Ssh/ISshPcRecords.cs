@@ -6,7 +6,6 @@ using System.Web;
 
 using Galnevia.Protocol;
 using Galnevia.Protocol.Rest;
-using Galnevia.Protocol.Session.Macro;
 
 namespace Galnevia.Client.Core.Ssh;
 

@@ -5,7 +5,6 @@
  */
 using System.Runtime.CompilerServices;
 
-using Galnevia.Protocol.Input;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Input;
