@@ -30,6 +30,7 @@ using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
 using Galnevia.Transport.Tunnels;
 using Galnevia.Transport.Video;
+using VideoFrame = Galnevia.Transport.Video.VideoFrame;
 
 namespace Galnevia.Client.Core;
 

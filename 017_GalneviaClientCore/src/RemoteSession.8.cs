@@ -1,6 +1,6 @@
 /*
  * Enums describing a remote session: its lifecycle states, the errors that can refuse or end it,
- * how ready pointer input is, and the result of a trust request.
+ * and how ready pointer input is.
  */
 namespace Galnevia.Client.Core;
 
@@ -41,10 +41,5 @@ public enum MouseCondition
     Sent,
 }
 
-public enum TrustRequestStatus
-{
-    Given,
-    Declined,
-    Refused,
-    Failed,
-}
+// TrustRequestStatus stood here a second time; the copy built is the one in TrustRequest.cs
+// (Given, Refused = declined, NotReached, Failed).

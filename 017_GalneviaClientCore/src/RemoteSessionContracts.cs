@@ -67,7 +67,7 @@ public sealed record RemoteSessionEnd(EndReason Reason, string? Text)
 /// <param name="ScaledPictures">Whether a non-native display should request scaled pictures.</param>
 public sealed record SessionParameters(
     MonitorLayout Layout,
-    SessionProfile Profile = SessionProfile.Wan,
+    SessionProfile Profile = SessionProfile.Work,
     byte Fps = 60,
     uint BitrateKbps = 8000,
     DeviceRedirectionOptions? Devices = null,
@@ -101,7 +101,7 @@ public sealed record SessionParameters(
         {
             // The layout holds a single fixed descriptor so that the required Layout argument is
             // satisfied. The initializer runs after the constructor, so the result keeps every
-            // constructor default: the Wan profile, 60 fps, 8000 kbps, no devices, no quality
+            // constructor default: the Work profile, 60 fps, 8000 kbps, no devices, no quality
             // strategy and scaled pictures on. Only LinkOnly becomes true, while Clipboard stays
             // false, Mode keeps its default value, and Scales, Keyboard and KeyboardStates stay
             // null.

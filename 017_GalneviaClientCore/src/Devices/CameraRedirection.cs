@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using Galnevia.Media;
 using Galnevia.Protocol.Session;
 using Galnevia.Transport.Video;
+using VideoFrame = Galnevia.Media.VideoFrame;
 
 /// <summary>The picture of one camera going to the host.</summary>
 internal sealed class CameraRedirection : RedirectedDevice

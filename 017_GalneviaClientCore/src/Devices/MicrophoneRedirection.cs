@@ -98,6 +98,37 @@ internal sealed class MicrophoneRedirection : RedirectedDevice
         }
     }
 
+    /// <summary>
+    /// Takes the host's answer: Opus at the microphone's own rate and channel count in 20 ms
+    /// frames. The bitrate is kept within 6 to 128 kbit/s; zero leaves the voice preset's.
+    /// </summary>
+    public override bool TryConfigure(ReadOnlySpan<byte> block, out string error)
+    {
+        if (!AudioAnswerParameters.TryRead(block, out var answer))
+        {
+            error = "the configuration cannot be read";
+            return false;
+        }
+
+        if (answer.Codec != AudioCodec.Opus || answer.SampleRateHz != (uint)_format.SampleRate
+            || answer.Channels != _format.Channels
+            || answer.FrameMicros != AudioStreamProfile.FrameMilliseconds * 1000)
+        {
+            error = "the codec or the format is not the one offered";
+            return false;
+        }
+
+        error = string.Empty;
+        _profile = AudioStreamProfile.Voice with
+        {
+            Format = _format,
+            BitrateBps = answer.BitrateBps == 0
+                ? AudioStreamProfile.Voice.BitrateBps
+                : (int)Math.Clamp(answer.BitrateBps, MinBitrateBps, MaxBitrateBps),
+        };
+        return true;
+    }
+
     public override void Run()
     {
         // Run needs the stream profile. Without it nothing is built and the microphone is not

@@ -400,6 +400,32 @@ internal sealed partial class SpeakerRedirection : RedirectedDevice
         Interlocked.Increment(ref _counters.AudioPacketsReceived);
     }
 
+    /// <summary>
+    /// Takes the host's answer: Opus at 48 kHz, mono or stereo, in 20 ms frames. The bitrate is
+    /// the host encoder's business; the decoder only needs the format.
+    /// </summary>
+    public override bool TryConfigure(ReadOnlySpan<byte> block, out string error)
+    {
+        if (!AudioAnswerParameters.TryRead(block, out var answer))
+        {
+            error = "the configuration cannot be read";
+            return false;
+        }
+
+        if (answer.Codec != AudioCodec.Opus || answer.SampleRateHz != (uint)OfferedFormat.SampleRate
+            || answer.Channels is < 1 or > 2
+            || answer.FrameMicros != Galnevia.Audio.AudioStreamProfile.FrameMilliseconds * 1000)
+        {
+            error = "the codec or the format is not one the speaker can play";
+            return false;
+        }
+
+        error = string.Empty;
+        var format = new Galnevia.Audio.PcmFormat(OfferedFormat.SampleRate, answer.Channels);
+        _profile = Galnevia.Audio.AudioStreamProfile.Sound with { Format = format };
+        return true;
+    }
+
     public override void Run()
     {
         // Run requires a profile; if none is set it throws, and the owner loop reports a start

@@ -179,7 +179,7 @@ public sealed class ClientDiagnosticRecording
             // ends it as a user stop.
             run.Registration = cancellationToken.Register(() => _ = Stop(
                 run,
-                DiagnosticStopReason.UserStopped,
+                DiagnosticStopReason.User,
                 notifyHost: true));
             var ready = await AskAsync(
                 run,
@@ -458,7 +458,7 @@ public sealed class ClientDiagnosticRecording
     /// <summary>Stops only the capture identified by <paramref name="pair"/>.</summary>
     public bool TryStop(
         Guid pair,
-        DiagnosticStopReason reason = DiagnosticStopReason.UserStopped)
+        DiagnosticStopReason reason = DiagnosticStopReason.User)
     {
         // Matches `_run` rather than `_active`, so a start can also be abandoned during the
         // handshake; the host is notified.
@@ -473,7 +473,7 @@ public sealed class ClientDiagnosticRecording
 
     /// <summary>Stops capture without blocking the caller on graph teardown.</summary>
     public Task Stop(
-        DiagnosticStopReason reason = DiagnosticStopReason.UserStopped,
+        DiagnosticStopReason reason = DiagnosticStopReason.User,
         bool notifyHost = true)
     {
         Run? run;
