@@ -172,7 +172,7 @@ internal sealed class DecodeLag
                         ? DecodeLagCause.NetworkBurst
                         : slowestCall >= dueMs / 2
                             ? DecodeLagCause.CatchingUp
-                            : DecodeLagCause.None;
+                            : DecodeLagCause.NotClear;
 
         var reading = cause switch
         {

@@ -296,7 +296,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 _linkFeatures = linkStarted.Features;
                 // The sample clock restarts just before the session turns Active.
                 Volatile.Write(ref _lastSampleTimestamp, Stopwatch.GetTimestamp());
-                SetState(RemoteSessionState.Active, EndReason.ClientClosed, string.Empty);
+                SetState(RemoteSessionState.Active, EndReason.None, string.Empty);
                 _started.TrySetResult();
                 break;
             case TunnelOpenedMessage opened when opened.TunnelId == 0:
@@ -334,10 +334,10 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // nothing.
                 switch (state.State)
                 {
-                    case SessionStateKind.EntryRequired:
+                    case SessionStateKind.Ended:
                         // A required entry ends the session, notifying the host without surfacing
                         // a fault.
-                        End(state.Reason, state.Text, notifyHost: true, surfaceFault: false);
+                        End(state.Reason, state.Text, byHost: true, sayBye: false);
                         break;
                     case SessionStateKind.Paused when Volatile.Read(ref _startReceived) != 0:
                         // A paused picture holds no pointer epoch.
@@ -345,7 +345,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                         SetState(RemoteSessionState.Paused, state.Reason, state.Text);
                         break;
                     case SessionStateKind.Active when Volatile.Read(ref _startReceived) != 0:
-                        SetState(RemoteSessionState.Active, EndReason.ClientClosed, string.Empty);
+                        SetState(RemoteSessionState.Active, EndReason.None, string.Empty);
                         break;
                 }
 
@@ -380,15 +380,15 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // Volatile.
                 Volatile.Write(ref _hostFeatures, (int)features.Features);
                 // A host without physical capture stops any diagnostic recording.
-                if ((features.Features & HostFeatures.PhysicalCapture) == 0)
-                    _diagnosticRecording?.Stop(DiagnosticStopReason.HostCannotDescribeFrame, notifyHost: true);
+                if ((features.Features & HostFeatures.DiagnosticRecording) == 0)
+                    _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
                 break;
             case KeyboardLayoutStateMessage state:
                 KeyboardLayouts?.OnState(state);
                 break;
             // Without the PointerEpochs host feature, epoch messages also count as direction
             // drops.
-            case InputEpochMessage epoch when (Host & HostFeatures.PointerEpochs) != 0:
+            case InputEpochMessage epoch when (Host & HostFeatures.PositionedInput) != 0:
                 lock (_pointerOrderGate)
                 {
                     // Only a strictly larger epoch is adopted, and it resets both order counters.
@@ -408,9 +408,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // settles the attempt; a second arriving after the wait ended
                 // finds nothing to do.
                 if (Interlocked.Exchange(ref _signIn, null) is { } waiting)
-                    waiting.TrySetResult(result.Status is WindowsSignInStatus.Succeeded or WindowsSignInStatus.Declined
+                    waiting.TrySetResult(result.Status is WindowsSignInStatus.SignedIn or WindowsSignInStatus.WrongPassword
                         ? result.Status
-                        : WindowsSignInStatus.NotAvailable);
+                        : WindowsSignInStatus.CannotSignIn);
                 // Any status other than Succeeded or Declined is reported as NotAvailable.
                 break;
             case PointerShapeMessage shape:
@@ -440,7 +440,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 break;
             case ByeMessage bye:
                 // The host's goodbye ends the session without surfacing a fault.
-                End(bye.Reason, bye.Text, notifyHost: true, surfaceFault: false);
+                End(bye.Reason, bye.Text, byHost: true, sayBye: false);
                 break;
             case SessionMovedMessage moved:
                 // A move before the start answer is ignored.
@@ -615,8 +615,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
             // Only decoders of states already added are disposed. The session ends with a surfaced
             // decoder fault, and _started is never completed here.
             foreach (var state in built) state.Decoder.Dispose();
-            End(EndReason.DecoderFailure, "the video decoder could not be created: " + ex.Message,
-                notifyHost: false, surfaceFault: true);
+            End(EndReason.Error, "the video decoder could not be created: " + ex.Message,
+                byHost: false, sayBye: true);
             return;
         }
 
@@ -662,7 +662,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         // The order matters: sample clock, Active state, devices, and only then are waiters on
         // _started released.
         Volatile.Write(ref _lastSampleTimestamp, Stopwatch.GetTimestamp());
-        SetState(RemoteSessionState.Active, EndReason.ClientClosed, string.Empty);
+        SetState(RemoteSessionState.Active, EndReason.None, string.Empty);
         StartDevices();
         _started.TrySetResult();
     }
@@ -686,7 +686,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 
         // Frames captured under the old size describe a different desktop, so the
         // diagnostic recording stops.
-        _diagnosticRecording?.Stop(DiagnosticStopReason.HostCannotDescribeFrame, notifyHost: true);
+        _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
 
         // The exception is swallowed so that a handler cannot break message handling.
         try { MonitorResized?.Invoke(monitor); } catch { /* an observer's fault is its own */ }
@@ -709,7 +709,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         // A picture for a monitor with no stream state is ignored.
         if (_streamsById[picture.Id] is null) return;
 
-        _diagnosticRecording?.Stop(DiagnosticStopReason.HostCannotDescribeFrame, notifyHost: true);
+        _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
 
         try { StreamScaled?.Invoke(picture); } catch { /* an observer's fault is its own */ }
     }

@@ -258,7 +258,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
     {
         // Under the HighFps profile every stream counts as in play and the motion gauge is skipped
         // entirely.
-        bool high = _parameters.Profile == SessionProfile.HighFps;
+        bool high = _parameters.Profile == SessionProfile.Game;
         // The current time in whole milliseconds from the stopwatch; the gauge and the recovery
         // request both use this scale.
         long now = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
@@ -310,7 +310,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
     private void SendLinkReport()
     {
         // The link is only of interest while the host is still listening.
-        if (State != RemoteSessionState.Active || (Host & HostFeatures.Link) == 0)
+        if (State != RemoteSessionState.Active || (Host & HostFeatures.LinkReports) == 0)
         {
             return;
         }
@@ -470,9 +470,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
             NoteStall(state.Id, t);
 
             // An ended stall troubles nobody.
-            if (t.Kind != StallTurnKind.Ended && ((Host & HostFeatures.Troubles) != 0))
+            if (t.Kind != StallTurnKind.Ended && ((Host & HostFeatures.StallNotices) != 0))
             {
-                SendControl(new StreamTroubleMessage(state.Id, StreamTroubleKind.NoSignal));
+                SendControl(new StreamTroubleMessage(state.Id, StreamTroubleKind.Stalled));
             }
         }
     }
@@ -491,7 +491,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 
         lock (_stallsGate)
         {
-            if (turn.Kind == StallTurnKind.Started)
+            if (turn.Kind == StallTurnKind.Began)
             {
                 // The start is backdated by the seconds already elapsed. A stall found at wall
                 // time T after 2 s is recorded as starting at T minus 2 s.
@@ -543,9 +543,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         {
             try
             {
-                // A cause of None means the host reports the stream going on again, so the trace
+                // A cause of Over means the host reports the stream going on again, so the trace
                 // wording differs.
-                trace(stall.Cause == StreamStallCause.None
+                trace(stall.Cause == StreamStallCause.Over
                     ? FormattableString.Invariant($"The host says that stream {stall.StreamId} goes on after {stall.Seconds} s")
                     : FormattableString.Invariant($"The host says that stream {stall.StreamId} stands for {stall.Seconds} s: {stall.Text}"));
             }
@@ -1009,14 +1009,14 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
     /// </summary>
     long IDeviceSession.NowMicros() => Math.Max(0, _clock.Invoke());
 
-    // A final status from the recorder means the recording is over.
+    // A final status of the speaker, whose sound the recording takes, means the recording is over.
     void IDeviceSession.RaiseStatusChanged(DeviceStatus status)
     {
-        // A final status from the recorder stops the diagnostic recording, and the status is still
+        // A final status of the speaker stops the diagnostic recording, and the status is still
         // raised afterwards.
-        if (status.Kind == DeviceKind.Recorder && status.IsFinal)
+        if (status.Kind == DeviceKind.Speaker && status.IsFinal)
         {
-            _diagnosticRecording?.Stop(DiagnosticStopReason.RemoteRecordingEnded, true);
+            _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, true);
         }
 
         // Handler failures are swallowed so device status delivery cannot break the session.

@@ -47,16 +47,16 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
     }
 
     private bool SingleOpenWindow
-        => _parameters.Mode == SessionMode.OpenWindow && _parameters.Layout.Count == 1;
+        => _parameters.Mode == SessionMode.Open && _parameters.Layout.Count == 1;
 
     /// <summary>
-    /// Needs one open window showing exactly one monitor, and a host that advertises both feature
-    /// flags; either flag alone is not enough.
+    /// Needs one open window showing exactly one monitor, and a host that advertises monitor
+    /// selection.
     /// </summary>
     private bool SupportsMonitorSelection
         => SingleOpenWindow && _monitors.Count == 1
-            && (Host & (HostFeatures.PhysicalMonitorControl | HostFeatures.MonitorSelectionStatus)) ==
-                (HostFeatures.PhysicalMonitorControl | HostFeatures.MonitorSelectionStatus);
+            && (Host & HostFeatures.MonitorSelection) ==
+                HostFeatures.MonitorSelection;
 
     public MonitorSelectionState PhysicalMonitors => _monitorSelection.State;
     public event Action? PhysicalMonitorsChanged;
@@ -87,7 +87,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         }
         // Recording stop and the change event run after the gate is released, so handlers never
         // run while it is held.
-        _diagnosticRecording?.Stop(DiagnosticStopReason.MonitorSelect, emitAnnotation: true);
+        _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
         RaisePhysicalMonitorsChanged();
         return true;
     }
@@ -135,7 +135,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         // notified.
         if (_monitorSelection.Expired(now))
         {
-            End(EndReason.SwitchTimedOut, "the monitor switch did not complete", notifyPeer: false, withCleanupAck: true);
+            End(EndReason.Timeout, "the monitor switch did not complete", byHost: false, sayBye: true);
             return;
         }
         if (_monitorSelection.WaitingStream is not { } waitingStream) return;
@@ -153,8 +153,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         {
             if (!SendControl(ready))
             {
-                End(EndReason.SwitchTimedOut, "the monitor presentation could not be confirmed",
-                    notifyPeer: false, withCleanupAck: true);
+                End(EndReason.Timeout, "the monitor presentation could not be confirmed",
+                    byHost: false, sayBye: true);
             }
         }
         else if (_monitorSelection.NeedsKeyframe(now))

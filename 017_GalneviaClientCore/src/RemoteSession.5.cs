@@ -414,7 +414,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             this.Id = monitor.Id;
             this._live = new Galnevia.Client.Core.Diagnostics.LiveStreamMeter(Id, 0L, Galnevia.Audio.AudioClock.NowMicros(), false);
             this.Recovery = new ReferenceRecovery(monitor.Id);
-            this.Sentry = new StallSentry(this._session._parameters.Profile == SessionProfile.Listening);
+            this.Sentry = new StallSentry(this._session._parameters.Profile == SessionProfile.Game);
             this._size = Pack(monitor.Width, monitor.Height);
             this.Decoder = decoder;
             // Capacity is three times the larger queue length. Enqueue checks its own limit first,
@@ -828,7 +828,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
 
             // One new waiting spell: when the lag is judged to be caught up, the spell is a
             // burst; otherwise the stream falls behind and waits for a keyframe.
-            if (judgement is DecodeLagCause.Caught or DecodeLagCause.IntervalCaught)
+            if (judgement is DecodeLagCause.NetworkBurst or DecodeLagCause.CatchingUp)
             {
                 this._inBurst = true;
             }

@@ -211,8 +211,8 @@ public sealed partial class RemoteSession : IAsyncDisposable,
             // After construction, failures go through End with no end message and no kept
             // receiver; waiting on _cleaned makes sure teardown has finished before the exception
             // leaves.
-            session.End(EndReason.ProtocolError,
-                $"the session could not be established: {ex.Message}", sendEnd: false, keepReceiver: false);
+            session.End(EndReason.Error,
+                $"the session could not be established: {ex.Message}", byHost: false, sayBye: false);
             await session._cleaned.Task.ConfigureAwait(false);
             // RemoteSessionException and cancellation pass through unchanged; anything else is
             // wrapped as a Transport error.
@@ -305,13 +305,15 @@ public sealed partial class RemoteSession : IAsyncDisposable,
 
         // The return value is ignored here; only the send of the start message decides whether the
         // connection is considered lost.
-        SendControl(new FeaturesMessage(ClientFeatures.HevcIn | ClientFeatures.InputText | ClientFeatures.Ime
-            | ClientFeatures.MediaPictures
-            | (SingleOpenWindow ? ClientFeatures.AppClosesOnHostExit : ClientFeatures.None)
-            | (_parameters.ScaledPictures ? ClientFeatures.MediaMessage : ClientFeatures.None)
+        SendControl(new FeaturesMessage(ClientFeatures.ResizableStreams | ClientFeatures.PointerState
+            | ClientFeatures.LocalPointer | ClientFeatures.SliceLoss | ClientFeatures.VideoParity
+            | ClientFeatures.StallNotices | ClientFeatures.PositionedInput | ClientFeatures.ProgressiveRecovery
+            | ClientFeatures.DiagnosticRecording
+            | (SingleOpenWindow ? ClientFeatures.MonitorSelection : ClientFeatures.None)
+            | (_parameters.ScaledPictures ? ClientFeatures.ScaledStreams : ClientFeatures.None)
             | (_parameters.Clipboard ? ClientFeatures.Clipboard : ClientFeatures.None)));
         // Scales are sent only outside WholeScreen mode and only when the list is non-empty.
-        if (_parameters.Mode != SessionMode.WholeScreen && _parameters.Scales is { Count: > 0 } scales)
+        if (_parameters.Mode != SessionMode.Open && _parameters.Scales is { Count: > 0 } scales)
         {
             SendControl(new MonitorScaleMessage(scales));
         }

@@ -57,7 +57,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		// A denial returns before the gate is taken and sends nothing.
 		if (!Granted(TicketGrants.Ssh, "SSH access"))
 		{
-			return new SshAccessResult(TunnelOpenStatus.Denied, PlanReason);
+			return new SshAccessResult(TunnelOpenStatus.Refused, PlanReason);
 		}
 
 		// If this wait is cancelled, the gate was never entered, so the finally block that
@@ -86,7 +86,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 				// A timeout is read as a host without the service; a LinkTimeout of 10 s gives "no
 				// answer within 10 s".
 				return new SshAccessResult(
-					TunnelOpenStatus.NoService,
+					TunnelOpenStatus.Unsupported,
 					$"no answer within {_options.LinkTimeout.TotalSeconds:0} s: the host knows no SSH access");
 			}
 			finally
@@ -94,7 +94,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 				_sshAccess = null;
 			}
 
-			if (opened.Status != TunnelOpenStatus.Opened)
+			if (opened.Status != TunnelOpenStatus.Open)
 			{
 				return new SshAccessResult(opened.Status, opened.Text);
 			}
@@ -103,8 +103,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			// be read.
 			var offered = SshAccessParameters.TryRead(opened.Parameters.Span, out var parameters);
 			return offered
-				? new SshAccessResult(TunnelOpenStatus.Opened, opened.Text, parameters)
-				: new SshAccessResult(TunnelOpenStatus.BadRequest, "the host answered with a block that cannot be read");
+				? new SshAccessResult(TunnelOpenStatus.Open, opened.Text, parameters)
+				: new SshAccessResult(TunnelOpenStatus.Malformed, "the host answered with a block that cannot be read");
 		}
 		finally
 		{

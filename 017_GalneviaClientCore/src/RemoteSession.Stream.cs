@@ -239,7 +239,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                 // Only the relative profile needs a reference: every frame it sends is a difference
                 // against its predecessor, so decoding one whose predecessor never arrived produces
                 // garbage rather than an error — and the garbage looks like the picture.
-                if (_session._parameters.Profile == SessionProfile.Balanced
+                if (_session._parameters.Profile == SessionProfile.Work
                     && !_decodeReferenceReady && !frame.IsKeyframe)
                 {
                     // Example: under Balanced, if frame 41 failed, frames 42 and 43 are dropped
@@ -556,7 +556,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     await Volatile.Read(ref _housekeeping).ConfigureAwait(false);
                     // The grace delay is spent only when a bye was asked for and SendControl
                     // reports it was sent.
-                    if (sayBye && SendControl(new ByeMessage(EndReason.Ended, string.Empty)))
+                    if (sayBye && SendControl(new ByeMessage(EndReason.ClientRequested, string.Empty)))
                     {
                         // The socket is torn down by the very next step, so the bye gets a grace
                         // period to leave first.
@@ -574,8 +574,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     await _clipboard.DisposeAsync().ConfigureAwait(false);
                     // Pending SSH requests are completed with a remote error; TrySetResult does
                     // nothing if a request was already answered.
-                    _sshAccess?.TrySetResult(new TunnelOpenedMessage(0, TunnelOpenStatus.RemoteError, "the session ended"));
-                    _sshKeys?.TrySetResult(new SshKeysMessage(SshKeysStatus.RemoteError, string.Empty, "the session ended"));
+                    _sshAccess?.TrySetResult(new TunnelOpenedMessage(0, TunnelOpenStatus.Unreachable, "the session ended"));
+                    _sshKeys?.TrySetResult(new SshKeysMessage(SshKeysStatus.Failed, string.Empty, "the session ended"));
                     // All queues are completed first and then each worker is awaited, so the
                     // workers wind down together rather than one after another. Each worker
                     // disposes its own decoder as it ends.
@@ -624,7 +624,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                 ClientDiagnosticRecording recording = _diagnosticRecording;
                 if (recording != null && recording.IsBusy)
                 {
-                    await Task.WhenAny(recording.Stop(DiagnosticStopReason.Superseded, forwardToHost: false),
+                    await Task.WhenAny(recording.Stop(DiagnosticStopReason.SessionEnded, notifyHost: false),
                         Task.Delay(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
                 }
                 // _cleaned is completed in every case, whether teardown finished or threw, so

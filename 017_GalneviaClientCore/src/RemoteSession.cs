@@ -55,7 +55,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 	{
 		// This throws rather than returning a refusal, so a caller learns that the host is too old
 		// apart from an ordinary failed answer.
-		if (!_linkFeatures.HasFlag(LinkFeatures.TrustManagement))
+		if (!_linkFeatures.HasFlag(LinkFeatures.Trust))
 		{
 			throw new InvalidOperationException("the PC does not manage trust: its Galnevia is older");
 		}
@@ -147,7 +147,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			    || passwordUtf8.Length is 0 or > 512
 			    || Interlocked.CompareExchange(ref _signInAsked, 1, 0) != 0)
 			{
-				return WindowsSignInStatus.Unavailable;
+				return WindowsSignInStatus.CannotSignIn;
 			}
 
 			// The answer source is published before the send, so End can complete it with
@@ -155,7 +155,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			Volatile.Write(ref _signIn, answer);
 			if (!SendControl(new WindowsSignInMessage(user, passwordUtf8)))
 			{
-				return WindowsSignInStatus.Unavailable;
+				return WindowsSignInStatus.CannotSignIn;
 			}
 		}
 		finally
@@ -172,7 +172,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		}
 		catch (TimeoutException)
 		{
-			return WindowsSignInStatus.Unavailable;
+			return WindowsSignInStatus.CannotSignIn;
 		}
 		finally
 		{
@@ -237,12 +237,12 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		var verdict = signaling.TicketVerifier.Check(ticket, sessionId, self, default, signaling.ServerNow, 300);
 		// A ticket can pass every check and still name another host than the one wanted, and that
 		// case is reported as WrongHost.
-		if (verdict == TicketVerdict.Valid && ticket.HostIdentity != want)
+		if (verdict == TicketVerdict.Ok && ticket.HostIdentity != want)
 		{
-			verdict = TicketVerdict.WrongHost;
+			verdict = TicketVerdict.WrongIdentity;
 		}
 
-		if (verdict != TicketVerdict.Valid)
+		if (verdict != TicketVerdict.Ok)
 		{
 			trace?.Invoke($"the ticket of the server is turned down: {verdict}");
 			return null;
@@ -296,7 +296,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			return false;
 		}
 
-		if ((Host & HostFeatures.PointerPosition) == 0)
+		if ((Host & HostFeatures.PositionedInput) == 0)
 		{
 			return SendInput(new PointerAbsMessage(monitorId, x, y));
 		}
@@ -333,7 +333,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 
 	public bool SendButton(PointerButton button, bool down)
 	{
-		if ((Host & HostFeatures.PointerPosition) != 0)
+		if ((Host & HostFeatures.PositionedInput) != 0)
 		{
 			// With ordered pointer reports, even a plain button goes through the ordered path,
 			// with a zero position and hasPosition false.
@@ -345,7 +345,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 
 	public bool SendButtonAt(byte monitorId, ushort x, ushort y, PointerButton button, bool down)
 	{
-		if ((Host & HostFeatures.PointerPosition) == 0)
+		if ((Host & HostFeatures.PositionedInput) == 0)
 		{
 			return SendButton(button, down);
 		}
@@ -436,7 +436,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 	{
 		// If End already ran, this call does not end again but still returns the same cleanup
 		// task, so repeated disconnects and DisposeAsync all wait for the one cleanup.
-		End(EndReason.Normal, "disconnected by the client", false, true);
+		End(EndReason.ClientRequested, "disconnected by the client", false, true);
 		return _cleaned.Task;
 	}
 
@@ -474,7 +474,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			_diagnosticRecording?.Stop(DiagnosticStopReason.SessionEnded, sayBye);
 			RestartLive();
 			_devices?.OnSessionEnded();
-			move = byHost && reason != EndReason.Moved ? _move : null;
+			move = byHost && reason != EndReason.Superseded ? _move : null;
 			Raise(new RemoteSessionStateChange(RemoteSessionState.Ended, reason, text) { Move = move });
 		}
 
@@ -486,7 +486,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		// already completed, so only callers still waiting see this failure.
 		var failure = final.Error is { } error
 			? new RemoteSessionException(error, text, null) { Reason = reason }
-			: new RemoteSessionException(RemoteSessionError.ConnectionFailed,
+			: new RemoteSessionException(RemoteSessionError.Transport,
 				$"The session ended before it started ({reason}){(text.Length > 0 ? ": " + text : string.Empty)}", null)
 			{
 				Reason = reason
@@ -495,9 +495,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		_handshakeDone.TrySetException(failure);
 		_started.TrySetException(failure);
 		// The sign-in the local user asked for ends with the session.
-		Interlocked.Exchange(ref _signIn, null)?.TrySetResult(WindowsSignInStatus.Unavailable);
+		Interlocked.Exchange(ref _signIn, null)?.TrySetResult(WindowsSignInStatus.CannotSignIn);
 		// So does an SSH-key listing.
-		Interlocked.Exchange(ref _sshKeyList, null)?.TrySetResult(new SshKeyListResultMessage(SshKeysStatus.NotFound, "the session ended", ReadOnlyMemory<byte>.Empty));
+		Interlocked.Exchange(ref _sshKeyList, null)?.TrySetResult(new SshKeyListResultMessage(SshKeysStatus.Failed, "the session ended", ReadOnlyMemory<byte>.Empty));
 		// A shutdown in the middle of an answer: the waiting side is freed rather than left hanging.
 		Interlocked.Exchange(ref _trustReply, null)?.Answer.TrySetResult(null);
 		// The cleanup runs off the pump thread: DisposeAsync of the stack can wait behind a dispatch
@@ -547,7 +547,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			Volatile.Write(ref _state, (int)state);
 			if (state == RemoteSessionState.Paused)
 			{
-				_diagnosticRecording?.Stop(DiagnosticStopReason.SessionPaused, true);
+				_diagnosticRecording?.Stop(DiagnosticStopReason.Paused, true);
 			}
 			_devices?.OnSessionState(state == RemoteSessionState.Active);
 			if (state == RemoteSessionState.Active)
@@ -601,7 +601,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		_ = Task.Run(async () =>
 		{
 			await Task.Delay(SignalingEndGrace).ConfigureAwait(false);
-			End(EndReason.Expired, "ended through signalling: " + (end.Reason ?? "no reason given"), true, false);
+			End(EndReason.Timeout, "ended through signalling: " + (end.Reason ?? "no reason given"), true, false);
 		});
 	}
 
@@ -636,7 +636,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		}
 
 		Interlocked.Increment(ref _lossEndsQueued);
-		ThreadPool.QueueUserWorkItem(static session => session.End(EndReason.Expired,
+		ThreadPool.QueueUserWorkItem(static session => session.End(EndReason.Timeout,
 			"the client could not keep up: a reliable message of the host was lost", false, true), this,
 			preferLocal: false);
 	}
@@ -650,7 +650,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			ThreadPool.QueueUserWorkItem(state =>
 			{
 				var (self, disconnect) = (ValueTuple<RemoteSession, SessionDisconnectReason>)state!;
-				self.End(EndReason.Expired, "connection lost: " + disconnect, true, false);
+				self.End(EndReason.Timeout, "connection lost: " + disconnect, true, false);
 			}, (this, reason));
 		}
 	}
@@ -668,7 +668,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 				switch (message.Kind)
 				{
 					case IncomingKind.Disconnected:
-						End(EndReason.Expired, "connection lost: " + message.Reason, true, false);
+						End(EndReason.Timeout, "connection lost: " + message.Reason, true, false);
 						break;
 					case IncomingKind.Tick:
 						if (Volatile.Read(in _ended) == 0)

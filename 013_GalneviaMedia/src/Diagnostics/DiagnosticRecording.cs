@@ -30,4 +30,10 @@ public enum DiagnosticMediaStopReason
 	Reconfigured = 5,
 	Overloaded = 6,
 	Error = 7,
+	RecordingComplete = 8,
+	EncoderDeadline = 9,
+	SystemAudioDeadline = 10,
+	PendingQueue = 11,
+	ProducerLayout = 12,
+	ProducerProfile = 13,
 }

@@ -1,5 +1,6 @@
 /*
- * One-byte reasons why a diagnostic recording stopped, numbered 1 to 7.
+ * One-byte reasons why a diagnostic recording stopped, numbered 1 to 13; 8 to 13 are the client
+ * recorder's own (the media recorder's DiagnosticMediaStopReason has the same numbers).
  */
 namespace Galnevia.Protocol.Session;
 
@@ -12,4 +13,10 @@ public enum DiagnosticStopReason : byte
     Reconfigured = 5,
     Overloaded = 6,
     Error = 7,
+    RecordingComplete = 8,
+    EncoderDeadline = 9,
+    SystemAudioDeadline = 10,
+    PendingQueue = 11,
+    ProducerLayout = 12,
+    ProducerProfile = 13,
 }

@@ -184,7 +184,7 @@ public sealed class ClientDiagnosticRecording
             var ready = await AskAsync(
                 run,
                 DiagnosticStartPhase.Prepare,
-                DiagnosticRecordingState.Prepared).ConfigureAwait(false);
+                DiagnosticRecordingState.Ready).ConfigureAwait(false);
             // Liveness is rechecked after the prepare reply, because a stop message or revoked
             // permission may have arrived while waiting.
             lock (_gate)
@@ -268,7 +268,7 @@ public sealed class ClientDiagnosticRecording
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            _ = Stop(run, DiagnosticStopReason.Failed, notifyHost: true);
+            _ = Stop(run, DiagnosticStopReason.Error, notifyHost: true);
         }
         finally
         {
@@ -361,15 +361,13 @@ public sealed class ClientDiagnosticRecording
                 ? run.CommitSent : run.Origin;
             if (message.ClientOriginMicros != expected
                 && !((message.State is DiagnosticRecordingState.Failed
-                        or DiagnosticRecordingState.Busy
-                        or DiagnosticRecordingState.Unsupported)
+                        or DiagnosticRecordingState.Rejected)
                     && message.ClientOriginMicros == run.Origin))
             {
                 return;
             }
             if (message.State is not (DiagnosticRecordingState.Failed
-                    or DiagnosticRecordingState.Busy
-                    or DiagnosticRecordingState.Unsupported))
+                    or DiagnosticRecordingState.Rejected))
             {
                 if (message.State == run.Awaiting)
                 {
@@ -421,8 +419,8 @@ public sealed class ClientDiagnosticRecording
             run))
         {
             _ = Task.Run(() => Stop(run, Expired(run, now)
-                ? DiagnosticStopReason.LimitReached
-                : DiagnosticStopReason.PermissionRevoked));
+                ? DiagnosticStopReason.Duration
+                : DiagnosticStopReason.User));
         }
         return false;
     }
@@ -568,7 +566,7 @@ public sealed class ClientDiagnosticRecording
                 run.Cancel.Token).ConfigureAwait(false);
             await Stop(
                 run,
-                DiagnosticStopReason.LimitReached,
+                DiagnosticStopReason.Duration,
                 notifyHost: true).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }
@@ -592,7 +590,7 @@ public sealed class ClientDiagnosticRecording
         {
             await Stop(
                 run,
-                DiagnosticStopReason.Failed,
+                DiagnosticStopReason.Error,
                 notifyHost: true).ConfigureAwait(false);
         }
     }

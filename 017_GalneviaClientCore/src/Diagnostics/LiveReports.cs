@@ -103,8 +103,8 @@ sealed class LiveStreamMeter
     public void Notice(long now, Galnevia.Protocol.Session.StreamStallCause cause)
     {
         using var _ = _gate.EnterScope();
-        // None is stored as no notice, but the hearing time is still refreshed.
-        _notice = cause is not Galnevia.Protocol.Session.StreamStallCause.None ? cause : null;
+        // Over is stored as no notice, but the hearing time is still refreshed.
+        _notice = cause is not Galnevia.Protocol.Session.StreamStallCause.Over ? cause : null;
         _noticeAt = now;
     }
 
@@ -293,11 +293,11 @@ sealed class LiveStreamMeter
         // the queue peak reaches two periods or the rate is held as drain-limited: at target 60
         // the period is 16.7 ms, so a 20 ms mean with a 34 ms queue peak qualifies.
         if (r.Decode is { } d && d.Count >= 3 && r.TargetRate > 0 && d.MeanMs > 1000d / r.TargetRate
-            && (r.DecodeQueue?.PeakMs >= 2000d / r.TargetRate || r.Reason.Held == Galnevia.Protocol.Session.RateHold.DrainLimited))
+            && (r.DecodeQueue?.PeakMs >= 2000d / r.TargetRate || r.Reason.Held == Galnevia.Protocol.Session.RateHold.ClientDecoder))
             return StreamCondition.Decoder;
         if (r.DecodeQueue is { PeakMs: >= 100 }) return StreamCondition.Queue;
         if (still) return StreamCondition.Still;
-        if (r.SkippedAtSource >= 2 || r.Changes > 0 && r.Reason.Held == Galnevia.Protocol.Session.RateHold.Congestion)
+        if (r.SkippedAtSource >= 2 || r.Changes > 0 && r.Reason.Held == Galnevia.Protocol.Session.RateHold.ThisPc)
             return StreamCondition.Source;
         if (r.RoundTripMs > 80) return StreamCondition.RoundTrip;
         if (r.Decode is not null) return StreamCondition.Flowing;

@@ -90,7 +90,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
             context,
             new MediaSink(context),
             stream => new FfmpegH264Encoder(
-                new VideoEncoderOptions(stream.Width, stream.Height, 10, 1_800, null) { SoftwareThreads = 1, RateControl = VideoRateControl.ConstrainedVariableBitrate },
+                new VideoEncoderOptions(stream.Width, stream.Height, 10, 1_800, null) { SoftwareThreads = 1, RateControl = VideoRateControl.Ceiling },
                 OperatingSystem.IsMacOS() ? "h264_videotoolbox" : "libopenh264"))
     {
     }
@@ -400,7 +400,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
                     return new DiagnosticVideoStream(m.Id, w, h);
                 }).ToArray(),
                 RequireContiguousFrameIds = false,
-                VideoTimeline = DiagnosticVideoTimeline.PresentationFeedback,
+                VideoTimeline = DiagnosticVideoTimeline.Observed,
                 SystemAudio = context.SystemAudio
             });
             // Passes two sets of handshake timestamps from the context to the media recorder's

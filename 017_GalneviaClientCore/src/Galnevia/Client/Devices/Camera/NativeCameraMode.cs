@@ -14,8 +14,8 @@ public readonly record struct NativeCameraMode(int Width, int Height, CameraPixe
 {
     /// <summary>
     /// The "0.##" pattern shows 30.0 as 30 and 29.97 as 29.97. The device's own name is shown only
-    /// when Format is Unknown and a name was given. Otherwise the enum name is shown in upper case,
-    /// so an Unknown format with no name shows as UNKNOWN.
+    /// when Format is Other and a name was given. Otherwise the enum name is shown in upper case,
+    /// so an Other format with no name shows as OTHER.
     /// </summary>
-    public override string ToString() => FormattableString.Invariant($"{Width}x{Height} {FramesPerSecond:0.##} fps {(Format == CameraPixelFormat.Unknown && FormatName.Length > 0 ? FormatName : Format.ToString().ToUpperInvariant())}");
+    public override string ToString() => FormattableString.Invariant($"{Width}x{Height} {FramesPerSecond:0.##} fps {(Format == CameraPixelFormat.Other && FormatName.Length > 0 ? FormatName : Format.ToString().ToUpperInvariant())}");
 }
