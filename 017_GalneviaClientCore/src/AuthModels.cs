@@ -47,15 +47,15 @@ public sealed class TokenRefreshException : Exception
 
     /// <summary>
     /// Walks the cause chain. No cause counts as transient, and a nested TokenRefreshException
-    /// defers to its own cause. A timeout is transient. An HTTP failure is transient only for 429
-    /// or any status of 500 or above, so 503 is transient and 401 is not. An HTTP failure with no
+    /// defers to its own cause. A network failure (unreachable, or no answer in time) is transient. An HTTP failure is transient only
+    /// for 429 or any status of 500 or above, so 503 is transient and 401 is not. An HTTP failure with no
     /// status, and every other exception, is not transient.
     /// </summary>
     public bool IsTransient => InnerException switch
     {
         null => true,
         TokenRefreshException inner => inner.IsTransient,
-        IdentityServiceException { Kind: IdentityFailure.Timeout } => true,
+        IdentityServiceException { Kind: IdentityFailure.Network } => true,
         IdentityServiceException { Kind: IdentityFailure.Http, Status: { } status } =>
             status == HttpStatusCode.TooManyRequests || (int)status >= 500,
         _ => false,

@@ -269,14 +269,14 @@ internal sealed class IdentityServiceClient : IDisposable
         catch (HttpRequestException alreadyOpenError)
         {
             throw new IdentityServiceException(
-                IdentityFailure.Unreachable,
+                IdentityFailure.Network,
                 what + " failed: the identity service could not be reached (" + Clean(alreadyOpenError.Message) + ").",
                 innerException: alreadyOpenError);
         }
         catch (OperationCanceledException alreadyOpenError) when (!cancellationToken.IsCancellationRequested)
         {
             throw new IdentityServiceException(
-                IdentityFailure.Unreachable,
+                IdentityFailure.Network,
                 what + " failed: the identity service did not answer in time.",
                 innerException: alreadyOpenError);
         }
@@ -324,7 +324,7 @@ internal sealed class IdentityServiceClient : IDisposable
             + (description is null ? string.Empty : " (" + Clean(description) + ")") + ".";
 
         return new IdentityServiceException(
-            IdentityFailure.Rejected,
+            IdentityFailure.Http,
             message,
             status,
             error is null ? null : Clean(error),
@@ -379,7 +379,7 @@ internal sealed class IdentityServiceClient : IDisposable
         catch (HttpRequestException tooLarge)
         {
             throw new IdentityServiceException(
-                IdentityFailure.Unreachable,
+                IdentityFailure.Network,
                 what + " failed: the answer could not be read (" + Clean(tooLarge.Message) + ").",
                 innerException: tooLarge);
         }

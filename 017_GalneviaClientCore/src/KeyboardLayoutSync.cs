@@ -327,7 +327,7 @@ public sealed class KeyboardLayoutSync
                 Record(selected, "no-answer");
             // A null Result marks the outcome as unknown; the name is empty when nothing was
             // selected.
-            SetNotice(new KeyboardLayoutNotice(selected?.Name ?? string.Empty, null, KeyboardLayoutReason.Other, string.Empty));
+            SetNotice(new KeyboardLayoutNotice(selected?.Name ?? string.Empty, null, KeyboardLayoutReason.None, string.Empty));
         }
     }
 

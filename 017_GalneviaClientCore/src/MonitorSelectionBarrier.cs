@@ -99,12 +99,12 @@ sealed class MonitorSelectionBarrier
         {
             if (!_state.Switching || result.RequestId != _request ||
                 !_state.Monitors.Any(m => m.Id == result.Selected)) return false;
-            // While a completed result waits for its frame, it can only be replaced by a Rejected
+            // While a changed result waits for its frame, it can only be replaced by a Restored
             // reply for the same monitor with a higher input epoch and a first frame no earlier
             // than the waiting one's.
             if (_waiting is { } inProgress &&
-                (result.Status != MonitorSelectionStatus.Rejected ||
-                 inProgress.Status != MonitorSelectionStatus.Completed ||
+                (result.Status != MonitorSelectionStatus.Restored ||
+                 inProgress.Status != MonitorSelectionStatus.Changed ||
                  result.InputEpoch <= inProgress.InputEpoch ||
                  inProgress.Monitor.Id != result.Monitor.Id ||
                  !AtOrAfter(result.FirstFrameId, inProgress.FirstFrameId)))

@@ -28,7 +28,7 @@ internal sealed record TokenGrant(string AccessToken, TimeSpan? ExpiresIn, strin
 internal sealed class IdentityServiceException(IdentityFailure kind, string message, HttpStatusCode? status = null, string? error = null, string? errorDescription = null, TimeSpan? retryAfter = null, Exception? innerException = null) : Exception(message, innerException)
 {
     /// <summary>
-    /// TokenRefreshException.IsTransient reads Kind and Status: a Timeout is transient, and an Http
+    /// TokenRefreshException.IsTransient reads Kind and Status: a Network failure is transient, and an Http
     /// failure is transient only with a 429 or 5xx status.
     /// </summary>
     public IdentityFailure Kind { get; } = kind;

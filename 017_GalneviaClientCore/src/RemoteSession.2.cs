@@ -108,9 +108,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                             _frameChanges.TryAdd(s.Stream, s.Frame, change);
                 var result = _reassembler.Push(message, arrivalMicros);
                 // For example, with a fresh first chunk of frame 7 on stream 2, the entry is
-                // removed once Push returns anything but Ignored. An ignored packet leaves the
-                // entry in place for a later packet of that frame.
-                if (fresh && result != VideoChunkResult.Ignored)
+                // removed once Push returns anything but Accepted. An accepted packet of a frame
+                // still incomplete leaves the entry in place for a later packet of that frame.
+                if (fresh && result != VideoChunkResult.Accepted)
                     _frameChanges.Remove(said!.Value.Stream, said!.Value.Frame);
                 // RequestKeyframes runs after every video chunk or parity packet, whatever the
                 // reassembler returned.

@@ -149,7 +149,7 @@ public sealed partial class RemoteSession : IAsyncDisposable,
         }
         // Asked by a link without a desktop and missing from the ticket: refused here, by
         // name, before the session opens — the account has no right to it.
-        if (parameters.LinkOnly && (ticket.Limits.Grants & SessionGrants.LinkWithoutDesktop) == 0)
+        if (parameters.LinkOnly && (ticket.Limits.Grants & TicketGrants.Tunnels) == 0)
         {
             options.SessionTrace?.Invoke("a link without a desktop: not in the ticket of the session, not sent");
             await signaling.EndSessionAsync(ready.SessionId, PlanReason).ConfigureAwait(false);

@@ -55,7 +55,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		ArgumentNullException.ThrowIfNull(publicKey);
 
 		// A denial returns before the gate is taken and sends nothing.
-		if (!Granted(TicketGrants.Ssh, "SSH access"))
+		if (!Granted(TicketGrants.Tunnels, "SSH access"))
 		{
 			return new SshAccessResult(TunnelOpenStatus.Refused, PlanReason);
 		}

@@ -772,7 +772,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			ReadOnlySpan<byte> body = default;
 			// Clipboard data is taken only when the ticket grants clipboard content. Otherwise it
 			// is counted as rejected, just like a header that does not parse.
-			if ((_limits.Grants & TicketGrants.ClipboardContent) != 0
+			if ((_limits.Grants & TicketGrants.Clipboard) != 0
 			    && ClipboardDataHeader.TryRead(plaintext, ref header, ref body))
 			{
 				_clipboard.OnData(ref header, body);
@@ -799,7 +799,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 				Interlocked.Increment(ref _deviceCounters.MalformedDeviceMessages);
 			}
 		}
-		else if ((SessionMessageType)plaintext[0] is SessionMessageType.PrintChunk or SessionMessageType.PrintAborted)
+		else if ((SessionMessageType)plaintext[0] is SessionMessageType.PrintJobData or SessionMessageType.PrintJobEnd)
 		{
 			Interlocked.Increment(ref _deviceCounters.MalformedDeviceMessages);
 		}

@@ -262,7 +262,7 @@ internal sealed class DeviceManager
                     FinishLocked(
                         device,
                         DeviceState.Failed,
-                        DeviceFailureCode.DeviceError,
+                        DeviceFailureCode.InternalError,
                         device.BuildError ?? "the device cannot be offered",
                         "offer");
                     continue;
@@ -272,7 +272,7 @@ internal sealed class DeviceManager
                 // with the stage the device recorded.
                 if (device.EarlyFailure is { } earlyFailure)
                 {
-                    FinishLocked(device, DeviceState.Failed, DeviceFailureCode.DeviceError, earlyFailure, device.FailureStage);
+                    FinishLocked(device, DeviceState.Failed, DeviceFailureCode.InternalError, earlyFailure, device.FailureStage);
                     continue;
                 }
 
@@ -373,8 +373,8 @@ internal sealed class DeviceManager
 
             switch (answer.Status)
             {
-                case DeviceAnswerStatus.Accept:
-                    // Accept moves an Offered device to Pending. A second Accept while Pending is
+                case DeviceAnswerStatus.Pending:
+                    // Pending moves an Offered device to Pending. A second Pending answer is
                     // counted as ignored, while a device with recorded occupants keeps its state
                     // and nothing is counted.
                     if (device.Occupants is null && device.State == DeviceState.Offered)
@@ -400,7 +400,7 @@ internal sealed class DeviceManager
                             // The host is too old to send the demand; holding the device open all session would defeat
                             // the whole point of on-demand opening. It is closed instead, and the user finds out why.
                             FinishLocked(device, DeviceState.Closed, DeviceFailureCode.None, HostKeepsDeviceOnText, "demand-negotiation");
-                            close = new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.ClientClosed, DeviceFailureCode.None, HostKeepsDeviceOnForHost);
+                            close = new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.None, DeviceFailureCode.None, HostKeepsDeviceOnForHost);
                             break;
                         }
 
@@ -411,8 +411,8 @@ internal sealed class DeviceManager
                         // A configuration that was not offered closes the device as a protocol
                         // error and records a diagnostic problem.
                         string reason = "the host selected a configuration that was not offered: " + failure;
-                        FinishLocked(device, DeviceState.Closed, DeviceFailureCode.InvalidParameters, reason, "configuration");
-                        close = new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.ProtocolError, DeviceFailureCode.InvalidParameters, DeviceText.ForMessage(reason));
+                        FinishLocked(device, DeviceState.Closed, DeviceFailureCode.MalformedParameters, reason, "configuration");
+                        close = new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.Error, DeviceFailureCode.MalformedParameters, DeviceText.ForMessage(reason));
                     }
 
                     break;
@@ -497,7 +497,7 @@ internal sealed class DeviceManager
                 DeviceText.Clean(result.Text)));
             // Only these two outcomes end the backoff at once; any other outcome leaves the parked
             // device to its scheduled retry.
-            if (result.Status is DeviceOccupantCloseStatus.Closed or DeviceOccupantCloseStatus.AccessDenied)
+            if (result.Status is DeviceOccupantCloseStatus.Closed or DeviceOccupantCloseStatus.Refused)
             {
                 replay = OfferAgainNowLocked(device, _session.NowMicros());
             }
@@ -528,7 +528,7 @@ internal sealed class DeviceManager
 
             // A protocol-error close records a diagnostic problem under stage host-close, while
             // any other reason uses host-end, which FinishLocked keeps out of the problem report.
-            FinishLocked(device, DeviceState.Closed, close.Detail, DeviceText.Or(close.Text, $"closed by the host ({close.Reason})"), close.Reason == DeviceCloseReason.ProtocolError ? "host-close" : "host-end");
+            FinishLocked(device, DeviceState.Closed, close.Detail, DeviceText.Or(close.Text, $"closed by the host ({close.Reason})"), close.Reason == DeviceCloseReason.Error ? "host-close" : "host-end");
         }
     }
 
@@ -660,7 +660,7 @@ internal sealed class DeviceManager
 
             // Stage user keeps the close out of the problem report.
             FinishLocked(device, DeviceState.Closed, DeviceFailureCode.None, "disabled by the user", "user");
-            close = new DeviceCloseMessage(redirectId, DeviceCloseReason.UserClosed, DeviceFailureCode.None, "disabled by user");
+            close = new DeviceCloseMessage(redirectId, DeviceCloseReason.DisabledByUser, DeviceFailureCode.None, "disabled by user");
         }
 
         _session.SendControl(close);
@@ -700,7 +700,7 @@ internal sealed class DeviceManager
             device.OccupantRequest = request;
         }
 
-        DeviceOccupantCloseFlags flags = force ? DeviceOccupantCloseFlags.ForceEnd : DeviceOccupantCloseFlags.None;
+        DeviceOccupantCloseFlags flags = force ? DeviceOccupantCloseFlags.Force : DeviceOccupantCloseFlags.None;
         // SendControl reports whether the message left; on success the request stays until a
         // result or the deadline ends it.
         if (_session.SendControl(new DeviceOccupantCloseMessage(redirectId, token, flags)))
@@ -752,7 +752,7 @@ internal sealed class DeviceManager
                     {
                         FinishLocked(device, DeviceState.Unsupported, DeviceFailureCode.None, HostUnsupportedText, "answer-timeout");
                         (timeouts ??= new List<DeviceCloseMessage>()).Add(
-                            new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.ProtocolError, DeviceFailureCode.None, "no answer from the host"));
+                            new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.Error, DeviceFailureCode.None, "no answer from the host"));
                     }
                 }
 
@@ -782,7 +782,7 @@ internal sealed class DeviceManager
             {
                 // The time the device has waited since its last offer, in active microseconds.
                 long waiting = activeNow - device.OfferedAtActive;
-                // When the host supports replays, one replay flagged ReadyReplay goes out in the
+                // When the host supports replays, one replay flagged ReplayOnly goes out in the
                 // second half of the ready deadline. With a 20-second DeviceReadyTimeout, the
                 // first tick that finds 10 to 20 active seconds of waiting sends it.
                 if (_canReplayOffers && _active && !device.IsFinal && device.State is DeviceState.Offered or DeviceState.Pending
@@ -792,7 +792,7 @@ internal sealed class DeviceManager
                 {
                     device.ReadyReplaySent = true;
                     Trace(device, "ready-retry", device.State, device.FailureCode);
-                    (retries ??= new List<DeviceOfferMessage>()).Add(device.Offer! with { Flags = device.Offer.Flags | DeviceOfferFlags.ReadyReplay });
+                    (retries ??= new List<DeviceOfferMessage>()).Add(device.Offer! with { Flags = device.Offer.Flags | DeviceOfferFlags.ReplayOnly });
                 }
 
                 // Parked devices are exempt, while any other device not Ready within
@@ -803,7 +803,7 @@ internal sealed class DeviceManager
                 {
                     FinishLocked(device, DeviceState.Closed, DeviceFailureCode.None, "the host did not make the device ready in time", "ready-timeout");
                     (timeouts ??= new List<DeviceCloseMessage>()).Add(
-                        new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.ProtocolError, DeviceFailureCode.None, "the host did not make the device ready in time"));
+                        new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.Error, DeviceFailureCode.None, "the host did not make the device ready in time"));
                 }
             }
 
@@ -940,8 +940,8 @@ internal sealed class DeviceManager
 
             // Once started, a device failure is final and always sends a device-error close to the
             // host.
-            FinishLocked(device, DeviceState.Closed, DeviceFailureCode.DeviceError, text, device.FailureStage);
-            close = new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.ProtocolError, DeviceFailureCode.DeviceError, hostText);
+            FinishLocked(device, DeviceState.Closed, DeviceFailureCode.InternalError, text, device.FailureStage);
+            close = new DeviceCloseMessage(device.RedirectId, DeviceCloseReason.Error, DeviceFailureCode.InternalError, hostText);
         }
 
         _session.SendControl(close);
@@ -953,10 +953,10 @@ internal sealed class DeviceManager
     /// </summary>
     private static TicketGrants GrantOf(DeviceKind kind) => kind switch
     {
-        DeviceKind.Microphone => TicketGrants.DeviceMicrophone,
-        DeviceKind.Camera => TicketGrants.DeviceCamera,
-        DeviceKind.Speaker => TicketGrants.DeviceSpeaker,
-        DeviceKind.Printer => TicketGrants.DevicePrinter,
+        DeviceKind.Microphone => TicketGrants.Microphone,
+        DeviceKind.Camera => TicketGrants.Camera,
+        DeviceKind.Speaker => TicketGrants.Audio,
+        DeviceKind.Printer => TicketGrants.Printers,
         _ => TicketGrants.None,
     };
 

@@ -39,13 +39,13 @@ public sealed record DeviceStatus(
     /// <summary>
     ///   The device is going away, gone, or could not be started.
     /// </summary>
-    public bool IsFinal => State is DeviceState.ClosingByServer or DeviceState.Closed or DeviceState.FailedToStart;
+    public bool IsFinal => State is DeviceState.Closed or DeviceState.Failed;
 
     /// <summary>
     ///   The device is set aside until a reservation no longer holds it.
     /// </summary>
     public bool IsParked =>
-        State == default(DeviceState) && FailureCode == DeviceFailureCode.ParkedAtReservation;
+        State == default(DeviceState) && FailureCode == DeviceFailureCode.Occupied;
 }
 
 /// <summary>

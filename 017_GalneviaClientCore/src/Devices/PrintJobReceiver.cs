@@ -316,7 +316,7 @@ internal sealed class PrintJobReceiver
             // the session. What does not fit is dropped and counted.
             if (_refusals.TryTake())
             {
-                _sendResult(new CorePrintJobResultMessage(begin.JobId, PrintJobResultStatus.Refused, refusal));
+                _sendResult(new CorePrintJobResultMessage(begin.JobId, PrintJobResultStatus.Rejected, refusal));
             }
             else
             {
@@ -389,11 +389,11 @@ internal sealed class PrintJobReceiver
         }
         else if (received > (ulong)_limits.MaxDocumentBytes)
         {
-            GiveUp(job, PrintJobResultStatus.TooLarge, "the document is larger than the client accepts");
+            GiveUp(job, PrintJobResultStatus.Overflow, "the document is larger than the client accepts");
         }
         else if (Interlocked.Read(ref _backlogBytes) + Charge(payload.Length) > _backlogLimit)
         {
-            GiveUp(job, PrintJobResultStatus.TooLarge, "the client cannot store the document as fast as it arrives");
+            GiveUp(job, PrintJobResultStatus.Overflow, "the client cannot store the document as fast as it arrives");
         }
         else
         {
@@ -950,7 +950,7 @@ internal sealed class PrintJobReceiver
         {
             PrintJobFormat.Pdf => ".pdf",
             PrintJobFormat.Xps => ".xps",
-            PrintJobFormat.Pwg => ".pwg",
+            PrintJobFormat.PwgRaster => ".pwg",
             _ => ".bin",
         };
     }

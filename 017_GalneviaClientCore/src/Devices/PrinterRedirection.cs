@@ -95,8 +95,8 @@ internal sealed class PrinterRedirection : RedirectedDevice
         }
 
         // Each edge of printing on both sides must be offered on its own.
-        if ((settings.Sides is PrintSides.TwoSidedLongEdge && !capabilities.Flags.HasFlag(PrinterFlags.CanPrintLongEdge)) ||
-            (settings.Sides is PrintSides.TwoSidedShortEdge && !capabilities.Flags.HasFlag(PrinterFlags.CanPrintShortEdge)))
+        if ((settings.Sides is PrintSides.TwoSidedLongEdge && !capabilities.Flags.HasFlag(PrinterFlags.TwoSidedLongEdge)) ||
+            (settings.Sides is PrintSides.TwoSidedShortEdge && !capabilities.Flags.HasFlag(PrinterFlags.TwoSidedShortEdge)))
         {
             return "the printer does not print on both sides that way";
         }
@@ -113,7 +113,7 @@ internal sealed class PrinterRedirection : RedirectedDevice
         }
 
         // A printer that does not offer colour refuses a job in full colour.
-        if (settings.ColourMode is PrintColourMode.FullColour && !capabilities.Flags.HasFlag(PrinterFlags.CanPrintInColour))
+        if (settings.ColourMode is PrintColourMode.Colour && !capabilities.Flags.HasFlag(PrinterFlags.Colour))
         {
             return "the printer does not print in colour";
         }

@@ -391,8 +391,8 @@ internal sealed partial class SpeakerRedirection : RedirectedDevice
             return;
         }
         var result = buffer.Push(header.Sequence, header.IsDiscontinuity, payload, arrivalMicros);
-        // Only OutOfRange counts as a drop; every other push result counts as received.
-        if (result == Galnevia.Audio.Playout.PushResult.OutOfRange)
+        // Only Rejected counts as a drop; every other push result counts as received.
+        if (result == Galnevia.Audio.Playout.PushResult.Rejected)
         {
             Interlocked.Increment(ref _counters.AudioPacketsDropped);
             return;

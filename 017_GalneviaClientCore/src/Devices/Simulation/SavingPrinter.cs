@@ -22,7 +22,7 @@ public sealed class SavingPrinter : IPrinterDevice
     public const long DefaultMaxBytes = 1024L * 1024L * 1024L;
 
     public static PrinterOfferParameters DefaultCapabilities { get; } = new(
-        PrinterFlags.Duplex | PrinterFlags.Color,
+        PrinterFlags.TwoSidedLongEdge | PrinterFlags.TwoSidedShortEdge | PrinterFlags.Colour,
         10,
         [PrintJobFormat.Pdf],
         [new PaperSize(21000, 29700)],
@@ -74,7 +74,7 @@ public sealed class SavingPrinter : IPrinterDevice
 
     public async Task<PrintOutcome> PrintAsync(string documentPath, PrintJobFormat format, PrintJobParameters settings, string title, int copies, CancellationToken cancellationToken)
     {
-        lock (_gate) { if (_disposed) return PrintOutcome.Rejected("device_removed", title, _documents.Count + 1); }
+        lock (_gate) { if (_disposed) return PrintOutcome.Failure("device_removed"); }
         string path;
         // Picks the next unused six-digit name. With _counter at 41 and document-000042.pdf
         // already present, the loop ends on document-000043.pdf.
@@ -112,7 +112,7 @@ public sealed class SavingPrinter : IPrinterDevice
             // Read or write failures, such as a missing source file, give a "file" rejection after
             // the copy is removed.
             try { File.Delete(copyPath); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
-            return PrintOutcome.Rejected("file", title, _documents.Count + 1);
+            return PrintOutcome.Failure("file");
         }
 
         int printed;
@@ -123,23 +123,23 @@ public sealed class SavingPrinter : IPrinterDevice
             if (_disposed)
             {
                 try { File.Delete(copyPath); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-                return PrintOutcome.Rejected("device_removed", title, _documents.Count + 1);
+                return PrintOutcome.Failure("device_removed");
             }
             try { File.Move(copyPath, path); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 try { File.Delete(copyPath); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
-                return PrintOutcome.Rejected("file", title, _documents.Count + 1);
+                return PrintOutcome.Failure("file");
             }
 
-            var document = new SavedDocument(path, format, settings, title, copies, DateTimeOffset.UtcNow);
+            var document = new SavedDocument(path, format, settings, title, copies);
             _documents.Add((document, written));
             _bytes += written;
             // Eviction runs after the add, so the new job counts toward both caps.
             Evict();
             printed = _documents.Count;
         }
-        return PrintOutcome.Completed(Capabilities.MaximumCopies, title, printed);
+        return PrintOutcome.Success;
     }
 
     /// <summary>

@@ -167,8 +167,8 @@ public static class MouseButtons
         0 => PointerButton.Left,
         1 => PointerButton.Right,
         2 => PointerButton.Middle,
-        3 => PointerButton.Back,
-        4 => PointerButton.Forward,
+        3 => PointerButton.X1,
+        4 => PointerButton.X2,
         _ => null,
     };
 }
