@@ -312,7 +312,7 @@ public sealed class ClientSignaling : IAsyncDisposable
                     received.Closed
                         ? $"The server refused the connection: {received.CloseStatus} {received.CloseText}".TrimEnd()
                         : "The server did not answer the hello with a welcome.",
-                    policyViolation: received.CloseStatus == WebSocketCloseStatus.PolicyViolation);
+                    refused: received.CloseStatus == WebSocketCloseStatus.PolicyViolation);
             }
 
             // An endpoint that does not parse, or that does not give an IPv4 address, fails the
@@ -371,11 +371,11 @@ public sealed class ClientSignaling : IAsyncDisposable
         {
             return new ClientSignalingException(
                 "The server refused the connection: " + rejected.Reason,
-                policyViolation: true);
+                refused: true);
         }
         return new ClientSignalingException(
             "Galnevia needs an update: the server no longer lets this version in.",
-            policyViolation: true)
+            refused: true)
         {
             UpdateRequired = new UpdateRequirement(rejected.Minimum, rejected.Latest),
         };
@@ -460,7 +460,7 @@ public sealed class ClientSignaling : IAsyncDisposable
             // the current one.
             string token = renewRejected
                 ? await _tokens!.RenewAccessTokenAsync(_socketToken!, cancellationToken).ConfigureAwait(false)
-                    ?? throw new ClientSignalingException("The server does not accept the access token and the sign-in has no other.", policyViolation: true)
+                    ?? throw new ClientSignalingException("The server does not accept the access token and the sign-in has no other.", refused: true)
                 : await _tokens!.GetAccessTokenAsync(_options.SessionTokenValidity, cancellationToken).ConfigureAwait(false);
             if (string.Equals(token, _socketToken, StringComparison.Ordinal))
             {
@@ -856,7 +856,7 @@ public sealed class ClientSignaling : IAsyncDisposable
                     case TokenRejectedSignal rejectedToken:
                         // The renewal waiting on this answer learns why the token was refused.
                         Volatile.Read(ref _tokenAnswer)?.TrySetException(
-                            new ClientSignalingException($"The server did not accept the new access token: {rejectedToken.Reason}", policyViolation: true));
+                            new ClientSignalingException($"The server did not accept the new access token: {rejectedToken.Reason}", refused: true));
                         break;
                 }
             }

@@ -65,7 +65,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // A failed parse does not drop the packet; it only leaves said null, and the
                 // reassembler still receives the packet below.
                 if (message[0] == 48 &&
-                    VideoChunkHeader.TryRead(message, ref chunk, ref payload))
+                    VideoChunkHeader.TryRead(message, out chunk, out payload))
                 {
                     said = (chunk.StreamId, chunk.FrameId);
                     change = chunk.Change;
@@ -73,7 +73,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                     reason = chunk.Reason;
                 }
                 else if (message[0] == 50 &&
-                         VideoParityHeader.TryRead(message, ref parity, ref payload))
+                         VideoParityHeader.TryRead(message, out parity, out payload))
                 {
                     said = (parity.StreamId, parity.FrameId);
                     change = parity.Change;
@@ -124,7 +124,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 StreamAliveHeader alive = default;
                 // Unlike audio, a keep-alive that fails to parse counts as unknown media, not as a
                 // malformed message.
-                if (!StreamAliveHeader.TryRead(message, ref alive) ||
+                if (!StreamAliveHeader.TryRead(message, out alive) ||
                     !IsMonitorStream(alive.StreamId))
                 {
                     Interlocked.Increment(ref _deviceCounters.UnknownMediaPackets);
@@ -146,7 +146,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 AudioPacketHeader header = default;
                 ReadOnlySpan<byte> opus = default;
                 // A short or bad audio header counts as a malformed device message.
-                if (!AudioPacketHeader.TryRead(message, ref header, ref opus))
+                if (!AudioPacketHeader.TryRead(message, out header, out opus))
                 {
                     Interlocked.Increment(ref _deviceCounters.MalformedDeviceMessages);
                     return;
@@ -193,7 +193,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         {
             PrintJobDataHeader header = default;
             ReadOnlySpan<byte> chunk = default;
-            if (!PrintJobDataHeader.TryRead(message, ref header, ref chunk))
+            if (!PrintJobDataHeader.TryRead(message, out header, out chunk))
             {
                 Interlocked.Increment(ref _deviceCounters.MalformedDeviceMessages);
                 return;

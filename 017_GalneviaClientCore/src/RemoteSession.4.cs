@@ -103,7 +103,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
             if (selected.AwaitsFrame && selected.InputEpoch <= _lastPointerEpoch) return;
             // If the selection state rejects the reply, nothing below runs and pointer ordering is
             // untouched.
-            if (!_monitorSelection.Result(selected, hostAccepted: true, _clock())) return;
+            if (!_monitorSelection.Result(selected, installingGeometry: true, _clock())) return;
             if (selected.AwaitsFrame)
             {
                 // A reply that waits for a frame starts a new input epoch and restarts both

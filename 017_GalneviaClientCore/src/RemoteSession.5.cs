@@ -39,6 +39,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
 {
     internal readonly partial record struct RateSample
     {
+        /// <summary>The running total, taken from the record's last parameter.</summary>
+        private readonly long avz = ChangesMissedTotal;
+
         /// <summary>
         /// Backed by avz and init-only, so a sample's running total cannot change after it is
         /// built.
@@ -439,7 +442,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
         /// <summary>
         /// Takes a rate hint from the host; false when the silence clock did not accept it.
         /// </summary>
-        public bool Heard(long now, ushort change, byte rate, RateReason reason, bool alive)
+        public bool Heard(long now, ushort change, byte rate, RateReason reason, bool alive = false)
         {
             // A rejected hint leaves the target and the reason unchanged.
             if (!this.Silence.Heard(now, change, rate, alive))
@@ -718,7 +721,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
 
             // A complete non-key frame that the recovery state accepts as complete clears the
             // pending damage and early-keyframe flags.
-            if (frame.IsComplete && !frame.IsKeyframe && this.Recovery.CompleteFrame(frame.FrameId))
+            if (frame.IsComplete && !frame.IsKeyframe && this.Recovery.CompleteFrame(frame.FrameId, frame.IsKeyframe))
             {
                 this.DamagedPending = false;
                 this.EarlyKeyframePending = false;
@@ -763,7 +766,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             QueuedFrame item = Copy(frame, timing);
             // A frame that first arrived before the current meter started gets no meter, so the
             // new meter does not count it.
-            item.Meter = frame.FirstArrivalMicros is { } arrived && arrived < meter.StartedAt ? null : meter;
+            item = item with { Meter = frame.FirstArrivalMicros is { } arrived && arrived < meter.StartedAt ? null : meter };
 
             this.Enqueue(item);
         }
@@ -891,7 +894,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             }
         }
 
-        private void TraceTiming(uint frameId, ArrivalTiming timing, double? queueMs, double? decodedAgeMs, double? sinkMs, long nowMicros, bool discarded)
+        private void TraceTiming(uint frameId, ArrivalTiming timing, double? queueMs, double? decodedAgeMs, double? sinkMs, long nowMicros, bool discarded = false)
         {
             // The gate decides from the stage times whether this frame is traced at all.
             if (this._session._options.StreamTrace == null

@@ -74,7 +74,7 @@ public sealed partial class RemoteSession : IAsyncDisposable,
                     {
                         Volatile.Write(ref asked, (int)signal.State);
                     }, timeLimit.Token, purpose: options.Purpose,
-                    askedSshKey: options.AskedSshKey).ConfigureAwait(false);
+                    sshKey: options.AskedSshKey).ConfigureAwait(false);
             }
             catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {

@@ -575,7 +575,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     // Pending SSH requests are completed with a remote error; TrySetResult does
                     // nothing if a request was already answered.
                     _sshAccess?.TrySetResult(new TunnelOpenedMessage(0, TunnelOpenStatus.Unreachable, "the session ended"));
-                    _sshKeys?.TrySetResult(new SshKeysMessage(SshKeysStatus.Failed, string.Empty, "the session ended"));
+                    _sshKeys?.TrySetResult(new SshKeysMessage(SshKeysStatus.Failed, string.Empty, "the session ended", default));
                     // All queues are completed first and then each worker is awaited, so the
                     // workers wind down together rather than one after another. Each worker
                     // disposes its own decoder as it ends.

@@ -757,7 +757,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		{
 			TunnelDataHeader header = default;
 			ReadOnlySpan<byte> body = default;
-			if (TunnelDataHeader.TryRead(plaintext, ref header, ref body))
+			if (TunnelDataHeader.TryRead(plaintext, out header, out body))
 			{
 				_tunnels.OnData(ref header, body);
 			}
@@ -773,7 +773,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			// Clipboard data is taken only when the ticket grants clipboard content. Otherwise it
 			// is counted as rejected, just like a header that does not parse.
 			if ((_limits.Grants & TicketGrants.Clipboard) != 0
-			    && ClipboardDataHeader.TryRead(plaintext, ref header, ref body))
+			    && ClipboardDataHeader.TryRead(plaintext, out header, out body))
 			{
 				_clipboard.OnData(ref header, body);
 			}

@@ -16,7 +16,7 @@ namespace Galnevia.Client.Core;
 public sealed record SshAccessResult(
     TunnelOpenStatus Status,
     string Text,
-    SshAccessParameters? Access)
+    SshAccessParameters? Access = null)
 {
     /// <summary>True when a tunnel is now open — <see cref="Access"/> is meaningful.</summary>
     public bool IsOpen => Status == TunnelOpenStatus.Open;

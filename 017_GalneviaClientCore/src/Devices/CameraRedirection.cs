@@ -452,7 +452,7 @@ internal sealed class CameraRedirection : RedirectedDevice
             encoded.IsKeyframe,
             (ulong)Math.Max(0, picture.Frame.CaptureTimestampMicros),
             (byte)Math.Clamp((int)_mode.Fps, 1, 255),
-            0,
+            RateReason.None,
             _pictureChange,
             this,
             static (self, chunk) => self.SendChunk(chunk));

@@ -96,7 +96,7 @@ public sealed record DeviceOccupants(
                 DeviceText.Field(occupant.Image, 64),
                 DeviceText.Field(occupant.Name, 96))));
         // The list is wrapped so callers get it only through IReadOnlyList.
-        return new DeviceOccupants(resource, new ReadOnlyProtocolList<OccupyingProgram>(programs));
+        return new DeviceOccupants(resource, new System.Collections.ObjectModel.ReadOnlyCollection<OccupyingProgram>(programs));
     }
 }
 

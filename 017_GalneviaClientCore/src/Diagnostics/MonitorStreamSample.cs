@@ -207,7 +207,7 @@ internal sealed class WindowTiming : IWindowTiming
     /// Reads and resets the window in one locked step, so a sample taken here never leaks into the
     /// next window.
     /// </summary>
-    internal (StageDuration? Wait, StageDuration? Call, double? Elapsed, int Errors) Take(long now)
+    internal (StageDuration? Wait, StageDuration? Call, double? InWindowMs, int Rejections) Take(long now)
     {
         lock (_gate)
         {

@@ -314,7 +314,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
                     // Stamping the presented time lets the check below tie the output unit to this
                     // input.
                     snapshot.CaptureTimestampMicros = presented;
-                    using var unit = encoder.Encode(snapshot);
+                    using var unit = encoder.Encode(snapshot, forceKeyframe: false);
                     if (unit is null)
                     {
                         // Three null outputs in a row on one monitor stop the recording with

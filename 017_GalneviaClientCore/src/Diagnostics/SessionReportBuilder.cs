@@ -104,8 +104,12 @@ public static class SessionReportBuilder
                 s.RepairRequests,
                 s.FramesDamaged,
                 Math.Round(s.BitrateKbps, 1),
-                LatencyMilliseconds: s.LatencyMilliseconds is { } milliseconds ? Math.Round(milliseconds, 1) : null,
-                AverageDecodeMilliseconds: s.AverageDecodeMilliseconds > 0 ? Math.Round(s.AverageDecodeMilliseconds, 2) : null)
+                CeilingKbps: null,
+                AverageEncodeMs: null,
+                LatencyMs: s.LatencyMilliseconds is { } milliseconds ? Math.Round(milliseconds, 1) : null,
+                AverageDecodeMs: s.AverageDecodeMilliseconds > 0 ? Math.Round(s.AverageDecodeMilliseconds, 2) : null,
+                Speed: 0,
+                Lossy: false)
             {
                 // A TargetRateHighest of 0 becomes null. ChangesMissed is reported only when an
                 // average frame rate exists.
@@ -146,10 +150,10 @@ public static class SessionReportBuilder
         }
 
         // Link.Loss is scaled to a percentage, so 0.0123 becomes 1.23. A TargetFps of zero or less
-        // and an empty stall list become null. MicrophoneAudioPackets is always 0 here.
+        // and an empty stall list become null. Tunnels is always 0 here.
         return new SessionReport(
-            Side: "client",
-            Device: deviceName,
+            Role: SessionReport.ClientRole,
+            PeerName: deviceName,
             Seconds: Math.Round(seconds, 1),
             EndReason: reason.ToString(),
             EndText: text ?? string.Empty,
@@ -160,13 +164,13 @@ public static class SessionReportBuilder
             Quality: quality?.ToString().ToLowerInvariant(),
             TargetFps: targetFps is > 0 ? targetFps : null,
             Streams: streams,
-            RoundTripMilliseconds: statistics?.RoundTripMilliseconds is { } roundTrip ? Math.Round(roundTrip, 1) : null,
+            RoundTripMs: statistics?.RoundTripMilliseconds is { } roundTrip ? Math.Round(roundTrip, 1) : null,
             LossPercent: statistics?.Link is { } link ? Math.Round(link.Loss * 100, 2) : null,
             RejectedPackets: statistics?.RejectedPackets ?? 0,
             DroppedPackets: statistics?.DroppedPackets ?? 0,
             FramesLost: statistics?.FramesLost ?? 0,
             Devices: devices ?? statistics?.Devices?.Outcomes,
-            MicrophoneAudioPackets: 0,
+            Tunnels: 0,
             Notes: notesList,
             Shared: shared,
             Stalls: statistics?.Stalls is { Count: > 0 } stalls ? stalls : null,

@@ -85,8 +85,8 @@ public sealed class RecordingSpeaker : ISpeakerDevice, IDisposable
             if (_speaker == null || _format != format)
             {
                 _speaker = new NullSpeaker(format, windowMilliseconds: WindowMilliseconds,
-                    minimumBufferMilliseconds: 2, maximumBufferMilliseconds: 2,
-                    gapRunFrames: 100000, consecutiveFramesBeforeMute: 1);
+                    minGapMilliseconds: 2, silenceThreshold: 2,
+                    maxRecords: 100000, analyseEvery: 1);
                 _format = format;
                 // The buffer is sized for 20 ms, matching the real-time pull period.
                 _buffer = new short[format.Samples(20)];
