@@ -463,7 +463,7 @@ public sealed partial class VaultCache
         byte[] raw;
         try
         {
-            raw = ReadFile(path);
+            raw = ReadFileOnce(path);
         }
         catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
         {
@@ -531,6 +531,21 @@ public sealed partial class VaultCache
             // Zeroes the plaintext even when Protect or the write throws.
             CryptographicOperations.ZeroMemory(plain);
         }
+    }
+
+    /// <summary>
+    /// Puts a file of the cache in place whole or not at all, readable by its owner only; the folder is made when
+    /// it is missing.
+    /// </summary>
+    private static void WriteAtomically(string path, byte[] content)
+    {
+        var folder = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(folder))
+        {
+            ClientPaths.CreateDirectory(folder);
+        }
+
+        Galnevia.Crypto.AtomicFile.Write(path, content, overwrite: true, ownerOnly: true);
     }
 
     /// <summary>

@@ -372,7 +372,7 @@ public sealed partial class VaultSync
     private void RestoreKept(Run run, string account)
     {
         var loaded = _cache.LoadLeft(account);
-        if (loaded.Status == VaultCacheStatus.Absent) return;
+        if (loaded.Status == VaultCacheStatus.Missing) return;
         if (loaded.Status is not VaultCacheStatus.Ok)
         {
             Warn("The items kept apart for this account cannot be read; they stay where they are.");
