@@ -195,8 +195,8 @@ public sealed class KeyboardLayoutSync
 
     private void ApplyState(KeyboardLayoutStateMessage state)
     {
-        // Values unknown to the enum are mapped to ProtocolError and "other" rather than rejected.
-        var result = Enum.IsDefined(state.Result) ? state.Result : KeyboardLayoutResult.ProtocolError;
+        // Values unknown to the enum are mapped to Failed and "other" rather than rejected.
+        var result = Enum.IsDefined(state.Result) ? state.Result : KeyboardLayoutResult.Failed;
         var reason = Enum.IsDefined(state.Reason) ? state.Reason.ToString().ToLowerInvariant() : "other";
         // A serial evicted from _sent still resolves when it belongs to the current selection.
         if (!_sent.TryGetValue(state.Serial, out var sent) && _selected?.Serial == state.Serial)
@@ -209,8 +209,9 @@ public sealed class KeyboardLayoutSync
         if (superseded) return;
         CancelTimeout();
         _activeResult = result;
-        // Only Unsupported and Failed produce a notice; any other answer clears the current one.
-        SetNotice(result is KeyboardLayoutResult.Unsupported or KeyboardLayoutResult.Failed
+        // Only Failed (the reason says why, Unsupported among them) produces a notice; any other
+        // answer clears the current one.
+        SetNotice(result is KeyboardLayoutResult.Failed
             ? new KeyboardLayoutNotice(sent.Name, result, state.Reason, state.HostLayout) : null);
     }
 

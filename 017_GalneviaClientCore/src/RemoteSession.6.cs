@@ -72,7 +72,9 @@ public sealed partial class RemoteSession : IAsyncDisposable,
                 ready = await signaling.RequestSessionAsync(deviceId,
                     signal =>
                     {
-                        Volatile.Write(ref asked, (int)signal.State);
+                        // 1: the person at the PC is asked; 2: the PC is asking the person of
+                        // another connection (named by For) to free it.
+                        Volatile.Write(ref asked, signal.For is null ? 1 : 2);
                     }, timeLimit.Token, purpose: options.Purpose,
                     sshKey: options.AskedSshKey).ConfigureAwait(false);
             }

@@ -47,7 +47,7 @@ internal static class StallLine
         var net = link is null ? "no report yet" : $"loss {link.Loss * 100:F1} %, round trip {link.RoundTripMs} ms, queue {link.QueueMs} ms";
         // Invariant formatting keeps the decimal point a "." on every device culture, so 1.5 s
         // never prints as "1,5 s" and lines from different devices read alike.
-        return System.FormattableString.Invariant($"{where}; in the last {turn.WindowSeconds:F1} s: {c.Chunks} chunks arrived, {c.Frames} pictures whole, {c.Decoded} decoded, "
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{where}; in the last {turn.WindowSeconds:F1} s: {c.Chunks} chunks arrived, {c.Frames} pictures whole, {c.Decoded} decoded, "
             + $"{shown} shown, {c.Dropped} dropped, {c.Damaged} damaged, {c.Repaired} repaired; decoder {decoder ?? "not known"}; awaiting a keyframe: "
             + $"{(c.AwaitingKeyframe ? "yes" : "no")}; link: {net}");
     }

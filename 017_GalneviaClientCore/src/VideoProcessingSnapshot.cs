@@ -57,8 +57,8 @@ public sealed record VideoProcessingSnapshot(
         var gpu = FiniteTime(GpuMs);
         var copy = this with
         {
-            Requested = Enum.IsDefined(Requested) ? Requested : VideoUpscaler.Off,
-            Active = Enum.IsDefined(Active) && Active != VideoUpscaler.Auto ? Active : VideoUpscaler.Off,
+            Requested = Enum.IsDefined(Requested) ? Requested : VideoUpscaler.Linear,
+            Active = Enum.IsDefined(Active) && Active != VideoUpscaler.Auto ? Active : VideoUpscaler.Linear,
             Backend = SafeText(Backend, 96),
             Reason = SafeText(Reason, 192),
             Adapter = Adapter is null ? null : SafeText(Adapter, 256),

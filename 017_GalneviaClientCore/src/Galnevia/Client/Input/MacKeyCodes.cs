@@ -48,7 +48,7 @@ public static class MacKeyCodes
     public static bool TryGetScanCode(ushort keyCode, MacKeyboardType keyboard,
         MacModifierProfile profile, out PcScanCode code)
     {
-        // Under the Default profile, left Command 0x37 looks up usage 0xE3, which ApplyProfile
+        // Under the Mac profile, left Command 0x37 looks up usage 0xE3, which ApplyProfile
         // turns into 0xE0, left Control's usage, so the scan code is Control's; any other profile
         // or usage passes through unchanged.
         if (TryGetUsage(keyCode, keyboard, out var usage)
@@ -73,12 +73,12 @@ public static class MacKeyCodes
         };
 
     /// <summary>
-    /// Under the default profile Command and Control trade places, on both sides.
+    /// Under the Mac profile Command and Control trade places, on both sides.
     /// </summary>
     public static ushort ApplyProfile(ushort usage, MacModifierProfile profile)
         => profile switch
         {
-            MacModifierProfile.Default => usage switch
+            MacModifierProfile.Mac => usage switch
             {
                 0xE3 => 0xE0,
                 0xE7 => 0xE4,
