@@ -176,6 +176,16 @@ public sealed record SshPublicKeyLine(string Type, string Key, string Comment)
         "SHA256:" + Convert.ToBase64String(SHA256.HashData(Convert.FromBase64String(Key))).TrimEnd('=');
 
     /// <summary>
+    /// <see cref="TryParse(ReadOnlySpan{char})"/> in the try form: false, and a null key, for a
+    /// missing line or one that is not a public key line.
+    /// </summary>
+    public static bool TryParse(string? line, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out SshPublicKeyLine? key)
+    {
+        key = line is null ? null : TryParse(line.AsSpan());
+        return key is not null;
+    }
+
+    /// <summary>
     /// Absent on any line that does not have at least "type key [comment…]"
     /// where the comment carries no line break, other control character or
     /// LINE/PARAGRAPH SEPARATOR - a known public-key type and base64 key (the
