@@ -122,7 +122,7 @@ internal sealed class CallbackListener : IAsyncDisposable
                     {
                         case CallbackVerdict.Taken:
                             // The tab is answered once the sign-in knows how it ended.
-                            var succeeded = await callback!.Outcome.WaitAsync(OutcomeTimeout, _stop.Token)
+                            var succeeded = await callback!.Outcome.WaitAsync(OutcomeTimeout)
                                 .ConfigureAwait(false);
                             (status, page) = succeeded
                                 ? (200, "You are signed in to Galnevia. You can close this window.")
@@ -197,6 +197,9 @@ internal sealed class CallbackListener : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // A callback the sign-in left unanswered is answered as not completed.
+        if (_callback.Task.IsCompletedSuccessfully)
+            _callback.Task.Result.Respond(false);
         _stop.Cancel();
         _listener.Stop();
         _callback.TrySetCanceled();
