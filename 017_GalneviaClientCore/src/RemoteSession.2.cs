@@ -65,7 +65,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // A failed parse does not drop the packet; it only leaves said null, and the
                 // reassembler still receives the packet below.
                 if (message[0] == 48 &&
-                    VideoChunkHeader.TryRead(message, ref chunk, ref payload))
+                    VideoChunkHeader.TryRead(message, out chunk, out payload))
                 {
                     said = (chunk.StreamId, chunk.FrameId);
                     change = chunk.Change;
@@ -73,7 +73,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                     reason = chunk.Reason;
                 }
                 else if (message[0] == 50 &&
-                         VideoParityHeader.TryRead(message, ref parity, ref payload))
+                         VideoParityHeader.TryRead(message, out parity, out payload))
                 {
                     said = (parity.StreamId, parity.FrameId);
                     change = parity.Change;
@@ -108,9 +108,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                             _frameChanges.TryAdd(s.Stream, s.Frame, change);
                 var result = _reassembler.Push(message, arrivalMicros);
                 // For example, with a fresh first chunk of frame 7 on stream 2, the entry is
-                // removed once Push returns anything but Ignored. An ignored packet leaves the
-                // entry in place for a later packet of that frame.
-                if (fresh && result != VideoChunkResult.Ignored)
+                // removed once Push returns anything but Accepted. An accepted packet of a frame
+                // still incomplete leaves the entry in place for a later packet of that frame.
+                if (fresh && result != VideoChunkResult.Accepted)
                     _frameChanges.Remove(said!.Value.Stream, said!.Value.Frame);
                 // RequestKeyframes runs after every video chunk or parity packet, whatever the
                 // reassembler returned.
@@ -124,7 +124,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 StreamAliveHeader alive = default;
                 // Unlike audio, a keep-alive that fails to parse counts as unknown media, not as a
                 // malformed message.
-                if (!StreamAliveHeader.TryRead(message, ref alive) ||
+                if (!StreamAliveHeader.TryRead(message, out alive) ||
                     !IsMonitorStream(alive.StreamId))
                 {
                     Interlocked.Increment(ref _deviceCounters.UnknownMediaPackets);
@@ -146,7 +146,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 AudioPacketHeader header = default;
                 ReadOnlySpan<byte> opus = default;
                 // A short or bad audio header counts as a malformed device message.
-                if (!AudioPacketHeader.TryRead(message, ref header, ref opus))
+                if (!AudioPacketHeader.TryRead(message, out header, out opus))
                 {
                     Interlocked.Increment(ref _deviceCounters.MalformedDeviceMessages);
                     return;
@@ -193,7 +193,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         {
             PrintJobDataHeader header = default;
             ReadOnlySpan<byte> chunk = default;
-            if (!PrintJobDataHeader.TryRead(message, ref header, ref chunk))
+            if (!PrintJobDataHeader.TryRead(message, out header, out chunk))
             {
                 Interlocked.Increment(ref _deviceCounters.MalformedDeviceMessages);
                 return;
@@ -296,7 +296,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 _linkFeatures = linkStarted.Features;
                 // The sample clock restarts just before the session turns Active.
                 Volatile.Write(ref _lastSampleTimestamp, Stopwatch.GetTimestamp());
-                SetState(RemoteSessionState.Active, EndReason.ClientClosed, string.Empty);
+                SetState(RemoteSessionState.Active, EndReason.None, string.Empty);
                 _started.TrySetResult();
                 break;
             case TunnelOpenedMessage opened when opened.TunnelId == 0:
@@ -334,10 +334,10 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // nothing.
                 switch (state.State)
                 {
-                    case SessionStateKind.EntryRequired:
+                    case SessionStateKind.Ended:
                         // A required entry ends the session, notifying the host without surfacing
                         // a fault.
-                        End(state.Reason, state.Text, notifyHost: true, surfaceFault: false);
+                        End(state.Reason, state.Text, byHost: true, sayBye: false);
                         break;
                     case SessionStateKind.Paused when Volatile.Read(ref _startReceived) != 0:
                         // A paused picture holds no pointer epoch.
@@ -345,7 +345,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                         SetState(RemoteSessionState.Paused, state.Reason, state.Text);
                         break;
                     case SessionStateKind.Active when Volatile.Read(ref _startReceived) != 0:
-                        SetState(RemoteSessionState.Active, EndReason.ClientClosed, string.Empty);
+                        SetState(RemoteSessionState.Active, EndReason.None, string.Empty);
                         break;
                 }
 
@@ -380,15 +380,15 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // Volatile.
                 Volatile.Write(ref _hostFeatures, (int)features.Features);
                 // A host without physical capture stops any diagnostic recording.
-                if ((features.Features & HostFeatures.PhysicalCapture) == 0)
-                    _diagnosticRecording?.Stop(DiagnosticStopReason.HostCannotDescribeFrame, notifyHost: true);
+                if ((features.Features & HostFeatures.DiagnosticRecording) == 0)
+                    _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
                 break;
             case KeyboardLayoutStateMessage state:
                 KeyboardLayouts?.OnState(state);
                 break;
             // Without the PointerEpochs host feature, epoch messages also count as direction
             // drops.
-            case InputEpochMessage epoch when (Host & HostFeatures.PointerEpochs) != 0:
+            case InputEpochMessage epoch when (Host & HostFeatures.PositionedInput) != 0:
                 lock (_pointerOrderGate)
                 {
                     // Only a strictly larger epoch is adopted, and it resets both order counters.
@@ -408,9 +408,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 // settles the attempt; a second arriving after the wait ended
                 // finds nothing to do.
                 if (Interlocked.Exchange(ref _signIn, null) is { } waiting)
-                    waiting.TrySetResult(result.Status is WindowsSignInStatus.Succeeded or WindowsSignInStatus.Declined
+                    waiting.TrySetResult(result.Status is WindowsSignInStatus.SignedIn or WindowsSignInStatus.WrongPassword
                         ? result.Status
-                        : WindowsSignInStatus.NotAvailable);
+                        : WindowsSignInStatus.CannotSignIn);
                 // Any status other than Succeeded or Declined is reported as NotAvailable.
                 break;
             case PointerShapeMessage shape:
@@ -440,7 +440,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
                 break;
             case ByeMessage bye:
                 // The host's goodbye ends the session without surfacing a fault.
-                End(bye.Reason, bye.Text, notifyHost: true, surfaceFault: false);
+                End(bye.Reason, bye.Text, byHost: true, sayBye: false);
                 break;
             case SessionMovedMessage moved:
                 // A move before the start answer is ignored.
@@ -615,8 +615,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
             // Only decoders of states already added are disposed. The session ends with a surfaced
             // decoder fault, and _started is never completed here.
             foreach (var state in built) state.Decoder.Dispose();
-            End(EndReason.DecoderFailure, "the video decoder could not be created: " + ex.Message,
-                notifyHost: false, surfaceFault: true);
+            End(EndReason.Error, "the video decoder could not be created: " + ex.Message,
+                byHost: false, sayBye: true);
             return;
         }
 
@@ -662,7 +662,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         // The order matters: sample clock, Active state, devices, and only then are waiters on
         // _started released.
         Volatile.Write(ref _lastSampleTimestamp, Stopwatch.GetTimestamp());
-        SetState(RemoteSessionState.Active, EndReason.ClientClosed, string.Empty);
+        SetState(RemoteSessionState.Active, EndReason.None, string.Empty);
         StartDevices();
         _started.TrySetResult();
     }
@@ -686,7 +686,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 
         // Frames captured under the old size describe a different desktop, so the
         // diagnostic recording stops.
-        _diagnosticRecording?.Stop(DiagnosticStopReason.HostCannotDescribeFrame, notifyHost: true);
+        _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
 
         // The exception is swallowed so that a handler cannot break message handling.
         try { MonitorResized?.Invoke(monitor); } catch { /* an observer's fault is its own */ }
@@ -709,7 +709,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         // A picture for a monitor with no stream state is ignored.
         if (_streamsById[picture.Id] is null) return;
 
-        _diagnosticRecording?.Stop(DiagnosticStopReason.HostCannotDescribeFrame, notifyHost: true);
+        _diagnosticRecording?.Stop(DiagnosticStopReason.Reconfigured, notifyHost: true);
 
         try { StreamScaled?.Invoke(picture); } catch { /* an observer's fault is its own */ }
     }

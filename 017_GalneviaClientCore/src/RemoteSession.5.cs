@@ -20,25 +20,17 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Galnevia.Audio;
 using Galnevia.Client.Core;
-using Galnevia.Client.Core.Audio;
-using Galnevia.Client.Core.CommandLine;
 using Galnevia.Client.Core.Devices;
-using Galnevia.Client.Core.Input;
-using Galnevia.Client.Core.Queries;
-using Galnevia.Crypto.Identity;
 using Galnevia.Diagnostics;
 using Galnevia.Media;
 using Galnevia.Protocol;
-using Galnevia.Protocol.Addressing;
-using Galnevia.Protocol.Capture;
-using Galnevia.Protocol.Messages;
 using Galnevia.Protocol.Reports;
 using Galnevia.Protocol.Session;
-using Galnevia.Protocol.Tunnel;
 using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
 using Galnevia.Transport.Tunnels;
 using Galnevia.Transport.Video;
+using VideoFrame = Galnevia.Transport.Video.VideoFrame;
 
 namespace Galnevia.Client.Core;
 
@@ -47,6 +39,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
 {
     internal readonly partial record struct RateSample
     {
+        /// <summary>The running total, taken from the record's last parameter.</summary>
+        private readonly long avz = ChangesMissedTotal;
+
         /// <summary>
         /// Backed by avz and init-only, so a sample's running total cannot change after it is
         /// built.
@@ -422,7 +417,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             this.Id = monitor.Id;
             this._live = new Galnevia.Client.Core.Diagnostics.LiveStreamMeter(Id, 0L, Galnevia.Audio.AudioClock.NowMicros(), false);
             this.Recovery = new ReferenceRecovery(monitor.Id);
-            this.Sentry = new StallSentry(this._session._parameters.Profile == SessionProfile.Listening);
+            this.Sentry = new StallSentry(this._session._parameters.Profile == SessionProfile.Game);
             this._size = Pack(monitor.Width, monitor.Height);
             this.Decoder = decoder;
             // Capacity is three times the larger queue length. Enqueue checks its own limit first,
@@ -447,7 +442,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
         /// <summary>
         /// Takes a rate hint from the host; false when the silence clock did not accept it.
         /// </summary>
-        public bool Heard(long now, ushort change, byte rate, RateReason reason, bool alive)
+        public bool Heard(long now, ushort change, byte rate, RateReason reason, bool alive = false)
         {
             // A rejected hint leaves the target and the reason unchanged.
             if (!this.Silence.Heard(now, change, rate, alive))
@@ -726,7 +721,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
 
             // A complete non-key frame that the recovery state accepts as complete clears the
             // pending damage and early-keyframe flags.
-            if (frame.IsComplete && !frame.IsKeyframe && this.Recovery.CompleteFrame(frame.FrameId))
+            if (frame.IsComplete && !frame.IsKeyframe && this.Recovery.CompleteFrame(frame.FrameId, frame.IsKeyframe))
             {
                 this.DamagedPending = false;
                 this.EarlyKeyframePending = false;
@@ -771,7 +766,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             QueuedFrame item = Copy(frame, timing);
             // A frame that first arrived before the current meter started gets no meter, so the
             // new meter does not count it.
-            item.Meter = frame.FirstArrivalMicros is { } arrived && arrived < meter.StartedAt ? null : meter;
+            item = item with { Meter = frame.FirstArrivalMicros is { } arrived && arrived < meter.StartedAt ? null : meter };
 
             this.Enqueue(item);
         }
@@ -836,7 +831,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
 
             // One new waiting spell: when the lag is judged to be caught up, the spell is a
             // burst; otherwise the stream falls behind and waits for a keyframe.
-            if (judgement is DecodeLagCause.Caught or DecodeLagCause.IntervalCaught)
+            if (judgement is DecodeLagCause.NetworkBurst or DecodeLagCause.CatchingUp)
             {
                 this._inBurst = true;
             }
@@ -899,7 +894,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             }
         }
 
-        private void TraceTiming(uint frameId, ArrivalTiming timing, double? queueMs, double? decodedAgeMs, double? sinkMs, long nowMicros, bool discarded)
+        private void TraceTiming(uint frameId, ArrivalTiming timing, double? queueMs, double? decodedAgeMs, double? sinkMs, long nowMicros, bool discarded = false)
         {
             // The gate decides from the stage times whether this frame is traced at all.
             if (this._session._options.StreamTrace == null

@@ -10,22 +10,14 @@
  */
 using System.Runtime.ExceptionServices;
 using System.Threading.Channels;
-using Galnevia.Client.Core.Clipboard;
 using Galnevia.Client.Core.Devices;
-using Galnevia.Client.Core.Tunnels;
 using Galnevia.Crypto;
-using Galnevia.Crypto.Channel;
 using Galnevia.Crypto.Tickets;
 using Galnevia.Diagnostics;
 using Galnevia.Media;
-using Galnevia.Media.Audio;
 using Galnevia.Protocol;
-using Galnevia.Protocol.ClientMux;
-using Galnevia.Protocol.Diagnostics;
-using Galnevia.Protocol.Media;
 using Galnevia.Protocol.Session;
 using Galnevia.Protocol.Signaling;
-using Galnevia.Protocol.Tunnels;
 using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
 using Galnevia.Transport.Tunnels;
@@ -80,9 +72,11 @@ public sealed partial class RemoteSession : IAsyncDisposable,
                 ready = await signaling.RequestSessionAsync(deviceId,
                     signal =>
                     {
-                        Volatile.Write(ref asked, (int)signal.State);
+                        // 1: the person at the PC is asked; 2: the PC is asking the person of
+                        // another connection (named by For) to free it.
+                        Volatile.Write(ref asked, signal.For is null ? 1 : 2);
                     }, timeLimit.Token, purpose: options.Purpose,
-                    askedSshKey: options.AskedSshKey).ConfigureAwait(false);
+                    sshKey: options.AskedSshKey).ConfigureAwait(false);
             }
             catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {
@@ -157,7 +151,7 @@ public sealed partial class RemoteSession : IAsyncDisposable,
         }
         // Asked by a link without a desktop and missing from the ticket: refused here, by
         // name, before the session opens — the account has no right to it.
-        if (parameters.LinkOnly && (ticket.Limits.Grants & SessionGrants.LinkWithoutDesktop) == 0)
+        if (parameters.LinkOnly && (ticket.Limits.Grants & TicketGrants.Tunnels) == 0)
         {
             options.SessionTrace?.Invoke("a link without a desktop: not in the ticket of the session, not sent");
             await signaling.EndSessionAsync(ready.SessionId, PlanReason).ConfigureAwait(false);
@@ -219,8 +213,8 @@ public sealed partial class RemoteSession : IAsyncDisposable,
             // After construction, failures go through End with no end message and no kept
             // receiver; waiting on _cleaned makes sure teardown has finished before the exception
             // leaves.
-            session.End(EndReason.ProtocolError,
-                $"the session could not be established: {ex.Message}", sendEnd: false, keepReceiver: false);
+            session.End(EndReason.Error,
+                $"the session could not be established: {ex.Message}", byHost: false, sayBye: false);
             await session._cleaned.Task.ConfigureAwait(false);
             // RemoteSessionException and cancellation pass through unchanged; anything else is
             // wrapped as a Transport error.
@@ -313,13 +307,15 @@ public sealed partial class RemoteSession : IAsyncDisposable,
 
         // The return value is ignored here; only the send of the start message decides whether the
         // connection is considered lost.
-        SendControl(new FeaturesMessage(ClientFeatures.HevcIn | ClientFeatures.InputText | ClientFeatures.Ime
-            | ClientFeatures.MediaPictures
-            | (SingleOpenWindow ? ClientFeatures.AppClosesOnHostExit : ClientFeatures.None)
-            | (_parameters.ScaledPictures ? ClientFeatures.MediaMessage : ClientFeatures.None)
+        SendControl(new FeaturesMessage(ClientFeatures.ResizableStreams | ClientFeatures.PointerState
+            | ClientFeatures.LocalPointer | ClientFeatures.SliceLoss | ClientFeatures.VideoParity
+            | ClientFeatures.StallNotices | ClientFeatures.PositionedInput | ClientFeatures.ProgressiveRecovery
+            | ClientFeatures.DiagnosticRecording
+            | (SingleOpenWindow ? ClientFeatures.MonitorSelection : ClientFeatures.None)
+            | (_parameters.ScaledPictures ? ClientFeatures.ScaledStreams : ClientFeatures.None)
             | (_parameters.Clipboard ? ClientFeatures.Clipboard : ClientFeatures.None)));
         // Scales are sent only outside WholeScreen mode and only when the list is non-empty.
-        if (_parameters.Mode != SessionMode.WholeScreen && _parameters.Scales is { Count: > 0 } scales)
+        if (_parameters.Mode != SessionMode.Open && _parameters.Scales is { Count: > 0 } scales)
         {
             SendControl(new MonitorScaleMessage(scales));
         }

@@ -6,32 +6,16 @@
  * and cancellation surface as exceptions.
  */
 using Galnevia.Audio;
-using Galnevia.Client.Core.AudioOut;
 using Galnevia.Client.Core.Devices;
 using Galnevia.Client.Core.Diagnostics;
-using Galnevia.Client.Core.Qualities;
-using Galnevia.Client.Core.Vision;
 using Galnevia.Crypto;
-using Galnevia.Crypto.Keys;
 using Galnevia.Crypto.Tickets;
-using Galnevia.Diagnostics.Logging;
 using Galnevia.Media;
 using Galnevia.Protocol;
-using Galnevia.Protocol.Audio;
-using Galnevia.Protocol.Causes;
-using Galnevia.Protocol.Client;
-using Galnevia.Protocol.Liveness;
-using Galnevia.Protocol.Messages;
-using Galnevia.Protocol.Reassembling;
 using Galnevia.Protocol.Session;
-using Galnevia.Protocol.Transfers;
-using Galnevia.Protocol.Uplink;
 using Galnevia.Transport;
 using Galnevia.Transport.Clipboard;
-using Galnevia.Transport.Control;
-using Galnevia.Transport.Fullscreen;
 using Galnevia.Transport.Tunnels;
-using Galnevia.Transport.Uplink;
 using Galnevia.Transport.Video;
 
 namespace Galnevia.Client.Core;
@@ -71,9 +55,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		ArgumentNullException.ThrowIfNull(publicKey);
 
 		// A denial returns before the gate is taken and sends nothing.
-		if (!Granted(TicketGrants.Ssh, "SSH access"))
+		if (!Granted(TicketGrants.Tunnels, "SSH access"))
 		{
-			return new SshAccessResult(TunnelOpenStatus.Denied, PlanReason);
+			return new SshAccessResult(TunnelOpenStatus.Refused, PlanReason);
 		}
 
 		// If this wait is cancelled, the gate was never entered, so the finally block that
@@ -102,7 +86,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 				// A timeout is read as a host without the service; a LinkTimeout of 10 s gives "no
 				// answer within 10 s".
 				return new SshAccessResult(
-					TunnelOpenStatus.NoService,
+					TunnelOpenStatus.Unsupported,
 					$"no answer within {_options.LinkTimeout.TotalSeconds:0} s: the host knows no SSH access");
 			}
 			finally
@@ -110,7 +94,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 				_sshAccess = null;
 			}
 
-			if (opened.Status != TunnelOpenStatus.Opened)
+			if (opened.Status != TunnelOpenStatus.Open)
 			{
 				return new SshAccessResult(opened.Status, opened.Text);
 			}
@@ -119,8 +103,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			// be read.
 			var offered = SshAccessParameters.TryRead(opened.Parameters.Span, out var parameters);
 			return offered
-				? new SshAccessResult(TunnelOpenStatus.Opened, opened.Text, parameters)
-				: new SshAccessResult(TunnelOpenStatus.BadRequest, "the host answered with a block that cannot be read");
+				? new SshAccessResult(TunnelOpenStatus.Open, opened.Text, parameters)
+				: new SshAccessResult(TunnelOpenStatus.Malformed, "the host answered with a block that cannot be read");
 		}
 		finally
 		{

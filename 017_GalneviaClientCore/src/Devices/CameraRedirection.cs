@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using Galnevia.Media;
 using Galnevia.Protocol.Session;
 using Galnevia.Transport.Video;
+using VideoFrame = Galnevia.Media.VideoFrame;
 
 /// <summary>The picture of one camera going to the host.</summary>
 internal sealed class CameraRedirection : RedirectedDevice
@@ -451,7 +452,7 @@ internal sealed class CameraRedirection : RedirectedDevice
             encoded.IsKeyframe,
             (ulong)Math.Max(0, picture.Frame.CaptureTimestampMicros),
             (byte)Math.Clamp((int)_mode.Fps, 1, 255),
-            0,
+            RateReason.None,
             _pictureChange,
             this,
             static (self, chunk) => self.SendChunk(chunk));

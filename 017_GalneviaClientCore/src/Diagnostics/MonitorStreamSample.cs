@@ -8,10 +8,6 @@
  * a Take never sees an End half applied.
  */
 using Galnevia.Client.Core.Diagnostics;
-using Galnevia.Client.Core.Ipc;
-using Galnevia.Client.Core.Transport;
-using Galnevia.Protocol.Frames.Audio;
-using Galnevia.Protocol.Frames.Control;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Core.Diagnostics;
@@ -211,7 +207,7 @@ internal sealed class WindowTiming : IWindowTiming
     /// Reads and resets the window in one locked step, so a sample taken here never leaks into the
     /// next window.
     /// </summary>
-    internal (StageDuration? Wait, StageDuration? Call, double? Elapsed, int Errors) Take(long now)
+    internal (StageDuration? Wait, StageDuration? Call, double? InWindowMs, int Rejections) Take(long now)
     {
         lock (_gate)
         {

@@ -13,7 +13,6 @@ using System.Threading.Channels;
 using Galnevia.Audio;
 using Galnevia.Media;
 using Galnevia.Media.Diagnostics;
-using Galnevia.Protocol.Control;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Core.Diagnostics;
@@ -91,7 +90,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
             context,
             new MediaSink(context),
             stream => new FfmpegH264Encoder(
-                new VideoEncoderOptions(stream.Width, stream.Height, 10, 1_800, null) { SoftwareThreads = 1, RateControl = VideoRateControl.ConstrainedVariableBitrate },
+                new VideoEncoderOptions(stream.Width, stream.Height, 10, 1_800, null) { SoftwareThreads = 1, RateControl = VideoRateControl.Ceiling },
                 OperatingSystem.IsMacOS() ? "h264_videotoolbox" : "libopenh264"))
     {
     }
@@ -315,7 +314,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
                     // Stamping the presented time lets the check below tie the output unit to this
                     // input.
                     snapshot.CaptureTimestampMicros = presented;
-                    using var unit = encoder.Encode(snapshot);
+                    using var unit = encoder.Encode(snapshot, forceKeyframe: false);
                     if (unit is null)
                     {
                         // Three null outputs in a row on one monitor stop the recording with
@@ -401,7 +400,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
                     return new DiagnosticVideoStream(m.Id, w, h);
                 }).ToArray(),
                 RequireContiguousFrameIds = false,
-                VideoTimeline = DiagnosticVideoTimeline.PresentationFeedback,
+                VideoTimeline = DiagnosticVideoTimeline.Observed,
                 SystemAudio = context.SystemAudio
             });
             // Passes two sets of handshake timestamps from the context to the media recorder's
