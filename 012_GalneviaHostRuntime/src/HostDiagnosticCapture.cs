@@ -267,10 +267,10 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
             attempt.Stop(DiagnosticMediaStopReason.SessionChanged);
             DiagnosticMediaStopReason reasonCode = await attempt.Closed.Task.ConfigureAwait(false);
             attempt.Recorder?.Stop(reasonCode);
-            // Never Ready means Failed. Timeout or SessionChanged means Completed, and any other
+            // Never Ready means Failed. Duration or SessionChanged means Completed, and any other
             // reason means Stopped. The reason is converted through its byte value, and a failed
             // send does not stop the cleanup.
-            try { attempt.Reply(!attempt.Ready ? DiagnosticRecordingState.Failed : reasonCode is DiagnosticMediaStopReason.Timeout or DiagnosticMediaStopReason.SessionChanged ? DiagnosticRecordingState.Completed : DiagnosticRecordingState.Stopped, (DiagnosticStopReason)(byte)reasonCode); }
+            try { attempt.Reply(!attempt.Ready ? DiagnosticRecordingState.Failed : reasonCode is DiagnosticMediaStopReason.Duration or DiagnosticMediaStopReason.SessionChanged ? DiagnosticRecordingState.Completed : DiagnosticRecordingState.Stopped, (DiagnosticStopReason)(byte)reasonCode); }
             catch (Exception) { }
             try { window?.Dispose(); }
             catch (Exception) { logger.LogWarning("Closing the recording indicator failed"); }
@@ -281,9 +281,9 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
                     logger.LogWarning("Local diagnostic recording failed ({Failure})", result.Failure);
                     // After a Recording reply, a failed local file sends an extra Completed with
                     // NewRequest. This is skipped for a missing keyframe after a viewer end,
-                    // shutdown or stream failure, and for Timeout or SessionChanged.
+                    // shutdown or stream failure, and for Duration or SessionChanged.
                     bool missing = result.Failure == "missing-keyframe" && reasonCode is DiagnosticMediaStopReason.ViewerEnded or DiagnosticMediaStopReason.Shutdown or DiagnosticMediaStopReason.StreamFailure;
-                    if (wasReady && !missing && reasonCode is not DiagnosticMediaStopReason.Timeout and not DiagnosticMediaStopReason.SessionChanged) try { attempt.Reply(DiagnosticRecordingState.Completed, DiagnosticStopReason.NewRequest); } catch { }
+                    if (wasReady && !missing && reasonCode is not DiagnosticMediaStopReason.Duration and not DiagnosticMediaStopReason.SessionChanged) try { attempt.Reply(DiagnosticRecordingState.Completed, DiagnosticStopReason.NewRequest); } catch { }
                 }
             }
             // Cleared last, so a new Request is accepted only after cleanup has finished.

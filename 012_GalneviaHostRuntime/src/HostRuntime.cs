@@ -557,7 +557,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             _monitors.Changed -= OnMonitorsChanged;
         // The orchestrator goes first, ending any session with HostShutdown while streams, devices
         // and the link still exist.
-        await StopPartAsync("orchestrator", () => Orchestrator.StopAsync(EndReason.HostShutdown))
+        await StopPartAsync("orchestrator", () => Orchestrator.StopAsync(EndReason.HostShuttingDown))
             .ConfigureAwait(false);
         await StopPartAsync("devices", async () =>
         {

@@ -55,7 +55,7 @@ public sealed class LateBoundSessionEventSink : ISessionEventSink
         Volatile.Read(in _target)?.OnRemoteConnect(request);
     }
 
-    public void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.Closed)
+    public void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.ClientRequested)
     {
         Volatile.Read(in _target)?.OnRemoteDisconnect(sessionId, reason);
     }

@@ -10,55 +10,6 @@
 namespace Galnevia.Host.Runtime;
 
 /// <summary>
-/// Shares are fractions of the period's time or of its due pictures; the seconds are compared
-/// against the ladder's own clock.
-/// </summary>
-public sealed record LoadLadderOptions
-{
-    public double BusyShare { get; init; } = 0.8;
-    public double LateShare { get; init; } = 0.9;
-    public double HeadroomShare { get; init; } = 0.5;
-    public int BusyPeriods { get; init; } = 2;
-    public int BehindReports { get; init; } = 2;
-    public double BehindWindowSeconds { get; init; } = 30;
-    public double CleanSeconds { get; init; } = 10;
-    public TimeSpan CalmRise { get; init; } = TimeSpan.FromSeconds(30);
-    public double SettleSeconds { get; init; } = 3;
-    public double FailSeconds { get; init; } = 30;
-    public double BarrierSeconds { get; init; } = 60;
-    public double LongestBarrierSeconds { get; init; } = 480;
-    public double StartGraceSeconds { get; init; } = 10;
-    public double LoadedShare { get; init; } = 0.95;
-    public double SpeedRatio { get; init; } = 1.35;
-    public double RateMargin { get; init; } = 1.5;
-}
-
-/// <summary>
-/// Each field is an index: Speed into the speed levels, Scale into the scale weights, Rate into
-/// Rates. Zero gives up nothing, and a higher index gives up more.
-/// </summary>
-public readonly record struct LoadStep(int Speed, int Scale, int Rate)
-{
-    /// <summary>
-    /// True when this step gives up at least as much as the other on every axis. Both barrier tests
-    /// rely on this, so a setting equal to or below the barred one in quality counts as barred.
-    /// </summary>
-    public bool AtLeast(in LoadStep other)
-        => Speed >= other.Speed && Scale >= other.Scale && Rate >= other.Rate;
-}
-
-/// <param name="FramesSent">Pictures that made the deadline.</param>
-/// <param name="FramesDue">Pictures that should have left in this span.</param>
-public readonly record struct LoadPeriod(
-    double Seconds, double BusySeconds, int FramesSent, int FramesDue, int DecoderBehind, bool DeferHostShrink = false);
-
-/// <summary>
-/// Step is null when the setting stays. Peaked is true on every verdict from a strained period, and
-/// on a decoder move when the period was also strained and could still give way.
-/// </summary>
-public readonly record struct LoadVerdict(LoadStep? Step, bool Peaked, bool ForDecoder = false);
-
-/// <summary>
 /// Where the server should be, on the three settings it owns, after every period.
 /// </summary>
 /// <remarks>
@@ -277,7 +228,7 @@ public sealed class LoadLadder
             // One period of it can be the settling that follows the last move.
             if (++_busy < Math.Max(1, _options.BusyPeriods))
             {
-                return new LoadVerdict(null, Peaked: true);
+                return new LoadVerdict(null, HostBusy: true);
             }
 
             // Taken in this order: speed first, then rate, then scale.
@@ -310,7 +261,7 @@ public sealed class LoadLadder
             if (period.DeferHostShrink && asked.Scale > Current.Scale)
             {
                 // _busy stays at or past the trigger, so the next strained period asks again.
-                return new LoadVerdict(null, Peaked: true);
+                return new LoadVerdict(null, HostBusy: true);
             }
 
             // Only speed and scale moves are measured; Ratio works out rate moves from the rates
@@ -360,8 +311,8 @@ public sealed class LoadLadder
             return default;
         }
 
-        // The barrier and its doubling clear once the setting gives up at least as much as the
-        // barred one and FailSeconds have passed since the last rise.
+        // The barrier and its doubling clear once the setting is back at least as heavy as the
+        // barred one and has held FailSeconds since the last rise.
         if (_barrier is { } barred && Current.AtLeast(barred) && _clock - _movedUpAt >= _options.FailSeconds)
         {
             _barrier = null;
@@ -520,7 +471,7 @@ public sealed class LoadLadder
     }
 
     /// <summary>
-    /// Only steps that give up at least as much as the barred setting are refused, and only until
+    /// Only steps at least as heavy as the barred setting are refused, and only until
     /// the barrier time runs out.
     /// </summary>
     private bool Barred(LoadStep step) => _barrier is { } barred && step.AtLeast(barred) && _clock < _barrierUntil;

@@ -14,27 +14,27 @@ namespace Galnevia.Host.Runtime;
 public sealed record LoadLadderOptions
 {
     /// <summary>Warm-up before any reading is trusted.</summary>
-    public double StartGraceSeconds { get; init; } = 3.0;
+    public double StartGraceSeconds { get; init; } = 10;
 
     /// <summary>How long the capture must have been steady before a
     /// fresh reading may raise the level.</summary>
-    public double SettleSeconds { get; init; } = 2.0;
+    public double SettleSeconds { get; init; } = 3;
 
     /// <summary>Fraction of an awake, demanded period during which
     /// the capture produced nothing to send.</summary>
-    public double BusyShare { get; init; } = 0.85;
+    public double BusyShare { get; init; } = 0.8;
 
     /// <summary>Fraction of an awake period whose capture produced
     /// frames late.</summary>
-    public double LateShare { get; init; } = 0.8;
+    public double LateShare { get; init; } = 0.9;
 
     /// <summary>Fraction of an awake, demanded period during which
     /// the host-side pipeline was loaded.</summary>
-    public double LoadedShare { get; init; } = 0.8;
+    public double LoadedShare { get; init; } = 0.95;
 
     /// <summary>A recorded best may drop a rung on evidence that is
     /// this much worse than it.</summary>
-    public double RateMargin { get; init; } = 0.95;
+    public double RateMargin { get; init; } = 1.5;
 
     /// <summary>
     /// This is a count of periods, not seconds, and defaults to two; like every setting here it can
@@ -49,11 +49,11 @@ public sealed record LoadLadderOptions
 
     /// <summary>How long the host-side charges stay in force after
     /// their moment.</summary>
-    public double BehindWindowSeconds { get; init; } = 10.0;
+    public double BehindWindowSeconds { get; init; } = 30;
 
     /// <summary>Silence required before the cost on the peer's side is
     /// given up on.</summary>
-    public double CleanSeconds { get; init; } = 5.0;
+    public double CleanSeconds { get; init; } = 10;
 
     /// <summary>Speed and size steps are entered only this long after
     /// the last demand tick.</summary>
@@ -61,17 +61,17 @@ public sealed record LoadLadderOptions
 
     /// <summary>How much of its own capability a rate measurement may
     /// show before the host is named as the bottleneck.</summary>
-    public double HeadroomShare { get; init; } = 0.7;
+    public double HeadroomShare { get; init; } = 0.5;
 
-    public double SpeedRatio { get; init; } = 0.75;
+    public double SpeedRatio { get; init; } = 1.35;
 
-    public double FailSeconds { get; init; } = 10.0;
+    public double FailSeconds { get; init; } = 30;
 
-    public double BarrierSeconds { get; init; } = 10.0;
+    public double BarrierSeconds { get; init; } = 60;
 
     /// <summary>Separate judgement ceiling for barrier and drain
     /// together.</summary>
-    public double LongestBarrierSeconds { get; init; } = 1_800.0;
+    public double LongestBarrierSeconds { get; init; } = 480;
 }
 
 /// <summary>What the device showed, tick by tick: its own action.</summary>

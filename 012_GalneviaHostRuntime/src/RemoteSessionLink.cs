@@ -357,7 +357,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
         // through RemoteGone, and any other connection is just closed.
         if (_connections.TryGetValue(sessionId, out Connection? connection))
         {
-            connection.RemoteGone(EndReason.RecoverableDisconnect, "ended through signalling: " + reason);
+            connection.RemoteGone(EndReason.ClientRequested, "ended through signalling: " + reason);
         }
     }
 
@@ -1379,7 +1379,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 "Session {SessionId}: a reliable message found the inbound queue full; the session ends", SessionId);
             // RemoteGone runs on the thread pool, not inside the transport's read callback.
             ThreadPool.QueueUserWorkItem(
-                static self => self.RemoteGone(EndReason.RuntimeError, "the inbound queue overflowed"),
+                static self => self.RemoteGone(EndReason.Error, "the inbound queue overflowed"),
                 this,
                 false);
         }
@@ -1396,7 +1396,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
             _link._logger.LogError(
                 "Session {SessionId}: the client does not acknowledge what the host sends; the session ends", SessionId);
             ThreadPool.QueueUserWorkItem(
-                static self => self.RemoteGone(EndReason.RuntimeError, "the client does not take what the host sends"),
+                static self => self.RemoteGone(EndReason.Error, "the client does not take what the host sends"),
                 this,
                 false);
         }
@@ -1416,7 +1416,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 "Session {SessionId}: the client does not acknowledge the print data it was sent; the session ends",
                 SessionId);
             ThreadPool.QueueUserWorkItem(
-                static self => self.RemoteGone(EndReason.RuntimeError, "the client does not take what the host sends"),
+                static self => self.RemoteGone(EndReason.Error, "the client does not take what the host sends"),
                 this,
                 false);
         }
@@ -1463,7 +1463,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 ThreadPool.QueueUserWorkItem(static state =>
                 {
                     (Connection connection, SessionDisconnectReason gone) = ((Connection, SessionDisconnectReason))state!;
-                    connection.RemoteGone(EndReason.RuntimeError, "connection lost: " + gone);
+                    connection.RemoteGone(EndReason.Error, "connection lost: " + gone);
                 },
                 (this, reason));
             }
@@ -1495,7 +1495,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                                 continue;
                             }
 
-                            RemoteGone(EndReason.RuntimeError, "connection lost: " + incoming.Reason);
+                            RemoteGone(EndReason.Error, "connection lost: " + incoming.Reason);
                             continue;
                         }
 
@@ -1924,8 +1924,8 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             _link._sessions.LogInformation(
                                 "Session {SessionId}: open mode refused because {Reason}",
                                 SessionId, "this host does not serve open mode");
-                            SendControl(new ByeMessage(EndReason.Unavailable, "mode"));
-                            _link.OnStartRefused(SessionId, EndReason.Unavailable, "mode");
+                            SendControl(new ByeMessage(EndReason.ModeUnavailable, "mode"));
+                            _link.OnStartRefused(SessionId, EndReason.ModeUnavailable, "mode");
                             CloseAfterGrace("open mode is not available for this session");
                         }
                     }
@@ -1939,11 +1939,11 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             SessionId,
                             "the client of another account is not trusted");
                         SendControl(new ByeMessage(
-                            EndReason.Unavailable,
+                            EndReason.ModeUnavailable,
                             "hidden needs trust"));
                         _link.OnStartRefused(
                             SessionId,
-                            EndReason.Unavailable,
+                            EndReason.ModeUnavailable,
                             "hidden needs trust");
                         CloseAfterGrace(
                             "hidden mode is not available for this session");
@@ -1962,11 +1962,11 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             Grant.OverOther
                                 ? "another account of Windows was open when trust let the client in"
                                 : "another account of Windows was opened at the PC before the start");
-                        SendControl(new ByeMessage(EndReason.Unavailable,
+                        SendControl(new ByeMessage(EndReason.ModeUnavailable,
                             HiddenNeedsTheTrustingAccount));
                         _link.OnStartRefused(
                             SessionId,
-                            EndReason.Unavailable,
+                            EndReason.ModeUnavailable,
                             HiddenNeedsTheTrustingAccount);
                         CloseAfterGrace(
                             "hidden mode is not available for this session");
@@ -2186,7 +2186,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 // A bye from the client ends the connection at once, without a bye in return or a
                 // grace period.
                 case ByeMessage bye:
-                    RemoteGone(EndReason.RecoverableDisconnect, $"the client said bye ({bye.Reason})");
+                    RemoteGone(EndReason.ClientRequested, $"the client said bye ({bye.Reason})");
                     break;
                 case StartLinkMessage:
                     // An asked client may start a link only for the "ssh", "ssh-key" or
@@ -2958,11 +2958,11 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
             }
 
             // The bye is queued and the grace begins before the orchestrator hears of the
-            // disconnect, with TrustDenied.
-            EndWithBye(EndReason.TrustDenied, "the owner of the PC took the trust away");
+            // disconnect, with TrustRemoved.
+            EndWithBye(EndReason.TrustRemoved, "the owner of the PC took the trust away");
             if (Started)
             {
-                _link._orchestrator!.OnRemoteDisconnect(SessionId, EndReason.TrustDenied);
+                _link._orchestrator!.OnRemoteDisconnect(SessionId, EndReason.TrustRemoved);
             }
         }
 

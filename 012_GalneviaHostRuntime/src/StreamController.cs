@@ -1858,7 +1858,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             _changes = new(_rate, Stopwatch.Frequency);
             // The stream starts held at its own rate with the application as the reason, until the
             // ladder or the software cap changes it.
-            _target = new(_fps, _fps, RateCause.App, BusyStage.App, StageWorker.Processor);
+            _target = new(_fps, _fps, RateCause.None, BusyStage.None, StageWorker.Processor);
             _bitrateKbps = bitrateKbps;
             _monitor = monitor;
             _display = display;
@@ -2564,7 +2564,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
                                 step = moved;
                                 if (moved.Rate > _step.Rate)
                                     _pendingCause = verdict.ForDecoder
-                                        ? (RateCause.Client, BusyStage.App, StageWorker.Processor)
+                                        ? (RateCause.ClientDecoder, BusyStage.None, StageWorker.Processor)
                                         : HostRateCause(window, encoder.EncoderName);
                                 else
                                     _pendingCause = null;
@@ -3076,7 +3076,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
                     => StageWorker.GraphicsCard,
                 _ => StageWorker.Processor,
             };
-            return (RateCause.Host, stage, worker);
+            return (RateCause.HostBusy, stage, worker);
         }
 
         /// <summary>Opens the software encoder again at a new bitrate; the working encoder stays when

@@ -12,7 +12,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Galnevia.Host.Core.Settings;
+using VideoFrame = Galnevia.Media.VideoFrame;
 using Galnevia.Media;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;

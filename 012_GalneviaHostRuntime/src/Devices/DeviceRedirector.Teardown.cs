@@ -6,6 +6,7 @@
  * stay in Retiring, so pause and resume still reach them.
  */
 using System.Threading;
+using Galnevia.Host.Core;
 using Galnevia.Media.Diagnostics;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;

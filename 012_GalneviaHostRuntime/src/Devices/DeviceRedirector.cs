@@ -208,7 +208,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             // A second pause, or a pause of an ended scope, succeeds without doing anything.
             if (scope.Ended || !scope.GateOpen) return ValueTask.FromResult(StepResult.Success);
             scope.SetGate(false);
-            DiagnosticCapture?.Stop(DiagnosticMediaStopReason.Pause, scope.SessionId);
+            DiagnosticCapture?.Stop(DiagnosticMediaStopReason.Paused, scope.SessionId);
             // The occupant tokens handed out so far are not honoured after a pause.
             scope.Occupants.Clear();
             // Relays are collected under the lock but reconciled outside it, so a slow device does

@@ -123,7 +123,7 @@ internal sealed class DropOldestQueue<T> where T : struct
                     if (_count == 0)
                     {
                         item = default;
-                        return _completed ? DequeueResult.Completed : DequeueResult.TimedOut;
+                        return _completed ? DequeueResult.Completed : DequeueResult.Timeout;
                     }
                 }
             }
@@ -187,11 +187,4 @@ internal sealed class DropOldestQueue<T> where T : struct
         _count = 0;
         return items;
     }
-}
-
-internal enum DequeueResult
-{
-    Item,
-    TimedOut,
-    Completed,
 }

@@ -1,4 +1,3 @@
-using Galnevia.Host.Runtime.Diagnostics;
 
 namespace Galnevia.Host.Runtime.Frames;
 

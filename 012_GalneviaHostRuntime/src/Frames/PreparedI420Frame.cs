@@ -2,8 +2,6 @@
  * Carries one frame ready for encoding, either as I420 planes or as a BGRA frame, and whether it
  * differs from the frame before it; each constructor fills only one of the two payloads.
  */
-using Galnevia.Host.Runtime.Diagnostics;
-using Galnevia.Host.Runtime.Hosting;
 using Galnevia.Media;
 
 namespace Galnevia.Host.Runtime.Frames;

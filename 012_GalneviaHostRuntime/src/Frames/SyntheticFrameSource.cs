@@ -6,8 +6,6 @@
  * Dispose run on other threads: they set volatile fields and signal one wake event, and the
  * waiting thread rechecks them through ThrowIfBroken and FollowAsked after every wake.
  */
-using Galnevia.Host.Runtime.Diagnostics;
-using Galnevia.Host.Runtime.Hosting;
 using Galnevia.Media;
 using Galnevia.Protocol.Session;
 

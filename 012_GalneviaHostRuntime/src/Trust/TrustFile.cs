@@ -16,7 +16,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Galnevia.Host.Core;
-using Galnevia.Host.Runtime.Transport;
 using Galnevia.Protocol.Signaling;
 
 namespace Galnevia.Host.Runtime.Trust;

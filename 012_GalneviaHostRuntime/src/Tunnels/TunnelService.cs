@@ -562,7 +562,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         {
             // A client that has put a key in place is done, and the asked connection then ends at
             // once instead of waiting for the person at the PC to close it by hand
-            _link.EndConnection(sessionId, EndReason.Normal, AskedKeyDone);
+            _link.EndConnection(sessionId, EndReason.None, AskedKeyDone);
         }
     }
 
@@ -890,7 +890,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             {
                 // The asked connection ends when its SSH connection ends
                 tunnels.TunnelFinished += _ => _link.EndConnection(
-                    id, EndReason.Normal, "the allowed SSH connection ended");
+                    id, EndReason.None, "the allowed SSH connection ended");
             }
             return new Entry(tunnels);
         });
@@ -923,7 +923,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             {
                 // The asked connection is only for the SSH connection it was made for: one that was
                 // not opened ends it
-                link.EndConnection(sessionId, EndReason.Normal, "the SSH connection could not be opened");
+                link.EndConnection(sessionId, EndReason.None, "the SSH connection could not be opened");
             }
             return sent;
         }

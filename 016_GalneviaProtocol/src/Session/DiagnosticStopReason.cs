@@ -1,5 +1,6 @@
 /*
- * One-byte reasons why a diagnostic recording stopped, numbered 1 to 7.
+ * One-byte reasons why a diagnostic recording stopped, numbered from 1; 1 to 27 match the host's
+ * DiagnosticMediaStopReason, which the host converts by byte value.
  */
 namespace Galnevia.Protocol.Session;
 
@@ -12,4 +13,27 @@ public enum DiagnosticStopReason : byte
     Reconfigured = 5,
     Overloaded = 6,
     Error = 7,
+    ViewerEnded = 8,
+    SessionChanged = 9,
+    Shutdown = 10,
+    StreamFailure = 11,
+    PhysicalUserStop = 12,
+    CaptureStopped = 13,
+    OwnerStopped = 14,
+    LocalCaptureChanged = 15,
+    DeviceRedirectionStopped = 16,
+    DeviceRemoved = 17,
+    DeviceLost = 18,
+    HostError = 19,
+    SourceChanged = 20,
+    Normal = 21,
+    SessionLocked = 22,
+    ConsoleSessionChanged = 23,
+    PipelineFailed = 24,
+    ClientVisibilityChanged = 25,
+    ClientRevocation = 26,
+    RemoteInputWithheld = 27,
+    NoSources = 28,
+    NewRequest = 29,
+    SessionUnavailable = 30,
 }
