@@ -118,7 +118,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
         bool valid = session.Active() && message.PairId != Guid.Empty && message.ClientOriginMicros >= 0 &&
             message.DurationSeconds is > 0 and <= 30;
         if (valid) lock (_gate) {
-            if (!_disposed && _current is null && message.Phase == DiagnosticStartPhase.Request) {
+            if (!_disposed && _current is null && message.Phase == DiagnosticStartPhase.Prepare) {
                 var fresh = new Attempt(session, message, clock.GetTimestamp());
                 _current = fresh; _worker = Task.Run(() => RunAsync(fresh));
                 return;
@@ -149,7 +149,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
     public void PhysicalButton() {
         var current = _current;
         // Only a Dedicated session can be stopped by the physical button.
-        if (current?.Session is { Mode: SessionMode.Dedicated }) current.Stop(DiagnosticMediaStopReason.PhysicalUserStop);
+        if (current?.Session is { Mode: SessionMode.Hidden }) current.Stop(DiagnosticMediaStopReason.PhysicalUserStop);
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
     /// <summary>
     /// All three conditions must hold. The recorder also receives this method as CanPersistMedia.
     /// </summary>
-    private bool Unlocked() => desktop.HasConsole() && desktop.IsKnownUnlocked() && desktop.GetState() is { IsLocked: false, InputDesktop: InputDesktop.Interactive };
+    private bool Unlocked() => desktop.HasConsole() && desktop.IsKnownUnlocked() && desktop.GetState() is { IsLocked: false, InputDesktop: InputDesktop.Default };
 
     private void Check(Attempt attempt) {
         // Before a recorder exists the checks still run. Once a recorder has stopped recording,
@@ -226,7 +226,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
                 if (window is null || !CanStart(attempt)) return;
                 // Start refuses commits until the indicator is shown and the origin is set.
                 attempt.Origin = HostClock.NowMicros; attempt.Ready = true;
-                if (!attempt.Reply(DiagnosticRecordingState.Preparing)) return;
+                if (!attempt.Reply(DiagnosticRecordingState.Ready)) return;
                 await Task.WhenAny(attempt.Commit.Task, attempt.Closed.Task).ConfigureAwait(false);
                 // CanStart rechecks Closed and the timeout, so if it passes, Commit must have
                 // completed and the await below returns at once.

@@ -146,7 +146,7 @@ internal sealed class HostKeyboardLayoutSession(
             SendState(
                 message.Serial,
                 null,
-                Failure(KeyboardLayoutReason.Superseded),
+                Failure(KeyboardLayoutReason.Busy),
                 record: false);
             return;
         }
@@ -170,7 +170,7 @@ internal sealed class HostKeyboardLayoutSession(
             }
 
             Record(kind, null, message.Serial);
-            SendState(message.Serial, null, Failure(KeyboardLayoutReason.Malformed), record: true);
+            SendState(message.Serial, null, Failure(KeyboardLayoutReason.InvalidTable), record: true);
             return;
         }
 
@@ -197,7 +197,7 @@ internal sealed class HostKeyboardLayoutSession(
                 {
                     var failure = platform == null
                         ? KeyboardLayoutReason.Unsupported
-                        : KeyboardLayoutReason.LibraryFull;
+                        : KeyboardLayoutReason.TooManyLayouts;
                     SendState(message.Serial, table, Failure(failure), record: true);
                 }
 
@@ -231,7 +231,7 @@ internal sealed class HostKeyboardLayoutSession(
 
         // Only one selection is pending at a time; an unanswered earlier one is answered as
         // superseded before it is replaced.
-        AnswerPendingSelection(KeyboardLayoutReason.Superseded);
+        AnswerPendingSelection(KeyboardLayoutReason.Busy);
         _desired = new Selection(entry, message.Serial);
         // Stamping the order protects the most recently selected tables from eviction.
         entry.LastSelected = ++_selectionOrder;
@@ -351,7 +351,7 @@ internal sealed class HostKeyboardLayoutSession(
             FlushDrops();
             // A pending selection is answered while its state still exists, before everything is
             // cleared.
-            AnswerPendingSelection(KeyboardLayoutReason.Superseded);
+            AnswerPendingSelection(KeyboardLayoutReason.Busy);
             _desired = null;
             _active = null;
             // Only entries holding a lease are collected. Failed preparations hold none, and
@@ -512,7 +512,7 @@ internal sealed class HostKeyboardLayoutSession(
             prepared = new PreparedKeyboardLayout(
                 entry.Table.Id,
                 KeyboardLayoutResult.Failed,
-                KeyboardLayoutReason.Invalid,
+                KeyboardLayoutReason.InvalidTable,
                 string.Empty);
         }
 
@@ -643,7 +643,7 @@ internal sealed class HostKeyboardLayoutSession(
         {
             ReportOutcome(
                 _desired,
-                Failure(KeyboardLayoutReason.RemoteHostUnavailable));
+                Failure(KeyboardLayoutReason.ServiceUnavailable));
             return;
         }
 

@@ -227,9 +227,9 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             {
                 // A session leaving Running ends its recording: Normal when the next state is
                 // Ended, Error for any other next state.
-                if (change.Previous == HostSessionState.Running)
+                if (change.Previous == HostSessionState.Active)
                     capture.Stop(
-                        change.Current == HostSessionState.Ended
+                        change.Current == HostSessionState.Terminating
                             ? DiagnosticMediaStopReason.Normal
                             : DiagnosticMediaStopReason.Error,
                         change.SessionId);
@@ -666,11 +666,11 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
 
         // The clock used is the server's, as the signalling client reports it, not the PC's own.
         var verdict = _deviceId.Length == 0
-            ? TicketVerdict.DeviceMismatch
+            ? TicketVerdict.WrongDevice
             : _tickets.Check(
                 parsed, sessionId.ToArray(),
                 _identity.PublicKey, _deviceId, Signaling.ServerNow, 300);
-        if (verdict != TicketVerdict.Valid)
+        if (verdict != TicketVerdict.Ok)
         {
             _sessions.LogWarning(
                 "Session {SessionId}: the ticket of the offer is refused: {Verdict}", sessionId, verdict);
@@ -716,9 +716,9 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
         else
         {
             var verdict = _deviceId.Length == 0
-                ? OwnerProofVerdict.DeviceMismatch
+                ? OwnerProofVerdict.WrongDevice
                 : proof.Check(_tickets.Keys, ticket.SessionId.Span, _deviceId);
-            refusal = verdict != OwnerProofVerdict.Valid
+            refusal = verdict != OwnerProofVerdict.Ok
                 ? verdict.ToString()
                 : !TrustRules.IsAccountKey(proof.AccountKeyText)
                     ? "the account key"
@@ -937,7 +937,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
         if (registry is not null)
         {
             if (purpose == "desktop"
-                && Orchestrator.State != HostSessionState.NotRunning)
+                && Orchestrator.State != HostSessionState.Idle)
                 return RefuseWithoutQuestion("The PC is busy with another connection.");
             _logger.LogInformation(
                 "Session {SessionId}: '{Account}' from '{Client}' is let in by trust ({Purpose})",
@@ -985,7 +985,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
                 sessionId, ask.Account);
             return (AskAnswer.Unavailable, "The PC could not ask the person at it.");
         }
-        if (Orchestrator.State != HostSessionState.NotRunning)
+        if (Orchestrator.State != HostSessionState.Idle)
         {
             _logger.LogInformation(
                 "Session {SessionId}: '{Account}' asks to connect, but the PC is in a session",
@@ -1042,7 +1042,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             var refusal = answer switch
             {
                 AskAnswer.Allowed or AskAnswer.AllowedAccount =>
-                    Orchestrator.State != HostSessionState.NotRunning
+                    Orchestrator.State != HostSessionState.Idle
                         ? "The PC is busy with another connection."
                         : null,
                 AskAnswer.Declined => "The person at the PC declined the connection.",
@@ -1116,7 +1116,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
     private bool OverOther(TrustLease lease) =>
         IsKnownUnlocked() != false &&
         Galnevia.Host.Core.WindowsAccounts.Match(
-            lease.Entry.WindowsAccount, ConsoleAccount()) != WindowsAccountMatch.Exact;
+            lease.Entry.WindowsAccount, ConsoleAccount()) != WindowsAccountMatch.Same;
 
     // Null when it cannot be known.
     private bool? IsKnownUnlocked()
@@ -1248,7 +1248,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             // For example, if the owner signed out and another account signed in while the
             // question was up, the match is not Exact and the answer is dropped.
             if (Galnevia.Host.Core.WindowsAccounts.Match(console, ConsoleAccount()) !=
-                WindowsAccountMatch.Exact)
+                WindowsAccountMatch.Same)
                 return (null, unavailable);
             // Allowed gives device scope and AllowedAccount gives account scope; no other answer
             // gets here without a refusal.
@@ -1260,7 +1260,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
                 windowsUser, "asked", _time.GetUtcNow(), scope, console!.Sid,
                 string.IsNullOrWhiteSpace(console.Domain) ? null : console.Domain, false)) switch
             {
-                TrustAddOutcome.Added or TrustAddOutcome.Unchanged => (scope, null),
+                TrustAddOutcome.Added or TrustAddOutcome.AlreadyThere => (scope, null),
                 TrustAddOutcome.Full =>
                     (null, "The PC trusts as many accounts as it can."),
                 _ => (null, unavailable),
@@ -1304,11 +1304,11 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
         cancellationToken.ThrowIfCancellationRequested();
         var snapshot = Trust.Read();
         var console = ConsoleUser();
-        var flags = Config.Options.TrustEnabled ? TrustUserFlags.Available : TrustUserFlags.None;
+        var flags = Config.Options.TrustEnabled ? TrustUserFlags.TrustOn : TrustUserFlags.None;
         if (Config.Options.SshByNumberAdminsEnabled)
-            flags |= TrustUserFlags.AllowAdmins;
+            flags |= TrustUserFlags.AdminsAllowed;
         if (SshServerLayout.IsPlainAccountName(console))
-            flags |= TrustUserFlags.CanApply;
+            flags |= TrustUserFlags.PlainName;
         if (!string.IsNullOrWhiteSpace(console) && _ssh is not null &&
             Tunnels.IsAdministrator(console))
             flags |= TrustUserFlags.Administrator;
@@ -1327,7 +1327,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
         // A broken store reports Unavailable and no list; otherwise the entries are formatted with
         // the limit passed to Format.
         return ValueTask.FromResult(new TrustListResultMessage(
-            snapshot.Broken ? TrustStatus.Unavailable : TrustStatus.Ok,
+            snapshot.Broken ? TrustStatus.Failed : TrustStatus.Done,
             string.Empty,
             ConnectAskWords.Clean(console),
             flags,
@@ -1341,7 +1341,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
     {
         // Trust turned off is refused before the lock is taken.
         if (!Config.Options.TrustEnabled)
-            return Result(TrustStatus.Refused);
+            return Result(TrustStatus.Off);
         await _trustChanges.WaitAsync(cancellationToken).ConfigureAwait(false);
         var queued = false;
         try
@@ -1349,18 +1349,18 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             var account = ConsoleAccount();
             var currentUser = account?.Name ?? string.Empty;
             if (string.IsNullOrWhiteSpace(currentUser))
-                return Result(TrustStatus.NoSignedInUser);
+                return Result(TrustStatus.NobodySignedIn);
             // The request names the Windows user it meant; if the console now holds a different
             // one, ignoring case, the answer is AccountMoved.
             if (!string.Equals(currentUser, windowsUser, StringComparison.OrdinalIgnoreCase))
-                return Result(TrustStatus.AccountMoved);
+                return Result(TrustStatus.UserChanged);
             if (!HasSid(account!))
             {
                 _logger.LogWarning(
                     "Trust from a device of an owner is refused: the SID of the account of Windows "
                     + "at the PC cannot be read");
                 return new TrustResultMessage(
-                    TrustStatus.Unavailable, "the account of Windows at the PC cannot be told by its SID",
+                    TrustStatus.Failed, "the account of Windows at the PC cannot be told by its SID",
                     string.Empty, 0, 0);
             }
             var granted = scope == TrustScope.Account ? "account" : "device";
@@ -1378,13 +1378,13 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
                 queued = true;
             }
             return Result(
-                outcome is TrustAddOutcome.Added or TrustAddOutcome.Unchanged
-                    ? TrustStatus.Ok
+                outcome is TrustAddOutcome.Added or TrustAddOutcome.AlreadyThere
+                    ? TrustStatus.Done
                     : outcome == TrustAddOutcome.Full
                         ? TrustStatus.Full
                         : outcome is null
-                            ? TrustStatus.NotTrusted
-                            : TrustStatus.Unavailable,
+                            ? TrustStatus.NotFound
+                            : TrustStatus.Failed,
                 record?.Account ?? string.Empty);
         }
         finally
@@ -1410,10 +1410,10 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
                 clientKey.ToLowerInvariant(), change => closed = Link.CountTrusted(change.Entry));
             // NotThere and Failed end the command before any key is touched.
             if (record.Outcome == TrustRemoveOutcome.NotThere)
-                return Result(TrustStatus.NotTrusted);
+                return Result(TrustStatus.NotFound);
             if (record.Outcome == TrustRemoveOutcome.Failed)
                 return new TrustResultMessage(
-                    TrustStatus.Unavailable, "the record of trust could not be changed: try again",
+                    TrustStatus.Failed, "the record of trust could not be changed: try again",
                     string.Empty, 0, 0);
             var removed = record.Entry!;
             // Keys are taken away without the caller's token, bounded only by the removal's own
@@ -1423,7 +1423,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
                 .ConfigureAwait(false);
             QueueTrustChange("removed", removed);
             queued = true;
-            return Result(TrustStatus.Ok, removed.Account, closed, keys);
+            return Result(TrustStatus.Done, removed.Account, closed, keys);
         }
         finally
         {

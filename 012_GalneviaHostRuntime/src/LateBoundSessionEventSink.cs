@@ -62,7 +62,7 @@ public sealed class LateBoundSessionEventSink : ISessionEventSink
 
     public void OnPhysicalInput(PhysicalInputObservation observation)
     {
-        if (observation.Kind == PhysicalInputKind.MouseButton)
+        if (observation.Kind == PhysicalInputKind.ButtonDown)
         {
             this.DiagnosticCapture?.PhysicalButton();
         }

@@ -382,13 +382,13 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 | HostFeatures.PositionedInput
                 | (connection.Mode == SessionMode.Open ? 0 : HostFeatures.KeyboardLayouts)
                 | (_clipboard is not null && SessionPlan.Allows(connection.Limits, TicketGrants.Clipboard)
-                    ? HostFeatures.CanUseClipboard
+                    ? HostFeatures.Clipboard
                     : 0);
             // Signing in to Windows is offered only to the PC's own client, and only where the plan has it.
             if (_signIn is not null && !connection.Asked
                 && SessionPlan.Allows(connection.Limits, TicketGrants.WindowsSignIn))
             {
-                features |= HostFeatures.CanSignIn;
+                features |= HostFeatures.WindowsSignIn;
             }
 
             // Monitor selection is offered only when the orchestrator says this session can switch
@@ -406,7 +406,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 && connection.TakesRecording
                 && _streams is StreamController)
             {
-                features |= HostFeatures.DiagnosticValidation;
+                features |= HostFeatures.DiagnosticRecording;
             }
 
             // The features, then the input epoch, are queued before the SessionStarted message
@@ -452,7 +452,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
             connection.Keyboard.OpenInput();
         }
 
-        StepResult result = Send(sessionId, new SessionStateMessage(SessionStateKind.Started, EndReason.None, string.Empty));
+        StepResult result = Send(sessionId, new SessionStateMessage(SessionStateKind.Active, EndReason.None, string.Empty));
         OpenVideo(sessionId, true);
         return ValueTask.FromResult(result);
     }
@@ -1222,7 +1222,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 if (Started
                     && (Grant is null || Grant.Purpose == "desktop"))
                 {
-                    return (Volatile.Read(ref _features) & (int)ClientFeatures.DiagnosticValidation) != 0;
+                    return (Volatile.Read(ref _features) & (int)ClientFeatures.DiagnosticRecording) != 0;
                 }
 
                 return false;
@@ -1255,7 +1255,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 && Grant?.Trust?.Revoked.IsCancellationRequested != true)
             {
                 SessionOrchestrator? orchestrator = _link._orchestrator;
-                if (orchestrator?.State == HostSessionState.Running)
+                if (orchestrator?.State == HostSessionState.Active)
                 {
                     return IsCurrent(orchestrator);
                 }
@@ -1716,17 +1716,17 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
             {
                 CryptographicOperations.ZeroMemory(password.Span);
                 SendControl(new SignInResultMessage(
-                    WindowsSignInStatus.Unavailable, "plan"));
+                    WindowsSignInStatus.CannotSignIn, "plan"));
                 return;
             }
 
             IWindowsSignIn? service = Asked ? null : _link._signIn;
             if (service is null || IsCurrent(orchestrator) is false
-                || orchestrator.State != HostSessionState.Running
+                || orchestrator.State != HostSessionState.Active
                 || orchestrator.AcceptsRemoteInput(SessionId) is false)
             {
                 CryptographicOperations.ZeroMemory(password.Span);
-                SendControl(new SignInResultMessage(WindowsSignInStatus.Unavailable, string.Empty));
+                SendControl(new SignInResultMessage(WindowsSignInStatus.CannotSignIn, string.Empty));
                 return;
             }
 
@@ -1746,17 +1746,17 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
             _ = Task.Run(async () =>
             {
                 // Unavailable is the answer unless the attempt says otherwise.
-                WindowsSignInStatus status = WindowsSignInStatus.Unavailable;
-                WindowsSignInOutcome outcome = WindowsSignInOutcome.Unavailable;
+                WindowsSignInStatus status = WindowsSignInStatus.CannotSignIn;
+                WindowsSignInOutcome outcome = WindowsSignInOutcome.CannotSignIn;
                 try
                 {
                     outcome = await service.SignInAsync(user, password, _lifetime.Token)
                         .ConfigureAwait(false);
                     status = outcome switch
                     {
-                        WindowsSignInOutcome.Accepted => WindowsSignInStatus.Accepted,
-                        WindowsSignInOutcome.Unknown => WindowsSignInStatus.Unknown,
-                        _ => WindowsSignInStatus.Unavailable,
+                        WindowsSignInOutcome.SignedIn => WindowsSignInStatus.SignedIn,
+                        WindowsSignInOutcome.WrongPassword => WindowsSignInStatus.WrongPassword,
+                        _ => WindowsSignInStatus.CannotSignIn,
                     };
                 }
                 catch (Exception ex)
@@ -1853,7 +1853,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     {
                         SendControl(new DiagnosticStateMessage(
                             diagnosticStart.PairId,
-                            DiagnosticRecordingState.Invalidated,
+                            DiagnosticRecordingState.Rejected,
                             diagnosticStart.ClientOriginMicros,
                             0,
                             DiagnosticStopReason.SessionUnavailable));
@@ -1872,7 +1872,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             DeviceRedirector? devices = _link._devices as DeviceRedirector;
                             // The speaker is offered only when the plan grants it, and only by the
                             // concrete DeviceRedirector.
-                            if (SessionPlan.Allows(Limits, TicketGrants.Speaker)
+                            if (SessionPlan.Allows(Limits, TicketGrants.Audio)
                                 is false)
                             {
                                 return null;
@@ -2098,11 +2098,11 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 // recorded whatever the session's state.
                 case StreamTroubleMessage trouble:
                     // A lost decoder is remembered so the keyframe request that follows carries that cause.
-                    if (trouble.Kind == StreamTroubleKind.DecoderLost)
+                    if (trouble.Kind == StreamTroubleKind.DecoderBehind)
                     {
                         _decoderBehind.Add(trouble.StreamId);
                     }
-                    else if (trouble.Kind == StreamTroubleKind.ClientStalled && IsCurrent(orchestrator))
+                    else if (trouble.Kind == StreamTroubleKind.Stalled && IsCurrent(orchestrator))
                     {
                         _link._streams?.NoteClientStall(trouble.StreamId);
                     }
@@ -2112,7 +2112,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     // The mark is consumed by the first keyframe or repair request for that
                     // stream, even when the request is then dropped as not current.
                     KeyframeCause cause = _decoderBehind.Remove(request.StreamId)
-                        ? KeyframeCause.DecoderLost : KeyframeCause.Unknown;
+                        ? KeyframeCause.DecoderBehind : KeyframeCause.Unknown;
                     // Cleared before filtering on currentness so a stale mark cannot linger for a later
                     // stream with the same id.
                     if (IsCurrent(orchestrator))
@@ -2135,7 +2135,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     {
                         // The client's decoder is lost: only a fresh keyframe helps.
                         _link._streams!.RequestKeyframe(
-                            repair.StreamId, KeyframeCause.DecoderLost);
+                            repair.StreamId, KeyframeCause.DecoderBehind);
                     }
                     else
                     {
@@ -2174,7 +2174,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                         orchestrator.NoteRemoteSecureAttention(SessionId);
                     }
                     if (IsCurrent(orchestrator)
-                        && orchestrator.State == HostSessionState.Running
+                        && orchestrator.State == HostSessionState.Active
                         && orchestrator.RemoteInputHeld is false)
                     {
                         _link._supervisor.RequestSas();
@@ -2236,12 +2236,12 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     if (Asked)
                     {
                         accepted &= Grant!.Purpose == "ssh"
-                            ? LinkFeatures.Tunnels | LinkFeatures.SshAccess | LinkFeatures.SshKeys
+                            ? LinkFeatures.Tunnels | LinkFeatures.SshOfThisPc | LinkFeatures.SshKeys
                             : LinkFeatures.SshKeys;
                     }
                     else if (_link._trust is not null)
                     {
-                        accepted |= LinkFeatures.TrustedList;
+                        accepted |= LinkFeatures.Trust;
                     }
 
                     // The state word above is claimed only once, so the link is started once too.
@@ -2269,7 +2269,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             TunnelOpenStatus.Refused, "a client of another account gets no tunnels"));
                     }
                     else if (Asked
-                        && open.Kind is not TunnelKind.Ssh)
+                        && open.Kind is not TunnelKind.SshOfThisPc)
                     {
                         SendControl(new TunnelOpenedMessage(open.TunnelId,
                             TunnelOpenStatus.Refused, "a client of another account gets only the SSH server of the PC"));
@@ -2294,13 +2294,13 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                         else if (operation == AskedOperationSeen)
                         {
                             SendControl(new TunnelOpenedMessage(open.TunnelId,
-                                TunnelOpenStatus.Busy, "one SSH connection for each Allow"));
+                                TunnelOpenStatus.LimitReached, "one SSH connection for each Allow"));
                         }
                     }
                     else
                     {
                         SendControl(new TunnelOpenedMessage(open.TunnelId,
-                            TunnelOpenStatus.Unavailable, "this host takes no tunnel"));
+                            TunnelOpenStatus.Unsupported, "this host takes no tunnel"));
                     }
 
                     break;
@@ -2344,7 +2344,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     else
                     {
                         SendControl(new TunnelOpenedMessage(0,
-                            TunnelOpenStatus.Unavailable, "this host has no SSH server"));
+                            TunnelOpenStatus.Unsupported, "this host has no SSH server"));
                     }
 
                     break;
@@ -2359,7 +2359,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                         Grant is not null && Grant.Purpose != "ssh-key")
                     {
                         SendControl(new SshKeysMessage(
-                            SshKeysStatus.Refused,
+                            SshKeysStatus.Failed,
                             string.Empty,
                             Grant.Purpose != "desktop"
                                 ? "the person at the PC allowed no key"
@@ -2370,10 +2370,10 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     {
                         // The time for this allowance is over; nothing is answered.
                     }
-                    else if (SessionPlan.Allows(Limits, TicketGrants.SshKeys) is false)
+                    else if (SessionPlan.Allows(Limits, TicketGrants.AccountKeys) is false)
                     {
                         // For an asked client this refusal also ends the link with a bye.
-                        RefuseKeyAttach(SshKeysStatus.Refused, "plan");
+                        RefuseKeyAttach(SshKeysStatus.Failed, "plan");
                     }
                     else if (_link._tunnels is { } handler)
                     {
@@ -2381,7 +2381,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     }
                     else
                     {
-                        RefuseKeyAttach(SshKeysStatus.Unavailable, "this host has no SSH server");
+                        RefuseKeyAttach(SshKeysStatus.NoServer, "this host has no SSH server");
                     }
 
                     break;
@@ -2394,12 +2394,12 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     }
                     else if (Grant is not null && Grant.Purpose is not "ssh" and not "ssh-key" and not "ssh-key-detach")
                     {
-                        SendControl(new SshKeysMessage(SshKeysStatus.Refused, string.Empty,
+                        SendControl(new SshKeysMessage(SshKeysStatus.Failed, string.Empty,
                             "a client of another account gets no SSH keys"));
                     }
-                    else if (SessionPlan.Allows(Limits, TicketGrants.SshKeys) is false)
+                    else if (SessionPlan.Allows(Limits, TicketGrants.AccountKeys) is false)
                     {
-                        SendControl(new SshKeysMessage(SshKeysStatus.Refused, string.Empty, "plan"));
+                        SendControl(new SshKeysMessage(SshKeysStatus.Failed, string.Empty, "plan"));
                     }
                     else if (_link._tunnels is { } handler)
                     {
@@ -2407,7 +2407,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     }
                     else
                     {
-                        SendControl(new SshKeysMessage(SshKeysStatus.Unavailable, string.Empty,
+                        SendControl(new SshKeysMessage(SshKeysStatus.NoServer, string.Empty,
                             "this host has no SSH server"));
                     }
 
@@ -2420,12 +2420,12 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     }
                     else if (Asked)
                     {
-                        SendControl(new SshKeyListResultMessage(SshKeysStatus.Refused,
+                        SendControl(new SshKeyListResultMessage(SshKeysStatus.Failed,
                             "a client of another account gets no list of keys", default));
                     }
-                    else if (SessionPlan.Allows(Limits, TicketGrants.SshKeys) is false)
+                    else if (SessionPlan.Allows(Limits, TicketGrants.AccountKeys) is false)
                     {
-                        SendControl(new SshKeyListResultMessage(SshKeysStatus.Refused, "plan", default));
+                        SendControl(new SshKeyListResultMessage(SshKeysStatus.Failed, "plan", default));
                     }
                     else if (_link._tunnels is { } handler)
                     {
@@ -2433,7 +2433,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     }
                     else
                     {
-                        SendControl(new SshKeyListResultMessage(SshKeysStatus.Unavailable,
+                        SendControl(new SshKeyListResultMessage(SshKeysStatus.NoServer,
                             "this host has no SSH server", default));
                     }
 
@@ -2453,17 +2453,17 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     {
                         SendControl(new DeviceAnswerMessage(
                             offer.RedirectId,
-                            DeviceAnswerStatus.Refused,
+                            DeviceAnswerStatus.Unsupported,
                             "plan",
-                            new DeviceFailureParameters(DeviceFailureCode.NotAllowed).ToArray()));
+                            new DeviceFailureParameters(DeviceFailureCode.DisabledByPolicy).ToArray()));
                     }
                     else if (_link._devices is not { } handler)
                     {
                         SendControl(new DeviceAnswerMessage(
                             offer.RedirectId,
-                            DeviceAnswerStatus.Refused,
+                            DeviceAnswerStatus.Unsupported,
                             "this host does not redirect devices",
-                            new DeviceFailureParameters(DeviceFailureCode.NotConfigured).ToArray()));
+                            new DeviceFailureParameters(DeviceFailureCode.UnsupportedSystem).ToArray()));
                     }
                     else if (IsCurrent(orchestrator))
                     {
@@ -2473,9 +2473,9 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     {
                         SendControl(new DeviceAnswerMessage(
                             offer.RedirectId,
-                            DeviceAnswerStatus.NotCurrent,
+                            DeviceAnswerStatus.Failed,
                             "this session is not the current one",
-                            new DeviceFailureParameters(DeviceFailureCode.BadState).ToArray()));
+                            new DeviceFailureParameters(DeviceFailureCode.ServiceUnavailable).ToArray()));
                     }
 
                     break;
@@ -2504,7 +2504,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             occupant.RedirectId,
                             occupant.Token,
                             DeviceOccupantCloseStatus.Failed,
-                            DeviceFailureCode.Unsupported,
+                            DeviceFailureCode.UnsupportedSystem,
                             "this host does not redirect devices"));
                     }
 
@@ -2602,8 +2602,8 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
         /// <summary>The refusal of a trust request, in the answer message the client waits for.</summary>
         private static SessionMessage TrustFailure(SessionMessage request, string text) =>
             request is TrustListMessage
-                ? new TrustListResultMessage(TrustStatus.Unavailable, text, "", default, default)
-                : new TrustResultMessage(TrustStatus.Unavailable, text, "", 0, 0);
+                ? new TrustListResultMessage(TrustStatus.Failed, text, "", default, default)
+                : new TrustResultMessage(TrustStatus.Failed, text, "", 0, 0);
 
         private bool IsCurrent(SessionOrchestrator orchestrator)
         {
@@ -2776,7 +2776,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             // For an "ssh" grant, each tunnel the host reports as opened starts
                             // the SshFor limit of that connection, timed from AskedOperationSeen.
                             // Tunnel 0 does not start it.
-                            if (message is TunnelOpenedMessage { TunnelId: not 0, Status: TunnelOpenStatus.Opened })
+                            if (message is TunnelOpenedMessage { TunnelId: not 0, Status: TunnelOpenStatus.Open })
                             {
                                 _ = EnforceAskedLimitAsync(AskedLimits.SshFor, "the allowed SSH connection is over",
                                     AskedOperationSeen);

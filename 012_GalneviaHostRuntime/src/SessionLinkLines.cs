@@ -24,7 +24,7 @@ internal static class SessionLinkLines
         if (path is { } connectionPath && link.Fresh && link.RoundTripMs > 0)
         {
             return new SessionLinkLine(
-                connectionPath is ConnectionPath.Relayed,
+                connectionPath is ConnectionPath.Relay,
                 fps,
                 link.RoundTripMs);
         }

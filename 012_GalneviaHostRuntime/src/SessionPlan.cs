@@ -77,10 +77,10 @@ internal static class SessionPlan
     public static bool Allows(this TicketLimits limits, DeviceKind kind)
         => limits.Allows(kind switch
         {
-            DeviceKind.Keyboard => TicketGrants.Keyboard,
-            DeviceKind.Mouse => TicketGrants.Mouse,
-            DeviceKind.GamepadHybrid => TicketGrants.Gamepad,
-            DeviceKind.Clipboard => TicketGrants.Clipboard,
+            DeviceKind.Microphone => TicketGrants.Microphone,
+            DeviceKind.Camera => TicketGrants.Camera,
+            DeviceKind.Speaker => TicketGrants.Audio,
+            DeviceKind.Printer => TicketGrants.Printers,
             _ => TicketGrants.None
         });
 

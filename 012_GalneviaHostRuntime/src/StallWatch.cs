@@ -85,7 +85,7 @@ internal sealed class StallWatch
                 // A breaking key only releases it; a press counts once until that release, so
                 // repeats of a held key and lone modifiers add nothing.
                 case KeyMessage key:
-                    if ((key.Flags & KeyFlags.Breaking) != 0)
+                    if ((key.Flags & KeyFlags.Up) != 0)
                     {
                         _heldKeys.Remove(key.ScanCode);
                         break;
@@ -272,11 +272,11 @@ internal sealed class StallWatch
             // of them a still screen is not reported.
             var cause = _lost
                 ? StreamStallCause.CaptureLost
-                : guardBlind ? StreamStallCause.GuardBlind
-                : Unanswered(now) ? StreamStallCause.InputNotAnswered
-                : StreamStallCause.None;
+                : guardBlind ? StreamStallCause.InputBlind
+                : Unanswered(now) ? StreamStallCause.NoAnswer
+                : StreamStallCause.Over;
 
-            if (cause != StreamStallCause.None)
+            if (cause != StreamStallCause.Over)
             {
                 _standing = true;
                 _cause = cause;
@@ -334,8 +334,8 @@ internal static class StallText
 {
     public static string Name(StreamStallCause cause) => cause switch
     {
-        StreamStallCause.InputNotAnswered => "no-answer",
-        StreamStallCause.GuardBlind => "input-blind",
+        StreamStallCause.NoAnswer => "no-answer",
+        StreamStallCause.InputBlind => "input-blind",
         StreamStallCause.CaptureLost => "capture-lost",
         _ => "not-explained",
     };
@@ -374,8 +374,8 @@ internal static class StallText
 
     private static string Why(StreamStallCause cause) => cause switch
     {
-        StreamStallCause.InputNotAnswered => "the input of the client got no answer",
-        StreamStallCause.GuardBlind => "the hooks do not show the self-check",
+        StreamStallCause.NoAnswer => "the input of the client got no answer",
+        StreamStallCause.InputBlind => "the hooks do not show the self-check",
         StreamStallCause.CaptureLost => "the capture was lost",
         _ => "not explained",
     };

@@ -183,7 +183,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             // starts at 0 and is learned from the pipelines in ObserveSoftwareWorkers.
             _workerSessionEligible = request.Profile == SessionProfile.Game &&
                 request.Layout.Count >= 2 && request.Quality is not null &&
-                (request.Features & ClientFeatures.CutAtNalUnits) != 0 &&
+                (request.Features & ClientFeatures.SliceLoss) != 0 &&
                 _options.Slices == 4;
             // Without the worker model, a fixed three- or four-worker setting is taken as the session's
             // configured count.
@@ -724,7 +724,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
     public void RequestKeyframe(byte streamId)
     {
         foreach (var pipeline in _pipelines.Where(p => p.StreamId == streamId))
-            pipeline.RequestKeyframe(KeyframeCause.Recovery);
+            pipeline.RequestKeyframe(KeyframeCause.Unknown);
     }
 
     public void RequestKeyframe(byte streamId, KeyframeCause cause)
@@ -917,7 +917,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         // The seconds are clamped to what a ushort holds, and an ended stall is sent with an
         // unspecified cause.
         _events.OnStreamStalled(new(change.StreamId, (ushort)Math.Clamp(change.Seconds, 0, 65535),
-            ended ? StreamStallCause.Unspecified : change.Cause, Limit(StallText.ForClient(change, health))));
+            ended ? StreamStallCause.Over : change.Cause, Limit(StallText.ForClient(change, health))));
     }
 
     /// <summary>What the watch of the streams described the PC as, evaluated at the moment of the
@@ -1219,7 +1219,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         if (steady)
             return Whole(ceilingKbps * (double)SteadyBufferPictures / Math.Max(fps, 1));
         double picture = BitsPerPixelOfANewPicture * width * height / 1000d;
-        double seconds = quality == QualityStrategy.LowLatency ? LowBufferSeconds : LongestBufferSeconds;
+        double seconds = quality == QualityStrategy.Low ? LowBufferSeconds : LongestBufferSeconds;
         // Otherwise the smallest of one new picture, seconds of the ceiling and 3200. For
         // 1920×1080 at 8000 kbit/s, the picture is 2903 kbit and 0.3 s is 2400, so 2400; with low
         // latency, 0.15 s gives 1200.
@@ -1840,8 +1840,8 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             StatisticsEpoch = statisticsEpoch;
             _quality = quality;
             _resizable = resizable;
-            _cutAtNal = (features & ClientFeatures.CutAtNalUnits) != 0;
-            _parity = (features & ClientFeatures.ParityRecovery) != 0;
+            _cutAtNal = (features & ClientFeatures.SliceLoss) != 0;
+            _parity = (features & ClientFeatures.VideoParity) != 0;
             _progressiveRecovery = (features & ClientFeatures.ProgressiveRecovery) != 0;
             _localPointer = (features & ClientFeatures.LocalPointer) != 0;
             _scalable = scalable;
@@ -1927,13 +1927,13 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         {
             // Every request is counted for the ladder, even one answered below by a frame already
             // on its way.
-            Interlocked.Add(ref _requests, cause == KeyframeCause.Behind ? BehindRequest : PlainRequest);
+            Interlocked.Add(ref _requests, cause == KeyframeCause.DecoderBehind ? BehindRequest : PlainRequest);
             // While a protected recovery frame is being sent, that frame answers the request.
             if (Volatile.Read(ref _recoverySending) != 0)
                 return;
             // A request because the client is behind, or one made while paused, asks a keyframe
             // but does not count as recovery, so it cannot make a keyframe a protected one.
-            if (!_paused && cause != KeyframeCause.Behind)
+            if (!_paused && cause != KeyframeCause.DecoderBehind)
                 Interlocked.Increment(ref _recoveryRequested);
             Interlocked.Exchange(ref _keyframeRequested, 1);
             _waiter.Wake();
@@ -1945,7 +1945,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             Interlocked.Increment(ref _repairsTotal);
             // A corrupt picture always asks for a keyframe; otherwise one is asked only while the
             // stream is not in refresh mode, though the repair is counted either way.
-            if ((flags & RepairFlags.Corrupt) != 0 || Volatile.Read(ref _refreshing) == 0)
+            if ((flags & RepairFlags.Undecodable) != 0 || Volatile.Read(ref _refreshing) == 0)
             {
                 if (Volatile.Read(ref _recoverySending) != 0)
                     return;
@@ -2411,7 +2411,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             var encoder = holder ?? throw new ArgumentNullException(nameof(holder));
             bool game = _profile == SessionProfile.Game;
             // A desktop stream watches how much the screen moves.
-            if (_profile == SessionProfile.Desktop)
+            if (_profile == SessionProfile.Work)
             {
                 // Only a desktop stream watches motion, starting from the current capture count
                 // and presentation snapshot.

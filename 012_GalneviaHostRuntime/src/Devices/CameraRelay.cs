@@ -266,7 +266,7 @@ internal sealed partial class CameraRelay : DeviceRelay
         }
         catch (VideoCodecException exception)
         {
-            throw new DeviceBackendException(DeviceFailureCode.DecoderUnavailable,
+            throw new DeviceBackendException(DeviceFailureCode.ComponentMissing,
                 "the H.264 decoder is not available: " + exception.Message, exception);
         }
 
@@ -922,7 +922,7 @@ internal sealed partial class CameraRelay : DeviceRelay
             case VideoChunkResult.Malformed:
                 DeviceCounters.Add(ref Scope.Counters.CamChunksMalformed);
                 break;
-            case VideoChunkResult.Refused:
+            case VideoChunkResult.Rejected:
                 DeviceCounters.Add(ref Scope.Counters.CamChunksRefused);
                 break;
         }
@@ -1009,7 +1009,7 @@ internal sealed partial class CameraRelay : DeviceRelay
 
         if (unavailable)
         {
-            ReportFailure(new DeviceFailure(DeviceFailureCode.CameraInProcessUnavailable,
+            ReportFailure(new DeviceFailure(DeviceFailureCode.ServiceUnavailable,
                 "the camera cannot show pictures"));
         }
     }
@@ -1023,7 +1023,7 @@ internal sealed partial class CameraRelay : DeviceRelay
         if (++_consecutiveFailures >= MaxConsecutiveFailures)
         {
             _consecutiveFailures = 0;
-            ReportFailure(new DeviceFailure(DeviceFailureCode.CameraDecoderFailure,
+            ReportFailure(new DeviceFailure(DeviceFailureCode.InternalError,
                 "the video cannot be decoded"));
         }
     }

@@ -33,7 +33,7 @@ public sealed partial class DeviceRedirector
     private void QueueCreation(DeviceScope scope, DeviceSlot slot)
     {
         if (_creations.Writer.TryWrite(new CreationWork(scope, slot))) return;
-        FailSlot(scope, slot, new DeviceFailure(DeviceFailureCode.Unavailable, "too many devices are waiting to be created", null));
+        FailSlot(scope, slot, new DeviceFailure(DeviceFailureCode.LimitReached, "too many devices are waiting to be created", null));
     }
 
     private async Task CreationLoopAsync()
@@ -90,8 +90,8 @@ public sealed partial class DeviceRedirector
                 failure = ex switch
                 {
                     DeviceBackendException backend => new DeviceFailure(backend.Code, backend.Message, backend.Occupancy),
-                    OperationCanceledException => new DeviceFailure(DeviceFailureCode.TimedOut, "the device was not created in time", null),
-                    _ => new DeviceFailure(DeviceFailureCode.Internal, "the device could not be created", null),
+                    OperationCanceledException => new DeviceFailure(DeviceFailureCode.ServiceUnavailable, "the device was not created in time", null),
+                    _ => new DeviceFailure(DeviceFailureCode.InternalError, "the device could not be created", null),
                 };
                 if (ex is not DeviceBackendException) Logger.LogWarning(ex, "Creating device {RedirectId} failed", slot.RedirectId);
             }
@@ -229,7 +229,7 @@ public sealed partial class DeviceRedirector
         {
             // Only the CreateTimeout limit turns into Unavailable; a cancelled creation token
             // passes its OperationCanceledException on.
-            throw new DeviceBackendException(DeviceFailureCode.Unavailable,
+            throw new DeviceBackendException(DeviceFailureCode.ServiceUnavailable,
                 "the " + DeviceText.Label(kind).ToLowerInvariant() + " that was there before is still being removed", null, null);
         }
     }

@@ -22,7 +22,7 @@ public sealed partial class DeviceRedirector
     /// </summary>
     private static DeviceAnswerStatus StatusOf(DeviceFailureCode code) => code switch
     {
-        DeviceFailureCode.Disabled or DeviceFailureCode.NoUseReports or DeviceFailureCode.NoBackend => DeviceAnswerStatus.Unsupported,
+        DeviceFailureCode.DisabledByPolicy or DeviceFailureCode.ComponentMissing or DeviceFailureCode.UnsupportedSystem => DeviceAnswerStatus.Unsupported,
         _ => DeviceAnswerStatus.Failed,
     };
 
@@ -211,7 +211,7 @@ public sealed partial class DeviceRedirector
         // Every printer id is closed towards the client, including those whose slot had no relay
         // yet.
         foreach (var (redirectId, _) in released)
-            CloseTowardsClient(scope, redirectId, DeviceFailureCode.TimedOut, "the client does not acknowledge print data");
+            CloseTowardsClient(scope, redirectId, DeviceFailureCode.ServiceUnavailable, "the client does not acknowledge print data");
         StartEffects(released.Select(c => c.Relay).OfType<DeviceRelay>().ToArray(), "print failure");
     }
 
@@ -227,10 +227,10 @@ public sealed partial class DeviceRedirector
     /// <summary>Tells the client that a device is over, and why, so it can stop rather than wait.</summary>
     private void CloseTowardsClient(DeviceScope scope, byte redirectId, DeviceFailureCode code, string text)
     {
-        scope.Diagnostics.Close(redirectId, DeviceCloseReason.UnexpectedBreak, code, "host");
+        scope.Diagnostics.Close(redirectId, DeviceCloseReason.Error, code, "host");
         Logger.LogInformation("Device session {SessionId}: host closed {RedirectId}, code {Code}, stage {Stage}",
             scope.SessionId, redirectId, code, scope.Diagnostics.Stage(redirectId));
         ClientChannel.SendControl(scope.SessionId,
-            new DeviceCloseMessage(redirectId, DeviceCloseReason.UnexpectedBreak, code, DeviceText.ForMessage(text)));
+            new DeviceCloseMessage(redirectId, DeviceCloseReason.Error, code, DeviceText.ForMessage(text)));
     }
 }

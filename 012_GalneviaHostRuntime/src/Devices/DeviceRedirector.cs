@@ -358,12 +358,12 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             if (scope is null || scope.SessionId != sessionId || scope.Ended)
             {
                 DeviceCounters.Add(ref Counters.OffersUnarmed);
-                Reply(sessionId, offer.RedirectId, DeviceAnswerStatus.Failed, "device redirection is not ready for this session", DeviceFailureCode.Unavailable);
+                Reply(sessionId, offer.RedirectId, DeviceAnswerStatus.Failed, "device redirection is not ready for this session", DeviceFailureCode.ServiceUnavailable);
                 return;
             }
             // Replay queries leave the diagnostics alone; a real offer is logged at information
             // only when the diagnostics record returns true for it.
-            if ((offer.Flags & DeviceOfferFlags.Replay) == 0 && scope.Diagnostics.Offer(offer.RedirectId, offer.Kind))
+            if ((offer.Flags & DeviceOfferFlags.ReplayOnly) == 0 && scope.Diagnostics.Offer(offer.RedirectId, offer.Kind))
                 Logger.LogInformation("Device session {SessionId}: offer {RedirectId} ({Kind}), flags {Flags}, gate {GateOpen}",
                     sessionId, offer.RedirectId, offer.Kind, offer.Flags, scope.GateOpen);
             HandleOffer(scope, offer);
@@ -373,7 +373,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             // Any exception still gets the client an Internal answer; a second failure while
             // sending it is only logged, so nothing escapes to the caller.
             Logger.LogError(ex, "The offer for redirect id {RedirectId} could not be handled", offer.RedirectId);
-            try { Reply(sessionId, offer.RedirectId, DeviceAnswerStatus.Failed, "the host could not handle the offer", DeviceFailureCode.Internal); }
+            try { Reply(sessionId, offer.RedirectId, DeviceAnswerStatus.Failed, "the host could not handle the offer", DeviceFailureCode.InternalError); }
             catch (Exception sendEx) { Logger.LogError(sendEx, "The answer for redirect id {RedirectId} could not be sent", offer.RedirectId); }
         }
     }
@@ -465,20 +465,20 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         var name = DeviceText.Label(kind).ToLowerInvariant();
         if (!Options.IsEnabled(kind))
         {
-            Reply(sessionId, id, DeviceAnswerStatus.Unsupported, $"redirection of a {name} is switched off on this host", DeviceFailureCode.Disabled);
+            Reply(sessionId, id, DeviceAnswerStatus.Unsupported, $"redirection of a {name} is switched off on this host", DeviceFailureCode.DisabledByPolicy);
             return;
         }
         if (!HasBackend(kind))
         {
-            Reply(sessionId, id, DeviceAnswerStatus.Unsupported, $"this host cannot redirect a {name}", DeviceFailureCode.NoBackend);
+            Reply(sessionId, id, DeviceAnswerStatus.Unsupported, $"this host cannot redirect a {name}", DeviceFailureCode.UnsupportedSystem);
             return;
         }
         // A camera offer that asks for use reports is refused as Unsupported when the camera
         // backend cannot give them; without that flag any camera backend will do.
-        if (kind == DeviceKind.Camera && ((offer.Flags & DeviceOfferFlags.TellsUse) != 0)
+        if (kind == DeviceKind.Camera && ((offer.Flags & DeviceOfferFlags.OnDemand) != 0)
             && _backends.Camera is { TellsUse: false })
         {
-            Reply(sessionId, id, DeviceAnswerStatus.Unsupported, CannotTellUseText, DeviceFailureCode.NoUseReports);
+            Reply(sessionId, id, DeviceAnswerStatus.Unsupported, CannotTellUseText, DeviceFailureCode.ComponentMissing);
             return;
         }
 
@@ -506,14 +506,14 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             // The session may have ended between the lock-free read and taking the lock.
             if (scope.Ended)
             {
-                rejected = DeviceFailureCode.Unavailable;
+                rejected = DeviceFailureCode.ServiceUnavailable;
                 answer = "the session is ending";
             }
             else if (kind == DeviceKind.Printer && scope.Printing is { IsStopped: true })
             {
                 // Once printing has stopped for the session, every further printer offer is
                 // refused with TimedOut.
-                rejected = DeviceFailureCode.TimedOut;
+                rejected = DeviceFailureCode.ServiceUnavailable;
                 answer = "the client does not take print data";
             }
             else
@@ -535,7 +535,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
                 {
                     // A removal of the kind still running refuses the offer rather than queueing
                     // it; Removing takes _removalGate while scope.Sync is held.
-                    rejected = DeviceFailureCode.Unavailable;
+                    rejected = DeviceFailureCode.ServiceUnavailable;
                     answer = $"the {name} that was there before is still being removed";
                 }
                 else
@@ -578,21 +578,21 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
 
     /// <summary>Answers a query for an offer by sending its last answer again rather than a second device.</summary>
     /// <remarks>
-    /// A query keeps the offer's flags apart from <see cref="DeviceOfferFlags.Replay"/>, which is
+    /// A query keeps the offer's flags apart from <see cref="DeviceOfferFlags.ReplayOnly"/>, which is
     /// how an offer and a query are told apart on the wire without naming one. A query about an id
     /// that was never offered is ignored, so a client cannot create a device just by asking after one.
     /// </remarks>
     private bool TryReplay(DeviceScope scope, DeviceOfferMessage offer)
     {
         // Without the Replay flag this is a real offer, and HandleOffer goes on with it.
-        if ((offer.Flags & DeviceOfferFlags.Replay) == 0) return false;
+        if ((offer.Flags & DeviceOfferFlags.ReplayOnly) == 0) return false;
         DeviceRelay? ready;
         lock (scope.Sync)
         {
             // The query must equal the stored offer once its Replay bit is cleared; an ended
             // scope, a missing, removed or differing slot gets no answer at all.
             if (scope.Ended || !scope.Slots.TryGetValue(offer.RedirectId, out var slot) || slot.Removed
-                || !slot.Matches(offer with { Flags = offer.Flags & ~DeviceOfferFlags.Replay }))
+                || !slot.Matches(offer with { Flags = offer.Flags & ~DeviceOfferFlags.ReplayOnly }))
             {
                 Logger.LogDebug("Device session {SessionId}: replay query {RedirectId} has no matching live offer", scope.SessionId, offer.RedirectId);
                 return true;
@@ -659,8 +659,8 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
                 }
                 if (!DeviceNegotiation.TrySelectCamera(offered, Options, out var chosen, out problem)) return false;
                 // The report of picture use is asked back only where the host can answer it.
-                if ((offer.Flags & DeviceOfferFlags.TellsUse) != 0 && _backends.Camera is { TellsUse: true })
-                    chosen = chosen with { Flags = chosen.Flags | CameraAnswerFlags.TellsUse };
+                if ((offer.Flags & DeviceOfferFlags.OnDemand) != 0 && _backends.Camera is { TellsUse: true })
+                    chosen = chosen with { Flags = chosen.Flags | CameraAnswerFlags.OnDemand };
                 // A camera slot also keeps the chosen settings as a value, TellsUse flag included.
                 slot = new DeviceSlot(offer.RedirectId, offer.Kind, name, chosen.ToArray()) { Camera = chosen };
                 return true;
@@ -692,7 +692,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
     private void Malformed(SessionId sessionId, byte redirectId, string text)
     {
         DeviceCounters.Add(ref Counters.OffersMalformed);
-        Reply(sessionId, redirectId, DeviceAnswerStatus.Failed, text, DeviceFailureCode.BadParameters);
+        Reply(sessionId, redirectId, DeviceAnswerStatus.Failed, text, DeviceFailureCode.MalformedParameters);
     }
 
     private void Reply(SessionId sessionId, byte redirectId, DeviceAnswerStatus status, string text, DeviceFailureCode code)
@@ -734,7 +734,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
     {
         // Only AlreadyOpen with occupancy details gets the list of programs; any other failure is
         // a plain answer whose status StatusOf derives from the code.
-        if (failure.Code != DeviceFailureCode.AlreadyOpen || failure.Occupancy is null)
+        if (failure.Code != DeviceFailureCode.Occupied || failure.Occupancy is null)
         {
             Reply(scope.SessionId, redirectId, StatusOf(failure.Code), failure.Text, failure.Code);
             return;
@@ -750,7 +750,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             // A name too long, or more programs than the wire allows in one reason. The client still
             // learns that the device is in use, without the programs.
             Logger.LogWarning(ex, "The programs in the way of device {RedirectId} could not be put into the answer", redirectId);
-            Reply(scope.SessionId, redirectId, DeviceAnswerStatus.Failed, failure.Text, DeviceFailureCode.AlreadyOpen);
+            Reply(scope.SessionId, redirectId, DeviceAnswerStatus.Failed, failure.Text, DeviceFailureCode.Occupied);
             return;
         }
         SendAnswer(scope.SessionId, redirectId, DeviceAnswerStatus.Failed, answerText, parameters);
@@ -788,7 +788,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         var mayOffer = closable.Length == 0 || LockedText() is null;
         // Every occupied answer starts with the AlreadyOpen failure parameters; the list of
         // programs is appended after them when one is shown.
-        var withheld = new DeviceFailureParameters(DeviceFailureCode.AlreadyOpen).ToArray();
+        var withheld = new DeviceFailureParameters(DeviceFailureCode.Occupied).ToArray();
         var text = OccupiedText(occupancy, named.Length, shown);
         // Holds the token given to each closable program in this answer; a missing entry reads as
         // zero, meaning no token.
@@ -843,7 +843,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             var token = issued.GetValueOrDefault(program.Program.Id);
             // Ask and end flags are set only alongside a token, each from what the program allows.
             var flags = token == 0 ? DeviceOccupantFlags.None
-                : (program.Program.MayAskToClose ? DeviceOccupantFlags.CanAsk : DeviceOccupantFlags.None)
+                : (program.Program.MayAskToClose ? DeviceOccupantFlags.CanClose : DeviceOccupantFlags.None)
                     | (program.Program.MayEnd ? DeviceOccupantFlags.CanEnd : DeviceOccupantFlags.None);
             occupants.Add(new DeviceOccupant(token, flags, program.Program.Id.ProcessId, program.Image, program.Name));
         }
@@ -892,20 +892,20 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
                 // The programs last offered are only a promise while devices are prepared and the host
                 // is playing, so a request out of time is refused rather than guessed at.
                 Logger.LogDebug("The request to {Verb} {Whom} is refused: the session is not active", VerbOf(request), Whom(scope, request));
-                Answer(sessionId, request, CloseOutcome.Refused(DeviceFailureCode.Refused, "the session is not active, so no program can be closed now"));
+                Answer(sessionId, request, CloseOutcome.Refused(DeviceFailureCode.AccessDenied, "the session is not active, so no program can be closed now"));
                 return;
             }
             if (!Options.ClientMayCloseCablePrograms)
             {
                 Logger.LogDebug("The request to {Verb} {Whom} is refused: the host does not allow it", VerbOf(request), Whom(scope, request));
-                Answer(sessionId, request, CloseOutcome.Refused(DeviceFailureCode.Refused, "this host does not let a client close programs"));
+                Answer(sessionId, request, CloseOutcome.Refused(DeviceFailureCode.AccessDenied, "this host does not let a client close programs"));
                 return;
             }
             // When TryEnterCloseCheck fails the request is refused Unavailable rather than queued.
             if (!scope.TryEnterCloseCheck())
             {
                 Logger.LogDebug("The request to {Verb} {Whom} is refused: other requests are being handled", VerbOf(request), Whom(scope, request));
-                Answer(sessionId, request, CloseOutcome.Refused(DeviceFailureCode.Unavailable, "other requests to close a program are being handled"));
+                Answer(sessionId, request, CloseOutcome.Refused(DeviceFailureCode.ServiceUnavailable, "other requests to close a program are being handled"));
                 return;
             }
             // HandleCloseAsync leaves the check once it has decided; if starting the task throws,
@@ -916,7 +916,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         catch (Exception ex)
         {
             Logger.LogError(ex, "The request to close a program for redirect id {RedirectId} could not be handled", request.RedirectId);
-            try { Answer(sessionId, request, CloseOutcome.Failed(DeviceFailureCode.Internal, "the host could not handle the request")); }
+            try { Answer(sessionId, request, CloseOutcome.Failed(DeviceFailureCode.InternalError, "the host could not handle the request")); }
             catch (Exception sendEx) { Logger.LogError(sendEx, "The result for redirect id {RedirectId} could not be sent", request.RedirectId); }
         }
     }
@@ -935,7 +935,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         catch (Exception ex)
         {
             Logger.LogError(ex, "The request to close a program for redirect id {RedirectId} failed", request.RedirectId);
-            outcome = CloseOutcome.Failed(DeviceFailureCode.Internal, "the host could not close the program");
+            outcome = CloseOutcome.Failed(DeviceFailureCode.InternalError, "the host could not close the program");
         }
         finally { scope.LeaveCloseCheck(); }
         try { Answer(scope.SessionId, request, outcome); }
@@ -961,7 +961,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         if (locked is not null)
         {
             Logger.LogDebug("The request to {Verb} {Whom} is refused: {Reason}", VerbOf(request), Whom(scope, request), locked);
-            return CloseOutcome.Refused(DeviceFailureCode.Refused, locked);
+            return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, locked);
         }
         // Closing refuses overlapping or too frequent closes; any other verdict lets this one go
         // ahead, and only then is End owed.
@@ -969,7 +969,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         {
             case OccupantCloseVerdict.Busy:
                 Logger.LogDebug("The request to {Verb} {Whom} is refused: another is being handled", VerbOf(request), Whom(scope, request));
-                return CloseOutcome.Refused(DeviceFailureCode.Unavailable, "another program is being closed; try again in a moment");
+                return CloseOutcome.Refused(DeviceFailureCode.ServiceUnavailable, "another program is being closed; try again in a moment");
             case OccupantCloseVerdict.TooMany:
             case OccupantCloseVerdict.TooSoon:
                 Logger.LogDebug("The request to {Verb} {Whom} is refused: too many requests", VerbOf(request), Whom(scope, request));
@@ -989,12 +989,12 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             // answers only later may still be closed.
             Logger.LogWarning("The request to {Verb} {Whom} did not end in {Seconds} s and is left to finish",
                 VerbOf(request), Whom(scope, request), Options.OccupantCloseDeadline.TotalSeconds);
-            return CloseOutcome.Failed(DeviceFailureCode.TimedOut, "the host did not finish closing the program in time");
+            return CloseOutcome.Failed(DeviceFailureCode.ServiceUnavailable, "the host did not finish closing the program in time");
         }
         catch (OperationCanceledException) when (scope.Ended)
         {
             Logger.LogInformation("The request to {Verb} {Whom} is given up: the session has ended", VerbOf(request), Whom(scope, request));
-            return CloseOutcome.Refused(DeviceFailureCode.Refused, "the session has ended");
+            return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, "the session has ended");
         }
         finally
         {
@@ -1016,14 +1016,14 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         if (entry is null)
         {
             Logger.LogWarning("The request to {Verb} {Whom} is refused: the host did not name it", VerbOf(request), Whom(scope, request));
-            return CloseOutcome.Refused(DeviceFailureCode.Unknown, "the host did not name this program");
+            return CloseOutcome.Refused(DeviceFailureCode.NoSuchDevice, "the host did not name this program");
         }
         var force = (request.Flags & DeviceOccupantCloseFlags.Force) != 0;
         var verb = VerbOf(request);
         // Without a closer backend nothing can be closed, and the client is told so with a
         // TimedOut detail.
         if (_backends.OccupantCloser is not { } closer)
-            return CloseOutcome.Failed(DeviceFailureCode.TimedOut, "this host cannot close programs");
+            return CloseOutcome.Failed(DeviceFailureCode.ServiceUnavailable, "this host cannot close programs");
         var cancel = scope.Cancellation.Token;
         Logger.LogInformation("The client asks to {Verb} {Image} (process {ProcessId}), which is in the way of device {RedirectId}",
             verb, entry.Image, entry.Id.ProcessId, request.RedirectId);
@@ -1037,7 +1037,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
                 Spend(scope, request);
                 return CloseOutcome.Gone("the program has ended or no longer uses the device");
             case OccupantStanding.Unknown:
-                return CloseOutcome.Failed(DeviceFailureCode.TimedOut, "the host could not tell whether the program still uses the device");
+                return CloseOutcome.Failed(DeviceFailureCode.ServiceUnavailable, "the host could not tell whether the program still uses the device");
         }
         // A plain close needs MayAskToClose and a forced one MayEnd, both as the fresh look
         // reports them.
@@ -1045,15 +1045,15 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
         {
             Logger.LogWarning("The request to {Verb} {Image} (process {ProcessId}) is refused: the rules of the host do not allow it",
                 verb, entry.Image, entry.Id.ProcessId);
-            return CloseOutcome.Refused(DeviceFailureCode.Refused, $"the host does not let a client {verb} this program");
+            return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, $"the host does not let a client {verb} this program");
         }
         // The gate and the lock are checked again right before acting, because the look above
         // awaited and may have taken a while.
         if (!scope.GateOpen || scope.Ended)
-            return CloseOutcome.Refused(DeviceFailureCode.Refused, "the session is not active, so no program can be closed now");
+            return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, "the session is not active, so no program can be closed now");
         var locked = LockedText();
         if (locked is not null)
-            return CloseOutcome.Refused(DeviceFailureCode.Refused, locked);
+            return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, locked);
         // StillRunning, Refused and Failed leave the token in place, so the client can name it
         // again, for instance with Force.
         var outcome = force
@@ -1082,7 +1082,7 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             case OccupantAsk.Gone:
                 return CloseOutcome.Gone("the program has ended or no longer uses the device");
             default:
-                return CloseOutcome.Refused(DeviceFailureCode.Refused, $"the host does not let a client close this program");
+                return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, $"the host does not let a client close this program");
         }
     }
 
@@ -1096,13 +1096,13 @@ public sealed partial class DeviceRedirector : IDeviceRedirection, IDeviceMessag
             case OccupantEnd.Ended:
                 return await closer.WaitForExitAsync(entry.Id, Options.OccupantExitTimeout, cancellationToken).ConfigureAwait(false)
                     ? CloseOutcome.Closed("the program has been ended")
-                    : CloseOutcome.Failed(DeviceFailureCode.Internal, "the program is still running after it was ended");
+                    : CloseOutcome.Failed(DeviceFailureCode.InternalError, "the program is still running after it was ended");
             case OccupantEnd.Gone:
                 return CloseOutcome.Gone("the program has ended or no longer uses the device");
             case OccupantEnd.AccessDenied:
-                return CloseOutcome.Failed(DeviceFailureCode.Refused, "the system refused to end the program");
+                return CloseOutcome.Failed(DeviceFailureCode.AccessDenied, "the system refused to end the program");
             default:
-                return CloseOutcome.Refused(DeviceFailureCode.Refused, $"the host does not let a client end this program");
+                return CloseOutcome.Refused(DeviceFailureCode.AccessDenied, $"the host does not let a client end this program");
         }
     }
 

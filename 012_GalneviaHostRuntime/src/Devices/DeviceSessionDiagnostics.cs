@@ -132,9 +132,9 @@ internal sealed class DeviceSessionDiagnostics(SessionId sessionId)
             // A failed close records the stage the device had reached. A client close clears the
             // problem, so the device is not listed as failed. Other reasons leave the problem as
             // it was.
-            if (reason == DeviceCloseReason.Failed)
+            if (reason == DeviceCloseReason.Error)
                 outcome.Problem = $"device {id} ({outcome.Kind}): {source} close {reason}, code {code}, stage {outcome.Stage}";
-            else if (reason == DeviceCloseReason.Client)
+            else if (reason == DeviceCloseReason.Removed)
                 outcome.Problem = null;
         }
     }

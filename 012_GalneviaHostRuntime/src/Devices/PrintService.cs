@@ -441,7 +441,7 @@ internal sealed class PrintService : IDisposable
             var begin = new PrintJobBeginMessage(
                 job.JobId,
                 printer.RedirectId,
-                PrintJobFormat.Eps,
+                PrintJobFormat.Pdf,
                 PrintJobFlags.None,
                 (ushort)maxCopies,
                 DeviceText.ForMessage(job.Spooled.Title),
@@ -481,7 +481,7 @@ internal sealed class PrintService : IDisposable
                         // afterwards.
                         SendMessage(job, SessionMessageCodec.ToArray(new PrintJobEndMessage(
                             job.JobId,
-                            PrintJobEndStatus.SpoolUnreadable,
+                            PrintJobEndStatus.SpoolerError,
                             (ulong)sent,
                             new byte[32])));
                         return;
@@ -509,7 +509,7 @@ internal sealed class PrintService : IDisposable
                 // letting the client check what it received.
                 var end = new PrintJobEndMessage(
                     job.JobId,
-                    PrintJobEndStatus.Transmitted,
+                    PrintJobEndStatus.Complete,
                     (ulong)length,
                     hasher.GetHashAndReset());
 

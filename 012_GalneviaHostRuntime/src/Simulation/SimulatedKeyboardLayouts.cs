@@ -48,7 +48,7 @@ public sealed class SimulatedKeyboardLayouts : IKeyboardLayouts
             _calls.Add(new SimulatedKeyboardLayoutCall(SimulatedKeyboardLayoutOperation.Prepare, table.Id));
             (PreparedKeyboardLayout layout, int holds) = _prepared.GetValueOrDefault(table.Id);
             // A new layout starts as Prepared with no reason, under the table's name.
-            layout ??= new PreparedKeyboardLayout(table.Id, KeyboardLayoutResult.Prepared, KeyboardLayoutReason.None, table.Name, null);
+            layout ??= new PreparedKeyboardLayout(table.Id, KeyboardLayoutResult.Copy, KeyboardLayoutReason.None, table.Name, null);
             _prepared[table.Id] = (layout, holds + 1);
             return Task.FromResult(layout);
         }

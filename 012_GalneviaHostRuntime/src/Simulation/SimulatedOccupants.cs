@@ -121,7 +121,7 @@ public sealed class SimulatedOccupants : IOccupantCloser
             // A reason alone is enough to throw, giving an occupancy with an empty program list.
             if (programs.Length > 0 || _reasons.Count > 0)
             {
-                throw new DeviceBackendException(Galnevia.Protocol.Session.DeviceFailureCode.DeviceOccupied,
+                throw new DeviceBackendException(Galnevia.Protocol.Session.DeviceFailureCode.Occupied,
                     Resource + " is in use", occupancy: new DeviceOccupancy(Resource, programs, [.. _reasons]));
             }
         }

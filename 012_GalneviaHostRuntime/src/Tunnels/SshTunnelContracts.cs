@@ -88,7 +88,7 @@ public sealed record SshMarkedKey(string User, SshPublicKeyLine Key, SshKeyMark 
 public sealed record SshKeyInstallResult(SshKeyInstallOutcome Outcome, string User, string Text)
 {
     /// <summary>True when the change had a single place to land, inside the existing managed block.</summary>
-    public bool IsInPlace => Outcome is SshKeyInstallOutcome.Added or SshKeyInstallOutcome.Unchanged;
+    public bool IsInPlace => Outcome is SshKeyInstallOutcome.Installed or SshKeyInstallOutcome.AlreadyThere;
 
     /// <summary>
     /// The keys the managed block now holds, account by account - the very block Text is the text
@@ -107,7 +107,7 @@ public sealed record SshKeyInstallResult(SshKeyInstallOutcome Outcome, string Us
 public sealed record SshKeyRemoveResult(SshKeyRemoveOutcome Outcome, string User, string Text)
 {
     /// <summary>True when nothing was left to remove (the block was never there, or now is gone).</summary>
-    public bool IsGone => Outcome is SshKeyRemoveOutcome.Removed or SshKeyRemoveOutcome.Unchanged;
+    public bool IsGone => Outcome is SshKeyRemoveOutcome.Removed or SshKeyRemoveOutcome.NotThere;
 
     /// <summary>As on SshKeyInstallResult: the keys the account's authorized_keys still holds - after
     /// a Changed, minus this request's lines by construction (#154/#164). Empty for older requests.</summary>

@@ -25,11 +25,11 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
 {
     /// <summary>The answer when the PC has no SSH server</summary>
     private static readonly SshKeysMessage NoSshServerAnswer =
-        new(SshKeysStatus.NoSshServer, string.Empty, "this PC has no SSH server", ReadOnlyMemory<byte>.Empty);
+        new(SshKeysStatus.NoServer, string.Empty, "this PC has no SSH server", ReadOnlyMemory<byte>.Empty);
 
     /// <summary>The answer when the PC has no SSH server, to a client asking for the list</summary>
     private static readonly SshKeyListResultMessage NoSshKeyList =
-        new(SshKeysStatus.NoSshServer, "this host has no SSH server", ReadOnlyMemory<byte>.Empty);
+        new(SshKeysStatus.NoServer, "this host has no SSH server", ReadOnlyMemory<byte>.Empty);
     /// <summary>
     /// Every answer and every connection end goes out through this link, keyed by session id.
     /// </summary>
@@ -156,8 +156,8 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
     /// <inheritdoc />
     public LinkFeatures Features
         => !_options.Enabled ? LinkFeatures.None : LinkFeatures.Tunnels
-            | (_ssh?.Query() is not null ? LinkFeatures.Ssh : LinkFeatures.None)
-            | (_options.AllowAddresses ? LinkFeatures.TunnelsFreeAddress : LinkFeatures.None);
+            | (_ssh?.Query() is not null ? LinkFeatures.SshOfThisPc : LinkFeatures.None)
+            | (_options.AllowAddresses ? LinkFeatures.TunnelsToAddresses : LinkFeatures.None);
 
     /// <summary>The number of sessions that have tunnels</summary>
     public int SessionCount => _sessions.Count;
@@ -181,7 +181,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
     {
         // A grant allows only an SSH-kind open with purpose "ssh". This refusal goes through the
         // raw link rather than a SessionPort, so it does not end the connection.
-        if (grant is not null && (grant.Purpose != "ssh" || open.Kind != TunnelKind.Ssh))
+        if (grant is not null && (grant.Purpose != "ssh" || open.Kind != TunnelKind.SshOfThisPc))
         {
             // An asked connection is made only for a tunnel to the SSH server of the PC
             _link.SendControl(sessionId,
@@ -195,7 +195,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             // Sent through a SessionPort so that, for an asked connection, this non-Connected
             // answer also ends the connection.
             new SessionPort(_link, sessionId, asked).SendControl(new TunnelOpenedMessage(
-                open.TunnelId, TunnelOpenStatus.NoDestination, "tunnels are off on this PC"));
+                open.TunnelId, TunnelOpenStatus.Unreachable, "tunnels are off on this PC"));
             return;
         }
         // Creates the session's multiplexer on the first open. After disposal Of returns null and
@@ -240,7 +240,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         if (grant is not null && grant.Purpose != "ssh-key")
         {
             _link.SendControl(sessionId,
-                KeysNotDone(SshKeysStatus.Refused, AskedKeyRefusal, grant.WindowsUser).Message);
+                KeysNotDone(SshKeysStatus.Failed, AskedKeyRefusal, grant.WindowsUser).Message);
             return;
         }
         // An attach by number completes only the request that asked for it: a second Allow of the
@@ -268,7 +268,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
                 // connection.
                 await AnswerSshKeysAsync(sessionId, "attach", attach.PublicKey, grant,
                     () => repeated
-                        ? Task.FromResult(KeysNotDone(SshKeysStatus.Refused, "one key for each Allow",
+                        ? Task.FromResult(KeysNotDone(SshKeysStatus.Failed, "one key for each Allow",
                             grant!.WindowsUser))
                         : MakeSshKeyAttachAnswerAsync(attach, grant)).ConfigureAwait(false);
             }
@@ -344,7 +344,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         {
             _logger.LogWarning(ex, "Session {SessionId}: the request for SSH access could not be answered",
                 sessionId);
-            answer = new TunnelOpenedMessage(0, TunnelOpenStatus.IoError,
+            answer = new TunnelOpenedMessage(0, TunnelOpenStatus.Unreachable,
                 SessionMessageCodec.LimitText(ex.Message, 256));
         }
         catch (InvalidDataException ex) when (ex.Message == MarksUnreadable)
@@ -355,7 +355,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         catch (Exception)
         {
             // No text of the error leaves the PC for a client of another account
-            answer = new TunnelOpenedMessage(0, TunnelOpenStatus.IoError,
+            answer = new TunnelOpenedMessage(0, TunnelOpenStatus.Unreachable,
                 "the request for SSH access could not be answered");
         }
         if (grant is null)
@@ -392,7 +392,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         var info = _options.Enabled ? _ssh?.Query() : null;
         if (info is null)
         {
-            return new TunnelOpenedMessage(0, TunnelOpenStatus.NoDestination, "this PC has no SSH server");
+            return new TunnelOpenedMessage(0, TunnelOpenStatus.Unreachable, "this PC has no SSH server");
         }
         if (grant is not null)
         {
@@ -401,14 +401,14 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         // Without a key, any named user is accepted and an empty name falls back to the signed-in
         // account. The key checks below apply only when a key is sent.
         var user = access.User.Length > 0 ? access.User : info.User;
-        var flags = SshAccessFlags.StartNow;
+        var flags = SshAccessFlags.None;
         // A key is put in place only for the account that is signed in
         if (access.PublicKey.Length > 0)
         {
             if (!SshPublicKeyLine.TryParse(access.PublicKey, out _))
             {
                 return new TunnelOpenedMessage(
-                    0, TunnelOpenStatus.BadRequest, "the public key is not a line of authorized_keys");
+                    0, TunnelOpenStatus.Malformed, "the public key is not a line of authorized_keys");
             }
             // Compared after trimming and ignoring case. For example, " Alice" passes when Alice
             // is signed in, while a request naming another account with a key is refused.
@@ -425,14 +425,14 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             if (!installed.IsInPlace)
             {
                 var status = installed.Outcome == SshKeyInstallOutcome.Refused
-                    ? TunnelOpenStatus.Refused : TunnelOpenStatus.IoError;
+                    ? TunnelOpenStatus.Refused : TunnelOpenStatus.Unreachable;
                 return new TunnelOpenedMessage(
                     0, status, SessionMessageCodec.LimitText(installed.Text, 256));
             }
             // The server may report the account under another spelling. Its name wins when it
             // gives one.
             user = installed.User.Length > 0 ? installed.User : user;
-            flags |= SshAccessFlags.KeyInPlace;
+            flags |= SshAccessFlags.KeyInstalled;
         }
         return SshAccessOpen(info, user, flags);
     }
@@ -491,7 +491,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         // the marked keys. An empty or unparsable key gives no flags but still connects.
         var flags = SshPublicKeyLine.TryParse(access.PublicKey, out var key)
             && keys.Any(entry => entry.Key.Identity == key.Identity)
-            ? SshAccessFlags.KeyInPlace : SshAccessFlags.None;
+            ? SshAccessFlags.KeyInstalled : SshAccessFlags.None;
         return SshAccessOpen(info, user, flags);
     }
 
@@ -505,7 +505,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             SessionMessageCodec.LimitText(user, 256),
             SessionMessageCodec.LimitText(info.HostKey, 1024),
             flags);
-        return new TunnelOpenedMessage(0, TunnelOpenStatus.Connected, string.Empty,
+        return new TunnelOpenedMessage(0, TunnelOpenStatus.Open, string.Empty,
             parameters.ToArray());
     }
 
@@ -526,12 +526,12 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
                 sessionId, what);
             // Without a grant, the exception message is sent to the client as is, cut to 256
             // characters by KeysNotDone.
-            done = KeysNotDone(SshKeysStatus.Refused, ex.Message, string.Empty);
+            done = KeysNotDone(SshKeysStatus.Failed, ex.Message, string.Empty);
         }
         catch (Exception)
         {
             // No text of the error leaves the PC
-            done = AskedKeyFailure(SshKeysStatus.Refused, "the key request could not be answered",
+            done = AskedKeyFailure(SshKeysStatus.Failed, "the key request could not be answered",
                 string.Empty);
         }
         if (grant is null)
@@ -585,7 +585,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
                 || !SshPublicKeyLine.TryParse(attach.PublicKey, out var attachKey)
                 || attachKey.Identity != asked.Identity)
             {
-                return KeysNotDone(SshKeysStatus.Refused, "not the key the person at the PC allowed",
+                return KeysNotDone(SshKeysStatus.Failed, "not the key the person at the PC allowed",
                     grant.WindowsUser);
             }
             // A key allowed without a trust is put in place only while the account that allowed it
@@ -596,7 +596,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             if (!grant.ByTrust
                 && !string.Equals(account, grant.WindowsUser, StringComparison.OrdinalIgnoreCase))
             {
-                return KeysNotDone(SshKeysStatus.Refused, "the account at the PC changed",
+                return KeysNotDone(SshKeysStatus.Failed, "the account at the PC changed",
                     grant.WindowsUser);
             }
             if (!_options.AskedAdmins)
@@ -607,7 +607,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
                 if (IsAdministrator(carrying))
                 {
                     return KeysNotDone(
-                        SshKeysStatus.Refused,
+                        SshKeysStatus.Failed,
                         "SSH by number is not available on this PC: ask its owner.",
                         grant.WindowsUser) with
                     {
@@ -640,12 +640,12 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         // The key is checked before anything else
         if (!SshPublicKeyLine.TryParse(attach.PublicKey, out _))
         {
-            return KeysNotDone(SshKeysStatus.BadKey, "the public key is not a line of authorized_keys",
+            return KeysNotDone(SshKeysStatus.Malformed, "the public key is not a line of authorized_keys",
                 info.User);
         }
         if (info.User.Length == 0)
         {
-            return KeysNotDone(SshKeysStatus.NoAccount, "nobody is signed in to Windows at the PC",
+            return KeysNotDone(SshKeysStatus.NobodySignedIn, "nobody is signed in to Windows at the PC",
                 string.Empty);
         }
         // A key is put in place for the account that is signed in at the PC
@@ -663,10 +663,10 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             // An install the server refused maps to BadKey, and every other failure maps to
             // Refused.
             var status = installed.Outcome == SshKeyInstallOutcome.Refused
-                ? SshKeysStatus.BadKey : SshKeysStatus.Refused;
+                ? SshKeysStatus.Malformed : SshKeysStatus.Failed;
             // A sign-in by number is not allowed at the PC when an account is a PC administrator,
             // unless the PC is set to allow it or SSH by number is allowed for the account
-            if (asked && status == SshKeysStatus.BadKey
+            if (asked && status == SshKeysStatus.Malformed
                 && installed.Text == "the name of this Windows account cannot be used for SSH by number")
             {
                 // Only this exact refusal text about the account name becomes the owner message.
@@ -703,11 +703,11 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         if (grant is not null && grant.Purpose
             is not ("ssh" or "ssh-key" or "ssh-key-detach"))
         {
-            return KeysNotDone(SshKeysStatus.Refused, "a client of another account gets no SSH keys", string.Empty);
+            return KeysNotDone(SshKeysStatus.Failed, "a client of another account gets no SSH keys", string.Empty);
         }
         if (!SshPublicKeyLine.TryParse(detach.PublicKey, out _))
         {
-            return KeysNotDone(SshKeysStatus.BadKey, "the public key is not a line of authorized_keys", string.Empty);
+            return KeysNotDone(SshKeysStatus.Malformed, "the public key is not a line of authorized_keys", string.Empty);
         }
         // The signed-in fallback applies only without a grant. A request by number with an empty
         // name keeps the empty name through to RemoveMarkedKeyAsync.
@@ -717,14 +717,14 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             user = info.User;
             if (user.Length == 0)
             {
-                return KeysNotDone(SshKeysStatus.NoAccount, "nobody is signed in to Windows at the PC", string.Empty);
+                return KeysNotDone(SshKeysStatus.NobodySignedIn, "nobody is signed in to Windows at the PC", string.Empty);
             }
         }
         // A name containing any control character, such as a newline, is refused before it reaches
         // the SSH server.
         if (user.Any(char.IsControl))
         {
-            return KeysNotDone(SshKeysStatus.BadKey, "the account cannot be used", string.Empty);
+            return KeysNotDone(SshKeysStatus.Malformed, "the account cannot be used", string.Empty);
         }
         if (grant is not null)
         {
@@ -734,7 +734,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
                 grant.AccountKey, _stopping.Token).ConfigureAwait(false);
             return removed.IsGone
                 ? KeysDone(removed.User, removed.Keys)
-                : AskedKeyFailure(SshKeysStatus.Refused, removed.Text, user);
+                : AskedKeyFailure(SshKeysStatus.Failed, removed.Text, user);
         }
         var result = await _ssh!.RemoveKeyAsync(user, detach.PublicKey, _stopping.Token).ConfigureAwait(false);
         if (!result.IsGone)
@@ -742,7 +742,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             // As with installs, a Refused outcome maps to BadKey and any other failure maps to
             // Refused.
             var status = result.Outcome == SshKeyRemoveOutcome.Refused
-                ? SshKeysStatus.BadKey : SshKeysStatus.Refused;
+                ? SshKeysStatus.Malformed : SshKeysStatus.Failed;
             return KeysNotDone(status, result.Text, user);
         }
         return KeysDone(result.User.Length > 0 ? result.User : user, result.Keys);
@@ -780,7 +780,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             _logger.LogWarning("Session {SessionId}: the list of SSH keys could not be read", sessionId);
             var text = ex is InvalidDataException && ex.Message == MarksUnreadable
                 ? MarksUnreadable : "the list of SSH keys could not be read";
-            answer = new SshKeyListResultMessage(SshKeysStatus.Refused, text, ReadOnlyMemory<byte>.Empty);
+            answer = new SshKeyListResultMessage(SshKeysStatus.Failed, text, ReadOnlyMemory<byte>.Empty);
         }
         _link.SendControl(sessionId, answer);
     }
@@ -919,7 +919,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             // On an asked connection, any open answer other than Connected ends the connection,
             // including refusals sent by the multiplexer for its own limits.
             if (asked && message is TunnelOpenedMessage
-                { Status: not TunnelOpenStatus.Connected })
+                { Status: not TunnelOpenStatus.Open })
             {
                 // The asked connection is only for the SSH connection it was made for: one that was
                 // not opened ends it
@@ -941,7 +941,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
         public async ValueTask<TunnelAcceptance> AcceptAsync(TunnelOpenMessage open, CancellationToken cancellationToken)
         {
             // This repeats the kind check already made in OnTunnelOpen for this session's grant.
-            if (grant is not null && open.Kind != TunnelKind.Ssh)
+            if (grant is not null && open.Kind != TunnelKind.SshOfThisPc)
             {
                 // An asked connection opens only its SSH server connections
                 return new TunnelAcceptance(
@@ -950,7 +950,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             // The account is checked again before every SSH connection of an asked connection that
             // carries no trust
             if (grant?.ByTrust == false
-                && open is { Kind: TunnelKind.Ssh, DestinationHost: "127.0.0.1", DestinationPort: 22 }
+                && open is { Kind: TunnelKind.SshOfThisPc, DestinationHost: "127.0.0.1", DestinationPort: 22 }
                 && !await TrustedSshUserStillMatchesAsync(grant, cancellationToken).ConfigureAwait(false))
             {
                 return new TunnelAcceptance(TunnelOpenStatus.Refused,
@@ -960,7 +960,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             // stream from the server becomes the tunnel's far end.
             var stream = await owner._ssh!.OpenAsync(
                 open.DestinationHost, open.DestinationPort, cancellationToken).ConfigureAwait(false);
-            return new TunnelAcceptance(TunnelOpenStatus.Connected, string.Empty, stream);
+            return new TunnelAcceptance(TunnelOpenStatus.Open, string.Empty, stream);
         }
 
         /// <summary>Says whether the account that is trusted still has a key at the PC</summary>

@@ -10,4 +10,5 @@ public enum DiagnosticRecordingState : byte
     Stopped = 3,
     Rejected = 4,
     Failed = 5,
+    Completed = 6,
 }

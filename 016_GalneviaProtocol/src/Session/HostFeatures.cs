@@ -44,4 +44,7 @@ public enum HostFeatures : uint
     /// <summary>The host understands <see cref="SessionMessageType.DiagnosticStart"/> and
     /// <see cref="SessionMessageType.DiagnosticStop"/>, and sends <see cref="SessionMessageType.DiagnosticState"/>.</summary>
     DiagnosticRecording = 0b0000_0000_0000_0000_0000_1000_0000_0000,
+
+    /// <summary>The host takes the client's keyboard layouts (<see cref="SessionMessageType.KeyboardLayout"/>).</summary>
+    KeyboardLayouts = 0b0000_0000_0000_0000_0000_0010_0000_0000,
 }
