@@ -513,7 +513,8 @@ internal sealed class HostKeyboardLayoutSession(
                 entry.Table.Id,
                 KeyboardLayoutResult.Failed,
                 KeyboardLayoutReason.InvalidTable,
-                string.Empty);
+                string.Empty,
+                null);
         }
 
         using (var _ = _gate.EnterScope())

@@ -175,7 +175,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
         if (streams is null)
         {
             streams = new StreamControllerOptions();
-            streams.PreferredEncoder = Config.Options.Encoder;
+            streams = streams with { PreferredEncoder = Config.Options.Encoder ?? streams.PreferredEncoder };
         }
         var session = Config.Options.ApplyTo(options.Session);
         var redirections = Config.Options.ApplyTo(options.Devices ?? new DeviceRedirectorOptions());
@@ -278,7 +278,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             !signalingOptions.Features.Contains("ask-to-connect"))
         {
             var sent = signalingOptions with { };
-            sent.Features = signalingOptions.Features.Concat(["ask-to-connect"]).ToArray();
+            sent = sent with { Features = signalingOptions.Features.Concat(["ask-to-connect"]).ToArray() };
             signalingOptions = sent;
         }
 
@@ -286,7 +286,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             !signalingOptions.Features.Contains("ask-ssh"))
         {
             var sent = signalingOptions with { };
-            sent.Features = signalingOptions.Features.Concat(["ask-ssh"]).ToArray();
+            sent = sent with { Features = signalingOptions.Features.Concat(["ask-ssh"]).ToArray() };
             signalingOptions = sent;
         }
 
@@ -294,7 +294,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             !signalingOptions.Features.Contains("ask-trust"))
         {
             var sent = signalingOptions with { };
-            sent.Features = signalingOptions.Features.Concat(["ask-trust"]).ToArray();
+            sent = sent with { Features = signalingOptions.Features.Concat(["ask-trust"]).ToArray() };
             signalingOptions = sent;
         }
 
@@ -304,7 +304,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             !signalingOptions.Features.Contains("open-mode"))
         {
             var sent = signalingOptions with { };
-            sent.Features = signalingOptions.Features.Concat(["open-mode"]).ToArray();
+            sent = sent with { Features = signalingOptions.Features.Concat(["open-mode"]).ToArray() };
             signalingOptions = sent;
         }
         else if (!OpenModeServed &&
@@ -711,7 +711,7 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
         // session and this device against the verifier's keys, and carries a well-formed account
         // key.
         string? refusal;
-        if (!OwnerProof.TryParse(block, out var proof))
+        if (!OwnerProof.TryParse(Base64OrEmpty(block), out var proof))
             refusal = "the block cannot be read";
         else
         {
@@ -736,6 +736,13 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             "Session {SessionId}: the server signs the client as of the owner {Account}",
             offer.SessionId, proof.AccountKeyText[..8]);
         return new SessionOwner(proof.AccountName, proof.AccountKeyText);
+    }
+
+    /// <summary>The bytes a base64 block stands for; a block that is not base64 gives none.</summary>
+    private static byte[] Base64OrEmpty(string block)
+    {
+        try { return Convert.FromBase64String(block); }
+        catch (FormatException) { return []; }
     }
 
     private static byte[] DeviceIdBytes(string deviceId)

@@ -57,6 +57,11 @@ internal sealed class MotionCompensation
     /// </summary>
     private double _downMost;
 
+    public MotionCompensation(MotionCompensationOptions options)
+    {
+        _options = options ?? throw new ArgumentNullException(nameof(options));
+    }
+
     public double Multiplier { get; private set; } = 1;
 
     /// <summary>The picture rate the current multiplier was computed for.</summary>

@@ -2363,7 +2363,8 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                             string.Empty,
                             Grant.Purpose != "desktop"
                                 ? "the person at the PC allowed no key"
-                                : "a client of another account gets no SSH keys"));
+                                : "a client of another account gets no SSH keys",
+                            default));
                     }
                     else if (Asked && Interlocked.CompareExchange(
                         ref _askedOperation, AskedOperationSeen, 0) == AskedExpired)
@@ -2395,11 +2396,11 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     else if (Grant is not null && Grant.Purpose is not "ssh" and not "ssh-key" and not "ssh-key-detach")
                     {
                         SendControl(new SshKeysMessage(SshKeysStatus.Failed, string.Empty,
-                            "a client of another account gets no SSH keys"));
+                            "a client of another account gets no SSH keys", default));
                     }
                     else if (SessionPlan.Allows(Limits, TicketGrants.AccountKeys) is false)
                     {
-                        SendControl(new SshKeysMessage(SshKeysStatus.Failed, string.Empty, "plan"));
+                        SendControl(new SshKeysMessage(SshKeysStatus.Failed, string.Empty, "plan", default));
                     }
                     else if (_link._tunnels is { } handler)
                     {
@@ -2408,7 +2409,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     else
                     {
                         SendControl(new SshKeysMessage(SshKeysStatus.NoServer, string.Empty,
-                            "this host has no SSH server"));
+                            "this host has no SSH server", default));
                     }
 
                     break;
@@ -2615,7 +2616,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
         /// <summary>Refuses a key transfer; a client of another account then has its link ended.</summary>
         private void RefuseKeyAttach(SshKeysStatus status, string text)
         {
-            SendControl(new SshKeysMessage(status, string.Empty, text));
+            SendControl(new SshKeysMessage(status, string.Empty, text, default));
             // An asked client has one attach per session; once it has been refused the above is its answer.
             if (Asked)
             {

@@ -24,6 +24,7 @@ using Galnevia.Protocol.Session;
 using Galnevia.Transport.Video;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using VideoFrame = Galnevia.Media.VideoFrame;
 
 namespace Galnevia.Host.Runtime;
 
@@ -593,7 +594,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
     {
         await StopAsync(cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
-        Features = request.Features;
+        Features = HostFeatures.Repair | HostFeatures.LinkReports | HostFeatures.LocalPointer;
         _judge.Reset();
         _pipelines = [];
         _stalls = [];
@@ -605,7 +606,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         // The bitrate is held between 100 and 1,000,000 kbit/s before it is narrowed to int, so
         // the cast can never overflow.
         int bitrate = (int)Math.Clamp(request.BitrateKbps, 100u, 1000000u);
-        foreach (var monitor in request.Layout)
+        foreach (var monitor in request.Layout.Monitors)
         {
             // The displays at hand now, so that a monitor that has just disappeared is shut down instead
             // of being created again.
@@ -646,7 +647,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             StepResult teardown = await StopAsync(CancellationToken.None);
             return teardown.Succeeded
                 ? StepResult<IReadOnlyList<StartedMonitor>>.Timeout("the stream start was aborted")
-                : StepResult<IReadOnlyList<StartedMonitor>>.Failure(teardown.Reason ?? "the stream start was aborted");
+                : StepResult<IReadOnlyList<StartedMonitor>>.Failure(teardown.Error ?? "the stream start was aborted");
         }
     }
 
@@ -2182,7 +2183,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             try
             {
                 var opened = OpenEncoder(source, width, height, "libopenh264");
-                _softwareRate?.Settle(bigger: true);
+                _softwareRate?.Settle(restarted: true);
                 return opened;
             }
             catch (VideoCodecException error)
@@ -2261,9 +2262,9 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             // new number.
             string status = $"encoder-config sid={_sessionId} stream={StreamId} generation=" +
                 $"{(_encoderGeneration = _encoderGeneration + 1)} encoder={DiagnosticValue(encoder.EncoderName, 64)}" +
-                FormattableString.Invariant($" source={sourceWidth}x{sourceHeight} configured-bgra-input={encoder.FrameWidth}x{encoder.FrameHeight}" +
+                string.Create(invariant, $" source={sourceWidth}x{sourceHeight} configured-bgra-input={encoder.FrameWidth}x{encoder.FrameHeight}" +
                 $" picture={encoder.Width}x{encoder.Height} coded={encoder.CodedWidth}x{encoder.CodedHeight}") +
-                FormattableString.Invariant($" requested-profile={_profile} requested-quality={_quality?.ToString() ?? "explicit-bitrate"}" +
+                string.Create(invariant, $" requested-profile={_profile} requested-quality={_quality?.ToString() ?? "explicit-bitrate"}" +
                 $" requested-fps={_requestedFps} target-fps={_fps} configured-encoder-fps={_rate}") +
                 FormattableString.Invariant($" configured-software-workers={software?.ConfiguredSoftwareThreads ?? 0} ffmpeg-version={DiagnosticValue(software is null ? null : Galnevia.Media.FfmpegLoader.Version)}") +
                 FormattableString.Invariant($" encoder-implementation-version={DiagnosticValue(software?.EncoderImplementationVersion)} software-chroma-policy={DiagnosticValue(software?.SoftwareChromaPolicy)}") +
@@ -3862,7 +3863,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
                     _softwareChangeStartedAt = change.QuiescedAt == 0
                         ? change.StartedAt : change.QuiescedAt;
                     _auto?.Settle();
-                    _softwareRate?.Settle(bigger: true);
+                    _softwareRate?.Settle(restarted: true);
                     _ladder?.Settle();
                     Interlocked.Exchange(ref _requests, 0);
                     Interlocked.Exchange(ref _repairRequests, 0);

@@ -237,7 +237,7 @@ internal sealed partial class CameraRelay : DeviceRelay
     public CameraRelay(DeviceScope scope, DeviceSlot slot, ICameraBackend backend) : base(scope, slot)
     {
         _backend = backend;
-        _configuration = slot.Camera;
+        _configuration = slot.Camera!.Value;
         _onDemand = _configuration.OnDemand;
         // Converts the configured linger into the ticks of Scope.Time. For example, 2 s at
         // 10,000,000 ticks per second gives 20,000,000. Any fraction is truncated, and a result of
@@ -284,7 +284,9 @@ internal sealed partial class CameraRelay : DeviceRelay
     {
         // The device is opened before any lock is taken, so a slow backend blocks no other caller;
         // the state checks that follow decide whether it is kept.
-        var device = await _backend.OpenAsync(cancellationToken).ConfigureAwait(false);
+        var device = await _backend.OpenAsync(
+            new CameraRequest(Slot.DisplayName, _configuration.Width, _configuration.Height, _configuration.Fps, _onDemand),
+            cancellationToken).ConfigureAwait(false);
         var discard = false;
         try
         {
@@ -292,9 +294,9 @@ internal sealed partial class CameraRelay : DeviceRelay
             lock (_reconcileGate)
             {
                 // Checked under _reconcileGate so the decision cannot interleave with Reconcile. A
-                // relay that is retired, stopped, or whose connection is no longer Connected keeps
+                // relay that is retired, stopped, or whose session has ended keeps
                 // nothing.
-                if (IsRetired || _stopped || Scope.Supervisor.State != ConnectionState.Connected)
+                if (IsRetired || _stopped || Scope.Ended)
                 {
                     discard = true;
                 }

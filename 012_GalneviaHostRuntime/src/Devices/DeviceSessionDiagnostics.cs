@@ -86,7 +86,7 @@ internal sealed class DeviceSessionDiagnostics(SessionId sessionId)
             // Any status other than Ready or Pending counts as a failure and replaces the problem
             // text.
             outcome.Problem = $"device {id} ({outcome.Kind}): answer {status}, code {code}";
-            var failure = (status, code);
+            var failure = (Status: status, Code: code);
             // Example: two answers with the same status and code return true, then false, and a
             // change in either returns true again. Ready clears LastFailure, so the same failure
             // after a recovery counts as new.

@@ -178,7 +178,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
         {
             // A dynamic source, or a static one that has not drawn yet, always draws. Draw also
             // refreshes the still that later repeats copy.
-            return new CapturedFrame(Draw(), changed: true);
+            return new CapturedFrame(Draw(), Changed: true);
         }
 
         // A repeat frame must return EMPTY within the timeout rather than drawing a fresh copy:
@@ -208,7 +208,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
             // A controls wake (overlay still arrived, design.md → Overlay), resize or failure
             // mid-wait changed what is owed. Nothing is lost by drawing fresh: the guest severs its
             // old stream on the same cue, and a dynamic host never holds still.
-            return new CapturedFrame(Draw(), changed: true);
+            return new CapturedFrame(Draw(), Changed: true);
         }
 
         // Only a positive timeout shorter than one interval gets null. For example, 10 ms at 60 Hz
@@ -228,7 +228,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
         // (src/db/registry.md). Its timestamp is when it was captured, not when served.
         var repeat = _pool.Rent(Width, Height, _stillTimestamp);
         _still.AsSpan().CopyTo(repeat.Pixels);
-        return new CapturedFrame(repeat, changed: false);
+        return new CapturedFrame(repeat, Changed: false);
     }
 
     public void Dispose()

@@ -944,22 +944,21 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
             if (grant is not null && open.Kind != TunnelKind.SshOfThisPc)
             {
                 // An asked connection opens only its SSH server connections
-                return new TunnelAcceptance(
-                    TunnelOpenStatus.Refused, "only SSH with an account allowed at the PC");
+                return TunnelAcceptance.Refuse(TunnelOpenStatus.Refused, "only SSH with an account allowed at the PC");
             }
             // The account is checked again before every SSH connection of an asked connection that
             // carries no trust
             if (grant?.ByTrust == false
-                && open is { Kind: TunnelKind.SshOfThisPc, DestinationHost: "127.0.0.1", DestinationPort: 22 }
+                && open is { Kind: TunnelKind.SshOfThisPc, Host: "127.0.0.1", Port: 22 }
                 && !await TrustedSshUserStillMatchesAsync(grant, cancellationToken).ConfigureAwait(false))
             {
-                return new TunnelAcceptance(TunnelOpenStatus.Refused,
+                return TunnelAcceptance.Refuse(TunnelOpenStatus.Refused,
                     "an account of another account needs trust for the PC first");
             }
             // Reached only for sessions created through OnTunnelOpen while tunnels were on. The
             // stream from the server becomes the tunnel's far end.
             var stream = await owner._ssh!.OpenAsync(
-                open.DestinationHost, open.DestinationPort, cancellationToken).ConfigureAwait(false);
+                open.Host, open.Port, cancellationToken).ConfigureAwait(false);
             return new TunnelAcceptance(TunnelOpenStatus.Open, string.Empty, stream);
         }
 

@@ -175,6 +175,10 @@ public sealed record SshPublicKeyLine(string Type, string Key, string Comment)
     public string Fingerprint =>
         "SHA256:" + Convert.ToBase64String(SHA256.HashData(Convert.FromBase64String(Key))).TrimEnd('=');
 
+    /// <summary>The same reading in the try form: true, with the line, only for a line it accepts.</summary>
+    public static bool TryParse(string? line, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out SshPublicKeyLine? parsed)
+        => (parsed = line is null ? null : TryParse(line.AsSpan())) is not null;
+
     /// <summary>
     /// Absent on any line that does not have at least "type key [comment…]"
     /// where the comment carries no line break, other control character or
