@@ -746,7 +746,7 @@ namespace Galnevia.Host.Runtime
             string? trustScope = null) =>
             SendAsync(
                 new SessionAnswerSignal(sessionId, accepted, accepted ? null : reason ?? "declined",
-                    TrustOffered: trustScope is null ? null : true, TrustScope: trustScope),
+                    Trusted: trustScope is null ? null : true, TrustScope: trustScope),
                 cancellationToken);
 
         /// <summary>Sends a superseding trust change to the currently connected server.</summary>

@@ -538,7 +538,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
     /// <summary>The picture scale, or the switch back to the real one.</summary>
     public ValueTask<StepResult> NotifyScaledAsync(
         SessionId sessionId,
-        StartedMonitor? picture,
+        StartedMonitor picture,
         CancellationToken cancellationToken)
     {
         return ValueTask.FromResult(Send(sessionId, new StreamScaledMessage(picture)));
@@ -1885,7 +1885,7 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                     break;
                 }
                 case DiagnosticStopMessage diagnosticStop when TakesRecording:
-                    _link.DiagnosticCapture?.Stop(diagnosticStop.Reason, SessionId, diagnosticStop.PairId);
+                    _link.DiagnosticCapture?.Stop((DiagnosticMediaStopReason)diagnosticStop.Reason, SessionId, diagnosticStop.PairId);
                     break;
                 // Diagnostic messages that met none of the conditions above are counted and
                 // dropped.

@@ -611,7 +611,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             // The displays at hand now, so that a monitor that has just disappeared is shut down instead
             // of being created again.
             var display = request.Displays?.FirstOrDefault(d => d.MonitorId == monitor.Id) ??
-                new(monitor.Id, 0, 0, Physical: true);
+                new(monitor.Id, 0, 0, string.Empty, Physical: true);
             // Appending builds a new array each time, so _pipelines keeps the layout's order and
             // the first monitor stays at index 0.
             _pipelines = _pipelines.Append(new(this, request.SessionId, request.Profile, fps, bitrate, request.Quality,

@@ -34,7 +34,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
     /// <summary>
     /// Supplies the leases for both freshly drawn frames and repeated stills; Dispose clears it.
     /// </summary>
-    private readonly VideoFramePool _pool = new(capacity: 4);
+    private readonly VideoFramePool _pool = new(maxRetained: 4);
     /// <summary>
     /// One frame period from refreshHz, e.g. 60 Hz gives about 16.67 ms; it caps how long a static
     /// wait sleeps.

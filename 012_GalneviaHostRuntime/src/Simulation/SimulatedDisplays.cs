@@ -54,8 +54,8 @@ public sealed class SimulatedDisplays : IVirtualDisplayController {
 			// Each display takes its monitor's id, adapter LUID 1 and the next target id. Monitor
 			// 2, for example, gets a device name ending in DISPLAY12.
 			foreach (var monitor in layout.Monitors)
-				displays.Add(new VirtualDisplay(monitor.Id, adapterLuid: 1, _nextTargetId++,
-					deviceName: $"\\\\.\\DISPLAY{monitor.Id + 10}"));
+				displays.Add(new VirtualDisplay(monitor.Id, AdapterLuid: 1, _nextTargetId++,
+					DeviceName: $"\\\\.\\DISPLAY{monitor.Id + 10}"));
 			_displays = displays;
 			_layout = layout;
 			return ValueTask.FromResult(StepResult.From<IReadOnlyList<VirtualDisplay>>(displays));

@@ -117,7 +117,7 @@ public sealed class SimulatedOccupants : IOccupantCloser
             // Only running programs that still play are reported; a protected one is marked
             // neither closable nor endable.
             OccupantProgram[] programs = [.. _programs.Where(IsInTheWay).Select(program =>
-                new OccupantProgram(program.Id, program.Image, program.Name, Closable: !program.Protected, Endable: !program.Protected))];
+                new OccupantProgram(program.Id, program.Image, program.Name, MayAskToClose: !program.Protected, MayEnd: !program.Protected))];
             // A reason alone is enough to throw, giving an occupancy with an empty program list.
             if (programs.Length > 0 || _reasons.Count > 0)
             {

@@ -56,6 +56,9 @@ public sealed partial class SimulatedPlatform
     /// <summary>Gets the input injector.</summary>
     public SimulatedInputInjector Injector { get; } = new();
 
+    /// <summary>Gets the session lock, which raises into the shared event sink.</summary>
+    public SimulatedSessionLock Lock { get; }
+
     /// <summary>Gets the input guard.</summary>
     public SimulatedInputGuard Guard { get; }
 
@@ -82,22 +85,22 @@ public sealed partial class SimulatedPlatform
 
     /// <summary>Gets the seams as the host takes them.</summary>
     public HostPlatformServices Services => new(
-        displayController: Displays,
-        topology: Topology,
-        sessionLock: Lock,
-        inputInjector: Injector,
-        inputGuard: Guard,
-        eventSink: EventSink,
-        systemAwakeRequest: null,
-        deviceOpener: Devices?.Backends,
-        pointerWatch: Pointer,
-        sshServer: Ssh,
-        placard: null,
-        clipboard: Clipboard,
-        connectAsker: Asker,
-        windowsSignIn: null,
-        stallScene: null,
-        keyboardLayouts: Keyboard,
-        physicalMonitors: Monitors,
-        sessionPanel: Panel);
+        Displays: Displays,
+        Topology: Topology,
+        Lock: Lock,
+        Injector: Injector,
+        Guard: Guard,
+        EventSink: EventSink,
+        Awake: null,
+        Devices: Devices?.Backends,
+        Pointer: Pointer,
+        Ssh: Ssh,
+        Placard: null,
+        Clipboard: Clipboard,
+        Asker: Asker,
+        SignIn: null,
+        Scene: null,
+        Keyboard: Keyboard,
+        Monitors: Monitors,
+        Panel: Panel);
 }

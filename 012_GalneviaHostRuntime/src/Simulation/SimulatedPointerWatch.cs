@@ -15,7 +15,7 @@ namespace Galnevia.Host.Runtime.Simulation;
 public sealed class SimulatedPointerWatch : IPointerWatch {
 	private readonly ISessionEventSink _events;
 	private readonly object _gate = new();
-	private PointerState _pointer = new(Visible: true, MonitorId: 0, X: 0, Y: 0);
+	private PointerState _pointer = new(Shown: true, MonitorId: 0, X: 0, Y: 0);
 	private bool _started;
 	private int _starts;
 	private int _stops;
