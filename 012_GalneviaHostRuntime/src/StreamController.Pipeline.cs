@@ -95,6 +95,8 @@ public sealed partial class StreamController
                 _rate = rate;
                 _changes.Rate = Math.Clamp(rate, 1, byte.MaxValue);
                 _bitrateLive = TakesBitrateLive(encoder);
+                // On a lossy link the encoder refreshes its picture by itself.
+                Volatile.Write(ref _refreshing, encoderOptions.IntraRefreshPeriod > 0 ? 1 : 0);
                 _onCard = encoder is ITextureVideoEncoder { TextureDevice: not 0 };
                 _prepareI420 = encoder is II420VideoEncoder { AcceptsI420: true } && source is IPreparedI420FrameSource;
                 _softwareAccounting = onSoftware;

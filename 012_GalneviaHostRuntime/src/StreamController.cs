@@ -606,6 +606,8 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         // The bitrate is held between 100 and 1,000,000 kbit/s before it is narrowed to int, so
         // the cast can never overflow.
         int bitrate = (int)Math.Clamp(request.BitrateKbps, 100u, 1000000u);
+        // Every set of pipelines gets an epoch of its own.
+        _statisticsEpoch++;
         foreach (var monitor in request.Layout.Monitors)
         {
             // The displays at hand now, so that a monitor that has just disappeared is shut down instead

@@ -309,6 +309,9 @@ internal sealed partial class CameraRelay : DeviceRelay
                     }
 
                     _device = device;
+                    // The worker that drains the queue starts once the device is stored.
+                    _worker = new Thread(RunWorker) { IsBackground = true, Name = $"Galnevia camera {RedirectId}" };
+                    _worker.Start();
                 }
             }
         }
