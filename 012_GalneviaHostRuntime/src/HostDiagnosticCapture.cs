@@ -118,7 +118,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
         bool valid = session.Active() && message.PairId != Guid.Empty && message.ClientOriginMicros >= 0 &&
             message.DurationSeconds is > 0 and <= 30;
         if (valid) lock (_gate) {
-            if (!_disposed && _current is null && message.Phase == DiagnosticStartPhase.Request) {
+            if (!_disposed && _current is null && message.Phase == DiagnosticStartPhase.Prepare) {
                 var fresh = new Attempt(session, message, clock.GetTimestamp());
                 _current = fresh; _worker = Task.Run(() => RunAsync(fresh));
                 return;
@@ -149,7 +149,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
     public void PhysicalButton() {
         var current = _current;
         // Only a Dedicated session can be stopped by the physical button.
-        if (current?.Session is { Mode: SessionMode.Dedicated }) current.Stop(DiagnosticMediaStopReason.PhysicalUserStop);
+        if (current?.Session is { Mode: SessionMode.Hidden }) current.Stop(DiagnosticMediaStopReason.PhysicalUserStop);
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
     /// <summary>
     /// All three conditions must hold. The recorder also receives this method as CanPersistMedia.
     /// </summary>
-    private bool Unlocked() => desktop.HasConsole() && desktop.IsKnownUnlocked() && desktop.GetState() is { IsLocked: false, InputDesktop: InputDesktop.Interactive };
+    private bool Unlocked() => desktop.HasConsole() && desktop.IsKnownUnlocked() && desktop.GetState() is { IsLocked: false, InputDesktop: InputDesktop.Default };
 
     private void Check(Attempt attempt) {
         // Before a recorder exists the checks still run. Once a recorder has stopped recording,
@@ -226,7 +226,7 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
                 if (window is null || !CanStart(attempt)) return;
                 // Start refuses commits until the indicator is shown and the origin is set.
                 attempt.Origin = HostClock.NowMicros; attempt.Ready = true;
-                if (!attempt.Reply(DiagnosticRecordingState.Preparing)) return;
+                if (!attempt.Reply(DiagnosticRecordingState.Ready)) return;
                 await Task.WhenAny(attempt.Commit.Task, attempt.Closed.Task).ConfigureAwait(false);
                 // CanStart rechecks Closed and the timeout, so if it passes, Commit must have
                 // completed and the await below returns at once.
@@ -267,10 +267,10 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
             attempt.Stop(DiagnosticMediaStopReason.SessionChanged);
             DiagnosticMediaStopReason reasonCode = await attempt.Closed.Task.ConfigureAwait(false);
             attempt.Recorder?.Stop(reasonCode);
-            // Never Ready means Failed. Timeout or SessionChanged means Completed, and any other
+            // Never Ready means Failed. Duration or SessionChanged means Completed, and any other
             // reason means Stopped. The reason is converted through its byte value, and a failed
             // send does not stop the cleanup.
-            try { attempt.Reply(!attempt.Ready ? DiagnosticRecordingState.Failed : reasonCode is DiagnosticMediaStopReason.Timeout or DiagnosticMediaStopReason.SessionChanged ? DiagnosticRecordingState.Completed : DiagnosticRecordingState.Stopped, (DiagnosticStopReason)(byte)reasonCode); }
+            try { attempt.Reply(!attempt.Ready ? DiagnosticRecordingState.Failed : reasonCode is DiagnosticMediaStopReason.Duration or DiagnosticMediaStopReason.SessionChanged ? DiagnosticRecordingState.Completed : DiagnosticRecordingState.Stopped, (DiagnosticStopReason)(byte)reasonCode); }
             catch (Exception) { }
             try { window?.Dispose(); }
             catch (Exception) { logger.LogWarning("Closing the recording indicator failed"); }
@@ -281,9 +281,9 @@ internal sealed class HostDiagnosticCapture(string directory, ISessionLock deskt
                     logger.LogWarning("Local diagnostic recording failed ({Failure})", result.Failure);
                     // After a Recording reply, a failed local file sends an extra Completed with
                     // NewRequest. This is skipped for a missing keyframe after a viewer end,
-                    // shutdown or stream failure, and for Timeout or SessionChanged.
+                    // shutdown or stream failure, and for Duration or SessionChanged.
                     bool missing = result.Failure == "missing-keyframe" && reasonCode is DiagnosticMediaStopReason.ViewerEnded or DiagnosticMediaStopReason.Shutdown or DiagnosticMediaStopReason.StreamFailure;
-                    if (wasReady && !missing && reasonCode is not DiagnosticMediaStopReason.Timeout and not DiagnosticMediaStopReason.SessionChanged) try { attempt.Reply(DiagnosticRecordingState.Completed, DiagnosticStopReason.NewRequest); } catch { }
+                    if (wasReady && !missing && reasonCode is not DiagnosticMediaStopReason.Duration and not DiagnosticMediaStopReason.SessionChanged) try { attempt.Reply(DiagnosticRecordingState.Completed, DiagnosticStopReason.NewRequest); } catch { }
                 }
             }
             // Cleared last, so a new Request is accepted only after cleanup has finished.

@@ -55,14 +55,14 @@ public sealed class LateBoundSessionEventSink : ISessionEventSink
         Volatile.Read(in _target)?.OnRemoteConnect(request);
     }
 
-    public void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.Closed)
+    public void OnRemoteDisconnect(SessionId sessionId, EndReason reason = EndReason.ClientRequested)
     {
         Volatile.Read(in _target)?.OnRemoteDisconnect(sessionId, reason);
     }
 
     public void OnPhysicalInput(PhysicalInputObservation observation)
     {
-        if (observation.Kind == PhysicalInputKind.MouseButton)
+        if (observation.Kind == PhysicalInputKind.ButtonDown)
         {
             this.DiagnosticCapture?.PhysicalButton();
         }

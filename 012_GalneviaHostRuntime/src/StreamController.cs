@@ -24,6 +24,7 @@ using Galnevia.Protocol.Session;
 using Galnevia.Transport.Video;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using VideoFrame = Galnevia.Media.VideoFrame;
 
 namespace Galnevia.Host.Runtime;
 
@@ -183,7 +184,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             // starts at 0 and is learned from the pipelines in ObserveSoftwareWorkers.
             _workerSessionEligible = request.Profile == SessionProfile.Game &&
                 request.Layout.Count >= 2 && request.Quality is not null &&
-                (request.Features & ClientFeatures.CutAtNalUnits) != 0 &&
+                (request.Features & ClientFeatures.SliceLoss) != 0 &&
                 _options.Slices == 4;
             // Without the worker model, a fixed three- or four-worker setting is taken as the session's
             // configured count.
@@ -593,7 +594,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
     {
         await StopAsync(cancellationToken);
         cancellationToken.ThrowIfCancellationRequested();
-        Features = request.Features;
+        Features = HostFeatures.Repair | HostFeatures.LinkReports | HostFeatures.LocalPointer;
         _judge.Reset();
         _pipelines = [];
         _stalls = [];
@@ -605,12 +606,14 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         // The bitrate is held between 100 and 1,000,000 kbit/s before it is narrowed to int, so
         // the cast can never overflow.
         int bitrate = (int)Math.Clamp(request.BitrateKbps, 100u, 1000000u);
-        foreach (var monitor in request.Layout)
+        // Every set of pipelines gets an epoch of its own.
+        _statisticsEpoch++;
+        foreach (var monitor in request.Layout.Monitors)
         {
             // The displays at hand now, so that a monitor that has just disappeared is shut down instead
             // of being created again.
             var display = request.Displays?.FirstOrDefault(d => d.MonitorId == monitor.Id) ??
-                new(monitor.Id, 0, 0, Physical: true);
+                new(monitor.Id, 0, 0, string.Empty, Physical: true);
             // Appending builds a new array each time, so _pipelines keeps the layout's order and
             // the first monitor stays at index 0.
             _pipelines = _pipelines.Append(new(this, request.SessionId, request.Profile, fps, bitrate, request.Quality,
@@ -646,7 +649,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             StepResult teardown = await StopAsync(CancellationToken.None);
             return teardown.Succeeded
                 ? StepResult<IReadOnlyList<StartedMonitor>>.Timeout("the stream start was aborted")
-                : StepResult<IReadOnlyList<StartedMonitor>>.Failure(teardown.Reason ?? "the stream start was aborted");
+                : StepResult<IReadOnlyList<StartedMonitor>>.Failure(teardown.Error ?? "the stream start was aborted");
         }
     }
 
@@ -724,7 +727,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
     public void RequestKeyframe(byte streamId)
     {
         foreach (var pipeline in _pipelines.Where(p => p.StreamId == streamId))
-            pipeline.RequestKeyframe(KeyframeCause.Recovery);
+            pipeline.RequestKeyframe(KeyframeCause.Unknown);
     }
 
     public void RequestKeyframe(byte streamId, KeyframeCause cause)
@@ -917,7 +920,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         // The seconds are clamped to what a ushort holds, and an ended stall is sent with an
         // unspecified cause.
         _events.OnStreamStalled(new(change.StreamId, (ushort)Math.Clamp(change.Seconds, 0, 65535),
-            ended ? StreamStallCause.Unspecified : change.Cause, Limit(StallText.ForClient(change, health))));
+            ended ? StreamStallCause.Over : change.Cause, Limit(StallText.ForClient(change, health))));
     }
 
     /// <summary>What the watch of the streams described the PC as, evaluated at the moment of the
@@ -1219,7 +1222,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         if (steady)
             return Whole(ceilingKbps * (double)SteadyBufferPictures / Math.Max(fps, 1));
         double picture = BitsPerPixelOfANewPicture * width * height / 1000d;
-        double seconds = quality == QualityStrategy.LowLatency ? LowBufferSeconds : LongestBufferSeconds;
+        double seconds = quality == QualityStrategy.Low ? LowBufferSeconds : LongestBufferSeconds;
         // Otherwise the smallest of one new picture, seconds of the ceiling and 3200. For
         // 1920×1080 at 8000 kbit/s, the picture is 2903 kbit and 0.3 s is 2400, so 2400; with low
         // latency, 0.15 s gives 1200.
@@ -1840,8 +1843,8 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             StatisticsEpoch = statisticsEpoch;
             _quality = quality;
             _resizable = resizable;
-            _cutAtNal = (features & ClientFeatures.CutAtNalUnits) != 0;
-            _parity = (features & ClientFeatures.ParityRecovery) != 0;
+            _cutAtNal = (features & ClientFeatures.SliceLoss) != 0;
+            _parity = (features & ClientFeatures.VideoParity) != 0;
             _progressiveRecovery = (features & ClientFeatures.ProgressiveRecovery) != 0;
             _localPointer = (features & ClientFeatures.LocalPointer) != 0;
             _scalable = scalable;
@@ -1858,7 +1861,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             _changes = new(_rate, Stopwatch.Frequency);
             // The stream starts held at its own rate with the application as the reason, until the
             // ladder or the software cap changes it.
-            _target = new(_fps, _fps, RateCause.App, BusyStage.App, StageWorker.Processor);
+            _target = new(_fps, _fps, RateCause.None, BusyStage.None, StageWorker.Processor);
             _bitrateKbps = bitrateKbps;
             _monitor = monitor;
             _display = display;
@@ -1927,13 +1930,13 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
         {
             // Every request is counted for the ladder, even one answered below by a frame already
             // on its way.
-            Interlocked.Add(ref _requests, cause == KeyframeCause.Behind ? BehindRequest : PlainRequest);
+            Interlocked.Add(ref _requests, cause == KeyframeCause.DecoderBehind ? BehindRequest : PlainRequest);
             // While a protected recovery frame is being sent, that frame answers the request.
             if (Volatile.Read(ref _recoverySending) != 0)
                 return;
             // A request because the client is behind, or one made while paused, asks a keyframe
             // but does not count as recovery, so it cannot make a keyframe a protected one.
-            if (!_paused && cause != KeyframeCause.Behind)
+            if (!_paused && cause != KeyframeCause.DecoderBehind)
                 Interlocked.Increment(ref _recoveryRequested);
             Interlocked.Exchange(ref _keyframeRequested, 1);
             _waiter.Wake();
@@ -1945,7 +1948,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             Interlocked.Increment(ref _repairsTotal);
             // A corrupt picture always asks for a keyframe; otherwise one is asked only while the
             // stream is not in refresh mode, though the repair is counted either way.
-            if ((flags & RepairFlags.Corrupt) != 0 || Volatile.Read(ref _refreshing) == 0)
+            if ((flags & RepairFlags.Undecodable) != 0 || Volatile.Read(ref _refreshing) == 0)
             {
                 if (Volatile.Read(ref _recoverySending) != 0)
                     return;
@@ -2182,7 +2185,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             try
             {
                 var opened = OpenEncoder(source, width, height, "libopenh264");
-                _softwareRate?.Settle(bigger: true);
+                _softwareRate?.Settle(restarted: true);
                 return opened;
             }
             catch (VideoCodecException error)
@@ -2261,9 +2264,9 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             // new number.
             string status = $"encoder-config sid={_sessionId} stream={StreamId} generation=" +
                 $"{(_encoderGeneration = _encoderGeneration + 1)} encoder={DiagnosticValue(encoder.EncoderName, 64)}" +
-                FormattableString.Invariant($" source={sourceWidth}x{sourceHeight} configured-bgra-input={encoder.FrameWidth}x{encoder.FrameHeight}" +
+                string.Create(invariant, $" source={sourceWidth}x{sourceHeight} configured-bgra-input={encoder.FrameWidth}x{encoder.FrameHeight}" +
                 $" picture={encoder.Width}x{encoder.Height} coded={encoder.CodedWidth}x{encoder.CodedHeight}") +
-                FormattableString.Invariant($" requested-profile={_profile} requested-quality={_quality?.ToString() ?? "explicit-bitrate"}" +
+                string.Create(invariant, $" requested-profile={_profile} requested-quality={_quality?.ToString() ?? "explicit-bitrate"}" +
                 $" requested-fps={_requestedFps} target-fps={_fps} configured-encoder-fps={_rate}") +
                 FormattableString.Invariant($" configured-software-workers={software?.ConfiguredSoftwareThreads ?? 0} ffmpeg-version={DiagnosticValue(software is null ? null : Galnevia.Media.FfmpegLoader.Version)}") +
                 FormattableString.Invariant($" encoder-implementation-version={DiagnosticValue(software?.EncoderImplementationVersion)} software-chroma-policy={DiagnosticValue(software?.SoftwareChromaPolicy)}") +
@@ -2411,7 +2414,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             var encoder = holder ?? throw new ArgumentNullException(nameof(holder));
             bool game = _profile == SessionProfile.Game;
             // A desktop stream watches how much the screen moves.
-            if (_profile == SessionProfile.Desktop)
+            if (_profile == SessionProfile.Work)
             {
                 // Only a desktop stream watches motion, starting from the current capture count
                 // and presentation snapshot.
@@ -2564,7 +2567,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
                                 step = moved;
                                 if (moved.Rate > _step.Rate)
                                     _pendingCause = verdict.ForDecoder
-                                        ? (RateCause.Client, BusyStage.App, StageWorker.Processor)
+                                        ? (RateCause.ClientDecoder, BusyStage.None, StageWorker.Processor)
                                         : HostRateCause(window, encoder.EncoderName);
                                 else
                                     _pendingCause = null;
@@ -3076,7 +3079,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
                     => StageWorker.GraphicsCard,
                 _ => StageWorker.Processor,
             };
-            return (RateCause.Host, stage, worker);
+            return (RateCause.HostBusy, stage, worker);
         }
 
         /// <summary>Opens the software encoder again at a new bitrate; the working encoder stays when
@@ -3862,7 +3865,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
                     _softwareChangeStartedAt = change.QuiescedAt == 0
                         ? change.StartedAt : change.QuiescedAt;
                     _auto?.Settle();
-                    _softwareRate?.Settle(bigger: true);
+                    _softwareRate?.Settle(restarted: true);
                     _ladder?.Settle();
                     Interlocked.Exchange(ref _requests, 0);
                     Interlocked.Exchange(ref _repairRequests, 0);

@@ -12,7 +12,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Galnevia.Host.Core.Settings;
+using VideoFrame = Galnevia.Media.VideoFrame;
 using Galnevia.Media;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;
@@ -237,7 +237,7 @@ internal sealed partial class CameraRelay : DeviceRelay
     public CameraRelay(DeviceScope scope, DeviceSlot slot, ICameraBackend backend) : base(scope, slot)
     {
         _backend = backend;
-        _configuration = slot.Camera;
+        _configuration = slot.Camera!.Value;
         _onDemand = _configuration.OnDemand;
         // Converts the configured linger into the ticks of Scope.Time. For example, 2 s at
         // 10,000,000 ticks per second gives 20,000,000. Any fraction is truncated, and a result of
@@ -266,7 +266,7 @@ internal sealed partial class CameraRelay : DeviceRelay
         }
         catch (VideoCodecException exception)
         {
-            throw new DeviceBackendException(DeviceFailureCode.DecoderUnavailable,
+            throw new DeviceBackendException(DeviceFailureCode.ComponentMissing,
                 "the H.264 decoder is not available: " + exception.Message, exception);
         }
 
@@ -284,7 +284,9 @@ internal sealed partial class CameraRelay : DeviceRelay
     {
         // The device is opened before any lock is taken, so a slow backend blocks no other caller;
         // the state checks that follow decide whether it is kept.
-        var device = await _backend.OpenAsync(cancellationToken).ConfigureAwait(false);
+        var device = await _backend.OpenAsync(
+            new CameraRequest(Slot.DisplayName, _configuration.Width, _configuration.Height, _configuration.Fps, _onDemand),
+            cancellationToken).ConfigureAwait(false);
         var discard = false;
         try
         {
@@ -292,9 +294,9 @@ internal sealed partial class CameraRelay : DeviceRelay
             lock (_reconcileGate)
             {
                 // Checked under _reconcileGate so the decision cannot interleave with Reconcile. A
-                // relay that is retired, stopped, or whose connection is no longer Connected keeps
+                // relay that is retired, stopped, or whose session has ended keeps
                 // nothing.
-                if (IsRetired || _stopped || Scope.Supervisor.State != ConnectionState.Connected)
+                if (IsRetired || _stopped || Scope.Ended)
                 {
                     discard = true;
                 }
@@ -307,6 +309,9 @@ internal sealed partial class CameraRelay : DeviceRelay
                     }
 
                     _device = device;
+                    // The worker that drains the queue starts once the device is stored.
+                    _worker = new Thread(RunWorker) { IsBackground = true, Name = $"Galnevia camera {RedirectId}" };
+                    _worker.Start();
                 }
             }
         }
@@ -922,7 +927,7 @@ internal sealed partial class CameraRelay : DeviceRelay
             case VideoChunkResult.Malformed:
                 DeviceCounters.Add(ref Scope.Counters.CamChunksMalformed);
                 break;
-            case VideoChunkResult.Refused:
+            case VideoChunkResult.Rejected:
                 DeviceCounters.Add(ref Scope.Counters.CamChunksRefused);
                 break;
         }
@@ -1009,7 +1014,7 @@ internal sealed partial class CameraRelay : DeviceRelay
 
         if (unavailable)
         {
-            ReportFailure(new DeviceFailure(DeviceFailureCode.CameraInProcessUnavailable,
+            ReportFailure(new DeviceFailure(DeviceFailureCode.ServiceUnavailable,
                 "the camera cannot show pictures"));
         }
     }
@@ -1023,7 +1028,7 @@ internal sealed partial class CameraRelay : DeviceRelay
         if (++_consecutiveFailures >= MaxConsecutiveFailures)
         {
             _consecutiveFailures = 0;
-            ReportFailure(new DeviceFailure(DeviceFailureCode.CameraDecoderFailure,
+            ReportFailure(new DeviceFailure(DeviceFailureCode.InternalError,
                 "the video cannot be decoded"));
         }
     }

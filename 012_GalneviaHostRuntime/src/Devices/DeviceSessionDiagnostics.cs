@@ -86,7 +86,7 @@ internal sealed class DeviceSessionDiagnostics(SessionId sessionId)
             // Any status other than Ready or Pending counts as a failure and replaces the problem
             // text.
             outcome.Problem = $"device {id} ({outcome.Kind}): answer {status}, code {code}";
-            var failure = (status, code);
+            var failure = (Status: status, Code: code);
             // Example: two answers with the same status and code return true, then false, and a
             // change in either returns true again. Ready clears LastFailure, so the same failure
             // after a recovery counts as new.
@@ -132,9 +132,9 @@ internal sealed class DeviceSessionDiagnostics(SessionId sessionId)
             // A failed close records the stage the device had reached. A client close clears the
             // problem, so the device is not listed as failed. Other reasons leave the problem as
             // it was.
-            if (reason == DeviceCloseReason.Failed)
+            if (reason == DeviceCloseReason.Error)
                 outcome.Problem = $"device {id} ({outcome.Kind}): {source} close {reason}, code {code}, stage {outcome.Stage}";
-            else if (reason == DeviceCloseReason.Client)
+            else if (reason == DeviceCloseReason.Removed)
                 outcome.Problem = null;
         }
     }

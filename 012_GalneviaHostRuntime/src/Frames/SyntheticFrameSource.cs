@@ -6,8 +6,6 @@
  * Dispose run on other threads: they set volatile fields and signal one wake event, and the
  * waiting thread rechecks them through ThrowIfBroken and FollowAsked after every wake.
  */
-using Galnevia.Host.Runtime.Diagnostics;
-using Galnevia.Host.Runtime.Hosting;
 using Galnevia.Media;
 using Galnevia.Protocol.Session;
 
@@ -36,7 +34,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
     /// <summary>
     /// Supplies the leases for both freshly drawn frames and repeated stills; Dispose clears it.
     /// </summary>
-    private readonly VideoFramePool _pool = new(capacity: 4);
+    private readonly VideoFramePool _pool = new(maxRetained: 4);
     /// <summary>
     /// One frame period from refreshHz, e.g. 60 Hz gives about 16.67 ms; it caps how long a static
     /// wait sleeps.
@@ -180,7 +178,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
         {
             // A dynamic source, or a static one that has not drawn yet, always draws. Draw also
             // refreshes the still that later repeats copy.
-            return new CapturedFrame(Draw(), changed: true);
+            return new CapturedFrame(Draw(), Changed: true);
         }
 
         // A repeat frame must return EMPTY within the timeout rather than drawing a fresh copy:
@@ -210,7 +208,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
             // A controls wake (overlay still arrived, design.md → Overlay), resize or failure
             // mid-wait changed what is owed. Nothing is lost by drawing fresh: the guest severs its
             // old stream on the same cue, and a dynamic host never holds still.
-            return new CapturedFrame(Draw(), changed: true);
+            return new CapturedFrame(Draw(), Changed: true);
         }
 
         // Only a positive timeout shorter than one interval gets null. For example, 10 ms at 60 Hz
@@ -230,7 +228,7 @@ public sealed class SyntheticFrameSource : IFrameSource, IDiagnosticFrameSource
         // (src/db/registry.md). Its timestamp is when it was captured, not when served.
         var repeat = _pool.Rent(Width, Height, _stillTimestamp);
         _still.AsSpan().CopyTo(repeat.Pixels);
-        return new CapturedFrame(repeat, changed: false);
+        return new CapturedFrame(repeat, Changed: false);
     }
 
     public void Dispose()
