@@ -116,12 +116,10 @@ internal static partial class CameraInterop
     }
 
     [DllImport("ole32.dll", EntryPoint = "CoInitializeEx", ExactSpelling = true)]
-    [LibraryImport("ole32.dll")]
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
     private static extern int CoInitializeEx(nint reserved, uint coInit);
 
     [DllImport("ole32.dll", EntryPoint = "CoUninitialize", ExactSpelling = true)]
-    [LibraryImport("ole32.dll")]
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
     private static extern void CoUninitialize();
 

@@ -14,21 +14,21 @@ internal static class CameraPixelFormats
     {
         CameraPixelFormat.Nv12 => 0,
         CameraPixelFormat.I420 => 1,
-        CameraPixelFormat.Yuv420Norotate => 2,
+        CameraPixelFormat.Yv12 => 2,
         CameraPixelFormat.Yuy2 => 3,
         CameraPixelFormat.Uyvy => 4,
         CameraPixelFormat.Rgb32 => 5,
         CameraPixelFormat.Rgb24 => 6,
-        CameraPixelFormat.Rgb565 => 7,
+        CameraPixelFormat.Argb32 => 7,
         CameraPixelFormat.Mjpg => 8,
         _ => int.MaxValue
     };
 
     /// <summary>
-    /// Whether a frame in this format can be delivered, which is every known format but Unknown.
+    /// Whether a frame in this format can be delivered, which is every known format but Other.
     /// </summary>
     public static bool IsUsable(CameraPixelFormat format) =>
-        format != CameraPixelFormat.Unknown && Enum.IsDefined(format);
+        format != CameraPixelFormat.Other && Enum.IsDefined(format);
 
     /// <summary>
     /// Whether a format is usable and raw, which every usable format but MJPG is.
@@ -46,5 +46,5 @@ internal static class CameraPixelFormats
     /// </summary>
     public static bool IsYuv(CameraPixelFormat format) =>
         format is CameraPixelFormat.Yuy2 or CameraPixelFormat.Uyvy
-            or CameraPixelFormat.Nv12 or CameraPixelFormat.I420 or CameraPixelFormat.Yuv420Norotate;
+            or CameraPixelFormat.Nv12 or CameraPixelFormat.I420 or CameraPixelFormat.Yv12;
 }

@@ -199,7 +199,7 @@ internal sealed class MediaFoundationCameraBackend : ICameraBackend
             _ when subtype == VideoFormatGuids.Rgb24 => CameraPixelFormat.Rgb24,
             _ when subtype == VideoFormatGuids.Rgb32 => CameraPixelFormat.Rgb32,
             _ when subtype == VideoFormatGuids.Argb32 => CameraPixelFormat.Argb32,
-            _ when subtype == VideoFormatGuids.Mjpg => CameraPixelFormat.Mjpeg,
+            _ when subtype == VideoFormatGuids.Mjpg => CameraPixelFormat.Mjpg,
             _ => CameraPixelFormat.Other,
         };
 

@@ -51,7 +51,7 @@ internal readonly record struct PictureLayout(
     {
         CameraPixelFormat.Yuy2 or CameraPixelFormat.Uyvy => Width * 2,
         CameraPixelFormat.Rgb24 => Width * 3,
-        CameraPixelFormat.Rgb32 or CameraPixelFormat.Bgra32 => Width * 4,
+        CameraPixelFormat.Rgb32 or CameraPixelFormat.Argb32 => Width * 4,
         _ => Width,
     };
 
@@ -75,7 +75,7 @@ internal readonly record struct PictureLayout(
 
         // The luma plane, then both chroma planes at their own stride, of which the second's last row needs
         // only half the width.
-        CameraPixelFormat.Iyuv or CameraPixelFormat.Yv12 => (long)Stride * LumaRows
+        CameraPixelFormat.I420 or CameraPixelFormat.Yv12 => (long)Stride * LumaRows
             + (long)ChromaStride * (LumaRows / 2)
             + (long)ChromaStride * (Height / 2 - 1)
             + Width / 2,
@@ -243,7 +243,7 @@ internal static class PixelConversion
                         break;
 
                     // IYUV and YV12 differ only in which chroma plane comes first.
-                    case CameraPixelFormat.Iyuv:
+                    case CameraPixelFormat.I420:
                     case CameraPixelFormat.Yv12:
                         // Points into whichever chroma plane comes first in memory, at the row
                         // this source row shares.
@@ -255,7 +255,7 @@ internal static class PixelConversion
                         byte* cr = cb + (long)layout.ChromaStride * (layout.LumaRows >> 1);
                         // For YV12 the first plane is passed as red and the second as blue, the
                         // reverse of IYUV.
-                        bool blueFirst = layout.Format == CameraPixelFormat.Iyuv;
+                        bool blueFirst = layout.Format == CameraPixelFormat.I420;
 
                         PlanarRow(
                             y,

@@ -358,16 +358,16 @@ internal sealed class GdiPrintBackend : IPrintBackend
             // HORZRES and VERTRES are the printable area in device units; PHYSICALWIDTH and
             // PHYSICALHEIGHT are the whole sheet.
             var printable = new Size(
-                Gdi32.GetDeviceCaps(hdc, Gdi32.HorzRes),
-                Gdi32.GetDeviceCaps(hdc, Gdi32.VertRes));
+                Gdi32.GetDeviceCaps(hdc, Gdi32.HorizontalResolution),
+                Gdi32.GetDeviceCaps(hdc, Gdi32.VerticalResolution));
             var sheet = new Size(
                 Gdi32.GetDeviceCaps(hdc, Gdi32.PhysicalWidth),
                 Gdi32.GetDeviceCaps(hdc, Gdi32.PhysicalHeight));
             var offset = new Point(
                 Gdi32.GetDeviceCaps(hdc, Gdi32.PhysicalOffsetX),
                 Gdi32.GetDeviceCaps(hdc, Gdi32.PhysicalOffsetY));
-            double dpiX = Gdi32.GetDeviceCaps(hdc, Gdi32.LogPixelsX);
-            double dpiY = Gdi32.GetDeviceCaps(hdc, Gdi32.LogPixelsY);
+            double dpiX = Gdi32.GetDeviceCaps(hdc, Gdi32.LogicalPixelsX);
+            double dpiY = Gdi32.GetDeviceCaps(hdc, Gdi32.LogicalPixelsY);
             // A zero from the driver means it gave no answer, and nothing sensible can be placed
             // on that.
             if (printable.Width < 1 || printable.Height < 1 || dpiX < 1 || dpiY < 1)

@@ -15,6 +15,7 @@ using Windows.Data.Pdf;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using Buffer = System.Buffer;
 using Size = System.Drawing.Size;
 
 namespace Galnevia.Client.Devices.Printing;

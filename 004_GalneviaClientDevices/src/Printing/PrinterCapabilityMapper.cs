@@ -3,8 +3,8 @@
  * flags, and the copy count is clamped to the protocol's ushort range. Reported paper sizes are
  * normalised, deduplicated and capped, with standard sizes kept first. The default paper is kept
  * only if it matches an offered sheet. Reported resolutions are range-checked, deduplicated and
- * capped, with the driver's default listed first. Every offer names raster pages as its only job
- * format.
+ * capped, with the driver's default listed first. Every offer names PDF, the documents
+ * WindowsPrinter prints, as its only job format.
  */
 using Galnevia.Protocol.Session;
 
@@ -45,11 +45,11 @@ public static class PrinterCapabilityMapper
         if (description.SupportsTwoSided == true)
         {
             // A driver that reports two-sided printing gets both protocol flags.
-            flags |= PrinterFlags.Duplex | PrinterFlags.TwoSided;
+            flags |= PrinterFlags.TwoSidedLongEdge | PrinterFlags.TwoSidedShortEdge;
         }
         if (description.SupportsCollate == true)
         {
-            flags |= PrinterFlags.Collation;
+            flags |= PrinterFlags.Collate;
         }
 
         // A missing count becomes 1, and out-of-range counts are clamped: 0 gives 1, and 100000
@@ -76,7 +76,7 @@ public static class PrinterCapabilityMapper
         return new PrinterOfferParameters(
             flags,
             maxCopies,
-            [PrintJobFormat.RasterPages],
+            [PrintJobFormat.Pdf],
             papers,
             verifiedDefault,
             MapResolutions(description));

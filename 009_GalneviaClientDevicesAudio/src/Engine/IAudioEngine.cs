@@ -23,7 +23,7 @@ namespace Galnevia.Client.Devices.Audio.Engine;
 internal interface IAudioEngine
 {
     /// <summary>The endpoints that are active in one direction at the moment, in the engine's own order.</summary>
-    AudioEndpoint[] GetEndpoints(AudioEndpointKind kind);
+    IReadOnlyList<AudioEndpoint> GetEndpoints(AudioEndpointKind kind);
 
     /// <summary>The endpoint with the given id, if it is still there.</summary>
     AudioEndpoint? FindEndpoint(string id);

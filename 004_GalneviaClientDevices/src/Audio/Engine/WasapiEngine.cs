@@ -94,7 +94,7 @@ internal sealed class WasapiEngine : IAudioEngine
                 return null;
             }
 
-            var kind = device.DataFlow == DataFlow.Render ? AudioEndpointKind.Playback : AudioEndpointKind.Recording;
+            var kind = device.DataFlow == DataFlow.Render ? AudioEndpointKind.Playback : AudioEndpointKind.Capture;
             return Describe(device, kind, DefaultId(enumerator, device.DataFlow));
         }
         catch (Exception)
@@ -136,7 +136,7 @@ internal sealed class WasapiEngine : IAudioEngine
 
     /// <summary>
     /// Resolves an id when opening a stream. A failure the mapping recognises keeps its kind. One
-    /// it files as Other is rethrown as EndpointLost naming the id, so an unknown or stale id reads
+    /// it files as Other is rethrown as NotFound naming the id, so an unknown or stale id reads
     /// as a lost endpoint.
     /// </summary>
     private static MMDevice GetDevice(MMDeviceEnumerator enumerator, string id)
@@ -150,7 +150,7 @@ internal sealed class WasapiEngine : IAudioEngine
             var mapped = AudioEngineException.From(ex);
 
             throw mapped.Kind == AudioFailureKind.Other
-                ? new AudioEngineException(AudioFailureKind.EndpointLost, $"no endpoint has the id \"{id}\"", ex)
+                ? new AudioEngineException(AudioFailureKind.NotFound, $"no endpoint has the id \"{id}\"", ex)
                 : mapped;
         }
     }
@@ -206,7 +206,7 @@ internal sealed class WasapiEngine : IAudioEngine
     }
 
     private static DataFlow ToFlow(AudioEndpointKind kind) =>
-        kind == AudioEndpointKind.Recording ? DataFlow.Capture : DataFlow.Render;
+        kind == AudioEndpointKind.Capture ? DataFlow.Capture : DataFlow.Render;
 
     #endregion
 
@@ -323,7 +323,7 @@ internal sealed class WasapiEngine : IAudioEngine
         try
         {
             var flow = ToFlow(kind);
-            var client = enumerator.CreateNotificationClient(raiseEventsOnMainThread: false);
+            var client = enumerator.CreateNotificationClient(useSynchronizationContext: false);
 
             void OnChanged(object? sender, DefaultDeviceChangedEventArgs e)
             {
@@ -400,6 +400,8 @@ internal sealed class WasapiEngine : IAudioEngine
         private int _disposed;
         private int _stopped;
 
+        public string FormatText { get; }
+
         public CaptureStream(
             MMDeviceEnumerator enumerator,
             MMDevice device,
@@ -412,6 +414,7 @@ internal sealed class WasapiEngine : IAudioEngine
             _recorder = recorder;
             _receiver = receiver;
             _blockAlign = format.BlockAlign;
+            FormatText = format.ToString();
 
             recorder.DataAvailable += OnData;
             recorder.RecordingStopped += OnStopped;
@@ -482,7 +485,7 @@ internal sealed class WasapiEngine : IAudioEngine
         private void OnStopped(object? sender, StoppedEventArgs e)
         {
             // Set before the checks, so Dispose's wait ends even for a stop it requested. A stop
-            // nobody requested becomes Interrupted when NAudio gives no exception, and otherwise
+            // nobody requested becomes Unplugged when NAudio gives no exception, and otherwise
             // becomes the mapped exception.
             _ended.Set();
 
@@ -492,7 +495,7 @@ internal sealed class WasapiEngine : IAudioEngine
             }
 
             _receiver.OnStopped(e.Exception is null
-                ? new AudioEngineException(AudioFailureKind.Interrupted, "the capture ended although nobody stopped it")
+                ? new AudioEngineException(AudioFailureKind.Unplugged, "the capture ended although nobody stopped it")
                 : AudioEngineException.From(e.Exception));
         }
     }
@@ -514,6 +517,8 @@ internal sealed class WasapiEngine : IAudioEngine
         private int _disposed;
         private int _stopped;
 
+        public string FormatText { get; }
+
         public RenderStream(
             MMDeviceEnumerator enumerator,
             MMDevice device,
@@ -528,6 +533,7 @@ internal sealed class WasapiEngine : IAudioEngine
             _source = source;
             _waveFormat = waveFormat;
             _blockAlign = format.BlockAlign;
+            FormatText = format.ToString();
 
             player.PlaybackStopped += OnStopped;
         }
@@ -576,7 +582,7 @@ internal sealed class WasapiEngine : IAudioEngine
 
         private void OnStopped(object? sender, StoppedEventArgs e)
         {
-            // As in capture, at most one stop nobody requested is reported, as Interrupted or as
+            // As in capture, at most one stop nobody requested is reported, as Unplugged or as
             // the mapped exception.
             if (_disposing || Interlocked.Exchange(ref _stopped, 1) != 0)
             {
@@ -584,7 +590,7 @@ internal sealed class WasapiEngine : IAudioEngine
             }
 
             _source.OnStopped(e.Exception is null
-                ? new AudioEngineException(AudioFailureKind.Interrupted, "the playback ended although nobody stopped it")
+                ? new AudioEngineException(AudioFailureKind.Unplugged, "the playback ended although nobody stopped it")
                 : AudioEngineException.From(e.Exception));
         }
     }
