@@ -126,7 +126,8 @@ public sealed class WindowsCamera : ICameraDevice
         ICameraSource? source = null;
         try
         {
-            using var apartment = CameraInterop.EnterMultithreadedApartment();
+            // COM apartments are Windows' own; elsewhere the thread has none to enter.
+            using var apartment = OperatingSystem.IsWindows() ? CameraInterop.EnterMultithreadedApartment() : default;
             NativeCameraMode native = default;
             source = _backend.Open(_id, modes =>
             {
