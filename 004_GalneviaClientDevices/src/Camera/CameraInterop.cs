@@ -46,6 +46,12 @@ internal static partial class CameraInterop
     /// <returns>A handle whose disposal gives back what this call acquired, and nothing when the thread kept the apartment it already had.</returns>
     public static ComApartment EnterMultithreadedApartment()
     {
+        // COM apartments are Windows' own; elsewhere a thread has none to enter, and owes nothing.
+        if (!OperatingSystem.IsWindows())
+        {
+            return default;
+        }
+
         var result = CoInitializeEx(0, CoInitMultithreaded);
         // Every CoInitializeEx call that returns a non-negative result, including S_FALSE for a
         // thread already in a multithreaded apartment, needs its own CoUninitialize, so such a

@@ -126,8 +126,7 @@ public sealed class WindowsCamera : ICameraDevice
         ICameraSource? source = null;
         try
         {
-            // COM apartments are Windows' own; elsewhere the thread has none to enter.
-            using var apartment = OperatingSystem.IsWindows() ? CameraInterop.EnterMultithreadedApartment() : default;
+            using var apartment = CameraInterop.EnterMultithreadedApartment();
             NativeCameraMode native = default;
             source = _backend.Open(_id, modes =>
             {
