@@ -9,11 +9,9 @@ namespace Galnevia.Client.Devices.Printing;
 /// <summary>The texts of the refusals that name a limit.</summary>
 internal static class PrintMessages
 {
-    private const double BytesPerMegabyte = 1024 * 1024;
-
     /// <summary>The document file is larger than a printer reads.</summary>
     public static string DocumentTooLarge(long bytes, long maxBytes) =>
-        Invariant($"the document is too large to print: {Megabytes(bytes)} MB, and at most {Megabytes(maxBytes)} MB are taken");
+        Invariant($"the document is too large to print: {Size(bytes)}, and at most {Size(maxBytes)} are taken");
 
     /// <summary>The document has more pages than one job may have.</summary>
     public static string TooManyPages(uint pages, int maxPages) =>
@@ -39,8 +37,13 @@ internal static class PrintMessages
     public static string OverTheBudget(long pages, int pagesLeft, int pagesPerHour) =>
         Invariant($"the document takes {pages} pages, and only {Math.Max(0, pagesLeft)} of the {pagesPerHour} pages an hour are left");
 
-    private static string Megabytes(long bytes) =>
-        (bytes / BytesPerMegabyte).ToString("0.#", CultureInfo.InvariantCulture);
+    /// <summary>A size as the user reads it: "256 MB", "12.5 KB", "64 bytes".</summary>
+    private static string Size(long bytes) => bytes switch
+    {
+        >= 1024 * 1024 => Invariant($"{bytes / (1024.0 * 1024):0.#} MB"),
+        >= 1024 => Invariant($"{bytes / 1024.0:0.#} KB"),
+        _ => Invariant($"{bytes} bytes"),
+    };
 
     /// <summary>A time as the user reads it: "30 seconds", "10 minutes".</summary>
     private static string Seconds(TimeSpan time) =>
