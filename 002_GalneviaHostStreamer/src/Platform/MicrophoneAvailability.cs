@@ -51,7 +51,7 @@ internal sealed record MicrophoneAvailability(
     /// <param name="preference">Which cable the host configures.</param>
     public static MicrophoneAvailability Judge(
         MicrophoneDriverStatus status,
-        MicrophoneCablePreference preference = MicrophoneCablePreference.Vendor)
+        MicrophoneCablePreference preference = MicrophoneCablePreference.GalneviaDriver)
     {
         ArgumentNullException.ThrowIfNull(status);
 

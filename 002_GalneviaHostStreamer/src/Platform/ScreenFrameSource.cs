@@ -23,6 +23,7 @@ using Galnevia.Media;
 using Galnevia.Protocol.Session;
 using Microsoft.Extensions.Logging;
 using SharpGen.Runtime;
+using CapturedFrame = Galnevia.Host.Platform.Capture.CapturedFrame;
 
 namespace Galnevia.Host.Streamer.Platform;
 
@@ -545,7 +546,7 @@ internal sealed class ScreenFrameSource : IScalingTextureFrameSource, IPreparedI
     }
 
     /// <inheritdoc/>
-    public CapturedFrame? WaitForFrame(TimeSpan timeout)
+    public Galnevia.Host.Runtime.Frames.CapturedFrame? WaitForFrame(TimeSpan timeout)
     {
         int timeoutMs = (int)Math.Clamp(timeout.TotalMilliseconds, 0, int.MaxValue);
         CapturedFrame screen = default;
@@ -603,7 +604,7 @@ internal sealed class ScreenFrameSource : IScalingTextureFrameSource, IPreparedI
             return null;
         }
         Pictured();
-        return new CapturedFrame(frame, true);
+        return new Galnevia.Host.Runtime.Frames.CapturedFrame(frame, true);
     }
 
     private bool AcquireFrame(int timeoutMs, out CapturedFrame frame)

@@ -6,6 +6,7 @@
  */
 using Galnevia.Host.Core;
 using Galnevia.Host.Platform.Sessions;
+using SessionLockState = Galnevia.Host.Core.SessionLockState;
 using InputDesktop = Galnevia.Host.Core.InputDesktop;
 
 namespace Galnevia.Host.Streamer.Platform;
