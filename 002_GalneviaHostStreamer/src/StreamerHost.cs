@@ -36,8 +36,8 @@ internal static class StreamerHost
     /// do, naming this session or every session.
     /// </summary>
     internal static bool StopsRecording(SupervisorSessionEvent change, int ownSession) =>
-        change.Kind is SupervisorSessionEventKind.ActiveChanged
-                or SupervisorSessionEventKind.MaintenanceRequested
+        change.Kind is SupervisorSessionEventKind.ConsoleConnect
+                or SupervisorSessionEventKind.ConsoleDisconnect
             && (change.SessionId < 0 || change.SessionId == ownSession);
 
     /// <summary>Logs the state of the virtual display driver and warns when its watchdog is too short.</summary>

@@ -39,6 +39,6 @@ internal sealed class PulseFacts
             _pictures.Update(picturesFrom, now),
             _injector.LastInputAt is long at ? (now - at) / 1000.0 : null,
             _guard.FailingSeconds(now),
-            InputDesktop.CurrentName());
+            Galnevia.Host.Platform.Sessions.InputDesktop.CurrentName());
     }
 }

@@ -55,7 +55,7 @@ internal sealed record CameraAvailability(bool IsAvailable, string Reason,
                 return Refused(cause);
             }
 
-            if (!directShow.IsUsable)
+            if (!directShow.Native.IsUsable)
             {
                 return Refused($"{cause}, and the DirectShow camera of Galnevia is not usable: " +
                                $"{directShow.Detail}; {InstallHint}");
@@ -64,9 +64,9 @@ internal sealed record CameraAvailability(bool IsAvailable, string Reason,
             var directShowWarnings = new List<string>();
             // A 32-bit view that is not usable only adds a warning; the camera still counts as
             // available with the DirectShow kind.
-            if (!directShow.View32.IsUsable)
+            if (!directShow.Wow64.IsUsable)
             {
-                directShowWarnings.Add("32-bit programs do not find the camera: " + directShow.View32.Detail);
+                directShowWarnings.Add("32-bit programs do not find the camera: " + directShow.Wow64.Detail);
             }
 
             return new CameraAvailability(true, string.Empty, directShowWarnings)
@@ -127,17 +127,17 @@ internal sealed record CameraAvailability(bool IsAvailable, string Reason,
     /// access state does not block.
     /// </summary>
     internal static bool IsUsable(VirtualCameraRegistrationReport registration) =>
-        registration.IsUsable && registration.LocalServiceCanRead != LocalServiceAccess.Denied;
+        registration.IsUsable && registration.LocalServiceCanRead != LocalServiceAccess.No;
 
     internal static string DescribeRegistration(VirtualCameraRegistrationReport registration)
     {
         // States outside the three named ones fall to the last arm, which still quotes Detail.
         return registration.State switch
         {
-            VirtualCameraRegistrationState.Missing => "the media source of the camera is not registered",
-            VirtualCameraRegistrationState.Unmapped =>
+            VirtualCameraRegistrationState.NotRegistered => "the media source of the camera is not registered",
+            VirtualCameraRegistrationState.FileMissing =>
                 $"the media source of the camera is registered, but its file is missing ({registration.Detail})",
-            VirtualCameraRegistrationState.Unusable =>
+            VirtualCameraRegistrationState.Incomplete =>
                 $"the registration of the media source of the camera is not usable ({registration.Detail})",
             _ => $"the media source of the camera cannot be used ({registration.Detail})"
         };

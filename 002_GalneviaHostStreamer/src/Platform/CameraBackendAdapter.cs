@@ -78,6 +78,16 @@ internal sealed class CameraBackendAdapter : ICameraBackend
     /// </summary>
     private bool _inUse;
 
+    /// <summary>
+    /// Production wiring: every open makes a fresh controller of <paramref name="kind"/>, and the
+    /// cameras are counted from the device registry every <see cref="DefaultWatchInterval"/>.
+    /// </summary>
+    public CameraBackendAdapter(ILogger logger, VirtualCameraKind kind = VirtualCameraKind.MediaFoundation)
+        : this(options => new VirtualCameraController(options with { Kind = kind }),
+            CountPresentCameras, DefaultWatchInterval, logger)
+    {
+    }
+
     internal CameraBackendAdapter(
         Func<VirtualCameraOptions, VirtualCameraController> createController,
         Func<int?> countPresentCameras,
@@ -213,7 +223,7 @@ internal sealed class CameraBackendAdapter : ICameraBackend
                         "The camera for '{Name}' is not made: Windows does not tell who uses a camera: {Detail} (0x{Code:X8})",
                         request.DisplayName, started.Detail, started.HResult);
                     cannotSeeItsUse = new DeviceBackendException(
-                        DeviceFailureCode.Unavailable,
+                        DeviceFailureCode.ServiceUnavailable,
                         $"this PC cannot tell when its camera is used (0x{started.HResult:X8})");
                 }
             }
@@ -285,25 +295,25 @@ internal sealed class CameraBackendAdapter : ICameraBackend
 
     /// <summary>
     /// The four named outcomes win regardless of HResult. The timeout test only applies to any
-    /// other outcome. For example, AccessDenied with any HResult gives PermissionDenied, an unnamed
-    /// outcome with the timeout HResult gives Unavailable, and anything else gives StartupFailed.
+    /// other outcome. For example, AccessDenied with any HResult gives AccessDenied, an unnamed
+    /// outcome with the timeout HResult gives ServiceUnavailable, and anything else gives InternalError.
     /// The text always ends with the HResult as eight zero-padded hex digits.
     /// </summary>
     internal static DeviceBackendException ToException(VirtualCameraStartResult result)
     {
         (DeviceFailureCode code, string text) = result.Outcome switch
         {
-            VirtualCameraOutcome.NotSupported =>
-                (DeviceFailureCode.Unsupported, "this version of Windows cannot make a virtual camera"),
+            VirtualCameraOutcome.UnsupportedSystem =>
+                (DeviceFailureCode.UnsupportedSystem, "this version of Windows cannot make a virtual camera"),
             VirtualCameraOutcome.AccessDenied =>
-                (DeviceFailureCode.PermissionDenied, "Windows refused to make the camera: access denied"),
-            VirtualCameraOutcome.DeviceFileMissing =>
-                (DeviceFailureCode.NotFound, "the camera component of Galnevia is not installed on this PC, or not in a safe place"),
-            VirtualCameraOutcome.CameraServiceMissing =>
-                (DeviceFailureCode.Unavailable, "the camera service of Windows is not available"),
+                (DeviceFailureCode.AccessDenied, "Windows refused to make the camera: access denied"),
+            VirtualCameraOutcome.SourceNotRegistered =>
+                (DeviceFailureCode.NoSuchDevice, "the camera component of Galnevia is not installed on this PC, or not in a safe place"),
+            VirtualCameraOutcome.ServiceUnavailable =>
+                (DeviceFailureCode.ServiceUnavailable, "the camera service of Windows is not available"),
             _ when result.HResult == VirtualCameraOutcomes.FromWin32(ErrorTimeout) =>
-                (DeviceFailureCode.Unavailable, "Windows did not make the camera in time"),
-            _ => (DeviceFailureCode.StartupFailed, "the camera could not be made"),
+                (DeviceFailureCode.ServiceUnavailable, "Windows did not make the camera in time"),
+            _ => (DeviceFailureCode.InternalError, "the camera could not be made"),
         };
 
         return new DeviceBackendException(code, $"{text} (0x{result.HResult:X8})");
@@ -668,7 +678,7 @@ internal sealed class CameraBackendAdapter : ICameraBackend
             if (Interlocked.Increment(ref _refused) == MaxRefusedPictures
                 && Volatile.Read(ref _disposed) == 0)
             {
-                Fail(new(DeviceFailureCode.StartupFailed, "the camera cannot show pictures"));
+                Fail(new(DeviceFailureCode.InternalError, "the camera cannot show pictures"));
             }
         }
 
@@ -720,7 +730,7 @@ internal sealed class CameraBackendAdapter : ICameraBackend
             PublishUse();
             // …and this camera ends, since no further answers about its use will come.
             if (Volatile.Read(ref _disposed) == 0)
-                Fail(new(DeviceFailureCode.Unavailable, "Windows stopped telling whether the camera is used"));
+                Fail(new(DeviceFailureCode.ServiceUnavailable, "Windows stopped telling whether the camera is used"));
         }
 
         private void PublishUse() => PublishUse(null, string.Empty);
@@ -884,7 +894,7 @@ internal sealed class CameraBackendAdapter : ICameraBackend
                 // The watcher ends after reporting the failure; no further counts are made.
                 if (++missing >= MissingLooksToFail)
                 {
-                    Fail(new(DeviceFailureCode.Unavailable, "Windows has removed the camera"));
+                    Fail(new(DeviceFailureCode.ServiceUnavailable, "Windows has removed the camera"));
                     return;
                 }
             }

@@ -88,15 +88,14 @@ internal static class LayoutMapping
                 throw new InvalidOperationException($"the driver returned monitor {monitor.Id} where monitor {index} was asked for");
             }
 
-            // The display is keyed by the leaf's monitor id, not by index, and starts out neither
-            // added nor attached; deviceName may yield null, which is stored as it is.
+            // The display is keyed by the leaf's monitor id, not by index, and is not a physical
+            // one; deviceName may yield null, which is stored as it is.
             displays[index] = new VirtualDisplay(
                 layout.Monitors[index].Id,
                 monitor.AdapterLuid,
                 monitor.TargetId,
                 deviceName(monitor),
-                AddedByUs: false,
-                Attached: false);
+                Physical: false);
         }
 
         return displays;

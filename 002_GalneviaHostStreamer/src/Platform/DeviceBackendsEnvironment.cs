@@ -44,15 +44,15 @@ internal sealed class DeviceBackendsEnvironment
     }
 
     /// <summary>
-    /// Listed choices map one to one, for example Oldest to Oldest, and any other value falls back
-    /// to Any.
+    /// Listed choices map one to one, for example VbCable to VbCable, and any other value falls back
+    /// to Auto.
     /// </summary>
     internal static MicrophoneCablePreference PreferenceOf(MicrophoneCableChoice choice) => choice switch
     {
-        MicrophoneCableChoice.First => MicrophoneCablePreference.First,
-        MicrophoneCableChoice.Non4Ch => MicrophoneCablePreference.Non4Ch,
-        MicrophoneCableChoice.Oldest => MicrophoneCablePreference.Oldest,
-        _ => MicrophoneCablePreference.Any,
+        MicrophoneCableChoice.Galnevia => MicrophoneCablePreference.GalneviaDriver,
+        MicrophoneCableChoice.VbCable => MicrophoneCablePreference.VbCable,
+        MicrophoneCableChoice.Steam => MicrophoneCablePreference.SteamStreamingMicrophone,
+        _ => MicrophoneCablePreference.Auto,
     };
 
     public Galnevia.Host.Runtime.HostDeviceOptions Policy { get; init; } = new();

@@ -56,8 +56,8 @@ internal sealed class DiagnosticRecordingIndicator : IDiagnosticRecordingIndicat
 
     public bool Available(SessionMode mode) => mode switch
     {
-        SessionMode.PcMode => _guarded() && _physicalPlacard(),
-        SessionMode.QuickSession => _physicalPrimary(),
+        SessionMode.Hidden => _guarded() && _physicalPlacard(),
+        SessionMode.Open => _physicalPrimary(),
         _ => false,
     };
 
@@ -72,7 +72,7 @@ internal sealed class DiagnosticRecordingIndicator : IDiagnosticRecordingIndicat
             ? $"Запись экрана и звука · до {seconds} с"
             : $"Screen and audio recording · up to {seconds} s";
 
-        if (mode == SessionMode.PcMode)
+        if (mode == SessionMode.Hidden)
         {
             string detail = _russian
                 ? "Щёлкните мышью, чтобы остановить запись. Enter — вход на ПК."

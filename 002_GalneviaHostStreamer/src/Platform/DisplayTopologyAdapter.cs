@@ -230,7 +230,7 @@ internal sealed class DisplayTopologyAdapter : IDisplayTopology
                 // RunAttached runs ApplyScales attached to the input desktop and passes its
                 // StepResult back. Holding the lock keeps a switch from changing the paths while
                 // scales are read and set.
-                return InputDesktop.RunAttached(_ => ApplyScales(scales));
+                return Galnevia.Host.Platform.Sessions.InputDesktop.RunAttached(_ => ApplyScales(scales));
             }
         }, cancellationToken);
     }

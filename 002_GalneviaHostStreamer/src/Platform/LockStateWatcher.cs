@@ -117,16 +117,14 @@ internal sealed class LockStateWatcher : IDisposable
     {
         bool isLock;
 
-        // Only these four kinds carry a lock state, each mapped to the state it announces; any
+        // Only these two kinds carry a lock state, each mapped to the state it announces; any
         // other kind returns false without touching the watcher.
         switch (e.Kind)
         {
-            case SupervisorSessionEventKind.ConsoleLogon:
-            case SupervisorSessionEventKind.RemoteDisconnect:
+            case SupervisorSessionEventKind.Lock:
                 isLock = true;
                 break;
-            case SupervisorSessionEventKind.ConsoleLogoff:
-            case SupervisorSessionEventKind.RemoteConnect:
+            case SupervisorSessionEventKind.Unlock:
                 isLock = false;
                 break;
             default:

@@ -43,7 +43,7 @@ internal sealed record MicrophoneAvailability(
     {
         // Only a disabled cable gets the switch-on hint; every other problem, a rejected request
         // included, gets the broader cable hint.
-        return problem == MicrophoneDriverProblem.CableDisabled ? SwitchOnHint : CableHint;
+        return problem == MicrophoneDriverProblem.EndpointsSwitchedOff ? SwitchOnHint : CableHint;
     }
 
     /// <summary>A status, judged.</summary>
@@ -66,8 +66,8 @@ internal sealed record MicrophoneAvailability(
         // When the cable is not offered only because the endpoint list could not be opened,
         // while the device queries succeeded and a driver device is running, the verb stays
         // available and the unreadable list becomes a warning.
-        if (finding.Problem == MicrophoneDriverProblem.CableNotOffered &&
-            status.EndpointsErrorKind == MicrophoneFailureKind.OpenDenied &&
+        if (finding.Problem == MicrophoneDriverProblem.EndpointsMissing &&
+            status.EndpointsErrorKind == MicrophoneFailureKind.AccessDenied &&
             status.DevicesError == null &&
             status.Devices.Any(device => device.IsRunning))
         {
@@ -79,8 +79,8 @@ internal sealed record MicrophoneAvailability(
         // reason alone.
         var hint = finding.Problem switch
         {
-            MicrophoneDriverProblem.RequestRejected => "; " + InstallHint,
-            MicrophoneDriverProblem.CableDisabled => "; " + SwitchOnHint,
+            MicrophoneDriverProblem.NotRunning => "; " + InstallHint,
+            MicrophoneDriverProblem.EndpointsSwitchedOff => "; " + SwitchOnHint,
             _ => string.Empty,
         };
 

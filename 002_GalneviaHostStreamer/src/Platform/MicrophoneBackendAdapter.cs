@@ -230,7 +230,7 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
         string text = ClientText(failure.Kind, _options.CablePreference, failure.CableKind);
         // Only a busy cable that comes with occupancy data leads to naming programs; every other
         // failure returns at once.
-        if (failure?.Kind != MicrophoneFailureKind.CableInUse || failure.Occupancy is null)
+        if (failure?.Kind != MicrophoneFailureKind.CableOccupied || failure.Occupancy is null)
             return new DeviceBackendException(CodeOf(failure!.Kind), text, failure);
 
         DeviceOccupancy? occupancy = null;
@@ -251,12 +251,12 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
     /// <summary>What each failure of the host is told to the client as.</summary>
     internal static DeviceFailureCode CodeOf(MicrophoneFailureKind kind) => kind switch
     {
-        MicrophoneFailureKind.CableMissing => DeviceFailureCode.HostHasNoDevice,
-        MicrophoneFailureKind.ServiceUnavailable => DeviceFailureCode.HostUnavailable,
-        MicrophoneFailureKind.ClientRefused => DeviceFailureCode.HostRefused,
-        MicrophoneFailureKind.CableInUse => DeviceFailureCode.InUseByHost,
-        MicrophoneFailureKind.CableDisabled => DeviceFailureCode.Unavailable,
-        _ => DeviceFailureCode.Unavailable
+        MicrophoneFailureKind.ComponentMissing => DeviceFailureCode.ComponentMissing,
+        MicrophoneFailureKind.ServiceUnavailable => DeviceFailureCode.ServiceUnavailable,
+        MicrophoneFailureKind.AccessDenied => DeviceFailureCode.AccessDenied,
+        MicrophoneFailureKind.CableOccupied => DeviceFailureCode.Occupied,
+        MicrophoneFailureKind.CableDisabled => DeviceFailureCode.ServiceUnavailable,
+        _ => DeviceFailureCode.ServiceUnavailable
     };
 
     /// <summary>
@@ -268,10 +268,10 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
         MicrophoneCablePreference preference = MicrophoneCablePreference.Auto,
         MicrophoneCableKind? cable = null) => kind switch
         {
-            MicrophoneFailureKind.CableMissing => CableMissingText(preference),
+            MicrophoneFailureKind.ComponentMissing => CableMissingText(preference),
             MicrophoneFailureKind.ServiceUnavailable => "the audio service of the host is not available",
-            MicrophoneFailureKind.ClientRefused => "the host refused to make the recording device",
-            MicrophoneFailureKind.CableInUse => "the cable of the microphone is in use by another program",
+            MicrophoneFailureKind.AccessDenied => "the host refused to make the recording device",
+            MicrophoneFailureKind.CableOccupied => "the cable of the microphone is in use by another program",
             MicrophoneFailureKind.CableDisabled => $"{CableName(preference, cable)} is switched off in the sound settings of the remote PC",
             _ => "the recording device of the host could not be made"
         };
@@ -284,8 +284,8 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
         preference switch
         {
             MicrophoneCablePreference.Auto => "the audio driver of the host is not available",
-            MicrophoneCablePreference.PreferRecent => $"{MicrophoneCableKinds.ProductName(MicrophoneCableKind.VbCable)} is not available on the host",
-            MicrophoneCablePreference.RequireRecent => $"{MicrophoneCableKinds.ProductName(MicrophoneCableKind.EmitedNames)} is not available on the host",
+            MicrophoneCablePreference.VbCable => $"{MicrophoneCableKinds.ProductName(MicrophoneCableKind.VbCable)} is not available on the host",
+            MicrophoneCablePreference.SteamStreamingMicrophone => $"{MicrophoneCableKinds.ProductName(MicrophoneCableKind.SteamStreamingMicrophone)} is not available on the host",
             _ => "the host has no audio cable for a microphone: VB-CABLE is needed there (a build of Galnevia that carries it installs it when that PC is prepared)"
         };
 
@@ -296,8 +296,8 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
             { } kind => MicrophoneCableKinds.ProductName(kind),
             null => preference switch
             {
-                MicrophoneCablePreference.PreferRecent => MicrophoneCableKinds.ProductName(MicrophoneCableKind.VbCable),
-                MicrophoneCablePreference.RequireRecent => MicrophoneCableKinds.ProductName(MicrophoneCableKind.EmitedNames),
+                MicrophoneCablePreference.VbCable => MicrophoneCableKinds.ProductName(MicrophoneCableKind.VbCable),
+                MicrophoneCablePreference.SteamStreamingMicrophone => MicrophoneCableKinds.ProductName(MicrophoneCableKind.SteamStreamingMicrophone),
                 _ => "the cable of the microphone",
             },
         };
@@ -364,7 +364,7 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
             if (_inUse)
             {
                 throw new DeviceBackendException(
-                    DeviceFailureCode.InUse, "the microphone of this PC is in use: an earlier one is still being removed");
+                    DeviceFailureCode.Occupied, "the microphone of this PC is in use: an earlier one is still being removed");
             }
 
             _inUse = true;
@@ -615,9 +615,9 @@ internal sealed class MicrophoneBackendAdapter : IMicrophoneBackend
         /// </summary>
         private string FailureText(MicrophoneFailureKind kind) => kind switch
         {
-            MicrophoneFailureKind.CableMissing => _microphone.Cable.OwnsEndpoints ? "the audio driver of the host was removed" : _microphone.Cable.ProductName + " was removed from the host",
+            MicrophoneFailureKind.ComponentMissing => _microphone.Cable.OwnsEndpoints ? "the audio driver of the host was removed" : _microphone.Cable.ProductName + " was removed from the host",
             MicrophoneFailureKind.ServiceUnavailable => "the audio service of the host stopped",
-            MicrophoneFailureKind.ClientRefused => "the host no longer lets the recording device be used",
+            MicrophoneFailureKind.AccessDenied => "the host no longer lets the recording device be used",
             _ => "the recording device of the host stopped working"
         };
 

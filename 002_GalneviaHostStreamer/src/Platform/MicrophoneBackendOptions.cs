@@ -23,7 +23,7 @@ public sealed record MicrophoneBackendOptions
     public MicrophoneBackendOptions()
     {
         MakeDefault = true;
-        CablePreference = MicrophoneCablePreference.Installed;
+        CablePreference = MicrophoneCablePreference.Auto;
         BufferMilliseconds = DefaultBufferMilliseconds;
         RemovalWait = TimeSpan.FromSeconds(15);
         // With a 5 s pause and a 5 min span, the background clean-up makes roughly 60 tries before

@@ -169,13 +169,13 @@ internal sealed class MicrophoneOccupants(
             .WaitAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        // Any outcome not listed here, including values added later, is reported as Failed.
+        // Any outcome not listed here, including values added later, is reported as NotAllowed.
         return result.Outcome switch
         {
-            ProgramAsk.Denied => OccupantAsk.Denied,
-            ProgramAsk.Unresponsive => OccupantAsk.Unresponsive,
-            ProgramAsk.Closed => OccupantAsk.Closed,
-            _ => OccupantAsk.Failed,
+            ProgramAsk.Asked => OccupantAsk.Asked,
+            ProgramAsk.AlreadyGone => OccupantAsk.Gone,
+            ProgramAsk.NotAllowed when result.Refusal == ProgramRefusal.None => OccupantAsk.NoWindow,
+            _ => OccupantAsk.NotAllowed,
         };
     }
 
@@ -188,13 +188,13 @@ internal sealed class MicrophoneOccupants(
             .WaitAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        // As with asking, every unlisted outcome is reported as Failed.
+        // As with asking, every unlisted outcome (one that still runs) is reported as AccessDenied.
         return result.Outcome switch
         {
-            ProgramEnd.Denied => OccupantEnd.Denied,
+            ProgramEnd.NotAllowed => OccupantEnd.NotAllowed,
             ProgramEnd.Ended => OccupantEnd.Ended,
-            ProgramEnd.OtherAdminsRun => OccupantEnd.OtherAdminsRun,
-            _ => OccupantEnd.Failed,
+            ProgramEnd.AlreadyGone => OccupantEnd.Gone,
+            _ => OccupantEnd.AccessDenied,
         };
     }
 
@@ -248,7 +248,7 @@ internal sealed class MicrophoneOccupants(
                 if (!cable.IsFound)
                 {
                     // If the driver cannot be seen, that is not a finding either way.
-                    return cable.Problem == MicrophoneDriverProblem.Unknown
+                    return cable.Problem == MicrophoneDriverProblem.AudioSystemUnreadable
                         ? new OccupantReading(OccupantStanding.Unknown, false, false, cable.Reason)
                         : new OccupantReading(
                             OccupantStanding.Gone,

@@ -184,13 +184,13 @@ internal sealed class PlacardAdapter : IPlacard, IDisposable
             $"{content.ClientName}  ·  с {content.Since.ToLocalTime():HH:mm}",
             "Нажмите Enter, чтобы войти здесь. Удалённая сессия завершится.",
             Brand: "Galnevia",
-            Computer: pcName)
+            PcName: pcName)
         : new PlacardText(
             $"This PC is in use remotely",
             $"{content.ClientName}  ·  since {content.Since.ToLocalTime():HH:mm}",
             "Press Enter to sign in here. The remote session will end.",
             Brand: "Galnevia",
-            Computer: pcName);
+            PcName: pcName);
 
     /// <summary>
     /// The part of the setup the pointer may stand on while the placard is up — the virtual monitors that do

@@ -166,14 +166,14 @@ internal sealed class PointerHold : IDisposable
 
         switch (observation.Kind)
         {
-            case PhysicalInputKind.Pointing:
+            case PhysicalInputKind.PointerMove:
                 Volatile.Write(ref _lastPhysical, now);
                 break;
-            case PhysicalInputKind.Press:
+            case PhysicalInputKind.ButtonDown:
                 Interlocked.Increment(ref _buttons);
                 Volatile.Write(ref _lastPhysical, now);
                 break;
-            case PhysicalInputKind.Release:
+            case PhysicalInputKind.ButtonUp:
                 // A release with no matching press would take the count below zero, so it is put
                 // back at zero instead.
                 if (Interlocked.Decrement(ref _buttons) < 0)
@@ -184,9 +184,9 @@ internal sealed class PointerHold : IDisposable
                 Volatile.Write(ref _lastPhysical, now);
                 break;
 
-            // An Eaten observation refreshes the timestamp just as movement does, without touching
+            // A Wheel observation refreshes the timestamp just as movement does, without touching
             // the button count.
-            case PhysicalInputKind.Eaten:
+            case PhysicalInputKind.Wheel:
                 Volatile.Write(ref _lastPhysical, now);
                 break;
 

@@ -96,28 +96,40 @@ public sealed partial class PrinterBackendAdapter : IPrinterBackend, IDisposable
         PrinterQueueDevice? device = null;
         try
         {
-            // EnsureServer runs first because the description needs the server's port, so the
+            // EnsureServer runs first because the queue points at the server's port, so the
             // first printer is what starts the server.
-            var description = PrinterDescriptions.Describe(request.Id, request.Name, EnsureServer().Port, _options.SpoolDirectory);
-            // The withdraw callback reads device when it runs, and by then the variable has been
-            // assigned.
-            device = new PrinterQueueDevice(request.StreamId, request.Id, request.Name,
-                () => Withdraw(device!), _logger);
+            var server = EnsureServer();
+            var id = PrinterDescriptions.NewId();
+            var uuid = Guid.NewGuid();
+            var description = PrinterDescriptions.FromRequest(request, id, uuid);
+            // The device forgets itself through Forget when it is disposed, and a queue it could
+            // not remove is looked for again later.
+            device = new PrinterQueueDevice(server, id, request.Offer, _logger, Forget, LookAgainLater);
 
-            string id;
+            string queueName;
             try
             {
-                // Makes the queue, then hands it to the server and the device table.
-                var queue = await _manager.AddAsync(description, cancellationToken).ConfigureAwait(false);
-                id = queue.Id;
-                device.AdoptQueue(_manager, id, description.Name, description.DefaultDevMode());
+                // Makes the queue, then hands it to the server and the device table. The queue
+                // points at the printer's path on the loopback server.
+                var queue = await _manager.AddQueueAsync(uuid,
+                    new Uri($"http://127.0.0.1:{server.Port}/ipp/print/{id}"),
+                    cancellationToken: cancellationToken).ConfigureAwait(false);
+                if (queue is null)
+                {
+                    // The add was called off: the printer is given up without a queue.
+                    Withdraw(device);
+                    return null;
+                }
+
+                queueName = queue.QueueName;
+                device.Attach(queue);
                 // EnsureServer is called again rather than reusing the earlier server, so a
                 // backend disposed during the await throws here and the outer catch undoes the
                 // device.
                 AddToServer(EnsureServer(), description);
                 // Entered last, so OnJobReceived finds a device only once its queue exists and the
                 // server lists it; an earlier entry under the same id is replaced.
-                lock (_gate) { _devices[request.Id] = device; }
+                lock (_gate) { _devices[id] = device; }
             }
             catch (PrintQueueException exception)
             {
@@ -125,9 +137,8 @@ public sealed partial class PrinterBackendAdapter : IPrinterBackend, IDisposable
                 // pass through unchanged.
                 throw new DeviceBackendException(FailureCodeOf(exception.Outcome), exception.Message, exception);
             }
-            _logger.LogInformation("Added print queue '{QueueId}' for printer {PrinterId} - {Name}",
-                id, request.Id, request.Name);
-            device.GoLive();
+            _logger.LogInformation("Added print queue '{QueueName}' for printer {PrinterId} - {Name}",
+                queueName, id, description.Name);
             return device;
         }
         catch
@@ -220,15 +231,15 @@ public sealed partial class PrinterBackendAdapter : IPrinterBackend, IDisposable
     }
 
     /// <summary>
-    /// Any other outcome maps to NotSupported.
+    /// Any other outcome maps to UnsupportedSystem.
     /// </summary>
     internal static DeviceFailureCode FailureCodeOf(PrintQueueOutcome outcome) => outcome switch
     {
-        PrintQueueOutcome.AccessDenied => DeviceFailureCode.PermissionDenied,
-        PrintQueueOutcome.NotFound => DeviceFailureCode.NotFound,
-        PrintQueueOutcome.InvalidData => DeviceFailureCode.InvalidData,
-        PrintQueueOutcome.Busy => DeviceFailureCode.Busy,
-        _ => DeviceFailureCode.NotSupported,
+        PrintQueueOutcome.AccessDenied => DeviceFailureCode.AccessDenied,
+        PrintQueueOutcome.Missing => DeviceFailureCode.NoSuchDevice,
+        PrintQueueOutcome.Invalid => DeviceFailureCode.MalformedParameters,
+        PrintQueueOutcome.ServiceUnavailable => DeviceFailureCode.Busy,
+        _ => DeviceFailureCode.UnsupportedSystem,
     };
 
     private IppPrinterServer EnsureServer()
@@ -262,7 +273,7 @@ public sealed partial class PrinterBackendAdapter : IPrinterBackend, IDisposable
                 // and IO errors map to Busy.
                 created.DisposeAsync().AsTask().GetAwaiter().GetResult();
                 throw new DeviceBackendException(
-                    exception is UnauthorizedAccessException ? DeviceFailureCode.PermissionDenied : DeviceFailureCode.Busy,
+                    exception is UnauthorizedAccessException ? DeviceFailureCode.AccessDenied : DeviceFailureCode.Busy,
                     $"the print server cannot be started: {exception.Message}", exception);
             }
             _server = created;
@@ -275,11 +286,11 @@ public sealed partial class PrinterBackendAdapter : IPrinterBackend, IDisposable
         try { server.AddPrinter(description); }
         catch (InvalidOperationException exception)
         {
-            throw new DeviceBackendException(DeviceFailureCode.NameInUse, exception.Message, exception);
+            throw new DeviceBackendException(DeviceFailureCode.Occupied, exception.Message, exception);
         }
         catch (ArgumentException exception)
         {
-            throw new DeviceBackendException(DeviceFailureCode.InvalidArguments, exception.Message, exception);
+            throw new DeviceBackendException(DeviceFailureCode.MalformedParameters, exception.Message, exception);
         }
     }
 

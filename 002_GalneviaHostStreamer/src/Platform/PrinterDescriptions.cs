@@ -55,12 +55,12 @@ internal static class PrinterDescriptions
         // A missing offer, a missing PDF format and an empty paper list all fail as
         // IncompatiblePrinter, so the caller gets one code for every unusable printer.
         var offer = request.Offer
-            ?? throw new DeviceBackendException(DeviceFailureCode.IncompatiblePrinter, "the printer offer is missing");
+            ?? throw new DeviceBackendException(DeviceFailureCode.MalformedParameters, "the printer offer is missing");
 
         if (!offer.Formats.Contains(PrintJobFormat.Pdf))
         {
             throw new DeviceBackendException(
-                DeviceFailureCode.IncompatiblePrinter,
+                DeviceFailureCode.MalformedParameters,
                 "the printer does not take PDF, which is all that the queue sends");
         }
 
@@ -79,7 +79,7 @@ internal static class PrinterDescriptions
         if (papers.Count == 0)
         {
             throw new DeviceBackendException(
-                DeviceFailureCode.IncompatiblePrinter,
+                DeviceFailureCode.MalformedParameters,
                 "the printer offers no paper size that Windows can be told");
         }
 
@@ -104,7 +104,7 @@ internal static class PrinterDescriptions
             Location = LocationOf(uuid),
             PaperSizes = papers,
             DefaultPaper = offer.DefaultPaper is { } defaultPaper ? ToIpp(defaultPaper) : null,
-            IsColor = offer.Flags.HasFlag(PrinterFlags.IsColor),
+            IsColor = offer.Flags.HasFlag(PrinterFlags.Colour),
             Resolutions = resolutions,
         };
     }

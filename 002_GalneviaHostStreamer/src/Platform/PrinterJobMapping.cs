@@ -70,8 +70,8 @@ internal static class PrinterJobMapping
             sides,
             orientation,
             resolution,
-            quality: Quality(attributes.PrintQuality),
-            colourMode: ColourMode(attributes.PrintColorMode));
+            Quality: Quality(attributes.PrintQuality),
+            ColourMode: ColourMode(attributes.PrintColorMode));
     }
 
     /// <summary>

@@ -298,11 +298,11 @@ internal sealed class PrinterQueueDevice : IPrinterDevice
 
     private void OnLost(PrintQueueLoss loss)
     {
-        // Missing and Index losses count as BackendUnavailable; every other kind counts as
-        // DeviceUnplugged.
-        var code = loss.Kind is PrintQueueLossKind.Missing or PrintQueueLossKind.Index
-            ? DeviceFailureCode.BackendUnavailable
-            : DeviceFailureCode.DeviceUnplugged;
+        // A stopped spooler or an unreadable print system counts as ServiceUnavailable; a removed
+        // queue counts as NoSuchDevice.
+        var code = loss.Kind is PrintQueueLossKind.SpoolerStopped or PrintQueueLossKind.SystemUnavailable
+            ? DeviceFailureCode.ServiceUnavailable
+            : DeviceFailureCode.NoSuchDevice;
 
         _logger.LogWarning("The print queue of printer {PrinterId} is lost: {Reason}", _printerId, loss.Message);
         Fail(new DeviceFailure(code, loss.Message));

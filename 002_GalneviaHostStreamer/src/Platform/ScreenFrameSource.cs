@@ -1147,7 +1147,7 @@ internal sealed class ScreenFrameSource : IScalingTextureFrameSource, IPreparedI
         {
             throw new InvalidOperationException("this capture no longer belongs to the console session");
         }
-        return InputDesktop.CurrentName()
+        return Galnevia.Host.Platform.Sessions.InputDesktop.CurrentName()
             ?? throw new InvalidOperationException("the current input desktop cannot be verified");
     }
 

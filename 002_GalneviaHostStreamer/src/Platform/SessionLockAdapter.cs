@@ -74,26 +74,26 @@ internal sealed class SessionLockAdapter : ISessionLock
         // Winlogon desktop whatever its name reads. Only otherwise is the input desktop read.
         if (_isLocked())
         {
-            return new SessionLockState(Locked: true, InputDesktop.Secure);
+            return new SessionLockState(IsLocked: true, InputDesktop.Winlogon);
         }
 
         string desktop = _inputDesktopName();
 
-        return new SessionLockState(Locked: false, Map(desktop));
+        return new SessionLockState(IsLocked: false, Map(desktop));
     }
 
     /// <summary>True when the computer is known not to be locked.</summary>
     public bool IsKnownUnlocked() => _isKnownUnlocked();
 
     /// <summary>
-    /// Names compare without regard to case: "default" maps to Default and "WINLOGON" to Secure.
+    /// Names compare without regard to case: "default" maps to Default and "WINLOGON" to Winlogon.
     /// Null or empty maps to Unknown, and any other name maps to Other.
     /// </summary>
     internal static InputDesktop Map(string name) => name switch
     {
         _ when string.IsNullOrEmpty(name) => InputDesktop.Unknown,
         _ when string.Equals(name, "Default", StringComparison.OrdinalIgnoreCase) => InputDesktop.Default,
-        _ when string.Equals(name, "Winlogon", StringComparison.OrdinalIgnoreCase) => InputDesktop.Secure,
+        _ when string.Equals(name, "Winlogon", StringComparison.OrdinalIgnoreCase) => InputDesktop.Winlogon,
         _ => InputDesktop.Other,
     };
 }

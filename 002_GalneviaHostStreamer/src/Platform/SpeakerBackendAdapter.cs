@@ -386,11 +386,11 @@ internal sealed class SpeakerBackendAdapter : ISpeakerBackend
         => Galnevia.Host.Platform.Audio.AudioErrors.Classify(error) switch
         {
             SoundCaptureFailureKind.NoDefaultDevice => new DeviceBackendException(
-                DeviceFailureCode.NoAudioDevice, what + ": " + error.Message, error),
+                DeviceFailureCode.NoSuchDevice, what + ": " + error.Message, error),
             SoundCaptureFailureKind.AccessDenied => new DeviceBackendException(
-                DeviceFailureCode.NoPermission, what + ": " + error.Message, error),
+                DeviceFailureCode.AccessDenied, what + ": " + error.Message, error),
             SoundCaptureFailureKind.ServiceUnavailable => new DeviceBackendException(
-                DeviceFailureCode.Failure, what + ": " + error.Message, error),
+                DeviceFailureCode.InternalError, what + ": " + error.Message, error),
             _ => null,
         };
 

@@ -291,10 +291,10 @@ internal sealed partial class SpeakerDeviceAdapter : ISpeakerDevice, IRedirected
         // becomes Unsupported instead of being passed through.
         var code = failure.Kind switch
         {
-            SoundCaptureFailureKind.NoDefaultDevice => DeviceFailureCode.NoAudioDevice,
-            SoundCaptureFailureKind.AccessDenied => DeviceFailureCode.NoPermission,
-            SoundCaptureFailureKind.ServiceUnavailable => DeviceFailureCode.Failure,
-            _ => DeviceFailureCode.Unsupported,
+            SoundCaptureFailureKind.NoDefaultDevice => DeviceFailureCode.NoSuchDevice,
+            SoundCaptureFailureKind.AccessDenied => DeviceFailureCode.AccessDenied,
+            SoundCaptureFailureKind.ServiceUnavailable => DeviceFailureCode.InternalError,
+            _ => DeviceFailureCode.UnsupportedSystem,
         };
 
         _logger.LogError("The sound capture cannot go on ({Kind}): {Text}", failure.Kind, failure.Text);
