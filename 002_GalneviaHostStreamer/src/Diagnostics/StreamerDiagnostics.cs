@@ -107,8 +107,8 @@ internal sealed class StreamerDiagnostics : IDisposable
             Path.Combine(dataDirectory, "logs"),
             "*.log",
             Path.Combine(DiagnosticsLayout.Folder(dataDirectory), "log-marks.txt"),
-            baseline: "logs",
-            budgetBytes: 8 * 1024 * 1024);
+            folderInArchive: "logs",
+            maxBytes: 8 * 1024 * 1024);
 
         // The failure journal sends logs only through SendNewLogs, so its archives share the lock,
         // naming and cleanup of the other triggers.
@@ -201,11 +201,11 @@ internal sealed class StreamerDiagnostics : IDisposable
 
     private void OnStartRefused(SessionId sessionId, PlSession.EndReason reason, string text)
     {
-        // Builds a Blocked to Idle change on the thread pool, so a refused start goes through the
+        // Builds a Connecting to Idle change on the thread pool, so a refused start goes through the
         // same report path as an ended session; it has no Started time, so it gets the note that
         // it never became active.
         Task.Run(() => OnStateChanged(new SessionStateChange(
-            HostSessionState.Blocked, HostSessionState.Idle, sessionId, reason, text, _clock.GetUtcNow())));
+            HostSessionState.Connecting, HostSessionState.Idle, sessionId, reason, text, _clock.GetUtcNow())));
     }
 
     private void OnStateChanged(SessionStateChange change)
@@ -217,9 +217,9 @@ internal sealed class StreamerDiagnostics : IDisposable
             return;
         }
 
-        if (change.Current == HostSessionState.Streaming && _sessions.TryGetValue(sessionId, out SessionRecord? record))
+        if (change.Current == HostSessionState.Active && _sessions.TryGetValue(sessionId, out SessionRecord? record))
         {
-            // The ??= keeps the first time the session reached Streaming, so a later Streaming
+            // The ??= keeps the first time the session reached Active, so a later Active
             // change does not shorten the measured length.
             record.Started ??= change.Timestamp;
         }
@@ -306,15 +306,15 @@ internal sealed class StreamerDiagnostics : IDisposable
         // kbps. Round trip and loss come only from a fresh link view, and loss is scaled by 100,
         // so 0.02 becomes 2. An empty stall list goes out as null.
         SessionReport report = new(
-            Side: "host",
-            ClientName: record?.ClientName,
+            Role: SessionReport.HostRole,
+            PeerName: record?.ClientName ?? string.Empty,
             Seconds: seconds,
             EndReason: change.Reason.ToString(),
-            EndDetail: change.Detail,
-            Grade: "unknown",
-            Downsize: null,
-            CaptureBackend: null,
-            Monitors: null,
+            EndText: change.Detail,
+            Path: "unknown",
+            Profile: null,
+            Quality: null,
+            TargetFps: null,
             Streams: statistics.Select(s => new StreamReport(
                 s.StreamId, s.Width, s.Height,
                 s.PictureWidth > 0 ? s.PictureWidth : s.Width,
@@ -334,17 +334,17 @@ internal sealed class StreamerDiagnostics : IDisposable
                 HostSendDuration = s.HostSendDuration,
                 HostPacingDelay = s.HostPacingDelay
             }).ToArray(),
-            RoundTripMilliseconds: link.Fresh ? link.RoundTripMs : null,
-            Loss: link.Fresh ? link.Loss * 100 : null,
-            RelayedOut: 0, RelayedIn: 0, Reconnects: 0,
-            Devices: devices,
-            TunnelsOpened: (int)(runtime.Tunnels.StatisticsOf(sessionId)?.Opened ?? 0),
+            RoundTripMs: link.Fresh ? link.RoundTripMs : null,
+            LossPercent: link.Fresh ? link.Loss * 100 : null,
+            RejectedPackets: 0, DroppedPackets: 0, FramesLost: 0,
+            Devices: devices!,
+            Tunnels: (int)(runtime.Tunnels.StatisticsOf(sessionId)?.Opened ?? 0),
             Notes: problems,
-            null,
-            stalls is { Count: > 0 } ? stalls : null,
-            null,
-            KeyboardReport: runtime.Link.KeyboardReportOf(sessionId),
-            Modes: SessionModes.Of(change.Mode));
+            Shared: null,
+            Stalls: stalls is { Count: > 0 } ? stalls : null,
+            CanonicalSessionId: null,
+            Keyboard: runtime.Link.KeyboardReportOf(sessionId),
+            Mode: SessionModes.Of(change.Mode));
 
         // Max is only taken when there are streams, since it has none to work on otherwise; a
         // typical line reads "<reason>: 60 s, 2 monitor(s), 30 fps (detail)".
@@ -353,7 +353,7 @@ internal sealed class StreamerDiagnostics : IDisposable
                          (change.Detail.Length > 0 ? $" ({change.Detail})" : "");
 
         // The report is dated at the change, not at the moment it is written.
-        _reporter.Write("session", summary, report, relatedId: sessionId.ToString(), occurredAt: change.Timestamp);
+        _reporter.Write("session", summary, report, sessionId: sessionId.ToString(), at: change.Timestamp);
     }
 
     /// <summary>Comes by every once in a while so that what happened is there after the fact
@@ -403,14 +403,14 @@ internal sealed class StreamerDiagnostics : IDisposable
                 bool queued = false;
 
                 // The callback reports back whether the reporter queued the archive; with
-                // ownAttachment the file becomes the reporter's once it is queued.
+                // moveAttachment the file becomes the reporter's once it is queued.
                 if (_journal.TakeNew(archive, result =>
                     {
                         LogsReport report = new(reason, result.Files, result.Bytes, result.LeftOut);
                         queued = _reporter.Write("logs",
                             $"the logs of the host since they last went ({result.Bytes / 1024} KB, {reason})",
-                            report, relatedId: sessionId, attachment: archive,
-                            ownAttachment: true) is not null;
+                            report, sessionId: sessionId, attachment: archive,
+                            moveAttachment: true) is not null;
                         return queued;
                     }) is null)
                 {
@@ -512,7 +512,7 @@ internal sealed class StreamerDiagnostics : IDisposable
             LogsReport report = new(reason, result.Files, result.Bytes, result.LeftOut);
 
             if (_reporter.Write("logs", $"logs of the host ({result.Files.Count} file(s), {result.Bytes / 1024} KB)",
-                report, attachment: archive, ownAttachment: true) is null)
+                report, attachment: archive, moveAttachment: true) is null)
             {
                 // An archive the reporter did not take is deleted so it does not pile up in the
                 // folder.

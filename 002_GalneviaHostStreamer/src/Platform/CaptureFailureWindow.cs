@@ -22,6 +22,20 @@ namespace Galnevia.Host.Streamer.Platform
             _now = now ?? throw new ArgumentNullException("now");
         }
 
+        /// <summary>Whether the capturer is in a failing period: failed and not yet succeeded since.</summary>
+        public bool Failing => _failingSince is not null;
+
+        /// <summary>
+        /// Call after a capture attempt succeeded. Closes the window, and is true when that ended a
+        /// failing period.
+        /// </summary>
+        public bool OnSuccess()
+        {
+            var wasFailing = _failingSince is not null;
+            _failingSince = null;
+            return wasFailing;
+        }
+
         /// <summary>
         /// Call after a capture attempt failed, and while it is true, try
         /// once more. The window opens at the first failure.

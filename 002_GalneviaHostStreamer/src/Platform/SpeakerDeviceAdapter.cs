@@ -411,7 +411,7 @@ internal sealed partial class SpeakerDeviceAdapter : ISpeakerDevice, IRedirected
             OutputMuteOutcome.Failed => (Option: (TimeSpan?)_options.MuteRetryAfterFailure, Cap: _options.MuteRetryMaxAfterFailure),
             OutputMuteOutcome.Untaken when report.Verdict is MuteVerdict.Inconclusive
                 => (Option: (TimeSpan?)_options.MuteRetryAfterInconclusive, Cap: _options.MuteRetryMaxAfterInconclusive),
-            _ => default((TimeSpan?, TimeSpan)),
+            _ => default((TimeSpan? Option, TimeSpan Cap)),
         };
 
         TimeSpan? delay = null;

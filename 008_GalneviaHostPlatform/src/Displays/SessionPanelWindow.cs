@@ -11,7 +11,7 @@ using Windows.Win32.UI.WindowsAndMessaging;
 namespace Galnevia.Host.Platform.Displays;
 
 /// <summary>The Disconnect panel's window.</summary>
-internal static partial class SessionPanelWindow
+public sealed partial class SessionPanelWindow
 {
     /// <summary>How long after the panel comes up its button is armed: a press before then is refused.</summary>
     public static TimeSpan ArmAfter { get; } = TimeSpan.FromSeconds(1);
