@@ -305,6 +305,10 @@ public static unsafe partial class PInvoke
     [DllImport(User32, ExactSpelling = true)]
     public static extern WIN32_ERROR QueryDisplayConfig(QUERY_DISPLAY_CONFIG_FLAGS flags, uint* numPathArrayElements, DISPLAYCONFIG_PATH_INFO* pathArray, uint* numModeInfoArrayElements, DISPLAYCONFIG_MODE_INFO* modeInfoArray, DISPLAYCONFIG_TOPOLOGY_ID* currentTopologyId);
 
+    /// <summary>Applies a display configuration: the given paths and modes, or a topology or the database (SDC_* flags).</summary>
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern int SetDisplayConfig(uint numPathArrayElements, DISPLAYCONFIG_PATH_INFO* pathArray, uint numModeInfoArrayElements, DISPLAYCONFIG_MODE_INFO* modeInfoArray, uint flags);
+
     // A window of one's own: its class, the window and the message loop of its thread.
 
     [DllImport(User32, ExactSpelling = true, EntryPoint = "RegisterClassExW", SetLastError = true)]

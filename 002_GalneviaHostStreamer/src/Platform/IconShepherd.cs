@@ -365,7 +365,7 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 
 			// occupied now also holds the slots just claimed by returned icons.
 			var gave = IconPlan.Across(current, monitors, reachable, view.SpacingX, view.SpacingY,
-				places: occupied.ToArray());
+				staying: occupied.ToArray());
 
 			foreach (var move in returned.Select(icon => new IconMove(icon, _given[icon.Key], "its place in the session"))
 				.Concat(gave))
