@@ -291,10 +291,10 @@ internal sealed partial class SpeakerDeviceAdapter : ISpeakerDevice, IRedirected
         // becomes Unsupported instead of being passed through.
         var code = failure.Kind switch
         {
-            SoundCaptureFailureKind.NoDefaultDevice => DeviceFailureCode.NoAudioDevice,
-            SoundCaptureFailureKind.AccessDenied => DeviceFailureCode.NoPermission,
-            SoundCaptureFailureKind.ServiceUnavailable => DeviceFailureCode.Failure,
-            _ => DeviceFailureCode.Unsupported,
+            SoundCaptureFailureKind.NoDefaultDevice => DeviceFailureCode.NoSuchDevice,
+            SoundCaptureFailureKind.AccessDenied => DeviceFailureCode.AccessDenied,
+            SoundCaptureFailureKind.ServiceUnavailable => DeviceFailureCode.InternalError,
+            _ => DeviceFailureCode.UnsupportedSystem,
         };
 
         _logger.LogError("The sound capture cannot go on ({Kind}): {Text}", failure.Kind, failure.Text);
@@ -411,7 +411,7 @@ internal sealed partial class SpeakerDeviceAdapter : ISpeakerDevice, IRedirected
             OutputMuteOutcome.Failed => (Option: (TimeSpan?)_options.MuteRetryAfterFailure, Cap: _options.MuteRetryMaxAfterFailure),
             OutputMuteOutcome.Untaken when report.Verdict is MuteVerdict.Inconclusive
                 => (Option: (TimeSpan?)_options.MuteRetryAfterInconclusive, Cap: _options.MuteRetryMaxAfterInconclusive),
-            _ => default((TimeSpan?, TimeSpan)),
+            _ => default((TimeSpan? Option, TimeSpan Cap)),
         };
 
         TimeSpan? delay = null;
