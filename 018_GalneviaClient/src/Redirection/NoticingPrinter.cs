@@ -46,9 +46,9 @@ internal sealed class NoticingPrinter:IPrinterDevice
         {
             var outcome=await _inner.PrintAsync(documentPath,format,settings,title,copies,
                 cancellationToken).ConfigureAwait(false);
-            // A successful outcome reports Finished with an empty reason. Otherwise it reports
+            // A successful outcome reports Printed with an empty reason. Otherwise it reports
             // Failed with the outcome's own text.
-            Report(outcome.Succeeded?PrintNoticeKind.Finished:PrintNoticeKind.Failed,
+            Report(outcome.Succeeded?PrintNoticeKind.Printed:PrintNoticeKind.Failed,
                 title,copies,outcome.Succeeded?string.Empty:outcome.Text);
             return outcome;
         }
