@@ -19,6 +19,7 @@ using Galnevia.Client.Localization;
 using Galnevia.Diagnostics;
 using Galnevia.Protocol.Reports;
 using Microsoft.Extensions.Logging;
+using Timer = System.Threading.Timer;
 
 namespace Galnevia.Client.Diagnostics;
 

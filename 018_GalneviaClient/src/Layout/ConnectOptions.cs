@@ -87,7 +87,7 @@ internal sealed record ConnectOptions
     {
         get;
         init;
-    } = QualityStrategy.Balanced;
+    } = QualityStrategy.Low;
 
     /// <summary>Si la imagen no cabe en el momento a la velocidad elegida, bajarla antes que la
     /// resolución (algo menos de fps que letras borrosas). Por defecto, sí.</summary>

@@ -55,7 +55,7 @@ internal sealed record ConnectPlan(
         {
             // Physical-device mode always goes full screen whatever layout was picked; otherwise
             // only the AsMyMonitors layout does.
-            return Mode == SessionMode.PhysicalDevice || Options.Layout == LayoutChoice.AsMyMonitors;
+            return Mode == SessionMode.Open || Options.Layout == LayoutChoice.AsMyMonitors;
         }
     }
 
@@ -78,7 +78,7 @@ internal sealed record ConnectPlan(
     /// la descripción del diseño pedido.</summary>
     public string Describe()
     {
-        if (Mode == SessionMode.PhysicalDevice)
+        if (Mode == SessionMode.Open)
         {
             // El servidor manda —el diseño es de su PC, no nuestro—.
             if (PcMonitors.Count > 0)

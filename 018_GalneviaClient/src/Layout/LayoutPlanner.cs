@@ -237,7 +237,7 @@ internal static class LayoutPlanner
         }
 
         // Quality is checked in both modes because the plan carries options.Quality either way.
-        if (options.Quality is not (QualityStrategy.Balanced or QualityStrategy.Clear))
+        if (options.Quality is not (QualityStrategy.Low or QualityStrategy.High))
         {
             error = Tr.T("Unknown quality.");
             return false;

@@ -40,7 +40,7 @@ internal static class OpenFallback
         // Only a RemoteSessionException whose Reason is Refused counts. Any other failure, or a
         // Hidden plan, gives false before the offer is checked.
         return plan.Mode is SessionMode.Open
-            && failure is RemoteSessionException { Reason: EndReason.Refused }
+            && failure is RemoteSessionException { Reason: EndReason.ModeUnavailable }
             && Allowed(offer);
     }
 

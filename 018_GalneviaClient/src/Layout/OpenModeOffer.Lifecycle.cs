@@ -77,7 +77,7 @@ internal sealed record OpenModeOffer(
     /// under the cursor otherwise — so both cards show what is asked of a PC they do not.
     /// </summary>
     public SessionMode ModeFor(SessionMode chosen) =>
-        !Available ? (OtherAccount ? SessionMode.Shown : SessionMode.Hidden) : chosen;
+        !Available ? (OtherAccount ? SessionMode.Open : SessionMode.Hidden) : chosen;
 
     /// <summary>
     /// What the client says about it: why it is not offered, or what is asked of the PC
@@ -97,7 +97,7 @@ internal sealed record OpenModeOffer(
     }
 
     /// <summary>What is asked of the PC in it, for one of its own modes.</summary>
-    public static string HintOf(SessionMode mode) => mode == SessionMode.Shown
+    public static string HintOf(SessionMode mode) => mode == SessionMode.Open
         ? Tr.T("You work on the monitors of the PC as they are: everything is seen at the PC, and both of you can use it.")
         : Tr.T("The PC gets monitors like yours and shows that it is in use.");
 }

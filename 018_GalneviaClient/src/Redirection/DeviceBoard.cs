@@ -429,7 +429,7 @@ internal sealed class DeviceBoard : IDisposable
         // Example: a Down answer to a request without force, for a program still listed with
         // CanEnd, is spoken as information and raised for the caller. The same answer to a forced
         // request is spoken as a problem.
-        var stillThere = result is { Status: DeviceOccupantCloseStatus.Down, Force: false } && stillRunning;
+        var stillThere = result is { Status: DeviceOccupantCloseStatus.StillRunning, Force: false } && stillRunning;
         // A Failed answer counts as settled, so it is spoken as information rather than as a
         // problem.
         var settled = result.Status is DeviceOccupantCloseStatus.Closed or DeviceOccupantCloseStatus.Failed;

@@ -103,16 +103,16 @@ internal sealed class FrameRateLog
         var parts = new List<string>();
         string? stage = reason.Stage switch
         {
-            SlowStage.CaptureCpu => "capture on the processor",
-            SlowStage.CaptureScanOut => "capture on the card",
-            SlowStage.PrepareCpu => "preparation on the processor",
-            SlowStage.EncodeCpu => "encoding on the processor",
-            SlowStage.EncodeGpu => "encoding on the card",
+            SlowStage.CaptureOnProcessor => "capture on the processor",
+            SlowStage.CaptureOnCard => "capture on the card",
+            SlowStage.PreparationOnProcessor => "preparation on the processor",
+            SlowStage.EncodingOnProcessor => "encoding on the processor",
+            SlowStage.EncodingOnCard => "encoding on the card",
             _ => null
         };
         // Only the stages named above add text; any other stage adds nothing.
         if (stage is not null) parts.Add("slowest " + stage);
-        if (reason.Held == RateHold.ClientConnecting) parts.Add("held for this pc");
+        if (reason.Held == RateHold.ThisPc) parts.Add("held for this pc");
         if (reason.Held == RateHold.ClientDecoder) parts.Add("held for the client decoder");
         if (reason.SoftwareCap) parts.Add("software cap");
         // Null when no stage, hold or cap applies.
@@ -122,12 +122,12 @@ internal sealed class FrameRateLog
     private static string? ShortfallText(StreamShortfall shortfall) => shortfall switch
     {
         StreamShortfall.NoLink => "no-link",
-        StreamShortfall.SilentStretch => "stream-silent",
+        StreamShortfall.StreamSilent => "stream-silent",
         StreamShortfall.NetworkLoss => "network-loss",
-        StreamShortfall.DeliveryDelayed => "delivery",
-        StreamShortfall.ComputeTime => "pc",
+        StreamShortfall.Delivery => "delivery",
+        StreamShortfall.Pc => "pc",
         StreamShortfall.Decoding => "decoding",
-        StreamShortfall.ClientPresentation => "display",
+        StreamShortfall.Display => "display",
         _ => null
     };
 

@@ -25,13 +25,13 @@ internal static class VideoUpscalerChoices
     /// </summary>
     public static VideoUpscaler Parse(string? word) => (word?.Trim().ToLowerInvariant()) switch
     {
-        "linear" or "off" => VideoUpscaler.LinearOff,
-        "fsr1" => VideoUpscaler.FidelityFxCasFsr1,
-        "nis" => VideoUpscaler.NvidiaImageScaling,
-        "metalfx" => VideoUpscaler.MetalFxSpatial,
-        "nvidiavideosr" => VideoUpscaler.NvidiaRtxVideoSuperResolution,
-        "intelvideosr" => VideoUpscaler.IntelVideoSuperResolution,
-        "amfvideosr" => VideoUpscaler.AmdVideoSuperResolution,
+        "linear" or "off" => VideoUpscaler.Linear,
+        "fsr1" => VideoUpscaler.Fsr1,
+        "nis" => VideoUpscaler.Nis,
+        "metalfx" => VideoUpscaler.MetalFx,
+        "nvidiavideosr" => VideoUpscaler.NvidiaVideoSr,
+        "intelvideosr" => VideoUpscaler.IntelVideoSr,
+        "amfvideosr" => VideoUpscaler.AmfVideoSr,
         "videotoolboxlowlatency" => VideoUpscaler.VideoToolboxLowLatency,
         _ => VideoUpscaler.Auto
     };
@@ -43,13 +43,13 @@ internal static class VideoUpscalerChoices
     /// </summary>
     public static string Word(VideoUpscaler choice) => choice switch
     {
-        VideoUpscaler.LinearOff => "linear",
-        VideoUpscaler.FidelityFxCasFsr1 => "fsr1",
-        VideoUpscaler.NvidiaImageScaling => "nis",
-        VideoUpscaler.MetalFxSpatial => "metalFx",
-        VideoUpscaler.NvidiaRtxVideoSuperResolution => "nvidiaVideoSr",
-        VideoUpscaler.IntelVideoSuperResolution => "intelVideoSr",
-        VideoUpscaler.AmdVideoSuperResolution => "amfVideoSr",
+        VideoUpscaler.Linear => "linear",
+        VideoUpscaler.Fsr1 => "fsr1",
+        VideoUpscaler.Nis => "nis",
+        VideoUpscaler.MetalFx => "metalFx",
+        VideoUpscaler.NvidiaVideoSr => "nvidiaVideoSr",
+        VideoUpscaler.IntelVideoSr => "intelVideoSr",
+        VideoUpscaler.AmfVideoSr => "amfVideoSr",
         VideoUpscaler.VideoToolboxLowLatency => "videoToolboxLowLatency",
         _ => Auto
     };
@@ -62,13 +62,13 @@ internal static class VideoUpscalerChoices
     /// </summary>
     public static string Label(VideoUpscaler choice) => choice switch
     {
-        VideoUpscaler.LinearOff => Galnevia.Client.Localization.Tr.T("Off — ordinary scaling"),
-        VideoUpscaler.FidelityFxCasFsr1 => "AMD FSR 1",
-        VideoUpscaler.NvidiaImageScaling => "NVIDIA Image Scaling",
-        VideoUpscaler.MetalFxSpatial => "MetalFX Spatial",
-        VideoUpscaler.NvidiaRtxVideoSuperResolution => "NVIDIA RTX Video Super Resolution",
-        VideoUpscaler.IntelVideoSuperResolution => "Intel Video Super Resolution",
-        VideoUpscaler.AmdVideoSuperResolution => "AMD Video Super Resolution",
+        VideoUpscaler.Linear => Galnevia.Client.Localization.Tr.T("Off — ordinary scaling"),
+        VideoUpscaler.Fsr1 => "AMD FSR 1",
+        VideoUpscaler.Nis => "NVIDIA Image Scaling",
+        VideoUpscaler.MetalFx => "MetalFX Spatial",
+        VideoUpscaler.NvidiaVideoSr => "NVIDIA RTX Video Super Resolution",
+        VideoUpscaler.IntelVideoSr => "Intel Video Super Resolution",
+        VideoUpscaler.AmfVideoSr => "AMD Video Super Resolution",
         VideoUpscaler.VideoToolboxLowLatency => "VideoToolbox Super Resolution",
         _ => Galnevia.Client.Localization.Tr.T("Auto")
     };
@@ -81,7 +81,7 @@ internal static class VideoUpscalerChoices
     public static IReadOnlyList<VideoUpscalerOption> Available(IEnumerable<VideoUpscaler> supported)
     {
         var choices = new List<VideoUpscalerOption>();
-        choices.AddRange(new VideoUpscaler[] { VideoUpscaler.Auto, VideoUpscaler.LinearOff }
+        choices.AddRange(new VideoUpscaler[] { VideoUpscaler.Auto, VideoUpscaler.Linear }
             .Concat(supported ?? Array.Empty<VideoUpscaler>())
             .Where(choice => Enum.IsDefined(choice))
             .Distinct()
@@ -121,7 +121,7 @@ internal static class VideoUpscalerChoices
         // empty. Codes are trimmed and lowercased, both spellings of accepted_no_effect are
         // recognized, and null or unknown codes get a generic sentence.
         var lines = (reasons ?? new Dictionary<VideoUpscaler, string>())
-            .Where(entry => Enum.IsDefined(entry.Key) && entry.Key is not (VideoUpscaler.Auto or VideoUpscaler.LinearOff))
+            .Where(entry => Enum.IsDefined(entry.Key) && entry.Key is not (VideoUpscaler.Auto or VideoUpscaler.Linear))
             .Where(entry => !available.Any(option => option.Value == entry.Key))
             .OrderBy(entry => entry.Key)
             .Select(entry => Label(entry.Key) + ": " + CapabilityExplanation(entry.Value));

@@ -104,9 +104,9 @@ internal sealed class CoreClientSession : IClientSession, IRemoteInput, ISession
 
     public event Action<TimeSpan>? YieldAsked;
 
-    public PointerState Pointer => _session.Pointer;
+    public PointerState? Pointer => _session.Pointer;
 
-    public HostFeatures Host => _session.Host;
+    public HostFeatures? Host => _session.Host;
 
     public ClientDiagnosticRecording DiagnosticRecording => _session.DiagnosticRecording;
 
@@ -222,7 +222,7 @@ internal sealed class CoreClientSession : IClientSession, IRemoteInput, ISession
         plan = SpeedResolution.ForSession(plan, trace);
         // The plan's quality is sent as the preferred quality with AcceptQuality set; the profile
         // and the 8000 value are the same for every plan.
-        return new SessionParameters(plan.Layout, SessionProfile.Mild, plan.Fps, 8000, devices,
+        return new SessionParameters(plan.Layout, SessionProfile.Work, plan.Fps, 8000, devices,
             PreferredQuality: plan.Quality, AcceptQuality: true)
         {
             Clipboard = clipboard,

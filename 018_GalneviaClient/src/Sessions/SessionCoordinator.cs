@@ -189,7 +189,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
                 IFrameSink frames = _windows.Open(new SessionWindowRequest(
                     _connected.Device.Name, SessionTarget.Of(_connected.Device), monitor,
                     plan.ScreenOf(monitor.Id), index,
-                    plan.Layout.Primary.Id == monitor.Id, SessionProfile.Standard));
+                    plan.Layout.Primary.Id == monitor.Id, SessionProfile.Work));
                 // Routes this monitor's frames to the new window's sink; the id is recorded so
                 // CloseAsync can detach it.
                 _connected.Frames.Attach(monitor.Id, frames);
@@ -216,7 +216,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
         // ??= keeps a reason HandleEnded already recorded, so closing after a remote end still
         // reports the remote reason.
         lock (_gate)
-            _end ??= new SessionEnd(EndReason.Closed, string.Empty, UserClosed: true);
+            _end ??= new SessionEnd(EndReason.ClientRequested, string.Empty, UserClosed: true);
         // CloseAsync returns at once if a close is already running; awaiting Finished then waits
         // for that close, and every caller gets the same SessionEnd.
         await CloseAsync().ConfigureAwait(false);
@@ -245,7 +245,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         lock (_gate)
-            _end ??= new SessionEnd(EndReason.Closed, string.Empty, UserClosed: true);
+            _end ??= new SessionEnd(EndReason.ClientRequested, string.Empty, UserClosed: true);
         // Unlike DisconnectAsync this does not await Finished, so while another close is still
         // releasing, it returns before that close completes.
         await CloseAsync().ConfigureAwait(false);
@@ -336,7 +336,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
 
         switch (change.State)
         {
-            case RemoteSessionState.Streaming:
+            case RemoteSessionState.Active:
                 _input.Target = _session;
                 _input.SendKeyboardIndicators(LockKeys.CapsLock, LockKeys.CapsLock);
                 if (_paused)
@@ -548,7 +548,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
                 // the banner explains why instead of offering a move.
                 _phase = SessionPhase.Running;
                 HandleEnded(
-                    EndReason.ConnectionLost,
+                    EndReason.Timeout,
                     failure is null ? string.Empty : SessionTexts.ConnectFailure(failure),
                     null);
             }
@@ -627,7 +627,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
             // Copied so the windows can be closed outside the lock.
             opened = [.. _opened];
             _opened.Clear();
-            end = _end ?? new SessionEnd(EndReason.Closed, string.Empty, UserClosed: true);
+            end = _end ?? new SessionEnd(EndReason.ClientRequested, string.Empty, UserClosed: true);
         }
 
         foreach (var monitorId in opened)
@@ -677,7 +677,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
                 seconds,
                 end.Reason,
                 end.Text,
-                SessionProfile.Standard,
+                SessionProfile.Work,
                 plan.Quality,
                 plan.Fps > 0 ? (int)plan.Fps : null,
                 issues.Count > 0 ? issues : null,

@@ -85,7 +85,7 @@ internal static class SessionDeviceTexts
         string label;
         switch (kind)
         {
-            case DeviceKind.Sound:
+            case DeviceKind.Speaker:
                 label = Tr.T("sound");
                 break;
             case DeviceKind.Microphone:
@@ -375,7 +375,7 @@ internal static class SessionDeviceTexts
                 return result.Force
                     ? Tr.F("{0} was ended on the remote PC.", title)
                     : Tr.F("{0} was closed on the remote PC.", title);
-            case DeviceOccupantCloseStatus.Left:
+            case DeviceOccupantCloseStatus.Gone:
                 // Left means the program was already gone when the request arrived.
                 return ProgramNotInTheWay(result.Program);
             case DeviceOccupantCloseStatus.StillRunning:
@@ -386,11 +386,11 @@ internal static class SessionDeviceTexts
                 return canEnd && !result.Force
                     ? StillRunning(title, result.Text)
                     : StillRunning(title, result.Text) + " " + Tr.T("Close it on the remote PC.");
-            case DeviceOccupantCloseStatus.CouldNotClose:
+            case DeviceOccupantCloseStatus.Refused:
                 return result.Force
                     ? Tr.F("{0} was not ended: {1}", title, OccupantReason(result.Detail, result.Text))
                     : Tr.F("{0} was not closed: {1}", title, OccupantReason(result.Detail, result.Text));
-            case DeviceOccupantCloseStatus.CouldNotClosePc:
+            case DeviceOccupantCloseStatus.Failed:
                 return result.Force
                     ? Tr.F("{0} could not be ended: {1}", title, OccupantReason(result.Detail, result.Text))
                     : Tr.F("{0} could not be closed: {1}", title, OccupantReason(result.Detail, result.Text));
@@ -560,7 +560,7 @@ internal static class SessionDeviceTexts
     {
         return status.Kind switch
         {
-            DeviceKind.Sound => paused
+            DeviceKind.Speaker => paused
                 ? Tr.T("silent while someone is at the remote PC")
                 : Tr.T("playing the sound of the remote PC"),
             DeviceKind.Camera when status.Demand is { } demand => OnDemandSentence(demand, paused),
@@ -621,7 +621,7 @@ internal static class SessionDeviceTexts
         string deviceLabel;
         switch (kind)
         {
-            case DeviceKind.Sound:
+            case DeviceKind.Speaker:
                 deviceLabel = Tr.T("the remote PC cannot send its sound here");
                 break;
             case DeviceKind.Microphone:

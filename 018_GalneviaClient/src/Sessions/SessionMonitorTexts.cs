@@ -30,8 +30,8 @@ internal static class SessionMonitorTexts
     public static string? Result(MonitorSelectionState state) => state.Switching ? null : state.Result switch
     {
         MonitorSelectionStatus.Restored => Tr.T("The previous monitor was restored."),
-        MonitorSelectionStatus.Failed or MonitorSelectionStatus.Rejected => Tr.T("The monitor could not be switched."),
-        MonitorSelectionStatus.MonitorsChanged => Tr.T("The monitors changed. Choose a monitor again."),
+        MonitorSelectionStatus.Refused or MonitorSelectionStatus.Busy => Tr.T("The monitor could not be switched."),
+        MonitorSelectionStatus.Stale => Tr.T("The monitors changed. Choose a monitor again."),
         _ => null,
     };
 }

@@ -41,8 +41,8 @@ internal static class SessionTexts
     /// </summary>
     public static string Stalled(StreamStallCause cause) => Tr.F("The remote PC gives no pictures: {0}", cause switch
     {
-        StreamStallCause.InputStale => Tr.T("its screen does not answer the input"),
-        StreamStallCause.InputPlacementLost => Tr.T("Windows there does not take input"),
+        StreamStallCause.NoAnswer => Tr.T("its screen does not answer the input"),
+        StreamStallCause.InputBlind => Tr.T("Windows there does not take input"),
         StreamStallCause.CaptureLost => Tr.T("the capture of its screen was lost"),
         _ => Tr.T("the reason is not known"),
     });
@@ -74,25 +74,25 @@ internal static class SessionTexts
     {
         var body = reason switch
         {
-            EndReason.UserDisconnect => Tr.T("You disconnected."),
-            EndReason.ReplacedBySameAccount => Tr.T("Another client connected to this PC and took the session over."),
-            EndReason.UserReconnect => Tr.T("Someone signed in at the PC itself, so the remote session was ended."),
-            EndReason.AttemptSuperseded => Tr.T("Someone is using the PC itself."),
-            EndReason.HostError => Tr.T("The session ended because of an error."),
-            EndReason.HostGoingDown => Tr.T("The PC is shutting down or restarting."),
-            EndReason.HostLost => Tr.T("The PC did not respond in time."),
-            EndReason.HostSignedOut => Tr.T("The owner of the PC took the trust away."),
-            EndReason.PlanDenied => Tr.T("The plan of the account does not include this."),
-            EndReason.CaptureDenied => Tr.T("The PC does not allow its screen to be shown."),
-            EndReason.MonitorStartFailed => Tr.T("The monitors of the PC changed."),
-            EndReason.HostSessionGone => Tr.T("The person at the PC ended the connection."),
+            EndReason.ClientRequested => Tr.T("You disconnected."),
+            EndReason.Superseded => Tr.T("Another client connected to this PC and took the session over."),
+            EndReason.LocalSignIn => Tr.T("Someone signed in at the PC itself, so the remote session was ended."),
+            EndReason.LocalUserPresent => Tr.T("Someone is using the PC itself."),
+            EndReason.Error => Tr.T("The session ended because of an error."),
+            EndReason.HostShuttingDown => Tr.T("The PC is shutting down or restarting."),
+            EndReason.Timeout => Tr.T("The PC did not respond in time."),
+            EndReason.TrustRemoved => Tr.T("The owner of the PC took the trust away."),
+            EndReason.PlanLimit => Tr.T("The plan of the account does not include this."),
+            EndReason.ModeUnavailable => Tr.T("The PC does not allow its screen to be shown."),
+            EndReason.MonitorsChanged => Tr.T("The monitors of the PC changed."),
+            EndReason.LocalDisconnect => Tr.T("The person at the PC ended the connection."),
             _ => Tr.T("The session ended."),
         };
         const string head = "Session ended";
         // The host's text is left out when it is null or blank, and always for these four reasons
         // whatever it holds.
         var showHost = !string.IsNullOrWhiteSpace(hostText)
-            && reason is not (EndReason.UserDisconnect or EndReason.PlanDenied or EndReason.HostSignedOut or EndReason.HostSessionGone);
+            && reason is not (EndReason.ClientRequested or EndReason.PlanLimit or EndReason.TrustRemoved or EndReason.LocalDisconnect);
         // The host text is trimmed before Tr.T, so HostError with " disk full " gives three lines,
         // the last being the translated "disk full" in parentheses.
         return showHost ? Tr.T(head) + "\n" + body + "\n(" + Tr.T(hostText!.Trim()) + ")" : Tr.T(head) + "\n" + body;
@@ -109,7 +109,7 @@ internal static class SessionTexts
         // Prefers the stream whose StreamId equals the shown monitor and falls back to the first
         // stream; with no streams, stream is null and the FPS and bitrate parts stay null.
         var stream = statistics.Streams.FirstOrDefault(s => s.StreamId == monitorId) ?? statistics.Streams.FirstOrDefault();
-        var path = statistics.Path == ConnectionPath.Relayed ? Tr.T("relay") : Tr.T("direct");
+        var path = statistics.Path == ConnectionPath.Relay ? Tr.T("relay") : Tr.T("direct");
         var fps = stream?.FrameRate is { } ratio ? FpsPart(stream, ratio, deviceName, statistics.Link?.Loss ?? 0) : null;
         // BitrateKbps is divided by 1000 to get megabits, so 12500 shows as "12.5 Mbit/s".
         var bit = stream is null ? null : Tr.F("{0} Mbit/s", Number(stream.BitrateKbps / 1000.0, "0.0"));
@@ -197,13 +197,13 @@ internal static class SessionTexts
         // carries the achieved state, and unlisted shortfalls give no cause.
         BarValue? cause = stream.Shortfall switch
         {
-            StreamShortfall.DelayedDelivery => StageBadge(reason.Stage, deviceName, achieved),
-            StreamShortfall.Decoder => DecoderBadge(stream),
-            StreamShortfall.Presentation => new BarValue(Tr.T("This device · output to the screen"), BarState.Lowered),
-            StreamShortfall.PacketLoss => new BarValue(Tr.F("Network · packet loss {0} %", loss < 0.001 ? "< " + Number(0.1, "0.0") : Percent(loss)), BarState.Bad),
-            StreamShortfall.LateArrivals => new BarValue(Tr.T("Network · delivery delay"), BarState.Bad),
-            StreamShortfall.NoStream => new BarValue(Tr.T("Network · no connection"), BarState.Bad),
-            StreamShortfall.Stall => new BarValue(Tr.F("{0} · the stream does not answer", deviceName), BarState.Bad),
+            StreamShortfall.Pc => StageBadge(reason.Stage, deviceName, achieved),
+            StreamShortfall.Decoding => DecoderBadge(stream),
+            StreamShortfall.Display => new BarValue(Tr.T("This device · output to the screen"), BarState.Lowered),
+            StreamShortfall.NetworkLoss => new BarValue(Tr.F("Network · packet loss {0} %", loss < 0.001 ? "< " + Number(0.1, "0.0") : Percent(loss)), BarState.Bad),
+            StreamShortfall.Delivery => new BarValue(Tr.T("Network · delivery delay"), BarState.Bad),
+            StreamShortfall.NoLink => new BarValue(Tr.T("Network · no connection"), BarState.Bad),
+            StreamShortfall.StreamSilent => new BarValue(Tr.F("{0} · the stream does not answer", deviceName), BarState.Bad),
             _ => null,
         };
 
@@ -215,11 +215,11 @@ internal static class SessionTexts
         {
             // A held stage or decoder adds its own badge first; the software-cap or refresh-rate
             // badge below can follow it.
-            if (reason.Held == RateHold.Stage)
+            if (reason.Held == RateHold.ThisPc)
             {
                 losses.Add(StageBadge(reason.Stage, deviceName, BarState.Lowered));
             }
-            else if (reason.Held == RateHold.Decoder)
+            else if (reason.Held == RateHold.ClientDecoder)
             {
                 losses.Add(DecoderBadge(stream));
             }
@@ -261,11 +261,11 @@ internal static class SessionTexts
     /// <summary>The step that is at fault, as the PC names it.</summary>
     private static BarValue StageBadge(SlowStage stage, string name, BarState state) => new(stage switch
     {
-        SlowStage.CaptureCpu => Tr.F("{0} · processor: screen capture", name),
-        SlowStage.CaptureGpu => Tr.F("{0} · graphics card: screen capture", name),
-        SlowStage.ConvertCpu => Tr.F("{0} · processor: frame preparation", name),
-        SlowStage.EncoderCpu => Tr.F("{0} · processor: encoding", name),
-        SlowStage.EncoderGpu => Tr.F("{0} · graphics card: encoding", name),
+        SlowStage.CaptureOnProcessor => Tr.F("{0} · processor: screen capture", name),
+        SlowStage.CaptureOnCard => Tr.F("{0} · graphics card: screen capture", name),
+        SlowStage.PreparationOnProcessor => Tr.F("{0} · processor: frame preparation", name),
+        SlowStage.EncodingOnProcessor => Tr.F("{0} · processor: encoding", name),
+        SlowStage.EncodingOnCard => Tr.F("{0} · graphics card: encoding", name),
         _ => Tr.F("{0} · high load", name),
     }, state);
 
@@ -274,9 +274,9 @@ internal static class SessionTexts
     /// </summary>
     public static string ConnectFailure(Exception exception) => exception switch
     {
-        RemoteSessionException session when session.Error is RemoteSessionError.AuthenticationFailed => Tr.T(session.Message)
+        RemoteSessionException session when session.Error is RemoteSessionError.HostIdentityChanged => Tr.T(session.Message)
             + " " + Tr.T("The PC may have been set up again, or someone is pretending to be it. Check with whoever manages the PC before trying again."),
-        RemoteSessionException session when session.Error is RemoteSessionError.Revoked => Tr.T("The owner of the PC took the trust away."),
+        RemoteSessionException session when session.Error is RemoteSessionError.TrustRemoved => Tr.T("The owner of the PC took the trust away."),
         RemoteSessionException session => Tr.T(session.Message),
         GalneviaApiException api => Tr.T(api.Message),
         ClientSignalingException signaling => Tr.T(signaling.Message),

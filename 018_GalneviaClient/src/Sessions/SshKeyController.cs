@@ -134,7 +134,7 @@ internal static class SshKeyController
                         .ConfigureAwait(false);
 
                     // Done, or the PC cannot use the key or the account: either way it is finished.
-                    if (answer.IsDone || answer.Status == SshKeysStatus.Error)
+                    if (answer.IsDone || answer.Status == SshKeysStatus.Failed)
                     {
                         // Any other answer, such as nobody signed in, leaves the entry out so the
                         // caller keeps it and retries later.
@@ -193,7 +193,7 @@ internal static class SshKeyController
     private static SshKeyResult? Unable(LinkFeatures features)
     {
         // The SSH keys feature alone is enough, whatever the other flags say.
-        if (features.HasFlag(LinkFeatures.SshKeysPlane))
+        if (features.HasFlag(LinkFeatures.SshKeys))
         {
             return null;
         }
@@ -209,7 +209,7 @@ internal static class SshKeyController
                 Array.Empty<SshPendingDetach>());
         }
 
-        if (!features.HasFlag(LinkFeatures.Ssh))
+        if (!features.HasFlag(LinkFeatures.SshOfThisPc))
         {
             return new SshKeyResult(
                 SshKeyOutcome.NoServer,
@@ -246,7 +246,7 @@ internal static class SshKeyController
 
             switch (answer.Status)
             {
-                case SshKeysStatus.NobodyIn:
+                case SshKeysStatus.NobodySignedIn:
                     return new SshKeyResult(
                         SshKeyOutcome.NobodySignedIn,
                         Tr.T("Nobody is signed in to Windows at the PC, so there is no account to give the key to."),
@@ -258,7 +258,7 @@ internal static class SshKeyController
                         string.Empty, done);
                 // The same Error status that marks a pending detach as finished is reported here
                 // as a failure of the requested operation.
-                case SshKeysStatus.Error:
+                case SshKeysStatus.Failed:
                     return new SshKeyResult(
                         SshKeyOutcome.Failed, Tr.T("The PC cannot use the key or the account."), string.Empty, done);
             }
@@ -281,7 +281,7 @@ internal static class SshKeyController
     {
         // Both conditions must hold: a signaling failure whose message contains "offline" in any
         // letter case; other signaling failures are not offline.
-        return exception is RemoteSessionException { Error: RemoteSessionError.SignalingFailed } &&
+        return exception is RemoteSessionException { Error: RemoteSessionError.Signaling } &&
                exception.Message.Contains("offline", StringComparison.OrdinalIgnoreCase);
     }
 
@@ -290,9 +290,9 @@ internal static class SshKeyController
     /// </summary>
     private static bool WasDeclined(RemoteSessionException exception)
     {
-        // Only signaling failures can count as a decline; any other session error goes to the
+        // Only refusals can count as a decline; any other session error goes to the
         // general handler.
-        if (exception.Error != RemoteSessionError.SignalingFailed)
+        if (exception.Error != RemoteSessionError.Refused)
         {
             return false;
         }

@@ -109,12 +109,12 @@ internal sealed partial class SshTunnelController : IAsyncDisposable
             // Ready is reported before the feature checks, so a PC lacking tunnels or SSH gets
             // this call and then Refused from the catch.
             TrustObservation.Ready(request.ObserveTrust, session.ByTrust, session.Completion);
-            if ((session.LinkFeatures & LinkFeatures.TunnelTransport) == 0)
+            if ((session.LinkFeatures & LinkFeatures.Tunnels) == 0)
             {
                 throw new InvalidOperationException(
                     Tr.T("The PC takes no tunnel: tunnels are off there, or its Galnevia is of an older version."));
             }
-            if ((session.LinkFeatures & LinkFeatures.SshServer) == 0)
+            if ((session.LinkFeatures & LinkFeatures.SshOfThisPc) == 0)
             {
                 throw new InvalidOperationException(
                     Tr.T("The PC has no SSH server: its Galnevia could not start one, or is of an older version."));
@@ -153,7 +153,7 @@ internal sealed partial class SshTunnelController : IAsyncDisposable
             }
             // For a by-number request, an open answer is not enough: the PC must also mark the key
             // Authorized.
-            if (request.ByNumber && !access.Access!.Value.Flags.HasFlag(SshAccessFlags.Authorized))
+            if (request.ByNumber && !access.Access!.Value.Flags.HasFlag(SshAccessFlags.KeyInstalled))
             {
                 throw new InvalidOperationException(Tr.F(
                     "Your key is not attached to {0}: attach it in the card of the PC first; the person at the PC is asked.",
@@ -210,7 +210,7 @@ internal sealed partial class SshTunnelController : IAsyncDisposable
             // notes are joined by spaces. For example, "a b" and "c d" become "A b. C d.".
             var ready = new SshTunnelReady(
                 readyCommand, login, port,
-                boundKey?.PublicKeyPath ?? (sshAccess.Flags.HasFlag(SshAccessFlags.Authorized)
+                boundKey?.PublicKeyPath ?? (sshAccess.Flags.HasFlag(SshAccessFlags.KeyInstalled)
                     ? providedPublicKey.Path : null),
                 knownHostsFile,
                 notes.Count == 0 ? null : string.Join(" ", notes.Select(

@@ -39,7 +39,7 @@ public sealed record LiveAdvice(BarState State, string Observation, string? Acti
             return video;
         // The offline message needs both the stream and the network verdict to say Disconnected.
         // If only one says so, the code falls through and ends with the plain video advice.
-        if (reading.Condition == StreamCondition.Disconnected && issue == LiveNetworkIssue.Disconnected)
+        if (reading.Condition == StreamCondition.NoReply && issue == LiveNetworkIssue.Disconnected)
         {
             return new(
                 BarState.Bad,
@@ -59,16 +59,16 @@ public sealed record LiveAdvice(BarState State, string Observation, string? Acti
         // and a known gap from 80 ms up to but not including 2000 ms. Other conditions, such as
         // Latency, keep the video advice even on weak Wi-Fi.
         bool affected =
-            reading.Condition == StreamCondition.IncompleteFrames &&
+            reading.Condition == StreamCondition.Loss &&
                 (reading.Missing > 0 || reading.Incomplete > 0) ||
-            reading.Condition == StreamCondition.FrameBurst && reading.Bursts > 0 &&
+            reading.Condition == StreamCondition.Burst && reading.Bursts > 0 &&
                 reading.BurstGapMs is { } gap && gap >= 80 && gap < 2000;
         if (!affected)
             return video;
         // For incomplete frames, a combined count of 3 or more is Bad: 2 incomplete plus 1 missing
         // is Bad, while 1 plus 1 stays Lowered. For bursts, a gap of 300 ms or more is Bad, so 250
         // ms stays Lowered. The double cast keeps the sum from overflowing int.
-        bool serious = reading.Condition == StreamCondition.IncompleteFrames
+        bool serious = reading.Condition == StreamCondition.Loss
             ? (double)reading.Incomplete + reading.Missing >= 3
             : reading.BurstGapMs >= 300;
         return new(
@@ -88,9 +88,9 @@ public sealed record LiveAdvice(BarState State, string Observation, string? Acti
         // For these conditions the description is dropped and only a Neutral stale note remains,
         // even where Describe said Good or Bad. Every other condition keeps its state and text,
         // with the note appended after a middle dot.
-        if (r.Condition is default(StreamCondition) or StreamCondition.NoFreshSnapshot or StreamCondition.NoNewFrames
-            or StreamCondition.RenderingReady or StreamCondition.CatchingUp or StreamCondition.Recovered
-            or StreamCondition.OutputFault)
+        if (r.Condition is default(StreamCondition) or StreamCondition.WarmingUp or StreamCondition.Still
+            or StreamCondition.Flowing or StreamCondition.Recovering or StreamCondition.Recovered
+            or StreamCondition.Output)
             return new(BarState.Neutral, stale);
         return advice with { Observation = advice.Observation + " · " + stale };
     }
@@ -102,52 +102,52 @@ public sealed record LiveAdvice(BarState State, string Observation, string? Acti
     /// </summary>
     static LiveAdvice Describe(LiveStreamReading? r) => r?.Condition switch
     {
-        StreamCondition.NoFreshSnapshot => new(BarState.Neutral, Tr.T("Waiting for the first measurements")),
-        StreamCondition.RateLimited => new(BarState.Neutral, Tr.T("Session paused")),
-        StreamCondition.Resynchronising => new(BarState.Neutral, Tr.T("Changing the picture source")),
-        StreamCondition.NoNewFrames => new(BarState.Neutral, Tr.T("No new screen changes")),
-        StreamCondition.RenderingReady => r.Presented is > 0
+        StreamCondition.WarmingUp => new(BarState.Neutral, Tr.T("Waiting for the first measurements")),
+        StreamCondition.Paused => new(BarState.Neutral, Tr.T("Session paused")),
+        StreamCondition.Switching => new(BarState.Neutral, Tr.T("Changing the picture source")),
+        StreamCondition.Still => new(BarState.Neutral, Tr.T("No new screen changes")),
+        StreamCondition.Flowing => r.Presented is > 0
             ? new(BarState.Good, Tr.T("Pictures reach the window"))
             : new(BarState.Neutral, Tr.T("Pictures are decoded")),
-        StreamCondition.CatchingUp => new(BarState.Neutral, Tr.T("The stream is catching up")),
+        StreamCondition.Recovering => new(BarState.Neutral, Tr.T("The stream is catching up")),
         StreamCondition.Recovered => new(BarState.Good, Tr.T("The last interruption has cleared")),
-        StreamCondition.HostStalled => r.HostNotice is StreamStallCause.CaptureUnavailable
+        StreamCondition.Source => r.HostNotice is StreamStallCause.CaptureLost
             ? new(BarState.Bad, Tr.T("The host reports a screen capture interruption"))
-            : r.HostNotice is StreamStallCause.InputIdentityMismatch
+            : r.HostNotice is StreamStallCause.InputBlind
                 ? new(BarState.Bad, Tr.T("The remote input check failed"))
-                : r.HostNotice is StreamStallCause.NoInputResponse
+                : r.HostNotice is StreamStallCause.NoAnswer
                     ? new(BarState.Lowered, Tr.T("The host reports no screen response to input"))
-                    : r.Reason.Held == RateHold.FlowControl
+                    : r.Reason.Held == RateHold.ThisPc
                         ? new(BarState.Lowered, Tr.T("The remote PC lowered the frame rate"))
                         : new(BarState.Lowered, Tr.T("Screen changes are missing between consecutive frames")),
-        StreamCondition.FrameBurst => r.BurstPeriodMs is { } p
+        StreamCondition.Burst => r.BurstPeriodMs is { } p
             ? new(BarState.Lowered, Tr.F("Frames arrive in bursts after gaps up to {0} ms, roughly every {1} ms",
                 Ms(r.BurstGapMs), Ms(p)))
             : new(BarState.Lowered, Tr.F("Frames arrive in a burst after a gap of up to {0} ms", Ms(r.BurstGapMs))),
-        StreamCondition.IncompleteFrames => r.Missing == 0 && r.Incomplete > 0
+        StreamCondition.Loss => r.Missing == 0 && r.Incomplete > 0
             ? new(BarState.Lowered, Tr.F("Incomplete frames · {0}", r.Incomplete))
             : r.Incomplete == 0 && r.Missing > 0
                 ? new(BarState.Lowered, Tr.F("Missing frames · {0}", r.Missing))
                 : new(BarState.Lowered, Tr.F("Missing frames · {0}   Incomplete frames · {1}", r.Missing, r.Incomplete)),
-        StreamCondition.Latency => new(BarState.Lowered, Tr.F("The last reply took {0} ms", Ms(r.RoundTripMs))),
-        StreamCondition.Disconnected => new(BarState.Bad, Tr.T("No recent stream data or probe replies")),
-        StreamCondition.TransportStopped => new(BarState.Bad, Tr.T("No recent data from this stream")),
-        StreamCondition.Superseded => new(BarState.Lowered, Tr.T("A newer change is waiting for a picture")),
-        StreamCondition.FrameAssembly => new(BarState.Lowered,
+        StreamCondition.RoundTrip => new(BarState.Lowered, Tr.F("The last reply took {0} ms", Ms(r.RoundTripMs))),
+        StreamCondition.NoReply => new(BarState.Bad, Tr.T("No recent stream data or probe replies")),
+        StreamCondition.Silent => new(BarState.Bad, Tr.T("No recent data from this stream")),
+        StreamCondition.Delivery => new(BarState.Lowered, Tr.T("A newer change is waiting for a picture")),
+        StreamCondition.Assembling => new(BarState.Lowered,
             Tr.F("Frame assembly took up to {0} ms", Ms(r.Reassembly?.PeakMs))),
-        StreamCondition.KeyframeRequested => new(BarState.Lowered, Tr.T("Waiting for a keyframe")),
-        StreamCondition.DecodeQueueStall => new(BarState.Lowered,
+        StreamCondition.WaitingForKeyframe => new(BarState.Lowered, Tr.T("Waiting for a keyframe")),
+        StreamCondition.Queue => new(BarState.Lowered,
             Tr.F("Frames waited up to {0} ms before decoding", Ms(r.DecodeQueue?.PeakMs))),
-        StreamCondition.DecoderFaulted => r.DecodeErrors > 0
+        StreamCondition.Decoder => r.DecodeErrors > 0
             ? new(BarState.Bad, Tr.T("The decoder did not return a picture"))
             : r.DecodingForMs is >= 100d
                 ? new(BarState.Bad, Tr.F("A decoder call has been running for {0} ms", Ms(r.DecodingForMs)))
                 : new(BarState.Lowered, Tr.F("Decoding takes {0} ms on average and frames fall behind",
                     Ms(r.Decode?.MeanMs))),
-        StreamCondition.HandoffToClient => new(BarState.Bad,
+        StreamCondition.Handoff => new(BarState.Bad,
             Tr.F("Handing a picture to the client took up to {0} ms",
                 Ms(Larger(r.HandingOffForMs, r.Handoff?.PeakMs)))),
-        StreamCondition.OutputFault => r.OutputErrors > 0
+        StreamCondition.Output => r.OutputErrors > 0
             ? new(BarState.Bad, Tr.T("The window reported an output error"))
             : (r.InWindowForMs is >= 100d || r.WindowCall?.PeakMs >= 100)
                 ? new(BarState.Bad, Tr.F("The window took up to {0} ms to handle a frame",
@@ -169,13 +169,13 @@ public sealed record LiveAdvice(BarState State, string Observation, string? Acti
     public static LiveAdvice Mouse(LiveMouseReading? r) => r?.Condition switch
     {
         MouseCondition.Paused => new(BarState.Neutral, Tr.T("Input is paused")),
-        MouseCondition.Free => new(BarState.Neutral, Tr.T("The mouse is free")),
-        MouseCondition.CapturedIdle => new(BarState.Neutral, Tr.T("Mouse captured, no movement observed")),
-        MouseCondition.NoLiveInput => new(BarState.Lowered, Tr.T("Movement missed the capture window")),
-        MouseCondition.NoRelativeDelta => new(BarState.Neutral, Tr.T("No relative movement after filtering")),
-        MouseCondition.Unconfirmed => new(BarState.Neutral, Tr.T("Movement is ready, transmission is unconfirmed")),
-        MouseCondition.NoChannel => new(BarState.Lowered, Tr.T("The client declined a movement")),
-        MouseCondition.DispatchedRelative => new(BarState.Neutral, Tr.T("The client accepted relative movement")),
+        MouseCondition.Released => new(BarState.Neutral, Tr.T("The mouse is free")),
+        MouseCondition.Quiet => new(BarState.Neutral, Tr.T("Mouse captured, no movement observed")),
+        MouseCondition.WrongWindow => new(BarState.Lowered, Tr.T("Movement missed the capture window")),
+        MouseCondition.Filtered => new(BarState.Neutral, Tr.T("No relative movement after filtering")),
+        MouseCondition.Ready => new(BarState.Neutral, Tr.T("Movement is ready, transmission is unconfirmed")),
+        MouseCondition.Refused => new(BarState.Lowered, Tr.T("The client declined a movement")),
+        MouseCondition.Sent => new(BarState.Neutral, Tr.T("The client accepted relative movement")),
         _ => new(BarState.Neutral, Tr.T("No fresh mouse measurements")),
     };
 
@@ -262,7 +262,7 @@ internal sealed class LiveIndicator
         // the previous advice had an action and the new one has none. When restart is false the
         // reading is non-null, so the Condition check cannot dereference null.
         if (restart ||
-            video.Condition is default(StreamCondition) or StreamCondition.RateLimited or StreamCondition.Resynchronising ||
+            video.Condition is default(StreamCondition) or StreamCondition.Paused or StreamCondition.Switching ||
             (Advice.Action is not null && advice.Action is null))
             Close();
         // The cached values are stored only here, after the comparisons above have used the

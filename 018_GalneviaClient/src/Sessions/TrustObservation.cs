@@ -62,11 +62,11 @@ internal static class TrustObservation
     {
         // Unauthorized always means not trusted. A rejection counts only through its refusal
         // reason, and any other failure is ignored.
-        if (failure is RemoteSessionException { Error: RemoteSessionError.Unauthorized })
+        if (failure is RemoteSessionException { Error: RemoteSessionError.TrustRemoved })
         {
             observe?.Invoke(false);
         }
-        else if (failure is RemoteSessionException { Error: RemoteSessionError.Rejected } rejected
+        else if (failure is RemoteSessionException { Error: RemoteSessionError.Refused } rejected
             && rejected.InnerException is SessionRefusedException refused)
         {
             Refused(observe, refused.Reason);
@@ -97,7 +97,7 @@ internal static class TrustObservation
     {
         RemoteSessionEnd end = await completion.ConfigureAwait(false);
         // Only an unauthorized end counts; a normal end or another error leaves the row as it is.
-        if (end.Error == RemoteSessionError.Unauthorized)
+        if (end.Error == RemoteSessionError.TrustRemoved)
         {
             observe?.Invoke(false);
         }

@@ -78,7 +78,7 @@ internal static class TrustRequestController
             return new TrustRequestOutcome(TrustRequestStatus.Failed, failure.Message, null);
         }
 
-        if (outcome.Status == TrustRequestStatus.Trusted)
+        if (outcome.Status == TrustRequestStatus.Given)
         {
             observe?.Invoke(true);
         }
@@ -88,7 +88,7 @@ internal static class TrustRequestController
             // remembered trust alone.
             observe?.Invoke(false);
         }
-        else if (outcome.Status is TrustRequestStatus.Declined or TrustRequestStatus.Refused)
+        else if (outcome.Status is TrustRequestStatus.Refused or TrustRequestStatus.Refused)
         {
             // Only the host's own wordings for a decision at the PC count as a refusal of trust.
             TrustObservation.Refused(observe, outcome.Text);

@@ -60,12 +60,12 @@ internal static class TrustTexts
     /// <summary>What the request came to: the scope of a trust given, a decline, or the host's own words.</summary>
     public static string Outcome(string pc, TrustRequestOutcome outcome) => outcome.Status switch
     {
-        TrustRequestStatus.Trusted => Tr.F(outcome.Scope == TrustScope.Device
+        TrustRequestStatus.Given => Tr.F(outcome.Scope == TrustScope.Device
             ? "{0} trusts this device now: the desktop, SSH and keys go without asking."
             : outcome.Scope == TrustScope.Account
             ? "{0} trusts your account now — all your devices: the desktop, SSH and keys go without asking."
             : "{0} trusts your account now: the desktop, SSH and keys go without asking.", pc),
-        TrustRequestStatus.Declined => Tr.T("The person at the PC declined."),
+        TrustRequestStatus.Refused => Tr.T("The person at the PC declined."),
         TrustRequestStatus.Refused => KnownText(outcome.Text, "Could not ask for trust.", "The session was refused: "),
         _ => KnownText(outcome.Text, "Could not ask for trust."),
     };
@@ -104,7 +104,7 @@ internal static class TrustTexts
         string separator = Environment.NewLine + Environment.NewLine;
         text += separator + Tr.F(TakingAwayWarning, list.WindowsUser);
 
-        if (list.UserFlags.HasFlag(TrustUserFlags.Administrators))
+        if (list.UserFlags.HasFlag(TrustUserFlags.Administrator))
         {
             text += separator + Tr.F(AdministratorWarning, list.WindowsUser);
         }
@@ -149,7 +149,7 @@ internal static class TrustTexts
     {
         // A failed read with no text from the host gets a fixed sentence; any other non-Ok status
         // goes through Failure.
-        if (list.Status != TrustStatus.Ok)
+        if (list.Status != TrustStatus.Done)
         {
             return list.Status == TrustStatus.Failed && list.Text.Length == 0
                 ? Tr.T("The record of trust on the PC cannot be read.")
@@ -158,10 +158,10 @@ internal static class TrustTexts
 
         // For an Ok list each problem becomes its own sentence, or an empty string when it does
         // not apply.
-        string trustOff = list.UserFlags.HasFlag(TrustUserFlags.TrustEnabled)
+        string trustOff = list.UserFlags.HasFlag(TrustUserFlags.TrustOn)
             ? string.Empty
-            : Failure(TrustStatus.Unavailable, string.Empty);
-        string noAccount = list.WindowsUser.Length > 0 ? string.Empty : Failure(TrustStatus.NoUser, string.Empty);
+            : Failure(TrustStatus.Off, string.Empty);
+        string noAccount = list.WindowsUser.Length > 0 ? string.Empty : Failure(TrustStatus.NobodySignedIn, string.Empty);
         // Joins with a line end only when both are present. Trust turned off and nobody signed in
         // give two lines, one problem gives one line, and none gives an empty string.
         return trustOff.Length == 0 || noAccount.Length == 0
@@ -173,7 +173,7 @@ internal static class TrustTexts
     {
         // Reports how many connections were closed and keys removed after a change, for example
         // "Connections closed: 2. Keys removed: 1."; any other status goes through Failure.
-        return result.Status == TrustStatus.Ok
+        return result.Status == TrustStatus.Done
             ? Tr.F("Done. Connections closed: {0}. Keys removed: {1}.", result.Closed, result.Keys)
             : Failure(result.Status, result.Text);
     }
@@ -185,10 +185,10 @@ internal static class TrustTexts
         // text through KnownText, or the fallback sentence when that text is empty.
         return status switch
         {
-            TrustStatus.Unavailable => Tr.T("Trust is turned off on this PC (options.trust in host.json)."),
-            TrustStatus.NoAccount => Tr.T("The PC has no record of that account."),
-            TrustStatus.NoUser => Tr.T("Nobody is signed in to Windows at the PC: trust goes to the account signed in."),
-            TrustStatus.UserGone => Tr.T("The Windows account at the PC changed. Check who is signed in and try again."),
+            TrustStatus.Off => Tr.T("Trust is turned off on this PC (options.trust in host.json)."),
+            TrustStatus.NotFound => Tr.T("The PC has no record of that account."),
+            TrustStatus.NobodySignedIn => Tr.T("Nobody is signed in to Windows at the PC: trust goes to the account signed in."),
+            TrustStatus.UserChanged => Tr.T("The Windows account at the PC changed. Check who is signed in and try again."),
             TrustStatus.Full => Tr.T("The PC trusts as many accounts as it can."),
             _ => KnownText(text, "The record of trust on the PC cannot be read."),
         };

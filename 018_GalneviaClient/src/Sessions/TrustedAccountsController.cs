@@ -31,7 +31,7 @@ internal sealed class TrustedAccountsController : IDisposable
     /// Adding needs a successful list with a non-empty Windows user, because AddAsync sends that
     /// name, and trust must be switched on.
     /// </summary>
-    public bool CanAdd => List is { Status: TrustStatus.Success, WindowsUser.Length: > 0 } && TrustOn;
+    public bool CanAdd => List is { Status: TrustStatus.Done, WindowsUser.Length: > 0 } && TrustOn;
     public IReadOnlyList<TrustListEntry> Trusted => List?.Entries.Where(entry => entry.Kind == "trusted").ToArray() ?? [];
     public IReadOnlyList<TrustListEntry> Seen
     {
@@ -72,7 +72,7 @@ internal sealed class TrustedAccountsController : IDisposable
                 .ConfigureAwait(false);
             // The session is already open here, so the throw falls into the catch, which disposes
             // the session and then the signaling before rethrowing.
-            if (!session.LinkFeatures.HasFlag(LinkFeatures.TrustList))
+            if (!session.LinkFeatures.HasFlag(LinkFeatures.Trust))
                 throw new InvalidOperationException(Tr.T("Galnevia on the PC needs updating."));
             return new TrustLink(signaling, session);
         }
@@ -127,7 +127,7 @@ internal sealed class TrustedAccountsController : IDisposable
             // Removal takes the scope from the entry: "device" maps to ThisDevice and anything
             // else maps to Account. For adding, a null answer from confirm means the user
             // declined, and the method returns with only Busy cleared.
-            var scope = confirm == null ? entry.Scope == "device" ? TrustScope.ThisDevice : TrustScope.Account
+            var scope = confirm == null ? entry.Scope == "device" ? TrustScope.Device : TrustScope.Account
                 : await confirm(TrustTexts.Confirm(entry, list)).ConfigureAwait(true);
             if (scope is not { } value) return;
             token.ThrowIfCancellationRequested();
@@ -193,7 +193,7 @@ internal sealed class TrustedAccountsController : IDisposable
             => _session.AddTrustAsync(accountKey, windowsUser, scope, clientKey, cancellationToken);
         public Task<TrustChangeResult> RemoveAsync(string accountKey, TrustScope scope,
             string clientKey, CancellationToken cancellationToken)
-            => _session.RemoveTrustAsync(accountKey, scope, scope == TrustScope.ThisDevice ? clientKey : string.Empty,
+            => _session.RemoveTrustAsync(accountKey, scope, scope == TrustScope.Device ? clientKey : string.Empty,
                 cancellationToken);
         public async ValueTask DisposeAsync()
         {

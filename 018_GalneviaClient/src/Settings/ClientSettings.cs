@@ -502,7 +502,7 @@ internal sealed class ConnectSettings
     internal static SessionMode ModeOf(string? mode) =>
         string.Equals(mode, nameof(SessionMode.Open), StringComparison.OrdinalIgnoreCase)
             ? SessionMode.Open
-            : SessionMode.Assistance;
+            : SessionMode.Hidden;
 }
 
 /// <summary>Reads and writes the client's settings file in the given folder.</summary>

@@ -14,7 +14,7 @@ internal sealed record ConnectChoices(
     bool Clipboard,
     DeviceSettings Devices,
     int Scale = 0,
-    SessionMode Mode = SessionMode.Control)
+    SessionMode Mode = SessionMode.Hidden)
 {
     /// <summary>The choices of the client settings.</summary>
     internal static ConnectChoices Of(ClientSettings settings)

@@ -303,7 +303,7 @@ internal sealed class ConnectShell
                     made,
                     SharedWith(choices, devicesLent: made is not null),
                     lag,
-                    SignedInAt: signedIn == WindowsSignInStatus.Succeeded ? _clock.GetUtcNow() : null);
+                    SignedInAt: signedIn == WindowsSignInStatus.SignedIn ? _clock.GetUtcNow() : null);
                 // Clearing both locals hands ownership to ConnectedSession, so the finally block
                 // will not dispose them.
                 started = null;
@@ -473,7 +473,7 @@ internal sealed class ConnectShell
         _waiting.Show(new WaitingState(WaitingStage.UpdatingPc, title, step.Text));
         // Polls until the watch reports a state other than Asked or Updating, or failed reads pass
         // the deadline.
-        while (step.State is RemotePcUpdateState.Asked or RemotePcUpdateState.Updating)
+        while (step.State is RemotePcUpdateState.Asked or RemotePcUpdateState.Restarting)
         {
             // Delays on the injected TimeProvider; cancellation throws out of the loop to the
             // caller.
@@ -514,7 +514,7 @@ internal sealed class ConnectShell
         // null means nothing was tried.
         if (!device.SupportsWindowsSignIn
             || (session.Host & PcCapability.WindowsSignIn) == 0
-            || session.Current.State != RemoteSessionState.Connected
+            || session.Current.State != RemoteSessionState.Active
             || _options.Logins is not { } logins
             || _settings.LoginToSignInWith(device.Id) is not { } loginId)
         {
@@ -556,7 +556,7 @@ internal sealed class ConnectShell
         catch (Exception exception) when (exception is not OperationCanceledException and not OutOfMemoryException)
         {
             // The refusal is theirs; the session connected anyway, which is what was asked for.
-            status = WindowsSignInStatus.Failed;
+            status = WindowsSignInStatus.CannotSignIn;
         }
         finally
         {
@@ -565,7 +565,7 @@ internal sealed class ConnectShell
 
         // Only Rejected refuses the login, and the save and the event happen only when RefuseLogin
         // returns true, so a login that is already refused is not reported again.
-        if (status == WindowsSignInStatus.Rejected && _settings.RefuseLogin(device.Id, login.Id, _clock.GetLocalNow()))
+        if (status == WindowsSignInStatus.WrongPassword && _settings.RefuseLogin(device.Id, login.Id, _clock.GetLocalNow()))
         {
             _options.Store?.TrySave(_settings);
             LoginRefused?.Invoke(device.Id, login.Id);

@@ -108,7 +108,7 @@ internal sealed class WindowPulseWriter : IDisposable
         _memory.Dispose();
     }
 
-    private void Leaving() => _memory.Write(new WindowPulse(++_number, WindowSessionState.Gone, -1, -1));
+    private void Leaving() => _memory.Write(new WindowPulse(++_number, WindowSessionState.Leaving, -1, -1));
 
     private void Beat()
     {
@@ -154,6 +154,6 @@ internal sealed class WindowPulseWriter : IDisposable
         // A minimised window draws nothing, so there is nothing to judge.
         return session.Windows.Any(w => w.WindowState != System.Windows.Forms.FormWindowState.Minimized)
             ? WindowSessionState.Active
-            : WindowSessionState.Away;
+            : WindowSessionState.Hidden;
     }
 }

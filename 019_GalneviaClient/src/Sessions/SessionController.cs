@@ -311,7 +311,7 @@ internal sealed partial class SessionController : IDisposable
         if (_phase == Phase.Returning)
         {
             _phase = Phase.Ending;
-            _outcome = new SessionOutcome(EndReason.ClientDisconnected, string.Empty, true);
+            _outcome = new SessionOutcome(EndReason.ClientRequested, string.Empty, true);
             _returning?.Cancel();
             Post(Close);
             return _closed.Task;
@@ -321,7 +321,7 @@ internal sealed partial class SessionController : IDisposable
             return _closed.Task;
         _phase = Phase.Ending;
         _liveNetwork.Dispose();
-        _outcome = new SessionOutcome(EndReason.ClientDisconnected, string.Empty, true);
+        _outcome = new SessionOutcome(EndReason.ClientRequested, string.Empty, true);
         _capture?.SetActive(false);
         // Held keys are released before input is disabled, and the hook is stopped only after
         // that.
@@ -351,7 +351,7 @@ internal sealed partial class SessionController : IDisposable
         StopHook();
         try { _session.DisconnectAsync().Wait(wait); }
         catch (AggregateException) { }
-        _outcome ??= new SessionOutcome(EndReason.ClientDisconnected, string.Empty, true);
+        _outcome ??= new SessionOutcome(EndReason.ClientRequested, string.Empty, true);
         Close();
     }
 
@@ -373,7 +373,7 @@ internal sealed partial class SessionController : IDisposable
             return;
         // An outcome already set by an earlier end is kept; only a missing one becomes a client
         // disconnect.
-        _outcome ??= new SessionOutcome(EndReason.ClientDisconnected, string.Empty, true);
+        _outcome ??= new SessionOutcome(EndReason.ClientRequested, string.Empty, true);
         Close();
     }
 
@@ -476,19 +476,19 @@ internal sealed partial class SessionController : IDisposable
         {
             // All three keys are in the mask, so the host sets each one to now's value; for
             // example, now equal to Caps turns Num and Scroll off.
-            _session.SendKeyboardIndicators(LockKeys.Num | LockKeys.Caps | LockKeys.Scroll, now);
+            _session.SendKeyboardIndicators(LockKeys.NumLock | LockKeys.CapsLock | LockKeys.ScrollLock, now);
             _lastLockKeys = now;
         }
     }
 
     /// <summary>
     /// The low bit of GetKeyState is the key's toggle state; with only Caps Lock on the result is
-    /// LockKeys.Caps.
+    /// LockKeys.CapsLock.
     /// </summary>
     private static LockKeys ReadLockKeys()
-        => ((NativeMethods.GetKeyState(NativeMethods.VK_NUMLOCK) & 1) != 0 ? LockKeys.Num : LockKeys.None)
-           | ((NativeMethods.GetKeyState(NativeMethods.VK_CAPITAL) & 1) != 0 ? LockKeys.Caps : LockKeys.None)
-           | ((NativeMethods.GetKeyState(NativeMethods.VK_SCROLL) & 1) != 0 ? LockKeys.Scroll : LockKeys.None);
+        => ((NativeMethods.GetKeyState(NativeMethods.VK_NUMLOCK) & 1) != 0 ? LockKeys.NumLock : LockKeys.None)
+           | ((NativeMethods.GetKeyState(NativeMethods.VK_CAPITAL) & 1) != 0 ? LockKeys.CapsLock : LockKeys.None)
+           | ((NativeMethods.GetKeyState(NativeMethods.VK_SCROLL) & 1) != 0 ? LockKeys.ScrollLock : LockKeys.None);
 
     private void ReleaseInput()
     {
@@ -678,10 +678,10 @@ internal sealed partial class SessionController : IDisposable
     internal static string KeyboardNoticeText(KeyboardLayoutNotice? notice)
         => notice?.Result switch
         {
-            KeyboardLayoutResult.MatchingInputMethod =>
+            KeyboardLayoutResult.Similar =>
                 Tr.F("The remote PC has no exact copy of \"{0}\": \"{1}\" is on, and some characters may differ.",
                     notice.LayoutName, notice.HostLayout),
-            KeyboardLayoutResult.SwitchFailed =>
+            KeyboardLayoutResult.Failed =>
                 Tr.F("The layout \"{0}\" could not be switched on at the remote PC: it types with \"{1}\".",
                     notice.LayoutName, notice.HostLayout),
             not null => string.Empty,
@@ -806,7 +806,7 @@ internal sealed partial class SessionController : IDisposable
         // A stall may replace only its own banner or an empty one, so paused, ended or info
         // banners stay. A cause of None hides only a stall banner.
         var showing = window.Banner.IsActive && window.Banner.Kind == BannerKind.Stalled;
-        if (stall.Cause == StreamStallCause.None)
+        if (stall.Cause == StreamStallCause.Over)
         {
             if (showing)
                 window.HideBanner();
@@ -1090,7 +1090,7 @@ internal sealed partial class SessionController : IDisposable
             // The phase is set back to Running because HandleEnded acts only on a running session;
             // a failed return then ends with TransportFailed.
             _phase = Phase.Running;
-            HandleEnded(EndReason.TransportFailed, failure is null ? string.Empty : SessionTexts.ConnectFailure(failure));
+            HandleEnded(EndReason.Timeout, failure is null ? string.Empty : SessionTexts.ConnectFailure(failure));
             return;
         }
         // A new session: the same windows, a new socket, and none of the old one's bookkeeping.
