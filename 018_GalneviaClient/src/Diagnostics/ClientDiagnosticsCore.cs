@@ -174,7 +174,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
             }
 
             Logger.LogCritical(failure, "Unhandled exception; the program exits");
-            Crash.Report(failure, unhandled: true);
+            Crash.Report(failure, fatal: true);
             // Records the UTC time of the fatal failure under the state folder.
             FatalMarks.Note(_stateDirectory, DateTimeOffset.UtcNow);
 
@@ -191,7 +191,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
             Logger.LogError(e.Exception, "A task that nobody waited for failed");
             // GetBaseException reports the innermost cause instead of the wrapping
             // AggregateException.
-            Crash.Report(e.Exception.GetBaseException());
+            Crash.Report(e.Exception.GetBaseException(), fatal: false);
         };
         // The handlers are kept in fields so that DisposeAsync removes exactly the delegates added
         // here.
@@ -272,7 +272,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(report);
 
         // The report is dated at the session's end rather than at the time of writing.
-        _reporter.Write("session", title, report, sessionId: sessionId, deviceId: deviceId, createdAt: endedAt);
+        _reporter.Write("session", title, report, sessionId: sessionId, deviceId: deviceId, at: endedAt);
         _sender.Wake();
 
         // The log send runs off the caller's thread, so ending a session does not wait on
@@ -472,7 +472,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
                 {
                     var report = new LogsReport(reason, result.Files, result.Bytes, result.LeftOut);
                     var summary = $"the log of the program since it last went ({result.Bytes / 1024} KB, {reason})";
-                    queued = _reporter.Write("logs", summary, report, sessionId: sessionId, deviceId: deviceId, logArchivePath: archive, keep: true) is not null;
+                    queued = _reporter.Write("logs", summary, report, sessionId: sessionId, deviceId: deviceId, attachment: archive, moveAttachment: true) is not null;
 
                     return queued;
                 });
@@ -546,8 +546,8 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
                 "logs",
                 $"logs of the program ({created.Files.Count} file(s), {created.Bytes / 1024} KB)",
                 report,
-                logArchivePath: archive,
-                keep: true);
+                attachment: archive,
+                moveAttachment: true);
 
             // A null result comes either from reporting being off or from a failed write; Enabled
             // picks which message the person sees.

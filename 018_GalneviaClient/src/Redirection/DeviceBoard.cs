@@ -149,7 +149,7 @@ internal sealed class DeviceBoard : IDisposable
                 // Local problems have no entry id, so they can neither be closed nor offer
                 // occupants.
                 lines.Add(new DeviceLine(null, problem.Kind, problem.Name, SessionDeviceTexts.DeviceNotMade(problem),
-                                         DeviceLevel.Problem, CanClose: false, Occupants: null));
+                                         DeviceLevel.Problem, CanSwitchOff: false, Occupants: null));
             }
 
             var ordered = new List<DeviceLine>();
@@ -470,9 +470,9 @@ internal sealed class DeviceBoard : IDisposable
 
         // A removed mark means an occupation just ended; the work line is spoken only if the
         // device is now working, worded with the current pause.
-        if (_occupationSaid.Remove(status.RedirectId) && status.State == DeviceState.Working)
+        if (_occupationSaid.Remove(status.RedirectId) && status.State == DeviceState.Ready)
         {
-            Noticed?.Invoke(NoticeKind.Info, SessionDeviceTexts.DeviceLineText(status, ended: false, _paused));
+            Noticed?.Invoke(NoticeKind.Info, SessionDeviceTexts.DeviceLineText(status, switchedOffByUser: false, _paused));
         }
 
         // Adding to _announced makes this once per entry for the board's lifetime, even if the
@@ -482,7 +482,7 @@ internal sealed class DeviceBoard : IDisposable
             return;
         }
 
-        Noticed?.Invoke(NoticeKind.Problem, SessionDeviceTexts.DeviceLineText(status, ended: false, paused: false));
+        Noticed?.Invoke(NoticeKind.Problem, SessionDeviceTexts.DeviceLineText(status, switchedOffByUser: false, paused: false));
     }
 
     /// <summary>
@@ -491,8 +491,8 @@ internal sealed class DeviceBoard : IDisposable
     /// </summary>
     private bool IsWorthSaying(DeviceStatus status) => status.State switch
     {
-        DeviceState.Terminated => true,
-        DeviceState.Dead => status.FailureCode != DeviceCode.Ok,
+        DeviceState.Unsupported => true,
+        DeviceState.Failed => status.FailureCode != DeviceFailureCode.None,
         DeviceState.Closed => !ClosedOnPurpose(status),
         _ => false,
     };
@@ -512,10 +512,10 @@ internal sealed class DeviceBoard : IDisposable
         // Terminated, Dead, an unexpected close or a parked Opening is Problem.
         var level = status.State switch
         {
-            DeviceState.Opening when status.IsParked => DeviceLevel.Problem,
-            DeviceState.Opening or DeviceState.Starting => DeviceLevel.Waiting,
-            DeviceState.Working when status.IsOnStandby => DeviceLevel.Waiting,
-            DeviceState.Working => DeviceLevel.Working,
+            DeviceState.Offered when status.IsParked => DeviceLevel.Problem,
+            DeviceState.Offered or DeviceState.Pending => DeviceLevel.Waiting,
+            DeviceState.Ready when status.IsOnStandby => DeviceLevel.Waiting,
+            DeviceState.Ready => DeviceLevel.Working,
             DeviceState.Closed when ClosedOnPurpose(status) => DeviceLevel.Off,
             _ => DeviceLevel.Problem,
         };
@@ -527,13 +527,13 @@ internal sealed class DeviceBoard : IDisposable
             status.Name,
             SessionDeviceTexts.DeviceLineText(status, closedOnPurpose, _paused),
             level,
-            CanClose: !status.IsFinal,
+            CanSwitchOff: !status.IsFinal,
             // Pausing puts the occupations on hold (4.0j), so their menu comes back with it.
             Occupants: status.IsParked && !_paused ? status.Occupants : null);
     }
 
     /// <summary>The single line shown when the host knows no devices (4.0q, 3.04b).</summary>
-    private static DeviceLine ProblemLine(string text) => new(null, null, string.Empty, text, DeviceLevel.Problem, CanClose: false, Occupants: null);
+    private static DeviceLine ProblemLine(string text) => new(null, null, string.Empty, text, DeviceLevel.Problem, CanSwitchOff: false, Occupants: null);
 
     /// <summary>
     /// The order of the Devices menu's sections (4.0p) — a line of no kind first, then the four

@@ -220,10 +220,10 @@ internal sealed class CoreClientSession : IClientSession, IRemoteInput, ISession
         // The plan is resolved first, so layout, frame rate, quality, scales and mode all come
         // from the resolved plan rather than the one passed in.
         plan = SpeedResolution.ForSession(plan, trace);
-        // The plan's quality is sent as the preferred quality with AcceptQuality set; the profile
+        // The plan's quality is sent as the quality strategy the session asks for; the profile
         // and the 8000 value are the same for every plan.
         return new SessionParameters(plan.Layout, SessionProfile.Work, plan.Fps, 8000, devices,
-            PreferredQuality: plan.Quality, AcceptQuality: true)
+            Quality: plan.Quality)
         {
             Clipboard = clipboard,
             Mode = plan.Mode,

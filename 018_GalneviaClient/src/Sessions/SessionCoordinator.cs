@@ -216,7 +216,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
         // ??= keeps a reason HandleEnded already recorded, so closing after a remote end still
         // reports the remote reason.
         lock (_gate)
-            _end ??= new SessionEnd(EndReason.ClientRequested, string.Empty, UserClosed: true);
+            _end ??= new SessionEnd(EndReason.ClientRequested, string.Empty, ByUser: true);
         // CloseAsync returns at once if a close is already running; awaiting Finished then waits
         // for that close, and every caller gets the same SessionEnd.
         await CloseAsync().ConfigureAwait(false);
@@ -245,7 +245,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         lock (_gate)
-            _end ??= new SessionEnd(EndReason.ClientRequested, string.Empty, UserClosed: true);
+            _end ??= new SessionEnd(EndReason.ClientRequested, string.Empty, ByUser: true);
         // Unlike DisconnectAsync this does not await Finished, so while another close is still
         // releasing, it returns before that close completes.
         await CloseAsync().ConfigureAwait(false);
@@ -393,7 +393,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
         if (_phase != SessionPhase.Running)
         {
             // The session is not running, so there is no one to ask; give it up.
-            _ = _session.AnswerYieldAsync(giveUp: true);
+            _ = _session.AnswerYieldAsync(@yield: true);
             return;
         }
         // A new question replaces any open one; StopYield withdraws the old prompt first.
@@ -426,7 +426,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
             answer = _yieldSession;
             StopYield();
         }
-        _ = answer.AnswerYieldAsync(giveUp: true);
+        _ = answer.AnswerYieldAsync(@yield: true);
     }
 
     private int SecondsLeft()
@@ -462,7 +462,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
         }
 
         _phase = SessionPhase.Ending;
-        _end = new SessionEnd(reason, text, UserClosed: false);
+        _end = new SessionEnd(reason, text, ByUser: false);
         _input.Target = null;
         StopYield();
         _windows.Notify(SessionNotice.Ended,
@@ -627,7 +627,7 @@ internal sealed class SessionCoordinator : IAsyncDisposable
             // Copied so the windows can be closed outside the lock.
             opened = [.. _opened];
             _opened.Clear();
-            end = _end ?? new SessionEnd(EndReason.ClientRequested, string.Empty, UserClosed: true);
+            end = _end ?? new SessionEnd(EndReason.ClientRequested, string.Empty, ByUser: true);
         }
 
         foreach (var monitorId in opened)

@@ -20,7 +20,7 @@ internal sealed record SessionCoordinatorOptions
     /// </summary>
     public required ISessionWindows Windows { get; init; }
     public ISessionActivity Activity { get; init; }
-    public ISessionReports Reports { get; init; } = NullSessionReports.Instance;
+    public ISessionReports Reports { get; init; } = NoSessionReports.Instance;
     public ILogger VideoLog { get; init; } = NullLogger.Instance;
     /// <summary>
     /// Defaults to the system clock; any TimeProvider can be supplied for controlled time.

@@ -127,22 +127,22 @@ internal static class SessionDeviceTexts
         string said = Shorten(status.Text);
         switch (status.State)
         {
-            case DeviceState.Negotiating:
+            case DeviceState.Offered:
                 // While negotiating, the failure code tells the kind of wait apart: StillBusy
                 // means a retry after the remote PC removes the earlier device, Occupied names
                 // what holds the resource, and any other code is a plain wait for the answer.
-                return status.FailureCode == DeviceFailureCode.StillBusy
+                return status.FailureCode == DeviceFailureCode.Busy
                     ? Tr.T("the remote PC is still removing the one before; trying again")
                     : status.FailureCode == DeviceFailureCode.Occupied
                         ? OccupiedSentence(status)
                         : Tr.T("waiting for the remote PC to answer");
-            case DeviceState.Responding:
+            case DeviceState.Pending:
                 return Tr.T("the remote PC is setting it up");
-            case DeviceState.Live:
+            case DeviceState.Ready:
                 // A live device is worded by kind, and the paused flag switches sound, microphone
                 // and camera to their closed or silent wording.
                 return ReadySentence(status, paused);
-            case DeviceState.Refused:
+            case DeviceState.Unsupported:
                 return Refusal(status.Kind, status.FailureCode);
             case DeviceState.Failed:
                 // A failure with a code that Because knows is worded like a refusal with its
@@ -159,13 +159,13 @@ internal static class SessionDeviceTexts
                     return Tr.T("switched off for this session");
                 }
                 // A crash reads as a failure and not a closure.
-                if (status.FailureCode == DeviceFailureCode.Crashed)
+                if (status.FailureCode == DeviceFailureCode.InternalError)
                 {
                     return Failure(Tr.T("failed"), status.Text);
                 }
                 // For Broken, a text from the remote PC says more than the generic Broken phrase,
                 // so it is shown when present. With no text, the Because phrase is used.
-                if (status.FailureCode == DeviceFailureCode.Broken && said.Length > 0)
+                if (status.FailureCode == DeviceFailureCode.MalformedParameters && said.Length > 0)
                 {
                     return Closed(status.Text);
                 }
@@ -544,10 +544,10 @@ internal static class SessionDeviceTexts
         // codes. Any unlisted code gives a generic refusal.
         return detail switch
         {
-            DeviceFailureCode.NotAllowed => Tr.T("the remote PC does not allow it now"),
-            DeviceFailureCode.TooMany => Tr.T("too many requests; try again in a minute"),
-            DeviceFailureCode.StillBusy => Tr.T("the remote PC is still busy with an earlier request"),
-            DeviceFailureCode.Unknown => Tr.T("the remote PC does not know that program any more"),
+            DeviceFailureCode.AccessDenied => Tr.T("the remote PC does not allow it now"),
+            DeviceFailureCode.LimitReached => Tr.T("too many requests; try again in a minute"),
+            DeviceFailureCode.Busy => Tr.T("the remote PC is still busy with an earlier request"),
+            DeviceFailureCode.NoSuchDevice => Tr.T("the remote PC does not know that program any more"),
             _ => Tr.T("the remote PC said no"),
         };
     }
@@ -651,31 +651,31 @@ internal static class SessionDeviceTexts
         string phrase;
         switch (code)
         {
-            case DeviceFailureCode.SwitchedOff:
+            case DeviceFailureCode.DisabledByPolicy:
                 phrase = Tr.T("it is switched off there");
                 break;
-            case DeviceFailureCode.OldSystem:
+            case DeviceFailureCode.UnsupportedSystem:
                 phrase = Tr.T("its Windows is too old");
                 break;
-            case DeviceFailureCode.Missing:
+            case DeviceFailureCode.ComponentMissing:
                 phrase = Tr.T("a part it needs is not installed");
                 break;
-            case DeviceFailureCode.NotAllowed:
+            case DeviceFailureCode.AccessDenied:
                 phrase = Tr.T("it is not allowed to make one");
                 break;
-            case DeviceFailureCode.ServiceStopped:
+            case DeviceFailureCode.ServiceUnavailable:
                 phrase = Tr.T("a service it needs is not running");
                 break;
-            case DeviceFailureCode.TooMany:
+            case DeviceFailureCode.LimitReached:
                 phrase = Tr.T("it has as many as it takes already");
                 break;
-            case DeviceFailureCode.Broken:
+            case DeviceFailureCode.MalformedParameters:
                 phrase = Tr.T("it could not use what this PC offered");
                 break;
-            case DeviceFailureCode.Unknown:
+            case DeviceFailureCode.NoSuchDevice:
                 phrase = Tr.T("it does not know the device any more");
                 break;
-            case DeviceFailureCode.StillBusy:
+            case DeviceFailureCode.Busy:
                 phrase = Tr.T("it was still removing the one before");
                 break;
             case DeviceFailureCode.Occupied:

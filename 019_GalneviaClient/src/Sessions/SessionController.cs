@@ -703,7 +703,7 @@ internal sealed partial class SessionController : IDisposable
         if (_phase != Phase.Running)
         {
             // Outside Running the yield is accepted at once, without showing a prompt.
-            _ = _session.AnswerYieldAsync(accept: true);
+            _ = _session.AnswerYieldAsync(@yield: true);
             return;
         }
         // A new ask withdraws any prompt still open, so at most one is showing.
@@ -715,7 +715,7 @@ internal sealed partial class SessionController : IDisposable
         _yield = form;
         form.Answered += (_, answer) =>
         {
-            _ = session.AnswerYieldAsync(accept: answer == YieldAnswer.GiveUp);
+            _ = session.AnswerYieldAsync(@yield: answer == YieldAnswer.GiveUp);
             // The form is disposed in a later Post, not inside its own Answered handler, and only
             // if it is still the current prompt.
             Post(() =>
