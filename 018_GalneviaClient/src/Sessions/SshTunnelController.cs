@@ -136,12 +136,12 @@ internal sealed partial class SshTunnelController : IAsyncDisposable
             // a PublicKeyFile built from its public path and an empty string. With no bound key,
             // FindOrMakePublicKey searches sshDirectory.
             var providedPublicKey = providedKey ?? (boundKey is not null
-                ? new PublicKeyFile(boundKey.PublicKeyPath, string.Empty)
+                ? new PublicKeyFile(boundKey.PublicKeyPath, string.Empty, null)
                 : await Task.Run(
                     () => SshClientFiles.FindOrMakePublicKey(null, sshDirectory),
                     cancellationToken).ConfigureAwait(false));
             // The user asked for is the bound key's User, or an empty string when no key is bound.
-            var access = await session.RequestSshAccessAsync(
+            var access = await session.ConnectSshAccess(
                 boundKey?.User ?? string.Empty, providedPublicKey.Line,
                 cancellationToken).ConfigureAwait(false);
             if (!access.IsOpen)

@@ -39,7 +39,7 @@ internal static class TrustRequestController
                 // The token reaches the connect step as well, so closing the dialog also aborts
                 // connecting.
                 var signaling = await ClientSignaling.ConnectAsync(
-                    target.ServerUrl, target.Tokens, target.Identity.PublicKey, target.ClientName, token: token).ConfigureAwait(false);
+                    target.ServerUrl, target.Tokens, target.Identity.PublicKey, target.ClientName, cancellationToken: token).ConfigureAwait(false);
                 try
                 {
                     return await TrustRequest.RunAsync(signaling, target.DeviceId, progress, token).ConfigureAwait(false);

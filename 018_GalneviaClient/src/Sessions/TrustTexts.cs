@@ -66,7 +66,7 @@ internal static class TrustTexts
             ? "{0} trusts your account now — all your devices: the desktop, SSH and keys go without asking."
             : "{0} trusts your account now: the desktop, SSH and keys go without asking.", pc),
         TrustRequestStatus.Refused => Tr.T("The person at the PC declined."),
-        TrustRequestStatus.Refused => KnownText(outcome.Text, "Could not ask for trust.", "The session was refused: "),
+        TrustRequestStatus.NotReached => KnownText(outcome.Text, "Could not ask for trust.", "The session was refused: "),
         _ => KnownText(outcome.Text, "Could not ask for trust."),
     };
 

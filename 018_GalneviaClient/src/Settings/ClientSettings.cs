@@ -441,7 +441,7 @@ internal sealed class ConnectSettings
 
     /// <summary>
     /// Zero is kept by ToOptions as a value of its own; any other value must lie between
-    /// ResolutionPlea.MinWidth and MaxWidth.
+    /// LayoutPlanner.MinDimension and MaxWidth.
     /// </summary>
     public int Resolution { get; set; }
     /// <summary>
@@ -482,16 +482,16 @@ internal sealed class ConnectSettings
         ConnectOptions model = new();
 
         // Each field is checked on its own, so one bad value leaves the others as stored: five
-        // monitors above MonitorPlea.MaxRequested give the default count while the fps is kept;
+        // monitors above MonitorLayout.MaxMonitors give the default count while the fps is kept;
         // Quality accepts only High or Low, in any case, so any other enum name or an unknown word
         // gives the default.
         return new ConnectOptions
         {
             Mode = ModeOf(Mode),
-            Monitors = Monitors is >= 1 and <= MonitorPlea.MaxRequested ? Monitors : model.Monitors,
-            Resolution = Resolution is 0 or >= ResolutionPlea.MinWidth and <= ResolutionPlea.MaxWidth ? Resolution : model.Resolution,
-            Scale = Scale is 0 or >= ScalePlea.MinValue and <= ScalePlea.MaxValue ? Scale : model.Scale,
-            Fps = Fps is 0 or >= FpsPlea.MinValue and <= FpsPlea.MaxValue ? Fps : model.Fps,
+            Monitors = Monitors is >= 1 and <= MonitorLayout.MaxMonitors ? Monitors : model.Monitors,
+            Resolution = Resolution is 0 or >= LayoutPlanner.MinDimension and <= LayoutPlanner.MaxDimension ? Resolution : model.Resolution,
+            Scale = Scale is 0 or >= MonitorScale.MinPercent and <= MonitorScale.MaxPercent ? Scale : model.Scale,
+            Fps = Fps is 0 or >= ConnectOptions.MinFps and <= ConnectOptions.MaxFps ? Fps : model.Fps,
             Quality = Enum.TryParse(Quality, ignoreCase: true, out QualityStrategy asked) && asked is QualityStrategy.High or QualityStrategy.Low
                 ? asked
                 : model.Quality
@@ -753,7 +753,7 @@ internal sealed class CameraChoiceSettings : DeviceChoiceSettings
     /// <summary>The camera's modes as they are kept: those with a known format, at most <see cref="MaxModes"/>.</summary>
     internal static List<CameraModeSettings>? Keep(IReadOnlyList<NativeCameraMode> modes) =>
         [.. modes
-            .Where(mode => mode.Format is not CameraPixelFormat.Unknown)
+            .Where(mode => mode.Format is not CameraPixelFormat.Other)
             .Take(MaxModes)
             .Select(CameraModeSettings.From)];
 
@@ -804,7 +804,7 @@ internal sealed class CameraModeSettings
         Width is > 0 and <= 16384
         && Height is > 0 and <= 16384
         && double.IsFinite(Fps) && Fps is > 0 and <= 1000
-        && Enum.TryParse(Format, true, out CameraPixelFormat known) && known is not CameraPixelFormat.Unknown
+        && Enum.TryParse(Format, true, out CameraPixelFormat known) && known is not CameraPixelFormat.Other
         && Enum.IsDefined(known);
 
     /// <summary>The mode as it is kept in the file.</summary>

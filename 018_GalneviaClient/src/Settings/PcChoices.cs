@@ -216,6 +216,13 @@ internal sealed partial class PcChoices : ISshPcRecords
     /// </summary>
     internal bool HasSshRecords => (Ssh?.Count > 0) || (SshDetach?.Count > 0);
 
+    /// <summary>Whether any connect knob is set: the quality, mode, monitors, resolution, scale,
+    /// frame rate, clipboard or a device.</summary>
+    internal bool HasConnectChoices => Quality is not null || Mode is not null || Monitors is not null
+        || Resolution is not null || Scale is not null || Fps is not null || Clipboard is not null
+        || Devices is not null || Sound is not null || Microphone is not null || Camera is not null
+        || Printers is not null;
+
     /// <summary>Whether no knob is set.</summary>
     internal bool IsEmpty => !HasConnectChoices && Login is null && !HasSshRecords && Trusted is null;
 }
