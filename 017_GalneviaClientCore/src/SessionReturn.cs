@@ -6,7 +6,7 @@ namespace Galnevia.Client.Core;
 /// <summary>
 /// Reconnects on the ticket the host renews to an established session at the motion's end.
 /// </summary>
-public static class SessionReturn
+public static partial class SessionReturn
 {
 	/// <summary>
 	/// The delay between two reconnection attempts, while the old tunnel still holds.

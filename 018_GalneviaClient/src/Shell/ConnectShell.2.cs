@@ -513,7 +513,7 @@ internal sealed class ConnectShell
         // is still connected, a login store exists and a login is chosen for this PC. Otherwise
         // null means nothing was tried.
         if (!device.SupportsWindowsSignIn
-            || (session.Host & PcCapability.WindowsSignIn) == 0
+            || (session.Host & HostFeatures.WindowsSignIn) == 0
             || session.Current.State != RemoteSessionState.Active
             || _options.Logins is not { } logins
             || _settings.LoginToSignInWith(device.Id) is not { } loginId)

@@ -116,8 +116,8 @@ internal sealed class JournalShell
         {
             // Kept inside the try so that a failing number lookup is reported as a Problem like a
             // failed request; with no ThisInstall the number is empty.
-            thisNumber = _options.ThisInstall is null ? "" : _account.Numbers.OwnNumber(_options.ThisInstall);
-            page = await _account.Api.GetSessionJournalAsync(
+            thisNumber = _options.ThisInstall is null ? "" : _options.ThisNumber?.Invoke() ?? "";
+            page = await _account.Api.GetSessionsAsync(
                     _options.PageSize,
                     more && _items.Count > 0 ? _items[^1].Entry.StartedAt : null,
                     cancellationToken)
