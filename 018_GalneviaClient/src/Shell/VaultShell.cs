@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galnevia.Client.Core;
 using Galnevia.Client.Core.Vault;
-using Galnevia.Client.Devices.Common;
 using Galnevia.Client.Settings;
 
 namespace Galnevia.Client.Shell;
@@ -73,7 +72,7 @@ internal sealed class VaultShell : IDisposable
         var cache = new VaultCache(
             Path.Combine(options.StateDirectory, "vault.bin"),
             protector: null,
-            log: text => Log("The vault cache: " + text));
+            warn: text => Log("The vault cache: " + text));
 
         _sync = new VaultSync(
             options.Api ?? account.Api, _local, cache,
