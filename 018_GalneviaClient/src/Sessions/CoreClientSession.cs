@@ -104,7 +104,7 @@ internal sealed class CoreClientSession : IClientSession, IRemoteInput, ISession
 
     public event Action<TimeSpan>? YieldAsked;
 
-    public PointerState? Pointer => _session.Pointer;
+    public PointerState? Pointer => _session.PointerKnown ? _session.Pointer : null;
 
     public HostFeatures? Host => _session.Host;
 

@@ -5,23 +5,12 @@
  * that listeners can keep their lock-key state in step. Every other command is passed on without
  * change.
  */
-using Galnevia.Client.Audio;
-using Galnevia.Client.Connection;
 using Galnevia.Client.Core;
 using Galnevia.Client.Core.Devices;
-using Galnevia.Client.Devices.Clipboard;
-using Galnevia.Client.Devices.EasyPrint;
 using Galnevia.Client.Input;
-using Galnevia.Client.Media;
-using Galnevia.Client.Printing;
 using Galnevia.Client.Redirection;
-using Galnevia.Client.Remote;
-using Galnevia.Client.Remote.Client;
 using Galnevia.Client.Settings;
-using Galnevia.Client.Video;
 using Galnevia.Protocol.Session;
-using Galnevia.Protocol.Session.Client;
-using Galnevia.Transport.Secure;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -44,6 +33,9 @@ internal sealed partial class SessionController : IDisposable
         /// The remote session to which input is sent.
         /// </summary>
         public IRemoteInput? Target { get; set; }
+
+        /// <summary>Told after a lock key's release has reached the target.</summary>
+        public Action? LockKeyReleased { get; set; }
 
         /// <inheritdoc />
         public void SendKey(ushort scanCode, bool extended, bool up)

@@ -782,9 +782,9 @@ internal sealed partial class SessionController : IDisposable
 
     private void ApplyPointerShape(PointerShapeMessage? shape)
     {
-        // The shape is drawn locally only when the host reports the HardwareCursor capability;
+        // The shape is drawn locally only when the host reports the LocalPointer capability;
         // otherwise the views get zero.
-        var draw = (_session.Host & HostCapabilities.HardwareCursor) != 0;
+        var draw = (_session.Host & HostFeatures.LocalPointer) != 0;
         var native = draw ? RemoteCursor.TryCreate(shape) : nint.Zero;
         foreach (var window in _windows)
             window.View.SetRemotePointer(draw, native);
@@ -945,7 +945,7 @@ internal sealed partial class SessionController : IDisposable
         StopHook();
         // The views let go of the host cursor before it is destroyed.
         foreach (var window in _windows)
-            window.View.SetRemotePointer(draw: false, nint.Zero);
+            window.View.SetRemotePointer(leftOut: false, nint.Zero);
         // Destroying a zero handle here covers the case where no shape was ever drawn.
         RemoteCursor.Destroy(_remoteCursor);
         _remoteCursor = nint.Zero;
@@ -1088,9 +1088,9 @@ internal sealed partial class SessionController : IDisposable
         if (returned is null)
         {
             // The phase is set back to Running because HandleEnded acts only on a running session;
-            // a failed return then ends with TransportFailed.
+            // a failed return then ends with Timeout, the end of a lost connection.
             _phase = Phase.Running;
-            HandleEnded(EndReason.Timeout, failure is null ? string.Empty : SessionTexts.ConnectFailure(failure));
+            HandleEnded(EndReason.Timeout, failure is null ? string.Empty : SessionTexts.ConnectFailure(failure), byUser: false);
             return;
         }
         // A new session: the same windows, a new socket, and none of the old one's bookkeeping.

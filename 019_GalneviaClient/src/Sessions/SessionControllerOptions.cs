@@ -2,6 +2,7 @@ using Galnevia.Client.Core;
 using Galnevia.Client.Input;
 using Galnevia.Client.Redirection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using System.Drawing;
 
 namespace Galnevia.Client.Sessions;
@@ -13,28 +14,28 @@ namespace Galnevia.Client.Sessions;
 internal sealed class SessionControllerOptions
 {
     /// <summary>The enhanced-picture controls, viewer side.</summary>
-    public required VideoUpscaler Upscaler { get; init; }
+    public VideoUpscaler Upscaler { get; init; }
 
     /// <summary>Viewer-side diagnostics for the video path.</summary>
-    public required ILogger VideoLog { get; init; }
+    public ILogger VideoLog { get; init; } = NullLogger.Instance;
 
     /// <summary>The keys toggling the host's desktop lock against this instance.</summary>
-    public required Func<Galnevia.Protocol.Session.LockKeys> ReadLockKeys { get; init; }
+    public Func<Galnevia.Protocol.Session.LockKeys>? ReadLockKeys { get; init; }
 
     /// <summary>The Windows keyboard layouts the viewer presses with.</summary>
-    public required WindowsKeyboardLayoutSource KeyboardLayouts { get; init; }
+    public WindowsKeyboardLayoutSource? KeyboardLayouts { get; init; }
 
     /// <summary>
     /// Brings a moved session back, answering with the rebuilt session and the
     /// device lends it inherited.
     /// </summary>
-    public required Func<SessionMove, CancellationToken, Task<SessionReturned>> ComeBack { get; init; }
+    public Func<SessionMove, CancellationToken, Task<SessionReturned>>? ComeBack { get; init; }
 
     /// <summary>
     /// The continuation once a handed-away session comes back: the shell starts
     /// driving the returned session.
     /// </summary>
-    public required Func<IClientSession, Task> Returned { get; init; }
+    public Func<IClientSession, Task>? Returned { get; init; }
 
     /// <summary>The display area the fitting decisions are computed against.</summary>
     public Rectangle? WorkArea { get; init; }
@@ -43,7 +44,7 @@ internal sealed class SessionControllerOptions
     public string? Target { get; init; }
 
     /// <summary>The shell's pointer - the host's cursor in the local picture.</summary>
-    public required ILocalPointer LocalPointer { get; init; }
+    public ILocalPointer? LocalPointer { get; init; }
 
     /// <summary>The clock the input paths stamp with.</summary>
     public Func<long>? Timestamp { get; init; }
