@@ -471,7 +471,7 @@ internal sealed class ConnectShell
 
         RemotePcUpdateStep step = new(RemotePcUpdateState.Asked, RemotePcUpdateTexts.Fetching);
         _waiting.Show(new WaitingState(WaitingStage.UpdatingPc, title, step.Text));
-        // Polls until the watch reports a state other than Asked or Updating, or failed reads pass
+        // Polls until the watch reports a state other than Asked or Restarting, or failed reads pass
         // the deadline.
         while (step.State is RemotePcUpdateState.Asked or RemotePcUpdateState.Restarting)
         {
