@@ -39,7 +39,7 @@ internal static class TrustRequestController
                 // The token reaches the connect step as well, so closing the dialog also aborts
                 // connecting.
                 var signaling = await ClientSignaling.ConnectAsync(
-                    target.ServerUrl, target.Tokens, target.Identity.PublicKey, target.ClientName, token: token).ConfigureAwait(false);
+                    target.ServerUrl, target.Tokens, target.Identity.PublicKey, target.ClientName, cancellationToken: token).ConfigureAwait(false);
                 try
                 {
                     return await TrustRequest.RunAsync(signaling, target.DeviceId, progress, token).ConfigureAwait(false);
@@ -78,7 +78,7 @@ internal static class TrustRequestController
             return new TrustRequestOutcome(TrustRequestStatus.Failed, failure.Message, null);
         }
 
-        if (outcome.Status == TrustRequestStatus.Trusted)
+        if (outcome.Status == TrustRequestStatus.Given)
         {
             observe?.Invoke(true);
         }
@@ -88,7 +88,7 @@ internal static class TrustRequestController
             // remembered trust alone.
             observe?.Invoke(false);
         }
-        else if (outcome.Status is TrustRequestStatus.Declined or TrustRequestStatus.Refused)
+        else if (outcome.Status is TrustRequestStatus.Refused or TrustRequestStatus.Refused)
         {
             // Only the host's own wordings for a decision at the PC count as a refusal of trust.
             TrustObservation.Refused(observe, outcome.Text);
