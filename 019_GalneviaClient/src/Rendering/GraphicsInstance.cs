@@ -18,6 +18,7 @@ using Vortice.Direct2D1;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using FeatureLevel = Vortice.Direct3D.FeatureLevel;
 
 /// <summary>
 /// The Direct3D 11 device the streamed frames are decoded and drawn on, with its DXGI factory,

@@ -12,6 +12,7 @@ using Vortice.Direct2D1;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.WIC;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Galnevia.Client.Rendering;
 

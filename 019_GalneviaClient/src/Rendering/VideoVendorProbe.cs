@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using Galnevia.Client.Core;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Galnevia.Client.Rendering;
 

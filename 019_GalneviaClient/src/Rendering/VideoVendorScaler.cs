@@ -20,7 +20,6 @@ using SharpGen.Runtime;
 using Vortice;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using Vortice.Mathematics;
 
 namespace Galnevia.Client.Rendering;
 /// <summary>
