@@ -87,7 +87,7 @@ internal sealed class FrameDrawer : IDisposable
     public FrameDrawer(GraphicsInstance? graphics = null) => _graphics = graphics;
 
     /// <summary>What the viewer asked for. Shaders need <see cref="GraphicsInstance"/>; a frame drawn without one still draws.</summary>
-    public VideoUpscaler Upscaler { get; set; } = VideoUpscaler.Off;
+    public VideoUpscaler Upscaler { get; set; } = VideoUpscaler.Linear;
 
     /// <summary>
     /// True once any frame has been uploaded, until the target resources are released.
@@ -102,7 +102,7 @@ internal sealed class FrameDrawer : IDisposable
     /// Driver modes need the source texture captured at upload time, not just at Prepare.
     /// </summary>
     static bool IsDriverMode(VideoUpscaler mode)
-        => mode is VideoUpscaler.NvidiaRtxVideoSuperResolution or VideoUpscaler.IntelVideoSuperResolution;
+        => mode is VideoUpscaler.NvidiaVideoSr or VideoUpscaler.IntelVideoSr;
 
     VideoVendorScaler? Vendor()
     {
@@ -310,7 +310,7 @@ internal sealed class FrameDrawer : IDisposable
             && _preparedReadyVersion == readyVersion && !downloadRefresh)
             return;
         // Values outside the enum are treated as Off.
-        var requested = Enum.IsDefined(Upscaler) ? Upscaler : VideoUpscaler.Off;
+        var requested = Enum.IsDefined(Upscaler) ? Upscaler : VideoUpscaler.Linear;
         // A new mode discards the scaler, scaled bitmap, timer, budget and any remembered failure
         // from the old mode.
         if (_preparedMode != requested)
@@ -343,11 +343,11 @@ internal sealed class FrameDrawer : IDisposable
             skip = "native-size";
         else if (output.Width <= _frameSize.Width || output.Height <= _frameSize.Height)
             skip = "downscale";
-        else if (intendedMode == VideoUpscaler.Off)
+        else if (intendedMode == VideoUpscaler.Linear)
             skip = "disabled";
         else if (_graphics is null || _sourceTexture is null || target is not ID2D1DeviceContext)
             skip = "graphics-device-unavailable";
-        else if (intendedMode is not (VideoUpscaler.Fsr1 or VideoUpscaler.NvidiaImageScaling or VideoUpscaler.AmdAmfVideoSuperResolution)
+        else if (intendedMode is not (VideoUpscaler.Fsr1 or VideoUpscaler.Nis or VideoUpscaler.AmfVideoSr)
                  && !IsDriverMode(intendedMode))
             skip = "backend-unavailable";
         else if (SpatialScaler.SizeProblem(_frameSize, output, intendedMode) is { Length: > 0 } unsupported)
@@ -356,7 +356,7 @@ internal sealed class FrameDrawer : IDisposable
             skip = _failure;
         else if (requested == VideoUpscaler.Auto && _budget.Exceeded)
             skip = "gpu-budget";
-        else if (intendedMode is VideoUpscaler.Fsr1 or VideoUpscaler.NvidiaImageScaling
+        else if (intendedMode is VideoUpscaler.Fsr1 or VideoUpscaler.Nis
                  && !SpatialShaders.TryGet(out _, out skip))
             ;
         else
@@ -364,12 +364,12 @@ internal sealed class FrameDrawer : IDisposable
             try
             {
                 // Backends are created lazily, only once a frame actually needs one.
-                if (intendedMode is VideoUpscaler.Fsr1 or VideoUpscaler.NvidiaImageScaling)
+                if (intendedMode is VideoUpscaler.Fsr1 or VideoUpscaler.Nis)
                 {
                     SpatialShaders.TryGet(out var programs, out var _);
                     _scaler ??= new SpatialScaler(_graphics, programs!);
                 }
-                else if (intendedMode == VideoUpscaler.AmdAmfVideoSuperResolution)
+                else if (intendedMode == VideoUpscaler.AmfVideoSr)
                     Amf();
                 else
                     Vendor();
@@ -377,7 +377,7 @@ internal sealed class FrameDrawer : IDisposable
                 // Timing starts only when the backend is usable: the shader modes always, the AMF
                 // mode when it reports no problem, the driver modes once inspection has succeeded
                 // and found them available.
-                var vendorManaged = intendedMode == VideoUpscaler.AmdAmfVideoSuperResolution
+                var vendorManaged = intendedMode == VideoUpscaler.AmfVideoSr
                     ? _amf?.Status.Length == 0
                     : IsDriverMode(intendedMode)
                         ? VideoVendorScaler.InspectAsync(_graphics) is { IsCompletedSuccessfully: true } inspection
@@ -414,9 +414,9 @@ internal sealed class FrameDrawer : IDisposable
                         // samples to the budget.
                         if (requested == VideoUpscaler.Auto && _budget.Exceeded)
                             skip = "gpu-budget";
-                        else if (intendedMode is VideoUpscaler.Fsr1 or VideoUpscaler.NvidiaImageScaling)
+                        else if (intendedMode is VideoUpscaler.Fsr1 or VideoUpscaler.Nis)
                             produced = _scaler!.Scale(_sourceTexture, _frameSize, output, intendedMode);
-                        else if (intendedMode == VideoUpscaler.AmdAmfVideoSuperResolution && _amf is { } amf)
+                        else if (intendedMode == VideoUpscaler.AmfVideoSr && _amf is { } amf)
                             amf.TryScale(_sourceTexture, _frameSize, output, out produced, out skip);
                         else if (_vendor is { } vendor)
                             vendor.TryScale(_sourceTexture, _frameSize, output, intendedMode, out produced, out skip);
@@ -468,7 +468,7 @@ internal sealed class FrameDrawer : IDisposable
         var active = ReferenceEquals(_drawn, _scaledBitmap) && _scaledBitmap is not null;
         if (!active)
         {
-            intendedMode = VideoUpscaler.Off;
+            intendedMode = VideoUpscaler.Linear;
             durationMs = null;
             measured = null;
             // Releasing here frees the scaled bitmap and timer whenever processing is not in use.
@@ -486,8 +486,8 @@ internal sealed class FrameDrawer : IDisposable
         {
             Version = !active ? string.Empty : intendedMode switch
             {
-                VideoUpscaler.AmdAmfVideoSuperResolution => "AMF-1.5.3/57ee0cf",
-                VideoUpscaler.NvidiaImageScaling => "1.0.3/35e13ba",
+                VideoUpscaler.AmfVideoSr => "AMF-1.5.3/57ee0cf",
+                VideoUpscaler.Nis => "1.0.3/35e13ba",
                 VideoUpscaler.Fsr1 => "1.20210629/a21ffb8",
                 _ => "driver-extension",
             },
@@ -510,10 +510,10 @@ internal sealed class FrameDrawer : IDisposable
     static string Backend(VideoUpscaler mode) => mode switch
     {
         VideoUpscaler.Fsr1 => "FSR 1 EASU+RCAS",
-        VideoUpscaler.NvidiaImageScaling => "NVIDIA Image Scaling",
-        VideoUpscaler.NvidiaRtxVideoSuperResolution => "NVIDIA RTX Video Super Resolution",
-        VideoUpscaler.IntelVideoSuperResolution => "Intel Video Super Resolution",
-        VideoUpscaler.AmdAmfVideoSuperResolution => "AMD AMF Video Super Resolution",
+        VideoUpscaler.Nis => "NVIDIA Image Scaling",
+        VideoUpscaler.NvidiaVideoSr => "NVIDIA RTX Video Super Resolution",
+        VideoUpscaler.IntelVideoSr => "Intel Video Super Resolution",
+        VideoUpscaler.AmfVideoSr => "AMD AMF Video Super Resolution",
         _ => "D3D11 linear",
     };
 

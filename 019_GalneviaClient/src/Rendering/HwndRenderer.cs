@@ -72,14 +72,14 @@ internal sealed class HwndRenderer : IDisposable
         Drawing.Size clientSize,
         FrameMailbox mailbox,
         bool waitForVerticalBlank,
-        VideoUpscaler upscaler = VideoUpscaler.Off)
+        VideoUpscaler upscaler = VideoUpscaler.Linear)
     {
         ArgumentNullException.ThrowIfNull(mailbox);
         _window = window;
         _mailbox = mailbox;
         _waitForVerticalBlank = waitForVerticalBlank;
         // An undefined value, such as a cast from an unknown number, becomes Off.
-        _upscaler = Enum.IsDefined(upscaler) ? (int)upscaler : (int)VideoUpscaler.Off;
+        _upscaler = Enum.IsDefined(upscaler) ? (int)upscaler : (int)VideoUpscaler.Linear;
 
         // Start compiling the spatial shaders early, so that the first frame does not wait for them.
         ObserveShaderWarmup();
@@ -110,7 +110,7 @@ internal sealed class HwndRenderer : IDisposable
         get => (VideoUpscaler)Volatile.Read(ref _upscaler);
         set
         {
-            var wanted = Enum.IsDefined(value) ? value : VideoUpscaler.Off;
+            var wanted = Enum.IsDefined(value) ? value : VideoUpscaler.Linear;
             // Exchange returns the old value; setting the value already in force does nothing, so
             // neither a warm-up nor a repaint is asked for.
             if (Interlocked.Exchange(ref _upscaler, (int)wanted) == (int)wanted)
@@ -129,7 +129,7 @@ internal sealed class HwndRenderer : IDisposable
     private void ObserveShaderWarmup()
     {
         // Only upscalers that use compiled shaders need a warm-up, and only once.
-        if (Upscaler is not (VideoUpscaler.Auto or VideoUpscaler.SpatialConvolution or VideoUpscaler.CompiledConvolution) ||
+        if (Upscaler is not (VideoUpscaler.Auto or VideoUpscaler.Fsr1 or VideoUpscaler.Nis) ||
             Interlocked.Exchange(ref _warmupObserved, 1) != 0)
             return;
         // Asks for one more draw once the compile ends, whether it succeeded or not, on a
@@ -329,7 +329,7 @@ internal sealed class HwndRenderer : IDisposable
                     // The time from here to drawStart, covering the acquire and upload, goes to
                     // RenderTimes as the upload time.
                     var validationStart = Stopwatch.GetTimestamp();
-                    if (_mailbox.TryAcquire(drawnNumber, ref timing))
+                    if (_mailbox.TryAcquire(drawnNumber, out timing))
                     {
                         using (timing)
                         {
@@ -395,7 +395,7 @@ internal sealed class HwndRenderer : IDisposable
                         if (drawer.LastNumber != countedNumber)
                         {
                             countedNumber = drawer.LastNumber;
-                            if (processing.Active != VideoUpscaler.Off)
+                            if (processing.Active != VideoUpscaler.Linear)
                                 processedPictures++;
                             else if (processing.Reason is "disabled" or "native-size" or "downscale")
                                 bypassedPictures++;

@@ -33,7 +33,7 @@ internal static class OffscreenSurface
         var picture = default(FrameLease);
         // Passing 0 as the last drawn number asks for whatever picture the mailbox holds; the
         // lease is released after drawing.
-        if (!mailbox.TryAcquire(0, ref picture))
+        if (!mailbox.TryAcquire(0, out picture))
             throw new InvalidOperationException("The mailbox holds no picture.");
         using (picture)
             return Render(in picture, surface);
@@ -44,7 +44,7 @@ internal static class OffscreenSurface
         GraphicsInstance graphics,
         in FrameLease picture,
         Size surface,
-        VideoUpscaler upscaler = VideoUpscaler.Off,
+        VideoUpscaler upscaler = VideoUpscaler.Linear,
         Action<VideoProcessingSnapshot>? processing = null)
     {
         // Draw onto a texture, then copy it to a staging texture the processor can read.

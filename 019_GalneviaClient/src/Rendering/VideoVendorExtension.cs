@@ -23,8 +23,8 @@ internal static class VideoVendorExtension
     /// </summary>
     internal static VideoUpscaler? ModeForVendor(uint vendor) => vendor switch
     {
-        NvidiaVendor => VideoUpscaler.NvidiaRtx,
-        IntelVendor => VideoUpscaler.IntelSuperResolution,
+        NvidiaVendor => VideoUpscaler.NvidiaVideoSr,
+        IntelVendor => VideoUpscaler.IntelVideoSr,
         _ => null
     };
 
@@ -55,14 +55,14 @@ internal static class VideoVendorExtension
         VideoUpscaler mode,
         bool enabled)
     {
-        if (mode == VideoUpscaler.NvidiaRtx)
+        if (mode == VideoUpscaler.NvidiaVideoSr)
         {
             var payload = new NvidiaPayload { Version = 1, Method = 2, Enable = enabled ? 1u : 0u };
             return context.VideoProcessorSetStreamExtension(
                 processor, 0, NvidiaGuid, (uint)sizeof(NvidiaPayload), (nint)(&payload));
         }
         // Any other mode returns a fixed failure code without calling the processor.
-        if (mode != VideoUpscaler.IntelSuperResolution)
+        if (mode != VideoUpscaler.IntelVideoSr)
         {
             return new Result(unchecked((int)0x80004001));
         }

@@ -30,7 +30,7 @@ internal static class VideoVendorProbe
         // Declared outside the try, so the catch still reports the vendor and mode learnt before a
         // failure.
         var vendor = 0u;
-        var mode = VideoUpscaler.Off;
+        var mode = VideoUpscaler.Linear;
         try
         {
             using var dxgi = graphics.Device.QueryInterface<IDXGIDevice>();

@@ -99,7 +99,7 @@ internal sealed class VideoVendorScaler : IDisposable
     {
         _graphics=graphics??throw new ArgumentNullException(nameof(graphics));
         _ownsGraphics=ownsGraphics;
-        _capability=Task.FromResult(new VideoVendorCapability(VideoUpscaler.High,false,0,"the driver probe has not qualified this processor",0,0,false,false));
+        _capability=Task.FromResult(new VideoVendorCapability(VideoUpscaler.Linear,false,0,"the driver probe has not qualified this processor",0,0,false,false));
         _video=graphics.Video;
         // Either context may be null. A null _context makes TryDispatch refuse, and a null
         // _context1 selects the legacy colour-space calls.
@@ -119,7 +119,7 @@ internal sealed class VideoVendorScaler : IDisposable
 
     /// <summary>Maps each driver extension to the reason it is unavailable; a usable extension is left out.</summary>
     internal static async Task<IReadOnlyDictionary<VideoUpscaler,string>> ProbeReasonsAsync(GraphicsInstance graphics)
-    {var probe=await CapabilityTask(graphics).ConfigureAwait(false);var result=new Dictionary<VideoUpscaler,string>{[VideoUpscaler.AmdFsr]="unsupported_adapter",[VideoUpscaler.NvidiaTrueHdr]="unsupported_adapter"};if(probe.Mode is VideoUpscaler.AmdFsr or VideoUpscaler.NvidiaTrueHdr)
+    {var probe=await CapabilityTask(graphics).ConfigureAwait(false);var result=new Dictionary<VideoUpscaler,string>{[VideoUpscaler.NvidiaVideoSr]="unsupported_adapter",[VideoUpscaler.IntelVideoSr]="unsupported_adapter"};if(probe.Mode is VideoUpscaler.NvidiaVideoSr or VideoUpscaler.IntelVideoSr)
     {
         // Both extensions start as unsupported_adapter. If the probe reports one of them, it is
         // dropped when available or given the probe's code otherwise. For example, an available
@@ -136,7 +136,7 @@ internal sealed class VideoVendorScaler : IDisposable
 
     /// <summary>Runs the driver probe in the background on a separately retained device.</summary>
     private static Task<VideoVendorCapability> StartProbe(GraphicsInstance graphics)
-    {try{var owned=new VideoVendorDevice(graphics);return Task.Run(async()=>{using(owned)return await VideoVendorProbe.RunAsync(owned).ConfigureAwait(false);});}catch(Exception exception)when(exception is not OutOfMemoryException){return Task.FromResult(new VideoVendorCapability(VideoUpscaler.High,false,0,"the graphics device could not be retained for a driver probe: "+exception.Message,0,0,false,false));}
+    {try{var owned=new VideoVendorDevice(graphics);return Task.Run(async()=>{using(owned)return await VideoVendorProbe.RunAsync(owned).ConfigureAwait(false);});}catch(Exception exception)when(exception is not OutOfMemoryException){return Task.FromResult(new VideoVendorCapability(VideoUpscaler.Linear,false,0,"the graphics device could not be retained for a driver probe: "+exception.Message,0,0,false,false));}
     }
 
     /// <summary>
@@ -154,7 +154,7 @@ internal sealed class VideoVendorScaler : IDisposable
         // is still running, capture goes ahead.
         if(_capability.IsCompletedSuccessfully&&!_capability.Result.Nv12Available){_captureFailure=_capability.Result.Reason.Length>0?_capability.Result.Reason:"the driver has no validated NV12 video super-resolution path";return;}
         try{
-            if(_disposed||source.Texture==0||source.Kind!=VideoTextureKind.D3D11||source.Device!=_graphics.DevicePointer||source.Format!=VideoTextureFormat.Nv12)throw new NotSupportedException("the source is not NV12 on the drawing device");
+            if(_disposed||source.Texture==0||source.Kind!=VideoTextureKind.Direct3D11||source.Device!=_graphics.DevicePointer||source.Format!=VideoTextureFormat.Nv12)throw new NotSupportedException("the source is not NV12 on the drawing device");
             // Long arithmetic keeps the crop plus the visible size from overflowing int before it
             // is compared with the texture size.
             if(source.ArraySlice<0||source.CropLeft<0||source.CropTop<0||visibleWidth<=0||visibleHeight<=0||source.CropLeft+(long)visibleWidth>source.TextureWidth||source.CropTop+(long)visibleHeight>source.TextureHeight)throw new NotSupportedException("the decoded picture crop is invalid");
@@ -213,7 +213,7 @@ internal sealed class VideoVendorScaler : IDisposable
         var capability=_capability;
         if(!capability.IsCompletedSuccessfully){reason="the driver video super-resolution probe is still running";return false;}
         if(!capability.Result.Available||capability.Result.Mode!=mode||!capability.Result.Nv12Available){reason=!capability.Result.Available?capability.Result.Reason:capability.Result.Mode!=mode?"the selected video super-resolution extension belongs to another GPU vendor":"the driver video super-resolution extension has no validated NV12 input path";return false;}
-        if(source.Device!=_graphics.DevicePointer||source.Format!=VideoTextureFormat.Nv12||source.Kind!=VideoTextureKind.D3D11||source.Texture==0){reason="the driver video super-resolution input must be NV12 on the drawing device";return false;}
+        if(source.Device!=_graphics.DevicePointer||source.Format!=VideoTextureFormat.Nv12||source.Kind!=VideoTextureKind.Direct3D11||source.Texture==0){reason="the driver video super-resolution input must be NV12 on the drawing device";return false;}
         Marshal.AddRef(source.Texture);
         using var borrowed=new ID3D11Texture2D(source.Texture);
         // Marks the input as NV12 and carries the slice, crop origin and colour flags from the
@@ -228,7 +228,7 @@ internal sealed class VideoVendorScaler : IDisposable
     {
         result=null;reason=string.Empty;
         if(_video==null||_context==null){reason="the device has no D3D11 video processor";return false;}
-        if(mode is not(VideoUpscaler.AmdFsr or VideoUpscaler.NvidiaTrueHdr)){reason="the selected mode is not a driver video super-resolution extension";return false;}
+        if(mode is not(VideoUpscaler.NvidiaVideoSr or VideoUpscaler.IntelVideoSr)){reason="the selected mode is not a driver video super-resolution extension";return false;}
         if(!ValidSize(input,output)){reason="video super-resolution needs a larger output in both axes within the supported image budget";return false;}
         var inputDescription=source.Description;
         var inputFormat=parameters.Nv12?Format.NV12:Format.B8G8R8A8_UNorm;
