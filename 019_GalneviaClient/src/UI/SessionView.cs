@@ -15,6 +15,7 @@ using Galnevia.Client.Core;
 using Galnevia.Client.Input;
 using Galnevia.Client.Native;
 using Galnevia.Client.Rendering;
+using MouseButtons = System.Windows.Forms.MouseButtons;
 
 namespace Galnevia.Client.UI;
 
@@ -102,7 +103,7 @@ internal sealed partial class SessionView : Control
         get => _upscaler;
         // Setting it changes the running renderer at once; StartRenderer hands the stored value to
         // any renderer created later.
-        set { _upscaler = value; if (_renderer is { } renderer) renderer.Upscaler = value; }
+        set { _upscaler = value; if (_renderer is { } renderer) renderer.Upscaler = value ?? VideoUpscaler.Linear; }
     }
 
     [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -330,7 +331,7 @@ internal sealed partial class SessionView : Control
     {
         // At most one renderer runs at a time, and only once a handle exists.
         if (_renderer is not null || !IsHandleCreated) return;
-        var renderer = new HwndRenderer(Handle, ClientSize, _mailbox, _waitForVerticalBlank, _upscaler);
+        var renderer = new HwndRenderer(Handle, ClientSize, _mailbox, _waitForVerticalBlank, _upscaler ?? VideoUpscaler.Linear);
         // Each monitor has its own renderer; only the current one's reports count.
         renderer.Failed += reason => ReportRenderFailure(renderer, reason);
         renderer.PictureSizeChanged += size => ReportPictureSize(renderer, size);

@@ -162,18 +162,18 @@ namespace Galnevia.Client.UI
                 }
                 return true;
             }
-            // A held Left Alt forces the Command level and keeps a physical press from engaging
+            // A held Left Alt forces the Shortcut level and keeps a physical press from engaging
             // the latch.
             bool leftAlt = IsDown(164);
             // A repeat needs both a recorded press and the previous-state bit; a recorded key with
             // the bit clear is routed afresh and its kind overwritten.
             bool repeat = _presses.TryGetValue(transition.Id, out var continuing)
                 && (message.LParam & PreviousKeyState) != 0;
-            var route = KeyRoute.Forward;
+            var route = KeyRoute.Physical;
             byte usage = 0;
-            // Keys without a usage keep the Forward route and go out physically; repeats also keep
-            // Forward and reuse their stored kind below.
-            if (KeyboardUsages.TryGetUsage(transition.ScanCode, transition.Extended, ref usage))
+            // Keys without a usage keep the Physical route and go out physically; repeats also keep
+            // Physical and reuse their stored kind below.
+            if (KeyboardUsages.TryGetUsage(transition.ScanCode, transition.Extended, out usage))
             {
                 var layout = _selectActive();
                 if (!repeat)
@@ -184,12 +184,12 @@ namespace Galnevia.Client.UI
             }
             if (!repeat)
             {
-                // Forward and DeadKey send key transitions; Pair sends nothing physical and its
+                // Physical and PhysicalDead send key transitions; SwallowDead sends nothing physical and its
                 // release is dropped; every other route sends text only.
                 _presses[transition.Id] = continuing = route switch
                 {
-                    KeyRoute.Forward or KeyRoute.DeadKey => PressKind.Physical,
-                    KeyRoute.Pair => PressKind.Swallowed,
+                    KeyRoute.Physical or KeyRoute.PhysicalDead => PressKind.Physical,
+                    KeyRoute.SwallowDead => PressKind.Swallowed,
                     _ => PressKind.Text,
                 };
             }
@@ -204,12 +204,12 @@ namespace Galnevia.Client.UI
             }
             // Marked before translation, which also runs for dead keys even though they were sent
             // physically.
-            if (route is KeyRoute.DeadKey or KeyRoute.Pair)
+            if (route is KeyRoute.PhysicalDead or KeyRoute.SwallowDead)
             {
                 _deadPending = true;
             }
             if (continuing == PressKind.Text
-                || route is KeyRoute.DeadKey or KeyRoute.Pair)
+                || route is KeyRoute.PhysicalDead or KeyRoute.SwallowDead)
             {
                 _translating = true;
                 // The finally restores the flag even if translation throws.
@@ -331,25 +331,25 @@ namespace Galnevia.Client.UI
             // is not down.
             bool menu = IsDown(0xA5);
             bool control = IsDown(0x11) && !menu;
-            // Left Alt, Control, or a Win key held either remotely or locally selects Command
+            // Left Alt, Control, or a Win key held either remotely or locally selects Shortcut
             // before any other level.
             if (leftAlt || control || _input.IsDown(LeftWin) || _input.IsDown(RightWin)
                 || IsDown(0x5B) || IsDown(0x5C))
             {
-                return KeyLevel.Command;
+                return KeyLevel.Shortcut;
             }
             bool shift = IsDown(0x10);
             if (menu)
             {
-                return shift ? KeyLevel.RightAltShift : KeyLevel.RightAlt;
+                return shift ? KeyLevel.ShiftThird : KeyLevel.Third;
             }
             // The low bit of GetKeyState for VK_CAPITAL is the Caps Lock toggle, which the Right
-            // Alt levels ignore. Example: Shift held with Caps on and no Alt gives CapsShift.
+            // Alt levels ignore. Example: Shift held with Caps on and no Alt gives ShiftCaps.
             if ((_keyState(0x14) & 1) == 0)
             {
                 return shift ? KeyLevel.Shift : KeyLevel.Base;
             }
-            return shift ? KeyLevel.CapsShift : KeyLevel.Caps;
+            return shift ? KeyLevel.ShiftCaps : KeyLevel.Caps;
         }
 
         /// <summary>
