@@ -177,7 +177,7 @@ internal sealed class ToggleSwitch : CheckBox, IThemed
         g.SmoothingMode = previous;
         // The glyph is drawn in the track colour, inset 22% inside the thumb, as a tick when on
         // and a cross when off, so the state shows without relying on colour.
-        Icons.Draw(g, on ? Glyph.Tick : Glyph.Cross, RectangleF.Inflate(thumb, -thumbSize * 0.22f, -thumbSize * 0.22f), fill, 3.2f);
+        Icons.Draw(g, on ? Glyph.Tick : Glyph.Close, RectangleF.Inflate(thumb, -thumbSize * 0.22f, -thumbSize * 0.22f), fill, 3.2f);
         // The focus ring is drawn only when keyboard cues are shown, as a rounded outline 2 px
         // outside the track.
         if (Focused && ShowFocusCues)

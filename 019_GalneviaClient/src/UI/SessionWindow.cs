@@ -95,9 +95,9 @@ internal sealed class SessionWindow : Form, ICaptureWindow
     /// </summary>
     private static string TextOf(CaptureNotice notice) => notice switch
     {
-        CaptureNotice.MouseCaptured => SessionTexts.MouseCaptured,
-        CaptureNotice.MouseReleased => SessionTexts.MouseReleased,
-        CaptureNotice.MouseCapturedByItself => SessionTexts.MouseCapturedByItself,
+        CaptureNotice.Captured => SessionTexts.MouseCaptured,
+        CaptureNotice.Released => SessionTexts.MouseReleased,
+        CaptureNotice.CapturedByItself => SessionTexts.MouseCapturedByItself,
         _ => throw new ArgumentOutOfRangeException(nameof(notice))
     };
 
@@ -661,7 +661,7 @@ internal sealed class SessionWindow : Form, ICaptureWindow
         var line = _devices?.Lines.FirstOrDefault(known => known.RedirectId == redirectId);
         if (line?.Occupants?.Find(token) is not { CanEnd: true } program) return;
         if (Confirm(SessionDeviceTexts.EndProgramQuestion(line, program, true, said), QuestionBox.Unprompted))
-            _devices!.CloseProgram(redirectId, program, finally_: true);
+            _devices!.CloseProgram(redirectId, program, force: true);
     }
 
     private bool Confirm(string question, QuestionBox box)
