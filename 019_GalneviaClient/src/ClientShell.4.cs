@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Galnevia.Client.App;
 using Galnevia.Client.Core;
 using Galnevia.Client.Core.Ssh;
 using Galnevia.Client.Localization;

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 
 using Galnevia.Client.ThisPc;
-using Galnevia.Client.ThisPc.Ui;
 using Galnevia.Client.UI;
 using Galnevia.Host.Service.Setup.ThisPc;
 

@@ -10,7 +10,6 @@
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Galnevia.Client.App;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Native;
 

@@ -404,12 +404,12 @@ internal sealed class JournalList : Panel, IThemed
 
         var iconSize = circle.Width * 0.55f;
         var color = selected && !failed ? Theme.OnGold : failed ? Theme.DangerText : Theme.TextSoft;
-        // Connected shows an outgoing arrow, Connection an incoming one, and every other direction
+        // Outgoing shows an outgoing arrow, Incoming an incoming one, and every other direction
         // a monitor.
         var glyph = item.Direction switch
         {
-            JournalDirection.Connected => Glyph.ArrowOut,
-            JournalDirection.Connection => Glyph.ArrowIn,
+            JournalDirection.Outgoing => Glyph.ArrowOut,
+            JournalDirection.Incoming => Glyph.ArrowIn,
             _ => Glyph.Monitor
         };
         Icons.Draw(graphics, glyph, new RectangleF(circle.X + (circle.Width - iconSize) / 2f,

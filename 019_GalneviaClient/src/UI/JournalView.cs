@@ -7,7 +7,6 @@
  * until StartTimer is called, and it raises a refresh only while the view is visible.
  */
 using System.Globalization;
-using Galnevia.Client.App.Core;
 using Galnevia.Client.Localization;
 
 namespace Galnevia.Client.UI;

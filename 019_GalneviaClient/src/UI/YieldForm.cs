@@ -9,7 +9,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using Galnevia.Client.Localization;
-using Galnevia.Client.Support;
 
 namespace Galnevia.Client.UI;
 
