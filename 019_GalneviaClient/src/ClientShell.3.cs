@@ -13,6 +13,7 @@
 using System.Net;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.Updates;
 using Galnevia.Client.UI;
@@ -350,7 +351,7 @@ internal sealed partial class ClientShell : ApplicationContext
     /// </summary>
     /// <param name="device">The PC the viewer is about to connect to; its id is its number.</param>
     /// <param name="progress">The page the connection waits in; told what is happening there.</param>
-    internal async Task<RemoteUpdateStep?> UpdateRemoteHostAsync(DeviceRow device, ConnectingForm progress, CancellationToken cancellationToken)
+    internal async Task<RemotePcUpdateStep?> UpdateRemoteHostAsync(DeviceRow device, ConnectingForm progress, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(device);
         ArgumentNullException.ThrowIfNull(progress);
@@ -363,7 +364,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return null;
 
         // Options without remote-update timing fall back to a default timing.
-        var timing = _options.RemoteUpdate ?? new RemoteUpdateTiming();
+        var timing = _options.RemoteUpdate ?? new RemotePcUpdateTiming();
         DeviceInfo? info;
         BuildVersion target;
         try
@@ -383,7 +384,7 @@ internal sealed partial class ClientShell : ApplicationContext
                 return null;
 
             // The update is looked for on the channel that PC is on.
-            var channel = RemoteHostUpdate.ChannelOf(info);
+            var channel = RemotePcUpdate.ChannelOf(info);
             // A PC whose channel cannot be told is not updated.
             if (channel is null)
                 return null;
@@ -398,7 +399,7 @@ internal sealed partial class ClientShell : ApplicationContext
 
             // Target compares the PC's info with the latest build; when it gives no build, no
             // update is asked.
-            target = RemoteHostUpdate.Target(info, build);
+            target = RemotePcUpdate.Target(info, build);
             if (target is null)
                 return null;
 
@@ -420,14 +421,14 @@ internal sealed partial class ClientShell : ApplicationContext
 
         // The PC installs the build and starts again on its own. This watches the list until
         // it runs the new build or the watch gives up, and the connection goes on either way.
-        var watch = new RemoteUpdateWatch(device.Id, target, timing, DateTimeOffset.UtcNow);
+        var watch = new RemotePcUpdateWatch(device.Id, target, timing, DateTimeOffset.UtcNow);
         // Failed reads are given up on after StartLimit plus BackLimit from now; for example, 2
         // minutes plus 3 minutes stops retrying 5 minutes after the request.
         var deadline = DateTimeOffset.UtcNow + timing.StartLimit + timing.BackLimit;
         // Starting as Asked makes at least one poll happen; the loop runs while the state is Asked
-        // or Waiting and ends on any other state Observe returns.
-        var step = new RemoteUpdateStep(RemoteUpdateState.Asked, RemoteUpdateTexts.Fetching);
-        while (step.State is RemoteUpdateState.Asked or RemoteUpdateState.Waiting)
+        // or Restarting and ends on any other state Observe returns.
+        var step = new RemotePcUpdateStep(RemotePcUpdateState.Asked, RemotePcUpdateTexts.Fetching);
+        while (step.State is RemotePcUpdateState.Asked or RemotePcUpdateState.Restarting)
         {
             // Each read waits one Poll first; a cancellation during the wait or the read leaves
             // the method and reaches the caller.
@@ -442,7 +443,7 @@ internal sealed partial class ClientShell : ApplicationContext
                 // The list could not be read this time: tried again at the next poll, until
                 // the deadline has passed.
                 if (DateTimeOffset.UtcNow > deadline)
-                    step = new RemoteUpdateStep(RemoteUpdateState.GaveUp, RemoteUpdateTexts.NotBack);
+                    step = new RemotePcUpdateStep(RemotePcUpdateState.GaveUp, RemotePcUpdateTexts.NotBack);
                 // Continue skips Observe. Before the deadline the step is unchanged and the next
                 // poll retries; after it, GaveUp ends the loop.
                 continue;
@@ -460,11 +461,11 @@ internal sealed partial class ClientShell : ApplicationContext
         _log.LogInformation("The update of {Device} before connecting: {State} ({Text})", device.Name, step.State, step.Text);
         // Only giving up leaves a note on the list window; every ending step is returned so the
         // caller knows how the update went.
-        if (step.State == RemoteUpdateState.GaveUp)
+        if (step.State == RemotePcUpdateState.GaveUp)
         {
             var form = _devices;
             if (form is not null && !form.IsDisposed)
-                form.SetMessage(RemoteUpdateTexts.WentOnWithout(device.Name, step.Text));
+                form.SetMessage(RemotePcUpdateTexts.WentOnWithout(device.Name, step.Text));
         }
 
         return step;
@@ -479,7 +480,7 @@ internal sealed partial class ClientShell : ApplicationContext
         GalneviaApi api,
         DeviceRow device,
         ConnectingForm progress,
-        RemoteUpdateTiming timing,
+        RemotePcUpdateTiming timing,
         CancellationToken cancellationToken)
     {
         _log.LogInformation("{Device} went offline before connecting; the window waits for it to come back", device.Name);

@@ -23,6 +23,7 @@ using Microsoft.Extensions.Logging;
 using Galnevia.Client.Updates;
 using Galnevia.Client.Settings;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.UI;
 using Galnevia.Diagnostics;
@@ -152,7 +153,7 @@ internal sealed partial class ClientShell : ApplicationContext
     {
         // The request is sent only when a device is known, the device can update on request and an
         // API client exists; otherwise it only logs.
-        if (device is not null && RemoteHostUpdate.CanUpdateOnRequest(device) && _api is { } asked)
+        if (device is not null && RemotePcUpdate.CanUpdateOnRequest(device) && _api is { } asked)
         {
             try
             {

@@ -8,6 +8,7 @@ using Galnevia.Client.Core;
 using Galnevia.Client.Layout;
 using Galnevia.Client.Redirection;
 using Galnevia.Client.Settings;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.Updates;
 using Galnevia.Updates;
@@ -60,7 +61,7 @@ internal sealed class ClientShellOptions
     public RemoteSessionOptions? SessionOptions { get; init; }
 
     /// <summary>The timings of the update of a remote PC before a connection.</summary>
-    public RemoteUpdateTiming? RemoteUpdate { get; init; }
+    public RemotePcUpdateTiming? RemoteUpdate { get; init; }
 
     /// <summary>The store of Windows logins in place of the credential store of Windows.</summary>
     public IWindowsLoginStore? Logins { get; init; }
