@@ -143,7 +143,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // Async handlers resume with ConfigureAwait(true), so their continuations run back on the
         // UI thread that owns the forms.
         form.RefreshRequested += async (_, _) => await RefreshDevicesAsync().ConfigureAwait(true);
-        form.ConnectRequested += async (_, device) => await OnConnectRequestedAsync(device).ConfigureAwait(true);
+        form.ConnectRequested += async (_, device) => await ConnectAsync(device).ConfigureAwait(true);
         form.AddRequested += (_, _) => OnAddPcRequested();
         form.SshRequested += (_, device) => OnSshRequested(device);
         form.UseTrust(_settings.TrustedOf);
@@ -279,7 +279,7 @@ internal sealed partial class ClientShell : ApplicationContext
             _log.LogInformation("Connecting to the PC with the number {Number}, which is not of this account", number);
         }
 
-        await OnConnectRequestedAsync(device).ConfigureAwait(true);
+        await ConnectAsync(device).ConfigureAwait(true);
     }
 
     internal static DeviceRow NumberTarget(IEnumerable<DeviceRow> rows, string number)

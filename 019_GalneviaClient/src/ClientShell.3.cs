@@ -63,7 +63,7 @@ internal sealed partial class ClientShell : ApplicationContext
             _log.LogInformation("Connecting to {Device}, as the start after the update was asked to", row.Name);
             // BeginInvoke queues the connect, so it starts after this method and the list update
             // have returned rather than inside them.
-            form.BeginInvoke(async () => await OnConnectRequestedAsync(row).ConfigureAwait(true));
+            form.BeginInvoke(async () => await ConnectAsync(row).ConfigureAwait(true));
             return;
         }
 

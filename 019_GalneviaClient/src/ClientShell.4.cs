@@ -124,7 +124,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return;
         }
 
-        _setupRun = RunThisPcActionAsync(ThisPcAction.CompletePreparation);
+        _setupRun = OnThisPcActionAsync(ThisPcAction.CompletePreparation);
     }
 
     /// <summary>Asks the service whose copy of this PC is older to update it, once this session
@@ -211,7 +211,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return;
         }
 
-        _setupRun = RunThisPcActionAsync(action);
+        _setupRun = OnThisPcActionAsync(action);
     }
 
     /// <summary>Asks before the actions that restart or turn off this PC.</summary>

@@ -13,6 +13,7 @@ using Galnevia.Client.Core;
 using Galnevia.Client.Core.Ssh;
 using Galnevia.Client.Core.Vault;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.Settings;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.UI;
@@ -178,7 +179,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // The logger is created once and kept across restarts of the vault.
         var log = _vaultLog ??= _diagnostics.Loggers.CreateLogger("Vault");
         var sshFolder = _options.SshKeyFolder ?? SshKeyBank.DefaultFolder();
-        _vaultLocal = new VaultLocal(_settings, () => Logins, sshFolder, () => _store.TrySave(_settings),
+        _vaultLocal = new FileVaultLocal(_settings, () => Logins, sshFolder, () => _store.TrySave(_settings),
             UiThread.Ensure());
         var cache = new VaultCache(Path.Combine(_stateDirectory, "vault.bin"), null,
             text => log.LogWarning("The vault cache: {Text}", text));

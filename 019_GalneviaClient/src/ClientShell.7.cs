@@ -43,7 +43,7 @@ internal sealed partial class ClientShell : ApplicationContext
         {
             if (!OpenFallback.BeforeConnecting(error, offer))
             {
-                list.SetMessage(unavailable, warning: true);
+                list.SetMessage(unavailable, error: true);
                 return;
             }
 
@@ -52,7 +52,7 @@ internal sealed partial class ClientShell : ApplicationContext
             {
                 // Falling back never happened (nothing could be hidden below us), so show the
                 // real reason.
-                list.SetMessage(unavailable, warning: true);
+                list.SetMessage(unavailable, error: true);
                 return;
             }
 

@@ -16,6 +16,7 @@ using Galnevia.Client.Layout;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Settings;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.Updates;
 using Galnevia.Client.UI;
@@ -272,7 +273,7 @@ internal sealed partial class ClientShell : ApplicationContext
     /// <summary>
     /// All vault state is started by StartVault after sign-in and stopped by StopVault in Shutdown.
     /// </summary>
-    private VaultLocal? _vaultLocal;
+    private FileVaultLocal? _vaultLocal;
     private ILogger? _vaultLog;
     private string? _vaultAccount;
     private CancellationTokenSource? _vaultCancellation;
@@ -678,7 +679,7 @@ internal sealed partial class ClientShell : ApplicationContext
             // With _updateAsked set, this call takes the update item off the strip.
             OfferUpdateOnStrip();
             // Nothing new happens in these windows until the end of the PC's run.
-            _devices?.SetMessage(Tr.T("Galnevia on this PC is being updated to the newest version"), isError: false);
+            _devices?.SetMessage(Tr.T("Galnevia on this PC is being updated to the newest version"), error: false);
             // These windows do not restart; their own update is left for a later report.
             return;
         }

@@ -582,7 +582,7 @@ internal sealed class DeviceListForm : Form
     /// vertical padding. The floors of 100 and 60 keep a narrow window from measuring at a tiny or
     /// negative width.
     /// </summary>
-    public void SetMessage(string text, bool error)
+    public void SetMessage(string? text, bool error = false)
     {
         if (string.IsNullOrWhiteSpace(text))
         {
