@@ -1,0 +1,176 @@
+/*
+ * A dialog that adds a PC to the account by its nine-digit number, with an optional name of the
+ * person's own. SubmitAsync reads the number without the spaces and dashes people type between
+ * the groups; a text that is not nine digits is answered with what a number looks like and asks
+ * nobody. Otherwise the window is held while the adder runs: the adder's words are shown under the
+ * fields and the PC counts as added; a failure of the adder is shown in red and the window stays
+ * for another try.
+ */
+using Galnevia.Client.Localization;
+using Galnevia.Protocol.Rest;
+
+namespace Galnevia.Client.UI;
+
+/// <summary>The window that adds a PC by its number.</summary>
+internal sealed class AddByNumberForm : Form
+{
+    private const int ContentWidth = 420;
+
+    private readonly Func<string, string?, Task<string?>>? _adder;
+    private readonly TextBox _number;
+    private readonly TextBox _label;
+    private readonly Label _message;
+    private readonly ThemedButton _add;
+    private readonly ThemedButton _close;
+    private bool _working;
+    private bool _error;
+
+    /// <param name="adder">
+    /// Adds the PC with a number and a name (or null for none); returns the words to show about it, and throws with
+    /// the words of the failure when it cannot be added.
+    /// </param>
+    /// <param name="number">The number the box starts with.</param>
+    /// <param name="label">The name the box starts with.</param>
+    public AddByNumberForm(Func<string, string?, Task<string?>>? adder, string number = "", string label = "")
+    {
+        _adder = adder;
+        Text = Tr.T("Galnevia - add a PC");
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        StartPosition = FormStartPosition.CenterParent;
+        AutoScaleDimensions = new SizeF(96F, 96F);
+        AutoScaleMode = AutoScaleMode.Dpi;
+        Font = Theme.Font(9.75F);
+
+        _number = new TextBox { BorderStyle = BorderStyle.None, MaxLength = 32, Text = number ?? string.Empty, AccessibleName = Tr.T("Number of the PC") };
+        _number.PlaceholderText = DeviceNumber.Format("482913657");
+        _label = new TextBox { BorderStyle = BorderStyle.None, MaxLength = PcNameForm.MaxName, Text = label ?? string.Empty, AccessibleName = Tr.T("Name") };
+        _message = DialogText.Hint(string.Empty, ContentWidth);
+        _message.Margin = new Padding(0, 10, 0, 0);
+        _add = new ThemedButton(Tr.T("Add"), ButtonKind.Primary);
+        _close = new ThemedButton(Tr.T("Close"), ButtonKind.Secondary);
+
+        DialogLayout.Build(
+            this,
+            new DialogFooter(_close, _add),
+            DialogText.Title(Tr.T("Add a PC by its number"), ContentWidth),
+            DialogText.Hint(Tr.T("The number is shown on the PC, under Galnevia's name in its window."), ContentWidth),
+            DialogText.Section(Tr.T("Number")),
+            new FieldBox(_number, ContentWidth) { Margin = Padding.Empty },
+            DialogText.Section(Tr.T("Name (only you see it)")),
+            new FieldBox(_label, ContentWidth) { Margin = Padding.Empty },
+            _message);
+
+        AcceptButton = _add;
+        CancelButton = _close;
+        _add.Click += async (_, _) => await SubmitAsync();
+        _close.Click += (_, _) => Close();
+        // Typing takes a shown refusal away, so it never speaks of what is no longer in the box.
+        _number.TextChanged += (_, _) => ClearError();
+        _label.TextChanged += (_, _) => ClearError();
+
+        Theme.Apply(this);
+    }
+
+    /// <summary>The number of the PC added last, nine digits; null while none was.</summary>
+    internal string? Added { get; private set; }
+
+    /// <summary>What the window says went wrong; empty when nothing did.</summary>
+    internal string ErrorText => _error ? _message.Text : string.Empty;
+
+    /// <summary>What the window says, good or bad.</summary>
+    internal string MessageText => _message.Text;
+
+    /// <summary>Puts a number and a name in the boxes, as a person types them.</summary>
+    internal void Fill(string number, string label)
+    {
+        _number.Text = number;
+        _label.Text = label;
+    }
+
+    /// <summary>Adds the PC in the boxes, once; a second press while it is added does nothing.</summary>
+    internal async Task SubmitAsync()
+    {
+        if (_working)
+        {
+            return;
+        }
+
+        var number = DeviceNumber.Normalize(_number.Text);
+        if (number is null)
+        {
+            Say(Tr.F("A PC's number has nine digits, such as {0}.", DeviceNumber.Format("482913657")), error: true);
+            return;
+        }
+
+        var label = _label.Text.Trim();
+        if (_adder is null)
+        {
+            return;
+        }
+
+        Hold(true);
+        try
+        {
+            var words = await _adder(number, label.Length == 0 ? null : label);
+            if (IsDisposed)
+            {
+                return;
+            }
+
+            Added = number;
+            Say(words ?? Tr.T("The PC is added."), error: false);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or OperationCanceledException)
+        {
+            if (!IsDisposed)
+            {
+                Say(ex.Message, error: true);
+            }
+        }
+        finally
+        {
+            Hold(false);
+        }
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        // The window is held while the PC is added.
+        if (_working)
+        {
+            e.Cancel = true;
+        }
+        base.OnFormClosing(e);
+    }
+
+    private void Say(string text, bool error)
+    {
+        _error = error;
+        _message.ForeColor = error ? Theme.DangerText : Theme.TextSoft;
+        _message.Text = text;
+    }
+
+    private void ClearError()
+    {
+        if (_error)
+        {
+            Say(string.Empty, error: false);
+        }
+    }
+
+    private void Hold(bool on)
+    {
+        _working = on;
+        if (IsDisposed)
+        {
+            return;
+        }
+        _add.Enabled = !on;
+        _close.Enabled = !on;
+        _number.Enabled = !on;
+        _label.Enabled = !on;
+    }
+}
