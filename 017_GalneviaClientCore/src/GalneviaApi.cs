@@ -27,7 +27,7 @@ namespace Galnevia.Client.Core;
 /// and the device that reads the code takes it to the server itself - it
 /// never goes through this class.
 /// </remarks>
-public sealed class GalneviaApi : IVaultApi, IDisposable
+public sealed partial class GalneviaApi : IVaultApi, IDisposable
 {
     /// <summary>The header a registration token is sent in.</summary>
     public const string RegistrationTokenHeader = "X-Registration-Token";

@@ -716,8 +716,8 @@ internal sealed partial class ClientShell : ApplicationContext
             form.Activate();
         }
 
-        // The message is marked as a problem only for Failed or Lost endings.
-        form.SetMessage(outcome.Message, outcome.Reason is EndReason.Failed or EndReason.Lost);
+        // The message is marked as a problem only for Error or Timeout endings.
+        form.SetMessage(outcome.Message, outcome.Reason is EndReason.Error or EndReason.Timeout);
         form.StartAutoRefresh();
         _ = RefreshDevicesAsync();
         UpdateTheseWindowsAsync();

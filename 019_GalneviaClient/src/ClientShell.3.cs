@@ -111,7 +111,6 @@ internal sealed partial class ClientShell : ApplicationContext
             Name: label is { Length: > 0 } ? label : pc.Name is { Length: > 0 } name ? name : DeviceNumber.Format(pc.Number),
             Online: pc.Online,
             LastSeen: null,
-            LocalNetwork: false,
             Version: null,
             Number: pc.Number,
             Added: true,
@@ -129,7 +128,7 @@ internal sealed partial class ClientShell : ApplicationContext
         try
         {
             var added = await api.GetAddedPcsAsync().ConfigureAwait(true);
-            _log.LogInformation("{Originals} of the {Received} PCs added by number kept their own installation key", added.Count(pc => pc.KeyKept), added.Count);
+            _log.LogInformation("{Received} PCs added by number, {Online} of them online", added.Count, added.Count(pc => pc.Online));
             return added;
         }
         catch (Exception error) when (error is not OperationCanceledException)
@@ -150,15 +149,15 @@ internal sealed partial class ClientShell : ApplicationContext
         // Nothing is shown without a list window to own the dialog, or when the options hide
         // windows.
         if (form is null || !_options.ShowWindows) return;
-        // The dialog calls AddPcAsync itself and shows the returned words; the using disposes it
+        // The dialog calls AddPcAsync itself and shows the words of a refusal; the using disposes it
         // once ShowDialog returns.
         using var dialog = new AddByNumberForm(AddPcAsync);
         dialog.ShowDialog(form);
     }
 
     /// <summary>
-    /// Adds the PC with this number to the account and reads the list again. The words returned
-    /// are shown in the window; a failure throws with words for the user.
+    /// Adds the PC with this number to the account, reads the list again and chooses the PC in it.
+    /// Null when it was added; otherwise the words the window shows about why not.
     /// </summary>
     internal async Task<string?> AddPcAsync(string number, string? label)
     {
@@ -167,7 +166,7 @@ internal sealed partial class ClientShell : ApplicationContext
         try
         {
             var result = await api.AddPcAsync(number, label).ConfigureAwait(true);
-            _log.LogInformation("Added to the account: {Device}", result.Device.DeviceId);
+            _log.LogInformation("Added to the account: {Number}{Again}", result.Number, result.Exists ? ", which it had already" : string.Empty);
 
             // The device list is read before the added PCs; when reading the added PCs fails, the
             // ones shown before stay.
@@ -175,22 +174,20 @@ internal sealed partial class ClientShell : ApplicationContext
             _lastAdded = await ReadAddedPcsAsync(api).ConfigureAwait(true) ?? _lastAdded;
             var form = _devices;
             // The window may have closed during the awaits above, so the list is redrawn only
-            // while it still exists.
-            if (api is not null && form is not null && !form.IsDisposed)
+            // while it still exists; the PC added is the one chosen in it.
+            if (form is not null && !form.IsDisposed)
+            {
                 ApplyDevices(form, devices);
-            // When Added is false, the PC was already on the account and its id is shown; a new
-            // add shows its name, or its id when the server gave no name.
-            return result.Added
-                ? Tr.F("{0} is added: its number and the name it has there.", result.Device.Name ?? result.Device.DeviceId)
-                : Tr.F("{0} is already with your account: its name and the number saved to it were kept.", result.Device.DeviceId);
+                form.Choose(result.Number);
+            }
+            return null;
         }
-        catch (Exception error)
+        catch (Exception error) when (error is not OperationCanceledException)
         {
             // Every failure, including one while reading the lists after a successful add, is
-            // rethrown with the user's words as its message and the original as its inner
-            // exception.
+            // answered with the user's words for it.
             _log.LogInformation("Adding failed: {Error}", error.Message);
-            throw new InvalidOperationException(AddPcFailure(error), error);
+            return AddPcFailure(error);
         }
     }
 
@@ -227,7 +224,7 @@ internal sealed partial class ClientShell : ApplicationContext
 
     /// <summary>
     /// Saves the name to the PC at the server, and the list is read again: the row shows the name
-    /// it got, right away. Like adding by number: the window says the words of the server's answer.
+    /// it got, right away. Null when it took; otherwise the words the window shows about why not.
     /// </summary>
     internal async Task<string?> RenamePcAsync(DeviceRow device, string name)
     {
@@ -235,26 +232,28 @@ internal sealed partial class ClientShell : ApplicationContext
         if (api is null) throw new InvalidOperationException(Tr.T("The rename window is shown while a list is"));
         try
         {
-            // An added PC's row has its number as Id and an account device has its device id;
-            // either one is sent as it stands.
-            var result = await api.RenamePcAsync(device.Id, name).ConfigureAwait(true);
-            _log.LogInformation("Renamed at the account: {Device}", result.Device.DeviceId);
+            // An added PC's row has its number as Id and is named in the list of added PCs; an
+            // account device is named by its device id. An empty name gives the PC its own name back.
+            var label = name.Length == 0 ? null : name;
+            if (device.Added)
+                await api.AddPcAsync(device.Id, label).ConfigureAwait(true);
+            else
+                await api.SetDeviceLabelAsync(device.Id, label).ConfigureAwait(true);
+            _log.LogInformation("Renamed at the account: {Device}", device.Id);
 
             var devices = await api.GetDevicesAsync().ConfigureAwait(true);
             // As when adding, failing to read the added PCs keeps the previous ones.
             _lastAdded = await ReadAddedPcsAsync(api).ConfigureAwait(true) ?? _lastAdded;
             var form = _devices;
-            if (api is not null && form is not null && !form.IsDisposed)
+            if (form is not null && !form.IsDisposed)
                 ApplyDevices(form, devices);
-            // When the server returns no name, the device id is shown formatted as a number.
-            return Tr.F("Renamed: {0}.", result.Device.Name ?? DeviceNumber.Format(result.Device.DeviceId));
+            return null;
         }
-        catch (Exception error)
+        catch (Exception error) when (error is not OperationCanceledException)
         {
             _log.LogInformation("Renaming failed: {Error}", error.Message);
-            // The caller's window gets the text from RenamePcFailure as the message; the original
-            // stays as the inner exception.
-            throw new InvalidOperationException(RenamePcFailure(error), error);
+            // The caller's window shows the text from RenamePcFailure and stays open.
+            return RenamePcFailure(error);
         }
     }
 

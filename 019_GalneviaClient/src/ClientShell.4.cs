@@ -501,7 +501,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // The device, the host's feature flag and a connected session must all allow it; otherwise
         // null means there is nothing to sign in with.
         if (!device.SupportsWindowsSignIn || (session.Host & HostFeatures.WindowsSignIn) == 0
-            || session.Current.State != RemoteSessionState.Connected)
+            || session.Current.State != RemoteSessionState.Active)
         {
             return null;
         }
@@ -554,7 +554,7 @@ internal sealed partial class ClientShell : ApplicationContext
         catch (Exception e) when (e is not OperationCanceledException and not OutOfMemoryException)
         {
             _log.LogWarning("Signing in to Windows on {DeviceId} did not work: {Reason}", device.Id, e.Message);
-            status = WindowsSignInStatus.Failed;
+            status = WindowsSignInStatus.CannotSignIn;
         }
         finally
         {
@@ -565,8 +565,8 @@ internal sealed partial class ClientShell : ApplicationContext
 
         // A failure during which the session moved to another Windows session returns null so the
         // caller connects again instead of treating it as a failed sign-in.
-        if (status == WindowsSignInStatus.Failed
-            && session.Current is { State: RemoteSessionState.Disconnected, Move: not null })
+        if (status == WindowsSignInStatus.CannotSignIn
+            && session.Current is { State: RemoteSessionState.Ended, Move: not null })
         {
             _log.LogInformation(
                 "Windows sign-in on {DeviceId} ended with a Windows session handoff before its result arrived; connecting again",
@@ -581,7 +581,7 @@ internal sealed partial class ClientShell : ApplicationContext
                 _log.LogInformation("Windows on {Device} ({DeviceId}) took the login {Login}",
                     device.Name, device.Id, login.Id);
                 break;
-            case WindowsSignInStatus.Refused:
+            case WindowsSignInStatus.WrongPassword:
                 // A refusal goes through LoginRefused, which saves it, refreshes the lists and
                 // keeps this PC from typing the password again.
                 LoginRefused(device.Id, login.Id);

@@ -409,9 +409,9 @@ internal sealed partial class ClientShell : ApplicationContext
             {
                 _log.LogWarning("The SSH keys of {Device} ({DeviceId}): the link did not work: {Reason}",
                     device.Name, device.Id, error.Message);
-                // Any other failure becomes an Error result with no account and no completed
+                // Any other failure becomes a Failed result with no account and no completed
                 // detaches, so the rest of the path runs as for a refused answer.
-                result = new(SshKeyOutcome.Error, Tr.T("The PC could not do it."), string.Empty, []);
+                result = new(SshKeyOutcome.Failed, Tr.T("The PC could not do it."), string.Empty, []);
             }
             finally
             {

@@ -952,7 +952,7 @@ internal sealed partial class ClientShell : ApplicationContext
             OidcAuthentication auth = IdentitySignInFor(settings);
             // Only a restored session carries on; otherwise the form waits for the user to press
             // sign-in.
-            if (auth.Restore() is TokenLoadStatus.Restored)
+            if (auth.Restore() is TokenLoadStatus.Loaded)
             {
                 // The restored account is listed without opening the browser.
                 await SignInWithIdentityAsync(serverUrl, settings, generation, interactive: false);
@@ -1103,7 +1103,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // here.
         OidcAuthentication auth = IdentitySignInFor(settings);
         // Only when neither an existing sign-in nor a restore works does the browser path run.
-        if (!auth.IsSignedIn && auth.Restore() is not TokenLoadStatus.Restored)
+        if (!auth.IsSignedIn && auth.Restore() is not TokenLoadStatus.Loaded)
         {
             // The probe's silent path stops here without showing anything.
             if (!interactive)
@@ -1130,7 +1130,7 @@ internal sealed partial class ClientShell : ApplicationContext
             {
                 // Every exception except running out of memory is turned into a failed result
                 // carrying its message, so the form always leaves the waiting state.
-                result = new SignInResult(SignInOutcome.FormatFailure, null, ex.Message);
+                result = new SignInResult(SignInOutcome.Failed, null, ex.Message);
             }
             finally
             {
@@ -1285,7 +1285,7 @@ internal sealed partial class ClientShell : ApplicationContext
             // The account refusing the stored tokens is recovered from quietly: the
             // silent sign-in already went down the same road and the window does
             // not signal it.
-            if (notice.Reason is not SignedOutReason.TokensRejected)
+            if (notice.Reason is not SignedOutReason.RefreshRejected)
             {
                 // Posted rather than called, so the form is only touched on the UI thread.
                 ui.Post(_ => OnIdentitySignedOut(auth, notice), null);

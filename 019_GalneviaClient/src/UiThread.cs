@@ -31,4 +31,13 @@ internal static class UiThread
         SynchronizationContext.SetSynchronizationContext(created);
         return created;
     }
+
+    /// <summary>
+    /// Runs <paramref name="action"/> later on the calling window thread, after what that thread is doing now.
+    /// </summary>
+    public static void Post(Action action)
+    {
+        ArgumentNullException.ThrowIfNull(action);
+        Ensure().Post(static state => ((Action)state!)(), action);
+    }
 }

@@ -2,9 +2,8 @@
  * A dialog that adds a PC to the account by its nine-digit number, with an optional name of the
  * person's own. SubmitAsync reads the number without the spaces and dashes people type between
  * the groups; a text that is not nine digits is answered with what a number looks like and asks
- * nobody. Otherwise the window is held while the adder runs: the adder's words are shown under the
- * fields and the PC counts as added; a failure of the adder is shown in red and the window stays
- * for another try.
+ * nobody. Otherwise the window is held while the adder runs: a PC it added closes the window; the
+ * words of a refusal are shown in red under the fields and the window stays for another try.
  */
 using Galnevia.Client.Localization;
 using Galnevia.Protocol.Rest;
@@ -26,8 +25,8 @@ internal sealed class AddByNumberForm : Form
     private bool _error;
 
     /// <param name="adder">
-    /// Adds the PC with a number and a name (or null for none); returns the words to show about it, and throws with
-    /// the words of the failure when it cannot be added.
+    /// Adds the PC with a number and a name (or null for none); returns null when it was added, or the words to
+    /// show when it cannot be.
     /// </param>
     /// <param name="number">The number the box starts with.</param>
     /// <param name="label">The name the box starts with.</param>
@@ -80,9 +79,6 @@ internal sealed class AddByNumberForm : Form
     /// <summary>What the window says went wrong; empty when nothing did.</summary>
     internal string ErrorText => _error ? _message.Text : string.Empty;
 
-    /// <summary>What the window says, good or bad.</summary>
-    internal string MessageText => _message.Text;
-
     /// <summary>Puts a number and a name in the boxes, as a person types them.</summary>
     internal void Fill(string number, string label)
     {
@@ -114,14 +110,25 @@ internal sealed class AddByNumberForm : Form
         Hold(true);
         try
         {
-            var words = await _adder(number, label.Length == 0 ? null : label);
+            var refusal = await _adder(number, label.Length == 0 ? null : label);
             if (IsDisposed)
             {
                 return;
             }
 
+            if (refusal is not null)
+            {
+                Say(refusal, error: true);
+                return;
+            }
+
             Added = number;
-            Say(words ?? Tr.T("The PC is added."), error: false);
+            DialogResult = DialogResult.OK;
+            if (Visible)
+            {
+                _working = false;
+                Close();
+            }
         }
         catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or OperationCanceledException)
         {

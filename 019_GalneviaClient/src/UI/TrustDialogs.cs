@@ -94,9 +94,9 @@ internal sealed class TrustedAccountsForm : Form
     {
         _status.Text = _controller.Status;
         _status.Visible = _controller.Status.Length > 0;
-        // The lists and help appear only once a list has arrived with status Ok; before that, or
+        // The lists and help appear only once a list has arrived with status Done; before that, or
         // with any other status, only the status line can show.
-        var shown = _controller.List is { Status: TrustStatus.Ok };
+        var shown = _controller.List is { Status: TrustStatus.Done };
         _help.Visible = _trustedTitle.Visible = _trusted.Visible = _seenTitle.Visible = _seen.Visible = shown;
         _trusted.Enabled = _seen.Enabled = !_controller.Busy;
         // While busy, the old rows stay in place, disabled, and are rebuilt on the next change
