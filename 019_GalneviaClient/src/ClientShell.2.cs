@@ -117,8 +117,8 @@ internal sealed partial class ClientShell : ApplicationContext
         window.FormClosed += (_, _) => _sshWindows.Remove(window);
         Present(window);
         // Not awaited: the window reports its own progress. The relay port is fixed at 2222. Only
-        // added PCs get Keep and a waiting callback (window.ShowAsking), and a trusted key found
-        // for the device is passed as KnownKeyBase64.
+        // added PCs are linked by number and get a waiting callback (window.ShowAsking), and a
+        // trusted key found for the device is passed as the bound key.
         _ = window.RunAsync(new SshTunnelRequest(
             _serverUrl,
             _tokens,
@@ -127,12 +127,11 @@ internal sealed partial class ClientShell : ApplicationContext
             device.Id,
             device.Name,
             WithSessionLog(_options.SessionOptions),
-            HostAlias: null,
-            RelayPort: 2222,
-            KnownKeyBase64: SshBoundKeyOf(device.Id),
-            Keep: device.Added,
-            OnWaiting: device.Added ? window.ShowAsking : null,
-            OnTrust: ObserveTrust(device)));
+            PreferredPort: 2222,
+            BoundKey: SshBoundKeyOf(device.Id),
+            ByNumber: device.Added,
+            Asking: device.Added ? window.ShowAsking : null,
+            ObserveTrust: ObserveTrust(device)));
     }
 
     private void ShowDeviceList()

@@ -508,7 +508,7 @@ internal sealed partial class ClientShell : ApplicationContext
         owner.AddOwnedForm(form);
         Present(form); // shown before it is asked about: the person can watch it wait
         // The run is not awaited; the window shows its own progress and answer.
-        form.RunAsync(new(_serverUrl, _tokens, _identity, ClientName,
+        form.RunAsync(new SshKeyRequest(_serverUrl, _tokens, _identity, ClientName,
             device.Id, device.Name, WithSessionLog(_options.SessionOptions), null, null, null, null, null));
     }
 

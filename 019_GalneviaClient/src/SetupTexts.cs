@@ -13,8 +13,10 @@
 using System.Globalization;
 using Galnevia.Client.Localization;
 using Galnevia.Client.ThisPc;
+using Galnevia.Client.UI;
 using Galnevia.Host.Service.Setup;
 using Galnevia.Host.Service.Setup.ThisPc;
+using Galnevia.Updates;
 
 namespace Galnevia.Client;
 

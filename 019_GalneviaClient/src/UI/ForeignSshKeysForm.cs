@@ -112,7 +112,7 @@ internal sealed class ForeignSshKeysForm : Form
     /// </summary>
     public Task RunAsync(SshKeyRequest request)
     {
-        return RunAsync(token => ForeignSshKeysController.StartAsync(request, token));
+        return RunAsync(async token => await ForeignSshKeysController.StartAsync(request, token));
     }
 
     /// <summary>

@@ -131,10 +131,10 @@ internal static class Theme
     /// and the dots under a host's avatar.</summary>
     public static Color Of(BarState state) => state switch
     {
-        BarState.Online => Online,
+        BarState.Good => Online,
         BarState.Limited => Limited,
-        BarState.Warning => Warning,
-        BarState.Danger => Danger,
+        BarState.Lowered => Warning,
+        BarState.Bad => Danger,
         _ => TextSoft,
     };
 
