@@ -22,6 +22,7 @@ internal sealed class ConnectingForm : Form, IWaiting
     private readonly System.Windows.Forms.Timer _countdown = new() { Interval = 1000 };
     private DateTimeOffset _answerBy;
     private bool _waitingForPc;
+    private bool _closing;
 
     public ConnectingForm(string deviceName)
     {
@@ -106,10 +107,17 @@ internal sealed class ConnectingForm : Form, IWaiting
         });
     }
 
+    /// <summary>Closes the window: the connection is made or given up.</summary>
+    public void CloseNow()
+    {
+        _closing = true;
+        Close();
+    }
+
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         // The person's close is the Cancel button: the connection decides when the window goes.
-        if (e.CloseReason == CloseReason.UserClosing && CancelRequested is not null)
+        if (!_closing && e.CloseReason == CloseReason.UserClosing && CancelRequested is not null)
         {
             e.Cancel = true;
             CancelRequested.Invoke(this, EventArgs.Empty);
