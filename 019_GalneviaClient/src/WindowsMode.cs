@@ -292,7 +292,7 @@ internal static class WindowsMode
         using var form = new ConnectRequestForm(ask, prepareThisPc: null);
         // A request that is already expired when the form is built is never shown, yet its exit
         // code is still that of the Expired answer.
-        if (form.Answer != AskAnswer.Expired)
+        if (form.Answer != AskAnswer.NotAnswered)
         {
             Application.Run(form);
         }

@@ -36,7 +36,7 @@ internal sealed class ConnectChoicesPanel : Panel, IThemed
     private readonly ToggleSwitch _fpsOfTheMonitor = new(Tr.T("Frames as the monitor"), Tr.T("As many pictures a second as the monitor shows"));
     private readonly NumericUpDown _fps = new() { Minimum = ConnectOptions.MinFps, Maximum = ConnectOptions.MaxFps, Value = 60, BorderStyle = BorderStyle.None };
     private readonly FieldBox _fpsBox;
-    private readonly ToggleSwitch _clipboard = new(Tr.T("Clipboard"), Tr.T("What is copied here can be pasted there, and back"));
+    private readonly ToggleSwitch _clipboard = new(Tr.T("Share the clipboard"), Tr.T("What is copied here can be pasted there, and back"));
     private readonly DevicesSection _devices;
     private readonly ThemedButton _reset = new(Tr.T("Use the settings"), ButtonKind.Ghost);
     private readonly List<(Label Title, Control Part)> _rows = [];
