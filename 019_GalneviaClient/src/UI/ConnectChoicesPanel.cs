@@ -217,11 +217,12 @@ internal sealed class ConnectChoicesPanel : Panel, IThemed
             y += size.Height + gap;
         }
 
-        if (_reset.Visible || !place)
+        // The button that gives the settings back is there only for a PC's own choices.
+        if (Own)
         {
             var size = _reset.GetPreferredSize(Size.Empty);
             if (place) _reset.SetBounds(0, y, size.Width, size.Height);
-            if (Own) y += size.Height + gap;
+            y += size.Height + gap;
         }
         return y;
     }

@@ -585,18 +585,16 @@ internal sealed class SettingsView : UserControl, IThemed
         => control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
     /// <summary>A shortcut line, as wide as the page.</summary>
-    private sealed class ShortcutLine(string text, params string[] keys) : Panel
+    private sealed class ShortcutLine : Panel
     {
-        private readonly ShortcutRow _row = new(text, RowWidth, keys);
+        private readonly ShortcutRow _row;
 
-        protected override void OnCreateControl()
+        public ShortcutLine(string text, params string[] keys)
         {
-            base.OnCreateControl();
-            if (!Controls.Contains(_row))
-            {
-                Controls.Add(_row);
-                Size = _row.Size;
-            }
+            _row = new ShortcutRow(text, RowWidth, keys);
+            Controls.Add(_row);
+            Size = _row.Size;
+            Margin = new Padding(0, 0, 0, 4);
         }
 
         public override Size GetPreferredSize(Size proposedSize) => _row.Size;
