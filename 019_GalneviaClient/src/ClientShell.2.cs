@@ -117,8 +117,8 @@ internal sealed partial class ClientShell : ApplicationContext
         window.FormClosed += (_, _) => _sshWindows.Remove(window);
         Present(window);
         // Not awaited: the window reports its own progress. The relay port is fixed at 2222. Only
-        // added PCs get Keep and a waiting callback (window.ShowAsking), and a trusted key found
-        // for the device is passed as KnownKeyBase64.
+        // added PCs are linked by number and get a waiting callback (window.ShowAsking), and a
+        // trusted key found for the device is passed as the bound key.
         _ = window.RunAsync(new SshTunnelRequest(
             _serverUrl,
             _tokens,
@@ -127,12 +127,11 @@ internal sealed partial class ClientShell : ApplicationContext
             device.Id,
             device.Name,
             WithSessionLog(_options.SessionOptions),
-            HostAlias: null,
-            RelayPort: 2222,
-            KnownKeyBase64: SshBoundKeyOf(device.Id),
-            Keep: device.Added,
-            OnWaiting: device.Added ? window.ShowAsking : null,
-            OnTrust: ObserveTrust(device)));
+            PreferredPort: 2222,
+            BoundKey: SshBoundKeyOf(device.Id),
+            ByNumber: device.Added,
+            Asking: device.Added ? window.ShowAsking : null,
+            ObserveTrust: ObserveTrust(device)));
     }
 
     private void ShowDeviceList()
@@ -143,7 +142,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // Async handlers resume with ConfigureAwait(true), so their continuations run back on the
         // UI thread that owns the forms.
         form.RefreshRequested += async (_, _) => await RefreshDevicesAsync().ConfigureAwait(true);
-        form.ConnectRequested += async (_, device) => await OnConnectRequestedAsync(device).ConfigureAwait(true);
+        form.ConnectRequested += async (_, device) => await ConnectAsync(device).ConfigureAwait(true);
         form.AddRequested += (_, _) => OnAddPcRequested();
         form.SshRequested += (_, device) => OnSshRequested(device);
         form.UseTrust(_settings.TrustedOf);
@@ -279,7 +278,7 @@ internal sealed partial class ClientShell : ApplicationContext
             _log.LogInformation("Connecting to the PC with the number {Number}, which is not of this account", number);
         }
 
-        await OnConnectRequestedAsync(device).ConfigureAwait(true);
+        await ConnectAsync(device).ConfigureAwait(true);
     }
 
     internal static DeviceRow NumberTarget(IEnumerable<DeviceRow> rows, string number)
@@ -716,8 +715,8 @@ internal sealed partial class ClientShell : ApplicationContext
             form.Activate();
         }
 
-        // The message is marked as a problem only for Failed or Lost endings.
-        form.SetMessage(outcome.Message, outcome.Reason is EndReason.Failed or EndReason.Lost);
+        // The message is marked as a problem only for Error or Timeout endings.
+        form.SetMessage(outcome.Message, outcome.Reason is EndReason.Error or EndReason.Timeout);
         form.StartAutoRefresh();
         _ = RefreshDevicesAsync();
         UpdateTheseWindowsAsync();

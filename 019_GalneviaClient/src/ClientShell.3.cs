@@ -13,6 +13,7 @@
 using System.Net;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.Updates;
 using Galnevia.Client.UI;
@@ -62,7 +63,7 @@ internal sealed partial class ClientShell : ApplicationContext
             _log.LogInformation("Connecting to {Device}, as the start after the update was asked to", row.Name);
             // BeginInvoke queues the connect, so it starts after this method and the list update
             // have returned rather than inside them.
-            form.BeginInvoke(async () => await OnConnectRequestedAsync(row).ConfigureAwait(true));
+            form.BeginInvoke(async () => await ConnectAsync(row).ConfigureAwait(true));
             return;
         }
 
@@ -110,7 +111,6 @@ internal sealed partial class ClientShell : ApplicationContext
             Name: label is { Length: > 0 } ? label : pc.Name is { Length: > 0 } name ? name : DeviceNumber.Format(pc.Number),
             Online: pc.Online,
             LastSeen: null,
-            LocalNetwork: false,
             Version: null,
             Number: pc.Number,
             Added: true,
@@ -128,7 +128,7 @@ internal sealed partial class ClientShell : ApplicationContext
         try
         {
             var added = await api.GetAddedPcsAsync().ConfigureAwait(true);
-            _log.LogInformation("{Originals} of the {Received} PCs added by number kept their own installation key", added.Count(pc => pc.KeyKept), added.Count);
+            _log.LogInformation("{Received} PCs added by number, {Online} of them online", added.Count, added.Count(pc => pc.Online));
             return added;
         }
         catch (Exception error) when (error is not OperationCanceledException)
@@ -149,15 +149,15 @@ internal sealed partial class ClientShell : ApplicationContext
         // Nothing is shown without a list window to own the dialog, or when the options hide
         // windows.
         if (form is null || !_options.ShowWindows) return;
-        // The dialog calls AddPcAsync itself and shows the returned words; the using disposes it
+        // The dialog calls AddPcAsync itself and shows the words of a refusal; the using disposes it
         // once ShowDialog returns.
         using var dialog = new AddByNumberForm(AddPcAsync);
         dialog.ShowDialog(form);
     }
 
     /// <summary>
-    /// Adds the PC with this number to the account and reads the list again. The words returned
-    /// are shown in the window; a failure throws with words for the user.
+    /// Adds the PC with this number to the account, reads the list again and chooses the PC in it.
+    /// Null when it was added; otherwise the words the window shows about why not.
     /// </summary>
     internal async Task<string?> AddPcAsync(string number, string? label)
     {
@@ -166,7 +166,7 @@ internal sealed partial class ClientShell : ApplicationContext
         try
         {
             var result = await api.AddPcAsync(number, label).ConfigureAwait(true);
-            _log.LogInformation("Added to the account: {Device}", result.Device.DeviceId);
+            _log.LogInformation("Added to the account: {Number}{Again}", result.Number, result.Exists ? ", which it had already" : string.Empty);
 
             // The device list is read before the added PCs; when reading the added PCs fails, the
             // ones shown before stay.
@@ -174,22 +174,20 @@ internal sealed partial class ClientShell : ApplicationContext
             _lastAdded = await ReadAddedPcsAsync(api).ConfigureAwait(true) ?? _lastAdded;
             var form = _devices;
             // The window may have closed during the awaits above, so the list is redrawn only
-            // while it still exists.
-            if (api is not null && form is not null && !form.IsDisposed)
+            // while it still exists; the PC added is the one chosen in it.
+            if (form is not null && !form.IsDisposed)
+            {
                 ApplyDevices(form, devices);
-            // When Added is false, the PC was already on the account and its id is shown; a new
-            // add shows its name, or its id when the server gave no name.
-            return result.Added
-                ? Tr.F("{0} is added: its number and the name it has there.", result.Device.Name ?? result.Device.DeviceId)
-                : Tr.F("{0} is already with your account: its name and the number saved to it were kept.", result.Device.DeviceId);
+                form.Choose(result.Number);
+            }
+            return null;
         }
-        catch (Exception error)
+        catch (Exception error) when (error is not OperationCanceledException)
         {
             // Every failure, including one while reading the lists after a successful add, is
-            // rethrown with the user's words as its message and the original as its inner
-            // exception.
+            // answered with the user's words for it.
             _log.LogInformation("Adding failed: {Error}", error.Message);
-            throw new InvalidOperationException(AddPcFailure(error), error);
+            return AddPcFailure(error);
         }
     }
 
@@ -226,7 +224,7 @@ internal sealed partial class ClientShell : ApplicationContext
 
     /// <summary>
     /// Saves the name to the PC at the server, and the list is read again: the row shows the name
-    /// it got, right away. Like adding by number: the window says the words of the server's answer.
+    /// it got, right away. Null when it took; otherwise the words the window shows about why not.
     /// </summary>
     internal async Task<string?> RenamePcAsync(DeviceRow device, string name)
     {
@@ -234,26 +232,28 @@ internal sealed partial class ClientShell : ApplicationContext
         if (api is null) throw new InvalidOperationException(Tr.T("The rename window is shown while a list is"));
         try
         {
-            // An added PC's row has its number as Id and an account device has its device id;
-            // either one is sent as it stands.
-            var result = await api.RenamePcAsync(device.Id, name).ConfigureAwait(true);
-            _log.LogInformation("Renamed at the account: {Device}", result.Device.DeviceId);
+            // An added PC's row has its number as Id and is named in the list of added PCs; an
+            // account device is named by its device id. An empty name gives the PC its own name back.
+            var label = name.Length == 0 ? null : name;
+            if (device.Added)
+                await api.AddPcAsync(device.Id, label).ConfigureAwait(true);
+            else
+                await api.SetDeviceLabelAsync(device.Id, label).ConfigureAwait(true);
+            _log.LogInformation("Renamed at the account: {Device}", device.Id);
 
             var devices = await api.GetDevicesAsync().ConfigureAwait(true);
             // As when adding, failing to read the added PCs keeps the previous ones.
             _lastAdded = await ReadAddedPcsAsync(api).ConfigureAwait(true) ?? _lastAdded;
             var form = _devices;
-            if (api is not null && form is not null && !form.IsDisposed)
+            if (form is not null && !form.IsDisposed)
                 ApplyDevices(form, devices);
-            // When the server returns no name, the device id is shown formatted as a number.
-            return Tr.F("Renamed: {0}.", result.Device.Name ?? DeviceNumber.Format(result.Device.DeviceId));
+            return null;
         }
-        catch (Exception error)
+        catch (Exception error) when (error is not OperationCanceledException)
         {
             _log.LogInformation("Renaming failed: {Error}", error.Message);
-            // The caller's window gets the text from RenamePcFailure as the message; the original
-            // stays as the inner exception.
-            throw new InvalidOperationException(RenamePcFailure(error), error);
+            // The caller's window shows the text from RenamePcFailure and stays open.
+            return RenamePcFailure(error);
         }
     }
 
@@ -350,7 +350,7 @@ internal sealed partial class ClientShell : ApplicationContext
     /// </summary>
     /// <param name="device">The PC the viewer is about to connect to; its id is its number.</param>
     /// <param name="progress">The page the connection waits in; told what is happening there.</param>
-    internal async Task<RemoteUpdateStep?> UpdateRemoteHostAsync(DeviceRow device, ConnectingForm progress, CancellationToken cancellationToken)
+    internal async Task<RemotePcUpdateStep?> UpdateRemoteHostAsync(DeviceRow device, ConnectingForm progress, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(device);
         ArgumentNullException.ThrowIfNull(progress);
@@ -363,7 +363,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return null;
 
         // Options without remote-update timing fall back to a default timing.
-        var timing = _options.RemoteUpdate ?? new RemoteUpdateTiming();
+        var timing = _options.RemoteUpdate ?? new RemotePcUpdateTiming();
         DeviceInfo? info;
         BuildVersion target;
         try
@@ -383,7 +383,7 @@ internal sealed partial class ClientShell : ApplicationContext
                 return null;
 
             // The update is looked for on the channel that PC is on.
-            var channel = RemoteHostUpdate.ChannelOf(info);
+            var channel = RemotePcUpdate.ChannelOf(info);
             // A PC whose channel cannot be told is not updated.
             if (channel is null)
                 return null;
@@ -398,7 +398,7 @@ internal sealed partial class ClientShell : ApplicationContext
 
             // Target compares the PC's info with the latest build; when it gives no build, no
             // update is asked.
-            target = RemoteHostUpdate.Target(info, build);
+            target = RemotePcUpdate.Target(info, build);
             if (target is null)
                 return null;
 
@@ -420,14 +420,14 @@ internal sealed partial class ClientShell : ApplicationContext
 
         // The PC installs the build and starts again on its own. This watches the list until
         // it runs the new build or the watch gives up, and the connection goes on either way.
-        var watch = new RemoteUpdateWatch(device.Id, target, timing, DateTimeOffset.UtcNow);
+        var watch = new RemotePcUpdateWatch(device.Id, target, timing, DateTimeOffset.UtcNow);
         // Failed reads are given up on after StartLimit plus BackLimit from now; for example, 2
         // minutes plus 3 minutes stops retrying 5 minutes after the request.
         var deadline = DateTimeOffset.UtcNow + timing.StartLimit + timing.BackLimit;
         // Starting as Asked makes at least one poll happen; the loop runs while the state is Asked
-        // or Waiting and ends on any other state Observe returns.
-        var step = new RemoteUpdateStep(RemoteUpdateState.Asked, RemoteUpdateTexts.Fetching);
-        while (step.State is RemoteUpdateState.Asked or RemoteUpdateState.Waiting)
+        // or Restarting and ends on any other state Observe returns.
+        var step = new RemotePcUpdateStep(RemotePcUpdateState.Asked, RemotePcUpdateTexts.Fetching);
+        while (step.State is RemotePcUpdateState.Asked or RemotePcUpdateState.Restarting)
         {
             // Each read waits one Poll first; a cancellation during the wait or the read leaves
             // the method and reaches the caller.
@@ -442,7 +442,7 @@ internal sealed partial class ClientShell : ApplicationContext
                 // The list could not be read this time: tried again at the next poll, until
                 // the deadline has passed.
                 if (DateTimeOffset.UtcNow > deadline)
-                    step = new RemoteUpdateStep(RemoteUpdateState.GaveUp, RemoteUpdateTexts.NotBack);
+                    step = new RemotePcUpdateStep(RemotePcUpdateState.GaveUp, RemotePcUpdateTexts.NotBack);
                 // Continue skips Observe. Before the deadline the step is unchanged and the next
                 // poll retries; after it, GaveUp ends the loop.
                 continue;
@@ -460,11 +460,11 @@ internal sealed partial class ClientShell : ApplicationContext
         _log.LogInformation("The update of {Device} before connecting: {State} ({Text})", device.Name, step.State, step.Text);
         // Only giving up leaves a note on the list window; every ending step is returned so the
         // caller knows how the update went.
-        if (step.State == RemoteUpdateState.GaveUp)
+        if (step.State == RemotePcUpdateState.GaveUp)
         {
             var form = _devices;
             if (form is not null && !form.IsDisposed)
-                form.SetMessage(RemoteUpdateTexts.WentOnWithout(device.Name, step.Text));
+                form.SetMessage(RemotePcUpdateTexts.WentOnWithout(device.Name, step.Text));
         }
 
         return step;
@@ -479,7 +479,7 @@ internal sealed partial class ClientShell : ApplicationContext
         GalneviaApi api,
         DeviceRow device,
         ConnectingForm progress,
-        RemoteUpdateTiming timing,
+        RemotePcUpdateTiming timing,
         CancellationToken cancellationToken)
     {
         _log.LogInformation("{Device} went offline before connecting; the window waits for it to come back", device.Name);

@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Galnevia.Client.App;
 using Galnevia.Client.Core;
 using Galnevia.Client.Core.Ssh;
 using Galnevia.Client.Localization;
@@ -24,6 +23,7 @@ using Microsoft.Extensions.Logging;
 using Galnevia.Client.Updates;
 using Galnevia.Client.Settings;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.UI;
 using Galnevia.Diagnostics;
@@ -124,7 +124,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return;
         }
 
-        _setupRun = RunThisPcActionAsync(ThisPcAction.CompletePreparation);
+        _setupRun = OnThisPcActionAsync(ThisPcAction.CompletePreparation);
     }
 
     /// <summary>Asks the service whose copy of this PC is older to update it, once this session
@@ -153,7 +153,7 @@ internal sealed partial class ClientShell : ApplicationContext
     {
         // The request is sent only when a device is known, the device can update on request and an
         // API client exists; otherwise it only logs.
-        if (device is not null && RemoteHostUpdate.CanUpdateOnRequest(device) && _api is { } asked)
+        if (device is not null && RemotePcUpdate.CanUpdateOnRequest(device) && _api is { } asked)
         {
             try
             {
@@ -211,7 +211,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return;
         }
 
-        _setupRun = RunThisPcActionAsync(action);
+        _setupRun = OnThisPcActionAsync(action);
     }
 
     /// <summary>Asks before the actions that restart or turn off this PC.</summary>
@@ -501,7 +501,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // The device, the host's feature flag and a connected session must all allow it; otherwise
         // null means there is nothing to sign in with.
         if (!device.SupportsWindowsSignIn || (session.Host & HostFeatures.WindowsSignIn) == 0
-            || session.Current.State != RemoteSessionState.Connected)
+            || session.Current.State != RemoteSessionState.Active)
         {
             return null;
         }
@@ -554,7 +554,7 @@ internal sealed partial class ClientShell : ApplicationContext
         catch (Exception e) when (e is not OperationCanceledException and not OutOfMemoryException)
         {
             _log.LogWarning("Signing in to Windows on {DeviceId} did not work: {Reason}", device.Id, e.Message);
-            status = WindowsSignInStatus.Failed;
+            status = WindowsSignInStatus.CannotSignIn;
         }
         finally
         {
@@ -565,8 +565,8 @@ internal sealed partial class ClientShell : ApplicationContext
 
         // A failure during which the session moved to another Windows session returns null so the
         // caller connects again instead of treating it as a failed sign-in.
-        if (status == WindowsSignInStatus.Failed
-            && session.Current is { State: RemoteSessionState.Disconnected, Move: not null })
+        if (status == WindowsSignInStatus.CannotSignIn
+            && session.Current is { State: RemoteSessionState.Ended, Move: not null })
         {
             _log.LogInformation(
                 "Windows sign-in on {DeviceId} ended with a Windows session handoff before its result arrived; connecting again",
@@ -581,7 +581,7 @@ internal sealed partial class ClientShell : ApplicationContext
                 _log.LogInformation("Windows on {Device} ({DeviceId}) took the login {Login}",
                     device.Name, device.Id, login.Id);
                 break;
-            case WindowsSignInStatus.Refused:
+            case WindowsSignInStatus.WrongPassword:
                 // A refusal goes through LoginRefused, which saves it, refreshes the lists and
                 // keeps this PC from typing the password again.
                 LoginRefused(device.Id, login.Id);

@@ -409,9 +409,9 @@ internal sealed partial class ClientShell : ApplicationContext
             {
                 _log.LogWarning("The SSH keys of {Device} ({DeviceId}): the link did not work: {Reason}",
                     device.Name, device.Id, error.Message);
-                // Any other failure becomes an Error result with no account and no completed
+                // Any other failure becomes a Failed result with no account and no completed
                 // detaches, so the rest of the path runs as for a refused answer.
-                result = new(SshKeyOutcome.Error, Tr.T("The PC could not do it."), string.Empty, []);
+                result = new(SshKeyOutcome.Failed, Tr.T("The PC could not do it."), string.Empty, []);
             }
             finally
             {
@@ -508,7 +508,7 @@ internal sealed partial class ClientShell : ApplicationContext
         owner.AddOwnedForm(form);
         Present(form); // shown before it is asked about: the person can watch it wait
         // The run is not awaited; the window shows its own progress and answer.
-        form.RunAsync(new(_serverUrl, _tokens, _identity, ClientName,
+        form.RunAsync(new SshKeyRequest(_serverUrl, _tokens, _identity, ClientName,
             device.Id, device.Name, WithSessionLog(_options.SessionOptions), null, null, null, null, null));
     }
 

@@ -16,6 +16,7 @@ using Galnevia.Client.Layout;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Settings;
 using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.ThisPc;
 using Galnevia.Client.Updates;
 using Galnevia.Client.UI;
@@ -272,7 +273,7 @@ internal sealed partial class ClientShell : ApplicationContext
     /// <summary>
     /// All vault state is started by StartVault after sign-in and stopped by StopVault in Shutdown.
     /// </summary>
-    private VaultLocal? _vaultLocal;
+    private FileVaultLocal? _vaultLocal;
     private ILogger? _vaultLog;
     private string? _vaultAccount;
     private CancellationTokenSource? _vaultCancellation;
@@ -678,7 +679,7 @@ internal sealed partial class ClientShell : ApplicationContext
             // With _updateAsked set, this call takes the update item off the strip.
             OfferUpdateOnStrip();
             // Nothing new happens in these windows until the end of the PC's run.
-            _devices?.SetMessage(Tr.T("Galnevia on this PC is being updated to the newest version"), isError: false);
+            _devices?.SetMessage(Tr.T("Galnevia on this PC is being updated to the newest version"), error: false);
             // These windows do not restart; their own update is left for a later report.
             return;
         }
@@ -951,7 +952,7 @@ internal sealed partial class ClientShell : ApplicationContext
             OidcAuthentication auth = IdentitySignInFor(settings);
             // Only a restored session carries on; otherwise the form waits for the user to press
             // sign-in.
-            if (auth.Restore() is TokenLoadStatus.Restored)
+            if (auth.Restore() is TokenLoadStatus.Loaded)
             {
                 // The restored account is listed without opening the browser.
                 await SignInWithIdentityAsync(serverUrl, settings, generation, interactive: false);
@@ -1102,7 +1103,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // here.
         OidcAuthentication auth = IdentitySignInFor(settings);
         // Only when neither an existing sign-in nor a restore works does the browser path run.
-        if (!auth.IsSignedIn && auth.Restore() is not TokenLoadStatus.Restored)
+        if (!auth.IsSignedIn && auth.Restore() is not TokenLoadStatus.Loaded)
         {
             // The probe's silent path stops here without showing anything.
             if (!interactive)
@@ -1129,7 +1130,7 @@ internal sealed partial class ClientShell : ApplicationContext
             {
                 // Every exception except running out of memory is turned into a failed result
                 // carrying its message, so the form always leaves the waiting state.
-                result = new SignInResult(SignInOutcome.FormatFailure, null, ex.Message);
+                result = new SignInResult(SignInOutcome.Failed, null, ex.Message);
             }
             finally
             {
@@ -1284,7 +1285,7 @@ internal sealed partial class ClientShell : ApplicationContext
             // The account refusing the stored tokens is recovered from quietly: the
             // silent sign-in already went down the same road and the window does
             // not signal it.
-            if (notice.Reason is not SignedOutReason.TokensRejected)
+            if (notice.Reason is not SignedOutReason.RefreshRejected)
             {
                 // Posted rather than called, so the form is only touched on the UI thread.
                 ui.Post(_ => OnIdentitySignedOut(auth, notice), null);

@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using Galnevia.Client.Core;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Galnevia.Client.Rendering;
 
@@ -29,7 +30,7 @@ internal static class VideoVendorProbe
         // Declared outside the try, so the catch still reports the vendor and mode learnt before a
         // failure.
         var vendor = 0u;
-        var mode = VideoUpscaler.Off;
+        var mode = VideoUpscaler.Linear;
         try
         {
             using var dxgi = graphics.Device.QueryInterface<IDXGIDevice>();
