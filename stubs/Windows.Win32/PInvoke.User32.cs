@@ -181,6 +181,12 @@ public static unsafe partial class PInvoke
     [DllImport(User32, ExactSpelling = true, SetLastError = true)]
     public static extern BOOL LockWorkStation();
 
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern short GetKeyState(int nVirtKey);
+
+    [DllImport(User32, ExactSpelling = true)]
+    public static extern short GetAsyncKeyState(int vKey);
+
     // Keyboard layouts
 
     [DllImport(User32, ExactSpelling = true, EntryPoint = "LoadKeyboardLayoutW", SetLastError = true)]

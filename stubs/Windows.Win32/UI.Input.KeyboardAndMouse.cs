@@ -1,7 +1,8 @@
 /*
  * Stands in for the code that Microsoft.Windows.CsWin32 generates for
  * Windows.Win32.UI.Input.KeyboardAndMouse: the keyboard layout handle, the last-input record, the
- * injected-input structures and the layout and key-mapping flags, as winuser.h declares them.
+ * injected-input structures (mouse and keyboard) and their flags, and the layout and key-mapping
+ * flags, as winuser.h declares them.
  */
 using System.Runtime.InteropServices;
 
@@ -73,6 +74,9 @@ public struct INPUT
     {
         [FieldOffset(0)]
         public MOUSEINPUT mi;
+
+        [FieldOffset(0)]
+        public KEYBDINPUT ki;
     }
 }
 
@@ -80,6 +84,7 @@ public struct INPUT
 public enum INPUT_TYPE : uint
 {
     INPUT_MOUSE = 0,
+    INPUT_KEYBOARD = 1,
 }
 
 /// <summary>A mouse movement or button event.</summary>
@@ -100,4 +105,52 @@ public enum MOUSE_EVENT_FLAGS : uint
 {
     /// <summary>dx and dy are a relative movement.</summary>
     MOUSEEVENTF_MOVE = 0x0001,
+    MOUSEEVENTF_LEFTDOWN = 0x0002,
+    MOUSEEVENTF_LEFTUP = 0x0004,
+    MOUSEEVENTF_RIGHTDOWN = 0x0008,
+    MOUSEEVENTF_RIGHTUP = 0x0010,
+    MOUSEEVENTF_MIDDLEDOWN = 0x0020,
+    MOUSEEVENTF_MIDDLEUP = 0x0040,
+    MOUSEEVENTF_XDOWN = 0x0080,
+    MOUSEEVENTF_XUP = 0x0100,
+    MOUSEEVENTF_WHEEL = 0x0800,
+    MOUSEEVENTF_HWHEEL = 0x1000,
+    MOUSEEVENTF_VIRTUALDESK = 0x4000,
+
+    /// <summary>dx and dy are normalized absolute coordinates, 0 to 65535.</summary>
+    MOUSEEVENTF_ABSOLUTE = 0x8000,
+}
+
+/// <summary>A key event.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct KEYBDINPUT
+{
+    public VIRTUAL_KEY wVk;
+    public ushort wScan;
+    public KEYBD_EVENT_FLAGS dwFlags;
+    public uint time;
+    public nuint dwExtraInfo;
+}
+
+/// <summary>KEYBDINPUT.dwFlags.</summary>
+[Flags]
+public enum KEYBD_EVENT_FLAGS : uint
+{
+    KEYEVENTF_EXTENDEDKEY = 0x0001,
+    KEYEVENTF_KEYUP = 0x0002,
+
+    /// <summary>wScan is a UTF-16 unit to type, not a key.</summary>
+    KEYEVENTF_UNICODE = 0x0004,
+
+    /// <summary>wScan names the key; wVk is ignored.</summary>
+    KEYEVENTF_SCANCODE = 0x0008,
+}
+
+/// <summary>The virtual keys that are asked about by their state.</summary>
+public enum VIRTUAL_KEY : ushort
+{
+    VK_CONTROL = 0x11,
+    VK_CAPITAL = 0x14,
+    VK_NUMLOCK = 0x90,
+    VK_SCROLL = 0x91,
 }

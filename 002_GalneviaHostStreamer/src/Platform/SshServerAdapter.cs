@@ -379,7 +379,7 @@ internal sealed partial class SshServerAdapter : ISshServer
         // Keys lists the identities still in the user's file that this same account holds marks
         // for there, in file order.
         return new SshKeyRemoveResult(
-            removed ? SshKeyRemoveOutcome.RemovedKey : SshKeyRemoveOutcome.AlreadyAbsent,
+            removed ? SshKeyRemoveOutcome.Removed : SshKeyRemoveOutcome.NotThere,
             user, string.Empty)
         {
             Keys = MarkedIdentitiesOf(IdentitiesOf(kept), marks.Keys, fileName, marked.Mark.AccountKey)
@@ -419,7 +419,7 @@ internal sealed partial class SshServerAdapter : ISshServer
                     // Only keys actually taken out of a file are counted; a mark whose key was
                     // already absent is forgotten but not counted.
                     if (TakeMarkedKey(marks, entry, entry.Key).Outcome
-                        == SshKeyRemoveOutcome.RemovedKey)
+                        == SshKeyRemoveOutcome.Removed)
                     {
                         taken++;
                     }

@@ -1,10 +1,12 @@
 /*
- * Asks the logged-on user whether a client may connect. It starts a separate window program in the
- * console session, passing the request id, client name and page as arguments, waits for it to exit
- * and reads the word it printed. The word allow gives an allowed answer and deny a plain denial.
- * Anything else, empty output included, gives a denial that tells the client to retry.
+ * Asks the logged-on user whether a client may connect. It starts the question window, this
+ * program with the prompt's own words (ConnectAskWords), as the user signed in at the console,
+ * waits for it to exit and reads the answer from its exit code. A window that outlives the
+ * question's wait by the grace period is killed and counts as not answered, and nobody signed in
+ * at the console is an answer of its own.
  */
 using System;
+using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Galnevia.Host.Platform.Processes;
@@ -15,7 +17,7 @@ namespace Galnevia.Host.Streamer.Platform;
 
 /// <summary>
 /// Runs the question window in the user's console session and reads its verdict: the child
-/// writes the word <c>allow</c> or <c>deny</c> to its standard output.
+/// ends with the exit code of the answer (<see cref="ConnectAskWords.AnswerOf"/>).
 /// </summary>
 internal sealed class WindowConnectAsker : IConnectAsker
 {
@@ -33,32 +35,48 @@ internal sealed class WindowConnectAsker : IConnectAsker
 
     public async Task<AskAnswer> AskAsync(ConnectAsk ask, CancellationToken cancellationToken)
     {
-        StartedProcess started = NativeProcessLauncher.StartInConsoleSession(_executable, [ask.RequestId, ask.ClientName, ask.Page]);
-
-        await started.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        if (started.ExitCode is not null)
+        StartedProcess started;
+        try
         {
-            _log.LogWarning("The connection question's window ended with error {Code}", started.ExitCode);
+            started = NativeProcessLauncher.StartInConsoleSession(_executable, ConnectAskWords.Arguments(ask, DateTimeOffset.UtcNow));
+        }
+        catch (Win32Exception error) when (error.NativeErrorCode == ErrorNoToken)
+        {
+            return AskAnswer.NobodySignedIn;
         }
 
-        // Output is read only after the process exits, and it is trimmed, so a trailing newline
-        // does not matter. The comparison is case-sensitive, so "Allow" counts as an unknown
-        // verdict.
-        string verdict = started.StandardOutput.ReadToEnd().Trim();
-        if (verdict == "allow")
+        using (started)
         {
-            return AskAnswer.Allowed;
-        }
+            // The window closes itself at the deadline it was given; the grace covers its closing.
+            var wait = TimeSpan.FromSeconds(Math.Clamp(ask.Wait.TotalSeconds, 1, ConnectAskWords.MaxSeconds)) + Grace;
+            uint? exitCode;
+            try
+            {
+                exitCode = await started.WaitForExitAsync(wait, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // A question taken away takes its window with it.
+                started.Kill();
+                throw;
+            }
 
-        if (verdict != "deny")
-        {
-            _log.LogWarning(
-                "The connection question's window gave the unknown verdict {Verdict}: the client is told to retry",
-                verdict);
-            return AskAnswer.Denied(true);
-        }
+            if (exitCode is not { } code)
+            {
+                started.Kill();
+                _log.LogWarning("The connection question's window did not close after {Seconds} s: the client is told to retry",
+                    wait.TotalSeconds);
+                return AskAnswer.NotAnswered;
+            }
 
-        return AskAnswer.Denied(false);
+            var answer = ConnectAskWords.AnswerOf(code);
+            if (answer == AskAnswer.Unavailable)
+            {
+                _log.LogWarning("The connection question's window ended with error {Code}", code);
+            }
+
+            return answer;
+        }
     }
 
     private readonly string _executable;

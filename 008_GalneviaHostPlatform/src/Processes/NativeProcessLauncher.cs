@@ -1,0 +1,196 @@
+/*
+ * Starts a program as the user signed in at the console, on that user's interactive desktop, from
+ * a process that runs as SYSTEM: the session's user token is asked for (with SeTcbPrivilege turned
+ * on where it is held but off), made a primary token, given the user's own environment and handed
+ * to CreateProcessAsUser. The started process is handed back as a StartedProcess that owns its
+ * handle.
+ */
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Text;
+using Galnevia.Host.Platform.Camera;
+using Galnevia.Host.Platform.Sessions;
+using Microsoft.Win32.SafeHandles;
+
+namespace Galnevia.Host.Platform.Processes;
+
+/// <summary>Starts programs as the user signed in at the console.</summary>
+public static class NativeProcessLauncher
+{
+    /// <summary>What WTSQueryUserToken says for a session nobody is signed in to.</summary>
+    public const int ErrorNoToken = 1008;
+
+    private const int ErrorPrivilegeNotHeld = 1314;
+    private const uint NoSession = 0xFFFFFFFF;
+    private const uint TokenAllAccess = 0xF01FF;
+    private const int SecurityImpersonation = 2;
+    private const int TokenPrimary = 1;
+    private const uint CreateUnicodeEnvironment = 0x00000400;
+
+    /// <summary>
+    /// Starts <paramref name="executable"/> with <paramref name="arguments"/> as the console's user,
+    /// on <c>winsta0\default</c>.
+    /// </summary>
+    /// <exception cref="Win32Exception">
+    /// Windows refused a step; <see cref="ErrorNoToken"/> when nobody is signed in at the console.
+    /// </exception>
+    public static StartedProcess StartInConsoleSession(string executable, IReadOnlyList<string> arguments)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(executable);
+        ArgumentNullException.ThrowIfNull(arguments);
+        var session = ConsoleSession.ActiveSessionId;
+        if (session == NoSession)
+        {
+            throw new Win32Exception(ErrorNoToken, "No session is attached to the console.");
+        }
+
+        using var user = UserToken(session);
+        if (!DuplicateTokenEx(user, TokenAllAccess, IntPtr.Zero, SecurityImpersonation, TokenPrimary, out var token))
+        {
+            throw new Win32Exception(Marshal.GetLastPInvokeError(), "The token of the console's user could not be duplicated");
+        }
+
+        using (token)
+        {
+            // Without its own environment the program would see SYSTEM's profile folders.
+            if (!CreateEnvironmentBlock(out var environment, token, false))
+            {
+                throw new Win32Exception(Marshal.GetLastPInvokeError(), "The environment of the console's user could not be made");
+            }
+
+            try
+            {
+                var startup = new StartupInfo { Size = Marshal.SizeOf<StartupInfo>(), Desktop = "winsta0\\default" };
+                var commandLine = new StringBuilder(Quote(executable));
+                foreach (var argument in arguments)
+                {
+                    commandLine.Append(' ').Append(Quote(argument));
+                }
+
+                if (!CreateProcessAsUser(token, executable, commandLine, IntPtr.Zero, IntPtr.Zero, false,
+                        CreateUnicodeEnvironment, environment, Path.GetDirectoryName(executable), ref startup, out var information))
+                {
+                    throw new Win32Exception(Marshal.GetLastPInvokeError(), $"'{executable}' could not be started in session {session}");
+                }
+
+                CloseHandle(information.Thread);
+                return new StartedProcess(new SafeProcessHandle(information.Process, ownsHandle: true), information.ProcessId);
+            }
+            finally
+            {
+                DestroyEnvironmentBlock(environment);
+            }
+        }
+    }
+
+    /// <summary>The token of the user signed in to the session.</summary>
+    private static SafeAccessTokenHandle UserToken(uint session)
+    {
+        if (WTSQueryUserToken(session, out var token))
+        {
+            return token;
+        }
+
+        var error = Marshal.GetLastPInvokeError();
+        // The call takes SeTcbPrivilege; where it is held but not turned on, it is turned on and
+        // the token asked for again, and the retry's error is the one that counts.
+        if (error == ErrorPrivilegeNotHeld && VirtualCameraSection.EnablePrivilege("SeTcbPrivilege"))
+        {
+            if (WTSQueryUserToken(session, out token))
+            {
+                return token;
+            }
+
+            error = Marshal.GetLastPInvokeError();
+        }
+
+        throw new Win32Exception(error, error == ErrorNoToken
+            ? "Nobody is signed in at the console"
+            : "The token of the console's user could not be had");
+    }
+
+    /// <summary>One argument in the quoting rules of CommandLineToArgvW.</summary>
+    private static string Quote(string argument)
+    {
+        if (argument.Length > 0 && argument.AsSpan().IndexOfAny(' ', '\t', '"') < 0)
+        {
+            return argument;
+        }
+
+        var quoted = new StringBuilder("\"");
+        var backslashes = 0;
+        foreach (var character in argument)
+        {
+            if (character == '\\')
+            {
+                backslashes++;
+                continue;
+            }
+
+            quoted.Append('\\', character == '"' ? backslashes * 2 + 1 : backslashes).Append(character);
+            backslashes = 0;
+        }
+
+        return quoted.Append('\\', backslashes * 2).Append('"').ToString();
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct StartupInfo
+    {
+        public int Size;
+        public string? Reserved;
+        public string? Desktop;
+        public string? Title;
+        public int X;
+        public int Y;
+        public int XSize;
+        public int YSize;
+        public int XCountChars;
+        public int YCountChars;
+        public int FillAttribute;
+        public int Flags;
+        public short ShowWindow;
+        public short Reserved2;
+        public IntPtr Reserved3;
+        public IntPtr StdInput;
+        public IntPtr StdOutput;
+        public IntPtr StdError;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct ProcessInformation
+    {
+        public IntPtr Process;
+        public IntPtr Thread;
+        public uint ProcessId;
+        public uint ThreadId;
+    }
+
+    [DllImport("wtsapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool WTSQueryUserToken(uint sessionId, out SafeAccessTokenHandle token);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DuplicateTokenEx(SafeAccessTokenHandle token, uint access, IntPtr attributes,
+        int impersonationLevel, int tokenType, out SafeAccessTokenHandle duplicate);
+
+    [DllImport("userenv.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool CreateEnvironmentBlock(out IntPtr environment, SafeAccessTokenHandle token,
+        [MarshalAs(UnmanagedType.Bool)] bool inherit);
+
+    [DllImport("userenv.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DestroyEnvironmentBlock(IntPtr environment);
+
+    [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUserW", SetLastError = true, CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool CreateProcessAsUser(SafeAccessTokenHandle token, string applicationName, StringBuilder commandLine,
+        IntPtr processAttributes, IntPtr threadAttributes, [MarshalAs(UnmanagedType.Bool)] bool inheritHandles, uint creationFlags,
+        IntPtr environment, string? currentDirectory, ref StartupInfo startupInfo, out ProcessInformation processInformation);
+
+    [DllImport("kernel32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool CloseHandle(IntPtr handle);
+}
