@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 namespace Galnevia.Host.Streamer;
 
 /// <summary>The streamer process of one Windows session, started by the supervisor above it.</summary>
-internal static class StreamerHost
+internal static partial class StreamerHost
 {
     /// <summary>
     /// 250 ms gives four heartbeats a second.

@@ -1,5 +1,5 @@
 /*
- * Records the times of self-check failures, recognised from the text of warning notices, and
+ * Records and counts the self-check failures, recognised from the text of warning notices, and
  * reports how long the current row of failures has lasted. Note and FailingSeconds share one lock
  * and need the same millisecond clock.
  */
@@ -17,6 +17,10 @@ internal sealed class GuardSelfCheck {
   private readonly object _gate = new();
   private long _rowStart;
   private long _last;
+  private int _failures;
+
+  /// <summary>The self-check failures noted since start.</summary>
+  public int Failures { get { lock (_gate) return _failures; } }
 
   public void Note(string notice, long now) {
     if (notice.Contains("did not show the self-check", StringComparison.Ordinal)) Failed(now);
@@ -28,6 +32,7 @@ internal sealed class GuardSelfCheck {
       // because 2000 ≤ 5000. A failure at 18000 starts a new row, because 6000 > 5000.
       if (_last == 0 || now - _last > RowEndsAfterMilliseconds) _rowStart = now;
       _last = now;
+      _failures++;
     }
   }
 

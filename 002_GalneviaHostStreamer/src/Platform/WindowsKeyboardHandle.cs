@@ -8,4 +8,4 @@ namespace Galnevia.Host.Streamer.Platform;
 /// <param name="IsCopy">Whether the layout is a copy of another one.</param>
 /// <param name="LoadedByUs">Whether the layout was loaded by this process.</param>
 /// <param name="FallbackKlid">The identifier of the layout to fall back to.</param>
-internal sealed record WindowsKeyboardHandle(nint Hkl, string Klid, bool IsCopy, bool LoadedByUs, string FallbackKlid);
+internal sealed record WindowsKeyboardHandle(nint Hkl, string Klid, bool IsCopy, bool LoadedByUs = false, string? FallbackKlid = null);

@@ -130,7 +130,7 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
             dataDirectory,
             sessionId,
             logger,
-            () => InputDesktop.TryAttachCurrentThread(out _, out _),
+            () => Galnevia.Host.Platform.Sessions.InputDesktop.TryAttachCurrentThread(out _, out _),
             RuntimeInformation.OSArchitecture == Architecture.X64,
             WindowsKeyboardWin32.ReadCodeIntegrity)
     {
@@ -328,7 +328,7 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
                     // de-CH".
                     Complete(preparation, new PreparedKeyboardLayout(
                         table.Id,
-                        KeyboardLayoutResult.Activated,
+                        KeyboardLayoutResult.Copy,
                         KeyboardLayoutReason.None,
                         "Galnevia: " + (table.Name.Length == 0 ? table.Language : table.Name),
                         handle));
@@ -368,24 +368,24 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
                 copyHkl = 0;
             }
             // If the install succeeded but the copy could not be used, the reason is
-            // FallbackFailed; otherwise the supervisor's error string decides it.
-            var fallback = install.Ok ? KeyboardLayoutReason.FallbackFailed : InstallReason(install.Error!);
+            // InstallFailed; otherwise the supervisor's error string decides it.
+            var fallback = install.Ok ? KeyboardLayoutReason.InstallFailed : InstallReason(install.Error!);
             // The similar candidate may still need loading here; if that fails, the request fails
-            // with NoActiveLayout.
+            // with NoLayoutOfLanguage.
             if (SimilarCandidate(language, registered) is { } similarCandidate)
             {
                 if (GetStockLayout(similarCandidate.Klid, similarCandidate.Hkl) is { } handle)
                 {
                     Complete(preparation, new PreparedKeyboardLayout(
                         table.Id,
-                        KeyboardLayoutResult.FellBack,
+                        KeyboardLayoutResult.Similar,
                         fallback,
                         _reader.DisplayName(similarCandidate.Klid) ?? string.Empty,
                         handle));
                     return;
                 }
             }
-            Complete(preparation, Failed(table, KeyboardLayoutReason.NoActiveLayout));
+            Complete(preparation, Failed(table, KeyboardLayoutReason.NoLayoutOfLanguage));
             }
         }
         catch (OperationCanceledException cancelled) when (_disposed || preparation.Abandoned)
@@ -434,7 +434,7 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
             // like any other.
             lock (_gate)
             {
-                var failed = Failed(table, KeyboardLayoutReason.FallbackFailed);
+                var failed = Failed(table, KeyboardLayoutReason.InstallFailed);
                 preparation.Layout = failed;
                 preparation.WaitingHolders.Clear();
                 preparation.Completion.TrySetResult(failed);
@@ -773,16 +773,16 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
 
     /// <summary>
     /// Maps the supervisor's install error to a reason; any error not listed becomes
-    /// FallbackFailed.
+    /// InstallFailed.
     /// </summary>
     private static KeyboardLayoutReason InstallReason(string error) => error switch
     {
-        "no-free-slot" or "no-free-id" => KeyboardLayoutReason.NoSpace,
+        "no-free-slot" or "no-free-id" => KeyboardLayoutReason.TooManyLayouts,
         "busy" => KeyboardLayoutReason.Busy,
         "unsupported" => KeyboardLayoutReason.Unsupported,
-        "unavailable" => KeyboardLayoutReason.Unavailable,
+        "unavailable" => KeyboardLayoutReason.ServiceUnavailable,
         "unknown-language" => KeyboardLayoutReason.UnknownLanguage,
-        _ => KeyboardLayoutReason.FallbackFailed,
+        _ => KeyboardLayoutReason.InstallFailed,
     };
 
     /// <summary>
@@ -847,7 +847,7 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
         catch (Exception ex)
         {
             _logger.LogWarning("Activating keyboard layout {Klid} failed ({Error:X8})", handle.Klid, ex.HResult);
-            StateChanged?.Invoke(layout, KeyboardLayoutResult.Failed, KeyboardLayoutReason.ActivationFailed);
+            StateChanged?.Invoke(layout, KeyboardLayoutResult.Failed, KeyboardLayoutReason.ActivateFailed);
         }
     }
 
@@ -862,15 +862,15 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
         {
             return;
         }
-        // Active keeps the prepared result, so an activated copy stays Activated and a similar
-        // layout stays FellBack.
+        // Active keeps the prepared result, so an activated copy stays Copy and a similar
+        // layout stays Similar.
         var (result, reason) = outcome switch
         {
             KeyboardSwitchOutcome.Active => (layout.Result, KeyboardLayoutReason.None),
-            KeyboardSwitchOutcome.FallbackActive => (KeyboardLayoutResult.FellBack, KeyboardLayoutReason.ActivationFailed),
-            KeyboardSwitchOutcome.TargetGoneStockFallback => (KeyboardLayoutResult.FellBack, KeyboardLayoutReason.TargetLayoutGone),
-            KeyboardSwitchOutcome.AllFallbacksFailed => (KeyboardLayoutResult.Failed, KeyboardLayoutReason.ActivationFailed),
-            KeyboardSwitchOutcome.ActivationReverted => (KeyboardLayoutResult.Failed, KeyboardLayoutReason.TargetLayoutGone),
+            KeyboardSwitchOutcome.FallbackActive => (KeyboardLayoutResult.Similar, KeyboardLayoutReason.ActivateFailed),
+            KeyboardSwitchOutcome.TargetGoneStockFallback => (KeyboardLayoutResult.Similar, KeyboardLayoutReason.ActivateFailed),
+            KeyboardSwitchOutcome.AllFallbacksFailed => (KeyboardLayoutResult.Failed, KeyboardLayoutReason.ActivateFailed),
+            KeyboardSwitchOutcome.ActivationReverted => (KeyboardLayoutResult.Failed, KeyboardLayoutReason.ActivateFailed),
             _ => throw new ArgumentOutOfRangeException(nameof(outcome)),
         };
         // Fallback outcomes rename the host layout. The handle's fallback KLID is used when the
