@@ -25,9 +25,6 @@ namespace Galnevia.Host.Streamer;
 
 internal static partial class StreamerHost
 {
-    /// <summary>How long the emergency lock and the lock at the topology's bidding may wait.</summary>
-    private static readonly TimeSpan LockWait = TimeSpan.FromSeconds(5);
-
     /// <summary>
     /// Serves this session for the supervisor on <paramref name="pipeName"/> until it asks the
     /// streamer to stop or its pipe breaks; gives the reason of the stop.
@@ -74,11 +71,11 @@ internal static partial class StreamerHost
         var guard = new InputGuardAdapter(physical, events);
         var placard = new PlacardAdapter(new PlacardWindow(), loggers.CreateLogger("Placard"));
         var topology = new DisplayTopologyAdapter(new DisplayTopology(), loggers.CreateLogger("Topology"), events,
-            () => WorkstationLock.EnsureLocked(LockWait).Locked,
+            () => WorkstationLock.EnsureLocked(StreamerEntry.LockWait).Locked,
             shepherd: new WindowShepherd(new DesktopWindows(), loggers.CreateLogger("Windows")),
             icons: new IconShepherd(new DesktopIcons(), loggers.CreateLogger("Icons")));
         using var displays = new VirtualDisplayAdapter(driver, events, () => DisplayConfig.Query(false).Targets,
-            loggers.CreateLogger("Displays"), lockWorkstation: () => WorkstationLock.EnsureLocked(LockWait).Locked);
+            loggers.CreateLogger("Displays"), lockWorkstation: () => WorkstationLock.EnsureLocked(StreamerEntry.LockWait).Locked);
         using var monitors = new PhysicalMonitorWatch(() => DisplayConfig.Query(false).Targets, TimeProvider.System,
             loggers.CreateLogger("Monitors"));
         using var panel = new SessionPanelAdapter(SessionPanelWindow.ForSession(), SessionPanelWindow.ForLockScreen(),
