@@ -1,5 +1,8 @@
+using Galnevia.Host.Core;
 using Galnevia.Host.Platform.Capture;
 using Galnevia.Host.Platform.Input;
+using Galnevia.Host.Streamer.Platform;
+using Galnevia.Protocol.Session;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Galnevia.Tests.HostStreamer;
@@ -53,6 +56,27 @@ public class InputAndCaptureTests
         Assert.Equal(German, windows.Layout);
     }
 
+    [Fact]
+    public async Task While_the_person_at_the_pc_moves_the_mouse_the_clients_pointer_lands_on_the_ghost_where_its_monitor_is()
+    {
+        var ghost = new MadeUpGhost();
+        using var hold = new PointerHold(ghost, () => new InputGuardHealth(true, null), NullLogger.Instance);
+        using var injector = new InputInjector();
+        var input = new InputInjectorAdapter(injector, NullLogger.Instance, hold, () => []);
+        var layout = new MonitorLayout([
+            new MonitorDescriptor(1, 1920, 1080, 60, 0, 0, true),
+            new MonitorDescriptor(2, 1280, 1024, 60, 1920, 0, false)]);
+        Assert.Equal(StepStatus.Succeeded, (await input.ConfigureAsync(layout, [], default)).Status);
+
+        input.YieldPointer("Ann");
+        hold.OnPhysical(PhysicalInputObservation.Move(3, 4, TimeSpan.Zero));
+        Assert.True(input.PointerAbsolute(2, 10, 20));
+        Assert.True(input.Button(PointerButton.Left, down: true));
+        Assert.Equal([("Ann", 1930, 20), ("Ann", 1930, 20)], ghost.Shown);
+        Assert.Equal([GhostMark.Down], ghost.Marks);
+        Assert.False(input.PointerAbsolute(3, 0, 0));
+    }
+
     [Theory]
     // Colour: half alpha mixes the pointer's and the screen's colour.
     [InlineData(2, new byte[] { 200, 100, 0, 128 }, new byte[] { 100, 50, 0 })]
@@ -75,6 +99,20 @@ public class InputAndCaptureTests
         var box = new byte[] { 7, 7, 7, 0, 7, 7, 7, 0 };
         DxgiDuplicationCapturer.BlendPointer(shape, box, 8, 0, 0, 2, 1);
         Assert.Equal(new byte[] { 7, 7, 7, 0, 0xFF, 0xFF, 0xFF, 0 }, box);
+    }
+
+    private sealed class MadeUpGhost : IGhostPointer
+    {
+        public List<(string Guest, int X, int Y)> Shown { get; } = [];
+        public List<GhostMark> Marks { get; } = [];
+
+        public void Show(string guest, int x, int y) => Shown.Add((guest, x, y));
+
+        public void Press(GhostMark mark) => Marks.Add(mark);
+
+        public void Hide()
+        {
+        }
     }
 
     /// <summary>One focused window on a made-up session that takes any loaded layout but the refused ones.</summary>
