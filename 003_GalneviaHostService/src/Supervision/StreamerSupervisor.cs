@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading.Channels;
 using Galnevia.Host.Runtime;
-using Galnevia.Host.Runtime.Ipc;
 using Galnevia.Host.Runtime.Supervisor;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -11,9 +11,6 @@ using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Galnevia.Host.Core.FrameServer;
-using Galnevia.Host.Core.Ipc;
-using Galnevia.Host.Service.Identity;
 using Galnevia.Host.Service.Keyboard;
 
 namespace Galnevia.Host.Service.Supervision;

@@ -2,13 +2,6 @@
  * Two immutable records: ThisPcFacts collects inputs through init-only properties, and
  * ThisPcAssessment carries the verdict; neither type computes anything itself.
  */
-using Galnevia.Host.Autostart;
-using Galnevia.Host.Displays;
-using Galnevia.Host.Identity;
-using Galnevia.Host.Provisioning;
-using Galnevia.Host.Connection;
-using Galnevia.Host.Peripherals.Diagnostics;
-using Galnevia.Host.Service.Peripherals;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Rest;
 using Galnevia.Updates;
