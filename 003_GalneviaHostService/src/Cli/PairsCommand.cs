@@ -170,7 +170,7 @@ internal static class PairsCommand
         return store.Remove(target, out var reason) switch
         {
             PairRemoveOutcome.Removed => Confirm(environment, target),
-            PairRemoveOutcome.Missing => Fail(environment, "The selected pair is gone."),
+            PairRemoveOutcome.NotThere => Fail(environment, "The selected pair is gone."),
             _ => Fail(environment, $"The record of pairs could not be changed: {reason}"),
         };
     }

@@ -544,9 +544,9 @@ public static partial class ServiceApp
     /// </summary>
     internal static string? GraphicsLine(Platform.Graphics.NvidiaProfileResult result) => result.Outcome switch
     {
-        Platform.Graphics.NvidiaProfileOutcome.Applied =>
+        Platform.Graphics.NvidiaProfileOutcome.Written =>
             "Graphics driver: NVIDIA keeps its card at full speed for the streamer (profile 'Galnevia' written)",
-        Platform.Graphics.NvidiaProfileOutcome.AlreadyApplied =>
+        Platform.Graphics.NvidiaProfileOutcome.AlreadySet =>
             "Graphics driver: NVIDIA profile 'Galnevia' already there",
         Platform.Graphics.NvidiaProfileOutcome.Failed =>
             "Graphics driver: the NVIDIA profile could not be written (" + result.Detail + "); streams may run at half their rate",
@@ -604,7 +604,7 @@ public static partial class ServiceApp
         DisplayDeviceRestart restart = environment.Setup.RestartDisplayDevice();
         switch (restart)
         {
-            case DisplayDeviceRestart.NotPresent:
+            case DisplayDeviceRestart.NotInstalled:
                 // No device to read the value, and no driver to need it — recording is the whole job.
                 return wrote + " (the virtual display driver is not installed; it reads the value when its device starts)";
 

@@ -381,7 +381,7 @@ internal sealed class HostDiagnostics : IAsyncDisposable
     {
         // Connections and authentication helpers are normal product operation.
         // Only Console Mode host-swap state is interesting on its own.
-        if (sessionEvent.Kind is SupervisorSessionEventKind.ConsoleDesired or SupervisorSessionEventKind.HostIdentityChanged)
+        if (sessionEvent.Kind is SupervisorSessionEventKind.ConsoleConnect or SupervisorSessionEventKind.ConsoleDisconnect)
             Interlocked.Increment(ref _consoleChanges);
     }
 

@@ -302,11 +302,11 @@ internal sealed class SupervisorHost : IDisposable
             var result = NvidiaDriverProfile.PreferMaximumPerformance(_streamerFileName);
             switch (result.Outcome)
             {
-                case NvidiaProfileOutcome.Set:
+                case NvidiaProfileOutcome.Written:
                     _logger.LogInformation("Graphics driver: NVIDIA profile '{Profile}' written for {Streamer}",
                         "Galnevia", _streamerFileName);
                     break;
-                case NvidiaProfileOutcome.Unavailable:
+                case NvidiaProfileOutcome.Failed:
                     _logger.LogWarning("Graphics driver: the NVIDIA profile could not be written ({Detail})", result.Detail);
                     break;
                 default:

@@ -28,7 +28,7 @@ public static class KbdDllBuilder
         var bytes = template.Bytes.ToArray();
         template.Validate(bytes);
         var assignment = KbdVirtualKeys.Assign(table, template.Keys);
-        var layoutKey = default(KeyboardLayoutKey);
+        var layoutKey = default(Galnevia.Protocol.Session.KeyboardLayoutKey);
         foreach (var key in template.Keys)
         {
             table.TryGet(key.Usage, out layoutKey);

@@ -536,10 +536,10 @@ internal sealed partial class PairPipeServer : IDisposable
         PairProofVerdict verdict = proof.Check(_options.Keys, DeviceBytes(deviceId), nonce, PairProof.SidHashOf(sid, nonce));
         string? why = verdict switch
         {
-            PairProofVerdict.Valid => null,
-            PairProofVerdict.NotThisDevice => "device",
-            PairProofVerdict.NotOurNonce => "nonce",
-            PairProofVerdict.WrongSession => "sid differs",
+            PairProofVerdict.Ok => null,
+            PairProofVerdict.WrongDevice => "device",
+            PairProofVerdict.WrongNonce => "nonce",
+            PairProofVerdict.WrongSid => "sid differs",
             _ => "signature",
         };
 
@@ -563,7 +563,7 @@ internal sealed partial class PairPipeServer : IDisposable
 
                 // Full and any other outcome fall through to the refused line below, with limit or
                 // record as the reason.
-                case PairRecordOutcome.Full:
+                case PairRecordOutcome.Limit:
                     why = "limit";
                     break;
 
@@ -580,7 +580,7 @@ internal sealed partial class PairPipeServer : IDisposable
 
     /// <summary>Opens the record of pairs of the device, unless the options supply one.</summary>
     PairStore OpenPairs(string deviceId) => _options.OpenPairs?.Invoke(deviceId)
-        ?? new PairStore(_directory, deviceId, _logger, _time, openMutex: false);
+        ?? new PairStore(_directory, deviceId, _logger, _time, throwOnAccessDenied: false);
 
     static byte[] DeviceBytes(string deviceId)
     {

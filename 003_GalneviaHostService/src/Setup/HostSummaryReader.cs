@@ -56,7 +56,7 @@ public sealed record SetupResult(
     /// A reboot-required exit still counts as success, so a caller that must prompt for a restart
     /// has to look at Exit as well; every other exit value counts as failure.
     /// </summary>
-    public bool Succeeded => Exit is SetupExit.Ok or SetupExit.RebootRequired;
+    public bool Succeeded => Exit is SetupExit.Completed or SetupExit.RebootRequired;
 }
 
 /// <summary>

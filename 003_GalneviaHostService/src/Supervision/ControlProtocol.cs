@@ -102,8 +102,8 @@ public static partial class ControlProtocol {
         kind switch {
             SupervisorSessionEventKind.Lock => "lock",
             SupervisorSessionEventKind.Unlock => "unlock",
-            SupervisorSessionEventKind.ConsoleConnected => "console-connect",
-            SupervisorSessionEventKind.ConsoleDisconnected => "console-disconnect",
+            SupervisorSessionEventKind.ConsoleConnect => "console-connect",
+            SupervisorSessionEventKind.ConsoleDisconnect => "console-disconnect",
             SupervisorSessionEventKind.Logon => "logon",
             SupervisorSessionEventKind.Logoff => "logoff",
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
