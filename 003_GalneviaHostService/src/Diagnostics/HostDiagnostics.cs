@@ -138,9 +138,9 @@ internal sealed class HostDiagnostics : IAsyncDisposable
         // when no configuration can be read.
         _reporter = new Reporter(
             outbox,
-            source: "host-service",
+            side: "host-service",
             version: version,
-            deviceId: _config.Current?.DeviceId ?? "unenrolled",
+            installId: _config.Current?.DeviceId ?? "unenrolled",
             enabled: () => _config.Current?.Options.DiagnosticsEnabled ?? true,
             clock: _clock)
         {
@@ -168,7 +168,7 @@ internal sealed class HostDiagnostics : IAsyncDisposable
         // The environment is passed as a callback rather than a value, so it is gathered whenever
         // the crash reporter asks for it instead of once here.
         Crash = new CrashReporter(_reporter,
-            processName: EnvironmentFacts.ProcessName("run"),
+            process: EnvironmentFacts.ProcessName("run"),
             recent: recent,
             environment: () => Environment());
 
@@ -176,9 +176,9 @@ internal sealed class HostDiagnostics : IAsyncDisposable
         // inside the diagnostics folder; 8L * 1024 * 1024 is 8,388,608 bytes.
         _journal = new LogJournal(
             Path.Combine(dataDirectory, "logs"),
-            fileFilter: "*.log",
-            statePath: Path.Combine(DiagnosticsLayout.Folder(dataDirectory), "log-marks.txt"),
-            kind: "logs",
+            pattern: "*.log",
+            marksPath: Path.Combine(DiagnosticsLayout.Folder(dataDirectory), "log-marks.txt"),
+            folderInArchive: "logs",
             maxBytes: 8L * 1024 * 1024);
         // Starting at construction time puts the first periodic excerpt one interval away; the
         // loop's startup call to SendNewLogs stamps it again anyway.
@@ -471,13 +471,13 @@ internal sealed class HostDiagnostics : IAsyncDisposable
             ForcedStops: status.ForcedStops,
             LastExit: status.LastExit,
             UptimeSeconds: Math.Max(0d, (_clock.GetUtcNow() - _started).TotalSeconds),
-            DriverState: Driver(),
+            Driver: Driver(),
             SshRunning: _sshRunning(),
             FreeDiskMb: FreeDiskMb(),
             LogBytes: LogBytes(),
             Warnings: _digest.Warnings,
             Errors: _digest.Errors,
-            Top: _digest.Top(10),
+            TopMessages: _digest.Top(10),
             Sessions: sessions,
             ConsoleChanges: consoleChanges);
 
@@ -519,7 +519,7 @@ internal sealed class HostDiagnostics : IAsyncDisposable
             $"The streamer exited with code {receipt.ExitCode}",
             tail,
             exitCode: receipt.ExitCode,
-            occurredAt: receipt.At) is not null;
+            at: receipt.At) is not null;
     }
 
     private void ReportStreamerExit(string lastExit, DateTimeOffset now)
@@ -553,9 +553,9 @@ internal sealed class HostDiagnostics : IAsyncDisposable
         var tail = Tail(Path.Combine(_dataDirectory, "logs", "streamer-output.previous.log"), 60)
             .Concat(Tail(NewestStreamerLog(), TailLines))
             .ToArray();
-        // occurredAt is the tick that noticed the change, so it can trail the exit by up to one
+        // at is the tick that noticed the change, so it can trail the exit by up to one
         // Poll.
-        Crash.ReportFailure(kind, "The streamer " + lastExit, tail, exitCode: code, occurredAt: now);
+        Crash.ReportFailure(kind, "The streamer " + lastExit, tail, exitCode: code, at: now);
     }
 
     /// <summary>
@@ -607,9 +607,9 @@ internal sealed class HostDiagnostics : IAsyncDisposable
                 "native",
                 $"Windows wrote a dump of {process} ({dump.Name}, {dump.Length / 1024} KB)",
                 tail,
-                file: dump.Length <= MaxDumpBytes ? dump.FullName : null,
-                fileBytes: dump.Length,
-                occurredAt: dump.LastWriteTimeUtc);
+                dump: dump.Length <= MaxDumpBytes ? dump.FullName : null,
+                dumpBytes: dump.Length,
+                at: dump.LastWriteTimeUtc);
             // Marked as reported whatever ReportFailure returned.
             reported.Add(dump.Name);
             changed = true;

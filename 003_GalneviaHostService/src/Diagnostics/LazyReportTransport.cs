@@ -64,7 +64,7 @@ internal sealed class LazyReportTransport : IReportTransport, IDisposable
                 _transport = new HttpReportTransport(
                     pair.Value.Server,
                     ReportCredentials.Device(() => _read() is var c && c.HasValue ? (c.Value.DeviceId, c.Value.DeviceSecret) : null),
-                    innerHandler: null);
+                    handler: null);
             }
             return _transport;
         }

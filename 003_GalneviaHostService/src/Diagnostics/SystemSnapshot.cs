@@ -88,7 +88,7 @@ public static class SystemSnapshot
         StringBuilder text = new();
         Section(text, "The load of the last second", LoadLines);
         Section(text, "Graphics drivers", DriverLines);
-        Section(text, "Power and memory", () => [.. DesktopFacts.PowerAndMemory()]);
+        Section(text, "Power and memory", () => [DesktopFacts.PowerAndMemory()]);
         Section(text, "Event log System, last 2 minutes", () => EventLines("System"));
         Section(text, "Event log Application, last 2 minutes", () => EventLines("Application"));
         return text.ToString();

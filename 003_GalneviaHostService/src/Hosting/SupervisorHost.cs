@@ -193,9 +193,9 @@ internal sealed class SupervisorHost : IDisposable
         // The crash-reporter lambda reads _diagnostics when called, and _diagnostics is assigned
         // further down. It therefore yields null if it is called before the constructor finishes.
         _supervisor = new StreamerSupervisor(options, launcher, sessions: sessions,
-            attention: new SecureAttention(), emergencyLock, TimeProvider.System,
-            log: _logger, streamerLog: _loggers.CreateLogger("Streamer"),
-            hangEvidence: new HangEvidence(dataDirectory, streamerPath, machine,
+            secureAttention: new SecureAttention(), emergencyLock, TimeProvider.System,
+            logger: _logger, streamerLogger: _loggers.CreateLogger("Streamer"),
+            hangs: new HangEvidence(dataDirectory, streamerPath, machine,
                 // A method rather than the reporter read here: the diagnostics are built below.
                 () => _diagnostics.Crash, _loggers.CreateLogger("Diagnostics")));
 
@@ -263,7 +263,7 @@ internal sealed class SupervisorHost : IDisposable
         {
             // Only the service announces its lifecycle.
             _lifecycle = new HostLifecyclePublisher(dataDirectory, _loggers.CreateLogger("Lifecycle"),
-                computerName: () => _supervisor.LastPresenceId);
+                presence: () => _supervisor.LastPresenceId);
         }
 
         // Non-Exception objects are ignored. Otherwise the exception is logged and reported as
@@ -277,7 +277,7 @@ internal sealed class SupervisorHost : IDisposable
             }
 
             _logger.LogCritical(exception, "Unhandled exception; the service exits");
-            _diagnostics.Crash.Report(exception, isFatal: true);
+            _diagnostics.Crash.Report(exception, fatal: true);
             _diagnostics.FlushAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult();
         };
         AppDomain.CurrentDomain.UnhandledException += _onUnhandled;
@@ -371,7 +371,7 @@ internal sealed class SupervisorHost : IDisposable
         _supervising = Task.Run(() => _supervisor.RunAsync());
         // Runs until _statusStop is cancelled in Stop.
         _reporting = Task.Run(() => StatusFileWriter.RunAsync(_supervisor, _sessions, _dataDirectory,
-            TimeProvider.System, log: _logger, cancellation: _statusStop.Token));
+            TimeProvider.System, logger: _logger, cancellationToken: _statusStop.Token));
 
         _ssh?.Start();
         _pairs?.Start();
@@ -386,7 +386,7 @@ internal sealed class SupervisorHost : IDisposable
             // same token as the status file.
             _mirroring = Task.Run(() => LiveStatusMirror.RunAsync(
                 _supervisor, new HostSummaryStore(RegistryHive.LocalMachine, "SOFTWARE\\Galnevia\\Host"),
-                TimeProvider.System, log: _logger, cancellation: _statusStop.Token));
+                TimeProvider.System, logger: _logger, cancellationToken: _statusStop.Token));
         }
 
         if (_updater is not null)
@@ -437,7 +437,7 @@ internal sealed class SupervisorHost : IDisposable
         // The message is passed as a template value, so braces inside it are not read as
         // placeholders.
         _logger.LogCritical(exception, "{Message}", message);
-        _diagnostics.Crash.Report(exception, isFatal: true);
+        _diagnostics.Crash.Report(exception, fatal: true);
     }
 
     /// <summary>The machine is going to sleep: tells the supervisor and announces it.</summary>

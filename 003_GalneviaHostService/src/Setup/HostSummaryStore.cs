@@ -219,12 +219,12 @@ public sealed class HostSummaryStore : IHostSummaryReader
             return null;
         }
 
-        // Kind falls back to Unknown where it is absent or not a defined member. For example, the
-        // text 42 parses as a number but fails IsDefined, so it reads as Unknown.
+        // Kind falls back to VbCable, the one kind the setup installs, where it is absent or not a
+        // defined member. For example, the text 42 parses as a number but fails IsDefined, so it reads as VbCable.
         return new MicrophoneCableRecord
         {
             Kind = Text(key, "Cable.Kind") is { } kind && Enum.TryParse(kind, out MicrophoneCableKind value)
-                && Enum.IsDefined(value) ? value : MicrophoneCableKind.Unknown,
+                && Enum.IsDefined(value) ? value : MicrophoneCableKind.VbCable,
             DeviceCreated = Flag(key, "Cable.DeviceCreated"),
             InstanceId = Text(key, "Cable.InstanceId"),
             DeviceMark = Text(key, "Cable.DeviceMark"),

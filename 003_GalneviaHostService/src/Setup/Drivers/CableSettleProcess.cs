@@ -155,9 +155,9 @@ public static class CableSettleProcess
         using var audio = new WasapiMicrophoneSystem();
 
         // The status collected from WASAPI and the Plug and Play devices is searched with
-        // MicrophoneCablePreference.Installed. The result carries either the cable or a reason.
+        // MicrophoneCablePreference.VbCable, the cable the setup installs. The result carries either the cable or a reason.
         var cable = MicrophoneDriverStatus.Collect(audio, new PnpDriverDeviceReader()).FindCable(
-            MicrophoneCablePreference.Installed
+            MicrophoneCablePreference.VbCable
         );
 
         // A found cable yields Done with the lines Settle returns. Otherwise the single reason

@@ -106,7 +106,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
     private static readonly TimeSpan ClockSlack = TimeSpan.FromSeconds(5);
 
     /// <summary>The cables looked for on the computer, in this order.</summary>
-    private static readonly MicrophoneCableKind[] Kinds = [MicrophoneCableKind.VbAudio, MicrophoneCableKind.VbCable];
+    private static readonly MicrophoneCableKind[] Kinds = [MicrophoneCableKind.GalneviaDriver, MicrophoneCableKind.VbCable];
 
     /// <summary>The hardware identifier of this cable's device.</summary>
     internal static string HardwareId => MicrophoneCableKinds.HardwareIds(MicrophoneCableKind.VbCable)[0];
@@ -188,7 +188,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
                 say("this PC has no cable to carry the microphone of a client, and this build of Galnevia carries none: the host "
                   + "has no microphone for redirected devices until " + Product + " is installed (" + VbCablePackage.Origin
                   + "; run the setup again then)");
-                return new MicrophoneCableResult(MicrophoneCableOutcome.NoSource, says, AcquisitionLeftAWarning: false);
+                return new MicrophoneCableResult(MicrophoneCableOutcome.NoSource, says, RestartRequired: false);
             }
 
             var setup = Path.Combine(_package.Directory, VbCablePackage.SetupFileName);
@@ -197,7 +197,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
             if (_program.Look(setup) != VbCableSetupFile.OfThePackage)
             {
                 say(Product + " was not installed: '" + setup + "' is not the setup program this build of Galnevia was made with");
-                return new MicrophoneCableResult(MicrophoneCableOutcome.Failed, says, AcquisitionLeftAWarning: false);
+                return new MicrophoneCableResult(MicrophoneCableOutcome.Failed, says, RestartRequired: false);
             }
 
             // The defaults the host has now are the ones the endpoints are settled against
@@ -211,7 +211,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
             // Null means no device appeared; RunSetup has already written the record and the
             // message.
             if (acquisitionLeftAWarning is null)
-                return new MicrophoneCableResult(MicrophoneCableOutcome.Failed, says, AcquisitionLeftAWarning: false);
+                return new MicrophoneCableResult(MicrophoneCableOutcome.Failed, says, RestartRequired: false);
 
             // The endpoints are settled against the defaults read before the program ran, and
             // their messages follow the install message.
@@ -225,7 +225,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
             // Trailing whitespace and periods are cut so the message reads as one clause; for
             // example "Access is denied. " becomes "Access is denied".
             say(Product + " was not installed: " + ex.Message.TrimEnd().TrimEnd('.'));
-            return new MicrophoneCableResult(MicrophoneCableOutcome.Failed, says, AcquisitionLeftAWarning: false);
+            return new MicrophoneCableResult(MicrophoneCableOutcome.Failed, says, RestartRequired: false);
         }
 
         void say(string text) => says.Add(text);
@@ -249,7 +249,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
     /// </summary>
     private (MicrophoneCableKind Kind, string InstanceId)? FindCable()
     {
-        // VbAudio is looked for before VbCable, so when both are present the VbAudio device is the
+        // The own driver is looked for before VbCable, so when both are present its device is the
         // one reported. Within a kind, the first hardware identifier with any device wins, and its
         // first instance is taken.
         foreach (var kind in Kinds)
@@ -302,7 +302,7 @@ public sealed class VbCableInstaller : IMicrophoneCableInstaller
             lines.Add("its device " + instanceId + " is not working ("
                       + (state.HasProblem ? DeviceProblems.Describe(state.ProblemCode) : "it is not started") + "): "
                       + "the host has no microphone for redirected devices until it works, and a restart of Windows may be all it needs");
-        return new MicrophoneCableResult(MicrophoneCableOutcome.AlreadyThere, lines, AcquisitionLeftAWarning: false);
+        return new MicrophoneCableResult(MicrophoneCableOutcome.AlreadyThere, lines, RestartRequired: false);
     }
 
     /// <summary>

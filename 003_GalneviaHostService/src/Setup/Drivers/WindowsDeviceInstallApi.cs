@@ -164,7 +164,7 @@ public sealed class WindowsDeviceInstallApi : IDeviceInstallApi
                 );
             },
             timeout: timeout,
-            context: "UpdateDriverForPlugAndPlayDevicesW"
+            description: "UpdateDriverForPlugAndPlayDevicesW"
         );
 
         // A failed call is thrown with the error captured in the outcome, not one read now on this
