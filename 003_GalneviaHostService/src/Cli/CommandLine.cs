@@ -133,6 +133,187 @@ public static class CommandLine
         builder.Append('"');
     }
 
+    /// <summary>
+    /// Reads the supervisor's command line into the command it asks for, or the sentence that says
+    /// what was not understood. <paramref name="variableLookup"/> answers for the environment, so
+    /// that 'enroll' without --user and --code can take the code from GALNEVIA_ENROLL_CODE.
+    /// </summary>
+    public static CommandLineResult Parse(IReadOnlyList<string> args, Func<string, string> variableLookup)
+    {
+        ArgumentNullException.ThrowIfNull(args);
+        ArgumentNullException.ThrowIfNull(variableLookup);
+        if (args.Count == 0)
+        {
+            return Fail("No command was given.");
+        }
+
+        // The words that are not options, in order, and the options with their values.
+        var words = new List<string>();
+        var values = new Dictionary<string, string>(StringComparer.Ordinal);
+        var switches = new HashSet<string>(StringComparer.Ordinal);
+        for (var index = 0; index < args.Count; index++)
+        {
+            var argument = args[index];
+            if (argument is "--help" or "-h" or "-?" or "/?" || (index == 0 && argument == "help"))
+            {
+                return Ok(new HelpCommand());
+            }
+
+            if (ValueOptions.Contains(argument, StringComparer.Ordinal))
+            {
+                // "-" is a value ("--code -" reads the standard input); any other word that starts
+                // with "--" is the next option, so this one was left without its value.
+                if (index + 1 >= args.Count || args[index + 1].StartsWith("--", StringComparison.Ordinal))
+                {
+                    return Fail($"The option {argument} needs a value.");
+                }
+
+                if (!values.TryAdd(argument, args[++index]))
+                {
+                    return Fail($"The option {argument} is given twice.");
+                }
+            }
+            else if (argument is "--yes" or "--start")
+            {
+                switches.Add(argument);
+            }
+            else if (argument.StartsWith("--", StringComparison.Ordinal))
+            {
+                return Fail($"Unknown option '{argument}'.");
+            }
+            else
+            {
+                words.Add(argument);
+            }
+        }
+
+        var command = words.Count == 0 ? string.Empty : words[0];
+        var data = values.GetValueOrDefault("--data") ?? DefaultDataDirectory;
+        string? Value(string option) => values.GetValueOrDefault(option);
+
+        // Each command names the options it takes; any other option given is a mistake.
+        string[] allowed = command switch
+        {
+            "enroll" => ["--data", "--server", "--user", "--name", "--password-file", "--code"],
+            "install" => ["--data", "--start"],
+            "uninstall" or "run" or "status" => ["--data"],
+            "trust" => ["--data", "--scope", "--client", "--windows-user", "--yes"],
+            "pairs" => ["--data", "--yes"],
+            _ => [],
+        };
+        if (allowed.Length == 0)
+        {
+            return Fail(command.Length == 0 ? "No command was given." : $"Unknown command '{command}'.");
+        }
+
+        if (values.Keys.Concat(switches).FirstOrDefault(option => !allowed.Contains(option)) is { } stray)
+        {
+            return Fail($"The option {stray} does not go with {command}.");
+        }
+
+        // Commands without a further word.
+        if (command is not ("trust" or "pairs") && words.Count > 1)
+        {
+            return Fail($"Unexpected argument '{words[1]}'.");
+        }
+
+        switch (command)
+        {
+            case "enroll":
+                if (Value("--server") is not { } server)
+                {
+                    return Fail("enroll needs --server <url>.");
+                }
+
+                if (Value("--user") is { } user)
+                {
+                    return Value("--code") is not null
+                        ? Fail("enroll takes --user or --code, not both.")
+                        : Ok(new EnrollCommand(data, server, user, Value("--name"), Value("--password-file")));
+                }
+
+                if (Value("--password-file") is not null)
+                {
+                    return Fail("--password-file goes with --user.");
+                }
+
+                if (Value("--code") is { } code)
+                {
+                    return Ok(code == "-"
+                        ? new EnrollWithCodeCommand(data, server, Value("--name"), EnrollCodeSource.StandardInput, null)
+                        : new EnrollWithCodeCommand(data, server, Value("--name"), EnrollCodeSource.Argument, code));
+                }
+
+                return string.IsNullOrWhiteSpace(variableLookup(EnrollCodeVariable))
+                    ? Fail($"enroll needs --user <name> or --code <code|->, or the environment variable {EnrollCodeVariable}.")
+                    : Ok(new EnrollWithCodeCommand(data, server, Value("--name"), EnrollCodeSource.Environment, null));
+
+            case "install":
+                return Ok(new InstallCommand(data, switches.Contains("--start")));
+            case "uninstall":
+                return Ok(new UninstallCommand(data));
+            case "run":
+                return Ok(new RunCommand(data));
+            case "status":
+                return Ok(new StatusCommand(data));
+
+            case "trust":
+            {
+                if (Value("--scope") is { } scope && scope is not ("device" or "account"))
+                {
+                    return Fail("--scope is device or account.");
+                }
+
+                var sub = words.Count > 1 ? words[1] : "list";
+                var selection = words.Count > 2 ? words[2] : null;
+                if (words.Count > 3)
+                {
+                    return Fail($"Unexpected argument '{words[3]}'.");
+                }
+
+                switch (sub)
+                {
+                    case "list":
+                        return selection is not null || values.Keys.Any(option => option != "--data") || switches.Count > 0
+                            ? Fail("trust list takes no further argument.")
+                            : Ok(new TrustListCommand(data));
+                    case "add":
+                        return selection is null
+                            ? Fail("trust add needs a row or an account key prefix.")
+                            : Ok(new TrustAddCommand(data, selection, Value("--scope"), Value("--client"), Value("--windows-user"), switches.Contains("--yes")));
+                    case "remove":
+                        return selection is null
+                            ? Fail("trust remove needs a row or an account key prefix.")
+                            : Value("--windows-user") is not null
+                                ? Fail("The option --windows-user does not go with trust remove.")
+                                : Ok(new TrustRemoveCommand(data, selection, Value("--scope"), Value("--client"), switches.Contains("--yes")));
+                    default:
+                        return Fail($"Unknown trust command '{sub}'.");
+                }
+            }
+
+            default:
+            {
+                var sub = words.Count > 1 ? words[1] : null;
+                switch (sub)
+                {
+                    case "list" when words.Count == 2 && switches.Count == 0:
+                        return Ok(new PairsListCommand(data));
+                    case "list":
+                        return Fail("pairs list takes no further argument.");
+                    case "remove" when words.Count == 3:
+                        return Ok(new PairsRemoveCommand(data, words[2], switches.Contains("--yes")));
+                    case "remove":
+                        return Fail("pairs remove needs one pair: <key>:<end of SID>.");
+                    case null:
+                        return Fail("pairs needs list or remove.");
+                    default:
+                        return Fail($"Unknown pairs command '{sub}'.");
+                }
+            }
+        }
+    }
+
     /// <summary>The result of a line that was understood.</summary>
     private static CommandLineResult Ok(ServiceCommand command) => new(command, null);
 
