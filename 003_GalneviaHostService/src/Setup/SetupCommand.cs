@@ -141,5 +141,89 @@ public static class SetupArguments
         return list;
     }
 
+    /// <summary>
+    /// Reads the line that starts with <see cref="CommandWord"/> or <see cref="WorkerWord"/>. The
+    /// code comes from <c>--code</c> (<c>-</c> for the standard input), from the window's pipe, or
+    /// else from the environment variable, which the console reads when the code is asked for.
+    /// </summary>
+    /// <param name="args">The whole line, the command word first.</param>
+    /// <returns>The command, or why the line could not be read.</returns>
+    public static SetupArgumentsResult Parse(IReadOnlyList<string> args)
+    {
+        ArgumentNullException.ThrowIfNull(args);
+        if (args.Count == 0 || args[0] is not (CommandWord or WorkerWord))
+        {
+            return Fail("The setup starts with 'setup'.");
+        }
+
+        var values = new Dictionary<string, string>(StringComparer.Ordinal);
+        var switches = new HashSet<string>(StringComparer.Ordinal);
+        for (var index = 1; index < args.Count; index++)
+        {
+            var argument = args[index];
+            if (Array.IndexOf(ValueOptions, argument) >= 0)
+            {
+                // "-" is a value (--code - reads the standard input); an option is not.
+                if (index + 1 >= args.Count || args[index + 1].StartsWith("--", StringComparison.Ordinal))
+                {
+                    return Fail($"The option {argument} needs a value.");
+                }
+
+                if (!values.TryAdd(argument, args[++index]))
+                {
+                    return Fail($"The option {argument} is given twice.");
+                }
+            }
+            else if (Array.IndexOf(Switches, argument) >= 0)
+            {
+                switches.Add(argument);
+            }
+            else
+            {
+                return Fail(argument.StartsWith("--", StringComparison.Ordinal)
+                    ? $"Unknown option '{argument}'."
+                    : $"Unexpected argument '{argument}'.");
+            }
+        }
+
+        var remove = switches.Contains("--remove");
+        if (remove && values.Keys.FirstOrDefault(option => option is "--server" or "--code" or "--name") is { } stray)
+        {
+            return Fail($"The option {stray} does not go with --remove.");
+        }
+
+        if (remove && switches.Contains("--enroll-again"))
+        {
+            return Fail("The option --enroll-again does not go with --remove.");
+        }
+
+        var pipe = values.GetValueOrDefault("--pipe");
+        var code = values.GetValueOrDefault("--code");
+        var source = code switch
+        {
+            "-" => SetupCodeSource.StandardInput,
+            not null => SetupCodeSource.Argument,
+            null when pipe is not null => SetupCodeSource.Window,
+            null => SetupCodeSource.Environment,
+        };
+        if (pipe is not null && code is not null)
+        {
+            return Fail("With --pipe the code comes from the window, not from --code.");
+        }
+
+        return new SetupArgumentsResult(new SetupCommand(
+            Worker: args[0] == WorkerWord,
+            Remove: remove,
+            Server: values.GetValueOrDefault("--server"),
+            DeviceName: values.GetValueOrDefault("--name"),
+            CodeSource: source,
+            Code: source == SetupCodeSource.Argument ? code : null,
+            EnrollAgain: switches.Contains("--enroll-again"),
+            DataDirectory: values.GetValueOrDefault("--data") ?? Cli.CommandLine.DefaultDataDirectory,
+            Json: switches.Contains("--json"),
+            PipeName: pipe,
+            Relaunched: switches.Contains("--relaunched")), null);
+    }
+
     private static SetupArgumentsResult Fail(string error) => new(null, error);
 }

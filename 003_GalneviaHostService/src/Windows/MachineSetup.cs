@@ -44,10 +44,10 @@ internal sealed class MachineSetup : IMachineSetup
     private const string BackupValue = "SoftwareSasGenerationBefore";
 
     /// <summary>Registry key holding the SudoVDA virtual display driver settings.</summary>
-    private const string DisplayDriverKey = @"SOFTWARE\SudoMaker\SudoVDA";
+    internal const string DisplayDriverKey = @"SOFTWARE\SudoMaker\SudoVDA";
 
     /// <summary>The watchdog seconds value name.</summary>
-    private const string DisplayWatchdogValue = "watchdog";
+    internal const string DisplayWatchdogValue = "watchdog";
 
     /// <summary>Hardware ID of the SudoVDA virtual display device.</summary>
     private const string DisplayDriverHardwareId = @"root\sudomaker\sudovda";
@@ -165,7 +165,7 @@ internal sealed class MachineSetup : IMachineSetup
     ///   Removes the key at the path and each ancestor while they are empty,
     ///   stopping at the first key that has values, subkeys or cannot be deleted.
     /// </summary>
-    private static void DeleteEmptyKeys(RegistryKey machine, string path)
+    internal static void DeleteEmptyKeys(RegistryKey machine, string path)
     {
         // The loop stops once the path has no separator, so the top-level key is never removed.
         // Example: SOFTWARE\Galnevia\Host tries Host, then SOFTWARE\Galnevia, then stops at
