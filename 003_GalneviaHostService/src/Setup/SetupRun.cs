@@ -163,6 +163,8 @@ internal sealed class SetupRun
         End(enrollState, enrollDetail);
 
         Begin(SetupStep.Service);
+        // A report counts only when it was written after this: an older one is of the service that was replaced.
+        var registeredAt = DateTimeOffset.UtcNow;
         var created = _machine.Registrar.Install(new ServiceRegistration(ServiceApp.ServiceName, ServiceApp.ServiceDisplayName,
             ServiceApp.ServiceDescription, installed, ["run", "--data", data]));
         if (_machine.Registrar.Query(ServiceApp.ServiceName) is not (ServiceRunState.Running or ServiceRunState.StartPending))
@@ -177,7 +179,7 @@ internal sealed class SetupRun
         {
             End(SetupStepState.Skipped, "the PC is not linked to an account yet");
         }
-        else if (await WaitForReportAsync(data).ConfigureAwait(false) is { } phase)
+        else if (await WaitForReportAsync(data, registeredAt).ConfigureAwait(false) is { } phase)
         {
             End(SetupStepState.Done, phase);
         }
@@ -216,6 +218,7 @@ internal sealed class SetupRun
         {
             var earlier = Read(store => store.ReadCableRecord());
             var result = cable.Install(earlier, record => _machine.Summary.WriteCableRecord(record), _cancellationToken);
+            _restart |= result.RestartRequired;
             foreach (var line in result.Lines)
             {
                 _outside.Log(line);
@@ -274,13 +277,13 @@ internal sealed class SetupRun
             : (config, null, SetupStepState.Done, $"device {config.DeviceId}");
     }
 
-    /// <summary>The phase of the service's first fresh report, or null where none came in time.</summary>
-    private async Task<string?> WaitForReportAsync(string data)
+    /// <summary>The phase of the service's first report written since <paramref name="since"/>, or null where none came in time.</summary>
+    private async Task<string?> WaitForReportAsync(string data, DateTimeOffset since)
     {
         var waited = TimeSpan.Zero;
         while (true)
         {
-            if (Platform.ReadStatus(data) is { } status && status.WrittenUtc >= Platform.BootTime
+            if (Platform.ReadStatus(data) is { } status && status.WrittenUtc >= since
                 && status.Phase is nameof(SupervisorPhase.Running) or nameof(SupervisorPhase.Starting)
                     or nameof(SupervisorPhase.WaitingForConsoleSession))
             {
