@@ -42,7 +42,7 @@ internal static partial class DeviceChecks
 		DeviceKind.Camera,
 		DeviceKind.Speaker,
 		DeviceKind.Printer,
-		DeviceKind.Other,
+		DeviceKind.Unspecified,
 	];
 
 	/// <summary>
@@ -94,8 +94,8 @@ internal static partial class DeviceChecks
 	{
 		using var harness = DeviceHarness.Start(
 		[
-			MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Waiting,
-				DeviceFailureCode.InUse, "the cable is a default playback device of the PC") with
+			MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Offered,
+				DeviceFailureCode.Occupied, "the cable is a default playback device of the PC") with
 			{
 				Occupants = DeviceOccupants.Unnamed,
 			},
@@ -123,7 +123,7 @@ internal static partial class DeviceChecks
 
 		// A new status with the same id 1 must replace the text of the existing first line, not
 		// add a second one, while the level stays Problem.
-		harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Waiting, DeviceFailureCode.InUse, "the cable is in use there"));
+		harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Offered, DeviceFailureCode.Occupied, "the cable is in use there"));
 		Pump.Until(() => board.Lines[0].Text.EndsWith("the cable is in use there", StringComparison.Ordinal), "the line to follow", 10000);
 		Expect.Equal(DeviceLevel.Problem, board.Lines[0].Level, "still a problem");
 	}
@@ -164,7 +164,7 @@ internal static partial class DeviceChecks
 		using var lent = LentDevices.Create(MadeUpDevices.Everything, maker);
 		using var harness = DeviceHarness.Start(
 		[
-			MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Waiting, DeviceFailureCode.None, ""),
+			MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Offered, DeviceFailureCode.None, ""),
 		], lent);
 		var window = harness.Window;
 		var board = harness.Controller.Devices!;
@@ -198,7 +198,7 @@ internal static partial class DeviceChecks
 		using var lent = LentDevices.Create(new DeviceChoices { Printers = [MadeUpDevices.Office] }, maker);
 		using var harness = DeviceHarness.Start(
 		[
-			MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Working, DeviceFailureCode.None, ""),
+			MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Ready, DeviceFailureCode.None, ""),
 		], lent, TimeSpan.FromSeconds(30));
 		var window = harness.Window;
 		var printer = lent.Options.Printers[0];
@@ -241,7 +241,7 @@ internal static partial class DeviceChecks
 		// keeps using the session and the window.
 		var harness = DeviceHarness.Start(
 		[
-			MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Working, DeviceFailureCode.None, ""),
+			MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Ready, DeviceFailureCode.None, ""),
 		], null);
 		var session = harness.Session;
 		var controller = harness.Controller;
@@ -253,7 +253,7 @@ internal static partial class DeviceChecks
 
 		// Events raised after the end must neither bring back a board nor show a notice; Pump.For
 		// gives them time to arrive.
-		session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Gone, DeviceFailureCode.NotFound, "the printer is gone"));
+		session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Closed, DeviceFailureCode.NoSuchDevice, "the printer is gone"));
 		session.RaiseDevicesUnsupported("too late");
 		Pump.For(30);
 		Expect.True(!window.Notices.IsActive, "and nothing is said");
@@ -266,14 +266,14 @@ internal static partial class DeviceChecks
 	{
 		using var harness = DeviceHarness.Start(
 		[
-			MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Working, DeviceFailureCode.None, ""),
+			MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Ready, DeviceFailureCode.None, ""),
 		], null, TimeSpan.FromMilliseconds(150));
 		var window = harness.Window;
 		window.ClientSize = new Size(640, 360);
 
 		// First notice lasts 150 ms and the second 1200 ms, so the first leaves while the second
 		// stays.
-		window.ShowNotice(NoticeKind.Information, "first", TimeSpan.FromMilliseconds(150));
+		window.ShowNotice(NoticeKind.Info, "first", TimeSpan.FromMilliseconds(150));
 		window.ShowNotice(NoticeKind.Problem, "second", TimeSpan.FromMilliseconds(1200));
 		Expect.Same(["first", "second"], window.Notices.Lines, "one under the other");
 		Expect.True(window.Notices.Width > 0 && window.Notices.Height > 0, "the notice has a size");
@@ -304,12 +304,12 @@ internal static partial class DeviceChecks
 		Pump.Until(() => !window.Notices.IsActive, "the last notice to go", 10000);
 
 		// Text of spaces only must show nothing.
-		window.ShowNotice(NoticeKind.Information, "   ", TimeSpan.FromSeconds(1));
+		window.ShowNotice(NoticeKind.Info, "   ", TimeSpan.FromSeconds(1));
 		Expect.True(!window.Notices.IsActive, "a notice without words is no notice");
 
 		for (var i = 0; i < 9; i++)
 		{
-			window.ShowNotice(NoticeKind.Information, "line " + i, TimeSpan.FromSeconds(30));
+			window.ShowNotice(NoticeKind.Info, "line " + i, TimeSpan.FromSeconds(30));
 		}
 		Expect.Same(["line 5", "line 6", "line 7", "line 8"], window.Notices.Lines, "no more than four lines, the newest");
 	}
@@ -395,6 +395,11 @@ internal static partial class DeviceChecks
 			Controller = controller;
 		}
 
+		/// <summary>
+		/// The made-up session the checks raise events on and read the requests of.
+		/// </summary>
+		public FakeClientSession Session { get; }
+
 		public SessionController Controller { get; }
 
 		/// <summary>
@@ -408,13 +413,13 @@ internal static partial class DeviceChecks
 		/// </summary>
 		public bool Answer { get; set; }
 
-		public QuestionBox? LastBox { get; private set; }
+		public QuestionBox LastBox { get; private set; }
 
-		public static DeviceHarness Start(Galnevia.Client.Core.Devices.DeviceStatus[] statuses, LentDevices? lent, TimeSpan? noticeTime = null, Action<FakeClientSession>? beforeStart = null)
+		public static DeviceHarness Start(Galnevia.Client.Core.Devices.DeviceStatus[] statuses, LentDevices? lent = null, TimeSpan? noticeTime = null, Action<FakeClientSession>? beforeStart = null)
 		{
 			// A windowed plan over FormChecks.TwoScreens; if planning fails, the harness cannot
 			// start, and the planner's error goes into the exception.
-			if (!LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Windowed }, FormChecks.TwoScreens, out var plan, out var error, null))
+			if (!LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single1080p }, FormChecks.TwoScreens, out var plan, out var error, null))
 			{
 				throw new SelfCheckException("the plan for the device check: " + error);
 			}

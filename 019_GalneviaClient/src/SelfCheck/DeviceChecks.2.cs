@@ -131,8 +131,8 @@ internal static partial class DeviceChecks
             "microphone: the microphone cable of the remote PC is in use: the host said so",
             SessionDeviceTexts.DeviceLineText(
                 MadeUpDevices.Status(
-                    1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.InUse,
-                    DeviceFailureCode.FeedInUse, "the host said so"),
+                    1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Offered,
+                    DeviceFailureCode.Occupied, "the host said so"),
                 false, false),
             "a status without the occupants at all");
 
@@ -208,7 +208,7 @@ internal static partial class DeviceChecks
                     DeviceKind.Microphone,
                     MadeUpDevices.Headset.Name,
                     "microphone: in use",
-                    DeviceLevel.Occupied,
+                    DeviceLevel.Problem,
                     true,
                     null),
                 invisibleBothWays),
@@ -222,7 +222,7 @@ internal static partial class DeviceChecks
             SessionDeviceTexts.DeviceLineText(
                 MadeUpDevices.Status(
                     1, DeviceKind.Microphone, MadeUpDevices.Headset.Name,
-                    DeviceState.Unsupported, DeviceFailureCode.FeedInUse, string.Empty),
+                    DeviceState.Unsupported, DeviceFailureCode.Occupied, string.Empty),
                 false, false),
             "an answer of unsupported with that code");
         // A Closed state with the same code keeps the same words in parentheses as the unsupported
@@ -232,7 +232,7 @@ internal static partial class DeviceChecks
             SessionDeviceTexts.DeviceLineText(
                 MadeUpDevices.Status(
                     1, DeviceKind.Microphone, MadeUpDevices.Headset.Name,
-                    DeviceState.Closed, DeviceFailureCode.FeedInUse, string.Empty),
+                    DeviceState.Closed, DeviceFailureCode.Occupied, string.Empty),
                 false, false),
             "a close with that code");
 
@@ -301,7 +301,7 @@ internal static partial class DeviceChecks
             DeviceKind.Microphone,
             MadeUpDevices.Headset.Name,
             "microphone: in use",
-            DeviceLevel.Occupied,
+            DeviceLevel.Problem,
             true,
             oneHolder.Occupants);
         // The first question for a program that can be asked to close begins with "Close ... on
@@ -390,12 +390,12 @@ internal static partial class DeviceChecks
         // running" and gives no advice.
         Expect.Equal(
             "Made-up recorder is still running.",
-            After(DeviceOccupantCloseStatus.Refused, false, DeviceFailureCode.None, continues: true),
+            After(DeviceOccupantCloseStatus.StillRunning, false, DeviceFailureCode.None, continues: true),
             "still running, and the next question follows");
         Expect.Equal(
             "Made-up recorder is still running (the program has no window to ask to close).",
             After(
-                DeviceOccupantCloseStatus.Refused,
+                DeviceOccupantCloseStatus.StillRunning,
                 false,
                 DeviceFailureCode.None,
                 "the program has no window to ask to close",
@@ -405,7 +405,7 @@ internal static partial class DeviceChecks
         Expect.Equal(
             "Made-up recorder is still running (the program was asked to close and is still running).",
             After(
-                DeviceOccupantCloseStatus.Refused,
+                DeviceOccupantCloseStatus.StillRunning,
                 false,
                 DeviceFailureCode.None,
                 "the program was asked to close and is still running",
@@ -416,32 +416,32 @@ internal static partial class DeviceChecks
         Expect.Equal(
             "Made-up recorder is still running (it has no window to ask). Close it on the remote PC.",
             After(
-                DeviceOccupantCloseStatus.Refused, false, DeviceFailureCode.None, "it has no window to ask"),
+                DeviceOccupantCloseStatus.StillRunning, false, DeviceFailureCode.None, "it has no window to ask"),
             "still running, and Galnevia may not end it");
         // After ending, there is nothing left to ask. The advice appears even though continues is
         // true.
         Expect.Equal(
             "Made-up recorder is still running. Close it on the remote PC.",
-            After(DeviceOccupantCloseStatus.Refused, true, DeviceFailureCode.None, continues: true),
+            After(DeviceOccupantCloseStatus.StillRunning, true, DeviceFailureCode.None, continues: true),
             "still running after it was ended");
-        // Busy with host words puts those words after a colon, with no closing period.
+        // Refused with host words puts those words after a colon, with no closing period.
         Expect.Equal(
             "Made-up recorder was not closed: the PC is locked",
             After(
-                DeviceOccupantCloseStatus.Busy, false,
-                DeviceFailureCode.ScreenLocked, "the PC is locked"),
+                DeviceOccupantCloseStatus.Refused, false,
+                DeviceFailureCode.AccessDenied, "the PC is locked"),
             "refused, with the reason of the host");
-        // Without host words, ScreenLocked is put into the client's own words: "the remote PC does
+        // Without host words, AccessDenied is put into the client's own words: "the remote PC does
         // not allow it now".
         Expect.Equal(
             "Made-up recorder was not closed: the remote PC does not allow it now",
-            After(DeviceOccupantCloseStatus.Busy, false, DeviceFailureCode.ScreenLocked),
+            After(DeviceOccupantCloseStatus.Refused, false, DeviceFailureCode.AccessDenied),
             "refused, with a reason of ours");
-        // RateLimited has its own fallback, which tells the user to wait a minute before trying
+        // LimitReached has its own fallback, which tells the user to wait a minute before trying
         // again.
         Expect.Equal(
             "Made-up recorder was not closed: too many requests; try again in a minute",
-            After(DeviceOccupantCloseStatus.Busy, false, DeviceFailureCode.RateLimited),
+            After(DeviceOccupantCloseStatus.Refused, false, DeviceFailureCode.LimitReached),
             "refused, too often");
         // Failed together with the ended flag gives "could not be ended", followed by the host's
         // words after a colon.
@@ -449,7 +449,7 @@ internal static partial class DeviceChecks
             "Made-up recorder could not be ended: Windows would not let Galnevia end it",
             After(
                 DeviceOccupantCloseStatus.Failed, true,
-                DeviceFailureCode.ScreenLocked, "Windows would not let Galnevia end it"),
+                DeviceFailureCode.AccessDenied, "Windows would not let Galnevia end it"),
             "ending it failed");
         // A null answer means no reply came. The report offers a retry or closing the program on
         // the remote PC.
@@ -481,11 +481,11 @@ internal static partial class DeviceChecks
         DeviceFailureCode[] codes =
         [
             DeviceFailureCode.None,
-            DeviceFailureCode.ScreenLocked,
-            DeviceFailureCode.RateLimited,
-            DeviceFailureCode.VoicemeeterUnavailable,
-            DeviceFailureCode.InvalidValue,
-            DeviceFailureCode.FeedInUse,
+            DeviceFailureCode.AccessDenied,
+            DeviceFailureCode.LimitReached,
+            DeviceFailureCode.ComponentMissing,
+            DeviceFailureCode.MalformedParameters,
+            DeviceFailureCode.Occupied,
             (DeviceFailureCode)999,
         ];
         // Every answer, including null and the cast value, meets every code: 7 answers × 7 codes ×
@@ -494,8 +494,8 @@ internal static partial class DeviceChecks
         {
             null,
             DeviceOccupantCloseStatus.Closed,
+            DeviceOccupantCloseStatus.StillRunning,
             DeviceOccupantCloseStatus.Refused,
-            DeviceOccupantCloseStatus.Busy,
             DeviceOccupantCloseStatus.Failed,
             DeviceOccupantCloseStatus.Gone,
             (DeviceOccupantCloseStatus)9,
@@ -530,4 +530,11 @@ internal static partial class DeviceChecks
                 "the text shows the number of a code: " + sentence);
         }
     }
+
+    /// <summary>
+    /// What is said after the remote PC answered about MadeUpDevices.Recorder. ended is true for a
+    /// request to end the program; continues is true when a question to end it may still follow.
+    /// </summary>
+    private static string After(DeviceOccupantCloseStatus? status, bool ended, DeviceFailureCode detail, string text = "", bool continues = false) =>
+        OccupantText(status, ended, detail, text, canEnd: continues);
 }

@@ -260,7 +260,7 @@ internal static partial class DeviceChecks
         Expect.Same(new List<string> { "No microphone found" }, part.Items(DeviceGroup.Microphone), "a PC without a microphone says so");
         Expect.Same(new List<string> { "No camera found" }, part.Items(DeviceGroup.Camera), "a PC without a camera says so");
         Expect.Equal("No printer found", part.PrintersStatusText, "a PC without a printer says so");
-        Expect.True(!part.CanTick(DeviceGroup.Printer) && !part.IsOn(DeviceGroup.Printer), "no printer to tick");
+        Expect.True(!part.CanTick(DeviceGroup.Printers) && !part.IsOn(DeviceGroup.Printers), "no printer to tick");
         // The sound is on in the settings, but with no output to lend, LendsAnything is false.
         Expect.True(!host.Devices.LendsAnything, "nothing is lent");
         // Having no devices is said in each list, so the note under the lists stays empty.
@@ -304,7 +304,7 @@ internal static partial class DeviceChecks
             "the cameras, by name: none of them was asked anything");
         Expect.True(!part.IsOn(DeviceGroup.Camera) && part.CanTick(DeviceGroup.Camera), "the camera is off by default");
         Expect.Equal(string.Empty, part.NoteText, "nothing is wrong, so nothing is said under the lists");
-        Expect.True(!part.IsOn(DeviceGroup.Printer) && part.CanTick(DeviceGroup.Printer), "the printers are off by default");
+        Expect.True(!part.IsOn(DeviceGroup.Printers) && part.CanTick(DeviceGroup.Printers), "the printers are off by default");
         // Each printer line is its name with a short note. The default printer is marked, and the
         // others say why they are not plain paper printers or not ready. The lines follow the
         // catalogue order.
@@ -314,7 +314,7 @@ internal static partial class DeviceChecks
             "Made-up PDF writer - asks for a file name when it prints",
             "Made-up notebook - a virtual printer",
             "Made-up network printer - did not say what it can do, offline",
-        }, part.Items(DeviceGroup.Printer), "the printers, a word beside the ones that are not paper or not ready");
+        }, part.Items(DeviceGroup.Printers), "the printers, a word beside the ones that are not paper or not ready");
         // The default printer is ticked even while the printer group is off. The ticks only count
         // once the group is on: the choices below hold no printers yet.
         Expect.Same(new List<string> { MadeUpDevices.Office.Name }, part.TickedPrinterNames, "the default printer is ticked at first");
@@ -329,7 +329,7 @@ internal static partial class DeviceChecks
         part.Tick(DeviceGroup.Microphone, true);
         part.Pick(DeviceGroup.Microphone, MadeUpDevices.Headset.Name);
         part.Tick(DeviceGroup.Camera, true);
-        part.Tick(DeviceGroup.Printer, true);
+        part.Tick(DeviceGroup.Printers, true);
         part.TickPrinter(MadeUpDevices.PdfWriter.Name, true);
         part.TickPrinter(MadeUpDevices.Silent.Name, true);
         // Office was ticked from the start, so it has to be unticked for only the two picked
@@ -380,7 +380,7 @@ internal static partial class DeviceChecks
             // and not the default entry.
             Expect.Equal(MadeUpDevices.Headphones.Name, samePart.SelectedText(DeviceGroup.Sound), "the same output again");
             Expect.Equal(MadeUpDevices.Headset.Name, samePart.SelectedText(DeviceGroup.Microphone), "the same microphone again");
-            Expect.True(samePart.IsOn(DeviceGroup.Microphone) && samePart.IsOn(DeviceGroup.Camera) && samePart.IsOn(DeviceGroup.Printer), "the same kinds are on");
+            Expect.True(samePart.IsOn(DeviceGroup.Microphone) && samePart.IsOn(DeviceGroup.Camera) && samePart.IsOn(DeviceGroup.Printers), "the same kinds are on");
             Expect.Same(new List<string> { MadeUpDevices.PdfWriter.Name, MadeUpDevices.Silent.Name }, samePart.TickedPrinterNames,
                 "the same printers are ticked");
             // All the saved ids are in the same catalogues, so the note must not contain its text

@@ -206,13 +206,13 @@ internal static partial class DeviceChecks
         Expect.True(board != null && !board.Any, "and nothing to list");
 
         // A pause puts up a banner that says nothing of devices.
-        h.Session.Raise(RemoteSessionState.Connected, EndReason.Idle);
+        h.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent);
         // The banner changes as the window handles the state change, so Pump.Until waits for that
         // before the text is read.
         Pump.Until(() => window.Banner.IsActive, "the paused banner");
         Expect.Equal("paused: someone is at the remote PC", window.Banner.Text, "nothing of devices on the banner");
-        // Joined with no end reason is the state that should take the paused banner down again.
-        h.Session.Raise(RemoteSessionState.Joined, EndReason.None);
+        // Active with no end reason is the state that should take the paused banner down again.
+        h.Session.Raise(RemoteSessionState.Active, EndReason.None);
         Pump.Until(() => !window.Banner.IsActive, "the banner to go");
         // Leaving the pause must not put up a notice in place of the banner.
         Expect.True(!window.Notices.IsActive, "no notice");

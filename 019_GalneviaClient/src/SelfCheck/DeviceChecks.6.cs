@@ -34,13 +34,13 @@ internal static partial class DeviceChecks
     {
         // Four devices in mixed states; the first argument of each status is the redirect id that
         // later steps use, for example SwitchOff(1) for the microphone. The printer starts as
-        // Removing with Busy and a reason, which the board shows as waiting to try again, not as a
+        // Offered with Busy and a reason, which the board shows as waiting to try again, not as a
         // problem.
         using var harness = DeviceHarness.Start([
-            MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Attached),
-            MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Attaching),
-            MadeUpDevices.Status(3, DeviceKind.Audio, MadeUpDevices.Speakers.Name, DeviceState.Attached),
-            MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Removing, DeviceFailureCode.Busy, "the host is busy; the device is offered again in a moment")]);
+            MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Ready),
+            MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Pending),
+            MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name, DeviceState.Ready),
+            MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Offered, DeviceFailureCode.Busy, "the host is busy; the device is offered again in a moment")]);
 
         var window = harness.Window;
         // A missing board stops the check here with a named SelfCheckException instead of a null
@@ -55,7 +55,7 @@ internal static partial class DeviceChecks
                 "camera: the remote PC is setting it up", "printer Office laser: the remote PC is still removing the one before; trying again"],
             board.Lines.Select(line => line.Text),
             "a line for each device, the sound first");
-        // Attached reads as Working, and Attaching and Removing both read as Waiting, so neither
+        // Ready reads as Working, and Pending and Offered both read as Waiting, so neither
         // the busy printer nor the camera that is being set up turns the button's text to a
         // warning.
         Expect.Same(
@@ -92,8 +92,8 @@ internal static partial class DeviceChecks
         // the only event.
         Expect.Same(["close device 1"], harness.Session.Events, "the session is told to close the device");
         Pump.Until(() => board.Lines.Any(line => line.Text == "microphone: switched off for this session"), "the line of the microphone to change");
-        // A device the user ended is Missing, not Problem, so the bar keeps the plain text.
-        Expect.Equal(DeviceLevel.Missing, board.Lines.First(line => line.RedirectId == 1).Level, "a device that the user ended is not a problem");
+        // A device the user ended is Off, not Problem, so the bar keeps the plain text.
+        Expect.Equal(DeviceLevel.Off, board.Lines.First(line => line.RedirectId == 1).Level, "a device that the user ended is not a problem");
         Expect.Equal("Devices", window.Bar.DevicesText, "and nothing is wrong");
 
         // It is not off twice, and a device that is not there cannot be switched off.
@@ -101,13 +101,13 @@ internal static partial class DeviceChecks
         Expect.True(!board.SwitchOff(99), "a device that is not there cannot be switched off");
 
         // The report that was already on its way does not bring the microphone back.
-        harness.Session.RaiseOldReport(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Attached));
+        harness.Session.RaiseOldReport(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Ready));
         // No condition can be waited for, because nothing should change, so the loop is pumped for
         // a fixed span to give a stale report time to be applied wrongly.
         Pump.For(30);
         Expect.Equal("microphone: switched off for this session", board.Lines.First(line => line.RedirectId == 1).Text,
             "the line is not brought back to life by an old report");
-        // A false result here shows that the user's mark survived the Attached report, not only
+        // A false result here shows that the user's mark survived the Ready report, not only
         // the text of the line.
         Expect.True(!board.SwitchOff(1), "and the mark of the user is still there, so a second try changes nothing");
         Expect.Equal("microphone: switched off for this session", board.Lines.First(line => line.RedirectId == 1).Text,
@@ -126,7 +126,7 @@ internal static partial class DeviceChecks
 
         // A device the host refuses is told about, because nobody asked for it to go away.
         harness.Session.RaiseDevice(MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name,
-            DeviceState.Refused, DeviceFailureCode.CannotControl));
+            DeviceState.Unsupported, DeviceFailureCode.UnsupportedSystem));
         Pump.Until(() => window.Notices.IsActive, "the notice about the camera");
         Expect.Same(["camera: the remote PC cannot take a camera (its Windows is too old)"], window.Notices.Lines, "what is said");
         Expect.True(window.Notices.IsProblem, "as a problem");
@@ -134,13 +134,13 @@ internal static partial class DeviceChecks
         Expect.Equal(DeviceLevel.Problem, board.Lines.First(line => line.RedirectId == 2).Level, "a camera that is refused is a problem");
 
         // A sound device that falls, by itself, is told about.
-        harness.Session.RaiseDevice(MadeUpDevices.Status(3, DeviceKind.Audio, MadeUpDevices.Speakers.Name,
-            DeviceState.Removed, DeviceFailureCode.DeviceFailed, "the output device was unplugged"));
+        harness.Session.RaiseDevice(MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name,
+            DeviceState.Closed, DeviceFailureCode.InternalError, "the output device was unplugged"));
         Pump.Until(() => window.Notices.Lines.Count == 2, "the second notice");
         Expect.Equal("sound: failed: the output device was unplugged", window.Notices.Lines[1], "what is said about the sound");
 
         // A printer that comes and is ready is not told about.
-        harness.Session.RaiseDevice(MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Attached));
+        harness.Session.RaiseDevice(MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Ready));
         Pump.Until(() => board.Lines.Any(line => line.Text == "printer Office laser: ready for the remote PC"), "the printer to be ready");
         // A printer becoming ready changes only its line; the count of notices stays at the two
         // from before.
@@ -148,7 +148,7 @@ internal static partial class DeviceChecks
 
         // A host that lends no devices: the lines become one, and one notice says so.
         harness.Session.RaiseDevice(MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name,
-            DeviceState.Refused, DeviceFailureCode.None, "the host does not support device redirection"));
+            DeviceState.Unsupported, DeviceFailureCode.None, "the host does not support device redirection"));
         // The printer's refusal and the unsupported report carry the same reason, yet the board
         // collapses to a single line and, as checked below, the notice appears only once.
         harness.Session.RaiseDevicesUnsupported("the host does not support device redirection");
@@ -189,14 +189,14 @@ internal static partial class DeviceChecks
         // All three devices are attached, so the first pause can close the microphone and the
         // camera while the sound keeps playing.
         using var harness = DeviceHarness.Start([
-            MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Attached),
-            MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Attached),
-            MadeUpDevices.Status(3, DeviceKind.Audio, MadeUpDevices.Speakers.Name, DeviceState.Attached)]);
+            MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Ready),
+            MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Ready),
+            MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name, DeviceState.Ready)]);
         var window = harness.Window;
         var board = harness.Controller.Devices!;
 
         // The microphone and the camera are closed; the sound is not, so the reason names exactly those two.
-        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserActive, string.Empty);
+        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => window.Banner.IsActive, "the paused banner");
         Expect.Equal(
             "paused: someone is at the remote PC\nThe microphone and the camera of this PC are closed until the session goes on.",
@@ -216,7 +216,7 @@ internal static partial class DeviceChecks
 
         // The user switches the camera off: the next pause names only the microphone.
         Expect.True(board.SwitchOff(2), "the camera is switched off");
-        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserActive, string.Empty);
+        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => window.Banner.IsActive, "the paused banner, again");
         // With one device left the sentence uses the singular "is" instead of "are".
         Expect.Equal(
@@ -229,9 +229,9 @@ internal static partial class DeviceChecks
 
         // A pause that closes none of the three says nothing about devices.
         using var quiet = DeviceHarness.Start([
-            MadeUpDevices.Status(3, DeviceKind.Audio, MadeUpDevices.Speakers.Name, DeviceState.Attached),
-            MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Attached)]);
-        quiet.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserActive, string.Empty);
+            MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name, DeviceState.Ready),
+            MadeUpDevices.Status(4, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Ready)]);
+        quiet.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => quiet.Window.Banner.IsActive, "the paused banner of the quiet one");
         Expect.Equal("paused: someone is at the remote PC", quiet.Window.Banner.Text,
             "sound and printers are not closed in a way that the user must be told");
@@ -244,16 +244,16 @@ internal static partial class DeviceChecks
     public static void WindowTellsWhenADeviceIsClosedWithoutAnyoneAsking()
     {
         using var harness = DeviceHarness.Start([
-            MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Attaching),
-            MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Attached),
-            MadeUpDevices.Status(3, DeviceKind.Audio, MadeUpDevices.Speakers.Name, DeviceState.Attached)]);
+            MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name, DeviceState.Pending),
+            MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Ready),
+            MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name, DeviceState.Ready)]);
         var window = harness.Window;
         var board = harness.Controller.Devices!;
 
         // A removal with no failure code but with a reason, while the session is still running,
         // counts as unasked: the line reads "closed:" followed by the reason, and it is a problem.
         harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Printer, MadeUpDevices.Office.Name,
-            DeviceState.Removed, DeviceFailureCode.None, "the host did not make the device ready in time"));
+            DeviceState.Closed, DeviceFailureCode.None, "the host did not make the device ready in time"));
         Pump.Until(() => window.Notices.IsActive, "the notice about the printer");
         Expect.Same(["printer Office laser: closed: the host did not make the device ready in time"], window.Notices.Lines, "what is said");
         Expect.Equal("Devices (!)", window.Bar.DevicesText, "the button shows that something is wrong");
@@ -264,16 +264,16 @@ internal static partial class DeviceChecks
         // are read as caused by the end and not as unasked.
         harness.Session.Raise(RemoteSessionState.Ended, EndReason.Superseded, "restarting");
         harness.Session.RaiseDevice(MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name,
-            DeviceState.Removed, DeviceFailureCode.None, "the session ended"));
-        harness.Session.RaiseDevice(MadeUpDevices.Status(3, DeviceKind.Audio, MadeUpDevices.Speakers.Name,
-            DeviceState.Removed, DeviceFailureCode.None, "the session ended"));
+            DeviceState.Closed, DeviceFailureCode.None, "the session ended"));
+        harness.Session.RaiseDevice(MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name,
+            DeviceState.Closed, DeviceFailureCode.None, "the session ended"));
         // The sound is the last of the two removals raised, so waiting for its line also covers
         // the camera's.
         Pump.Until(() => board.Lines.Any(line => line.Text == "sound: closed: the session ended"), "the devices to be closed by the end of the session");
 
         // Nothing is added to what was said: the end of the session closes them for a reason the user knows.
         Expect.Equal(1, window.Notices.Lines.Count, "nothing more is said");
-        // Devices closed by the end are Missing, not Problem, unlike the printer closed before it.
-        Expect.True(board.Lines.Where(line => line.RedirectId is 2 or 3).All(line => line.Level == DeviceLevel.Missing), "they are over, and nothing is wrong with them");
+        // Devices closed by the end are Off, not Problem, unlike the printer closed before it.
+        Expect.True(board.Lines.Where(line => line.RedirectId is 2 or 3).All(line => line.Level == DeviceLevel.Off), "they are over, and nothing is wrong with them");
     }
 }

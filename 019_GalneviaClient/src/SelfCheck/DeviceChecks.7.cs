@@ -32,11 +32,11 @@ internal static partial class DeviceChecks
         // `with` copies the record and changes only its demand, so this status and every later
         // variant keep the same redirect id 2, kind and name. The board therefore treats each of
         // them as an update to one camera line.
-        DeviceStatus offCamera = MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Available)
+        DeviceStatus offCamera = MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Ready)
             with { Demand = DeviceDemand.None };
         // The speakers (id 3) are in the harness so that the camera is not the only device, and
         // the lookup by redirect id 2 must pick out the camera line.
-        using var harness = DeviceChecks.DeviceHarness.Start([MadeUpDevices.Status(3, DeviceKind.Speakers, MadeUpDevices.Speakers.Name, DeviceState.Available), offCamera]);
+        using var harness = DeviceChecks.DeviceHarness.Start([MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name, DeviceState.Ready), offCamera]);
         SessionWindow window = harness.Window;
         DeviceBoard board = harness.Controller.Devices;
 
@@ -44,11 +44,11 @@ internal static partial class DeviceChecks
         // latest event, not one that was taken earlier.
         DeviceLine CameraLine() => board.Lines.First(line => line.RedirectId == 2);
 
-        // Unusable is the expected level for a camera that only waits for demand, yet the next two
+        // Waiting is the expected level for a camera that only waits for demand, yet the next two
         // checks require that the button stays plain and no notice is shown. So this level must
         // not count as a fault.
         Expect.Equal(@"camera: off; it turns on when a program on the remote PC uses it", CameraLine().Text, "a camera that nobody on the remote PC uses");
-        Expect.Equal(DeviceLevel.Unusable, CameraLine().Level, "it waits for the remote PC");
+        Expect.Equal(DeviceLevel.Waiting, CameraLine().Level, "it waits for the remote PC");
         Expect.Equal("Devices", window.Bar.DevicesText, "nothing is wrong");
         Expect.True(!window.Notices.IsActive, "and nothing is said about a camera that is off");
 
@@ -59,16 +59,16 @@ internal static partial class DeviceChecks
         Pump.Until(() => window.Notices.IsActive, "the notice that the camera is on");
         Expect.Same([@"The camera of this PC is on: Zoom Meetings on the remote PC is using it."], window.Notices.Lines, "what is said");
         Expect.Equal(@"camera: in use by Zoom Meetings on the remote PC", CameraLine().Text, "the line names the program");
-        Expect.Equal(DeviceLevel.Ok, CameraLine().Level, "the camera works");
+        Expect.Equal(DeviceLevel.Working, CameraLine().Level, "the camera works");
         Expect.Equal("Devices", window.Bar.DevicesText, "and nothing is wrong");
 
-        // Locked with LocalControl is the pair that pauses the session. It is raised while the
+        // Paused with LocalUserPresent is the pair that pauses the session. It is raised while the
         // camera is in use, so the banner must report the device.
-        harness.Session.Raise(RemoteSessionState.Locked, EndReason.LocalControl);
+        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent);
         Pump.Until(() => window.Banner.IsActive, "the paused banner");
         // The camera is on here, so closing it for the pause cuts off the program that is using it, and the
         // banner says so.
-        Expect.Equal(SessionDeviceTexts.PausedBanner(programIsInTheWay: false, deviceIsInTheWay: true), window.Banner.Text, "the banner says that the camera is closed");
+        Expect.Equal(SessionDeviceTexts.PausedBanner(microphone: false, camera: true), window.Banner.Text, "the banner says that the camera is closed");
         Expect.Equal(@"camera: closed while someone is at the remote PC", CameraLine().Text, "and so does the line");
         // Going back to Active while the demand is still on repeats the on-notice as a second
         // entry, at index 1, not as a change to the first.
@@ -82,12 +82,12 @@ internal static partial class DeviceChecks
         Pump.Until(() => window.Notices.Lines.Count == 3, "the notice that the camera is off");
         Expect.Equal(@"The camera of this PC is off again: nothing on the remote PC is using it.", window.Notices.Lines[2], "what is said");
         Expect.Equal(@"camera: off; it turns on when a program on the remote PC uses it", CameraLine().Text, "the line is back");
-        Expect.Equal(DeviceLevel.Unusable, CameraLine().Level, "and it waits again");
+        Expect.Equal(DeviceLevel.Waiting, CameraLine().Level, "and it waits again");
 
         // This is the same pause as before, but now the camera is off. The check below expects the
         // plain banner text, which shows that the device part of the banner depends on the demand
         // at the moment of the pause.
-        harness.Session.Raise(RemoteSessionState.Locked, EndReason.LocalControl);
+        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent);
         Pump.Until(() => window.Banner.IsActive, "the paused banner, again");
         // The camera is off here, so closing it would cut nothing off, and the banner does not speak of it at all.
         Expect.Equal("paused: someone is at the remote PC", window.Banner.Text, "a camera that was off is not closed by the pause");
@@ -125,13 +125,13 @@ internal static partial class DeviceChecks
 
         // An old Galnevia on the remote PC says that out as the closed state, with the word of it: the line
         // says that and why, and the word is shown.
-        using var old = DeviceChecks.DeviceHarness.Start([MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Unavailable)]);
+        using var old = DeviceChecks.DeviceHarness.Start([MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Offered)]);
         // The reason text that comes with a Closed state is shown after "camera: closed:" both on
         // the line and in the notice.
         old.Session.RaiseDevice(MadeUpDevices.Status(2, DeviceKind.Camera, MadeUpDevices.SecondCamera.Name, DeviceState.Closed, DeviceFailureCode.None, "the remote PC has an older Galnevia that would keep it on for the whole session; update Galnevia there to use it"));
         Pump.Until(() => old.Window.Notices.IsActive, "the notice about the older Galnevia");
         Expect.Same([@"camera: closed: the remote PC has an older Galnevia that would keep it on for the whole session; update Galnevia there to use it"], old.Window.Notices.Lines, "what is said");
-        // Unlike the Unusable camera at the start, a Closed camera sets the mark on the Devices
+        // Unlike the Waiting camera at the start, a Closed camera sets the mark on the Devices
         // button.
         Expect.Equal("Devices (!)", old.Window.Bar.DevicesText, "the button shows that something is wrong");
     }
@@ -156,7 +156,7 @@ internal static partial class DeviceChecks
         // The speakers are available, so they are the device with nothing to wait for.
         using var harness = DeviceChecks.DeviceHarness.Start([
             MadeUpDevices.Occupied(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, "Made-up cable", [MadeUpDevices.Recorder, MadeUpDevices.Sounds]),
-            MadeUpDevices.Status(3, DeviceKind.Speakers, MadeUpDevices.Speakers.Name, DeviceState.Available),
+            MadeUpDevices.Status(3, DeviceKind.Speaker, MadeUpDevices.Speakers.Name, DeviceState.Ready),
         ]);
         SessionWindow window = harness.Window;
         // A null board becomes a SelfCheckException that names it, so the failure shows what was
@@ -204,7 +204,7 @@ internal static partial class DeviceChecks
         Expect.Contains(window.Notices.Lines[1], @"in use by Made-up stubborn tool.", "it names the other program");
 
         // Working again is said again, and the line follows.
-        harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Available));
+        harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Ready));
         Pump.Until(() => window.Notices.Lines.Count == 3, "the notice that the microphone works");
         // The notice that the microphone works again uses the same text as the board line.
         Expect.Equal(@"microphone: in use by the remote PC", window.Notices.Lines[2], "what is said");
@@ -213,7 +213,7 @@ internal static partial class DeviceChecks
 
         // While the session is paused there is no program to close.
         harness.Session.RaiseDevice(MadeUpDevices.Occupied(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, "Made-up cable", [MadeUpDevices.Recorder]));
-        harness.Session.Raise(RemoteSessionState.Locked, EndReason.LocalControl);
+        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent);
         Pump.Until(() => window.Banner.IsActive, "the paused banner");
         Expect.Same([SessionDeviceTexts.SwitchOffDevice], DeviceChecks.ItemsOfTheMicrophone(harness).Select(item => item.Text ?? string.Empty), "nothing to close while the session is paused");
     }
@@ -251,9 +251,9 @@ internal static partial class DeviceChecks
         // The program is not shut by the ask, so the second question comes up by itself, in a box with OK and
         // Cancel and Cancel the default, so that a key typed for the remote PC does not end the program.
         harness.Answer = false;
-        // NoWindowToClose with an empty reason means the ask did not shut the program. The second
+        // StillRunning with an empty reason means the ask did not shut the program. The second
         // question follows from that result alone.
-        harness.Session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.NoWindowToClose, DeviceFailureCode.None, string.Empty);
+        harness.Session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.StillRunning, DeviceFailureCode.None, string.Empty);
         Pump.Until(() => harness.PeekQuestions().Count == 1, "the second question");
         IReadOnlyList<string> second = harness.TakeQuestions();
         Expect.Contains(second[0], @"End it anyway?", "the second question asks to end it");
@@ -278,7 +278,7 @@ internal static partial class DeviceChecks
         ItemsOfTheMicrophone(harness)[0].PerformClick();
         Expect.Equal(1, harness.TakeQuestions().Count, "the first question again");
         Expect.Equal(QuestionBox.AfterAClick, harness.LastBox, "which follows a click again");
-        harness.Session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.NoWindowToClose, DeviceFailureCode.None, @"the program has no window to ask to close");
+        harness.Session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.StillRunning, DeviceFailureCode.None, @"the program has no window to ask to close");
         Pump.Until(() => harness.PeekQuestions().Count == 1, "the second question again");
         string endingQuestion = harness.TakeQuestions()[0];
         Expect.Contains(endingQuestion, @"End it anyway?", "the second question");
@@ -297,8 +297,8 @@ internal static partial class DeviceChecks
         // remote PC sends a new status for the microphone.
         Expect.Equal(DeviceLevel.Problem, board.Lines.First(line => line.RedirectId == 1).Level, "the result alone does not change the device");
 
-        harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Available));
-        // The button clears only after the Available status arrives.
+        harness.Session.RaiseDevice(MadeUpDevices.Status(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, DeviceState.Ready));
+        // The button clears only after the Ready status arrives.
         Pump.Until(() => board.Lines.First(line => line.RedirectId == 1).Text == "microphone: in use by the remote PC", "the microphone to work");
         Expect.Equal("Devices", window.Bar.DevicesText, "nothing is wrong any more");
     }
@@ -326,13 +326,13 @@ internal static partial class DeviceChecks
 
         // Answered before it is asked: the ask reaches the remote PC and comes back refused.
         harness.Answer = true;
-        // ProgramRefused puts the reason after "was not closed:". TooMany with an empty reason
+        // Refused puts the reason after "was not closed:". LimitReached with an empty reason
         // uses a fixed text that asks the user to wait.
-        AskFails(DeviceOccupantCloseStatus.CouldNotCloseTheProgram, DeviceFailureCode.ProgramRefused, "the PC is locked", @"Made-up recorder was not closed: the PC is locked");
-        AskFails(DeviceOccupantCloseStatus.CouldNotCloseTheProgram, DeviceFailureCode.TooMany, String.Empty, @"Made-up recorder was not closed: too many requests; try again in a minute");
-        // CouldNotEndTheProgram after an ask is worded as "could not be closed", and the remote
+        AskFails(DeviceOccupantCloseStatus.Refused, DeviceFailureCode.AccessDenied, "the PC is locked", @"Made-up recorder was not closed: the PC is locked");
+        AskFails(DeviceOccupantCloseStatus.Refused, DeviceFailureCode.LimitReached, String.Empty, @"Made-up recorder was not closed: too many requests; try again in a minute");
+        // Failed after an ask is worded as "could not be closed", and the remote
         // PC's reason follows the colon.
-        AskFails(DeviceOccupantCloseStatus.CouldNotEndTheProgram, DeviceFailureCode.None, @"Windows would not let Galnevia close it", @"Made-up recorder could not be closed: Windows would not let Galnevia close it");
+        AskFails(DeviceOccupantCloseStatus.Failed, DeviceFailureCode.None, @"Windows would not let Galnevia close it", @"Made-up recorder could not be closed: Windows would not let Galnevia close it");
         // A remote PC too old to answer at all: the reason is not shown, and the notice says what to do.
         AskFails(null, DeviceFailureCode.None, @"the host did not answer the request to close the program", @"The remote PC did not answer the request to close Made-up recorder. It may be an older version of Galnevia; try again, or close the program on the remote PC.");
         Expect.True(window.Notices.IsProblem, "as a problem");
@@ -385,8 +385,8 @@ internal static partial class DeviceChecks
         Expect.Same(["close program 1 21 end"], harness.Session.Events, "the program is ended");
 
         // What the remote PC made of the ending is what is said about it, in the window the user is at.
-        harness.Session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.CouldNotEndTheProgram, DeviceFailureCode.ProgramRefused, @"Windows would not let Galnevia end it");
-        // After an end request, the same CouldNotEndTheProgram status reads "could not be ended",
+        harness.Session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.Failed, DeviceFailureCode.AccessDenied, @"Windows would not let Galnevia end it");
+        // After an end request, the same Failed status reads "could not be ended",
         // while after an ask it reads "could not be closed".
         Pump.Until(() => window.Notices.Lines[^1] == @"Made-up stubborn tool could not be ended: Windows would not let Galnevia end it", "the notice that it could not be ended");
         // A failed ending gives only a notice. No question follows, unlike a failed ask.

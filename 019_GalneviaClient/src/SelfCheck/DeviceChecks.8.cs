@@ -306,7 +306,7 @@ internal static partial class DeviceChecks
 
         internal bool IsError(Galnevia.Client.Redirection.DeviceLine line)
         {
-            return line.Level == DeviceLevel.Error;
+            return line.Level == DeviceLevel.Problem;
         }
 
         internal string TextOfLine4(Galnevia.Client.Redirection.DeviceLine line)
@@ -433,9 +433,9 @@ internal static partial class DeviceChecks
 
         internal bool AcceptedReady()
         {
-            // Ready only when the Accepted group's list state is exactly Ready. Any other state,
+            // Ready only when the Sound group's list state is exactly Ready. Any other state,
             // such as one still loading, gives false.
-            return part.StateOf(DeviceGroup.Accepted) == Galnevia.Client.UI.DevicesSection.ListState.Ready;
+            return part.StateOf(DeviceGroup.Sound) == Galnevia.Client.UI.DevicesSection.ListState.Ready;
         }
 
         internal bool Loaded()
@@ -999,20 +999,20 @@ internal static class MadeUpDevices
     /// Default playback device. Headphones below is the second, non-default playback device.
     /// </summary>
     public static readonly Galnevia.Client.Devices.Audio.AudioEndpoint Speakers =
-        new(id: "play-1", name: "Speakers (Made-up audio)", kind: AudioEndpointKind.Playback, isDefault: true);
+        new(Id: "play-1", Name: "Speakers (Made-up audio)", Kind: AudioEndpointKind.Playback, IsDefault: true);
 
     public static readonly Galnevia.Client.Devices.Audio.AudioEndpoint Headphones =
-        new(id: "play-2", name: "Headphones (Made-up USB)", kind: AudioEndpointKind.Playback);
+        new(Id: "play-2", Name: "Headphones (Made-up USB)", Kind: AudioEndpointKind.Playback, IsDefault: false);
 
     /// <summary>
     /// Default capture device. Headset below is the non-default one, which Everything picks, so
     /// choosing it differs from falling back to the default.
     /// </summary>
     public static readonly Galnevia.Client.Devices.Audio.AudioEndpoint Microphone =
-        new(id: "rec-1", name: "Microphone (Made-up audio)", kind: AudioEndpointKind.Capture, isDefault: true);
+        new(Id: "rec-1", Name: "Microphone (Made-up audio)", Kind: AudioEndpointKind.Capture, IsDefault: true);
 
     public static readonly Galnevia.Client.Devices.Audio.AudioEndpoint Headset =
-        new(id: "rec-2", name: "Headset (Made-up USB)", kind: AudioEndpointKind.Capture);
+        new(Id: "rec-2", Name: "Headset (Made-up USB)", Kind: AudioEndpointKind.Capture, IsDefault: false);
 
     /// <summary>
     /// The two cameras have different ids and names, so a check can tell the first camera from the
@@ -1051,7 +1051,7 @@ internal static class MadeUpDevices
 
     /// <summary>A device stopped because programs hold it, with the resource they hold.</summary>
     public static DeviceStatus Occupied(byte id, DeviceKind kind, string name, string resource, params OccupyingProgram[] programs) =>
-        new(id, kind, name, DeviceState.Unavailable, DeviceFailureCode.Occupied, "the cable is in use", new DeviceOccupants(resource, programs), null);
+        new(id, kind, name, DeviceState.Offered, DeviceFailureCode.Occupied, "the cable is in use", new DeviceOccupants(resource, programs), null);
 
     /// <summary>
     /// Expression-bodied, so every read builds a new choices object. A check that changes the

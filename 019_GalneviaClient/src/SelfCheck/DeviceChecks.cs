@@ -44,44 +44,44 @@ internal static partial class DeviceChecks
         // appears in the line.
         Expect.Equal("microphone: in use by the remote PC",
             SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "Microphone (Made-up audio)",
-                DeviceState.Ready, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+                DeviceState.Ready, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "a microphone that works");
         Expect.Equal("camera: the remote PC cannot take a camera (its Windows is too old)",
             SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(2, DeviceKind.Camera, "Made-up camera",
-                DeviceState.Unsupported, DeviceFailureCode.HostOperatingSystemOld), inUseByThisPc: false, sessionPaused: false),
+                DeviceState.Unsupported, DeviceFailureCode.UnsupportedSystem), switchedOffByUser: false, paused: false),
             "a camera that the host cannot take");
-        // The busy host's own text is ignored here: the HostBusy code has a sentence of its own,
+        // The busy host's own text is ignored here: the Busy code has a sentence of its own,
         // which wins over the supplied text, and a printer's label keeps its name.
         Expect.Equal("printer Office: the remote PC is still removing the one before; trying again",
             SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(3, DeviceKind.Printer, "Office",
-                DeviceState.WaitingApproval, DeviceFailureCode.HostBusy, "the host is busy; the device is offered again in a moment"), inUseByThisPc: false, sessionPaused: false),
+                DeviceState.Offered, DeviceFailureCode.Busy, "the host is busy; the device is offered again in a moment"), switchedOffByUser: false, paused: false),
             "a printer that is offered again");
         // A device that was removed reads as failed even though its state is Closed, and the
         // supplied text follows the word.
         Expect.Equal("sound: failed: the output device was unplugged",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(4, DeviceKind.Sound, "Speakers",
-                DeviceState.Closed, DeviceFailureCode.DeviceRemoved, "the output device was unplugged"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(4, DeviceKind.Speaker, "Speakers",
+                DeviceState.Closed, DeviceFailureCode.InternalError, "the output device was unplugged"), switchedOffByUser: false, paused: false),
             "sound that broke");
         Expect.Equal("sound: waiting for the remote PC to answer",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Sound, "S", DeviceState.WaitingApproval, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Speaker, "S", DeviceState.Offered, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "offered");
         Expect.Equal("camera: the remote PC is setting it up",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Starting, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Pending, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "pending");
         Expect.Equal("sound: playing the sound of the remote PC",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Sound, "S", DeviceState.Ready, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Speaker, "S", DeviceState.Ready, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "sound that plays");
         // Printers, unlike the other kinds, carry their name in the label.
         Expect.Equal("printer Back room: ready for the remote PC",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "Back room", DeviceState.Ready, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "Back room", DeviceState.Ready, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "a printer");
         // A printer whose name is just the kind word gets the bare label, so the line does not
         // read "printer printer".
         Expect.Equal("printer: ready for the remote PC",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "printer", DeviceState.Ready, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "printer", DeviceState.Ready, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "a printer whose name could not be read is called by its kind");
         Expect.Equal("microphone: closed while someone is at the remote PC",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "M", DeviceState.Ready, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: true),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "M", DeviceState.Ready, DeviceFailureCode.None), switchedOffByUser: false, paused: true),
             "a microphone while the session is paused");
 
         // The camera that is off for now: the host keeps it switched off until an
@@ -91,24 +91,24 @@ internal static partial class DeviceChecks
         // id, kind, name and state and differ only in whether a program uses the camera.
         var usedBySomething = offStandby with { Demand = new DeviceDemand(true, "Zoom Meetings") };
         Expect.Equal("camera: off; it turns on when a program on the remote PC uses it",
-            SessionDeviceTexts.DeviceLineText(offStandby, inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(offStandby, switchedOffByUser: false, paused: false),
             "a camera that nobody on the remote PC uses");
         // Standby wins over the pause: the camera is already off, so the pause sentence is not
         // used.
         Expect.Equal("camera: off; it turns on when a program on the remote PC uses it",
-            SessionDeviceTexts.DeviceLineText(offStandby, inUseByThisPc: false, sessionPaused: true),
+            SessionDeviceTexts.DeviceLineText(offStandby, switchedOffByUser: false, paused: true),
             "which a pause changes nothing about");
         Expect.Equal("camera: in use by Zoom Meetings on the remote PC",
-            SessionDeviceTexts.DeviceLineText(usedBySomething, inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(usedBySomething, switchedOffByUser: false, paused: false),
             "a camera that a program uses");
         // An empty program name falls back to the plain in-use line rather than leaving an empty
         // name in it.
         Expect.Equal("camera: in use by the remote PC",
-            SessionDeviceTexts.DeviceLineText(offStandby with { Demand = new DeviceDemand(true, string.Empty) }, inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(offStandby with { Demand = new DeviceDemand(true, string.Empty) }, switchedOffByUser: false, paused: false),
             "a program that the remote PC did not name");
         // Unlike standby, a camera in use is closed by the pause.
         Expect.Equal("camera: closed while someone is at the remote PC",
-            SessionDeviceTexts.DeviceLineText(usedBySomething, inUseByThisPc: false, sessionPaused: true),
+            SessionDeviceTexts.DeviceLineText(usedBySomething, switchedOffByUser: false, paused: true),
             "a camera in use while the session is paused");
 
         // Whether the camera of this PC is on, and why. A toast when it turns, and a
@@ -131,42 +131,42 @@ internal static partial class DeviceChecks
             "what the two states are called");
         // With Closed and no failure code the supplied text is shown after "closed: ".
         Expect.Equal("camera: closed: the remote PC has an older Galnevia that would keep it on for the whole session; update Galnevia there to use it",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.None, "the remote PC has an older Galnevia that would keep it on for the whole session; update Galnevia there to use it"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.None, "the remote PC has an older Galnevia that would keep it on for the whole session; update Galnevia there to use it"), switchedOffByUser: false, paused: false),
             "a remote PC whose Galnevia would keep the camera on: the camera is not started, and the line says what to do");
         Expect.Equal("sound: silent while someone is at the remote PC",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Sound, "S", DeviceState.Ready, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: true),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Speaker, "S", DeviceState.Ready, DeviceFailureCode.None), switchedOffByUser: false, paused: true),
             "sound while the session is paused");
         // When the user closed it on this PC, the fixed sentence replaces the supplied text.
         Expect.Equal("microphone: switched off for this session",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "M", DeviceState.Closed, DeviceFailureCode.None, "disabled by the user"), inUseByThisPc: true, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "M", DeviceState.Closed, DeviceFailureCode.None, "disabled by the user"), switchedOffByUser: true, paused: false),
             "a device the user ended");
         Expect.Equal("camera: closed: the host did not make the device ready in time",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.None, "the host did not make the device ready in time"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.None, "the host did not make the device ready in time"), switchedOffByUser: false, paused: false),
             "a device that was closed without a reason of its own");
-        // HostSpecific has a sentence of its own, so the host's text about the camera service is
+        // ServiceUnavailable has a sentence of its own, so the host's text about the camera service is
         // not shown.
         Expect.Equal("camera: closed by the remote PC (a service it needs is not running)",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.HostSpecific, "the camera service stopped"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.ServiceUnavailable, "the camera service stopped"), switchedOffByUser: false, paused: false),
             "a device that the host closed for a reason");
-        // RedirectProtocolError keeps the supplied detail after "closed: " and does not say the
+        // MalformedParameters keeps the supplied detail after "closed: " and does not say the
         // remote PC closed it.
         Expect.Equal("camera: closed: the host selected a configuration that was not offered: 4000x3000",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.RedirectProtocolError, "the host selected a configuration that was not offered: 4000x3000"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Closed, DeviceFailureCode.MalformedParameters, "the host selected a configuration that was not offered: 4000x3000"), switchedOffByUser: false, paused: false),
             "a device that this PC closed because the answer of the host could not be used: not the blame of the host");
         // A supplied text that already begins with "closed" is used as it is, without another
         // "closed: " in front.
         Expect.Equal("printer Office: closed by the host (Removed)",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "Office", DeviceState.Closed, DeviceFailureCode.None, "closed by the host (Removed)"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "Office", DeviceState.Closed, DeviceFailureCode.None, "closed by the host (Removed)"), switchedOffByUser: false, paused: false),
             "a text that says closed is not given the word twice");
         Expect.Equal("printer Office: failed: the host could not create the device",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "Office", DeviceState.Failed, DeviceFailureCode.None, "the host could not create the device"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Printer, "Office", DeviceState.Failed, DeviceFailureCode.None, "the host could not create the device"), switchedOffByUser: false, paused: false),
             "a failure that only has words");
-        // HostFeatureMissing replaces the supplied text with its own sentence.
+        // ComponentMissing replaces the supplied text with its own sentence.
         Expect.Equal("microphone: the remote PC cannot take a microphone (a part it needs is not installed)",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "M", DeviceState.Unsupported, DeviceFailureCode.HostFeatureMissing, "this host cannot redirect a microphone"), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Microphone, "M", DeviceState.Unsupported, DeviceFailureCode.ComponentMissing, "this host cannot redirect a microphone"), switchedOffByUser: false, paused: false),
             "a host without the driver");
         Expect.Equal("sound: the remote PC cannot send its sound here (it is switched off there)",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Sound, "S", DeviceState.Unsupported, DeviceFailureCode.HostDeviceUnavailable), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Speaker, "S", DeviceState.Unsupported, DeviceFailureCode.DisabledByPolicy), switchedOffByUser: false, paused: false),
             "a host with the sound switched off");
 
         // Every state, every failure that this client has a sentence for, all four
@@ -195,7 +195,7 @@ internal static partial class DeviceChecks
                         // Only three flag pairs are tried: neither, in use by this PC, and paused.
                         foreach ((bool off, bool paused) in new[] { (false, false), (true, false), (false, true) })
                         {
-                            // The off flag is passed as inUseByThisPc.
+                            // The off flag is passed as switchedOffByUser.
                             string line = SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(7, kind, "Name", state, code, text), off, paused);
                             string tried = $"{kind}, {state}, {code}, \"{text}\", off {off}, paused {paused}";
                             // Every line must contain the ": " between label and sentence and stay
@@ -223,11 +223,11 @@ internal static partial class DeviceChecks
         // Guards against the loops running over empty sets and passing with nothing checked.
         Expect.True(looked > 1_500, "every state, code and kind was looked at");
         // A 2,000-character text must be cut so the whole line stays under 200 characters.
-        Expect.True(SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Failed, DeviceFailureCode.None, new string('x', 2_000)), inUseByThisPc: false, sessionPaused: false).Length < 200,
+        Expect.True(SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Failed, DeviceFailureCode.None, new string('x', 2_000)), switchedOffByUser: false, paused: false).Length < 200,
             "a long text is cut");
         // Without a supplied text a failure is just "failed", with nothing after it.
         Expect.Equal("camera: failed",
-            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Failed, DeviceFailureCode.None), inUseByThisPc: false, sessionPaused: false),
+            SessionDeviceTexts.DeviceLineText(MadeUpDevices.Status(1, DeviceKind.Camera, "C", DeviceState.Failed, DeviceFailureCode.None), switchedOffByUser: false, paused: false),
             "a failure without words");
         // The camera's name is left out here too; only the kind and the problem's reason are
         // shown.
@@ -249,7 +249,7 @@ internal static partial class DeviceChecks
 
         // The words in which the report that a document was printed is written.
         Expect.Equal("Printing \"Report.pdf\" on Office (2 copies)...",
-            SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Progress, "Office", "Report.pdf", 2, string.Empty)),
+            SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Started, "Office", "Report.pdf", 2, string.Empty)),
             "a document that is being printed");
         // One copy leaves out the count; two copies above added "(2 copies)".
         Expect.Equal("Printed \"Report.pdf\" on Office.",
@@ -264,11 +264,11 @@ internal static partial class DeviceChecks
         Expect.Equal("A document was not printed on Office: the printer could not print the document.",
             SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Failed, "Office", "  ", 1, string.Empty)),
             "a document without a title and a failure without a reason");
-        // Canceled notices say the printing was stopped and add no reason.
+        // Stopped notices say the printing was stopped and add no reason.
         Expect.Equal("Printing \"Report.pdf\" on Office was stopped.",
-            SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Canceled, "Office", "Report.pdf", 1, string.Empty)),
+            SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Stopped, "Office", "Report.pdf", 1, string.Empty)),
             "a document that was stopped");
         // A 500-character title must be cut so the whole notice stays under 140 characters.
-        Expect.True(SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Progress, "Office", new string('t', 500), 1, string.Empty)).Length < 140, "a long title is cut");
+        Expect.True(SessionDeviceTexts.PrintNoticeText(new PrintNotice(PrintNoticeKind.Started, "Office", new string('t', 500), 1, string.Empty)).Length < 140, "a long title is cut");
     }
 }

@@ -8,6 +8,7 @@
  * failing, so the result does not depend on the hardware.
  */
 using System.Runtime.InteropServices;
+using Galnevia.Client.Core;
 using Galnevia.Client.Payload;
 using Galnevia.Client.Rendering;
 using Galnevia.Client.UI;
@@ -149,7 +150,7 @@ internal static class HardwareDecodingChecks
         // An interactive session window fed from this mailbox, so drawing goes through the same
         // path as a live session.
         using var window = new SessionWindow("self-check", 0, new Size(Width, 180), mailbox,
-            new Galnevia.Client.Input.SessionInput(new RecordingRemote()), interactive: true);
+            new Galnevia.Client.Input.SessionInput(new RecordingRemote()), waitForVerticalBlank: true);
 
         string? failure = null;
         // Any render failure is recorded and asserted after the replacement, since a failure there
@@ -292,7 +293,7 @@ internal static class HardwareDecodingChecks
         using var unit = encoder.Encode(source, forceKeyframe: false);
         if (unit is null || unit.Length == 0 || !unit.IsKeyframe)
             throw new SelfCheckException("the encoder " + encoder.EncoderName + " gave no keyframe for the first picture");
-        return unit.ToArray();
+        return unit.Span.ToArray();
     }
 
     /// <summary>
@@ -308,18 +309,18 @@ internal static class HardwareDecodingChecks
         // A mailbox of its own, so the check does not depend on any window.
         using var mailbox = new FrameMailbox();
         mailbox.Publish(picture, width, height, 0);
-        Expect.True(mailbox.TryAcquire(0, ref lease), $"{what}: the picture is in the mailbox");
+        Expect.True(mailbox.TryAcquire(0, out lease), $"{what}: the picture is in the mailbox");
 
         using (lease)
         {
             // A lease that is not a texture would mean the picture was copied into main memory.
             Expect.True(lease.IsTexture, $"{what}: the mailbox kept the picture on the card, without a copy");
 
-            // Drawn at twice the size with bicubic scaling; the sample points lie at the centres
+            // Drawn at twice the size with plain linear scaling; the sample points lie at the centres
             // of the quadrants, well away from the boundaries where scaling blends neighbouring
             // colours.
             var image = OffscreenSurface.RenderOnDevice(graphics, lease,
-                new Size(width * 2, height * 2), VideoUpscaler.Bicubic);
+                new Size(width * 2, height * 2), VideoUpscaler.Linear);
 
             ExpectColor(image, width / 2, height / 2, TestPatterns.TopLeft, $"{what}: top left quadrant");
             ExpectColor(image, width * 3 / 2, height / 2, TestPatterns.TopRight, $"{what}: top right quadrant");

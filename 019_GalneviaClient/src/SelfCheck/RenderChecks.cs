@@ -42,9 +42,9 @@ internal static class RenderChecks
         Expect.Equal(300, lease.Stride, "stride");
         Expect.Equal(1111L, lease.CaptureMicros, "capture time travels with the picture");
         // Pixels are in B, G, R, A order, so byte 2 is the red of pixel (0,0).
-        Expect.Equal(TestPatterns.TopLeft.R, lease.Pixels[2], "red channel of the first pixel");
+        Expect.Equal(TestPatterns.TopLeft.Item3, lease.Pixels[2], "red channel of the first pixel");
         // Row 31 starts at 31 × 300 = 9300, column 63 adds 252, and +1 selects green: byte 9553.
-        Expect.Equal(TestPatterns.BottomRight.G, lease.Pixels[31 * 300 + 63 * 4 + 1], "green channel of the last pixel");
+        Expect.Equal(TestPatterns.BottomRight.Item2, lease.Pixels[31 * 300 + 63 * 4 + 1], "green channel of the last pixel");
 
         // The lease from above has not been disposed yet.
         Expect.True(!mailbox.TryAcquire(0, out _), "only one picture is lent at a time");
@@ -55,7 +55,7 @@ internal static class RenderChecks
         // which is the one drop counted below.
         mailbox.Publish(second, 64, 32, 300, captureMicros: 3333);  // the renderer does not look in between
         // Publishing while a picture is lent must not write into the lent buffer.
-        Expect.Equal(TestPatterns.TopLeft.R, lease.Pixels[2], "the lent picture is intact");
+        Expect.Equal(TestPatterns.TopLeft.Item3, lease.Pixels[2], "the lent picture is intact");
 
         // Disposing the lease returns it; until then TryAcquire keeps failing.
         lease.Dispose();
@@ -73,10 +73,10 @@ internal static class RenderChecks
         again.Dispose();
 
         // A picture whose pixels do not add up must never be published.
-        mailbox.Publish(new byte[10], 64, 32, 64 * 4);                  // shorter than the picture
+        mailbox.Publish(new byte[10], 64, 32, 64 * 4, 0);                  // shorter than the picture
         // 10 bytes cannot hold 32 rows of 256 bytes, and a width of 0 holds no pixels; neither
         // publish may raise the count.
-        mailbox.Publish(new byte[1000], 0, 32, 256);                    // nothing in it
+        mailbox.Publish(new byte[1000], 0, 32, 256, 0);                    // nothing in it
         Expect.Equal(3L, mailbox.Published, "pictures that do not add up are ignored");
     }
 
@@ -132,7 +132,7 @@ internal static class RenderChecks
         // picture is drawn in each presentation mode.
         using var mailbox = new FrameMailbox();
         using var window = new SessionWindow("self-check", 0, new Size(320, 180), mailbox,
-            new Input.SessionInput(new RecordingRemote()), showAtOnce: true);
+            new Input.SessionInput(new RecordingRemote()), waitForVerticalBlank: true);
         window.PrepareWindowed(new Rectangle(0, 0, 1920, 1040), 0);
         window.CreateHandles();
         Expect.True(window.View.HasRenderer, "the view starts its renderer with its window");
@@ -187,7 +187,7 @@ internal static class RenderChecks
     {
         using var mailbox = new FrameMailbox();
         using var window = new SessionWindow("self-check", 0, new Size(320, 180), mailbox,
-            new Input.SessionInput(new RecordingRemote()), showAtOnce: true);
+            new Input.SessionInput(new RecordingRemote()), waitForVerticalBlank: true);
         window.PrepareWindowed(new Rectangle(0, 0, 1920, 1040), 0);
         window.CreateHandles();
         Expect.True(window.View.HasRenderer, "the view starts its renderer with its window");
