@@ -155,7 +155,7 @@ internal sealed partial class FakeClientSession : RecordingRemote, ISessionDevic
         // failure code, and drops its occupant list.
         RaiseDevice(status with
         {
-            State = DeviceState.Disabled,
+            State = DeviceState.Closed,
             FailureCode = DeviceFailureCode.None,
             Text = "disabled by the user",
             Occupants = null

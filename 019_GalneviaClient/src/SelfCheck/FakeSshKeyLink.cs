@@ -4,11 +4,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galnevia.Client.Core;
 using Galnevia.Client.Core.Ssh;
-using Galnevia.Client.Crypto;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Sessions;
 using Galnevia.Protocol.Session;
-using Galnevia.Protocol.Session.Qualities;
 
 namespace Galnevia.Client.SelfCheck;
 

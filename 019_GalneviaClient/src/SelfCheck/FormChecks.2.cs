@@ -109,7 +109,7 @@ internal static partial class FormChecks
         // Index 1 is Shown, stored as Captured; index 0 is Hidden.
         panel.ModeChoice.Choose(1);         // Shown
         Expect.Equal(Localization.Tr.T("Shown"), panel.ModeChoice.SelectedText, "shown is selected");
-        Expect.Equal(SessionMode.Captured, panel.Choices.Mode, "the choice is kept");
+        Expect.Equal(SessionMode.Open, panel.Choices.Mode, "the choice is kept");
         // The shown screen has no resolution or scale, so those parts go out of sight.
         Expect.True(!panel.ResolutionPart.Visible && !panel.ScalePart.Visible, "resolution and scale are out of sight");
         Expect.Equal(2, panel.MonitorSlider.Maximum, "only as many as the PC offers");
@@ -128,7 +128,7 @@ internal static partial class FormChecks
         // reverts to — what was chosen is a preference, not overwritten.
         panel.ShowOffer(OpenModeOffer.None);
         Expect.True(!panel.ModeChoice.Enabled && panel.ModeChoice.SelectedIndex == 0, "losing the offer disables the choice and shows hidden");
-        Expect.Equal(SessionMode.Captured, panel.Choices.Mode, "losing the offer does not overwrite what was chosen");
+        Expect.Equal(SessionMode.Open, panel.Choices.Mode, "losing the offer does not overwrite what was chosen");
         // Showing Hidden brings resolution and scale back.
         Expect.True(panel.ResolutionPart.Visible && panel.ScalePart.Visible, "the hidden mode has resolution and scale");
 
@@ -144,13 +144,13 @@ internal static partial class FormChecks
         Expect.Equal(3, panel.MonitorSlider.Maximum, "without the monitors of the PC the slider goes to the monitors of this PC");
         // The line states the upper bound, counted with the plural form for three.
         Expect.Contains(panel.MonitorsLine, Localization.Tr.Count(3, "up to {0} monitor of the PC", "up to {0} monitors of the PC"), "the line says how many at most");
-        Expect.Equal(SessionMode.Captured, panel.Choices.Mode, "a PC of another account does not overwrite what was chosen");
+        Expect.Equal(SessionMode.Open, panel.Choices.Mode, "a PC of another account does not overwrite what was chosen");
 
         // A PC of another account that trusts this client: there the person chooses.
         panel.ShowOffer(OpenModeOffer.ForTrustedAccount);
         Expect.True(panel.ModeChoice.Enabled && panel.ModeChoice.SelectedIndex == 1, "a PC of another account that trusts this client lets the person choose");
         // The hint for the chosen mode replaces the reason line.
-        Expect.Equal(OpenModeOffer.HintOf(SessionMode.Captured), panel.ModeLine, "and says what the chosen mode is");
+        Expect.Equal(OpenModeOffer.HintOf(SessionMode.Open), panel.ModeLine, "and says what the chosen mode is");
         Expect.Equal(3, panel.MonitorSlider.Maximum, "its slider goes to the monitors of this PC as well");
 
         // The first offer once more: index 1 is restored from the kept choice.
@@ -534,7 +534,7 @@ internal static partial class FormChecks
 
             // Before Arm a press is ignored and raises nothing.
             form.GiveUpButton.Press();
-            Expect.True(answers.Count == 0 && form.Answer == YieldAnswer.None, "a click before it is armed answers nothing");
+            Expect.True(answers.Count == 0 && form.Answer == YieldAnswer.Unanswered, "a click before it is armed answers nothing");
             // Armed, the first press answers; the second finds the form answered and adds nothing,
             // so the list reads just GiveUp.
             form.Arm();
@@ -556,7 +556,7 @@ internal static partial class FormChecks
             // person.
             now = now.AddSeconds(11);
             form.Tick();
-            Expect.Equal(YieldAnswer.None, form.Answer, "the time ran out with no answer: the PC goes to the other one");
+            Expect.Equal(YieldAnswer.Unanswered, form.Answer, "the time ran out with no answer: the PC goes to the other one");
         }
     }
 

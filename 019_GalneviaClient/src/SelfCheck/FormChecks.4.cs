@@ -147,7 +147,7 @@ internal static partial class FormChecks
         int catalogueCalls = catalogues.Asked;
         // Quality first, 1 monitor, height 720, 90 frames, clipboard off, the made-up devices, 150
         // % scale, Hidden.
-        ConnectChoices theirChoices = new(QualityStrategy.QualityPriority, 1, 720, 90, false, MadeUpChoice(), 150, SessionMode.Hidden);
+        ConnectChoices theirChoices = new(QualityStrategy.High, 1, 720, 90, false, MadeUpChoice(), 150, SessionMode.Hidden);
         // true marks the choices as the device's own.
         form.SetChoices(theirChoices, true);
         // Choices set by code are not reported.
@@ -180,7 +180,7 @@ internal static partial class FormChecks
         // Index 0 is speed first.
         form.QualityChoice.Choose(0);
         Expect.Equal(1, told, "a quality the person chose is told");
-        Expect.Equal(QualityStrategy.SpeedPriority, form.Quality, "and is the one chosen");
+        Expect.Equal(QualityStrategy.Low, form.Quality, "and is the one chosen");
 
         // Two monitors, stored as the number 2.
         form.ChoicesPart.MonitorSlider.Value = 2;
@@ -293,7 +293,7 @@ internal static partial class FormChecks
             settings.Connect.Quality = "Low";
             // The settings camera is off with id cam-1; the PC's own choice below overrides it.
             settings.Devices.Camera = new CameraChoiceSettings { Enabled = false, Id = "cam-1", Name = "Made-up camera" };
-            ConnectChoices choices = new(QualityStrategy.QualityPriority, 1, 900, 90, false, MadeUpChoice(), 175, SessionMode.Hidden);
+            ConnectChoices choices = new(QualityStrategy.High, 1, 900, 90, false, MadeUpChoice(), 175, SessionMode.Hidden);
             // Kept under "AABB"; reading below shows the key matches in any letter case.
             settings.KeepChoices("AABB", choices);
             // TrySave reports success; a false return fails the check.
@@ -305,10 +305,10 @@ internal static partial class FormChecks
             Expect.True(read.ChoicesFor("aabb").SameAs(choices), "its choices are read back, the devices with them");
             // A PC without its own choices gets those built from the settings.
             Expect.True(read.ChoicesFor("ccdd").SameAs(ConnectChoices.Of(read)), "another PC connects with the settings");
-            Expect.Equal(QualityStrategy.SpeedPriority, read.ChoicesFor("ccdd").Quality, "the quality of the settings");
+            Expect.Equal(QualityStrategy.Low, read.ChoicesFor("ccdd").Quality, "the quality of the settings");
             // The options of a session: quality, 1 monitor, 900 height, 90 frames, 175 %.
             ConnectOptions? options = read.ConnectOptionsFor("aabb");
-            Expect.True(options is not null && options.Quality == QualityStrategy.QualityPriority && options.Monitors == 1
+            Expect.True(options is not null && options.Quality == QualityStrategy.High && options.Monitors == 1
                 && options.Resolution == 900 && options.Fps == 90 && options.Scale == 175, "the options of a session to the PC");
             DeviceSettings lent = read.DevicesFor("aabb");
             // The PC gets its own devices: camera cam-3, sound play-2, microphone off, one
@@ -347,7 +347,7 @@ internal static partial class FormChecks
                 "choices that cannot be read, a PC without an id and one without a choice are left out");
             // Quality Low reads as speed first, the clipboard as it says; the devices come from
             // the settings, where sound is on.
-            Expect.True(older.ChoicesFor("kept") is { Quality: QualityStrategy.SpeedPriority, Clipboard: false, Devices.Sound.Enabled: true },
+            Expect.True(older.ChoicesFor("kept") is { Quality: QualityStrategy.Low, Clipboard: false, Devices.Sound.Enabled: true },
                 "the PC that can be read keeps its choices, the rest are the settings");
             // The old booleans turn each kind on over the settings devices; the camera keeps the
             // settings id cam-1.
@@ -359,7 +359,7 @@ internal static partial class FormChecks
                 "devices that cannot be read are the defaults, the rest of the PC stays");
             // The profile is ignored; the quality comes from the settings' High, and the
             // out-of-range values 5000, 5 and 90 become 0.
-            Expect.True(older.ChoicesFor("half") is { Quality: QualityStrategy.QualityPriority }
+            Expect.True(older.ChoicesFor("half") is { Quality: QualityStrategy.High }
                 && older.ChoicesFor("half") is { Fps: 0, Resolution: 0, Scale: 0 },
                 "a choice it does not hold is the settings, one out of range the default");
 

@@ -23,7 +23,6 @@ using Galnevia.Client.Sessions;
 using Galnevia.Client.Settings;
 using Galnevia.Client.UI;
 using Galnevia.Diagnostics;
-using Galnevia.Protocol.Diagnostics;
 using Galnevia.Protocol.Session;
 using Galnevia.Transport;
 using Microsoft.Extensions.Logging;
@@ -213,7 +212,7 @@ static class LogicChecks
         Expect.Equal(175, LayoutPlanner.AutoScale(retina, 1600), "2940x1848 at 200 % with a remote monitor 1600 high: 173 % is nearest 175 %");
 
         // One window.
-        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single }, screens, out plan, out error), "single: " + error);
+        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single1080p }, screens, out plan, out error), "single: " + error);
         // Single takes its size from nothing local: one windowed monitor of 1920x1080 at 60 Hz. A
         // window in Auto carries no scale list, and ScreenOf has no value because no screen is
         // filled.
@@ -244,16 +243,16 @@ static class LogicChecks
         Expect.True(!LayoutPlanner.TryPlan(new ConnectOptions(), Array.Empty<LocalScreen>(), out _, out _), "no local monitor at all");
 
         // Frame rate, quality and the bit rates they start at.
-        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Fps = 144, Quality = QualityStrategy.Quality }, screens, out plan, out _), "fps and quality");
+        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Fps = 144, Quality = QualityStrategy.High }, screens, out plan, out _), "fps and quality");
         // Valid Fps and Quality pass into the plan unchanged.
-        Expect.True(plan.Fps == 144 && plan.Quality == QualityStrategy.Quality, "those choices reach the plan");
-        Expect.Equal(QualityStrategy.Speed, new ConnectOptions().Quality, "speed is the default quality");
-        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single, Quality = QualityStrategy.Quality }, screens, out plan, out error), "single monitor, high quality: " + error);
+        Expect.True(plan.Fps == 144 && plan.Quality == QualityStrategy.High, "those choices reach the plan");
+        Expect.Equal(QualityStrategy.Low, new ConnectOptions().Quality, "speed is the default quality");
+        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single1080p, Quality = QualityStrategy.High }, screens, out plan, out error), "single monitor, high quality: " + error);
         // DescribeCeilings words the starting bit rate: one monitor reads "up to", two monitors of
         // the same size share one figure "a monitor", and monitors of different sizes list one
         // figure each in monitor order, 36 for 2560x1440 and 20 for 1920x1080.
         Expect.Equal("up to 20 Mbit/s", LayoutPlanner.DescribeCeilings(plan), "one 1920x1080 monitor at 60, high");
-        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Custom, CustomLayout = "1920x1080@60,1920x1080@60", Quality = QualityStrategy.Speed }, screens, out plan, out error),
+        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Custom, CustomLayout = "1920x1080@60,1920x1080@60", Quality = QualityStrategy.Low }, screens, out plan, out error),
             "two monitors, low quality: " + error);
         Expect.Equal("starts at 20 Mbit/s a monitor", LayoutPlanner.DescribeCeilings(plan), "two alike");
         Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Custom, CustomLayout = "2560x1440@60,1920x1080@60" }, screens, out plan, out error), "two monitors of two sizes: " + error);
@@ -265,7 +264,7 @@ static class LogicChecks
         Expect.Equal(0, new ConnectOptions().Fps, "the frame rate follows the monitor unless one is chosen");
         Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Monitors = 3 }, screens, out plan, out error), "as my monitors, frame rate left alone: " + error);
         Expect.Equal(plan.Layout.Monitors.Max(m => m.RefreshHz), plan.Fps, "the fastest monitor of this PC sets the frame rate");
-        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single }, screens, out plan, out error), "single, frame rate left alone: " + error);
+        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single1080p }, screens, out plan, out error), "single, frame rate left alone: " + error);
         Expect.Equal(60, plan.Fps, "a 60 Hz monitor gets 60 frames a second");
         Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Custom, CustomLayout = "1920x1080@120,1280x720@75" }, screens, out plan, out error), "custom, frame rate left alone: " + error);
         Expect.Equal(120, plan.Fps, "120 Hz and 75 Hz monitors get 120");
@@ -1086,7 +1085,7 @@ static class LogicChecks
         // the settings of the session; the duration of 100 and the Error reason show up in the
         // title.
         var report = SessionReportBuilder.Build(statistics, "Study PC", 100, EndReason.Error, "stream failed",
-            SessionProfile.Default, QualityStrategy.Balanced, 60, null, null, null, null);
+            SessionProfile.Work, QualityStrategy.Auto, 60, null, null, null, null);
         Expect.Equal("client", report.Role, "the client's side");
         Expect.Equal("relay", report.Path, "the path");
         Expect.Equal("Error", report.EndReason, "the reason as a word");
@@ -1106,7 +1105,7 @@ static class LogicChecks
         Expect.Contains(SessionReportBuilder.Title(report), "Error: 100 s, 1 monitor(s), 59 fps, relay", "the title");
 
         // Null statistics still give a report, whose path is unknown.
-        var empty = SessionReportBuilder.Build(null, "Study PC", 0, EndReason.Normal, null, null, null, null, null, null, null, null);
+        var empty = SessionReportBuilder.Build(null, "Study PC", 0, EndReason.None, null, null, null, null, null, null, null, null);
         Expect.Equal("unknown", empty.Path, "no figures: no path");
 
         // A unique directory under the temp path keeps runs apart; the outer finally deletes it.
@@ -1191,7 +1190,7 @@ static class LogicChecks
                 ServerUrl = "http://192.168.77.100:47100",
                 UserName = "alice",
                 SkipAutomaticPreparation = true,
-                Connect = ConnectSettings.From(new ConnectOptions { Monitors = 2, Fps = 120, Quality = QualityStrategy.Speed })
+                Connect = ConnectSettings.From(new ConnectOptions { Monitors = 2, Fps = 120, Quality = QualityStrategy.Low })
             };
             // TrySave writes client.json and leaves no *.tmp file behind in the directory.
             Expect.True(store.TrySave(chosen), "saving");
@@ -1263,7 +1262,7 @@ static class LogicChecks
             // back still holds the first saved Connect: AsMyMonitors, two monitors, 120 fps and
             // Speed.
             var options = back.Connect.ToOptions();
-            Expect.True(options is not null && options.Layout == LayoutChoice.AsMyMonitors && options.Monitors == 2 && options.Fps == 120 && options.Quality == QualityStrategy.Speed,
+            Expect.True(options is not null && options.Layout == LayoutChoice.AsMyMonitors && options.Monitors == 2 && options.Fps == 120 && options.Quality == QualityStrategy.Low,
                 "connect options round trip");
 
             // A file of an earlier version with a switch that is no longer read: it loads, and the switch is
@@ -1286,7 +1285,7 @@ static class LogicChecks
             var odd = store.Load();
             Expect.Equal("x", odd.ServerUrl, "good fields survive a hand-edited file");
             var oddOptions = odd.Connect.ToOptions();
-            Expect.True(oddOptions is not null && oddOptions.Fps == 0 && oddOptions.Quality == QualityStrategy.Speed && oddOptions.Monitors == 1 && oddOptions.Layout == LayoutChoice.AsMyMonitors,
+            Expect.True(oddOptions is not null && oddOptions.Fps == 0 && oddOptions.Quality == QualityStrategy.Low && oddOptions.Monitors == 1 && oddOptions.Layout == LayoutChoice.AsMyMonitors,
                 "values out of range fall back to the defaults, and the layouts of earlier versions are the monitors of this PC");
         }
         finally
@@ -1334,11 +1333,11 @@ static class LogicChecks
 
         Expect.Contains(SessionTexts.EndedMessage(EndReason.LocalSignIn, null), "signed in at the PC", "local sign-in");
         Expect.Contains(SessionTexts.EndedMessage(EndReason.Superseded, null), "took the session over", "superseded");
-        Expect.Contains(SessionTexts.EndedMessage(EndReason.HostShutdown, null), "shutting down", "host shutting down");
+        Expect.Contains(SessionTexts.EndedMessage(EndReason.HostShuttingDown, null), "shutting down", "host shutting down");
         // For EndedAtPc the host's own words are not appended; the second line is a fixed sentence
         // with a capital and a full stop.
         Expect.Equal("Session ended\nThe person at the PC ended the connection.",
-            SessionTexts.EndedMessage(EndReason.EndedAtPc, "the person at the PC ended the connection"),
+            SessionTexts.EndedMessage(EndReason.LocalDisconnect, "the person at the PC ended the connection"),
             "the person at the PC ended it, and the words of the host are not repeated");
         // For Error the host's text follows the fixed part.
         Expect.Contains(SessionTexts.EndedMessage(EndReason.Error, "capture failed"), "capture failed", "the host's own text follows");
@@ -1406,7 +1405,7 @@ static class LogicChecks
                 AskedRate = 165,
                 Decoder = "h264 on GPU",
                 DecoderOnCard = true,
-                TargetReason = new RateReason(SlowStage.Encoding, RateHold.Held, true)
+                TargetReason = new RateReason(SlowStage.EncodingOnCard, RateHold.ThisPc, true)
             },
             new RemoteStreamStatistics(1, 1280, 720, 100, 98, 2, 0, 30, 2000, 6.34, null)
             {
@@ -1477,33 +1476,33 @@ static class LogicChecks
         Expect.Equal("6.3 ms", software.Latency.Tip[2].Value.Value.Text, "software decode time");
 
         // The colours of the bar.
-        var limitedByMonitor = new RateReason(SlowStage.None, RateHold.None, true);
+        var limitedByMonitor = new RateReason(SlowStage.Unknown, RateHold.None, true);
         // Fps takes the rate on screen, the target, the rate asked for and the reason: 144 of 144
         // is good, 100 fair, 60 poor. 30 against an ask of 165 is Limited when only the monitor
         // limits it, and Fair when encoding holds it.
-        var heldByEncoding = new RateReason(SlowStage.Encoding, RateHold.Held, false);
+        var heldByEncoding = new RateReason(SlowStage.EncodingOnCard, RateHold.ThisPc, false);
         // Latency is good to 50 ms, fair to 100 and poor above; the round trip is good to 30 and
         // fair to 80. Decode at 60 fps is good at 8 ms, fair at 9 and poor at 17, past the 16.7 ms
         // a frame lasts. Loss is good at 0, fair at 0.02 and poor at 0.021.
         foreach (var (actual, expected) in new[]
         {
             (SessionBarRules.Fps(144, 144, 144, default), BarState.Good),
-            (SessionBarRules.Fps(100, 144, 144, default), BarState.Fair),
-            (SessionBarRules.Fps(60, 144, 144, default), BarState.Poor),
+            (SessionBarRules.Fps(100, 144, 144, default), BarState.Lowered),
+            (SessionBarRules.Fps(60, 144, 144, default), BarState.Bad),
             (SessionBarRules.Fps(30, 30, 165, limitedByMonitor), BarState.Limited),
-            (SessionBarRules.Fps(30, 30, 165, heldByEncoding), BarState.Fair),
+            (SessionBarRules.Fps(30, 30, 165, heldByEncoding), BarState.Lowered),
             (SessionBarRules.Latency(50), BarState.Good),
-            (SessionBarRules.Latency(51), BarState.Fair),
-            (SessionBarRules.Latency(101), BarState.Poor),
+            (SessionBarRules.Latency(51), BarState.Lowered),
+            (SessionBarRules.Latency(101), BarState.Bad),
             (SessionBarRules.RoundTrip(30), BarState.Good),
-            (SessionBarRules.RoundTrip(31), BarState.Fair),
-            (SessionBarRules.RoundTrip(81), BarState.Poor),
+            (SessionBarRules.RoundTrip(31), BarState.Lowered),
+            (SessionBarRules.RoundTrip(81), BarState.Bad),
             (SessionBarRules.Decode(8, 60), BarState.Good),
-            (SessionBarRules.Decode(9, 60), BarState.Fair),
-            (SessionBarRules.Decode(17, 60), BarState.Poor),
+            (SessionBarRules.Decode(9, 60), BarState.Lowered),
+            (SessionBarRules.Decode(17, 60), BarState.Bad),
             (SessionBarRules.Loss(0), BarState.Good),
-            (SessionBarRules.Loss(0.02), BarState.Fair),
-            (SessionBarRules.Loss(0.021), BarState.Poor)
+            (SessionBarRules.Loss(0.02), BarState.Lowered),
+            (SessionBarRules.Loss(0.021), BarState.Bad)
         })
         {
             Expect.Equal(expected, actual, "session bar state");

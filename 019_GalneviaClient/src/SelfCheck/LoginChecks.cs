@@ -131,7 +131,7 @@ internal static class LoginChecks
         Expect.True(!settings.ChooseLogin("office", office.ToUpperInvariant()), "the same login again is no change");
         // This is a copy of the settings' choices with only Quality changed, so it differs from
         // the defaults and counts as choices of the PC's own.
-        ConnectChoices wanted = ConnectChoices.Of(settings) with { Quality = Galnevia.Protocol.Session.QualityStrategy.Performance };
+        ConnectChoices wanted = ConnectChoices.Of(settings) with { Quality = Galnevia.Protocol.Session.QualityStrategy.Low };
         settings.KeepChoices("office", wanted);
         Expect.True(settings.HasOwnChoices("office") && settings.LoginOf("office") == office,
             "choices of its own keep the login");
@@ -259,7 +259,7 @@ internal static class LoginChecks
         // the settings are there to agree with Windows again
         ConnectChoices wanted = ConnectChoices.Of(settings) with
         {
-            Quality = Galnevia.Protocol.Session.QualityStrategy.Performance
+            Quality = Galnevia.Protocol.Session.QualityStrategy.Low
         };
         settings.KeepChoices("office", wanted);
         Expect.Equal(when, settings.RefusalOf("office")?.At, "choices of its own keep the refusal");

@@ -60,15 +60,15 @@ internal static partial class SessionChecks
     /// </summary>
     private static readonly StartedMonitor[] TwoMonitors =
     [
-        new StartedMonitor(MonitorId: 0, Width: 640, Height: 360),
-        new StartedMonitor(MonitorId: 1, Width: 320, Height: 240),
+        new StartedMonitor(Id: 0, Width: 640, Height: 360),
+        new StartedMonitor(Id: 1, Width: 320, Height: 240),
     ];
 
     /// <summary>
     /// One 640 by 360 monitor numbered 0, for the checks that need a single window.
     /// </summary>
     private static readonly StartedMonitor[] OneMonitor =
-        [new StartedMonitor(MonitorId: 0, Width: 640, Height: 360)];
+        [new StartedMonitor(Id: 0, Width: 640, Height: 360)];
 
     /// <summary>
     /// The device as the session names it. The title check expects the number split into groups of
@@ -90,8 +90,8 @@ internal static partial class SessionChecks
     /// </summary>
     private static readonly StartedMonitor[] TwoSmallMonitors =
     [
-        new StartedMonitor(MonitorId: 0, Width: 480, Height: 360),
-        new StartedMonitor(MonitorId: 1, Width: 320, Height: 240),
+        new StartedMonitor(Id: 0, Width: 480, Height: 360),
+        new StartedMonitor(Id: 1, Width: 320, Height: 240),
     ];
 
     /// <summary>
@@ -236,8 +236,8 @@ internal static partial class SessionChecks
         ];
         StartedMonitor[] monitors =
         [
-            new StartedMonitor(MonitorId: 0, Width: 800, Height: 600),
-            new StartedMonitor(MonitorId: 1, Width: 640, Height: 480),
+            new StartedMonitor(Id: 0, Width: 800, Height: 600),
+            new StartedMonitor(Id: 1, Width: 640, Height: 480),
         ];
         // Passing the screens lets the planner lay one borderless window over each of them.
         using var harness = Harness.Start(TwoFullScreen, monitors, local);
@@ -365,7 +365,7 @@ internal static partial class SessionChecks
         // once.
         Expect.Equal(1, harness.Outcomes.Count, "the end is reported once");
         var outcome = harness.Outcomes[0];
-        Expect.True(outcome is { ByUser: true, Reason: EndReason.UserEnded }, "the user ended it");
+        Expect.True(outcome is { ByUser: true, Reason: EndReason.ClientRequested }, "the user ended it");
         // An end the user chose carries an empty message.
         Expect.True(harness.Outcomes[0].Message.Length == 0, "nothing to tell the user who ended it themselves");
         Expect.Equal(0, harness.Controller.Windows.Count, "the windows are gone");
@@ -388,8 +388,8 @@ internal static partial class SessionChecks
         ];
         StartedMonitor[] monitors =
         [
-            new StartedMonitor(MonitorId: 0, Width: 800, Height: 600),
-            new StartedMonitor(MonitorId: 1, Width: 640, Height: 480),
+            new StartedMonitor(Id: 0, Width: 800, Height: 600),
+            new StartedMonitor(Id: 1, Width: 640, Height: 480),
         ];
         using var harness = Harness.Start(TwoFullScreen, monitors, local);
         var remote = harness.Session;
@@ -459,7 +459,7 @@ internal static partial class SessionChecks
     public static void BannersAndEnd()
     {
         // A plain windowed layout with one monitor, so there is exactly one window, window 0.
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var session = harness.Session;
         var window = harness.Window(0);
         window.ClientSize = new Size(640, 360);
@@ -473,7 +473,7 @@ internal static partial class SessionChecks
 
         // A pause with the UserConsent reason; its banner text is expected to be the fixed paused
         // sentence.
-        session.Raise(RemoteSessionState.Paused, EndReason.UserConsent, string.Empty);
+        session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => window.Banner.IsActive, "the paused banner");
         Expect.Equal("paused: someone is at the remote PC", window.Banner.Text, "the paused banner says what the task asks");
         Expect.Equal(BannerKind.Paused, window.Banner.Kind, "paused style");
@@ -481,7 +481,7 @@ internal static partial class SessionChecks
         // Pausing adds exactly one published picture to monitor 0's mailbox.
         Expect.Equal(published + 1, harness.Frames.MailboxOf(0).Published, "a paused session shows black over the last picture");
 
-        session.Raise(RemoteSessionState.Running, EndReason.Running, "");
+        session.Raise(RemoteSessionState.Active, EndReason.None, "");
         Pump.Until(() => !window.Banner.IsActive, "the banner to go when the session resumes");
         session.Clear();
         window.View.HandleMouseMove(new Point(10, 10));
@@ -490,7 +490,7 @@ internal static partial class SessionChecks
 
         // The host ends the session with SignedInLocally. The banner must give that reason, and
         // input is switched off at once, while the windows are still up.
-        session.Raise(RemoteSessionState.Ended, EndReason.SignedInLocally, "someone signed in");
+        session.Raise(RemoteSessionState.Ended, EndReason.LocalSignIn, "someone signed in");
         Pump.Until(() => window.Banner.IsActive, "the ended banner");
         Expect.Equal(BannerKind.Ended, window.Banner.Kind, "ended style");
         Expect.Contains(window.Banner.Text, "Session ended", "the banner says the session ended");
@@ -504,7 +504,7 @@ internal static partial class SessionChecks
         Expect.Equal(1, harness.Outcomes.Count, "the end is reported once");
         var outcome = harness.Outcomes[0];
         // The host ended it: ByUser is false, and the reason carries over into the outcome.
-        Expect.True(outcome is { ByUser: false, Reason: EndReason.SignedInLocally }, "the host ended it, with the reason");
+        Expect.True(outcome is { ByUser: false, Reason: EndReason.LocalSignIn }, "the host ended it, with the reason");
         Expect.Contains(outcome.Message, "signed in at the PC itself", "the message for the device list");
         Expect.Equal(0, harness.Controller.Windows.Count, "the windows are gone");
         Pump.Until(() => session.Disposed, "the session to be disposed");
@@ -518,7 +518,7 @@ internal static partial class SessionChecks
     {
         // The bar starts lowered and comes up only when the pointer reaches the top row, y 0; y
         // 100 leaves it down.
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var window = harness.Window(0);
         window.ClientSize = new Size(640, 360);
         Expect.True(!window.Bar.IsRaised, "the bar is hidden at first");
@@ -617,7 +617,7 @@ internal static partial class SessionChecks
     /// <summary>A renderer that gives up is said on a banner, and the session goes on.</summary>
     public static void ARendererThatGivesUpIsReported()
     {
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var window = harness.Window(0);
         window.ClientSize = new Size(640, 360);
         // Reports a renderer failure with the given reason. The banner must quote the reason and
@@ -656,7 +656,7 @@ internal static partial class SessionChecks
         // The mask of the three lock keys, sent with every update together with the keys that are
         // on.
         var all = LockKeys.NumLock | LockKeys.CapsLock | LockKeys.ScrollLock;
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
             readLockKeys: () => on);
         var window = harness.Window(0);
         var indicators = harness.Session.Indicators;
@@ -696,7 +696,7 @@ internal static partial class SessionChecks
     /// <summary>Losing the focus lets the buttons go first, then the keys, the most recent first.</summary>
     public static void FocusLossReleasesKeys()
     {
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var window = harness.Window(0);
         // Shift, then A, then the left button. On focus loss they are let go as the button first,
         // then A (30), then Shift (42), the reverse of the key order.
@@ -713,7 +713,7 @@ internal static partial class SessionChecks
     /// <summary>The window switches the keyboard layout of this PC to the next one and back.</summary>
     public static void TheWindowSwitchesTheLayoutOfThisPc()
     {
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var window = harness.Window(0);
         Exception thrown = null;
         // Keeps the first exception that Windows Forms reports from the message loop while the
@@ -760,7 +760,7 @@ internal static partial class SessionChecks
     /// </summary>
     public static void AnotherOwnerWantsThePc()
     {
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var session = harness.Session;
         // The simulated session asks for the PC on behalf of another owner, with a 10 second
         // limit, and the controller shows a question for it.
@@ -802,12 +802,12 @@ internal static partial class SessionChecks
     {
         // Planned against FormChecks' two screens as the harness would, but built by hand so the
         // session can end before any controller exists.
-        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Windowed }, FormChecks.TwoScreens,
+        Expect.True(LayoutPlanner.TryPlan(new ConnectOptions { Layout = LayoutChoice.Single1080p }, FormChecks.TwoScreens,
             out var plan, out _, null), "plan");
         var session = new FakeClientSession(OneMonitor);
         // The session is already Ended, with HostShutdown, before the controller is made and
         // started.
-        session.Raise(RemoteSessionState.Ended, EndReason.HostShutdown, "restarting");
+        session.Raise(RemoteSessionState.Ended, EndReason.HostShuttingDown, "restarting");
         var outcomes = new List<SessionOutcome>();
         // The same options as the harness, with an ended banner time of 100 ms.
         using var controller = new SessionController(session, new FrameRouter(), plan, "Office PC", new SessionControllerOptions
@@ -821,7 +821,7 @@ internal static partial class SessionChecks
         controller.Finished += outcomes.Add;
         controller.Start();
         Pump.Until(() => controller.IsFinished, "a session that ended before it began to be closed again");
-        Expect.True(outcomes.Count == 1 && outcomes[0].Reason == EndReason.HostShutdown, "the reason survives");
+        Expect.True(outcomes.Count == 1 && outcomes[0].Reason == EndReason.HostShuttingDown, "the reason survives");
         Expect.Contains(outcomes[0].Message, "shutting down", "and is explained");
     }
 
@@ -839,7 +839,7 @@ internal static partial class SessionChecks
         var asked = 0;
         // A move with an empty payload and a 20 second limit; only its identity matters here.
         var move = new SessionMove(ReadOnlyMemory<byte>.Empty, TimeSpan.FromSeconds(20));
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
             comeBack: (word, _) =>
             {
                 // ReferenceEquals shows that the controller passes on the very SessionMove it got.
@@ -849,7 +849,7 @@ internal static partial class SessionChecks
                 Interlocked.Increment(ref asked);
                 return made.Task;
             },
-            before: session => session.Raise(RemoteSessionState.Ended, EndReason.SessionMoved, "connection lost: RemoteClosed", move));
+            before: session => session.Raise(RemoteSessionState.Ended, EndReason.LocalSignIn, "connection lost: RemoteClosed", move));
 
         // comeBack is asked once, while the only window stays open and the controller is not
         // finished.
@@ -875,7 +875,7 @@ internal static partial class SessionChecks
         var asked = new List<SessionMove>();
         var made = new TaskCompletionSource<SessionReturned>(TaskCreationOptions.RunContinuationsAsynchronously);
         var returned = new List<IClientSession>();
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
             comeBack: (word, _) =>
             {
                 lock (asked)
@@ -900,7 +900,7 @@ internal static partial class SessionChecks
         var move = new SessionMove(new byte[] { 1, 2, 3 }, TimeSpan.FromSeconds(20));
         // The host ends with SessionMoved and a move. The window must show an Info banner, not an
         // end, and let go of the held key.
-        first.Raise(RemoteSessionState.Ended, EndReason.SessionMoved, "console session changed", move);
+        first.Raise(RemoteSessionState.Ended, EndReason.LocalSignIn, "console session changed", move);
         Pump.Until(() => window.Banner.IsActive, "the windows to say that the session is made again");
         Expect.Equal(BannerKind.Info, window.Banner.Kind, "not the style of an end");
         Expect.Contains(window.Banner.Text, "another Windows session", "the banner says what happens");
@@ -942,12 +942,12 @@ internal static partial class SessionChecks
 
         // The new session's pause and end now drive the window; its end closes the windows and is
         // the end that is reported.
-        next.Raise(RemoteSessionState.Paused, EndReason.UserConsent, string.Empty);
+        next.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => window.Banner.IsActive && window.Banner.Kind == BannerKind.Paused,
             "the pause of the session that was made again");
-        next.Raise(RemoteSessionState.Ended, EndReason.SignedInLocally, "someone signed in");
+        next.Raise(RemoteSessionState.Ended, EndReason.LocalSignIn, "someone signed in");
         Pump.Until(() => harness.Controller.IsFinished, "the end of the session that was made again to close the windows");
-        Expect.True(harness.Outcomes.Count == 1 && harness.Outcomes[0] is { ByUser: false, Reason: EndReason.SignedInLocally },
+        Expect.True(harness.Outcomes.Count == 1 && harness.Outcomes[0] is { ByUser: false, Reason: EndReason.LocalSignIn },
             "the end that is reported is the one of the session that was made again");
         Pump.Until(() => next.Disposed, "the session that was made again to be disposed");
     }
@@ -958,13 +958,13 @@ internal static partial class SessionChecks
     /// </summary>
     public static void TheWindowSaysWhenThePcGivesNoPictures()
     {
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor);
         var window = harness.Window(0);
         // A stall on monitor 0 with cause InputUnanswered; the banner text comes from
         // SessionTexts.Stalled for that cause.
-        harness.Session.RaiseStalled(new StreamStalledMessage(0, 3, StreamStallCause.InputUnanswered, "the input of the client got no answer"));
+        harness.Session.RaiseStalled(new StreamStalledMessage(0, 3, StreamStallCause.NoAnswer, "the input of the client got no answer"));
         Pump.Until(() => window.Banner.IsActive && window.Banner.Kind == BannerKind.Stalled, "the banner of a stream that stands");
-        Expect.Equal(SessionTexts.Stalled(StreamStallCause.InputUnanswered), window.Banner.Text, "with the cause");
+        Expect.Equal(SessionTexts.Stalled(StreamStallCause.NoAnswer), window.Banner.Text, "with the cause");
 
         // 77 is cast into the cause type as a cause the client does not know. The banner must
         // still be a stall banner, with SessionTexts.Stalled's text for it.
@@ -974,27 +974,27 @@ internal static partial class SessionChecks
 
         // A pause outranks a stall: while paused, a Resumed and then a new CaptureFailed both
         // leave the Paused banner in place.
-        harness.Session.Raise(RemoteSessionState.Paused, EndReason.UserConsent, string.Empty);
+        harness.Session.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => window.Banner.Kind == BannerKind.Paused, "the pause over the stop");
-        harness.Session.RaiseStalled(new StreamStalledMessage(0, 20, StreamStallCause.Resumed, string.Empty));
-        harness.Session.RaiseStalled(new StreamStalledMessage(0, 3, StreamStallCause.CaptureFailed, string.Empty));
+        harness.Session.RaiseStalled(new StreamStalledMessage(0, 20, StreamStallCause.Over, string.Empty));
+        harness.Session.RaiseStalled(new StreamStalledMessage(0, 3, StreamStallCause.CaptureLost, string.Empty));
         Pump.Until(() => true, "the window to take what was said");
         Expect.Equal(BannerKind.Paused, window.Banner.Kind, "a stop does not take the place of a pause");
 
         // Back to running, the banner goes. The CaptureFailed raised during the pause does not
         // come back, so a fresh stall is raised to show the banner again.
-        harness.Session.Raise(RemoteSessionState.Running, EndReason.Running, string.Empty);
+        harness.Session.Raise(RemoteSessionState.Active, EndReason.None, string.Empty);
         Pump.Until(() => !window.Banner.IsActive, "the banner to go with the pause");
-        harness.Session.RaiseStalled(new StreamStalledMessage(0, 3, StreamStallCause.CaptureFailed, string.Empty));
-        Pump.Until(() => window.Banner.IsActive && window.Banner.Text == SessionTexts.Stalled(StreamStallCause.CaptureFailed),
+        harness.Session.RaiseStalled(new StreamStalledMessage(0, 3, StreamStallCause.CaptureLost, string.Empty));
+        Pump.Until(() => window.Banner.IsActive && window.Banner.Text == SessionTexts.Stalled(StreamStallCause.CaptureLost),
             "the next stop");
 
         // A Resumed for monitor 1 leaves monitor 0's stall banner up; only monitor 0's own Resumed
         // takes it down.
-        harness.Session.RaiseStalled(new StreamStalledMessage(1, 3, StreamStallCause.Resumed, string.Empty));
+        harness.Session.RaiseStalled(new StreamStalledMessage(1, 3, StreamStallCause.Over, string.Empty));
         Pump.Until(() => true, "the window to take what was said");
         Expect.True(window.Banner.IsActive, "the end of a stop of another monitor is not the end of this one");
-        harness.Session.RaiseStalled(new StreamStalledMessage(0, 9, StreamStallCause.Resumed, string.Empty));
+        harness.Session.RaiseStalled(new StreamStalledMessage(0, 9, StreamStallCause.Over, string.Empty));
         Pump.Until(() => !window.Banner.IsActive, "the banner to go when the pictures are back");
     }
 
@@ -1003,18 +1003,18 @@ internal static partial class SessionChecks
     {
         // comeBack fails with an Unreachable error. Its message must appear on the ended banner
         // and in the outcome.
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
             comeBack: (_, _) => Task.FromException<SessionReturned>(new RemoteSessionException(RemoteSessionError.Unreachable,
                 "The remote PC went on in another session of Windows and could not be reached again: The device is offline.", null)));
         var window = harness.Window(0);
         // A move with a one second limit and an empty payload.
-        harness.Session.Raise(RemoteSessionState.Ended, EndReason.SessionMoved, "console session changed",
+        harness.Session.Raise(RemoteSessionState.Ended, EndReason.LocalSignIn, "console session changed",
             new SessionMove(ReadOnlyMemory<byte>.Empty, TimeSpan.FromSeconds(1)));
         Pump.Until(() => window.Banner.IsActive && window.Banner.Kind == BannerKind.Ended, "the windows to say that the session ended");
         Expect.Contains(window.Banner.Text, "could not be reached again", "and why");
         Pump.Until(() => harness.Controller.IsFinished, "the windows to close");
         // One outcome, not by the user, with the SessionMoved reason.
-        Expect.True(harness.Outcomes.Count == 1 && harness.Outcomes[0] is { ByUser: false, Reason: EndReason.SessionMoved },
+        Expect.True(harness.Outcomes.Count == 1 && harness.Outcomes[0] is { ByUser: false, Reason: EndReason.LocalSignIn },
             "the end is an error, said once");
         Expect.Contains(harness.Outcomes[0].Message, "The device is offline", "the device list is told why");
     }
@@ -1029,14 +1029,14 @@ internal static partial class SessionChecks
         var made = new TaskCompletionSource<SessionReturned>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Set when the controller cancels the token it gave comeBack.
         using var calledOff = new ManualResetEventSlim();
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
             comeBack: (_, token) =>
             {
                 // Register runs Set when the token is cancelled, or at once if it already is.
                 token.Register(calledOff.Set);
                 return made.Task;
             });
-        harness.Session.Raise(RemoteSessionState.Ended, EndReason.SessionMoved, "console session changed",
+        harness.Session.Raise(RemoteSessionState.Ended, EndReason.LocalSignIn, "console session changed",
             new SessionMove(ReadOnlyMemory<byte>.Empty, TimeSpan.FromSeconds(20)));
         Pump.Until(() => harness.Window(0).Banner.IsActive, "the windows to say that the session is made again");
         // Closing during the handover ends it as the user's end with an empty message, and cancels
@@ -1195,7 +1195,7 @@ internal static partial class SessionChecks
     public static void TheHotkeyAndTheBarCaptureTheMouse()
     {
         var pointer = new RecordingLocalPointer();
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor, localPointer: pointer);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor, localPointer: pointer);
         var capture = harness.Controller.Capture;
         var remote = harness.Session;
         var picture = harness.Window(0);
@@ -1318,7 +1318,7 @@ internal static partial class SessionChecks
     public static void ThePauseAndTheEndGiveTheMouseBack()
     {
         var pointer = new RecordingLocalPointer();
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor, localPointer: pointer);
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor, localPointer: pointer);
         var capture = harness.Controller.Capture;
         var remote = harness.Session;
         var picture = harness.Window(0);
@@ -1331,12 +1331,12 @@ internal static partial class SessionChecks
 
         // Pausing releases the pointer and clears the wanted state, so a later capture needs a new
         // word from the remote.
-        remote.Raise(RemoteSessionState.Paused, EndReason.UserConsent, string.Empty);
+        remote.Raise(RemoteSessionState.Paused, EndReason.LocalUserPresent, string.Empty);
         Pump.Until(() => !capture.IsHeld, "the mouse to be given back when the session pauses");
         Expect.True(!capture.IsWanted, "a paused session forgets that the mouse was wanted: the remote PC says it anew");
 
         // After the pause only a new word captures the mouse.
-        remote.Raise(RemoteSessionState.Running, EndReason.Running, "");
+        remote.Raise(RemoteSessionState.Active, EndReason.None, "");
         Pump.Until(() => !picture.Banner.IsActive, "the banner to go");
         // Running again does not capture on the word from before the pause; only the new
         // HiddenPointer does.
@@ -1357,7 +1357,7 @@ internal static partial class SessionChecks
         pointer.Events.Clear();
         // The end releases the pointer once. A later focus and a hidden pointer must not hold it
         // again, so "release" stays the only line.
-        remote.Raise(RemoteSessionState.Ended, EndReason.HostShutdown, "restarting");
+        remote.Raise(RemoteSessionState.Ended, EndReason.HostShuttingDown, "restarting");
         Pump.Until(() => !capture.IsHeld, "the mouse to be given back when the session ends");
         Expect.Same(new[] { "release" }, pointer.Events, "let go once");
         picture.RaiseFocusEntered();
@@ -1377,7 +1377,7 @@ internal static partial class SessionChecks
         var pointer = new RecordingLocalPointer { Refuses = true };
         // SetPointerQuietly gives the session a hidden pointer before the controller exists, and
         // the controller must know it at start.
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
             before: session => session.SetPointerQuietly(HiddenPointer), localPointer: pointer);
         var capture = harness.Controller.Capture;
         var photo = harness.Window(0);
@@ -1416,7 +1416,7 @@ internal static partial class SessionChecks
     {
         long now = 1_000_000;
         var pointer = new RecordingLocalPointer();
-        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Windowed }, OneMonitor, localPointer: pointer,
+        using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor, localPointer: pointer,
             timestamp: () => now);
         var capture = harness.Controller.Capture;
         var remote = harness.Session;
@@ -1479,6 +1479,8 @@ internal static partial class SessionChecks
             Controller = controller;
             controller.Finished += outcome => Outcomes.Add(outcome);
         }
+
+        public FakeClientSession Session { get; }
 
         public FrameRouter Frames { get; }
 

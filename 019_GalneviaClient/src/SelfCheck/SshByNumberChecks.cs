@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Galnevia.Client.Core;
-using Galnevia.Client.Discovery;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Sessions;
 using Galnevia.Client.UI;
