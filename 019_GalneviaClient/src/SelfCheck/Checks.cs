@@ -51,6 +51,16 @@ internal static class Expect
     }
 
     /// <summary>
+    /// The one element of the sequence; none or more than one fails with the count.
+    /// </summary>
+    public static T Single<T>(IEnumerable<T> items)
+    {
+        var all = items.ToArray();
+        if (all.Length != 1) throw new SelfCheckException($"expected exactly one, got {all.Length}");
+        return all[0];
+    }
+
+    /// <summary>
     /// A null text fails instead of throwing, and the comparison is ordinal, so case counts.
     /// </summary>
     public static void Contains(string text, string part, string what)

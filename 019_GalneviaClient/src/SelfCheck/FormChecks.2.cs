@@ -261,7 +261,7 @@ internal static partial class FormChecks
             now = now.AddSeconds(59);
             form.Tick();
             // Silence is its own answer, not a decline.
-            Expect.Equal(AskAnswer.Silence, form.Answer, "the time ran out with no answer");
+            Expect.Equal(AskAnswer.NotAnswered, form.Answer, "the time ran out with no answer");
             Expect.Equal(12, ConnectRequestForm.ExitCodeOf(form.Answer), "and the exit code says so");
         }
 
@@ -269,7 +269,7 @@ internal static partial class FormChecks
         // late, and the time left is measured by the moment written on it.
         DateTimeOffset made = new(2026, 10, 22, 12, 0, 0, TimeSpan.Zero);
         // The arguments are made with a 56-second wait and the moment made.
-        string[] arguments = ConnectAskWords.Arguments(new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(56), ConnectAskKind.Connect), made).ToArray();
+        string[] arguments = ConnectAskWords.Arguments(new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(56), ConnectAskKind.Desktop), made).ToArray();
         // Flags and values in a fixed order; the end moment is written in Unix milliseconds with
         // invariant digits, so the local culture cannot change it.
         Expect.Same(["--ask-connect", "--account", "sasha", "--from", "workstation.example", "--until", made.AddSeconds(56).ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)], arguments,
@@ -284,7 +284,7 @@ internal static partial class FormChecks
         // An end that is not a number is no question at all: null.
         Expect.True(ConnectAskWords.WaitUntil("soon", made) is null, "a moment that is not a number is no question");
         // A code other than 10, 11 or 12, here 2, reads as Malformed.
-        Expect.Equal(AskAnswer.Malformed, ConnectAskWords.AnswerOf(2), "a code that is no answer");
+        Expect.Equal(AskAnswer.Unavailable, ConnectAskWords.AnswerOf(2), "a code that is no answer");
 
         // The delay before Allow can be pressed, fixed at 1.5 s.
         Expect.Equal(TimeSpan.FromMilliseconds(1500), ConnectRequestForm.AllowAfter, "Allow arms after a second and a half");
@@ -306,7 +306,7 @@ internal static partial class FormChecks
         Expect.Equal("home", keyQuestion.KeyComment, "the arguments carry the key name");
         // The account that gets the key is listed among the administrators.
         Expect.Same(["tester"], keyQuestion.AdminUsers, "the arguments say that the account getting the key is an administrator");
-        Expect.Equal(ConnectAskKind.TrustAdministrator, trustQuestion.Kind, "the arguments ask for trust");
+        Expect.Equal(ConnectAskKind.Trust, trustQuestion.Kind, "the arguments ask for trust");
         Expect.Equal("tester", trustQuestion.WindowsUser, "the arguments carry the Windows user for trust");
         Expect.Same(["tester"], trustQuestion.AdminUsers, "the arguments say that the Windows user is an administrator");
 

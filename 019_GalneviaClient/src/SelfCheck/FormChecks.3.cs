@@ -47,7 +47,7 @@ internal static partial class FormChecks
         Expect.Equal(JournalDirection.Incoming, JournalItem.From(from, "CCCC", "D", null).Direction,
             "one that names its device is to it");
         // Neither matches: between two other PCs.
-        Expect.Equal(JournalDirection.Between, JournalItem.From(from, "CCCC", "e", null).Direction,
+        Expect.Equal(JournalDirection.Unknown, JournalItem.From(from, "CCCC", "e", null).Direction,
             "the others are between two other PCs");
 
         using DeviceListForm form = new("alice", null, null);

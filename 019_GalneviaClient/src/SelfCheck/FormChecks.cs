@@ -37,13 +37,13 @@ internal static partial class FormChecks
     /// <summary>The question of every purpose, as the service writes it.</summary>
     internal static IReadOnlyList<(string Name, ConnectAsk Ask)> ConnectRequests { get; } =
     [
-        ("connection-request", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Connect)),
+        ("connection-request", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Desktop)),
         ("connection-request-ssh", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Ssh,
             "tester", "", "", "", ["tester", "tester2"], ["tester2"])),
         ("connection-request-ssh-key", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.SshKey,
             "tester", "ssh-ed25519", "SHA256:mY5nHwumjI1NmupI4M4P/U0NaGvq7l1BWH2aQNcBoNU", "home",
             null, ["tester"])),
-        ("connection-request-trust", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.TrustAdministrator,
+        ("connection-request-trust", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Trust,
             "tester", "", "", "", null, ["tester"])),
     ];
 

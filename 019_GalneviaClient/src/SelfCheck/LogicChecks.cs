@@ -510,7 +510,7 @@ static class LogicChecks
         // button up first, then the keys up in the reverse order of pressing, each key once.
         input.Key(new KeyTransition(0x4D, true, false, 0x27));
         input.Key(new KeyTransition(0x4D, true, false, 0x27));
-        input.Button(PointerButton.Left, pressed: true);
+        input.Button(PointerButton.Left, down: true);
         input.ReleaseAll();
         Expect.Same(new[] { "key 91e down", "key 77e down", "key 77e down", "button Left down",
             "button Left up", "key 77e up", "key 91e up" }, remote.Events, "release all");
@@ -574,7 +574,7 @@ static class LogicChecks
         input.Enabled = false;
         input.Key(new KeyTransition(0x1E, false, false, 0x41));
         input.PointerMoved(0, 1, 1);
-        input.Button(PointerButton.Right, pressed: true);
+        input.Button(PointerButton.Right, down: true);
         input.Wheel(5, horizontal: false);
         input.SendSas();
         Expect.Equal(0, remote.Events.Count, "disabled");
@@ -599,7 +599,7 @@ static class LogicChecks
         Expect.Same(new[] { "abs 0 10 20" }, remote.Events, "the first position goes at once, the next ones wait for their turn");
 
         // A button sends the position that waits before it.
-        input.Button(PointerButton.Left, pressed: true);
+        input.Button(PointerButton.Left, down: true);
         // A button sends the waiting position before itself, so the remote PC sees the click where
         // the pointer was last reported, not at an older point.
         Expect.Same(new[] { "abs 0 10 20", "abs 0 12 20", "button Left down" }, remote.Events, "a button sends the position that waits first");
@@ -619,7 +619,7 @@ static class LogicChecks
         // comparison with the last position starts over.
         input.Relative = false;
         input.PointerMoved(0, 13, 20);
-        input.Button(PointerButton.Left, pressed: false);
+        input.Button(PointerButton.Left, down: false);
         Expect.Same(new[] { "abs 0 10 20", "abs 0 12 20", "button Left down", "abs 0 13 20", "wheel 120", "abs 0 13 20", "button Left up" },
             remote.Events, "a captured mouse forgets what waited");
 
@@ -670,10 +670,10 @@ static class LogicChecks
         remote.Clear();
 
         // Buttons and the wheel keep flowing.
-        input.Button(PointerButton.Right, pressed: true);
+        input.Button(PointerButton.Right, down: true);
         // Capture changes only how movement is sent; buttons and the wheel go out as before.
         input.Wheel(-120, horizontal: false);
-        input.Button(PointerButton.Right, pressed: false);
+        input.Button(PointerButton.Right, down: false);
         Expect.Same(new[] { "button Right down", "wheel -120", "button Right up" }, remote.Events, "buttons and wheel of a captured mouse");
 
         remote.Clear();
@@ -1003,10 +1003,10 @@ static class LogicChecks
     {
         // The handle is read twice; getting the same value both times shows the cursor is made
         // once and kept.
-        var dot = DotCursor.Handle;
+        var dot = SessionView.DotCursor.Handle;
         Expect.True(dot != IntPtr.Zero, "the local pointer over the picture exists");
         Expect.True(dot != System.Windows.Forms.Cursors.Default.Handle, "and it is the dot, not the system arrow");
-        Expect.Equal(dot, DotCursor.Handle, "it is made once");
+        Expect.Equal(dot, SessionView.DotCursor.Handle, "it is made once");
     }
 
     // The monitors of this PC as the system reports them, and a plan that mirrors them all.
@@ -1126,7 +1126,7 @@ static class LogicChecks
                 var outbox = DiagnosticsLayout.Outbox(directory);
                 // Report returns something when it writes and null when it does not; after this
                 // call the outbox holds exactly one JSON file.
-                Expect.True(diagnostics.Crash.Report(new InvalidOperationException("boom"), isFatal: false, sessionId: null, sessionError: null) != null,
+                Expect.True(diagnostics.Crash.Report(new InvalidOperationException("boom"), fatal: false, sessionId: null) != null,
                     "a crash is written");
                 var files = Directory.GetFiles(outbox, "*.json");
                 Expect.Equal(1, files.Length, "one report in the outbox");
@@ -1140,7 +1140,7 @@ static class LogicChecks
                 enabled = false;
                 // With enabled false, Report returns null, the outbox stays at one file and
                 // SendLogs answers with text containing off.
-                Expect.True(diagnostics.Crash.Report(new InvalidOperationException("quiet"), isFatal: false, sessionId: null, sessionError: null) == null,
+                Expect.True(diagnostics.Crash.Report(new InvalidOperationException("quiet"), fatal: false, sessionId: null) == null,
                     "with diagnostics off nothing is written");
                 Expect.Equal(1, Directory.GetFiles(outbox, "*.json").Length, "and the outbox did not grow");
                 Expect.Contains(diagnostics.SendLogs(), "off", "the logs are not sent either");

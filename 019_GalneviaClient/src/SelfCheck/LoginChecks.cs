@@ -24,7 +24,7 @@ internal static class LoginChecks
     {
         // The prefix carries a new GUID in "N" form (32 hex digits, no hyphens), so each run
         // writes under a name that no earlier run and none of the program's own logins share.
-        CredentialLoginStore store = new($"Galnevia/SelfCheck/{Guid.NewGuid():N}/");
+        IWindowsLoginStore store = new CredentialLoginStore($"Galnevia/SelfCheck/{Guid.NewGuid():N}/");
         try
         {
             // A fresh prefix has to list nothing; if anything were already there, every count that

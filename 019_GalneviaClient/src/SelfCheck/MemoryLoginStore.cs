@@ -20,6 +20,16 @@ internal sealed partial class MemoryLoginStore : IWindowsLoginStore
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
+    /// When set, the store cannot be read: List gives nothing and ListOrThrow throws.
+    /// </summary>
+    public bool Unreadable { get; set; }
+
+    /// <summary>
+    /// When set, every save is refused with this text.
+    /// </summary>
+    public string? Refusal { get; set; }
+
+    /// <summary>
     /// Keeps a login and its password for a test.
     /// </summary>
     public void Put(WindowsLogin login, string password) => _logins[login.Id] = (login, password);

@@ -1004,7 +1004,7 @@ internal static partial class SessionChecks
         // comeBack fails with an Unreachable error. Its message must appear on the ended banner
         // and in the outcome.
         using var harness = Harness.Start(new ConnectOptions { Layout = LayoutChoice.Single1080p }, OneMonitor,
-            comeBack: (_, _) => Task.FromException<SessionReturned>(new RemoteSessionException(RemoteSessionError.Unreachable,
+            comeBack: (_, _) => Task.FromException<SessionReturned>(new RemoteSessionException(RemoteSessionError.Transport,
                 "The remote PC went on in another session of Windows and could not be reached again: The device is offline.", null)));
         var window = harness.Window(0);
         // A move with a one second limit and an empty payload.

@@ -186,7 +186,7 @@ internal static class SshByNumberChecks
 			Lists++;
 			// Each answer is a fresh copy of the current entries, so a later removal does not
 			// change a result already handed out.
-			return Task.FromResult(new SshKeyListResult(SshKeysStatus.Ok, string.Empty, [.. _entries]));
+			return Task.FromResult(new SshKeyListResult(SshKeysStatus.Done, string.Empty, [.. _entries]));
 		}
 
 		public Task<SshKeysResult> TakeAwayAsync(SshKeyListEntry entry, CancellationToken cancellationToken)
@@ -194,7 +194,7 @@ internal static class SshByNumberChecks
 			Taken = entry;
 			// After this, the next ListAsync answers without the entry.
 			_entries.Remove(entry);
-			return Task.FromResult(new SshKeysResult(SshKeysStatus.Ok, entry.User, string.Empty, []));
+			return Task.FromResult(new SshKeysResult(SshKeysStatus.Done, entry.User, string.Empty, []));
 		}
 
 		public ValueTask DisposeAsync()

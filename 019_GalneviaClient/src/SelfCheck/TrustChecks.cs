@@ -115,11 +115,11 @@ internal static class TrustChecks
             // PC, yet the expected status is the fixed Russian line.
             foreach (var (outcome, expected) in new[]
             {
-                (new TrustRequestOutcome(TrustRequestStatus.Trusted, "", TrustScope.ThisDevice),
+                (new TrustRequestOutcome(TrustRequestStatus.Given, "", TrustScope.Device),
                     "Офисный ПК теперь доверяет этому устройству: стол, SSH и ключи — без вопроса."),
-                (new TrustRequestOutcome(TrustRequestStatus.Trusted, "", TrustScope.Account),
+                (new TrustRequestOutcome(TrustRequestStatus.Given, "", TrustScope.Account),
                     "Офисный ПК теперь доверяет вашей учётной записи — всем вашим устройствам: стол, SSH и ключи — без вопроса."),
-                (new TrustRequestOutcome(TrustRequestStatus.Declined, "The person at the PC declined the connection.", null),
+                (new TrustRequestOutcome(TrustRequestStatus.Refused, "The person at the PC declined the connection.", null),
                     "Человек у ПК отказал."),
             })
             {
@@ -189,7 +189,7 @@ internal static class TrustChecks
             var entries = Entries();
             using var form = new TrustedAccountsForm(Pc);
             // A signed-in user with trust switched on: the one state in which adding is allowed.
-            form.RunAsync(_ => Task.FromResult<ITrustLink>(new Link("user", TrustUserFlags.TrustEnabled, entries))).GetAwaiter().GetResult();
+            form.RunAsync(_ => Task.FromResult<ITrustLink>(new Link("user", TrustUserFlags.TrustOn, entries))).GetAwaiter().GetResult();
             Expect.Equal("Galnevia — доверенные учётные записи Офисный ПК", form.Text, "the title names the PC");
             // Only the two "trusted" entries go to TrustedLines; the "seen" entry goes to
             // SeenLines.
@@ -206,8 +206,8 @@ internal static class TrustChecks
 
             // The last entry is the declined request of Борис from Рабочий ПК.
             var exact = entries[^1];
-            var question = TrustTexts.Confirm(exact, new TrustListResult(TrustStatus.Ok,
-                "", "user", TrustUserFlags.TrustEnabled, entries));
+            var question = TrustTexts.Confirm(exact, new TrustListResult(TrustStatus.Done,
+                "", "user", TrustUserFlags.TrustOn, entries));
             Expect.Contains(question, "Доверять Борис с компьютера Рабочий ПК (ключ учётной записи bbbbbbbb)?", "the question names the account key");
             Expect.Contains(question, "Снятие доверия не убирает того, что учётная запись успеет оставить в учётной записи Windows user: задачи по расписанию, программы в автозагрузке.", "the question says what taking trust away leaves behind");
             Expect.Contains(question, "Только этому устройству — доверие только компьютеру Рабочий ПК: с других компьютеров этой учётной записи снова будет вопрос.", "the question explains device trust");
@@ -219,7 +219,7 @@ internal static class TrustChecks
             const int VkReturn = 0x0D;
             // Pairs each scope with its button's position from the left; a fresh dialog each pass,
             // because a press sets Scope.
-            foreach (var (scope, index) in new[] { (TrustScope.ThisDevice, 0), (TrustScope.Account, 1) })
+            foreach (var (scope, index) in new[] { (TrustScope.Device, 0), (TrustScope.Account, 1) })
             {
                 using var confirmation = new TrustedAccountsForm.TrustQuestionForm(question);
                 DeviceChecks.Realize(confirmation);
@@ -247,7 +247,7 @@ internal static class TrustChecks
             using var off = new TrustedAccountsForm(Pc);
             // An empty user with trust on and no entries: both sections show their empty-state
             // lines rather than no lines at all.
-            off.RunAsync(_ => Task.FromResult<ITrustLink>(new Link(string.Empty, TrustUserFlags.TrustEnabled, [])))
+            off.RunAsync(_ => Task.FromResult<ITrustLink>(new Link(string.Empty, TrustUserFlags.TrustOn, [])))
                 .GetAwaiter().GetResult();
             Expect.Equal("Никому не доверяют.", off.TrustedLines.Single(), "the trusted section has an empty state");
             Expect.Equal("Ещё никто не просил.", off.SeenLines.Single(), "the seen section has an empty state");
@@ -263,7 +263,7 @@ internal static class TrustChecks
 
             using var nobody = new TrustedAccountsForm(Pc);
             // Trust on but nobody signed in: Add is disabled for this reason alone.
-            nobody.RunAsync(_ => Task.FromResult<ITrustLink>(new Link(string.Empty, TrustUserFlags.TrustEnabled, entries)))
+            nobody.RunAsync(_ => Task.FromResult<ITrustLink>(new Link(string.Empty, TrustUserFlags.TrustOn, entries)))
                 .GetAwaiter().GetResult();
             Expect.True(!nobody.AddEnabled, "the Add button is disabled with nobody signed in");
 
@@ -301,7 +301,7 @@ internal static class TrustChecks
         /// Always reports Ok with the user, flags and entries given to the constructor.
         /// </summary>
         public Task<TrustListResult> ListAsync(CancellationToken cancellationToken)
-            => Task.FromResult(new TrustListResult(TrustStatus.Ok, "", user, flags, entries));
+            => Task.FromResult(new TrustListResult(TrustStatus.Done, "", user, flags, entries));
 
         /// <summary>
         /// Adding and removing throw, so any attempt to change trust during a check fails it at

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Galnevia.Client;
+using Galnevia.Client.Shell;
 using Galnevia.Client.Updates;
 using Galnevia.Client.UI;
 using Galnevia.Updates;
@@ -26,9 +27,9 @@ internal static class UpdateChecks
         BuildVersion newer = BuildVersion.Parse("0.1.1-dev.24");
 
         BootstrapDecision downloaded = Bootstrap.Decide(
-            running: Self, runningVersion: current,
-            copy: Copy, copyVersion: null,
-            installed: null, installedVersion: null,
+            selfPath: Self, selfVersion: current,
+            copyPath: Copy, copyVersion: null,
+            installedPath: null, installedVersion: null,
             handedOver: false);
         Expect.Equal(BootstrapKind.CopyThenHandOver, downloaded.Kind,
             "a downloaded file on a PC without a copy becomes the copy");
@@ -40,7 +41,7 @@ internal static class UpdateChecks
             "an older downloaded file hands over to the newer copy");
 
         BootstrapDecision same_file = Bootstrap.Decide(Self, current, Copy, copyVersion: current,
-            installed: null, installedVersion: null, handedOver: false);
+            installedPath: null, installedVersion: null, handedOver: false);
         Expect.Equal(BootstrapKind.HandOver, same_file.Kind,
             "a file as new as the copy hands over without copying");
 
@@ -193,62 +194,62 @@ internal static class UpdateChecks
             new("pc", "PC", online, "key", null, version, features, null, null, "windows-x64", null);
         string[] can = { "update-on-request" };
 
-        Expect.Equal("0.1.1-dev.31", RemoteHostUpdate.Target(pc(true, "", can), update)?.Short,
+        Expect.Equal("0.1.1-dev.31", RemotePcUpdate.Target(pc(true, "", can), update)?.Short,
             "an older PC that can update is brought to the newest build");
-        Expect.True(RemoteHostUpdate.Target(pc(true, "", can), update) is null, "a PC on the newest build is not");
-        Expect.True(RemoteHostUpdate.Target(pc(true, "", can), update) is null, "nor one on a newer build");
-        Expect.True(RemoteHostUpdate.Target(pc(true, "", null), update) is null,
+        Expect.True(RemotePcUpdate.Target(pc(true, "", can), update) is null, "a PC on the newest build is not");
+        Expect.True(RemotePcUpdate.Target(pc(true, "", can), update) is null, "nor one on a newer build");
+        Expect.True(RemotePcUpdate.Target(pc(true, "", null), update) is null,
             "nor one that cannot update on request");
-        Expect.True(RemoteHostUpdate.Target(pc(false, "", can), update) is null, "nor one that is offline");
-        Expect.True(RemoteHostUpdate.Target(pc(true, null, can), update) is null, "nor one that said no version");
-        Expect.True(RemoteHostUpdate.Target(pc(true, "", can), null) is null, "nor when the server has no build");
+        Expect.True(RemotePcUpdate.Target(pc(false, "", can), update) is null, "nor one that is offline");
+        Expect.True(RemotePcUpdate.Target(pc(true, null, can), update) is null, "nor one that said no version");
+        Expect.True(RemotePcUpdate.Target(pc(true, "", can), null) is null, "nor when the server has no build");
 
-        Expect.Equal("dev", RemoteHostUpdate.ChannelOf(pc(true, "", can)), "a build of main follows dev");
-        Expect.Equal("stable", RemoteHostUpdate.ChannelOf(pc(true, "", can)), "a release follows stable");
+        Expect.Equal("dev", RemotePcUpdate.ChannelOf(pc(true, "", can)), "a build of main follows dev");
+        Expect.Equal("stable", RemotePcUpdate.ChannelOf(pc(true, "", can)), "a release follows stable");
         Galnevia.Protocol.Rest.DeviceInfo mac = pc(true, "", can) with { Platform = "mac-arm64" };
-        Expect.Equal("dev-mac-arm64", RemoteHostUpdate.ChannelOf(mac), "a Mac follows its own dev builds");
-        Expect.Equal("stable-mac-arm64", RemoteHostUpdate.ChannelOf(mac with { Version = "0.2.0" }),
+        Expect.Equal("dev-mac-arm64", RemotePcUpdate.ChannelOf(mac), "a Mac follows its own dev builds");
+        Expect.Equal("stable-mac-arm64", RemotePcUpdate.ChannelOf(mac with { Version = "0.2.0" }),
             "and its own releases");
-        Expect.Equal(null, RemoteHostUpdate.ChannelOf(mac with { Platform = "unknown" }),
+        Expect.Equal(null, RemotePcUpdate.ChannelOf(mac with { Platform = "unknown" }),
             "an unknown host platform gets no Windows channel");
 
         DateTimeOffset t0 = new DateTimeOffset(2026, 10, 20, 12, 0, 0, TimeSpan.Zero);
-        var timing = new RemoteUpdateTiming { StartLimit = TimeSpan.FromMinutes(4), BackLimit = TimeSpan.FromMinutes(3) };
+        var timing = new RemotePcUpdateTiming { StartLimit = TimeSpan.FromMinutes(4), BackLimit = TimeSpan.FromMinutes(3) };
         BuildVersion was = BuildVersion.Parse("0.1.1-dev.31");
 
-        var asked_and_back = new RemoteUpdateWatch("pc", was, timing, t0);
-        Expect.Equal(RemoteUpdateState.Asked,
+        var asked_and_back = new RemotePcUpdateWatch("pc", was, timing, t0);
+        Expect.Equal(RemotePcUpdateState.Asked,
             asked_and_back.Observe([pc(true, "", can)], t0.AddSeconds(30)).State,
             "online on the old version: fetching");
-        Expect.Equal(RemoteUpdateState.Restarting,
+        Expect.Equal(RemotePcUpdateState.Restarting,
             asked_and_back.Observe([pc(false, null, null)], t0.AddSeconds(60)).State,
             "offline: installing");
-        Expect.Equal(RemoteUpdateState.Restarting,
+        Expect.Equal(RemotePcUpdateState.Restarting,
             asked_and_back.Observe([pc(false, null, null)], t0.AddSeconds(200)).State,
             "still offline within the limit");
-        Expect.Equal(RemoteUpdateState.Done,
+        Expect.Equal(RemotePcUpdateState.Done,
             asked_and_back.Observe([pc(true, "", can)], t0.AddSeconds(210)).State,
             "back with the new version");
 
-        var never_began = new RemoteUpdateWatch("pc", was, timing, t0);
-        Expect.Equal(RemoteUpdateState.GaveUp,
+        var never_began = new RemotePcUpdateWatch("pc", was, timing, t0);
+        Expect.Equal(RemotePcUpdateState.GaveUp,
             never_began.Observe([pc(true, "", can)], t0.AddMinutes(5)).State,
             "a PC that never began is given up on");
 
-        var stayed_away = new RemoteUpdateWatch("pc", was, timing, t0);
+        var stayed_away = new RemotePcUpdateWatch("pc", was, timing, t0);
         stayed_away.Observe([pc(false, null, null)], t0.AddSeconds(10));
-        Expect.Equal(RemoteUpdateState.GaveUp,
+        Expect.Equal(RemotePcUpdateState.GaveUp,
             stayed_away.Observe([pc(false, null, null)], t0.AddMinutes(4)).State,
             "a PC that stays away is given up on");
 
-        var same_again = new RemoteUpdateWatch("pc", was, timing, t0);
+        var same_again = new RemotePcUpdateWatch("pc", was, timing, t0);
         same_again.Observe([pc(false, null, null)], t0.AddSeconds(10));
-        Expect.Equal(RemoteUpdateState.GaveUp,
+        Expect.Equal(RemotePcUpdateState.GaveUp,
             same_again.Observe([pc(true, "", can)], t0.AddSeconds(40)).State,
             "a PC back on the old version is given up on");
 
-        var gone = new RemoteUpdateWatch("pc", was, timing, t0);
-        Expect.Equal(RemoteUpdateState.GaveUp, gone.Observe([], t0.AddSeconds(5)).State,
+        var gone = new RemotePcUpdateWatch("pc", was, timing, t0);
+        Expect.Equal(RemotePcUpdateState.GaveUp, gone.Observe([], t0.AddSeconds(5)).State,
             "a PC no longer on the account is given up on");
     }
 
@@ -273,8 +274,8 @@ internal static class UpdateChecks
             form.Controls.Cast<Control>().SelectMany(Descendants).OfType<Button>().Select(b => b.Text),
             "nothing to skip: the only button cancels the connection");
 
-        form.SetRemoteUpdateDetail(RemoteUpdateTexts.Restarting);
-        Expect.Contains(form.ShownText, RemoteUpdateTexts.Restarting, "the detail follows the update");
+        form.SetRemoteUpdateDetail(RemotePcUpdateTexts.Restarting);
+        Expect.Contains(form.ShownText, RemotePcUpdateTexts.Restarting, "the detail follows the update");
 
         form.ShowConnecting();
         Expect.True(!form.ShownText.Contains("Updating", StringComparison.Ordinal),
