@@ -459,6 +459,21 @@ internal static partial class FormChecks
     }
 
     /// <summary>
+    /// The question about trust for the account that asks, in English or Russian; allowed by the
+    /// mouse.
+    /// </summary>
+    internal static void AssertTrustQuestion(ParsedConnectAsk ask, bool russian) =>
+        AssertQuestion(ask,
+            russian ? "Galnevia — доверие для этого ПК" : "Galnevia - trust for this PC",
+            russian ? "Доверять этой учётной записи?" : "Trust this account?",
+            russian ? $"С доверием {ask.Account} сможет подключаться к этому ПК без этого вопроса, скрыто от человека у него."
+                : $"Trusted, {ask.Account} can connect to this PC without this question, hidden from the person at it.",
+            russian ? $"{ask.WindowsUser} — администратор этого ПК: тот, кому здесь доверяют, сможет на нём всё."
+                : $"{ask.WindowsUser} is an administrator of this PC: what is trusted here can do anything on it.",
+            russian ? "Разрешайте, только если знаете, кто это." : "Allow it only if you know who this is.",
+            ConnectRequestForm.InputDevice.Mouse);
+
+    /// <summary>
     /// One question of the service: its caption and its sentences, the warning before the note
     /// about signing in, and the three answers.
     /// </summary>

@@ -82,7 +82,7 @@ internal static partial class FormChecks
             ("sign-in", () => new SignInForm(String.Empty, "https://galnevia.example")),
             ("device list", () => new DeviceListForm("alice", new FakeScreens(TwoScreens), null)),
             ("connecting", () => new ConnectingForm("Office PC")),
-            ("setup", () => new SetupForm("Office PC", interrupted: false)),
+            ("setup", () => new SetupForm("Office PC", remove: false)),
             ("update", () => new UpdateForm("0.1.1-dev.33")),
             ("SSH", () => new SshTunnelForm("Office PC")),
             ("give the PC up", () => new YieldForm(TimeSpan.FromSeconds(10), null)),
