@@ -293,7 +293,7 @@ internal static class SshKeyChecks
 
 	// --- helpers ---
 
-	private static bool CanBeClosed(Form window)
+	internal static bool CanBeClosed(Form window)
 	{
 		// Starts as a user close that is not cancelled; a handler that refuses it sets Cancel.
 		var args = new FormClosingEventArgs(CloseReason.UserClosing, false);
@@ -303,7 +303,7 @@ internal static class SshKeyChecks
 		return !args.Cancel;
 	}
 
-	private static void Await(Task task)
+	internal static void Await(Task task)
 	{
 		// Pumps messages for up to 15000 ms so continuations posted to the UI thread can run;
 		// GetResult then rethrows any failure of the task.
