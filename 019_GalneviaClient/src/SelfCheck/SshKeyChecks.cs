@@ -250,11 +250,11 @@ internal static class SshKeyChecks
 			asked, "a key picked, a new key, the bank and a detach are asked for");
 		Expect.Equal(2, card.Rows.Count, "and the rows stay as they were");
 
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: true, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: true, null, null);
 		Expect.True(card.Busy && !card.AttachButton.Enabled
 			&& card.Rows.All(row => !row.DetachButton.Enabled), "while the PC works the buttons are off");
 
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 		Expect.True(!card.Busy && card.AttachButton.Enabled
 			&& card.Rows.All(row => row.DetachButton.Enabled), "and on again");
 
@@ -270,17 +270,17 @@ internal static class SshKeyChecks
 		Expect.True(card.Card.Hint.Length == 0 && !card.Card.HintIsError, "the next answer takes the line away");
 		// One key is attached again before switching PCs, so each PC below has a row whose detach
 		// button can be checked.
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 
 		// An offline PC makes the card unavailable, and both attach and detach are off even with a
 		// key attached.
 		window.Choose("off");
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 		Expect.True(!card.Available && !card.AttachButton.Enabled && !card.Rows[0].DetachButton.Enabled,
 			"a PC that is not online takes no key and gives none back");
 
 		window.Choose("other");
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 		Expect.True(card.Available && card.AttachButton.Enabled && card.Rows[0].DetachButton.Enabled,
 			"an online PC of another account takes and gives back keys");
 
