@@ -109,7 +109,7 @@ internal static partial class FormChecks
         // Index 1 is Shown, stored as Captured; index 0 is Hidden.
         panel.ModeChoice.Choose(1);         // Shown
         Expect.Equal(Localization.Tr.T("Shown"), panel.ModeChoice.SelectedText, "shown is selected");
-        Expect.Equal(SessionMode.Captured, panel.Choices.Mode, "the choice is kept");
+        Expect.Equal(SessionMode.Open, panel.Choices.Mode, "the choice is kept");
         // The shown screen has no resolution or scale, so those parts go out of sight.
         Expect.True(!panel.ResolutionPart.Visible && !panel.ScalePart.Visible, "resolution and scale are out of sight");
         Expect.Equal(2, panel.MonitorSlider.Maximum, "only as many as the PC offers");
@@ -128,7 +128,7 @@ internal static partial class FormChecks
         // reverts to — what was chosen is a preference, not overwritten.
         panel.ShowOffer(OpenModeOffer.None);
         Expect.True(!panel.ModeChoice.Enabled && panel.ModeChoice.SelectedIndex == 0, "losing the offer disables the choice and shows hidden");
-        Expect.Equal(SessionMode.Captured, panel.Choices.Mode, "losing the offer does not overwrite what was chosen");
+        Expect.Equal(SessionMode.Open, panel.Choices.Mode, "losing the offer does not overwrite what was chosen");
         // Showing Hidden brings resolution and scale back.
         Expect.True(panel.ResolutionPart.Visible && panel.ScalePart.Visible, "the hidden mode has resolution and scale");
 
@@ -144,13 +144,13 @@ internal static partial class FormChecks
         Expect.Equal(3, panel.MonitorSlider.Maximum, "without the monitors of the PC the slider goes to the monitors of this PC");
         // The line states the upper bound, counted with the plural form for three.
         Expect.Contains(panel.MonitorsLine, Localization.Tr.Count(3, "up to {0} monitor of the PC", "up to {0} monitors of the PC"), "the line says how many at most");
-        Expect.Equal(SessionMode.Captured, panel.Choices.Mode, "a PC of another account does not overwrite what was chosen");
+        Expect.Equal(SessionMode.Open, panel.Choices.Mode, "a PC of another account does not overwrite what was chosen");
 
         // A PC of another account that trusts this client: there the person chooses.
         panel.ShowOffer(OpenModeOffer.ForTrustedAccount);
         Expect.True(panel.ModeChoice.Enabled && panel.ModeChoice.SelectedIndex == 1, "a PC of another account that trusts this client lets the person choose");
         // The hint for the chosen mode replaces the reason line.
-        Expect.Equal(OpenModeOffer.HintOf(SessionMode.Captured), panel.ModeLine, "and says what the chosen mode is");
+        Expect.Equal(OpenModeOffer.HintOf(SessionMode.Open), panel.ModeLine, "and says what the chosen mode is");
         Expect.Equal(3, panel.MonitorSlider.Maximum, "its slider goes to the monitors of this PC as well");
 
         // The first offer once more: index 1 is restored from the kept choice.
@@ -261,7 +261,7 @@ internal static partial class FormChecks
             now = now.AddSeconds(59);
             form.Tick();
             // Silence is its own answer, not a decline.
-            Expect.Equal(AskAnswer.Silence, form.Answer, "the time ran out with no answer");
+            Expect.Equal(AskAnswer.NotAnswered, form.Answer, "the time ran out with no answer");
             Expect.Equal(12, ConnectRequestForm.ExitCodeOf(form.Answer), "and the exit code says so");
         }
 
@@ -269,7 +269,7 @@ internal static partial class FormChecks
         // late, and the time left is measured by the moment written on it.
         DateTimeOffset made = new(2026, 10, 22, 12, 0, 0, TimeSpan.Zero);
         // The arguments are made with a 56-second wait and the moment made.
-        string[] arguments = ConnectAskWords.Arguments(new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(56), ConnectAskKind.Connect), made).ToArray();
+        string[] arguments = ConnectAskWords.Arguments(new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(56), ConnectAskKind.Desktop), made).ToArray();
         // Flags and values in a fixed order; the end moment is written in Unix milliseconds with
         // invariant digits, so the local culture cannot change it.
         Expect.Same(["--ask-connect", "--account", "sasha", "--from", "workstation.example", "--until", made.AddSeconds(56).ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)], arguments,
@@ -284,7 +284,7 @@ internal static partial class FormChecks
         // An end that is not a number is no question at all: null.
         Expect.True(ConnectAskWords.WaitUntil("soon", made) is null, "a moment that is not a number is no question");
         // A code other than 10, 11 or 12, here 2, reads as Malformed.
-        Expect.Equal(AskAnswer.Malformed, ConnectAskWords.AnswerOf(2), "a code that is no answer");
+        Expect.Equal(AskAnswer.Unavailable, ConnectAskWords.AnswerOf(2), "a code that is no answer");
 
         // The delay before Allow can be pressed, fixed at 1.5 s.
         Expect.Equal(TimeSpan.FromMilliseconds(1500), ConnectRequestForm.AllowAfter, "Allow arms after a second and a half");
@@ -306,7 +306,7 @@ internal static partial class FormChecks
         Expect.Equal("home", keyQuestion.KeyComment, "the arguments carry the key name");
         // The account that gets the key is listed among the administrators.
         Expect.Same(["tester"], keyQuestion.AdminUsers, "the arguments say that the account getting the key is an administrator");
-        Expect.Equal(ConnectAskKind.TrustAdministrator, trustQuestion.Kind, "the arguments ask for trust");
+        Expect.Equal(ConnectAskKind.Trust, trustQuestion.Kind, "the arguments ask for trust");
         Expect.Equal("tester", trustQuestion.WindowsUser, "the arguments carry the Windows user for trust");
         Expect.Same(["tester"], trustQuestion.AdminUsers, "the arguments say that the Windows user is an administrator");
 
@@ -459,6 +459,21 @@ internal static partial class FormChecks
     }
 
     /// <summary>
+    /// The question about trust for the account that asks, in English or Russian; allowed by the
+    /// mouse.
+    /// </summary>
+    internal static void AssertTrustQuestion(ParsedConnectAsk ask, bool russian) =>
+        AssertQuestion(ask,
+            russian ? "Galnevia — доверие для этого ПК" : "Galnevia - trust for this PC",
+            russian ? "Доверять этой учётной записи?" : "Trust this account?",
+            russian ? $"С доверием {ask.Account} сможет подключаться к этому ПК без этого вопроса, скрыто от человека у него."
+                : $"Trusted, {ask.Account} can connect to this PC without this question, hidden from the person at it.",
+            russian ? $"{ask.WindowsUser} — администратор этого ПК: тот, кому здесь доверяют, сможет на нём всё."
+                : $"{ask.WindowsUser} is an administrator of this PC: what is trusted here can do anything on it.",
+            russian ? "Разрешайте, только если знаете, кто это." : "Allow it only if you know who this is.",
+            ConnectRequestForm.InputDevice.Mouse);
+
+    /// <summary>
     /// One question of the service: its caption and its sentences, the warning before the note
     /// about signing in, and the three answers.
     /// </summary>
@@ -534,7 +549,7 @@ internal static partial class FormChecks
 
             // Before Arm a press is ignored and raises nothing.
             form.GiveUpButton.Press();
-            Expect.True(answers.Count == 0 && form.Answer == YieldAnswer.None, "a click before it is armed answers nothing");
+            Expect.True(answers.Count == 0 && form.Answer == YieldAnswer.Unanswered, "a click before it is armed answers nothing");
             // Armed, the first press answers; the second finds the form answered and adds nothing,
             // so the list reads just GiveUp.
             form.Arm();
@@ -556,7 +571,7 @@ internal static partial class FormChecks
             // person.
             now = now.AddSeconds(11);
             form.Tick();
-            Expect.Equal(YieldAnswer.None, form.Answer, "the time ran out with no answer: the PC goes to the other one");
+            Expect.Equal(YieldAnswer.Unanswered, form.Answer, "the time ran out with no answer: the PC goes to the other one");
         }
     }
 

@@ -37,13 +37,13 @@ internal static partial class FormChecks
     /// <summary>The question of every purpose, as the service writes it.</summary>
     internal static IReadOnlyList<(string Name, ConnectAsk Ask)> ConnectRequests { get; } =
     [
-        ("connection-request", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Connect)),
+        ("connection-request", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Desktop)),
         ("connection-request-ssh", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Ssh,
             "tester", "", "", "", ["tester", "tester2"], ["tester2"])),
         ("connection-request-ssh-key", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.SshKey,
             "tester", "ssh-ed25519", "SHA256:mY5nHwumjI1NmupI4M4P/U0NaGvq7l1BWH2aQNcBoNU", "home",
             null, ["tester"])),
-        ("connection-request-trust", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.TrustAdministrator,
+        ("connection-request-trust", new ConnectAsk("workstation.example", "sasha", TimeSpan.FromSeconds(58), ConnectAskKind.Trust,
             "tester", "", "", "", null, ["tester"])),
     ];
 
@@ -82,7 +82,7 @@ internal static partial class FormChecks
             ("sign-in", () => new SignInForm(String.Empty, "https://galnevia.example")),
             ("device list", () => new DeviceListForm("alice", new FakeScreens(TwoScreens), null)),
             ("connecting", () => new ConnectingForm("Office PC")),
-            ("setup", () => new SetupForm("Office PC", interrupted: false)),
+            ("setup", () => new SetupForm("Office PC", remove: false)),
             ("update", () => new UpdateForm("0.1.1-dev.33")),
             ("SSH", () => new SshTunnelForm("Office PC")),
             ("give the PC up", () => new YieldForm(TimeSpan.FromSeconds(10), null)),

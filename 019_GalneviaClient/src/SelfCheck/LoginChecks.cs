@@ -24,7 +24,7 @@ internal static class LoginChecks
     {
         // The prefix carries a new GUID in "N" form (32 hex digits, no hyphens), so each run
         // writes under a name that no earlier run and none of the program's own logins share.
-        CredentialLoginStore store = new($"Galnevia/SelfCheck/{Guid.NewGuid():N}/");
+        IWindowsLoginStore store = new CredentialLoginStore($"Galnevia/SelfCheck/{Guid.NewGuid():N}/");
         try
         {
             // A fresh prefix has to list nothing; if anything were already there, every count that
@@ -131,7 +131,7 @@ internal static class LoginChecks
         Expect.True(!settings.ChooseLogin("office", office.ToUpperInvariant()), "the same login again is no change");
         // This is a copy of the settings' choices with only Quality changed, so it differs from
         // the defaults and counts as choices of the PC's own.
-        ConnectChoices wanted = ConnectChoices.Of(settings) with { Quality = Galnevia.Protocol.Session.QualityStrategy.Performance };
+        ConnectChoices wanted = ConnectChoices.Of(settings) with { Quality = Galnevia.Protocol.Session.QualityStrategy.Low };
         settings.KeepChoices("office", wanted);
         Expect.True(settings.HasOwnChoices("office") && settings.LoginOf("office") == office,
             "choices of its own keep the login");
@@ -259,7 +259,7 @@ internal static class LoginChecks
         // the settings are there to agree with Windows again
         ConnectChoices wanted = ConnectChoices.Of(settings) with
         {
-            Quality = Galnevia.Protocol.Session.QualityStrategy.Performance
+            Quality = Galnevia.Protocol.Session.QualityStrategy.Low
         };
         settings.KeepChoices("office", wanted);
         Expect.Equal(when, settings.RefusalOf("office")?.At, "choices of its own keep the refusal");

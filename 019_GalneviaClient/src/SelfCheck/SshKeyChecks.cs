@@ -13,10 +13,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Galnevia.Client.App;
 using Galnevia.Client.Core;
 using Galnevia.Client.Core.Ssh;
-using Galnevia.Client.Discovery;
 using Galnevia.Client.Diagnostics;
 using Galnevia.Client.Localization;
 using Galnevia.Client.Sessions;
@@ -252,11 +250,11 @@ internal static class SshKeyChecks
 			asked, "a key picked, a new key, the bank and a detach are asked for");
 		Expect.Equal(2, card.Rows.Count, "and the rows stay as they were");
 
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: true, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: true, null, null);
 		Expect.True(card.Busy && !card.AttachButton.Enabled
 			&& card.Rows.All(row => !row.DetachButton.Enabled), "while the PC works the buttons are off");
 
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 		Expect.True(!card.Busy && card.AttachButton.Enabled
 			&& card.Rows.All(row => row.DetachButton.Enabled), "and on again");
 
@@ -272,17 +270,17 @@ internal static class SshKeyChecks
 		Expect.True(card.Card.Hint.Length == 0 && !card.Card.HintIsError, "the next answer takes the line away");
 		// One key is attached again before switching PCs, so each PC below has a row whose detach
 		// button can be checked.
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 
 		// An offline PC makes the card unavailable, and both attach and detach are off even with a
 		// key attached.
 		window.Choose("off");
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 		Expect.True(!card.Available && !card.AttachButton.Enabled && !card.Rows[0].DetachButton.Enabled,
 			"a PC that is not online takes no key and gives none back");
 
 		window.Choose("other");
-		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], working: false, null, null);
+		window.SetSshKeys(keys, [new SshAttachedKey(one, "alice")], busy: false, null, null);
 		Expect.True(card.Available && card.AttachButton.Enabled && card.Rows[0].DetachButton.Enabled,
 			"an online PC of another account takes and gives back keys");
 
@@ -295,7 +293,7 @@ internal static class SshKeyChecks
 
 	// --- helpers ---
 
-	private static bool CanBeClosed(Form window)
+	internal static bool CanBeClosed(Form window)
 	{
 		// Starts as a user close that is not cancelled; a handler that refuses it sets Cancel.
 		var args = new FormClosingEventArgs(CloseReason.UserClosing, false);
@@ -305,7 +303,7 @@ internal static class SshKeyChecks
 		return !args.Cancel;
 	}
 
-	private static void Await(Task task)
+	internal static void Await(Task task)
 	{
 		// Pumps messages for up to 15000 ms so continuations posted to the UI thread can run;
 		// GetResult then rethrows any failure of the task.
