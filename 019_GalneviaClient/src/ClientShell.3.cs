@@ -816,7 +816,7 @@ internal sealed partial class ClientShell : ApplicationContext
         SetupResult result;
         try
         {
-            result = await controller.RunAsync(view, interactive: false).ConfigureAwait(true);
+            result = await controller.RunAsync(view, remove: false).ConfigureAwait(true);
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {

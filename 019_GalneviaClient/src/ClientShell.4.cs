@@ -53,7 +53,7 @@ internal sealed partial class ClientShell : ApplicationContext
         // setting a retry time.
         switch (result.Exit)
         {
-            case SetupExit.DecliningUpdate:
+            case SetupExit.Declined:
                 _fixDeclined = true;
                 return;
             case SetupExit.AnotherSession:
@@ -78,7 +78,7 @@ internal sealed partial class ClientShell : ApplicationContext
     /// <summary>Moves these windows to the installed copy of this PC when that copy is newer.</summary>
     private void TakeInstalledCopy(ThisPcSnapshot snapshot)
     {
-        if (snapshot.State != ThisPcState.InstalledCopyNewer)
+        if (snapshot.State != ThisPcState.ExecutableDowngradePending)
         {
             return;
         }
@@ -124,7 +124,7 @@ internal sealed partial class ClientShell : ApplicationContext
             return;
         }
 
-        _setupRun = OnThisPcActionAsync(ThisPcAction.CompletePreparation);
+        _setupRun = OnThisPcActionAsync(ThisPcAction.Setup);
     }
 
     /// <summary>Asks the service whose copy of this PC is older to update it, once this session
@@ -136,7 +136,7 @@ internal sealed partial class ClientShell : ApplicationContext
         if (_offeredUpdate) return;
         var pc = _thisPc;
         if (pc is not { CanPrepare: true } || pc.IsPreparing
-            || snapshot.State != ThisPcState.ServiceNotUpdated || _lastDevices is not { } last) return;
+            || snapshot.State != ThisPcState.ExecutableUpdatePending || _lastDevices is not { } last) return;
 
         _offeredUpdate = true;
         string? deviceId = snapshot.DeviceId;
@@ -220,7 +220,7 @@ internal sealed partial class ClientShell : ApplicationContext
         string? question = action switch
         {
             ThisPcAction.Restart => SetupTexts.RestartQuestion,
-            ThisPcAction.Shutdown => SetupTexts.TurnOffQuestion,
+            ThisPcAction.Remove => SetupTexts.TurnOffQuestion,
             _ => null,
         };
         // A null question means the action needs no confirmation; any answer but Yes, including

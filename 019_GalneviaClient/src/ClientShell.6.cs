@@ -81,7 +81,7 @@ internal sealed partial class ClientShell : ApplicationContext
     /// service stops.
     /// </summary>
     private void NoteTheServiceRuns(ThisPcSnapshot snapshot) {
-        if (snapshot.State == ThisPcState.ServiceRunning) {
+        if (snapshot.State == ThisPcState.Ready) {
             _turnedOnByFix = false;
         }
     }

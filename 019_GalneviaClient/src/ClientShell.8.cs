@@ -24,7 +24,7 @@ internal sealed partial class ClientShell : ApplicationContext
 		{
 			// Install, repair and enable share one path: a setup run without removal. Any action
 			// not listed here does nothing.
-			case ThisPcAction.Install:
+			case ThisPcAction.Setup:
 			case ThisPcAction.Repair:
 			case ThisPcAction.Enable:
 				await StartSetupAsync(false).ConfigureAwait(true);

@@ -44,45 +44,45 @@ internal static class SetupTexts
         // is absent only the choice of sentence changes, for example dropping the version number.
         var facts = snapshot.Facts;
 
-        // Unknown maps to an empty string, so the strip shows nothing. A value outside the listed
+        // None maps to an empty string, so the strip shows nothing. A value outside the listed
         // states throws, so a new ThisPcState member without a text fails on its first render
-        // instead of leaving the strip blank. For ServiceOlder with action Update and a summary
+        // instead of leaving the strip blank. For ExecutableDowngradePending with action Update and a summary
         // version that parses, the strip names that version's short form; an unparsable version
         // drops the number. Any other action uses OlderRunningText, which reads the same summary
         // version. Ready names the newer build only when the action is Update and NewerBuild is
         // set.
         return snapshot.Assessment.State switch
         {
-            ThisPcState.Unknown => string.Empty,
-            ThisPcState.IncompatibleWindows => Tr.T("This PC cannot be prepared for remote access: it needs 64-bit Windows 10, version 2004 or later"),
-            ThisPcState.CheckingState => Tr.T("Galnevia is preparing this PC for remote access..."),
-            ThisPcState.UninstallPending => Tr.T("Galnevia is being removed from this PC..."),
+            ThisPcState.None => string.Empty,
+            ThisPcState.Unsupported => Tr.T("This PC cannot be prepared for remote access: it needs 64-bit Windows 10, version 2004 or later"),
+            ThisPcState.Preparing => Tr.T("Galnevia is preparing this PC for remote access..."),
+            ThisPcState.Unpreparing => Tr.T("Galnevia is being removed from this PC..."),
             ThisPcState.UpdatePending => Tr.T("Galnevia on this PC is being updated"),
-            ThisPcState.NotInstalled => Tr.T("This PC is not prepared for remote access"),
-            ThisPcState.TooOldServer => Tr.T("This server is too old to prepare PCs. Ask whoever runs it to update the server."),
-            ThisPcState.ServiceOlder => snapshot.Assessment.Action is ThisPcAction.Update
+            ThisPcState.NotPrepared => Tr.T("This PC is not prepared for remote access"),
+            ThisPcState.ServerTooOld => Tr.T("This server is too old to prepare PCs. Ask whoever runs it to update the server."),
+            ThisPcState.ExecutableDowngradePending => snapshot.Assessment.Action is ThisPcAction.Update
                 ? (BuildVersion.TryParse(facts.Summary?.Version, out var ready)
                     ? Tr.F("A new version of Galnevia is ready: {0}", ready.Short)
                     : Tr.T("A new version of Galnevia is ready"))
                 : OlderRunningText(facts),
             ThisPcState.Interrupted => InterruptedText(facts.Summary?.InterruptedStep),
-            ThisPcState.NeedsRestart => Tr.T("Restart this PC to finish the preparation"),
-            ThisPcState.Disabled => Tr.T("Galnevia was removed from this PC. Restart it before you prepare it again"),
-            ThisPcState.ForeignDevice => Tr.F("This PC is linked to another server ({0}), not to the one you are signed in to", facts.Summary?.ServerUrl),
-            ThisPcState.NotLinked => Tr.T("This PC is installed, but not linked to an account yet"),
-            ThisPcState.ServiceMissing => Tr.T("The Galnevia service is not installed"),
+            ThisPcState.RestartRequired => Tr.T("Restart this PC to finish the preparation"),
+            ThisPcState.RemovalRestartRequired => Tr.T("Galnevia was removed from this PC. Restart it before you prepare it again"),
+            ThisPcState.WrongServer => Tr.F("This PC is linked to another server ({0}), not to the one you are signed in to", facts.Summary?.ServerUrl),
+            ThisPcState.NotRegistered => Tr.T("This PC is installed, but not linked to an account yet"),
+            ThisPcState.ServiceNotInstalled => Tr.T("The Galnevia service is not installed"),
             ThisPcState.WrongService => Tr.T("The Galnevia service runs another copy of Galnevia than the installed one"),
             ThisPcState.ServiceStopped => Tr.T("The Galnevia service is stopped"),
-            ThisPcState.StreamerFailing => StreamerFailingText(facts.Live?.LastExit),
-            ThisPcState.DisplayMissing => Tr.T("The virtual display driver is not installed"),
-            ThisPcState.DisplayProblem => DisplayProblemText(facts.Display),
-            ThisPcState.AutoUpdating => Tr.T("Galnevia on this PC is being updated to the newest version"),
-            ThisPcState.Checking => Tr.T("Checking this PC..."),
-            ThisPcState.Initializing => Tr.T("Remote access is starting on this PC..."),
+            ThisPcState.StreamerUnhealthy => StreamerFailingText(facts.Live?.LastExit),
+            ThisPcState.DisplayDriverMissing => Tr.T("The virtual display driver is not installed"),
+            ThisPcState.DisplayDriverBroken => DisplayProblemText(facts.Display),
+            ThisPcState.ExecutableUpdatePending => Tr.T("Galnevia on this PC is being updated to the newest version"),
+            ThisPcState.ReadingList => Tr.T("Checking this PC..."),
+            ThisPcState.Starting => Tr.T("Remote access is starting on this PC..."),
             ThisPcState.Ready => snapshot.Assessment.Action is ThisPcAction.Update && facts.NewerBuild is { } newer
                 ? Tr.F("This PC is ready for remote access. Galnevia {0} is out", newer)
                 : Tr.T("This PC is ready for remote access"),
-            ThisPcState.OfflineOnServer => Tr.F("This PC is prepared, but it is offline: {0}", OfflineReasonText(snapshot.Assessment.OfflineReason)),
+            ThisPcState.Offline => Tr.F("This PC is prepared, but it is offline: {0}", OfflineReasonText(snapshot.Assessment.OfflineReason)),
             _ => throw new ArgumentOutOfRangeException(nameof(snapshot), snapshot.Assessment.State, "No text for this state.")
         };
     }
@@ -112,7 +112,7 @@ internal static class SetupTexts
         ThisPcAction.Setup => Tr.T("Prepare this PC"),
         ThisPcAction.Update => Tr.T("Update"),
         ThisPcAction.Restart => Tr.T("Restart now"),
-        ThisPcAction.Uninstall => Tr.T("Remove"),
+        ThisPcAction.Remove => Tr.T("Remove"),
         _ => string.Empty
     };
 
@@ -182,8 +182,8 @@ internal static class SetupTexts
         SetupStep.Folder => Tr.T("Remove Galnevia from Program Files"),
         SetupStep.ServiceData when !remove => Tr.T("Prepare the folder for the data of the service"),
         SetupStep.ServiceData => Tr.T("Remove the data folder of the service"),
-        SetupStep.Display when !remove => Tr.T("Install the virtual display driver"),
-        SetupStep.Display => Tr.T("Remove the virtual display driver"),
+        SetupStep.DisplayDriver when !remove => Tr.T("Install the virtual display driver"),
+        SetupStep.DisplayDriver => Tr.T("Remove the virtual display driver"),
         SetupStep.DesktopSession when !remove => Tr.T("Allow the service to show the sign-in screen"),
         SetupStep.DesktopSession => Tr.T("Take back the permission for the sign-in screen"),
         SetupStep.Enroll when !remove => Tr.T("Link this PC to your account"),
@@ -235,19 +235,19 @@ internal static class SetupTexts
     /// What the heading says when the helper reported a failure. Where the exit allows it, it is the
     /// helper's own detail when it has one, and otherwise says what the exit code means without any code or log name.
     /// </summary>
-    public static string Failure(SetupResult result, EnrollmentCodeFailure? codeFailure)
+    public static string Failure(SetupResult result, EnrollmentCodeFailure? codeFailure = null)
     {
         // Fails at once with the parameter name instead of inside the switch.
         ArgumentNullException.ThrowIfNull(result);
 
         // A null, empty or whitespace-only detail counts as no detail, so the fallback phrases
         // below apply. Otherwise the detail is trimmed once here and reused by every arm; for
-        // example, a detail of "  Disk full. " with Refused becomes "Galnevia cannot change this
+        // example, a detail of "  Disk full. " with Unsupported becomes "Galnevia cannot change this
         // PC: Disk full."
         var detail = string.IsNullOrWhiteSpace(result.Detail) ? null : result.Detail.Trim();
-        // NoConsent and AlreadyRunning always give their fixed sentence and ignore the detail.
-        // Cancelled, BadRequest and Refused place the detail inside a sentence and use a fallback
-        // phrase when it is missing. Unlinked ignores the detail and inserts the text for
+        // Declined and AnotherSession always give their fixed sentence and ignore the detail.
+        // Cancelled, BadRequest and Unsupported place the detail inside a sentence and use a fallback
+        // phrase when it is missing. EnrollmentPending ignores the detail and inserts the text for
         // codeFailure. Every other exit shows the bare detail, or a generic failure sentence when
         // there is none.
         return result.Exit switch
@@ -255,17 +255,17 @@ internal static class SetupTexts
             SetupExit.Cancelled => detail is null
                 ? Tr.T("The preparation stopped before it was finished. Press the button above the device list to continue.")
                 : Tr.F("The preparation stopped before it was finished: {0} Press the button above the device list to continue.", detail),
-            SetupExit.NoConsent => Tr.T("Windows did not give Galnevia the permission it asked for, so nothing was changed. You can prepare this PC later with the button above the device list."),
+            SetupExit.Declined => Tr.T("Windows did not give Galnevia the permission it asked for, so nothing was changed. You can prepare this PC later with the button above the device list."),
             SetupExit.BadRequest => Tr.F("Galnevia could not start the preparation: {0}", detail ?? Tr.T("the request was not understood.")),
-            SetupExit.Refused => Tr.F("Galnevia cannot change this PC: {0}", detail ?? Tr.T("the request was refused.")),
-            SetupExit.AlreadyRunning => Tr.T("Another preparation is running on this PC. Wait until it ends, then try again."),
-            SetupExit.Unlinked => Tr.F("Everything is installed, but this PC is not linked to your account yet. {0} Press Fix above the device list to try again.", CodeFailureText(codeFailure)),
+            SetupExit.Unsupported => Tr.F("Galnevia cannot change this PC: {0}", detail ?? Tr.T("the request was refused.")),
+            SetupExit.AnotherSession => Tr.T("Another preparation is running on this PC. Wait until it ends, then try again."),
+            SetupExit.EnrollmentPending => Tr.F("Everything is installed, but this PC is not linked to your account yet. {0} Press Fix above the device list to try again.", CodeFailureText(codeFailure)),
             _ => detail ?? Tr.T("The preparation failed.")
         };
     }
 
     /// <summary>
-    /// A null failure, or any value not listed, falls to the last arm, so the Unlinked heading
+    /// A null failure, or any value not listed, falls to the last arm, so the EnrollmentPending heading
     /// always has a sentence to insert.
     /// </summary>
     public static string CodeFailureText(EnrollmentCodeFailure? failure) => failure switch
@@ -301,7 +301,7 @@ internal static class SetupTexts
         }
 
         // The name is matched ignoring case. Enum.TryParse also accepts numeric strings such as
-        // "42" as values outside the enum, and IsDefined rejects those. For example, "display"
+        // "42" as values outside the enum, and IsDefined rejects those. For example, "displaydriver"
         // becomes "interrupted while installing the virtual display driver", while "Foo" or "42"
         // is quoted raw as the step.
         return Enum.TryParse<SetupStep>(step, ignoreCase: true, out var parsed) && Enum.IsDefined(parsed)
@@ -315,7 +315,7 @@ internal static class SetupTexts
         SetupStep.Preflight => Tr.T("checking this PC"),
         SetupStep.Folder => Tr.T("copying Galnevia to Program Files"),
         SetupStep.ServiceData => Tr.T("preparing the folder for the data of the service"),
-        SetupStep.Display => Tr.T("installing the virtual display driver"),
+        SetupStep.DisplayDriver => Tr.T("installing the virtual display driver"),
         SetupStep.DesktopSession => Tr.T("allowing the service to show the sign-in screen"),
         SetupStep.Enroll => Tr.T("linking this PC to your account"),
         SetupStep.Service => Tr.T("starting the Galnevia service"),
@@ -359,9 +359,9 @@ internal static class SetupTexts
         // The detail is trimmed and its trailing periods dropped, as with the streamer reason, and
         // then follows the code part after a colon. A blank detail leaves only the sentence plus
         // any code part.
-        return string.IsNullOrWhiteSpace(display.Detail)
+        return string.IsNullOrWhiteSpace(display.Driver)
             ? Tr.T("The virtual display driver reports a problem") + code
-            : Tr.T("The virtual display driver reports a problem") + code + ": " + display.Detail.Trim().TrimEnd('.');
+            : Tr.T("The virtual display driver reports a problem") + code + ": " + display.Driver.Trim().TrimEnd('.');
     }
 
     /// <summary>

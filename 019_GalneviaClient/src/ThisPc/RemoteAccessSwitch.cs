@@ -71,8 +71,8 @@ internal static class RemoteAccessSwitch
         {
             return new SwitchOutcome(false, "nothing to turn on here");
         }
-        // A failed read gives Unknown, which the next case refuses as "the service is Unknown".
-        var state = Safely(() => control.Inspect("GalneviaHost").State, ServiceRunState.Unknown);
+        // A failed read gives Other, which the next case refuses as "the service is Other".
+        var state = Safely(() => control.Inspect("GalneviaHost").State, ServiceRunState.Other);
         switch (state)
         {
             // NotInstalled and every pending state are refused here as well; only Stopped goes on.
@@ -80,10 +80,10 @@ internal static class RemoteAccessSwitch
                 return new SwitchOutcome(false, $"the service is {state}");
             default:
                 {
-                    // A summary that cannot be read is null, and null fails the Committed test, so
+                    // A summary that cannot be read is null, and null fails the Ready test, so
                     // it is refused.
                     var summary = Safely(reader.ReadSummary, null);
-                    if (summary?.Phase is not HostSetupPhase.Committed)
+                    if (summary?.Phase is not HostSetupPhase.Ready)
                     {
                         return new SwitchOutcome(false,
                             "the service is stopped, and the setup has not ended: the setup starts it");
@@ -115,7 +115,7 @@ internal static class RemoteAccessSwitch
         {
             return new SwitchOutcome(false, "nothing to turn off here");
         }
-        var state = Safely(() => control.Inspect("GalneviaHost").State, ServiceRunState.Unknown);
+        var state = Safely(() => control.Inspect("GalneviaHost").State, ServiceRunState.Other);
         // Polls every 200 ms, so a service stuck pending gets about 150 reads before StopTimeout
         // ends the wait. The last sleep and read can carry Elapsed a little past 30 s.
         var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -123,9 +123,9 @@ internal static class RemoteAccessSwitch
             && clock.Elapsed < StopTimeout)
         {
             Thread.Sleep(200);
-            state = Safely(() => control.Inspect("GalneviaHost").State, ServiceRunState.Unknown);
+            state = Safely(() => control.Inspect("GalneviaHost").State, ServiceRunState.Other);
         }
-        // Unknown and a still-pending state fall through to Stop.
+        // Other and a still-pending state fall through to Stop.
         if (state is ServiceRunState.Stopped or ServiceRunState.NotInstalled)
         {
             return new SwitchOutcome(false, $"the service is {state}");

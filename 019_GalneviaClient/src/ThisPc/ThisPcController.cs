@@ -249,14 +249,14 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
         {
             // Two engine runs in one machine's state would fight over it; the window a user
             // reaches this from is the one that owns the run, so this is never what they meant.
-            return new SetupResult(SetupExit.Busy, SetupTexts.AnotherRunInThisWindow, null, null);
+            return new SetupResult(SetupExit.AnotherSession, SetupTexts.AnotherRunInThisWindow, null, null);
         }
 
         // ClientOnly blocks the run even when a launcher exists, matching what CanPrepare reports.
         ISetupLauncher? launcher = _services.Launcher;
         if (launcher is null || _services.ClientOnly)
         {
-            return new SetupResult(SetupExit.Unavailable, SetupTexts.NoLauncher, null, null);
+            return new SetupResult(SetupExit.BadRequest, SetupTexts.NoLauncher, null, null);
         }
 
         Uri? server = _account.ServerUrl();
@@ -265,7 +265,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
             // The window offers the button only when signed in, but the account can go stale
             // between drawing and clicking, and an empty server address is the one answer that
             // would turn setup's own validation into "An unexpected value: server".
-            return new SetupResult(SetupExit.Unavailable, SetupTexts.NotSignedIn, null, null);
+            return new SetupResult(SetupExit.BadRequest, SetupTexts.NotSignedIn, null, null);
         }
 
         // One token source per run. It is disposed in the outer finally, after _run has been
@@ -305,7 +305,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
                     // Only this person's sign-in went: the device belongs to others, so there
                     // is nothing on this PC to remove and no consent to take for removing it.
                     left = true;
-                    result = new SetupResult(SetupExit.Success, null, null, null);
+                    result = new SetupResult(SetupExit.Completed, null, null, null);
                 }
                 else
                 {
@@ -600,7 +600,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
         await RemoveFromAccountAsync(result.ReplacedDeviceId, result.DeviceId, cancellationToken).ConfigureAwait(true);
 
         // A run that needs a restart ends here, with no online wait and the window left open.
-        if (result.Exit == SetupExit.RestartRequired)
+        if (result.Exit == SetupExit.RebootRequired)
         {
             ShowOutcome(form, SetupTexts.RestartToFinish, ThisPcKind.Warning);
             return;
@@ -615,7 +615,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
 
         // Raised directly rather than through OnProgress, since this code already runs on the UI
         // context.
-        Progressed?.Invoke(this, new SetupProgress(SetupStep.ConfirmingOnline, SetupStepState.Running, null));
+        Progressed?.Invoke(this, new SetupProgress(SetupStep.Online, SetupStepState.Running, null));
 
         // The run's own id is preferred, with the freshly read snapshot as the fallback; with
         // neither, the wait reports not online at once.
@@ -624,7 +624,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
 
         if (online)
         {
-            ShowOutcome(form, SetupTexts.PreparedAndReady, ThisPcKind.Ok);
+            ShowOutcome(form, SetupTexts.PreparedAndReady, ThisPcKind.Good);
             await LingerAsync(form, cancellationToken).ConfigureAwait(true);
         }
         else
@@ -752,12 +752,12 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
     /// </summary>
     private MachineReading ReadMachine()
     {
-        // A query that throws reads as QueryFailed; an absent inspector or a null result reads as
-        // Missing.
+        // A query that throws reads as Other; an absent inspector or a null result reads as
+        // NotInstalled.
         ServiceDetails service = Safely(
                 () => _services.Service?.Inspect("GalneviaHost"),
-                new ServiceDetails(ServiceRunState.QueryFailed, null, null))
-            ?? new ServiceDetails(ServiceRunState.Missing, null, null);
+                new ServiceDetails(ServiceRunState.Other, null, null))
+            ?? new ServiceDetails(ServiceRunState.NotInstalled, null, null);
 
         // The summary and the live status are read separately, and either may be null on its own.
         HostSummary? summary = Safely(() => _services.Summary?.ReadSummary());
@@ -823,7 +823,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
     {
         // Any state other than running or starting, or a missing process id, forgets the
         // remembered process, so a later start gets a fresh first-sighting time.
-        if (service.State is not (ServiceRunState.Running or ServiceRunState.Starting)
+        if (service.State is not (ServiceRunState.Running or ServiceRunState.StartPending)
             || service.ProcessId is not { } processId)
         {
             _seenService = null;

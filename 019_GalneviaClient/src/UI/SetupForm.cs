@@ -294,14 +294,14 @@ internal sealed class SetupForm : Form, ISetupView
     /// The work is done, but the server has still to answer: its own outcome,
     /// neither a success nor a failure.
     /// </summary>
-    public void ShowWaitingForTheServer() => Finish(SetupTexts.WaitingForTheServer, ThisPcKind.Info, stepsDone: true);
+    public void ShowWaitingForTheServer() => Finish(SetupTexts.WaitingForTheServer, ThisPcKind.Neutral, stepsDone: true);
 
     /// <summary>The page reports the end of what happened beneath its steps.</summary>
     public void ShowSuccess(string text, ThisPcKind kind) => Finish(text, kind, stepsDone: true);
 
     /// <summary>A failure stays on this page, with the error beneath the steps
     /// and the button reading Close. Any line still marked Running is now crossed.</summary>
-    public void ShowFailure(string text) => Finish(text, ThisPcKind.Failed, stepsDone: false);
+    public void ShowFailure(string text) => Finish(text, ThisPcKind.Problem, stepsDone: false);
 
     /// <summary>What the button does, without the form having to be shown for it.</summary>
     internal void PressButton()
@@ -364,9 +364,9 @@ internal sealed class SetupForm : Form, ISetupView
         // Info, and any kind not listed, gets the soft text colour.
         _outcome.ForeColor = kind switch
         {
-            ThisPcKind.Success => Theme.Online,
+            ThisPcKind.Good => Theme.Online,
             ThisPcKind.Warning => Theme.Warning,
-            ThisPcKind.Failed => Theme.DangerText,
+            ThisPcKind.Problem => Theme.DangerText,
             _ => Theme.TextSoft,
         };
         _outcome.Visible = true;

@@ -87,12 +87,12 @@ internal sealed class ThisPcStrip : Panel
     /// </summary>
     private ThisPcSnapshot? _snapshot;
     /// <summary>
-    /// Null when no run is being watched; Render then falls back to a NotSetUp step for broken or
+    /// Null when no run is being watched; Render then falls back to the first step for preparing or
     /// in-progress PCs.
     /// </summary>
     private SetupProgress? _runStep;
     /// <summary>
-    /// Kept across snapshots until ShowFix is called again; Render reads it only for Broken PCs and
+    /// Kept across snapshots until ShowFix is called again; Render reads it only for PCs being prepared and
     /// for actions Galnevia makes itself.
     /// </summary>
     private StripFix _fix = StripFix.None;
@@ -100,7 +100,7 @@ internal sealed class ThisPcStrip : Panel
 
     public ThisPcStrip()
     {
-        // Hidden until the first Render of a PC that is not Suitable.
+        // Hidden until the first Render of a PC that has something to say.
         Visible = false;
         Margin = new Padding(0, 0, 0, 8);
         // The text column takes whatever width the auto-sized button column leaves.
@@ -119,7 +119,7 @@ internal sealed class ThisPcStrip : Panel
         // and the progress panel.
         Controls.Add(_accent);
         // Gives the strip its neutral fill before any snapshot has arrived.
-        ApplyColours(ThisPcKind.Ok);
+        ApplyColours(ThisPcKind.Neutral);
         _button.Click += (_, _) => PressButton();
         // A new width can change how many lines the text wraps to, so the height is measured
         // again.
@@ -157,7 +157,7 @@ internal sealed class ThisPcStrip : Panel
     /// Whether the button is about the changes Galnevia makes itself, behind a screen the window does not have. For
     /// then the button is not drawn at all: the line it was about is the one to read, and the strip says so.
     /// </summary>
-    public static bool FixesItself(ThisPcAction action) => action is ThisPcAction.EnableRemoteInput or ThisPcAction.AddFirewallRule;
+    public static bool FixesItself(ThisPcAction action) => action is ThisPcAction.Enable or ThisPcAction.Repair;
 
     /// <summary>
     /// What this PC is, said here. <paramref name="snapshot"/> is everything the host can see about it, evaluated as
@@ -181,7 +181,7 @@ internal sealed class ThisPcStrip : Panel
     /// <summary>The run has ended, one way or another: the line about things being ready, or stuck, stands.</summary>
     public void EndRun()
     {
-        // Broken and InProgress PCs now show the NotSetUp step, and Interrupted PCs show the step
+        // Preparing and Unpreparing PCs now show the first step, and UpdatePending PCs show the step
         // from the host summary.
         _runStep = null;
         Render();
@@ -227,9 +227,9 @@ internal sealed class ThisPcStrip : Panel
             return;
         }
         ThisPcAssessment assessment = snapshot.Assessment;
-        // Suitable wins over any run step or fix state: the strip withdraws, but it keeps the
+        // None wins over any run step or fix state: the strip withdraws, but it keeps the
         // snapshot.
-        if (assessment.State == ThisPcState.Suitable)
+        if (assessment.State == ThisPcState.None)
         {
             Withdraw();
             return;
@@ -240,7 +240,7 @@ internal sealed class ThisPcStrip : Panel
 
         _action = assessment.Action;
         // While a fix is running on a broken PC, the line says so rather than what is wrong.
-        _text.Text = state == ThisPcState.Broken && _fix == StripFix.Running
+        _text.Text = state == ThisPcState.Preparing && _fix == StripFix.Running
             ? SetupTexts.Fixing
             : SetupTexts.StripText(snapshot);
 
@@ -256,33 +256,33 @@ internal sealed class ThisPcStrip : Panel
         // being done is, and says which of how many it is.
         string? progressText = null;
         double? barValue = null;
-        // Only Broken, InProgress, Interrupted and NotSetUp get a step and a bar; for other
+        // Only Preparing, Unpreparing, UpdatePending and Starting get a step and a bar; for other
         // states, the branches below can add just a line.
-        if (state is ThisPcState.Broken or ThisPcState.InProgress)
+        if (state is ThisPcState.Preparing or ThisPcState.Unpreparing)
         {
-            (string text, double value) = StepOf(_runStep ?? new SetupProgress(SetupStep.NotSetUp, SetupStepState.Working),
-                remove: state == ThisPcState.InProgress);
-            // For InProgress, StepOf asks StepLabel for its remove wording; Broken uses the plain
+            (string text, double value) = StepOf(_runStep ?? new SetupProgress(SetupStep.Preflight, SetupStepState.Running),
+                remove: state == ThisPcState.Unpreparing);
+            // For Unpreparing, StepOf asks StepLabel for its remove wording; Preparing uses the plain
             // wording.
             progressText = text;
             barValue = value;
         }
-        else if (state == ThisPcState.Interrupted)
+        else if (state == ThisPcState.UpdatePending)
         {
             (string text, double value) = StepOf(
-                new SetupProgress(StepOfTheSummary(snapshot.Facts.Summary), SetupStepState.Working),
+                new SetupProgress(StepOfTheSummary(snapshot.Facts.Summary), SetupStepState.Running),
                 remove: false);
             // No run was watched here, so the step is taken from the host summary, which gives
-            // NotSetUp when it names none.
+            // the first step when it names none.
             progressText = text;
             barValue = value;
         }
-        else if (state == ThisPcState.NotSetUp)
+        else if (state == ThisPcState.Starting)
         {
             // What comes next is starting the host; the line stands at that step until the strip goes away with the
             // host's first answer.
             (string text, double value) = StepOf(
-                new SetupProgress(SetupStep.StartingTheHost, SetupStepState.Working), remove: false);
+                new SetupProgress(SetupStep.Online, SetupStepState.Running), remove: false);
             progressText = text;
             barValue = value;
         }
@@ -293,7 +293,7 @@ internal sealed class ThisPcStrip : Panel
             // An empty bar and the Ok colours, so the strip reads as something in hand rather than
             // a warning.
             barValue = 0;
-            kind = ThisPcKind.Ok;
+            kind = ThisPcKind.Neutral;
         }
         else if (fixesItself && _fix == StripFix.Failed && _fixNote.Length > 0)
         {
@@ -338,14 +338,14 @@ internal sealed class ThisPcStrip : Panel
     /// <summary>What the host's summary says was being done when the run stopped, for when nothing here was watching.</summary>
     private static SetupStep StepOfTheSummary(HostSummary? summary)
     {
-        // Only an Interrupted phase with a step name counts. The name is parsed ignoring case, and
+        // Only an InProgress phase with a step name counts. The name is parsed ignoring case, and
         // IsDefined rejects numeric strings that parse but name no step; anything else gives
-        // NotSetUp.
-        return summary is { Phase: HostSetupPhase.Interrupted } &&
+        // the first step.
+        return summary is { Phase: HostSetupPhase.InProgress } &&
                summary.InterruptedStep is { } named &&
                Enum.TryParse(named, true, out SetupStep step) && Enum.IsDefined(step)
             ? step
-            : SetupStep.NotSetUp;
+            : SetupStep.Preflight;
     }
 
     /// <summary>
@@ -369,9 +369,9 @@ internal sealed class ThisPcStrip : Panel
     {
         (Color accent, double tint) = kind switch
         {
-            ThisPcKind.Busy => (Theme.Gold, .12),
-            ThisPcKind.NotQuite => (Theme.Warning, .14),
-            ThisPcKind.Off => (Theme.Danger, .20),
+            ThisPcKind.Good => (Theme.Gold, .12),
+            ThisPcKind.Warning => (Theme.Warning, .14),
+            ThisPcKind.Problem => (Theme.Danger, .20),
             _ => (Theme.Faint, .08)
         };
         // The fill is the window colour mixed with the accent by the tint fraction: 0.08 when Ok,
@@ -382,12 +382,12 @@ internal sealed class ThisPcStrip : Panel
         _text.BackColor = fill;
         _progress.BackColor = fill;
         _step.BackColor = fill;
-        // Only Busy warms the text toward gold and makes the button Primary; every other kind uses
+        // Only Good warms the text toward gold and makes the button Primary; every other kind uses
         // soft text and a Secondary button.
-        _text.ForeColor = kind == ThisPcKind.Busy ? Theme.Mix(Theme.Text, Theme.GoldHover, .35) : Theme.TextSoft;
+        _text.ForeColor = kind == ThisPcKind.Good ? Theme.Mix(Theme.Text, Theme.GoldHover, .35) : Theme.TextSoft;
         _step.ForeColor = Theme.Muted;
         _accent.BackColor = accent;
-        _button.Kind = kind == ThisPcKind.Busy ? ButtonKind.Primary : ButtonKind.Secondary;
+        _button.Kind = kind == ThisPcKind.Good ? ButtonKind.Primary : ButtonKind.Secondary;
     }
 
     /// <summary>

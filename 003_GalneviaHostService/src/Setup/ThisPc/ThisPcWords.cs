@@ -7,65 +7,74 @@ namespace Galnevia.Host.Service.Setup.ThisPc;
 /// <summary>Where this PC stands as a host of remote access.</summary>
 public enum ThisPcState
 {
-    /// <summary>Not looked at yet.</summary>
-    Unknown,
-
-    /// <summary>The build runs as a client only.</summary>
-    ClientOnly,
+    /// <summary>Nothing to say: the build runs as a client only.</summary>
+    None,
 
     /// <summary>This version of Windows cannot be a host.</summary>
-    IncompatibleWindows,
+    Unsupported,
 
-    /// <summary>Nothing is prepared.</summary>
+    /// <summary>The account's list of devices has not been read yet.</summary>
+    ReadingList,
+
+    /// <summary>A setup run of this window is at work.</summary>
+    Preparing,
+
+    /// <summary>A removal run of this window is at work.</summary>
+    Unpreparing,
+
+    /// <summary>The service is putting another build in place (a setup of its own is at work).</summary>
+    UpdatePending,
+
+    /// <summary>Nothing is prepared for this account.</summary>
     NotPrepared,
 
-    /// <summary>A setup or a removal is at work.</summary>
-    InProgress,
-
-    /// <summary>A setup was interrupted.</summary>
-    Interrupted,
-
     /// <summary>A removal began and Windows has not restarted since.</summary>
-    UninstallPending,
+    RemovalRestartRequired,
+
+    /// <summary>The server is older than this build needs to prepare a PC.</summary>
+    ServerTooOld,
 
     /// <summary>Windows must restart before the PC is ready.</summary>
-    NeedsRestart,
+    RestartRequired,
+
+    /// <summary>A setup stopped part way.</summary>
+    Interrupted,
+
+    /// <summary>This build is newer than the installed one, which the service replaces.</summary>
+    ExecutableUpdatePending,
+
+    /// <summary>The installed build is newer than this one.</summary>
+    ExecutableDowngradePending,
 
     /// <summary>The service is not installed, though the setup finished once.</summary>
-    ServiceMissing,
+    ServiceNotInstalled,
+
+    /// <summary>The service runs a program other than the installed one.</summary>
+    WrongService,
 
     /// <summary>The service is stopped.</summary>
     ServiceStopped,
 
-    /// <summary>The installed service runs an older build than this one.</summary>
-    ServiceOlder,
-
-    /// <summary>The installed copy is newer than this one.</summary>
-    InstalledCopyNewer,
-
     /// <summary>The virtual display's device is not there.</summary>
-    DisplayMissing,
+    DisplayDriverMissing,
 
     /// <summary>The virtual display's device reports a problem.</summary>
-    DisplayProblem,
+    DisplayDriverBroken,
 
     /// <summary>The streamer keeps ending.</summary>
-    StreamerFailing,
+    StreamerUnhealthy,
 
-    /// <summary>The PC is not linked to an account.</summary>
-    NotLinked,
+    /// <summary>This PC is linked to another server than the one signed in to.</summary>
+    WrongServer,
 
-    /// <summary>The PC is a device of another account.</summary>
-    ForeignDevice,
+    /// <summary>The PC is installed but not linked to an account.</summary>
+    NotRegistered,
 
-    /// <summary>The server is older than this build needs.</summary>
-    TooOldServer,
+    /// <summary>The service came up a moment ago and the server does not show the PC yet.</summary>
+    Starting,
 
     /// <summary>The service runs but the server does not see the PC.</summary>
     Offline,
-
-    /// <summary>A newer build is ready to be put in place.</summary>
-    UpdatePending,
 
     /// <summary>The PC is ready for remote access.</summary>
     Ready,
@@ -80,16 +89,16 @@ public enum ThisPcAction
     /// <summary>Prepares the PC.</summary>
     Setup,
 
-    /// <summary>Runs the setup again over what is there.</summary>
+    /// <summary>Runs the setup again over what is there; Galnevia does it by itself.</summary>
     Repair,
 
-    /// <summary>Starts the stopped service.</summary>
+    /// <summary>Starts the stopped service; Galnevia does it by itself.</summary>
     Enable,
 
     /// <summary>Restarts Windows.</summary>
     Restart,
 
-    /// <summary>Puts this build in place of the installed one.</summary>
+    /// <summary>Puts another build in place of the running one.</summary>
     Update,
 
     /// <summary>Takes the preparation away.</summary>
@@ -99,16 +108,13 @@ public enum ThisPcAction
 /// <summary>How the strip is coloured.</summary>
 public enum ThisPcKind
 {
-    /// <summary>Nothing to say either way.</summary>
+    /// <summary>Nothing to say either way, or something in hand.</summary>
     Neutral,
 
     /// <summary>All is well.</summary>
-    Ok,
+    Good,
 
-    /// <summary>Something is at work.</summary>
-    Busy,
-
-    /// <summary>Works, with something to know.</summary>
+    /// <summary>Works, or will, with something to know or do.</summary>
     Warning,
 
     /// <summary>Does not work.</summary>
