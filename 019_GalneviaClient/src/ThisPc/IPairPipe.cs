@@ -11,6 +11,6 @@ internal interface IPairPipe
     /// <summary>
     /// Sends the line made for the service's hello, reads back what the service answers.
     /// </summary>
-    Task<PairPipeResult> ExchangeAsync(Func<PairHello, CancellationToken, Task<string>> lineFor,
+    Task<PairPipeResult> ExchangeAsync(Func<PairHello, CancellationToken, Task<string?>> lineFor,
         CancellationToken cancellationToken);
 }

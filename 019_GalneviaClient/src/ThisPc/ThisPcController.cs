@@ -166,7 +166,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
     public bool CanRestart => _services.Restart != null;
 
     /// <summary>The device id this PC installed under on this account, for highlighting the matching account element.</summary>
-    public string? ThisPcDeviceId => _current?.DeviceId;
+    public string? ThisPcDeviceId => OwnDeviceId(_current?.DeviceId);
 
     /// <summary>Reads the machine and publishes the result.</summary>
     public async Task RefreshAsync()

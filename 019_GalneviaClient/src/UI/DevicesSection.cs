@@ -437,7 +437,7 @@ internal sealed class DevicesSection : FlowLayoutPanel
 		// its task return quietly, so WhenAll ends once every list has answered or timed out, with
 		// only OutOfMemoryException passing through.
 		return Task.WhenAll(
-			LoadEndpointsAsync(_sound,      AudioEndpointKind.Render),
+			LoadEndpointsAsync(_sound,      AudioEndpointKind.Playback),
 			LoadEndpointsAsync(_microphone, AudioEndpointKind.Capture),
 			LoadCamerasAsync(),
 			LoadPrintersAsync());
@@ -847,7 +847,7 @@ internal sealed class DevicesSection : FlowLayoutPanel
 		if (IsDisposed)
 			return;
 		// The answer is kept by kind before filling, so a later Show can refill from it.
-		if (kind == AudioEndpointKind.Render)
+		if (kind == AudioEndpointKind.Playback)
 			(_outputs, _outputsFailure) = (endpoints, failure);
 		else
 			(_inputs, _inputsFailure) = (endpoints, failure);

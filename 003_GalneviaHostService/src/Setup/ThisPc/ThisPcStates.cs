@@ -23,6 +23,12 @@ public static class ThisPcStates
     /// <summary>How long after its start a service whose PC the server does not show yet counts as starting.</summary>
     public static readonly TimeSpan StartGrace = TimeSpan.FromMinutes(2);
 
+    /// <summary>
+    /// How far two readings of one boot's time may lie apart: each is the clock less the time since the
+    /// boot, read at another moment.
+    /// </summary>
+    private static readonly TimeSpan SameBoot = TimeSpan.FromMinutes(1);
+
     /// <summary>The problem code a display device reports while it waits for a restart (CM_PROB_NEED_RESTART).</summary>
     private const int ProblemNeedsRestart = 14;
 
@@ -69,7 +75,7 @@ public static class ThisPcStates
         }
 
         if (summary.Phase == HostSetupPhase.RestartRequired
-            && (summary.BootTimeWhenRebootWasRequested is not { } askedAt || facts.BootTime <= askedAt))
+            && (summary.BootTimeWhenRebootWasRequested is not { } askedAt || facts.BootTime <= askedAt + SameBoot))
         {
             return new(ThisPcState.RestartRequired, ThisPcAction.Restart, ThisPcKind.Warning);
         }
