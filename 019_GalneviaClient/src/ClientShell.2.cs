@@ -722,7 +722,7 @@ internal sealed partial class ClientShell : ApplicationContext
         UpdateTheseWindowsAsync();
     }
 
-    internal void SignOut(string? message)
+    internal void SignOut(string? message = null)
     {
         // Sign-out is refused without a message while a session runs or while this PC is being
         // prepared.

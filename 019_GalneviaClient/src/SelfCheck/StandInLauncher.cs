@@ -1,7 +1,7 @@
 /*
  * Stands in for the setup runner: each run logs its request, passes it with the observer and token
  * to the replaceable Play script, and logs the result the script yields. Until a scenario replaces
- * Play, every run concludes with a CommandFailed result.
+ * Play, every run concludes with a Failed result.
  */
 using Galnevia.Host.Service.Setup;
 
@@ -20,7 +20,7 @@ internal sealed class StandInLauncher : ISetupLauncher
 
     /// <summary>The reply the stand-in gives a request.</summary>
     public Script Play { get; set; } = (_, _, _) => Task.FromResult<SetupResult?>(
-        new SetupResult(SetupExit.CommandFailed));
+        new SetupResult(SetupExit.Failed));
 
     /// <summary>Every setup request, in arrival order.</summary>
     public List<SetupLaunchRequest> Requests { get; } = [];

@@ -39,7 +39,7 @@ internal sealed partial class StandInPc : IServiceInspector, IHostSummaryReader,
     /// <summary>
     /// What the tests say the host answered about the display driver.
     /// </summary>
-    private DisplayDeviceStatus _display = new(DisplayDeviceState.NotChecked);
+    private DisplayDeviceStatus _display = new(DisplayDeviceState.Unknown);
 
     /// <summary>
     /// The names of the services which were asked about, in the order asked.

@@ -34,9 +34,9 @@ internal static partial class ThisPcChecks
 
         list.Choose("office-id");
         var devicesPart = list.ChoicesPart.DevicesPart;
-        Pump.Until(() => devicesPart.Item(DeviceGroup.Microphone).Found.Length > 0,
+        Pump.Until(() => devicesPart.Items(DeviceGroup.Microphone).Contains("Headset (Made-up USB)"),
             "the lists of the made-up PC under the card");
-        Expect.True(!list.ChoicesPart.Own && list.Quality == QualityStrategy.Balanced,
+        Expect.True(!list.ChoicesPart.Own && list.Quality == QualityStrategy.Low,
             "a device starts with the settings");
 
         // Choices of its own for this PC: another quality, the clipboard off, and
@@ -50,7 +50,7 @@ internal static partial class ThisPcChecks
         // In the file, next to the device, and the settings themselves untouched.
         var file = h.Settings.Load();
         Expect.True(file.HasOwnChoices("office-id") &&
-                   file.ChoicesFor("office-id") is { Quality: QualityStrategy.Quality, Clipboard: false },
+                   file.ChoicesFor("office-id") is { Quality: QualityStrategy.High, Clipboard: false },
             "in the file, all of them");
         var microphone = file.DevicesFor("office-id").Microphone;
         Expect.True(microphone is not null && microphone.Enabled && microphone.Id == "rec-2",
@@ -61,7 +61,7 @@ internal static partial class ThisPcChecks
 
         // Another device has none: it shows the settings, whatever the first one has.
         list.Choose("lab-id");
-        Expect.True(!list.ChoicesPart.Own && list.Quality == QualityStrategy.Balanced
+        Expect.True(!list.ChoicesPart.Own && list.Quality == QualityStrategy.Low
                     && list.Choices.Clipboard,
                     "another device shows the settings");
         Expect.True(!devicesPart.IsOn(DeviceGroup.Microphone), "and their microphone, which is off");
@@ -69,12 +69,12 @@ internal static partial class ThisPcChecks
         // The settings changed while it was away: it has no choices, so it follows them.
         var settings = h.Shell.OpenSettings(SettingsPage.Connection);
         FormChecks.Descendants(settings).OfType<SegmentedChoice>().First().Choose(0);
-        Expect.Equal(QualityStrategy.Balanced, list.Quality,
+        Expect.Equal(QualityStrategy.Low, list.Quality,
             "the device that has the settings follows them");
 
         // Back to the first: the choices it made are still its own.
         list.Choose("office-id");
-        Expect.True(list.ChoicesPart.Own && list.Quality == QualityStrategy.Quality
+        Expect.True(list.ChoicesPart.Own && list.Quality == QualityStrategy.High
                     && !list.Choices.Clipboard,
                     "the office PC keeps its own");
         Expect.True(devicesPart.IsOn(DeviceGroup.Microphone)
@@ -84,7 +84,7 @@ internal static partial class ThisPcChecks
         // As in the Settings: the settings back, the file forgets its own, and the
         // device follows the settings again.
         list.ChoicesPart.ResetButton.Press();
-        Expect.True(!list.ChoicesPart.Own && list.Quality == QualityStrategy.Balanced
+        Expect.True(!list.ChoicesPart.Own && list.Quality == QualityStrategy.Low
                     && list.Choices.Clipboard, "As in the settings gives it the settings back");
         Expect.True(!h.Settings.Load().HasOwnChoices("office-id"), "and the file forgets its own");
 
@@ -150,7 +150,7 @@ internal static partial class ThisPcChecks
         {
             var result = Await(h.Shell.UpdateRemoteHostAsync(
                 new DeviceRow("office-id", "Office PC", true, default, false), window, CancellationToken.None));
-            Expect.Equal(RemoteUpdateState.Done, result?.State, "the PC came back with the new version");
+            Expect.Equal(Galnevia.Client.Shell.RemotePcUpdateState.Done, result?.State, "the PC came back with the new version");
             Expect.Same(new[] { "office-id" }, h.Server.UpdateRequests, "the update was asked for that PC once");
             Expect.Contains(window.ShownText, "0.1.1-dev.31", "the window said which version the PC is brought to");
         }
@@ -173,7 +173,7 @@ internal static partial class ThisPcChecks
         {
             var result = Await(h.Shell.UpdateRemoteHostAsync(
                 new DeviceRow("office-id", "Office PC", true, default, false), window, CancellationToken.None));
-            Expect.Equal(RemoteUpdateState.GaveUp, result?.State, "a PC that does not update is given up on");
+            Expect.Equal(Galnevia.Client.Shell.RemotePcUpdateState.GaveUp, result?.State, "a PC that does not update is given up on");
             Expect.Contains(list.MessageText, "was not updated before connecting", "and the list says the connection went on without it");
         }
 
@@ -278,7 +278,7 @@ internal static partial class ThisPcChecks
             h.Pc.Summary = Harness.ReadySummary() with { Version = "0.1.5+old", ExecutableSha256 = "zz99" };
             h.Server.SetHost("00112233445566778899aabbccddeeff", "0.1.5+old", []);
             h.SignIn();
-            Pump.Until(() => h.Shell.PcController?.Current?.State == ThisPcState.UpdateAvailable,
+            Pump.Until(() => h.Shell.PcController?.Current?.State == ThisPcState.ExecutableUpdatePending,
                        "the strip to offer the update");
             Await(h.Shell.SetupRun);
             Expect.True(h.Server.UpdateRequests.Length == 0, "a host too old for the request is not asked");

@@ -44,14 +44,14 @@ static partial class ThisPcChecks
         DeviceRow device = new(
             Id: "office-id",
             Name: "Office PC",
-            Waiting: true,
-            Seen: null,
-            Unlisted: false,
-            Comment: null,
-            Origin: null,
-            Pinned: false,
-            Last: null,
-            Host: null,
+            Online: true,
+            LastSeen: null,
+            ThisPc: false,
+            Version: null,
+            Number: null,
+            Added: false,
+            Owner: null,
+            PcName: null,
             Platform: "windows-x64");
 
         // The password holds non-ASCII letters so that the byte comparison at the first real
@@ -156,9 +156,9 @@ static partial class ThisPcChecks
 
             // Completing the answer is what lets pending finish, so the wipe and the login state
             // are only checked after it.
-            session.SignInAnswer.SetResult(WindowsSignInStatus.Accepted);
+            session.SignInAnswer.SetResult(WindowsSignInStatus.SignedIn);
             Expect.Equal<WindowsSignInStatus?>(
-                WindowsSignInStatus.Accepted,
+                WindowsSignInStatus.SignedIn,
                 Await(pending),
                 "Windows took the login");
             // Every byte of Given must be zero by the time the task has completed, not at some
@@ -180,9 +180,9 @@ static partial class ThisPcChecks
                 refused,
                 progress,
                 CancellationToken.None);
-            refused.SignInAnswer.SetResult(WindowsSignInStatus.Rejected);
+            refused.SignInAnswer.SetResult(WindowsSignInStatus.WrongPassword);
             Expect.Equal<WindowsSignInStatus?>(
-                WindowsSignInStatus.Rejected,
+                WindowsSignInStatus.WrongPassword,
                 Await(rejected),
                 "Windows did not take the password");
             // ChosenLoginId gives null both for no item and for an item without a login id, so a
@@ -261,13 +261,13 @@ static partial class ThisPcChecks
             // The session closes with a SessionMove before Windows answers, and the check expects
             // that close alone to end the sign-in with null.
             handedOff.Raise(
-                RemoteSessionState.Closed,
-                EndReason.RemoteClosed,
+                RemoteSessionState.Ended,
+                EndReason.Timeout,
                 "connection lost: RemoteClosed",
                 new SessionMove(default, TimeSpan.FromSeconds(20)));
             // The answer set after the close must be ignored: even AlreadySignedIn must not turn
             // the result into a success.
-            handedOff.SignInAnswer.SetResult(WindowsSignInStatus.AlreadySignedIn);
+            handedOff.SignInAnswer.SetResult(WindowsSignInStatus.SignedIn);
             Expect.Equal<WindowsSignInStatus?>(
                 null,
                 Await(handoff),
@@ -315,12 +315,17 @@ static partial class ThisPcChecks
             progress.Dispose();
         }
 
+        // The sign-in to Windows on the way into a session that answers nothing: it ends without
+        // waiting, with whatever the shell made of it
+        WindowsSignInStatus? Dye(FakeClientSession session)
+            => Await(h.Shell.SignInToWindowsAsync(device, session, progress, CancellationToken.None));
+
         // What the list marks as the login of the PC now
         string? ChosenLoginId()
         {
-            // Reads the item at the sign-in part's selected index; no item, a null LoginId or an
-            // empty one all give null, while a non-empty id such as login.Id comes back unchanged.
-            return list.SignInPart.ItemAt(list.SignInPart.SelectedIndex)?.LoginId
+            // Reads the login the sign-in part's picker shows; none, or one with an empty id, gives
+            // null, while a non-empty id such as login.Id comes back unchanged.
+            return list.SignInPart.Picker.Login?.Id
                 is not { Length: > 0 } id
                 ? null
                 : id;

@@ -34,7 +34,7 @@ internal static partial class ThisPcChecks
         h.Server.Add("office-id", "Office PC", online: true);
         h.SignIn();
         DeviceListForm list = h.Shell.DeviceList;
-        DeviceSshAccessCard card = list.SshAccessPart;
+        SshAccessCard card = list.SshAccessPart;
 
         // Without ssh-keygen no key files can be made, and every later step needs real files, so
         // the check confirms only the refusal and ends.
@@ -103,7 +103,7 @@ internal static partial class ThisPcChecks
             "the SSH link is given the key attached");
 
         // A second key is made; nobody is signed in at the PC: the key is refused in words and not attached.
-        h.SshLink.Next = _ => Task.FromResult(FakeSshKeyLink.Failed(SshKeyOutcome.NoAccount,
+        h.SshLink.Next = _ => Task.FromResult(FakeSshKeyLink.Failed(SshKeyOutcome.NobodySignedIn,
             "Nobody is signed in to Windows at the PC, so there is no account to give the key to."));
         Expect.Equal(null, Await(h.Shell.MakeSshKeyAsync("Агент", null)), "another key is made");
         SshKey second = h.Shell.SshKeysShown().Single(shown => shown.Key.Name == "Агент").Key;
@@ -174,7 +174,7 @@ internal static partial class ThisPcChecks
 
         // The PC is back: the keys that wait are asked of it with no click; it does not do it, so they keep waiting.
         h.SshLink.Next = request => Task.FromResult(request.DeviceId == "lab-id"
-            ? FakeSshKeyLink.Failed(SshKeyOutcome.Offline, "The PC is not online.")
+            ? FakeSshKeyLink.Failed(SshKeyOutcome.NotOnline, "The PC is not online.")
             : FakeSshKeyLink.Done(request, "alice"));
         h.Server.Add("lab-id", "Lab VM", online: true);
         // The refresh that sees the lab PC online again flushes it with no click, which brings the
@@ -214,7 +214,7 @@ internal static partial class ThisPcChecks
             "the PC is asked to take the key away from the account");
         // An Error reply must come back as the message prefixed by the PC's name and a colon, with
         // the binding kept.
-        answer.SetResult(FakeSshKeyLink.Failed(SshKeyOutcome.Error, "The PC could not do it."));
+        answer.SetResult(FakeSshKeyLink.Failed(SshKeyOutcome.Failed, "The PC could not do it."));
         Expect.Equal("Office PC: The PC could not do it.", Await(detaching), "what went wrong is said with the name of the PC");
         Expect.Equal(1, h.Shell.Settings.SshBindingsOf("office-id").Count, "and the key stays attached");
         h.SshLink.Next = request => Task.FromResult(FakeSshKeyLink.Done(request, "alice"));
@@ -302,8 +302,8 @@ internal static partial class ThisPcChecks
         MemoryToldPairs told = new();
         try
         {
-            using (Harness h = Harness.Start(directory, preferService: true,
-                parts: PairingParts(pipe, told)))
+            using (Harness h = Harness.Start(directory, withServices: true,
+                pairing: PairingParts(pipe, told)))
             {
                 h.MakePrepared();
                 h.SignIn();
@@ -364,8 +364,8 @@ internal static partial class ThisPcChecks
     public static void AnExpiredSignInUnpairsThroughTheShell()
     {
         StandInPairPipe pipe = new("00112233445566778899aabbccddeeff");
-        using (Harness h = Harness.Start(null, preferService: true,
-            parts: PairingParts(pipe)))
+        using (Harness h = Harness.Start(null, withServices: true,
+            pairing: PairingParts(pipe)))
         {
             h.MakePrepared();
             h.SignIn();
@@ -399,8 +399,8 @@ internal static partial class ThisPcChecks
 
             // Not of the account: this PC has a device id that is none of the devices in the account's list.
             StandInPairPipe notMe = new("ffeeddccbbaa99887766554433221100");
-            using (Harness same = Harness.Start(directory, preferService: true,
-                parts: PairingParts(notMe)))
+            using (Harness same = Harness.Start(directory, withServices: true,
+                pairing: PairingParts(notMe)))
             {
                 same.MakePrepared();
                 // The summary is given the same id as the pipe, which differs from the device in

@@ -51,7 +51,7 @@ internal static partial class ThisPcChecks
         harness.SignIn();
 
         DeviceListForm list = harness.Shell.DeviceList!;
-        Pump.Until(() => list.DeviceCount == 1, "the list to arrive");
+        Pump.Until(() => list.Devices.Count == 1, "the list to arrive");
         Realize(list);
 
         // Written in the same "VERB route" form as the entries of Server.Requests, so later checks
@@ -97,7 +97,7 @@ internal static partial class ThisPcChecks
             "it gives the PC its own name back");
         // This reads the card chosen earlier: once the PC has no label, the "NAME IN WINDOWS" line
         // goes away because it would only repeat the name.
-        Expect.True(list.CardLines.All(line => line.Caption != "NAME IN WINDOWS"),
+        Expect.True(list.CardLines.All(line => line.Name != "NAME IN WINDOWS"),
             "and the card has no line for it");
 
         // The name of the PC itself is no name for it, whatever it was told before.
@@ -136,8 +136,8 @@ internal static partial class ThisPcChecks
 
         // A PC added by its number may be named too, once it has let this account in.
         harness.Server.AddedPcs.Add(new AddedPcInfo(
-            "482913658", null, canAccess: true, runsGalnevia: true,
-            reportedName: "DESKTOP-TEST01", reportedOwner: "owner1", DateTimeOffset.UtcNow, null));
+            "482913658", null, Exists: true, Online: true,
+            Name: "DESKTOP-TEST01", Owner: "owner1", DateTimeOffset.UtcNow, null));
         // The refresh is what brings the newly listed added PC into the list as a row.
         Await(harness.Shell.RefreshDevicesAsync());
         {
@@ -179,8 +179,8 @@ internal static partial class ThisPcChecks
         // Clearing the list and adding the same number with no reported name or owner stands for a
         // PC that has not let the account in.
         harness.Server.AddedPcs.Add(new AddedPcInfo(
-            "482913658", null, canAccess: true, runsGalnevia: true,
-            reportedName: null, reportedOwner: null, DateTimeOffset.UtcNow, null));
+            "482913658", null, Exists: true, Online: true,
+            Name: null, Owner: null, DateTimeOffset.UtcNow, null));
         // The refresh replaces the earlier row with this entry, which reports no name.
         Await(harness.Shell.RefreshDevicesAsync());
         {
@@ -214,7 +214,7 @@ internal static partial class ThisPcChecks
 
         // Each case starts its own Harness, so NewerBuildOut from one case cannot carry into the
         // next.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -230,7 +230,7 @@ internal static partial class ThisPcChecks
         }
 
         // Without a newest build the oldest one the server lets in is the one to move on to.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -242,7 +242,7 @@ internal static partial class ThisPcChecks
         }
 
         // A build no newer than this one is nothing to go for.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -266,7 +266,7 @@ internal static partial class ThisPcChecks
             Expect.Contains(SessionTexts.ConnectFailure(construction), "Нужно обновление",
                 "the banner speaks the language of the windows");
             Expect.Contains(SessionTexts.ConnectFailure(new RemoteSessionException(
-                RemoteSessionError.NoSessionTicket, "The server gave no ticket for the session.", null)),
+                RemoteSessionError.Ticket, "The server gave no ticket for the session.", null)),
                 "разрешение", "and so does the line about a ticket");
         }
         finally
@@ -282,7 +282,7 @@ internal static partial class ThisPcChecks
     public static void TheProgramStaysInTheTray()
     {
         // A prepared PC nobody works on: closing the window hides it, and the icon brings it back.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -322,7 +322,7 @@ internal static partial class ThisPcChecks
         }
 
         // When Windows refuses to stop the service, the program still ends.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -337,7 +337,7 @@ internal static partial class ThisPcChecks
 
         // On a PC that is not prepared the window closing is the offer being turned down, and
         // the program ends like any other.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true))
         {
             harness.SignIn();
             // The wait covers both the one launcher request for the offer and the end of SetupRun,
@@ -355,7 +355,7 @@ internal static partial class ThisPcChecks
         }
 
         // Signing out closes the device list rather than hiding it.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -374,7 +374,7 @@ internal static partial class ThisPcChecks
 
         // Started with the tray switch the start shows no window at all, and signing in keeps
         // it in the tray.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true, startInTray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true, startInTray: true))
         {
             harness.MakePrepared();
             // Before sign-in no MainForm exists, because the tray start shows nothing.
@@ -414,7 +414,7 @@ internal static partial class ThisPcChecks
     public static void ANewerBuildIsOfferedOnTheStrip()
     {
         // A prepared PC, and then a newer build out.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath))
         {
             // Without MakePrepared the strip would not reach Ready with Remove.
             harness.MakePrepared();
@@ -422,7 +422,7 @@ internal static partial class ThisPcChecks
             ThisPcStrip strip = harness.Shell.DeviceList!.Strip!;
             // The strip starts on Remove, so the switch to Update below is a change that can be
             // seen.
-            UntilStrip(strip, shown => shown.ShownKind == ThisPcKind.Ready && shown.ButtonText == "Remove",
+            UntilStrip(strip, shown => shown.ShownKind == ThisPcKind.Good && shown.ButtonText == "Remove",
                 "the strip to say the PC is ready");
 
             // A newer build announced while the list is on the screen is offered on the strip.
@@ -477,8 +477,8 @@ internal static partial class ThisPcChecks
 
         // A start given a device code connects to that device.
         using (Harness harness = Harness.Start(
-            installedExecutablePath: Harness.InstalledPath,
-            deviceCodeArgument: "00112233445566778899aabbccddeeff"))
+            runningPath: Harness.InstalledPath,
+            connectOnStart: "00112233445566778899aabbccddeeff"))
         {
             // No connect call is made below; only the device code given at start may lead the list
             // to this message.
@@ -505,7 +505,7 @@ internal static partial class ThisPcChecks
             // What a reboot or the setup without the switch leaves: nothing started it yet.
             ("a PC that waits for a restart", ServiceRunState.Stopped, HostSetupPhase.RestartRequired, false, false, false),
             // Never the right thing to turn on, whatever state the service is said to be in.
-            ("a setup that did not end", ServiceRunState.Stopped, HostSetupPhase.Partial, false, false, false),
+            ("a setup that did not end", ServiceRunState.Stopped, HostSetupPhase.InProgress, false, false, false),
             ("a setup at work", ServiceRunState.Stopped, HostSetupPhase.Ready, true, false, false),
             // Windows refuses the switch: nothing is started, and that is a failure.
             ("a service of an older setup", ServiceRunState.Stopped, HostSetupPhase.Ready, false, true, false),
@@ -545,8 +545,8 @@ internal static partial class ThisPcChecks
 
         // The start of the program starts a stopped service on a prepared PC.
         {
-            using Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true,
-                buildHost: pc =>
+            using Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true,
+                before: pc =>
                 {
                     // buildHost shapes the PC before the program starts, so the start itself finds
                     // the stopped service without SignIn or MakePrepared.
@@ -559,7 +559,7 @@ internal static partial class ThisPcChecks
             Expect.Equal(ServiceRunState.Running, harness.Pc.Service.State, "remote access is on");
         }
 
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath, tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath, withSwitch: true))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -600,8 +600,8 @@ internal static partial class ThisPcChecks
         }
 
         // A PC whose display adapter is gone is mended only once the windows are opened.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath,
-            tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath,
+            withSwitch: true))
         {
             harness.MakePrepared();
             harness.SignIn();
@@ -611,7 +611,7 @@ internal static partial class ThisPcChecks
             Expect.True(harness.Shell.InTray, "the windows are in the tray");
 
             // A missing display adapter is waited out while the windows are in the tray.
-            harness.Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Absent, null, 0, null);
+            harness.Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.NotInstalled, null, 0, null);
             // The refresh sees the missing adapter while the windows are hidden, so the setup has
             // to wait.
             Await(harness.Shell.RefreshDevicesAsync());
@@ -628,19 +628,19 @@ internal static partial class ThisPcChecks
         }
 
         // A PC whose display adapter is back by the end of the wait needs no setup.
-        using (Harness harness = Harness.Start(installedExecutablePath: Harness.InstalledPath,
-            tray: true))
+        using (Harness harness = Harness.Start(runningPath: Harness.InstalledPath,
+            withSwitch: true))
         {
             harness.MakePrepared();
             harness.SignIn();
             // The list stays on screen here, so only the adapter returning can keep the setup from
             // launching.
-            harness.Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Absent, null, 0, null);
+            harness.Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.NotInstalled, null, 0, null);
             Await(harness.Shell.RefreshDevicesAsync());
 
             // The adapter comes back before the wait is over, so the check at the end of the wait
             // finds it present.
-            harness.Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Present, "ROOT\\DISPLAY\\0000", 0, null);
+            harness.Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Working, "ROOT\\DISPLAY\\0000", 0, null);
             Pause(900);
             Pump.Until(() => harness.Shell.SetupRun.IsCompleted, "the wait to end");
             // No launcher request is made, because the PC was well again when the wait ended.

@@ -124,7 +124,7 @@ internal static partial class ThisPcChecks
             Pc.Service = new ServiceDetails(ServiceRunState.Running, InstalledPath, 4242);
             Pc.Summary = ReadySummary();
             Pc.Live = new HostLiveStatus("Running", 5100, "Idle", DateTimeOffset.UtcNow, null, 0, DateTimeOffset.UtcNow);
-            Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Present, "ROOT\\DISPLAY\\0000", 0, null);
+            Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Working, "ROOT\\DISPLAY\\0000", 0, null);
             Server.Link(ThisDevice, DeviceName, 0);
         }
 
@@ -178,13 +178,13 @@ internal static partial class ThisPcChecks
                 // rest of the script back to the captured context.
                 await Task.Run(() =>
                 {
-                    foreach (SetupStep step in new[] { SetupStep.Prerequisites, SetupStep.CopyFiles, SetupStep.Configuration, SetupStep.VirtualDisplay })
+                    foreach (SetupStep step in new[] { SetupStep.Preflight, SetupStep.Folder, SetupStep.ServiceData, SetupStep.DisplayDriver })
                     {
-                        observer.OnProgress(new SetupProgress(step, SetupStepState.Started, null));
-                        observer.OnProgress(new SetupProgress(step, SetupStepState.Done, step == SetupStep.VirtualDisplay ? "Installed SudoVDA 1.10.9" : null));
+                        observer.OnProgress(new SetupProgress(step, SetupStepState.Running, null));
+                        observer.OnProgress(new SetupProgress(step, SetupStepState.Done, step == SetupStep.DisplayDriver ? "Installed SudoVDA 1.10.9" : null));
                     }
-                    observer.OnProgress(new SetupProgress(SetupStep.Firewall, SetupStepState.Skipped, "Already allowed."));
-                    observer.OnProgress(new SetupProgress(SetupStep.Enrollment, SetupStepState.Started, null));
+                    observer.OnProgress(new SetupProgress(SetupStep.DesktopSession, SetupStepState.Skipped, "Already allowed."));
+                    observer.OnProgress(new SetupProgress(SetupStep.Enroll, SetupStepState.Running, null));
                 }).ConfigureAwait(true);
                 // Gate lets a check hold setup at enrollment. Dispose completes Gate, so a held
                 // script does not wait forever.
@@ -196,20 +196,20 @@ internal static partial class ThisPcChecks
                 // only after the code is issued.
                 CodeGivenToSetup = await observer.IssueEnrollmentCodeAsync(cancellationToken).ConfigureAwait(true);
                 Server.Link(ThisDevice, DeviceName, ListingsBeforeOnline);
-                Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Present, "ROOT\\DISPLAY\\0000", 0, null);
+                Pc.Display = new DisplayDeviceStatus(DisplayDeviceState.Working, "ROOT\\DISPLAY\\0000", 0, null);
                 Pc.Summary = ReadySummary();
-                observer.OnProgress(new SetupProgress(SetupStep.Enrollment, SetupStepState.Done, null));
-                observer.OnProgress(new SetupProgress(SetupStep.Service, SetupStepState.Started, null));
+                observer.OnProgress(new SetupProgress(SetupStep.Enroll, SetupStepState.Done, null));
+                observer.OnProgress(new SetupProgress(SetupStep.Service, SetupStepState.Running, null));
                 // Stamped just before the service is marked running, so ServiceBeganAt never
                 // reports a time later than the running state.
                 Interlocked.Exchange(ref _serviceBeganTicks, DateTimeOffset.UtcNow.UtcTicks);
                 Pc.Service = new ServiceDetails(ServiceRunState.Running, InstalledPath, 4242);
                 Pc.Live = new HostLiveStatus("Running", 5100, "Idle", DateTimeOffset.UtcNow, null, 0, DateTimeOffset.UtcNow);
                 observer.OnProgress(new SetupProgress(SetupStep.Service, SetupStepState.Done, null));
-                observer.OnProgress(new SetupProgress(SetupStep.Verify, SetupStepState.Started, null));
-                observer.OnProgress(new SetupProgress(SetupStep.Verify, SetupStepState.Done, null));
+                observer.OnProgress(new SetupProgress(SetupStep.Online, SetupStepState.Running, null));
+                observer.OnProgress(new SetupProgress(SetupStep.Online, SetupStepState.Done, null));
                 // replacedDevice is passed through unchanged and is null by default.
-                return new SetupResult(SetupExit.Succeeded, null, ThisDevice, replacedDevice);
+                return new SetupResult(SetupExit.Completed, null, ThisDevice, replacedDevice);
             });
         }
 
@@ -262,7 +262,7 @@ internal static partial class ThisPcChecks
                 OidcTokens? tokens = _tokens;
                 if (tokens == null)
                 {
-                    return new TokenLoadResult(TokenLoadStatus.NotFound, null);
+                    return new TokenLoadResult(TokenLoadStatus.Missing, null);
                 }
                 return new TokenLoadResult(TokenLoadStatus.Loaded, tokens);
             }
