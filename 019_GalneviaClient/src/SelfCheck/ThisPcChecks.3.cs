@@ -409,7 +409,7 @@ internal static partial class ThisPcChecks
 
         var list = h.Shell.DeviceList;
         list.Choose("office-id");
-        var saved = h.Logins.Save(identifier: null, username: "tester", password: "secret",
+        var saved = h.Logins.Save(id: null, user: "tester", password: "secret",
                                   description: "Тестовая учётка");
         h.Shell.ChooseLogin(list, saved.Id);
         Expect.Equal(saved.Id, new ClientSettingsStore(h.Directory).Load().LoginOf("office-id"),
@@ -454,9 +454,9 @@ internal static partial class ThisPcChecks
 
         var list = h.Shell.DeviceList;
         list.Choose("office-id");
-        var saved = h.Logins.Save(identifier: null, username: "tester", password: "secret",
+        var saved = h.Logins.Save(id: null, user: "tester", password: "secret",
                                   description: "Тестовая учётка");
-        var other = h.Logins.Save(identifier: null, username: "second-user", password: "another",
+        var other = h.Logins.Save(id: null, user: "second-user", password: "another",
                                   description: string.Empty);
 
         // A refusal counts only for the login the PC signs in with.
