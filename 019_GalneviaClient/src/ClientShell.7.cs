@@ -23,6 +23,13 @@ internal sealed partial class ClientShell : ApplicationContext
             return;
         }
 
+        // This PC is not connected to from itself, however the connect was asked for.
+        if (device.ThisPc || IsThisPc(device.Id))
+        {
+            list.SetMessage(SetupTexts.ThisPcCannotBeConnected);
+            return;
+        }
+
         if (UpdateBeforeConnecting(device))
         {
             return;
