@@ -182,8 +182,8 @@ internal static class SetupTexts
         SetupStep.Folder => Tr.T("Remove Galnevia from Program Files"),
         SetupStep.ServiceData when !remove => Tr.T("Prepare the folder for the data of the service"),
         SetupStep.ServiceData => Tr.T("Remove the data folder of the service"),
-        SetupStep.DisplayDriver when !remove => Tr.T("Install the virtual display driver"),
-        SetupStep.DisplayDriver => Tr.T("Remove the virtual display driver"),
+        SetupStep.Display when !remove => Tr.T("Install the virtual display driver"),
+        SetupStep.Display => Tr.T("Remove the virtual display driver"),
         SetupStep.DesktopSession when !remove => Tr.T("Allow the service to show the sign-in screen"),
         SetupStep.DesktopSession => Tr.T("Take back the permission for the sign-in screen"),
         SetupStep.Enroll when !remove => Tr.T("Link this PC to your account"),
@@ -301,7 +301,7 @@ internal static class SetupTexts
         }
 
         // The name is matched ignoring case. Enum.TryParse also accepts numeric strings such as
-        // "42" as values outside the enum, and IsDefined rejects those. For example, "displaydriver"
+        // "42" as values outside the enum, and IsDefined rejects those. For example, "display"
         // becomes "interrupted while installing the virtual display driver", while "Foo" or "42"
         // is quoted raw as the step.
         return Enum.TryParse<SetupStep>(step, ignoreCase: true, out var parsed) && Enum.IsDefined(parsed)
@@ -315,7 +315,7 @@ internal static class SetupTexts
         SetupStep.Preflight => Tr.T("checking this PC"),
         SetupStep.Folder => Tr.T("copying Galnevia to Program Files"),
         SetupStep.ServiceData => Tr.T("preparing the folder for the data of the service"),
-        SetupStep.DisplayDriver => Tr.T("installing the virtual display driver"),
+        SetupStep.Display => Tr.T("installing the virtual display driver"),
         SetupStep.DesktopSession => Tr.T("allowing the service to show the sign-in screen"),
         SetupStep.Enroll => Tr.T("linking this PC to your account"),
         SetupStep.Service => Tr.T("starting the Galnevia service"),

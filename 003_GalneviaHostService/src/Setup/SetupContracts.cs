@@ -22,7 +22,7 @@ public enum SetupStep
     ServiceData,
 
     /// <summary>The virtual display driver (and the cable of the microphone).</summary>
-    DisplayDriver,
+    Display,
 
     /// <summary>The permission of the service to raise the sign-in screen, and the components it shows.</summary>
     DesktopSession,

@@ -141,7 +141,7 @@ internal sealed class SetupRun
         _machine.Machine.SecureDataDirectory(data);
         End(SetupStepState.Done, data);
 
-        Begin(SetupStep.DisplayDriver);
+        Begin(SetupStep.Display);
         var display = InstallDisplay();
         End(display.State, display.Detail);
 
@@ -337,7 +337,7 @@ internal sealed class SetupRun
         _machine.Machine.RestoreSoftwareSas();
         End(SetupStepState.Done);
 
-        Begin(SetupStep.DisplayDriver);
+        Begin(SetupStep.Display);
         var displayNotes = new List<string>();
         if (_machine.MicrophoneCable is { } cable && Read(store => store.ReadCableRecord()) is { } cableRecord)
         {

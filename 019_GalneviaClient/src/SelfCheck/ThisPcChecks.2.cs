@@ -106,8 +106,8 @@ internal static partial class ThisPcChecks
             "the copy of Galnevia is done");
         Expect.Equal(expected: StepShown.Done, form.ShownStep(SetupStep.ServiceData),
             "the data folder is done");
-        Expect.Equal(expected: StepShown.Done, form.ShownStep(SetupStep.DisplayDriver), "the driver is done");
-        Expect.Contains(form.StepDetailText(SetupStep.DisplayDriver), "SudoVDA",
+        Expect.Equal(expected: StepShown.Done, form.ShownStep(SetupStep.Display), "the driver is done");
+        Expect.Contains(form.StepDetailText(SetupStep.Display), "SudoVDA",
             "what the setup said about a step is shown with it");
         // The scripted setup reports the cable driver as already in place; the window must show
         // Skipped for it rather than Done.
@@ -384,7 +384,7 @@ internal static partial class ThisPcChecks
             "what was in place already is shown done, as on a new PC");
         Expect.Equal(expected: string.Empty, actual: form.StepDetailText(SetupStep.DesktopSession),
             "without what the setup said of it");
-        Expect.Equal(expected: string.Empty, actual: form.StepDetailText(SetupStep.DisplayDriver),
+        Expect.Equal(expected: string.Empty, actual: form.StepDetailText(SetupStep.Display),
             "nor of any other step");
 
         h.Gate.SetResult();
@@ -554,15 +554,15 @@ internal static partial class ThisPcChecks
             {
                 observer.OnProgress(new SetupProgress(earlier, SetupStepState.Done));
             }
-            observer.OnProgress(new SetupProgress(SetupStep.DisplayDriver, SetupStepState.Running));
+            observer.OnProgress(new SetupProgress(SetupStep.Display, SetupStepState.Running));
             // The failed step carries the setup's own detail, which the window must show next to
             // that step.
-            observer.OnProgress(new SetupProgress(SetupStep.DisplayDriver, SetupStepState.Failed,
+            observer.OnProgress(new SetupProgress(SetupStep.Display, SetupStepState.Failed,
                 Detail: "Windows refused the driver package (0x800B0109)."));
             // What the installed copy records when it stops in the middle of a step.
             h.Pc.Summary = new HostSummary(Phase: HostSetupPhase.InProgress, Version: null, InstallPath: Harness.InstalledPath,
                 ExecutableSha256: null, DeviceId: null,
-                DeviceName: null, ServerUrl: null, InterruptedStep: nameof(SetupStep.DisplayDriver), BootTimeWhenRebootWasRequested: null);
+                DeviceName: null, ServerUrl: null, InterruptedStep: nameof(SetupStep.Display), BootTimeWhenRebootWasRequested: null);
             // The result message names the step and the reason; the window shows it as the
             // outcome.
             return Task.FromResult(new SetupResult(SetupExit.Failed,
@@ -578,8 +578,8 @@ internal static partial class ThisPcChecks
         Pump.Until(() => h.Shell.SetupRun.IsCompleted, "it to end");
 
         SetupForm form = h.Shell.SetupWindow ?? throw new SelfCheckException("the window stays and says what failed");
-        Expect.Equal(expected: StepShown.Failed, actual: form.ShownStep(SetupStep.DisplayDriver), "the step that failed is marked");
-        Expect.Contains(form.StepDetailText(SetupStep.DisplayDriver), "0x800B0109", "with what the setup said about it");
+        Expect.Equal(expected: StepShown.Failed, actual: form.ShownStep(SetupStep.Display), "the step that failed is marked");
+        Expect.Contains(form.StepDetailText(SetupStep.Display), "0x800B0109", "with what the setup said about it");
         Expect.Equal(expected: StepShown.Done, actual: form.ShownStep(SetupStep.Folder), "what was done stays done");
         Expect.Equal(expected: StepShown.Waiting, actual: form.ShownStep(SetupStep.Enroll), "what was not reached still waits");
         Expect.Equal(expected: ThisPcKind.Problem, actual: form.OutcomeKind.GetValueOrDefault(), "the outcome is a problem");

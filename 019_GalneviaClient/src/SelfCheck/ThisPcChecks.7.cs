@@ -178,10 +178,10 @@ internal static partial class ThisPcChecks
                 // rest of the script back to the captured context.
                 await Task.Run(() =>
                 {
-                    foreach (SetupStep step in new[] { SetupStep.Preflight, SetupStep.Folder, SetupStep.ServiceData, SetupStep.DisplayDriver })
+                    foreach (SetupStep step in new[] { SetupStep.Preflight, SetupStep.Folder, SetupStep.ServiceData, SetupStep.Display })
                     {
                         observer.OnProgress(new SetupProgress(step, SetupStepState.Running, null));
-                        observer.OnProgress(new SetupProgress(step, SetupStepState.Done, step == SetupStep.DisplayDriver ? "Installed SudoVDA 1.10.9" : null));
+                        observer.OnProgress(new SetupProgress(step, SetupStepState.Done, step == SetupStep.Display ? "Installed SudoVDA 1.10.9" : null));
                     }
                     observer.OnProgress(new SetupProgress(SetupStep.DesktopSession, SetupStepState.Skipped, "Already allowed."));
                     observer.OnProgress(new SetupProgress(SetupStep.Enroll, SetupStepState.Running, null));

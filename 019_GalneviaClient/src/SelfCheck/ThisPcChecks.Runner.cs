@@ -136,7 +136,7 @@ internal static partial class ThisPcChecks
 
         h.Pc.SetupLocked = true;
         h.Pc.Service = new ServiceDetails(ServiceRunState.Stopped, Harness.InstalledPath, null);
-        h.Pc.Summary = Harness.ReadySummary() with { Phase = HostSetupPhase.InProgress, InterruptedStep = nameof(SetupStep.DisplayDriver) };
+        h.Pc.Summary = Harness.ReadySummary() with { Phase = HostSetupPhase.InProgress, InterruptedStep = nameof(SetupStep.Display) };
         Await(h.Shell.PcController!.RefreshAsync());
         UntilStrip(strip, shown => shown.ShownText.Contains("being updated", StringComparison.Ordinal), "the strip to say the PC is being updated");
         Expect.True(!strip.ButtonShown && strip.ShownKind == ThisPcKind.Neutral, "nothing to do and nothing wrong");

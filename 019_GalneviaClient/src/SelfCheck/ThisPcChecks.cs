@@ -122,7 +122,7 @@ internal static partial class ThisPcChecks
         {
             SetupElsewhere = true,
             Service = new(ServiceRunState.Stopped, Harness.InstalledPath, null),
-            Summary = WellFacts().Summary with { Phase = HostSetupPhase.InProgress, InterruptedStep = "DisplayDriver" },
+            Summary = WellFacts().Summary with { Phase = HostSetupPhase.InProgress, InterruptedStep = "Display" },
         };
         strip.Apply(new(updating, ThisPcStates.Assess(updating)));
         // The same stopped service is a Problem in the "service stopped" scenario. Here, with
@@ -236,7 +236,7 @@ internal static partial class ThisPcChecks
         yield return ("restart", WellFacts() with { Summary = summary with { Phase = HostSetupPhase.RestartRequired, BootTimeWhenRebootWasRequested = Now.AddHours(-5) } }, ThisPcState.RestartRequired, ThisPcKind.Warning, "Restart now", "Restart this PC");
         // This summary is the same one used in the half-prepared case further down. There, an
         // account without the device turns the outcome into NotPrepared instead of Interrupted.
-        yield return ("interrupted", WellFacts() with { Summary = summary with { Phase = HostSetupPhase.InProgress, InterruptedStep = "DisplayDriver" } }, ThisPcState.Interrupted, ThisPcKind.Warning, string.Empty, "installing the virtual display driver");
+        yield return ("interrupted", WellFacts() with { Summary = summary with { Phase = HostSetupPhase.InProgress, InterruptedStep = "Display" } }, ThisPcState.Interrupted, ThisPcKind.Warning, string.Empty, "installing the virtual display driver");
         yield return ("service stopped", WellFacts() with { Service = new(ServiceRunState.Stopped, Harness.InstalledPath, null) }, ThisPcState.ServiceStopped, ThisPcKind.Problem, string.Empty, "service is stopped");
         yield return ("service missing", WellFacts() with { Service = new(ServiceRunState.NotInstalled, null, null) }, ThisPcState.ServiceNotInstalled, ThisPcKind.Problem, string.Empty, "not installed");
         yield return ("streamer failing", WellFacts() with { Live = new("BackingOff", null, null, Now.AddMinutes(-5), "The streamer ended with exit code 3.", 8, Now) }, ThisPcState.StreamerUnhealthy, ThisPcKind.Problem, string.Empty, "The streamer ended with exit code 3");
@@ -253,7 +253,7 @@ internal static partial class ThisPcChecks
         yield return ("a device the account has not got", WellFacts() with { Devices = [] }, ThisPcState.NotPrepared, ThisPcKind.Neutral, "Prepare this PC", "not prepared");
         // Setup stopping part way does not matter when the account lacks the device: the result is
         // still NotPrepared, with its button.
-        yield return ("a device the account has not got, half-prepared", WellFacts() with { Devices = [], Summary = summary with { Phase = HostSetupPhase.InProgress, InterruptedStep = "DisplayDriver" } }, ThisPcState.NotPrepared, ThisPcKind.Neutral, "Prepare this PC", "not prepared");
+        yield return ("a device the account has not got, half-prepared", WellFacts() with { Devices = [], Summary = summary with { Phase = HostSetupPhase.InProgress, InterruptedStep = "Display" } }, ThisPcState.NotPrepared, ThisPcKind.Neutral, "Prepare this PC", "not prepared");
 
         // The running program is not the installed one. Its version is above the 0.2.0 in
         // WellFacts here, and below it in the next scenario, which yields update-pending and

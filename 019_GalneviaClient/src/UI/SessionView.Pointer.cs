@@ -19,7 +19,7 @@ internal sealed partial class SessionView
     /// </summary>
     private static readonly Lazy<Cursor> Dot = new(MakeDotCursor);
 
-    private static Cursor DotCursor => Dot.Value;
+    internal static Cursor DotCursor => Dot.Value;
 
     private static Cursor MakeDotCursor()
     {

@@ -1,0 +1,78 @@
+/*
+ * Rules of the client the windows rest on, checked without them: the colours of the session bar,
+ * which way a session of the journal went, and client.json, which a file that cannot be read keeps
+ * from being written over.
+ */
+using Galnevia.Client.Settings;
+using Galnevia.Client.Sessions;
+using Galnevia.Client.UI;
+using Galnevia.Protocol.Rest;
+using Galnevia.Protocol.Session;
+
+namespace Galnevia.Tests.Client;
+
+public sealed class ClientRulesTests
+{
+    [Theory]
+    [InlineData(60.0, 60, 60, RateHold.None, BarState.Good)]
+    [InlineData(58.5, 60, 60, RateHold.None, BarState.Lowered)]
+    [InlineData(29.0, 60, 60, RateHold.None, BarState.Bad)]
+    [InlineData(30.0, 30, 60, RateHold.None, BarState.Limited)]
+    [InlineData(30.0, 30, 60, RateHold.ClientDecoder, BarState.Lowered)]
+    public void TheFramesOfTheBar(double measured, int target, int asked, RateHold held, BarState state)
+    {
+        Assert.Equal(state, SessionBarRules.Fps(measured, target, asked, new RateReason(SlowStage.Unknown, held, false)));
+    }
+
+    [Fact]
+    public void TheBarTakesTheWorstOfItsSignals()
+    {
+        Assert.Equal(BarState.Neutral, SessionBarRules.Fps(null, 60, 60, RateReason.None));
+        Assert.Equal((BarState.Good, BarState.Lowered, BarState.Bad),
+            (SessionBarRules.Latency(50), SessionBarRules.RoundTrip(80), SessionBarRules.Loss(0.03)));
+        Assert.Equal((BarState.Good, BarState.Lowered, BarState.Bad),
+            (SessionBarRules.Decode(8, 60), SessionBarRules.Decode(16, 60), SessionBarRules.Decode(17, 60)));
+        Assert.Equal(BarState.Bad, SessionBarRules.Worst(BarState.Good, BarState.Bad, BarState.Limited));
+    }
+
+    [Theory]
+    [InlineData("this-install", "other-device", "Outgoing")]
+    [InlineData("another-install", "THIS-DEVICE", "Incoming")]
+    [InlineData("another-install", "other-device", "Unknown")]
+    public void WhichWayASessionOfTheJournalWent(string install, string device, string direction)
+    {
+        var entry = new SessionJournalEntry("s", "ended", DateTimeOffset.UnixEpoch, null, null, "LAPTOP", install, null, device, "PC",
+            "482913657", null, null, null, new JournalParameters("Low", "", null, "direct", [], "", "", null, null, null, [], null, null, 0));
+
+        var item = JournalItem.From(entry, "this-install", "this-device");
+
+        Assert.Equal(direction, item.Direction.ToString());
+        Assert.Equal(direction == "Outgoing", item.Passes(JournalFilter.Outgoing));
+    }
+
+    [Fact]
+    public void SettingsThatCannotBeReadAreNotWrittenOver()
+    {
+        string directory = Path.Combine(Path.GetTempPath(), "galnevia-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        try
+        {
+            var store = new ClientSettingsStore(directory);
+            Assert.True(store.TrySave(new ClientSettings { UserName = "alice", SkipAutomaticPreparation = true }));
+            // An ordinary save never takes back a not-now another window kept.
+            Assert.True(store.TrySave(new ClientSettings { UserName = "bob" }));
+            var kept = store.Load();
+            Assert.Equal(("bob", true, false), (kept.UserName, kept.SkipAutomaticPreparation, kept.LoadFailed));
+
+            File.WriteAllText(Path.Combine(directory, "client.json"), "{ not settings");
+            var broken = store.Load();
+            Assert.True(broken.LoadFailed);
+            Assert.False(store.TrySave(broken));
+            Assert.Equal("{ not settings", File.ReadAllText(Path.Combine(directory, "client.json")));
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+}
