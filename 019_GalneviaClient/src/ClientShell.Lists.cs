@@ -1,13 +1,13 @@
 /*
- * Reads the lists the device window shows: the account's devices with the PCs added by number,
- * and the journal of connections. Each read runs once at a time; a second request while one runs
- * is dropped, since the one running brings the same answer. A device read that finds the sign-in
- * gone signs out; any other failure keeps the list shown and says why above it.
+ * Reads the lists the device window shows through 018's shells of the signed-in account: the
+ * account's devices with the PCs added by number (DevicesShell, kept for the account's API), and
+ * the journal of connections (JournalShell). Each read runs once at a time; a second request
+ * while one runs is dropped, since the one running brings the same answer. A device read that
+ * finds the sign-in gone signs out; any other failure keeps the list shown and says why above it.
+ * The first good device read lets the vault run.
  */
-using System.Net;
 using Galnevia.Client.Core;
-using Galnevia.Client.Localization;
-using Galnevia.Client.Sessions;
+using Galnevia.Client.Shell;
 using Galnevia.Client.UI;
 using Microsoft.Extensions.Logging;
 
@@ -15,16 +15,18 @@ namespace Galnevia.Client;
 
 internal sealed partial class ClientShell
 {
-    /// <summary>How many journal entries a read asks for.</summary>
-    private const int JournalPage = 200;
+    /// <summary>The device list of the signed-in account, made over <see cref="_deviceListApi"/>.</summary>
+    private DevicesShell? _deviceList;
+    private GalneviaApi? _deviceListApi;
+    /// <summary>Why the device list found the sign-in gone; the read that met it signs out on the window's thread.</summary>
+    private string? _deviceListEnded;
 
     /// <summary>Reads the account's devices and the PCs added by number again, and shows them.</summary>
     internal async Task RefreshDevicesAsync()
     {
         UiThread.Ensure();
-        var api = _api;
         var form = _devices;
-        if (api is null || form is null || form.IsDisposed || _refreshing)
+        if (form is null || form.IsDisposed || _refreshing || DeviceListOfAccount() is not { } list)
         {
             return;
         }
@@ -32,78 +34,111 @@ internal sealed partial class ClientShell
         _refreshing = true;
         try
         {
-            var devices = await api.GetDevicesAsync().ConfigureAwait(true);
-            _lastAdded = await ReadAddedPcsAsync(api).ConfigureAwait(true) ?? _lastAdded;
-            // The list may have been replaced by a sign-out while the server answered.
-            if (!ReferenceEquals(form, _devices) || form.IsDisposed)
-            {
-                return;
-            }
-
-            ApplyDevices(form, devices);
-            form.SetMessage(devices.Count == 0 && _lastAdded.Count == 0 ? ListTexts.EmptyDeviceList : null);
-        }
-        catch (Exception error) when (error is GalneviaApiException or SignedOutException or TokenRefreshException
-            or HttpRequestException or OperationCanceledException or ObjectDisposedException)
-        {
-            if (!ReferenceEquals(form, _devices) || form.IsDisposed)
-            {
-                return;
-            }
-
-            // A sign-in the server no longer takes ends the signed-in windows.
-            if (error is SignedOutException || error is GalneviaApiException { StatusCode: HttpStatusCode.Unauthorized })
-            {
-                _log.LogInformation("The device list finds the sign-in gone: {Reason}", error.Message);
-                SignOut(error is SignedOutException ? error.Message : SessionTexts.ConnectFailure(error));
-                return;
-            }
-
-            _log.LogInformation("The device list could not be read: {Reason}", error.Message);
-            form.SetMessage(SessionTexts.ConnectFailure(error), true);
+            await list.RefreshAsync().ConfigureAwait(true);
         }
         finally
         {
             _refreshing = false;
         }
+
+        // The list may have been replaced by a sign-out while the server answered.
+        var ended = Interlocked.Exchange(ref _deviceListEnded, null);
+        if (!ReferenceEquals(form, _devices) || form.IsDisposed)
+        {
+            return;
+        }
+
+        // A sign-in the server no longer takes ends the signed-in windows.
+        if (ended is not null)
+        {
+            _log.LogInformation("The device list finds the sign-in gone: {Reason}", ended);
+            SignOut(ended);
+            return;
+        }
+
+        if (list.Devices is not { } devices)
+        {
+            return;
+        }
+
+        // A failed read keeps the rows shown; the words over the list say why.
+        if (list.Status is { } failure && failure != ListTexts.EmptyDeviceList)
+        {
+            _log.LogInformation("The device list could not be read: {Reason}", failure);
+            form.SetMessage(failure, true);
+            return;
+        }
+
+        _lastAdded = list.Added;
+        ApplyDevices(form, devices);
+        form.SetMessage(list.Status);
+        VaultAfterTheList();
+    }
+
+    /// <summary>The devices shell of the signed-in account, made anew when the account's API changed; null while signed out.</summary>
+    private DevicesShell? DeviceListOfAccount()
+    {
+        if (_api is not { } api || _serverUrl is not { } server || _tokens is not { } tokens)
+        {
+            return null;
+        }
+
+        if (_deviceList is null || !ReferenceEquals(_deviceListApi, api))
+        {
+            _deviceList?.Dispose();
+            _deviceList = new DevicesShell(new ShellAccount(server, api, tokens, _userName), new DevicesShellOptions
+            {
+                SignOut = reason => _deviceListEnded = reason ?? DevicesShell.SignInExpiredReason,
+            });
+            _deviceListApi = api;
+        }
+
+        return _deviceList;
     }
 
     /// <summary>Reads the journal of connections of the account and shows it in the list window.</summary>
     internal async Task RefreshJournalAsync()
     {
         UiThread.Ensure();
-        var api = _api;
         var form = _devices;
-        if (api is null || form is null || form.IsDisposed || _readingJournal)
+        if (form is null || form.IsDisposed || _readingJournal
+            || _api is not { } api || _serverUrl is not { } server || _tokens is not { } tokens)
         {
             return;
         }
 
         _readingJournal = true;
-        var journal = form.Journal;
-        journal.SetLoading();
+        var view = form.Journal;
+        view.SetLoading();
+        // Made for each read, so the directions follow this PC's device as it is known now.
+        var journal = new JournalShell(new ShellAccount(server, api, tokens, _userName), new JournalShellOptions
+        {
+            ThisInstall = InstallId,
+            ThisDevice = _thisPc?.ThisPcDeviceId,
+            ThisNumber = () => _lastDevices?.FirstOrDefault(device => IsThisPc(device.DeviceId))?.Number,
+        });
         try
         {
-            var entries = await api.GetSessionsAsync(JournalPage).ConfigureAwait(true);
-            var thisDevice = _thisPc?.ThisPcDeviceId;
-            var items = entries.Select(entry => JournalItem.From(entry, InstallId, thisDevice)).ToList();
-            if (!journal.IsDisposed)
-            {
-                journal.SetItems(items);
-            }
-        }
-        catch (Exception error) when (error is GalneviaApiException or SignedOutException or TokenRefreshException
-            or HttpRequestException or OperationCanceledException or ObjectDisposedException)
-        {
-            _log.LogInformation("The journal could not be read: {Reason}", error.Message);
-            if (!journal.IsDisposed)
-            {
-                journal.SetProblem(SessionTexts.ConnectFailure(error));
-            }
+            await journal.RefreshAsync().ConfigureAwait(true);
         }
         finally
         {
             _readingJournal = false;
+        }
+
+        if (view.IsDisposed)
+        {
+            return;
+        }
+
+        if (journal.Problem is { } problem)
+        {
+            _log.LogInformation("The journal could not be read: {Reason}", problem);
+            view.SetProblem(problem);
+        }
+        else
+        {
+            view.SetItems(journal.Items);
         }
     }
 

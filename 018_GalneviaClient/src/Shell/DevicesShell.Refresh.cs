@@ -2,6 +2,7 @@
  * Fetches the devices list again: the account's devices and the catalogue of PCs added by number,
  * one fetch at a time. A fetch that arrives after Dispose is dropped by Apply; a failure keeps
  * the last list and says why above it, unless it is the sign-in running out, which signs out.
+ * Devices and Added hand the last answer to a screen that builds its rows itself.
  */
 using Galnevia.Client.Core;
 using Galnevia.Client.Sessions;
@@ -12,6 +13,24 @@ namespace Galnevia.Client.Shell;
 
 internal sealed partial class DevicesShell
 {
+    /// <summary>The account's devices as the last answer listed them; null until the first one.</summary>
+    public IReadOnlyList<DeviceInfo>? Devices
+    {
+        get
+        {
+            lock (_gate) return _devices;
+        }
+    }
+
+    /// <summary>The PCs added by number as the last answer kept them.</summary>
+    public IReadOnlyList<AddedPcInfo> Added
+    {
+        get
+        {
+            lock (_gate) return _added;
+        }
+    }
+
     /// <summary>
     /// Asks the server for the list now and shows its answer; a second call while one is under
     /// way returns at once.
