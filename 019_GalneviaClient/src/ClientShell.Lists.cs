@@ -1,12 +1,11 @@
 /*
  * Reads the lists the device window shows through 018's shells of the signed-in account: the
- * account's devices with the PCs added by number (DevicesShell, kept for the account's API), and
+ * account's devices with the PCs added by number (DevicesShell, made anew for each sign-in), and
  * the journal of connections (JournalShell). Each read runs once at a time; a second request
  * while one runs is dropped, since the one running brings the same answer. A device read that
  * finds the sign-in gone signs out; any other failure keeps the list shown and says why above it.
  * The first good device read lets the vault run.
  */
-using Galnevia.Client.Core;
 using Galnevia.Client.Shell;
 using Galnevia.Client.UI;
 using Microsoft.Extensions.Logging;
@@ -15,9 +14,9 @@ namespace Galnevia.Client;
 
 internal sealed partial class ClientShell
 {
-    /// <summary>The device list of the signed-in account, made over <see cref="_deviceListApi"/>.</summary>
+    /// <summary>The device list of the signed-in account, made over <see cref="_deviceListAccount"/>.</summary>
     private DevicesShell? _deviceList;
-    private GalneviaApi? _deviceListApi;
+    private ShellAccount? _deviceListAccount;
     /// <summary>Why the device list found the sign-in gone; the read that met it signs out on the window's thread.</summary>
     private string? _deviceListEnded;
 
@@ -26,11 +25,23 @@ internal sealed partial class ClientShell
     {
         UiThread.Ensure();
         var form = _devices;
-        if (form is null || form.IsDisposed || _refreshing || DeviceListOfAccount() is not { } list)
+        if (form is null || form.IsDisposed || _refreshing || SignedInAccount() is not { } account)
         {
             return;
         }
 
+        // The list is made anew for each sign-in, and tells a sign-in gone to the read that met it.
+        if (_deviceList is null || _deviceListAccount != account)
+        {
+            _deviceList?.Dispose();
+            _deviceList = new DevicesShell(account, new DevicesShellOptions
+            {
+                SignOut = reason => _deviceListEnded = reason ?? DevicesShell.SignInExpiredReason,
+            });
+            _deviceListAccount = account;
+        }
+
+        var list = _deviceList;
         _refreshing = true;
         try
         {
@@ -75,34 +86,17 @@ internal sealed partial class ClientShell
         VaultAfterTheList();
     }
 
-    /// <summary>The devices shell of the signed-in account, made anew when the account's API changed; null while signed out.</summary>
-    private DevicesShell? DeviceListOfAccount()
-    {
-        if (_api is not { } api || _serverUrl is not { } server || _tokens is not { } tokens)
-        {
-            return null;
-        }
-
-        if (_deviceList is null || !ReferenceEquals(_deviceListApi, api))
-        {
-            _deviceList?.Dispose();
-            _deviceList = new DevicesShell(new ShellAccount(server, api, tokens, _userName), new DevicesShellOptions
-            {
-                SignOut = reason => _deviceListEnded = reason ?? DevicesShell.SignInExpiredReason,
-            });
-            _deviceListApi = api;
-        }
-
-        return _deviceList;
-    }
+    /// <summary>The signed-in account as 018's shells take it; null while signed out.</summary>
+    private ShellAccount? SignedInAccount() => _api is { } api && _serverUrl is { } server && _tokens is { } tokens
+        ? new ShellAccount(server, api, tokens, _userName)
+        : null;
 
     /// <summary>Reads the journal of connections of the account and shows it in the list window.</summary>
     internal async Task RefreshJournalAsync()
     {
         UiThread.Ensure();
         var form = _devices;
-        if (form is null || form.IsDisposed || _readingJournal
-            || _api is not { } api || _serverUrl is not { } server || _tokens is not { } tokens)
+        if (form is null || form.IsDisposed || _readingJournal || SignedInAccount() is not { } account)
         {
             return;
         }
@@ -111,7 +105,7 @@ internal sealed partial class ClientShell
         var view = form.Journal;
         view.SetLoading();
         // Made for each read, so the directions follow this PC's device as it is known now.
-        var journal = new JournalShell(new ShellAccount(server, api, tokens, _userName), new JournalShellOptions
+        var journal = new JournalShell(account, new JournalShellOptions
         {
             ThisInstall = InstallId,
             ThisDevice = _thisPc?.ThisPcDeviceId,
