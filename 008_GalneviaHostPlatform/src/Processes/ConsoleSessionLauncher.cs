@@ -6,20 +6,16 @@
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using System.Text;
+using Galnevia.Host.Platform.Sessions;
 using Microsoft.Win32.SafeHandles;
+using static Galnevia.Host.Platform.Processes.TokenProcessStart;
 
 namespace Galnevia.Host.Platform.Processes;
 
 /// <summary>Runs programs as SYSTEM in the console session.</summary>
 public static class ConsoleSessionLauncher
 {
-    private const uint NoSession = 0xFFFFFFFF;
-    private const uint TokenAllAccess = 0xF01FF;
-    private const int SecurityImpersonation = 2;
-    private const int TokenPrimary = 1;
     private const int TokenSessionId = 12;
-    private const uint CreateUnicodeEnvironment = 0x00000400;
     private const uint CreateNoWindow = 0x08000000;
     private const int StartfUseStdHandles = 0x00000100;
     private const uint GenericWrite = 0x40000000;
@@ -39,7 +35,7 @@ public static class ConsoleSessionLauncher
     public static LaunchResult RunAsSystem(LaunchRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        var session = WTSGetActiveConsoleSessionId();
+        var session = ConsoleSession.ActiveSessionId;
         if (session == NoSession)
         {
             throw new InvalidOperationException("No session is attached to the console.");
@@ -52,7 +48,7 @@ public static class ConsoleSessionLauncher
 
         using (own)
         {
-            if (!DuplicateTokenEx(own, TokenAllAccess, IntPtr.Zero, SecurityImpersonation, TokenPrimary, out var token))
+            if (!DuplicatePrimary(own, out var token))
             {
                 throw new Win32Exception(Marshal.GetLastPInvokeError(), "The token of this process could not be duplicated");
             }
@@ -87,13 +83,7 @@ public static class ConsoleSessionLauncher
             startup.StdError = errorHandle?.DangerousGetHandle() ?? IntPtr.Zero;
         }
 
-        var commandLine = new StringBuilder(Quote(request.ExecutablePath));
-        foreach (var argument in request.Arguments)
-        {
-            commandLine.Append(' ').Append(Quote(argument));
-        }
-
-        if (!CreateProcessAsUser(token, request.ExecutablePath, commandLine, IntPtr.Zero, IntPtr.Zero,
+        if (!CreateProcessAsUser(token, request.ExecutablePath, CommandLine(request.ExecutablePath, request.Arguments), IntPtr.Zero, IntPtr.Zero,
                 inheritHandles: output is not null || errorHandle is not null, CreateUnicodeEnvironment | CreateNoWindow,
                 IntPtr.Zero, request.WorkingDirectory, ref startup, out var information))
         {
@@ -135,63 +125,6 @@ public static class ConsoleSessionLauncher
         return handle.IsInvalid ? throw new Win32Exception(Marshal.GetLastPInvokeError(), $"'{path}' could not be opened") : handle;
     }
 
-    /// <summary>One argument in the quoting rules of CommandLineToArgvW.</summary>
-    private static string Quote(string argument)
-    {
-        if (argument.Length > 0 && argument.AsSpan().IndexOfAny(' ', '\t', '"') < 0)
-        {
-            return argument;
-        }
-
-        var quoted = new StringBuilder("\"");
-        var backslashes = 0;
-        foreach (var character in argument)
-        {
-            if (character == '\\')
-            {
-                backslashes++;
-                continue;
-            }
-
-            quoted.Append('\\', character == '"' ? backslashes * 2 + 1 : backslashes).Append(character);
-            backslashes = 0;
-        }
-
-        return quoted.Append('\\', backslashes * 2).Append('"').ToString();
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct StartupInfo
-    {
-        public int Size;
-        public string? Reserved;
-        public string? Desktop;
-        public string? Title;
-        public int X;
-        public int Y;
-        public int XSize;
-        public int YSize;
-        public int XCountChars;
-        public int YCountChars;
-        public int FillAttribute;
-        public int Flags;
-        public short ShowWindow;
-        public short Reserved2;
-        public IntPtr Reserved3;
-        public IntPtr StdInput;
-        public IntPtr StdOutput;
-        public IntPtr StdError;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct ProcessInformation
-    {
-        public IntPtr Process;
-        public IntPtr Thread;
-        public uint ProcessId;
-        public uint ThreadId;
-    }
-
     [StructLayout(LayoutKind.Sequential)]
     private struct SecurityAttributes
     {
@@ -199,9 +132,6 @@ public static class ConsoleSessionLauncher
         public IntPtr Descriptor;
         public int Inherit;
     }
-
-    [DllImport("kernel32.dll")]
-    private static extern uint WTSGetActiveConsoleSessionId();
 
     [DllImport("kernel32.dll")]
     private static extern IntPtr GetCurrentProcess();
@@ -212,18 +142,7 @@ public static class ConsoleSessionLauncher
 
     [DllImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DuplicateTokenEx(SafeAccessTokenHandle token, uint access, IntPtr attributes,
-        int impersonationLevel, int tokenType, out SafeAccessTokenHandle duplicate);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool SetTokenInformation(SafeAccessTokenHandle token, int informationClass, ref uint information, int length);
-
-    [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUserW", SetLastError = true, CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CreateProcessAsUser(SafeAccessTokenHandle token, string applicationName, StringBuilder commandLine,
-        IntPtr processAttributes, IntPtr threadAttributes, [MarshalAs(UnmanagedType.Bool)] bool inheritHandles, uint creationFlags,
-        IntPtr environment, string? currentDirectory, ref StartupInfo startupInfo, out ProcessInformation processInformation);
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern SafeFileHandle CreateFileW(string fileName, uint access, uint share, ref SecurityAttributes attributes,
@@ -239,8 +158,4 @@ public static class ConsoleSessionLauncher
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetExitCodeProcess(SafeProcessHandle process, out uint exitCode);
-
-    [DllImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseHandle(IntPtr handle);
 }

@@ -7,10 +7,10 @@
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using System.Text;
 using Galnevia.Host.Platform.Camera;
 using Galnevia.Host.Platform.Sessions;
 using Microsoft.Win32.SafeHandles;
+using static Galnevia.Host.Platform.Processes.TokenProcessStart;
 
 namespace Galnevia.Host.Platform.Processes;
 
@@ -21,11 +21,6 @@ public static class NativeProcessLauncher
     public const int ErrorNoToken = 1008;
 
     private const int ErrorPrivilegeNotHeld = 1314;
-    private const uint NoSession = 0xFFFFFFFF;
-    private const uint TokenAllAccess = 0xF01FF;
-    private const int SecurityImpersonation = 2;
-    private const int TokenPrimary = 1;
-    private const uint CreateUnicodeEnvironment = 0x00000400;
 
     /// <summary>
     /// Starts <paramref name="executable"/> with <paramref name="arguments"/> as the console's user,
@@ -45,7 +40,7 @@ public static class NativeProcessLauncher
         }
 
         using var user = UserToken(session);
-        if (!DuplicateTokenEx(user, TokenAllAccess, IntPtr.Zero, SecurityImpersonation, TokenPrimary, out var token))
+        if (!DuplicatePrimary(user, out var token))
         {
             throw new Win32Exception(Marshal.GetLastPInvokeError(), "The token of the console's user could not be duplicated");
         }
@@ -61,13 +56,7 @@ public static class NativeProcessLauncher
             try
             {
                 var startup = new StartupInfo { Size = Marshal.SizeOf<StartupInfo>(), Desktop = "winsta0\\default" };
-                var commandLine = new StringBuilder(Quote(executable));
-                foreach (var argument in arguments)
-                {
-                    commandLine.Append(' ').Append(Quote(argument));
-                }
-
-                if (!CreateProcessAsUser(token, executable, commandLine, IntPtr.Zero, IntPtr.Zero, false,
+                if (!CreateProcessAsUser(token, executable, CommandLine(executable, arguments), IntPtr.Zero, IntPtr.Zero, false,
                         CreateUnicodeEnvironment, environment, Path.GetDirectoryName(executable), ref startup, out var information))
                 {
                     throw new Win32Exception(Marshal.GetLastPInvokeError(), $"'{executable}' could not be started in session {session}");
@@ -109,71 +98,9 @@ public static class NativeProcessLauncher
             : "The token of the console's user could not be had");
     }
 
-    /// <summary>One argument in the quoting rules of CommandLineToArgvW.</summary>
-    private static string Quote(string argument)
-    {
-        if (argument.Length > 0 && argument.AsSpan().IndexOfAny(' ', '\t', '"') < 0)
-        {
-            return argument;
-        }
-
-        var quoted = new StringBuilder("\"");
-        var backslashes = 0;
-        foreach (var character in argument)
-        {
-            if (character == '\\')
-            {
-                backslashes++;
-                continue;
-            }
-
-            quoted.Append('\\', character == '"' ? backslashes * 2 + 1 : backslashes).Append(character);
-            backslashes = 0;
-        }
-
-        return quoted.Append('\\', backslashes * 2).Append('"').ToString();
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct StartupInfo
-    {
-        public int Size;
-        public string? Reserved;
-        public string? Desktop;
-        public string? Title;
-        public int X;
-        public int Y;
-        public int XSize;
-        public int YSize;
-        public int XCountChars;
-        public int YCountChars;
-        public int FillAttribute;
-        public int Flags;
-        public short ShowWindow;
-        public short Reserved2;
-        public IntPtr Reserved3;
-        public IntPtr StdInput;
-        public IntPtr StdOutput;
-        public IntPtr StdError;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct ProcessInformation
-    {
-        public IntPtr Process;
-        public IntPtr Thread;
-        public uint ProcessId;
-        public uint ThreadId;
-    }
-
     [DllImport("wtsapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool WTSQueryUserToken(uint sessionId, out SafeAccessTokenHandle token);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool DuplicateTokenEx(SafeAccessTokenHandle token, uint access, IntPtr attributes,
-        int impersonationLevel, int tokenType, out SafeAccessTokenHandle duplicate);
 
     [DllImport("userenv.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -183,14 +110,4 @@ public static class NativeProcessLauncher
     [DllImport("userenv.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool DestroyEnvironmentBlock(IntPtr environment);
-
-    [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUserW", SetLastError = true, CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CreateProcessAsUser(SafeAccessTokenHandle token, string applicationName, StringBuilder commandLine,
-        IntPtr processAttributes, IntPtr threadAttributes, [MarshalAs(UnmanagedType.Bool)] bool inheritHandles, uint creationFlags,
-        IntPtr environment, string? currentDirectory, ref StartupInfo startupInfo, out ProcessInformation processInformation);
-
-    [DllImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseHandle(IntPtr handle);
 }
