@@ -1,24 +1,16 @@
 /*
  * The host's seams as the session orchestrator sees them, faked for tests: each records what the
  * orchestrator asked of it and succeeds. The lock and the monitor reader can be held at a gate, so a
- * test can look at the orchestrator while the loop waits inside a step.
+ * test can look at the orchestrator while the loop waits inside a step. The virtual displays and the
+ * input guard are the host's own simulations.
  */
 using Galnevia.Host.Core;
+using Galnevia.Host.Runtime;
+using Galnevia.Host.Runtime.Simulation;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Tests.HostCore;
-
-sealed class FakeDisplays : IVirtualDisplayController
-{
-    public int Removed;
-    public ValueTask<StepResult<IReadOnlyList<VirtualDisplay>>> CreateAsync(MonitorLayout layout, CancellationToken cancellationToken) =>
-        ValueTask.FromResult(StepResult.From<IReadOnlyList<VirtualDisplay>>(
-            layout.Monitors.Select(m => new VirtualDisplay(m.Id, 7, 100u + m.Id, $@"\\.\DISPLAY{m.Id + 10}")).ToArray()));
-    public ValueTask<StepResult> RemoveAllAsync(CancellationToken cancellationToken) { Removed++; return ValueTask.FromResult(StepResult.Success); }
-    public TimeSpan? KeepAliveInterval => null;
-    public void KeepAlive() { }
-}
 
 sealed class FakeTopology : IDisplayTopology
 {
@@ -56,13 +48,6 @@ sealed class FakeInjector : IInputInjector
     public bool Button(PointerButton button, bool down) { Injected.Add(button); return true; }
     public bool Wheel(short delta, bool horizontal) { Injected.Add(delta); return true; }
     public void ReleaseAll() => Releases++;
-}
-
-sealed class FakeGuard : IInputGuard
-{
-    public readonly List<InputGuardMode> Modes = [];
-    public ValueTask<StepResult> SetModeAsync(InputGuardMode mode, CancellationToken cancellationToken)
-    { Modes.Add(mode); return ValueTask.FromResult(StepResult.Success); }
 }
 
 sealed class FakeStreams : IStreamController
@@ -113,11 +98,12 @@ sealed class FakeMonitors : IPhysicalMonitors
 /// <summary>One orchestrator on faked seams.</summary>
 sealed class Host : IAsyncDisposable
 {
-    public readonly FakeDisplays Displays = new();
+    public readonly SimulatedDisplays Displays = new();
     public readonly FakeTopology Topology = new();
     public readonly FakeLock Lock = new();
     public readonly FakeInjector Injector = new();
-    public readonly FakeGuard Guard = new();
+    /// <summary>No test simulates physical input, so the guard's sink is left unbound.</summary>
+    public readonly SimulatedInputGuard Guard = new(new LateBoundSessionEventSink());
     public readonly FakeStreams Streams = new();
     public readonly FakeClient Client = new();
     public readonly FakeMonitors Monitors = new();

@@ -52,8 +52,8 @@ public class SessionOrchestratorTests
 
         Assert.Equal(HostSessionState.Idle, host.Orchestrator.State);
         Assert.Equal(["virtual", "physical"], host.Topology.Steps);
-        Assert.Equal(1, host.Displays.Removed);
-        Assert.Equal(InputGuardMode.Off, host.Guard.Modes[^1]);
+        Assert.Equal(1, host.Displays.RemoveCalls);
+        Assert.Equal(InputGuardMode.Off, host.Guard.Mode);
         Assert.Empty(host.Client.Ended); // the client is gone: nobody to tell
         Assert.False(host.Orchestrator.TryInjectRemoteInput(Host.Id(0), KeyA));
     }
