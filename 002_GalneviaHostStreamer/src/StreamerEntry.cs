@@ -20,7 +20,7 @@ namespace Galnevia.Host.Streamer;
 internal sealed record StreamerArguments(string PipeName, string DataDirectory);
 
 /// <summary>The streamer mode of the program: <c>Galnevia streamer ...</c>, started by the service only.</summary>
-public static partial class StreamerEntry
+public static class StreamerEntry
 {
     /// <summary>How long the lock mode waits for the workstation to show locked.</summary>
     internal static readonly TimeSpan LockWait = TimeSpan.FromSeconds(5);
@@ -60,24 +60,18 @@ public static partial class StreamerEntry
         }
 
         using var loggers = new ProviderLoggerFactory(LogLevel.Information, new StandardErrorLoggerProvider());
-        var log = loggers.CreateLogger("Streamer");
-        var exit = StreamerExitCode.Crashed;
-        var served = false;
         try
         {
-            Serve(arguments, config, loggers, ref exit, ref served);
-            if (!served)
-            {
-                log.LogError("The session part of the streamer is not in this build: nothing is served");
-            }
+            // The session is served by StreamerHost until the supervisor's stop, whose reason
+            // becomes the exit code.
+            return ExitOf(StreamerHost.ServeAsync(arguments.PipeName, arguments.DataDirectory, config, loggers)
+                .GetAwaiter().GetResult());
         }
         catch (Exception error)
         {
-            log.LogCritical(error, "The streamer failed: {Error}", error.Message);
-            exit = StreamerExitCode.Crashed;
+            loggers.CreateLogger("Streamer").LogCritical(error, "The streamer failed: {Error}", error.Message);
+            return StreamerExitCode.Crashed;
         }
-
-        return exit;
     }
 
     /// <summary>
@@ -129,10 +123,4 @@ public static partial class StreamerEntry
             return StreamerExitCode.LockFailed;
         }
     }
-
-    /// <summary>
-    /// Builds the Windows platform, the host runtime and the supervisor link, and serves until the
-    /// supervisor's stop; sets <paramref name="exit"/> and <paramref name="served"/>.
-    /// </summary>
-    static partial void Serve(StreamerArguments arguments, HostConfig config, ILoggerFactory loggers, ref int exit, ref bool served);
 }
