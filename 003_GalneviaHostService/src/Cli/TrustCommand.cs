@@ -51,14 +51,9 @@ internal static class TrustCommand
     private static int List(TrustFile.Editor editor, AppEnvironment environment)
     {
         var snapshot = editor.Read(out var protectionIssue);
-        if (protectionIssue is not null)
+        if (Unusable(snapshot, protectionIssue) is { } problem)
         {
-            return Fail(environment, "The record of trust is not used: " + protectionIssue);
-        }
-
-        if (snapshot.Broken)
-        {
-            return Fail(environment, "The record of trust cannot be read.");
+            return Fail(environment, problem);
         }
 
         var output = environment.Out;
@@ -98,9 +93,9 @@ internal static class TrustCommand
         }
 
         var snapshot = editor.ReadForChange(out var protectionIssue);
-        if (protectionIssue is not null || snapshot.Broken)
+        if (Unusable(snapshot, protectionIssue) is { } problem)
         {
-            return Fail(environment, protectionIssue is null ? "The record of trust cannot be read." : "The record of trust is not used: " + protectionIssue);
+            return Fail(environment, problem);
         }
 
         // The device that asked or connected: by its row, or by the keys.
@@ -163,9 +158,7 @@ internal static class TrustCommand
                 : $"This PC has no account of Windows named '{command.WindowsUser}'.");
         }
 
-        var what = command.Scope == TrustScopes.Account
-            ? $"the whole account {seen.Account} ({Short(seen.AccountKey)})"
-            : $"the client {seen.Client} ({Short(seen.ClientKey)}) of the account {seen.Account} ({Short(seen.AccountKey)})";
+        var what = Describe(command.Scope, seen.Account, seen.AccountKey, seen.Client, seen.ClientKey);
         var administrator = environment.IsWindowsAdministrator(account.Name) == true
             ? $" {account.Name} is an administrator of this PC."
             : string.Empty;
@@ -189,9 +182,9 @@ internal static class TrustCommand
     private static int Remove(TrustRemoveCommand command, TrustFile.Editor editor, AppEnvironment environment)
     {
         var snapshot = editor.ReadForChange(out var protectionIssue);
-        if (protectionIssue is not null || snapshot.Broken)
+        if (Unusable(snapshot, protectionIssue) is { } problem)
         {
-            return Fail(environment, protectionIssue is null ? "The record of trust cannot be read." : "The record of trust is not used: " + protectionIssue);
+            return Fail(environment, problem);
         }
 
         TrustEntry entry;
@@ -242,9 +235,7 @@ internal static class TrustCommand
             entry = matches[0];
         }
 
-        var what = entry.Scope == TrustScopes.Account
-            ? $"the whole account {entry.Account} ({Short(entry.AccountKey)})"
-            : $"the client {entry.Client} ({Short(entry.ClientKey)}) of the account {entry.Account} ({Short(entry.AccountKey)})";
+        var what = Describe(entry.Scope, entry.Account, entry.AccountKey, entry.Client, entry.ClientKey);
         if (!Confirm(environment, command.Yes, $"Stop trusting {what}: it is asked again before it opens this PC."))
         {
             return Fail(environment, "Cancelled.");
@@ -349,6 +340,18 @@ internal static class TrustCommand
             ? $"A client key prefix is {MinKeyLength} to 32 hexadecimal digits, as trust list shows it."
             : null;
     }
+
+    /// <summary>Why the record of trust that was read cannot be used, or null where it can.</summary>
+    private static string? Unusable(TrustSnapshot snapshot, string? protectionIssue) =>
+        protectionIssue is not null ? "The record of trust is not used: " + protectionIssue
+        : snapshot.Broken ? "The record of trust cannot be read."
+        : null;
+
+    /// <summary>What a trust of <paramref name="scope"/> covers, as the prompts and messages name it.</summary>
+    private static string Describe(string scope, string account, string accountKey, string client, string clientKey) =>
+        scope == TrustScopes.Account
+            ? $"the whole account {account} ({Short(accountKey)})"
+            : $"the client {client} ({Short(clientKey)}) of the account {account} ({Short(accountKey)})";
 
     private static bool Confirm(AppEnvironment environment, bool yes, string question)
     {
