@@ -11,6 +11,7 @@ using Galnevia.Host.Core;
 using Galnevia.Host.Platform.Sessions;
 using Galnevia.Host.Runtime;
 using Galnevia.Host.Runtime.Trust;
+using Galnevia.Host.Service.Pairing;
 using Galnevia.Protocol.Signaling;
 
 namespace Galnevia.Host.Service.Cli;
@@ -255,9 +256,7 @@ internal static class TrustCommand
             return null!;
         }
 
-        return ConsoleSession.AccountOf(sid) is { } name
-            ? new WindowsAccount(name.UserName, sid, name.DomainName.Length == 0 ? null : name.DomainName)
-            : new WindowsAccount(sid, sid);
+        return WindowsPipeCallers.AccountOf(sid);
     }
 
     /// <summary>Whether the account is in the local Administrators group; null where that cannot be told.</summary>

@@ -9,6 +9,7 @@ using System.Security.Principal;
 using Galnevia.Crypto;
 using Galnevia.Crypto.Tickets;
 using Galnevia.Host.Core;
+using Galnevia.Host.Platform.Sessions;
 using Galnevia.Host.Runtime.Pairs;
 using Galnevia.Host.Runtime.Pipes;
 using Galnevia.Protocol.Pairs;
@@ -97,27 +98,11 @@ internal sealed class WindowsPipeCallers : IPipeCallers
     }
 
     /// <summary>The account of Windows of a SID: its name and domain where Windows can place it, the SID alone otherwise.</summary>
-    public static WindowsAccount AccountOf(string sid)
-    {
-        if (OperatingSystem.IsWindows())
-        {
-            try
-            {
-                var account = (NTAccount)new SecurityIdentifier(sid).Translate(typeof(NTAccount));
-                var text = account.Value;
-                var slash = text.IndexOf('\\');
-                return slash < 0
-                    ? new WindowsAccount(text, sid)
-                    : new WindowsAccount(text[(slash + 1)..], sid, text[..slash]);
-            }
-            catch (Exception ex) when (ex is IdentityNotMappedException or ArgumentException or SystemException)
-            {
-                // An account Windows cannot name is recorded under its SID.
-            }
-        }
-
-        return new WindowsAccount(sid, sid);
-    }
+    public static WindowsAccount AccountOf(string sid) =>
+        // An account Windows cannot name (or a platform without accounts of Windows) is recorded under its SID.
+        ConsoleSession.AccountOf(sid) is { } name
+            ? new WindowsAccount(name.UserName, sid, name.DomainName.Length == 0 ? null : name.DomainName)
+            : new WindowsAccount(sid, sid);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
