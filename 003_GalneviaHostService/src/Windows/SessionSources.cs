@@ -14,9 +14,6 @@ namespace Galnevia.Host.Service.Windows;
 /// <summary>Base of both sources: the console session and the lock and shell questions.</summary>
 internal abstract class WindowsSessionSource : ISessionSource
 {
-    /// <summary>WTSGetActiveConsoleSessionId's answer when no session is attached to the console.</summary>
-    private const uint NoSession = 0xFFFFFFFF;
-
     /// <inheritdoc />
     public int? ActiveConsoleSessionId
     {
@@ -25,7 +22,7 @@ internal abstract class WindowsSessionSource : ISessionSource
             try
             {
                 var session = ConsoleSession.ActiveSessionId;
-                return session == NoSession ? null : (int)session;
+                return session == ConsoleSession.NoSession ? null : (int)session;
             }
             catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
             {
