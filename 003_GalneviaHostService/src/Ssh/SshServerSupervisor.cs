@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Galnevia.Host.Runtime.Tunnels;
+using Galnevia.Host.Service.Supervision;
 using Microsoft.Extensions.Logging;
 
 namespace Galnevia.Host.Service.Ssh;
@@ -20,12 +21,15 @@ internal sealed class SshServerSupervisor
     /// <summary>How long a started server has to accept connections before it counts as failed.</summary>
     private static readonly TimeSpan ListenWait = TimeSpan.FromSeconds(10);
 
-    /// <summary>The first and the longest wait before a server that ended is started again.</summary>
-    private static readonly TimeSpan FirstBackOff = TimeSpan.FromSeconds(5);
-    private static readonly TimeSpan LongestBackOff = TimeSpan.FromMinutes(5);
-
-    /// <summary>How long a run must last for the back-off to start over.</summary>
-    private static readonly TimeSpan StableRun = TimeSpan.FromMinutes(1);
+    /// <summary>
+    /// The waits before a server that ended is started again: doubling from 5 s up to 5 minutes. A run
+    /// of <see cref="BackOffPolicy.StableRun"/> or more starts them over.
+    /// </summary>
+    private static readonly TimeSpan[] BackOffDelays =
+    [
+        TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(40),
+        TimeSpan.FromSeconds(80), TimeSpan.FromSeconds(160), TimeSpan.FromMinutes(5),
+    ];
 
     private const string HostKeyFileName = "ssh_host_ed25519_key";
     private const string ConfigFileName = "sshd_config";
@@ -80,10 +84,11 @@ internal sealed class SshServerSupervisor
 
     private async Task WatchAsync(CancellationToken token)
     {
-        var backOff = FirstBackOff;
+        var backOff = new BackOffPolicy(BackOffDelays);
         while (!token.IsCancellationRequested)
         {
             var started = Stopwatch.StartNew();
+            string? failure = null;
             try
             {
                 await RunOnceAsync(token).ConfigureAwait(false);
@@ -95,24 +100,27 @@ internal sealed class SshServerSupervisor
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
                                            or System.ComponentModel.Win32Exception or SocketException or TimeoutException)
             {
-                _logger.LogWarning("SSH: the server could not be run ({Error}); started again in {Delay}", ex.Message, backOff);
+                failure = ex.Message;
             }
             finally
             {
                 ForgetEndpoint();
             }
 
-            backOff = started.Elapsed >= StableRun ? FirstBackOff : backOff;
+            var delay = backOff.Next(started.Elapsed);
+            if (failure is not null)
+            {
+                _logger.LogWarning("SSH: the server could not be run ({Error}); started again in {Delay}", failure, delay);
+            }
+
             try
             {
-                await Task.Delay(backOff, token).ConfigureAwait(false);
+                await Task.Delay(delay, token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
                 return;
             }
-
-            backOff = TimeSpan.FromTicks(Math.Min(backOff.Ticks * 2, LongestBackOff.Ticks));
         }
     }
 
