@@ -5,6 +5,7 @@
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using Galnevia.Host.Service.Setup.Drivers;
 using Microsoft.Win32.SafeHandles;
 
 namespace Galnevia.Host.Service.Diagnostics;
@@ -55,30 +56,12 @@ public static class ProcessDump
     /// </summary>
     public static (long? Size, string? Failure) Attempt(int processId, string path, TimeSpan wait)
     {
-        string? failure = null;
-        var worker = new Thread(() =>
+        string? failure;
+        try
         {
-            try
-            {
-                using var process = Process.GetProcessById(processId);
-                using var file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-                if (!MiniDumpWriteDump(process.SafeHandle, (uint)processId, file.SafeFileHandle, DumpType,
-                        IntPtr.Zero, IntPtr.Zero, IntPtr.Zero))
-                {
-                    failure = $"MiniDumpWriteDump failed (0x{Marshal.GetLastPInvokeError():X8})";
-                }
-            }
-            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException
-                                           or UnauthorizedAccessException or System.ComponentModel.Win32Exception
-                                           or DllNotFoundException or EntryPointNotFoundException)
-            {
-                failure = ex.Message;
-            }
-        })
-        { IsBackground = true, Name = "process-dump" };
-        worker.Start();
-
-        if (!worker.Join(wait))
+            failure = TimeLimitedCall.Run(() => Write(processId, path), wait, "process-dump");
+        }
+        catch (TimeoutException)
         {
             return (null, $"the dump did not finish within {wait.TotalSeconds:0} s");
         }
@@ -96,6 +79,26 @@ public static class ProcessDump
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return (null, ex.Message);
+        }
+    }
+
+    /// <summary>Dumps the process into the file; null when it was written, otherwise why not.</summary>
+    private static string? Write(int processId, string path)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(processId);
+            using var file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+            return MiniDumpWriteDump(process.SafeHandle, (uint)processId, file.SafeFileHandle, DumpType,
+                IntPtr.Zero, IntPtr.Zero, IntPtr.Zero)
+                ? null
+                : $"MiniDumpWriteDump failed (0x{Marshal.GetLastPInvokeError():X8})";
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException
+                                       or UnauthorizedAccessException or System.ComponentModel.Win32Exception
+                                       or DllNotFoundException or EntryPointNotFoundException)
+        {
+            return ex.Message;
         }
     }
 
