@@ -1,9 +1,10 @@
 /*
  * A PC Set 1 scan code with its E0 extension, and the table from USB HID usages (page 7) to those
- * codes. The key id joins code and extension the way KeyTransition.Id does, so a held key can be
- * found by either.
+ * codes, its character keys taken from the protocol's KeyboardUsages. The key id joins code and
+ * extension the way KeyTransition.Id does, so a held key can be found by either.
  */
 using System.Collections.Frozen;
+using Galnevia.Protocol.Session;
 
 namespace Galnevia.Client.Input;
 
@@ -38,25 +39,13 @@ public static class PcScanCodes
     private static FrozenDictionary<ushort, ushort> Build()
     {
         var codes = new Dictionary<ushort, ushort>();
-        // Letters a..z (usages 0x04..0x1D).
-        ReadOnlySpan<ushort> letters =
-        [
-            0x1E, 0x30, 0x2E, 0x20, 0x12, 0x21, 0x22, 0x23, 0x17, 0x24, 0x25, 0x26, 0x32,
-            0x31, 0x18, 0x19, 0x10, 0x13, 0x1F, 0x14, 0x16, 0x2F, 0x11, 0x2D, 0x15, 0x2C,
-        ];
-        for (int i = 0; i < letters.Length; i++)
-            codes[(ushort)(0x04 + i)] = letters[i];
-        // Digits 1..9, 0 (0x1E..0x27), then Enter, Escape, Backspace, Tab, Space, the punctuation
-        // row (0x2D..0x38) and Caps Lock (0x39).
-        for (int i = 0; i < 10; i++)
-            codes[(ushort)(0x1E + i)] = (ushort)(0x02 + i);
-        ReadOnlySpan<ushort> row =
-        [
-            0x1C, 0x01, 0x0E, 0x0F, 0x39, 0x0C, 0x0D, 0x1A, 0x1B, 0x2B, 0x2B, 0x27, 0x28, 0x29,
-            0x33, 0x34, 0x35, 0x3A,
-        ];
-        for (int i = 0; i < row.Length; i++)
-            codes[(ushort)(0x28 + i)] = row[i];
+        // The character keys as the protocol maps them: letters, digits, Space, the punctuation row,
+        // the ISO key beside left Shift, and the JIS Ro and Yen keys.
+        foreach (var usage in KeyboardUsages.Character)
+            codes[usage] = KeyboardUsages.ScanCodeOf(usage);
+        // Enter, Escape, Backspace, Tab (0x28..0x2B), the non-US # (0x32, the code of \) and Caps Lock.
+        codes[0x28] = 0x1C; codes[0x29] = 0x01; codes[0x2A] = 0x0E; codes[0x2B] = 0x0F;
+        codes[0x32] = 0x2B; codes[0x39] = 0x3A;
         // F1..F10, F11, F12.
         for (int i = 0; i < 10; i++)
             codes[(ushort)(0x3A + i)] = (ushort)(0x3B + i);
@@ -76,8 +65,7 @@ public static class PcScanCodes
         ReadOnlySpan<ushort> pad = [0x4F, 0x50, 0x51, 0x4B, 0x4C, 0x4D, 0x47, 0x48, 0x49, 0x52, 0x53];
         for (int i = 0; i < pad.Length; i++)
             codes[(ushort)(0x59 + i)] = pad[i];
-        // The ISO key beside left Shift, Application (menu), keypad equals.
-        codes[0x64] = 0x56;
+        // Application (menu), keypad equals.
         codes[0x65] = 0x15D;
         codes[0x67] = 0x59;
         // F13..F24.
@@ -86,9 +74,7 @@ public static class PcScanCodes
             codes[(ushort)(0x68 + i)] = high[i];
         // International and language keys (JIS and Korean keyboards).
         codes[0x85] = 0x7E; // keypad comma
-        codes[0x87] = 0x73; // International1 (Ro)
         codes[0x88] = 0x70; // International2 (Katakana/Hiragana)
-        codes[0x89] = 0x7D; // International3 (Yen)
         codes[0x8A] = 0x79; // International4 (Henkan)
         codes[0x8B] = 0x7B; // International5 (Muhenkan)
         codes[0x90] = 0xF2; // LANG1 (Hangul/English)
