@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -26,8 +27,7 @@ sealed class StandInIdentity : HttpMessageHandler
     public int Revocations { get; private set; }
 
     public static string Jwt(string payload) =>
-        Convert.ToBase64String("{\"alg\":\"none\"}"u8).TrimEnd('=') + "." +
-        Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".x";
+        Base64Url.EncodeToString("{\"alg\":\"none\"}"u8) + "." + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload)) + ".x";
 
     /// <summary>Records a refresh token as issued, for tokens a test signs in with directly.</summary>
     public void Issue(string refreshToken) { lock (_gate) _refresh.Add(refreshToken); }
@@ -65,8 +65,7 @@ sealed class StandInIdentity : HttpMessageHandler
             var good = grant switch
             {
                 "authorization_code" => form.GetValueOrDefault("code") == Code && Challenge is not null
-                    && Challenge == Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"])))
-                        .TrimEnd('=').Replace('+', '-').Replace('/', '_'),
+                    && Challenge == Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"]))),
                 "refresh_token" => _refresh.Remove(form.GetValueOrDefault("refresh_token") ?? ""),
                 _ => false,
             };
