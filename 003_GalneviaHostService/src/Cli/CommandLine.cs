@@ -161,16 +161,9 @@ public static class CommandLine
 
             if (ValueOptions.Contains(argument, StringComparer.Ordinal))
             {
-                // "-" is a value ("--code -" reads the standard input); any other word that starts
-                // with "--" is the next option, so this one was left without its value.
-                if (index + 1 >= args.Count || args[index + 1].StartsWith("--", StringComparison.Ordinal))
+                if (TakeValue(args, ref index, values) is { } error)
                 {
-                    return Fail($"The option {argument} needs a value.");
-                }
-
-                if (!values.TryAdd(argument, args[++index]))
-                {
-                    return Fail($"The option {argument} is given twice.");
+                    return Fail(error);
                 }
             }
             else if (argument is "--yes" or "--start")
@@ -312,6 +305,24 @@ public static class CommandLine
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Takes the option at <paramref name="index"/> with the word after it as its value, and moves
+    /// <paramref name="index"/> onto that word; why it cannot, or null. The manual setup reads its
+    /// options the same way.
+    /// </summary>
+    internal static string? TakeValue(IReadOnlyList<string> args, ref int index, Dictionary<string, string> values)
+    {
+        var option = args[index];
+        // "-" is a value ("--code -" reads the standard input); any other word that starts with
+        // "--" is the next option, so this one was left without its value.
+        if (index + 1 >= args.Count || args[index + 1].StartsWith("--", StringComparison.Ordinal))
+        {
+            return $"The option {option} needs a value.";
+        }
+
+        return values.TryAdd(option, args[++index]) ? null : $"The option {option} is given twice.";
     }
 
     /// <summary>The result of a line that was understood.</summary>

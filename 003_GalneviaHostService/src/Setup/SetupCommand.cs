@@ -163,15 +163,9 @@ public static class SetupArguments
             var argument = args[index];
             if (Array.IndexOf(ValueOptions, argument) >= 0)
             {
-                // "-" is a value (--code - reads the standard input); an option is not.
-                if (index + 1 >= args.Count || args[index + 1].StartsWith("--", StringComparison.Ordinal))
+                if (Cli.CommandLine.TakeValue(args, ref index, values) is { } error)
                 {
-                    return Fail($"The option {argument} needs a value.");
-                }
-
-                if (!values.TryAdd(argument, args[++index]))
-                {
-                    return Fail($"The option {argument} is given twice.");
+                    return Fail(error);
                 }
             }
             else if (Array.IndexOf(Switches, argument) >= 0)
