@@ -197,12 +197,4 @@ public sealed class AudioTests
                 (samples[i], samples[i + 1]) = (left, right);
         }
     }
-
-    private sealed class ManualTime : TimeProvider
-    {
-        private long _ticks;
-        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-        public override long GetTimestamp() => Interlocked.Read(ref _ticks);
-        public void Advance(TimeSpan by) => Interlocked.Add(ref _ticks, by.Ticks);
-    }
 }

@@ -84,12 +84,4 @@ public sealed class PrintPathTests : IDisposable
         public PrinterTraits ReadTraits(string printerName) { Asked++; return new PrinterTraits(); }
         public void Print(PrintRequest request, IPageSource pages) => Asked++;
     }
-
-    private sealed class ManualTime : TimeProvider
-    {
-        private long _ticks;
-        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-        public override long GetTimestamp() => _ticks;
-        public void Advance(TimeSpan by) => _ticks += by.Ticks;
-    }
 }
