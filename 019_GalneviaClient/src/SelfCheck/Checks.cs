@@ -23,31 +23,31 @@ internal sealed class SelfCheckException : Exception
 /// </summary>
 internal static class Expect
 {
-    public static void True(bool condition, string what)
+    public static void True(bool condition, string because)
     {
-        if (!condition) throw new SelfCheckException(what);
+        if (!condition) throw new SelfCheckException(because);
     }
 
     /// <summary>
     /// Uses the default equality comparer of T and formats both values with the invariant culture;
     /// Equal(3, 4, "count") fails with "count: expected 3, got 4".
     /// </summary>
-    public static void Equal<T>(T expected, T actual, string what)
+    public static void Equal<T>(T expected, T actual, string because)
     {
         if (!EqualityComparer<T>.Default.Equals(expected, actual))
-            throw new SelfCheckException($"{what}: expected {Show(expected)}, got {Show(actual)}");
+            throw new SelfCheckException($"{because}: expected {Show(expected)}, got {Show(actual)}");
     }
 
     /// <summary>
     /// Order and count both matter: each side is copied to an array once, then compared element by
     /// element with ordinal string equality, so [a; b] against [b; a] fails.
     /// </summary>
-    public static void Same(IEnumerable<string> expected, IEnumerable<string> actual, string what)
+    public static void Same(IEnumerable<string> expected, IEnumerable<string> actual, string because)
     {
         var left = expected.ToArray();
         var right = actual.ToArray();
         if (!left.AsSpan().SequenceEqual(right))
-            throw new SelfCheckException($"{what}: expected [{string.Join("; ", left)}], got [{string.Join("; ", right)}]");
+            throw new SelfCheckException($"{because}: expected [{string.Join("; ", left)}], got [{string.Join("; ", right)}]");
     }
 
     /// <summary>
@@ -63,10 +63,10 @@ internal static class Expect
     /// <summary>
     /// A null text fails instead of throwing, and the comparison is ordinal, so case counts.
     /// </summary>
-    public static void Contains(string text, string part, string what)
+    public static void Contains(string text, string part, string because)
     {
         if (!(text?.Contains(part, StringComparison.Ordinal) ?? false))
-            throw new SelfCheckException($"{what}: \"{text}\" does not contain \"{part}\"");
+            throw new SelfCheckException($"{because}: \"{text}\" does not contain \"{part}\"");
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ internal static class Pump
         if (shown.Count > 0) throw new SelfCheckException("a window was shown on the screen: " + string.Join(", ", shown));
     }
 
-    public static void Until(Func<bool> condition, string what, int timeoutMilliseconds = 10_000)
+    public static void Until(Func<bool> condition, string because, int timeoutMilliseconds = 10_000)
     {
         // started holds the deadline, not the start time.
         var started = Environment.TickCount64 + timeoutMilliseconds;
@@ -138,7 +138,7 @@ internal static class Pump
             NothingIsShown();
 
             if (condition()) return;
-            if (Environment.TickCount64 > started) throw new SelfCheckException("timed out waiting for: " + what);
+            if (Environment.TickCount64 > started) throw new SelfCheckException("timed out waiting for: " + because);
             Thread.Sleep(5);
         }
     }

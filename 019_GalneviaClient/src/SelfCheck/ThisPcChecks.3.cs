@@ -317,11 +317,11 @@ internal static partial class ThisPcChecks
             "it does not mention a separate host");
     }
 
-    private static void UntilStrip(ThisPcStrip strip, Func<ThisPcStrip, bool> wanted, string what)
+    private static void UntilStrip(ThisPcStrip strip, Func<ThisPcStrip, bool> wanted, string because)
     {
         try
         {
-            Pump.Until(() => wanted(strip), what);
+            Pump.Until(() => wanted(strip), because);
         }
         catch (SelfCheckException failure)
         {
