@@ -146,7 +146,8 @@ internal static class NativeMethods
         public uint Flags;
     }
 
-    public delegate IntPtr LowLevelKeyboardProc(int code, IntPtr wParam, IntPtr lParam);
+    /// <summary>What a low-level hook (keyboard or mouse) is called with.</summary>
+    public delegate IntPtr LowLevelHookProc(int code, IntPtr wParam, IntPtr lParam);
     private delegate bool EnumWindowsProc(IntPtr window, IntPtr parameter);
     private delegate bool MonitorEnumProc(IntPtr monitor, IntPtr hdc, ref RECT area, IntPtr parameter);
 
@@ -164,7 +165,7 @@ internal static class NativeMethods
     [DllImport("user32.dll")] public static extern bool ClipCursor(ref RECT area);
     [DllImport("user32.dll", EntryPoint = "ClipCursor")] private static extern bool ClipCursorOff(IntPtr none);
     [DllImport("user32.dll", SetLastError = true)] public static extern bool RegisterRawInputDevices([In] RAWINPUTDEVICE[] devices, uint count, uint size);
-    [DllImport("user32.dll", SetLastError = true)] public static extern IntPtr SetWindowsHookEx(int hook, LowLevelKeyboardProc procedure, IntPtr module, uint threadId);
+    [DllImport("user32.dll", SetLastError = true)] public static extern IntPtr SetWindowsHookEx(int hook, LowLevelHookProc procedure, IntPtr module, uint threadId);
     [DllImport("user32.dll", SetLastError = true)] public static extern bool UnhookWindowsHookEx(IntPtr hook);
     [DllImport("user32.dll")] public static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] public static extern IntPtr GetModuleHandle(string? module);

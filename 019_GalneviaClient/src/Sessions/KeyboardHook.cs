@@ -65,7 +65,7 @@ internal sealed class KeyboardHook : IDisposable
     private readonly HashSet<uint> _taken = [];
 
     /// <summary>Kept alive as long as Windows may call it.</summary>
-    private NativeMethods.LowLevelKeyboardProc? _procedure;
+    private NativeMethods.LowLevelHookProc? _procedure;
     private IntPtr _hook;
 
     /// <summary>Win+Space switched this PC's layout while the Windows key was held.</summary>

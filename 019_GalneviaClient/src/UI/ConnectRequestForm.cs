@@ -10,6 +10,7 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Galnevia.Client.Localization;
+using Galnevia.Client.Native;
 using Galnevia.Host.Runtime;
 
 namespace Galnevia.Client.UI;
@@ -46,12 +47,10 @@ internal sealed class ConnectRequestForm : Form
     private readonly DateTime _until;
     private readonly List<Label> _texts = [];
     private IntPtr _hook;
-    private LowLevelMouseProc? _hookProc;
+    private NativeMethods.LowLevelHookProc? _hookProc;
     private MouseFlags? _downFlags;
     private MouseFlags? _upFlags;
     private bool _finishing;
-
-    private delegate IntPtr LowLevelMouseProc(int code, IntPtr wParam, IntPtr lParam);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MSLLHOOKSTRUCT
@@ -70,15 +69,6 @@ internal sealed class ConnectRequestForm : Form
         public int DeviceType;
         public int OriginId;
     }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern IntPtr SetWindowsHookEx(int hook, LowLevelMouseProc procedure, IntPtr module, uint threadId);
-
-    [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(IntPtr hook);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
 
     [DllImport("user32.dll")]
     private static extern bool GetCurrentInputMessageSource(out INPUT_MESSAGE_SOURCE source);
@@ -242,7 +232,7 @@ internal sealed class ConnectRequestForm : Form
         }
         if (_hook != IntPtr.Zero)
         {
-            UnhookWindowsHookEx(_hook);
+            NativeMethods.UnhookWindowsHookEx(_hook);
             _hook = IntPtr.Zero;
         }
         base.Dispose(disposing);
@@ -317,9 +307,9 @@ internal sealed class ConnectRequestForm : Form
                     _upFlags = flags;
                 }
             }
-            return CallNextHookEx(_hook, code, wParam, lParam);
+            return NativeMethods.CallNextHookEx(_hook, code, wParam, lParam);
         };
-        _hook = SetWindowsHookEx(WH_MOUSE_LL, _hookProc, IntPtr.Zero, 0);
+        _hook = NativeMethods.SetWindowsHookEx(WH_MOUSE_LL, _hookProc, IntPtr.Zero, 0);
     }
 
     /// <summary>The caption, the question and the lines of each kind of request.</summary>

@@ -7,6 +7,7 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Galnevia.Client.Native;
 
 namespace Galnevia.Client.Updates;
 
@@ -24,9 +25,6 @@ internal sealed class SingleWindows : IDisposable
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern int RegisterWindowMessage(string name);
-
-    [DllImport("user32.dll")]
-    private static extern bool PostMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
 
     [DllImport("user32.dll")]
     private static extern bool AllowSetForegroundWindow(int processId);
@@ -88,7 +86,7 @@ internal sealed class SingleWindows : IDisposable
 
         // Only a process that was allowed to may take the foreground, so the holder is let.
         AllowSetForegroundWindow(ASFW_ANY);
-        PostMessage(HWND_BROADCAST, message, IntPtr.Zero, IntPtr.Zero);
+        NativeMethods.PostMessage(HWND_BROADCAST, message, IntPtr.Zero, IntPtr.Zero);
     }
 
     /// <summary>Lets a process this one started take the foreground, so its window comes up in front.</summary>
