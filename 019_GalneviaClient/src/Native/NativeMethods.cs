@@ -61,7 +61,6 @@ internal static class NativeMethods
     private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
     private const int DWMWA_CAPTION_COLOR = 35;
     private const int DWMWA_TEXT_COLOR = 36;
-    private const uint MONITORINFOF_PRIMARY = 1;
 
     [StructLayout(LayoutKind.Sequential)]
     public struct RECT
@@ -72,7 +71,6 @@ internal static class NativeMethods
         public int Bottom;
 
         public static RECT From(Rectangle r) => new() { Left = r.Left, Top = r.Top, Right = r.Right, Bottom = r.Bottom };
-        public readonly Rectangle ToRectangle() => Rectangle.FromLTRB(Left, Top, Right, Bottom);
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -137,19 +135,9 @@ internal static class NativeMethods
         public IntPtr Target;
     }
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct MONITORINFO
-    {
-        public int Size;
-        public RECT Monitor;
-        public RECT Work;
-        public uint Flags;
-    }
-
     /// <summary>What a low-level hook (keyboard or mouse) is called with.</summary>
     public delegate IntPtr LowLevelHookProc(int code, IntPtr wParam, IntPtr lParam);
     private delegate bool EnumWindowsProc(IntPtr window, IntPtr parameter);
-    private delegate bool MonitorEnumProc(IntPtr monitor, IntPtr hdc, ref RECT area, IntPtr parameter);
 
     [DllImport("user32.dll")] public static extern short GetKeyState(int virtualKey);
     [DllImport("user32.dll")] public static extern int GetMessageTime();
@@ -161,7 +149,6 @@ internal static class NativeMethods
     [DllImport("user32.dll", SetLastError = true)] public static extern bool PostMessage(IntPtr window, int message, nint wParam, nint lParam);
     [DllImport("user32.dll")] public static extern IntPtr ActivateKeyboardLayout(IntPtr layout, uint flags);
     [DllImport("user32.dll")] public static extern bool SetCursorPos(int x, int y);
-    [DllImport("user32.dll")] public static extern bool GetCursorPos(out POINT point);
     [DllImport("user32.dll")] public static extern bool ClipCursor(ref RECT area);
     [DllImport("user32.dll", EntryPoint = "ClipCursor")] private static extern bool ClipCursorOff(IntPtr none);
     [DllImport("user32.dll", SetLastError = true)] public static extern bool RegisterRawInputDevices([In] RAWINPUTDEVICE[] devices, uint count, uint size);
@@ -185,8 +172,6 @@ internal static class NativeMethods
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(IntPtr window, StringBuilder text, int max);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(IntPtr window, StringBuilder name, int max);
-    [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(IntPtr hdc, IntPtr clip, MonitorEnumProc callback, IntPtr parameter);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
     [DllImport("kernel32.dll")] private static extern bool AttachConsole(int processId);
     [DllImport("kernel32.dll")] private static extern IntPtr GetStdHandle(int which);
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
@@ -360,19 +345,7 @@ internal static class NativeMethods
 
     /// <summary>The places of this PC's screens, the primary screen first.</summary>
     public static IReadOnlyList<Rectangle> ScreenAreas()
-    {
-        var areas = new List<(Rectangle Area, bool Primary)>();
-        EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (IntPtr monitor, IntPtr _, ref RECT _, IntPtr _) =>
-        {
-            var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
-            if (GetMonitorInfo(monitor, ref info))
-            {
-                areas.Add((info.Monitor.ToRectangle(), (info.Flags & MONITORINFOF_PRIMARY) != 0));
-            }
-            return true;
-        }, IntPtr.Zero);
-        return areas.OrderByDescending(a => a.Primary).Select(a => a.Area).ToList();
-    }
+        => Screen.AllScreens.OrderByDescending(screen => screen.Primary).Select(screen => screen.Bounds).ToList();
 
     /// <summary>The title (or, without one, the class) of each visible top-level window of this process.</summary>
     public static IReadOnlyList<string> VisibleWindowsOfThisProcess()
