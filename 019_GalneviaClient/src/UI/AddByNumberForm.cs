@@ -22,7 +22,6 @@ internal sealed class AddByNumberForm : Form
     private readonly ThemedButton _add;
     private readonly ThemedButton _close;
     private bool _working;
-    private bool _error;
 
     /// <param name="adder">
     /// Adds the PC with a number and a name (or null for none); returns null when it was added, or the words to
@@ -47,6 +46,7 @@ internal sealed class AddByNumberForm : Form
         _number.PlaceholderText = DeviceNumber.Format("482913657");
         _label = new TextBox { BorderStyle = BorderStyle.None, MaxLength = PcNameForm.MaxName, Text = label ?? string.Empty, AccessibleName = Tr.T("Name") };
         _message = DialogText.Hint(string.Empty, ContentWidth);
+        _message.ForeColor = Theme.DangerText;
         _message.Margin = new Padding(0, 10, 0, 0);
         _add = new ThemedButton(Tr.T("Add"), ButtonKind.Primary);
         _close = new ThemedButton(Tr.T("Close"), ButtonKind.Secondary);
@@ -67,8 +67,8 @@ internal sealed class AddByNumberForm : Form
         _add.Click += async (_, _) => await SubmitAsync();
         _close.Click += (_, _) => Close();
         // Typing takes a shown refusal away, so it never speaks of what is no longer in the box.
-        _number.TextChanged += (_, _) => ClearError();
-        _label.TextChanged += (_, _) => ClearError();
+        _number.TextChanged += (_, _) => _message.Text = string.Empty;
+        _label.TextChanged += (_, _) => _message.Text = string.Empty;
 
         Theme.Apply(this);
     }
@@ -77,7 +77,7 @@ internal sealed class AddByNumberForm : Form
     internal string? Added { get; private set; }
 
     /// <summary>What the window says went wrong; empty when nothing did.</summary>
-    internal string ErrorText => _error ? _message.Text : string.Empty;
+    internal string ErrorText => _message.Text;
 
     /// <summary>Puts a number and a name in the boxes, as a person types them.</summary>
     internal void Fill(string number, string label)
@@ -97,7 +97,7 @@ internal sealed class AddByNumberForm : Form
         var number = DeviceNumber.Normalize(_number.Text);
         if (number is null)
         {
-            Say(Tr.F("A PC's number has nine digits, such as {0}.", DeviceNumber.Format("482913657")), error: true);
+            _message.Text = Tr.F("A PC's number has nine digits, such as {0}.", DeviceNumber.Format("482913657"));
             return;
         }
 
@@ -118,7 +118,7 @@ internal sealed class AddByNumberForm : Form
 
             if (refusal is not null)
             {
-                Say(refusal, error: true);
+                _message.Text = refusal;
                 return;
             }
 
@@ -134,7 +134,7 @@ internal sealed class AddByNumberForm : Form
         {
             if (!IsDisposed)
             {
-                Say(ex.Message, error: true);
+                _message.Text = ex.Message;
             }
         }
         finally
@@ -151,21 +151,6 @@ internal sealed class AddByNumberForm : Form
             e.Cancel = true;
         }
         base.OnFormClosing(e);
-    }
-
-    private void Say(string text, bool error)
-    {
-        _error = error;
-        _message.ForeColor = error ? Theme.DangerText : Theme.TextSoft;
-        _message.Text = text;
-    }
-
-    private void ClearError()
-    {
-        if (_error)
-        {
-            Say(string.Empty, error: false);
-        }
     }
 
     private void Hold(bool on)
