@@ -58,7 +58,7 @@ internal sealed class SettingsView : UserControl, IThemed
     private readonly Label _graphicsStatus = DialogText.Hint(string.Empty, RowWidth);
     private CardLists? _cards;
     private string? _encodingChosen;
-    private IReadOnlyList<VideoUpscaler> _upscalers = [VideoUpscaler.Auto, VideoUpscaler.Linear];
+    private IReadOnlyList<VideoUpscalerOption> _upscalers = VideoUpscalerChoices.Available([]);
 
     /// <summary>Set while the pages are filled by code, so nothing they raise counts as a person's change.</summary>
     private bool _applying;
@@ -341,7 +341,7 @@ internal sealed class SettingsView : UserControl, IThemed
         {
             if (!_applying && _upscaler.SelectedIndex >= 0)
             {
-                _settings.VideoUpscaler = VideoUpscalerChoices.Word(_upscalers[_upscaler.SelectedIndex]);
+                _settings.VideoUpscaler = VideoUpscalerChoices.Word(_upscalers[_upscaler.SelectedIndex].Value);
                 Told();
             }
         };
@@ -433,8 +433,7 @@ internal sealed class SettingsView : UserControl, IThemed
         {
             try
             {
-                var offered = await upscalers().ConfigureAwait(true);
-                _upscalers = [VideoUpscaler.Auto, VideoUpscaler.Linear, .. offered.Where(mode => mode is not (VideoUpscaler.Auto or VideoUpscaler.Linear))];
+                _upscalers = VideoUpscalerChoices.Available(await upscalers().ConfigureAwait(true));
             }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
@@ -498,12 +497,12 @@ internal sealed class SettingsView : UserControl, IThemed
     private void ShowUpscaler()
     {
         _upscaler.Items.Clear();
-        foreach (var mode in _upscalers)
+        foreach (var option in _upscalers)
         {
-            _upscaler.Items.Add(UpscalerName(mode));
+            _upscaler.Items.Add(option.Text);
         }
         var kept = VideoUpscalerChoices.Parse(_settings.VideoUpscaler);
-        var index = _upscalers.ToList().IndexOf(kept);
+        var index = _upscalers.Select(option => option.Value).ToList().IndexOf(kept);
         _upscaler.SelectedIndex = Math.Max(0, index);
     }
 
@@ -558,18 +557,6 @@ internal sealed class SettingsView : UserControl, IThemed
     }
 
     private static string MostPowerful(string? card) => Tr.F("The most powerful ({0})", card ?? Tr.T("Processor"));
-
-    private static string UpscalerName(VideoUpscaler mode) => mode switch
-    {
-        VideoUpscaler.Auto => Tr.T("Automatic"),
-        VideoUpscaler.Linear => Tr.T("Plain (linear)"),
-        VideoUpscaler.Fsr1 => "AMD FidelityFX Super Resolution 1",
-        VideoUpscaler.Nis => "NVIDIA Image Scaling",
-        VideoUpscaler.NvidiaVideoSr => "NVIDIA RTX Video Super Resolution",
-        VideoUpscaler.IntelVideoSr => "Intel Video Super Resolution",
-        VideoUpscaler.AmfVideoSr => "AMD AMF Video Super Resolution",
-        _ => mode.ToString(),
-    };
 
     private void Told()
     {
