@@ -125,15 +125,7 @@ internal sealed class ConnectChoicesPanel : Panel, IThemed
         _kept = choices;
         Own = own;
         _reset.Visible = own;
-        _applying = true;
-        try
-        {
-            _devices.Show(choices.Devices);
-        }
-        finally
-        {
-            _applying = false;
-        }
+        Apply(() => _devices.Show(choices.Devices));
         Fill();
         ShowOffer(_offer);
     }
