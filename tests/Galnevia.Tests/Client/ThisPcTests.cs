@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using Galnevia.Client;
 using Galnevia.Client.Core;
+using Galnevia.Client.SelfCheck;
 using Galnevia.Client.ThisPc;
 using Galnevia.Host.Service.Setup;
 using Galnevia.Host.Service.Setup.ThisPc;
@@ -172,7 +173,7 @@ public sealed class ThisPcTests
     [Fact]
     public async Task APcOfTheAccountIsPairedOnceToldOnceAndUnpairedAtTheSignOut()
     {
-        var pipe = new Pipe(Id);
+        var pipe = new StandInPairPipe(Id);
         using var proofs = new Answering(HttpStatusCode.OK, "{\"proof\":\"" + Convert.ToBase64String(new byte[171]) + "\"}");
         var told = new List<string>();
         var parts = new WindowsPairingParts { Pipe = pipe, Account = () => new WindowsAccountOfThisProcess("S-1-5-21-1-2-3-1001", "tester"), Told = new MemoryToldPairs() };
@@ -187,13 +188,13 @@ public sealed class ThisPcTests
         await pairing.Running;
         pairing.Consider(Id, devices);
         await pairing.Running;
-        Assert.Equal([PairPipeMessages.PairLine(Convert.ToBase64String(new byte[171]))], pipe.Lines);
+        Assert.Equal([PairPipeMessages.PairLine(Convert.ToBase64String(new byte[171]))], pipe.Lines.Select(sent => sent.Line));
         Assert.Equal(["tester"], told);
         Assert.Contains("/api/v1/devices/" + Id + "/windows-pairs", proofs.Path);
         Assert.DoesNotContain("S-1-5-21", proofs.Body);
 
         await pairing.SignOutAsync();
-        Assert.Equal(PairPipeMessages.UnpairLine, pipe.Lines[^1]);
+        Assert.Equal(PairPipeMessages.UnpairLine, pipe.Lines[^1].Line);
     }
 
     [Theory]
@@ -205,7 +206,12 @@ public sealed class ThisPcTests
     [InlineData(ServiceRunState.Stopped, HostSetupPhase.Ready, false, true, false)]
     public void TheSwitchStartsOnlyAStoppedServiceOfAFinishedSetup(ServiceRunState state, HostSetupPhase phase, bool locked, bool refused, bool started)
     {
-        var pc = new Machine(new ServiceDetails(state, SetupLayout.InstalledExecutable), new HostSummary(phase), refused);
+        var pc = new StandInPc
+        {
+            Service = new ServiceDetails(state, SetupLayout.InstalledExecutable),
+            Summary = new HostSummary(phase),
+            SwitchRefusal = refused ? new InvalidOperationException("Access is denied.") : null,
+        };
 
         var outcome = RemoteAccessSwitch.TurnOn(new ThisPcServices { Service = pc, Summary = pc, Switch = pc, SetupLockHeld = _ => locked });
 
@@ -229,43 +235,9 @@ public sealed class ThisPcTests
         }
     }
 
-    /// <summary>The service's end of the pipe of pairs: a hello for its device, and the lines it was sent.</summary>
-    private sealed class Pipe(string deviceId) : IPairPipe
-    {
-        public List<string> Lines { get; } = [];
-
-        public async Task<PairPipeResult> ExchangeAsync(Func<PairHello, CancellationToken, Task<string?>> lineFor, CancellationToken cancellationToken)
-        {
-            var line = await lineFor(new PairHello(deviceId, new byte[32]), cancellationToken);
-            if (line is null)
-            {
-                return new PairPipeResult(PairPipeStep.NothingSent, null, null, null);
-            }
-
-            Lines.Add(line);
-            return new PairPipeResult(PairPipeStep.Answered, line == PairPipeMessages.UnpairLine ? "removed" : "recorded", null, null);
-        }
-    }
-
     private sealed class Tokens : IAccessTokenProvider
     {
         public ValueTask<string> GetAccessTokenAsync(TimeSpan minimumValidity = default, CancellationToken cancellationToken = default) => new("token");
         public ValueTask<string> RenewAccessTokenAsync(string rejectedToken, CancellationToken cancellationToken = default) => new("token");
-    }
-
-    /// <summary>The service of a PC, its summary and its switch.</summary>
-    private sealed class Machine(ServiceDetails service, HostSummary summary, bool refused) : IServiceInspector, IHostSummaryReader, IServiceSwitch
-    {
-        public int Starts { get; private set; }
-        public ServiceDetails Inspect(string name) => service;
-        public HostSummary? ReadSummary() => summary;
-        public HostLiveStatus? ReadLive() => null;
-        public void Start(string name)
-        {
-            Starts++;
-            if (refused) throw new InvalidOperationException("Access is denied.");
-        }
-
-        public bool Stop(string name, TimeSpan timeout) => true;
     }
 }
