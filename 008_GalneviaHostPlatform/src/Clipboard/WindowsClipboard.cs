@@ -7,6 +7,9 @@
  */
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Galnevia.Host.Platform.Clipboard;
 
@@ -16,14 +19,13 @@ public sealed class WindowsClipboard : IDisposable
     private const string ClassName = "GalneviaClipboard";
     private const uint CfDib = 8;
     private const uint CfUnicodeText = 13;
-    private const uint WmDestroy = 0x0002;
     private const uint WmClipboardUpdate = 0x031D;
     private const uint WmWork = 0x8000 + 1;
     private const uint WmLeave = 0x8000 + 2;
     private const uint GmemMoveable = 0x0002;
     private const int ErrorClassAlreadyExists = 1410;
     private const int OpenAttempts = 10;
-    private static readonly nint MessageOnly = -3;
+    private static readonly HWND MessageOnly = new(new nint(-3));
     private static readonly TimeSpan CallLimit = TimeSpan.FromSeconds(2);
 
     /// <summary>The clipboard the window procedure serves; a process watches one.</summary>
@@ -82,7 +84,7 @@ public sealed class WindowsClipboard : IDisposable
         var window = Volatile.Read(ref _window);
         if (window != 0)
         {
-            PostMessageW(window, WmLeave, 0, 0);
+            PInvoke.PostMessage((HWND)window, WmLeave, 0, 0);
         }
 
         _thread.Join(CallLimit);
@@ -91,51 +93,51 @@ public sealed class WindowsClipboard : IDisposable
     private void Post(Action work)
     {
         _work.Enqueue(work);
-        PostMessageW(Volatile.Read(ref _window), WmWork, 0, 0);
+        PInvoke.PostMessage((HWND)Volatile.Read(ref _window), WmWork, 0, 0);
     }
 
     private unsafe void Run()
     {
         try
         {
-            var instance = GetModuleHandleW(null);
+            var instance = PInvoke.GetModuleHandle(default);
             fixed (char* className = ClassName)
             {
-                var windowClass = new WindowClass
+                var windowClass = new WNDCLASSEXW
                 {
-                    Size = (uint)sizeof(WindowClass),
-                    Procedure = &WindowProc,
-                    Instance = instance,
-                    ClassName = className,
+                    cbSize = (uint)sizeof(WNDCLASSEXW),
+                    lpfnWndProc = &WindowProc,
+                    hInstance = instance,
+                    lpszClassName = new PCWSTR(className),
                 };
-                if (RegisterClassExW(&windowClass) == 0 && Marshal.GetLastPInvokeError() != ErrorClassAlreadyExists)
+                if (PInvoke.RegisterClassEx(&windowClass) == 0 && Marshal.GetLastPInvokeError() != ErrorClassAlreadyExists)
                 {
                     return;
                 }
 
-                var window = CreateWindowExW(0, className, null, 0, 0, 0, 0, 0, MessageOnly, 0, instance, 0);
-                if (window == 0)
+                var window = PInvoke.CreateWindowEx(0, new PCWSTR(className), default, 0, 0, 0, 0, 0, MessageOnly, 0, instance, null);
+                if (window.IsNull)
                 {
                     return;
                 }
 
                 s_current = this;
-                if (!AddClipboardFormatListener(window))
+                if (!AddClipboardFormatListener((nint)window.Value))
                 {
-                    DestroyWindow(window);
+                    PInvoke.DestroyWindow(window);
                     return;
                 }
 
                 // What the clipboard holds at the start is no change.
-                _last = Read(window);
-                Volatile.Write(ref _window, window);
+                _last = Read((nint)window.Value);
+                Volatile.Write(ref _window, (nint)window.Value);
             }
 
             _ready.Set();
-            Message message;
-            while (GetMessageW(&message, 0, 0, 0) > 0)
+            MSG message;
+            while (PInvoke.GetMessage(&message, default, 0, 0) is { Value: > 0 })
             {
-                DispatchMessageW(&message);
+                PInvoke.DispatchMessage(&message);
             }
         }
         finally
@@ -146,30 +148,30 @@ public sealed class WindowsClipboard : IDisposable
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvStdcall)])]
-    private static nint WindowProc(nint window, uint message, nint wParam, nint lParam)
+    private static unsafe LRESULT WindowProc(HWND window, uint message, WPARAM wParam, LPARAM lParam)
     {
         var clipboard = s_current;
         switch (message)
         {
             case WmClipboardUpdate when clipboard is not null:
                 clipboard.ReadAndTell();
-                return 0;
+                return default;
             case WmWork when clipboard is not null:
                 while (clipboard._work.TryDequeue(out var work))
                 {
                     work();
                 }
 
-                return 0;
+                return default;
             case WmLeave:
-                RemoveClipboardFormatListener(window);
-                DestroyWindow(window);
-                return 0;
-            case WmDestroy:
-                PostQuitMessage(0);
-                return 0;
+                RemoveClipboardFormatListener((nint)window.Value);
+                PInvoke.DestroyWindow(window);
+                return default;
+            case PInvoke.WM_DESTROY:
+                PInvoke.PostQuitMessage(0);
+                return default;
             default:
-                return DefWindowProcW(window, message, wParam, lParam);
+                return PInvoke.DefWindowProc(window, message, wParam, lParam);
         }
     }
 
@@ -307,64 +309,6 @@ public sealed class WindowsClipboard : IDisposable
             GlobalFree(memory);
         }
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private unsafe struct WindowClass
-    {
-        public uint Size;
-        public uint Style;
-        public delegate* unmanaged[Stdcall]<nint, uint, nint, nint, nint> Procedure;
-        public int ClassExtra;
-        public int WindowExtra;
-        public nint Instance;
-        public nint Icon;
-        public nint Cursor;
-        public nint Background;
-        public char* MenuName;
-        public char* ClassName;
-        public nint SmallIcon;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Message
-    {
-        public nint Window;
-        public uint Id;
-        public nint WParam;
-        public nint LParam;
-        public uint Time;
-        public int X;
-        public int Y;
-        public uint Private;
-    }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? name);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern unsafe ushort RegisterClassExW(WindowClass* windowClass);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern unsafe nint CreateWindowExW(uint exStyle, char* className, char* title, uint style,
-        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint parameter);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe int GetMessageW(Message* message, nint window, uint first, uint last);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe nint DispatchMessageW(Message* message);
-
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint window, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern int PostMessageW(nint window, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern void PostQuitMessage(int exitCode);
-
-    [DllImport("user32.dll")]
-    private static extern int DestroyWindow(nint window);
 
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]

@@ -8,6 +8,10 @@
  */
 using System.Runtime.InteropServices;
 using Galnevia.Host.Platform.Sessions;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Graphics.Gdi;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Galnevia.Host.Platform.Displays;
 
@@ -34,20 +38,17 @@ public interface ISessionPanelWindow : IDisposable
 
 public sealed partial class SessionPanelWindow : ISessionPanelWindow
 {
-    private const uint WmClose = 0x0010;
-    private const uint WmPaint = 0x000F;
-    private const uint WmTimer = 0x0113;
-    private const uint WmMouseActivate = 0x0021;
     private const uint WmLButtonUp = 0x0202;
     private const uint WmApp = 0x8000;
     private const uint WdaExcludeFromCapture = 0x11;
+    private static readonly HWND TopMost = new(new nint(-1));
 
     private readonly string _desktop;
     private readonly bool _recording;
     private readonly object _gate = new();
     private readonly WndProc _proc;
     private Thread? _thread;
-    private nint _window;
+    private HWND _window;
     private Func<string> _line = static () => string.Empty;
     private string _button = string.Empty;
     private SessionPanelPlace _place;
@@ -96,16 +97,16 @@ public sealed partial class SessionPanelWindow : ISessionPanelWindow
             }
         }
 
-        PostMessage(_window, WmApp, 1, 0);
+        PInvoke.PostMessage(_window, WmApp, 1, 0);
     }
 
     public void Hide()
     {
         lock (_gate)
         {
-            if (_window != 0)
+            if (!_window.IsNull)
             {
-                PostMessage(_window, WmApp, 0, 0);
+                PInvoke.PostMessage(_window, WmApp, 0, 0);
             }
         }
     }
@@ -122,45 +123,50 @@ public sealed partial class SessionPanelWindow : ISessionPanelWindow
 
             _disposed = true;
             thread = _thread;
-            if (_window != 0)
+            if (!_window.IsNull)
             {
-                PostMessage(_window, WmClose, 0, 0);
+                PInvoke.PostMessage(_window, PInvoke.WM_CLOSE, 0, 0);
             }
         }
 
         thread?.Join(TimeSpan.FromSeconds(2));
     }
 
-    private void Run(TaskCompletionSource ready)
+    private unsafe void Run(TaskCompletionSource ready)
     {
         try
         {
             InputDesktop.RunOn(_desktop, () =>
             {
-                var className = "GalneviaSessionPanel" + Environment.CurrentManagedThreadId;
-                var windowClass = new WNDCLASSEX
+                fixed (char* className = "GalneviaSessionPanel" + Environment.CurrentManagedThreadId)
+                fixed (char* title = "Galnevia")
                 {
-                    Size = (uint)Marshal.SizeOf<WNDCLASSEX>(),
-                    Procedure = Marshal.GetFunctionPointerForDelegate(_proc),
-                    Instance = GetModuleHandle(null),
-                    ClassName = className,
-                    Background = CreateSolidBrush(0x00302820),
-                };
-                RegisterClassEx(ref windowClass);
-                _window = CreateWindowEx((uint)SessionPanelStyle.ExtendedStyle, className, "Galnevia",
-                    (uint)SessionPanelStyle.Style, 0, 0, 1, 1, 0, 0, windowClass.Instance, 0);
-                if (_window == 0)
+                    var windowClass = new WNDCLASSEXW
+                    {
+                        cbSize = (uint)sizeof(WNDCLASSEXW),
+                        lpfnWndProc = (delegate* unmanaged[Stdcall]<HWND, uint, WPARAM, LPARAM, LRESULT>)Marshal.GetFunctionPointerForDelegate(_proc),
+                        hInstance = PInvoke.GetModuleHandle(default),
+                        lpszClassName = new PCWSTR(className),
+                        hbrBackground = PInvoke.CreateSolidBrush(new COLORREF(0x00302820)),
+                    };
+                    PInvoke.RegisterClassEx(&windowClass);
+                    _window = PInvoke.CreateWindowEx(SessionPanelStyle.ExtendedStyle, new PCWSTR(className), new PCWSTR(title),
+                        SessionPanelStyle.Style, 0, 0, 1, 1, default, 0, windowClass.hInstance, null);
+                }
+
+                if (_window.IsNull)
                 {
                     throw new InvalidOperationException($"the panel window could not be made on the {_desktop} desktop (error {Marshal.GetLastPInvokeError()})");
                 }
 
                 _excluded = SetWindowDisplayAffinity(_window, WdaExcludeFromCapture);
-                SetTimer(_window, 1, 1000, 0);
+                PInvoke.SetTimer(_window, 1, 1000, null);
                 ready.TrySetResult();
-                while (GetMessage(out var message, 0, 0, 0) > 0)
+                MSG message;
+                while (PInvoke.GetMessage(&message, default, 0, 0) is { Value: > 0 })
                 {
-                    TranslateMessage(in message);
-                    DispatchMessage(in message);
+                    PInvoke.TranslateMessage(&message);
+                    PInvoke.DispatchMessage(&message);
                 }
 
                 return true;
@@ -177,17 +183,17 @@ public sealed partial class SessionPanelWindow : ISessionPanelWindow
         {
             lock (_gate)
             {
-                _window = 0;
+                _window = default;
                 _thread = null;
             }
         }
     }
 
-    private nint Procedure(nint window, uint message, nint wParam, nint lParam)
+    private LRESULT Procedure(HWND window, uint message, WPARAM wParam, LPARAM lParam)
     {
         switch (message)
         {
-            case WmApp when wParam == 1:
+            case WmApp when wParam.Value == 1:
                 Place(window);
                 if (!_shown)
                 {
@@ -195,56 +201,56 @@ public sealed partial class SessionPanelWindow : ISessionPanelWindow
                     _shownAt = DateTime.UtcNow;
                 }
 
-                InvalidateRect(window, 0, true);
-                return 0;
+                PInvoke.InvalidateRect(window, null, true);
+                return default;
             case WmApp:
                 _shown = false;
                 ShowWindow(window, 0);
-                return 0;
-            case WmTimer:
+                return default;
+            case PInvoke.WM_TIMER:
                 if (_shown)
                 {
                     // Kept above whatever came up since, and painted with the line as it is now.
-                    SetWindowPos(window, -1, 0, 0, 0, 0, (uint)SessionPanelStyle.RaiseFlags(_desktop == "Winlogon"));
-                    InvalidateRect(window, 0, false);
+                    PInvoke.SetWindowPos(window, TopMost, 0, 0, 0, 0, SessionPanelStyle.RaiseFlags(_desktop == "Winlogon"));
+                    PInvoke.InvalidateRect(window, null, false);
                 }
 
-                return 0;
-            case WmMouseActivate:
-                return SessionPanelStyle.MouseActivate;
+                return default;
+            case PInvoke.WM_MOUSEACTIVATE:
+                return new LRESULT(SessionPanelStyle.MouseActivate);
             case WmLButtonUp:
-                Pressed(lParam);
-                return 0;
-            case WmPaint:
+                Pressed(lParam.Value);
+                return default;
+            case PInvoke.WM_PAINT:
                 Paint(window);
-                return 0;
-            case WmClose:
+                return default;
+            case PInvoke.WM_CLOSE:
                 var wasShown = _shown;
                 _shown = false;
-                DestroyWindow(window);
+                PInvoke.DestroyWindow(window);
                 if (wasShown && !_disposed)
                 {
                     Closed?.Invoke("the panel window was closed");
                 }
 
-                return 0;
-            case 0x0002: // WM_DESTROY
-                PostQuitMessage(0);
-                return 0;
+                return default;
+            case PInvoke.WM_DESTROY:
+                PInvoke.PostQuitMessage(0);
+                return default;
         }
 
-        return DefWindowProc(window, message, wParam, lParam);
+        return PInvoke.DefWindowProc(window, message, wParam, lParam);
     }
 
-    private void Place(nint window)
+    private void Place(HWND window)
     {
-        var dpi = GetDpiForWindow(window);
+        var dpi = PInvoke.GetDpiForWindow(window);
         var monitors = new DesktopWindows().Monitors();
         _place = SessionPanelLayout.Place(monitors, dpi == 0 ? 96 : dpi,
             SessionPanelLayout.Px(360, dpi == 0 ? 96 : dpi), SessionPanelLayout.Px(8 * Math.Max(1, _button.Length), dpi == 0 ? 96 : dpi), _recording);
         var at = _place.Window;
-        SetWindowPos(window, -1, at.Left, at.Top, at.Width, at.Height, (uint)SessionPanelStyle.PlaceFlags(_desktop == "Winlogon"));
-        ShowWindow(window, (int)SessionPanelStyle.ShowCommand);
+        PInvoke.SetWindowPos(window, TopMost, at.Left, at.Top, at.Width, at.Height, SessionPanelStyle.PlaceFlags(_desktop == "Winlogon"));
+        ShowWindow(window, SessionPanelStyle.ShowCommand);
     }
 
     private void Pressed(nint lParam)
@@ -264,68 +270,41 @@ public sealed partial class SessionPanelWindow : ISessionPanelWindow
         }
     }
 
-    private void Paint(nint window)
+    private unsafe void Paint(HWND window)
     {
-        var dc = BeginPaint(window, out var paint);
+        PAINTSTRUCT paint;
+        var dc = PInvoke.BeginPaint(window, &paint);
         try
         {
-            SetBkMode(dc, 1);
-            SetTextColor(dc, 0x00FFFFFF);
+            PInvoke.SetBkMode(dc, BACKGROUND_MODE.TRANSPARENT);
+            PInvoke.SetTextColor(dc, new COLORREF(0x00FFFFFF));
             var line = _line();
-            var text = new PanelRect { Left = 8, Top = 0, Right = _place.Button.Left - _place.Window.Left - 8, Bottom = _place.Window.Height };
-            DrawText(dc, line, line.Length, ref text, 0x0020 | 0x0004 | 0x8000); // SINGLELINE, VCENTER, END_ELLIPSIS
-            var button = new PanelRect
+            var text = new RECT(8, 0, _place.Button.Left - _place.Window.Left - 8, _place.Window.Height);
+            fixed (char* chars = line)
             {
-                Left = _place.Button.Left - _place.Window.Left,
-                Top = _place.Button.Top - _place.Window.Top,
-                Right = _place.Button.Left - _place.Window.Left + _place.Button.Width,
-                Bottom = _place.Button.Top - _place.Window.Top + _place.Button.Height,
-            };
-            FrameRect(dc, ref button, GetStockObject(0));
-            DrawText(dc, _button, _button.Length, ref button, 0x0020 | 0x0004 | 0x0001); // SINGLELINE, VCENTER, CENTER
+                PInvoke.DrawText(dc, new PWSTR(chars), line.Length, &text, DRAW_TEXT_FORMAT.DT_SINGLELINE | DRAW_TEXT_FORMAT.DT_VCENTER | DRAW_TEXT_FORMAT.DT_END_ELLIPSIS);
+            }
+
+            var button = new RECT(
+                _place.Button.Left - _place.Window.Left,
+                _place.Button.Top - _place.Window.Top,
+                _place.Button.Left - _place.Window.Left + _place.Button.Width,
+                _place.Button.Top - _place.Window.Top + _place.Button.Height);
+            PInvoke.FrameRect(dc, &button, GetStockObject(0));
+            fixed (char* chars = _button)
+            {
+                PInvoke.DrawText(dc, new PWSTR(chars), _button.Length, &button, DRAW_TEXT_FORMAT.DT_SINGLELINE | DRAW_TEXT_FORMAT.DT_VCENTER | DRAW_TEXT_FORMAT.DT_CENTER);
+            }
         }
         finally
         {
-            EndPaint(window, ref paint);
+            PInvoke.EndPaint(window, &paint);
         }
     }
 
-    private delegate nint WndProc(nint window, uint message, nint wParam, nint lParam);
+    private delegate LRESULT WndProc(HWND window, uint message, WPARAM wParam, LPARAM lParam);
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEX
-    {
-        public uint Size; public uint Style; public nint Procedure; public int ClassExtra; public int WindowExtra;
-        public nint Instance; public nint Icon; public nint Cursor; public nint Background;
-        public string? MenuName; public string ClassName; public nint SmallIcon;
-    }
-
-    [StructLayout(LayoutKind.Sequential)] private struct MSG { public nint Hwnd; public uint Message; public nint WParam; public nint LParam; public uint Time; public int X; public int Y; }
-    [StructLayout(LayoutKind.Sequential)] private struct PanelRect { public int Left; public int Top; public int Right; public int Bottom; }
-    [StructLayout(LayoutKind.Sequential)] private struct PAINTSTRUCT { public nint Dc; public int Erase; public PanelRect Paint; public int Restore; public int IncUpdate; [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public byte[] Reserved; }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern ushort RegisterClassEx(ref WNDCLASSEX windowClass);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern nint CreateWindowEx(uint exStyle, string className, string title, uint style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
-    [DllImport("user32.dll")] private static extern nint DefWindowProc(nint window, uint message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern bool DestroyWindow(nint window);
-    [DllImport("user32.dll")] private static extern void PostQuitMessage(int code);
-    [DllImport("user32.dll")] private static extern bool PostMessage(nint window, uint message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern int GetMessage(out MSG message, nint window, uint min, uint max);
-    [DllImport("user32.dll")] private static extern bool TranslateMessage(in MSG message);
-    [DllImport("user32.dll")] private static extern nint DispatchMessage(in MSG message);
-    [DllImport("user32.dll")] private static extern bool ShowWindow(nint window, int command);
-    [DllImport("user32.dll")] private static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
-    [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
-    [DllImport("user32.dll")] private static extern nint SetTimer(nint window, nint id, uint elapse, nint procedure);
-    [DllImport("user32.dll")] private static extern bool InvalidateRect(nint window, nint rect, bool erase);
-    [DllImport("user32.dll")] private static extern uint GetDpiForWindow(nint window);
-    [DllImport("user32.dll")] private static extern nint BeginPaint(nint window, out PAINTSTRUCT paint);
-    [DllImport("user32.dll")] private static extern bool EndPaint(nint window, ref PAINTSTRUCT paint);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int DrawText(nint dc, string text, int length, ref PanelRect rect, uint format);
-    [DllImport("user32.dll")] private static extern int FrameRect(nint dc, ref PanelRect rect, nint brush);
-    [DllImport("gdi32.dll")] private static extern int SetBkMode(nint dc, int mode);
-    [DllImport("gdi32.dll")] private static extern uint SetTextColor(nint dc, uint color);
-    [DllImport("gdi32.dll")] private static extern nint CreateSolidBrush(uint color);
-    [DllImport("gdi32.dll")] private static extern nint GetStockObject(int index);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandle(string? name);
+    [DllImport("user32.dll")] private static extern bool ShowWindow(HWND window, SHOW_WINDOW_CMD command);
+    [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(HWND window, uint affinity);
+    [DllImport("gdi32.dll")] private static extern HBRUSH GetStockObject(int index);
 }

@@ -9,6 +9,11 @@
  */
 using System.Runtime.InteropServices;
 using Galnevia.Host.Platform.Sessions;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Graphics.Gdi;
+using Windows.Win32.UI.WindowsAndMessaging;
+using Point = System.Drawing.Point;
 
 namespace Galnevia.Host.Platform.Input;
 
@@ -51,8 +56,6 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
     private const uint WmApp = 0x8000;
     private const uint WmUpdate = WmApp + 1;
     private const uint WmLeave = WmApp + 2;
-    private const uint WmPaint = 0x000F;
-    private const uint WmDestroy = 0x0002;
     private const uint WmNcHitTest = 0x0084;
     private const int HtTransparent = -1;
     private const uint WsPopup = 0x80000000;
@@ -69,7 +72,7 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
     private const uint SwpHideWindow = 0x0080;
     private const uint SwpNoMove = 0x0002;
     private const int ErrorClassAlreadyExists = 1410;
-    private static readonly nint TopMost = -1;
+    private static readonly HWND TopMost = new(new nint(-1));
     private static readonly TimeSpan StartWait = TimeSpan.FromSeconds(2);
 
     /// <summary>The ghost the window procedure serves; a process shows one ghost.</summary>
@@ -94,7 +97,7 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
             _state = _state with { Guest = guest, X = x, Y = y, Visible = true };
             if (EnsureWindow())
             {
-                PostMessage(_window, WmUpdate, 0, 0);
+                PInvoke.PostMessage((HWND)_window, WmUpdate, 0, 0);
             }
         }
     }
@@ -107,7 +110,7 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
             _state = _state with { Pressed = mark == GhostMark.Down };
             if (_state.Visible && _window != 0)
             {
-                PostMessage(_window, WmUpdate, 0, 0);
+                PInvoke.PostMessage((HWND)_window, WmUpdate, 0, 0);
             }
         }
     }
@@ -120,7 +123,7 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
             _state = _state with { Visible = false, Pressed = false };
             if (_window != 0)
             {
-                PostMessage(_window, WmUpdate, 0, 0);
+                PInvoke.PostMessage((HWND)_window, WmUpdate, 0, 0);
             }
         }
     }
@@ -162,7 +165,7 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
 
         if (_window != 0)
         {
-            PostMessage(_window, WmLeave, 0, 0);
+            PInvoke.PostMessage((HWND)_window, WmLeave, 0, 0);
         }
 
         thread.Join(StartWait);
@@ -179,24 +182,24 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
                 return;
             }
 
-            var instance = GetModuleHandleW(null);
+            var instance = PInvoke.GetModuleHandle(default);
             fixed (char* className = ClassName)
             {
-                var windowClass = new WindowClass
+                var windowClass = new WNDCLASSEXW
                 {
-                    Size = (uint)sizeof(WindowClass),
-                    Procedure = &WindowProc,
-                    Instance = instance,
-                    ClassName = className,
+                    cbSize = (uint)sizeof(WNDCLASSEXW),
+                    lpfnWndProc = &WindowProc,
+                    hInstance = instance,
+                    lpszClassName = new PCWSTR(className),
                 };
-                if (RegisterClassExW(&windowClass) == 0 && Marshal.GetLastPInvokeError() != ErrorClassAlreadyExists)
+                if (PInvoke.RegisterClassEx(&windowClass) == 0 && Marshal.GetLastPInvokeError() != ErrorClassAlreadyExists)
                 {
                     return;
                 }
 
-                var window = CreateWindowExW(WsExTopmost | WsExTransparent | WsExToolWindow | WsExLayered | WsExNoActivate,
-                    className, null, WsPopup, 0, 0, Width, Height, 0, 0, instance, 0);
-                if (window == 0)
+                var window = PInvoke.CreateWindowEx((WINDOW_EX_STYLE)(WsExTopmost | WsExTransparent | WsExToolWindow | WsExLayered | WsExNoActivate),
+                    new PCWSTR(className), default, (WINDOW_STYLE)WsPopup, 0, 0, Width, Height, default, 0, instance, null);
+                if (window.IsNull)
                 {
                     return;
                 }
@@ -205,14 +208,14 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
                 s_current = this;
                 // Published before ready is set, which the starting thread waits for under the lock.
                 _desktop = desktop;
-                Volatile.Write(ref _window, window);
+                Volatile.Write(ref _window, (nint)window.Value);
             }
 
             ready.Set();
-            Message message;
-            while (GetMessageW(&message, 0, 0, 0) > 0)
+            MSG message;
+            while (PInvoke.GetMessage(&message, default, 0, 0) is { Value: > 0 })
             {
-                DispatchMessageW(&message);
+                PInvoke.DispatchMessage(&message);
             }
         }
         finally
@@ -223,219 +226,102 @@ public sealed class GhostPointerWindow : IGhostPointer, IDisposable
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvStdcall)])]
-    private static nint WindowProc(nint window, uint message, nint wParam, nint lParam)
+    private static LRESULT WindowProc(HWND window, uint message, WPARAM wParam, LPARAM lParam)
     {
         var ghost = s_current;
         switch (message)
         {
             case WmNcHitTest:
-                return HtTransparent;
+                return new LRESULT(HtTransparent);
             case WmUpdate when ghost is not null:
                 ghost.Place(window);
-                return 0;
-            case WmPaint when ghost is not null:
+                return default;
+            case PInvoke.WM_PAINT when ghost is not null:
                 ghost.Paint(window);
-                return 0;
+                return default;
             case WmLeave:
-                DestroyWindow(window);
-                return 0;
-            case WmDestroy:
-                PostQuitMessage(0);
-                return 0;
+                PInvoke.DestroyWindow(window);
+                return default;
+            case PInvoke.WM_DESTROY:
+                PInvoke.PostQuitMessage(0);
+                return default;
             default:
-                return DefWindowProcW(window, message, wParam, lParam);
+                return PInvoke.DefWindowProc(window, message, wParam, lParam);
         }
     }
 
     /// <summary>Moves the window to the tip's point, or hides it, and has it drawn again.</summary>
-    private void Place(nint window)
+    private void Place(HWND window)
     {
         var (_, x, y, visible, _) = _state;
         if (!visible)
         {
-            SetWindowPos(window, 0, 0, 0, 0, 0, SwpNoMove | SwpNoSize | SwpNoActivate | SwpHideWindow);
+            PInvoke.SetWindowPos(window, default, 0, 0, 0, 0, (SET_WINDOW_POS_FLAGS)(SwpNoMove | SwpNoSize | SwpNoActivate | SwpHideWindow));
             return;
         }
 
-        SetWindowPos(window, TopMost, x, y, 0, 0, SwpNoSize | SwpNoActivate | SwpShowWindow);
-        InvalidateRect(window, 0, true);
+        PInvoke.SetWindowPos(window, TopMost, x, y, 0, 0, (SET_WINDOW_POS_FLAGS)(SwpNoSize | SwpNoActivate | SwpShowWindow));
+        PInvoke.InvalidateRect(window, null, true);
     }
 
     /// <summary>Draws the arrow with its tip at the window's corner, the mark when pressed, and the name.</summary>
-    private unsafe void Paint(nint window)
+    private unsafe void Paint(HWND window)
     {
         var (guest, _, _, _, pressed) = _state;
 
-        PaintInfo paint;
-        var dc = BeginPaint(window, &paint);
+        PAINTSTRUCT paint;
+        var dc = PInvoke.BeginPaint(window, &paint);
         try
         {
-            var all = new Rect { Right = Width, Bottom = Height };
-            var background = CreateSolidBrush(KeyColor);
-            FillRect(dc, &all, background);
-            DeleteObject(background);
+            var all = new RECT(0, 0, Width, Height);
+            var background = PInvoke.CreateSolidBrush(new COLORREF(KeyColor));
+            PInvoke.FillRect(dc, &all, background);
+            PInvoke.DeleteObject(background);
 
             if (pressed)
             {
-                var mark = CreateSolidBrush(RingColor);
-                var around = new Rect { Left = 0, Top = 0, Right = 12, Bottom = 12 };
-                FillRect(dc, &around, mark);
-                DeleteObject(mark);
+                var mark = PInvoke.CreateSolidBrush(new COLORREF(RingColor));
+                var around = new RECT(0, 0, 12, 12);
+                PInvoke.FillRect(dc, &around, mark);
+                PInvoke.DeleteObject(mark);
             }
 
             // The classic arrow, its tip at 0,0 where the client's pointer is.
             Point* arrow = stackalloc Point[]
             {
-                new() { X = 0, Y = 0 }, new() { X = 0, Y = 19 }, new() { X = 5, Y = 14 },
-                new() { X = 9, Y = 22 }, new() { X = 12, Y = 21 }, new() { X = 8, Y = 13 }, new() { X = 14, Y = 13 },
+                new(0, 0), new(0, 19), new(5, 14), new(9, 22), new(12, 21), new(8, 13), new(14, 13),
             };
-            var fill = CreateSolidBrush(ArrowColor);
+            var fill = PInvoke.CreateSolidBrush(new COLORREF(ArrowColor));
             var edge = CreatePen(0, 1, EdgeColor);
-            var oldBrush = SelectObject(dc, fill);
-            var oldPen = SelectObject(dc, edge);
+            var oldBrush = PInvoke.SelectObject(dc, fill);
+            var oldPen = PInvoke.SelectObject(dc, edge);
             Polygon(dc, arrow, 7);
-            SelectObject(dc, oldBrush);
-            SelectObject(dc, oldPen);
-            DeleteObject(fill);
-            DeleteObject(edge);
+            PInvoke.SelectObject(dc, oldBrush);
+            PInvoke.SelectObject(dc, oldPen);
+            PInvoke.DeleteObject(fill);
+            PInvoke.DeleteObject(edge);
 
-            var label = new Rect { Left = 18, Top = 20, Right = Width, Bottom = Height };
-            SetBkMode(dc, 1); // TRANSPARENT
-            SetTextColor(dc, LabelColor);
+            var label = new RECT(18, 20, Width, Height);
+            PInvoke.SetBkMode(dc, BACKGROUND_MODE.TRANSPARENT);
+            PInvoke.SetTextColor(dc, new COLORREF(LabelColor));
             fixed (char* text = guest)
             {
-                DrawTextW(dc, text, guest.Length, &label, 0x20 | 0x4 | 0x8000); // single line, vcenter, end ellipsis
+                PInvoke.DrawText(dc, new PWSTR(text), guest.Length, &label,
+                    DRAW_TEXT_FORMAT.DT_SINGLELINE | DRAW_TEXT_FORMAT.DT_VCENTER | DRAW_TEXT_FORMAT.DT_END_ELLIPSIS);
             }
         }
         finally
         {
-            EndPaint(window, &paint);
+            PInvoke.EndPaint(window, &paint);
         }
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private unsafe struct WindowClass
-    {
-        public uint Size;
-        public uint Style;
-        public delegate* unmanaged[Stdcall]<nint, uint, nint, nint, nint> Procedure;
-        public int ClassExtra;
-        public int WindowExtra;
-        public nint Instance;
-        public nint Icon;
-        public nint Cursor;
-        public nint Background;
-        public char* MenuName;
-        public char* ClassName;
-        public nint SmallIcon;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Message
-    {
-        public nint Window;
-        public uint Id;
-        public nint WParam;
-        public nint LParam;
-        public uint Time;
-        public Point Point;
-        public uint Private;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Point
-    {
-        public int X;
-        public int Y;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Rect
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private unsafe struct PaintInfo
-    {
-        public nint Dc;
-        public int Erase;
-        public Rect Area;
-        public int Restore;
-        public int IncUpdate;
-        public fixed byte Reserved[32];
-    }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? name);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern unsafe ushort RegisterClassExW(WindowClass* windowClass);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern unsafe nint CreateWindowExW(uint exStyle, char* className, char* title, uint style,
-        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint parameter);
-
     [DllImport("user32.dll")]
-    private static extern int SetLayeredWindowAttributes(nint window, uint key, byte alpha, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe int GetMessageW(Message* message, nint window, uint first, uint last);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe nint DispatchMessageW(Message* message);
-
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint window, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern int PostMessage(nint window, uint message, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern void PostQuitMessage(int exitCode);
-
-    [DllImport("user32.dll")]
-    private static extern int DestroyWindow(nint window);
-
-    [DllImport("user32.dll")]
-    private static extern int SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern int InvalidateRect(nint window, nint rect, [MarshalAs(UnmanagedType.Bool)] bool erase);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe nint BeginPaint(nint window, PaintInfo* paint);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe int EndPaint(nint window, PaintInfo* paint);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe int FillRect(nint dc, Rect* rect, nint brush);
-
-    [DllImport("user32.dll")]
-    private static extern unsafe int DrawTextW(nint dc, char* text, int length, Rect* rect, uint format);
+    private static extern int SetLayeredWindowAttributes(HWND window, uint key, byte alpha, uint flags);
 
     [DllImport("gdi32.dll")]
-    private static extern nint CreateSolidBrush(uint color);
+    private static extern HGDIOBJ CreatePen(int style, int width, uint color);
 
     [DllImport("gdi32.dll")]
-    private static extern nint CreatePen(int style, int width, uint color);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint SelectObject(nint dc, nint item);
-
-    [DllImport("gdi32.dll")]
-    private static extern int DeleteObject(nint item);
-
-    [DllImport("gdi32.dll")]
-    private static extern unsafe int Polygon(nint dc, Point* points, int count);
-
-    [DllImport("gdi32.dll")]
-    private static extern int SetBkMode(nint dc, int mode);
-
-    [DllImport("gdi32.dll")]
-    private static extern uint SetTextColor(nint dc, uint color);
+    private static extern unsafe int Polygon(HDC dc, Point* points, int count);
 }

@@ -8,6 +8,9 @@
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using Windows.Win32;
+using Windows.Win32.UI.Input.KeyboardAndMouse;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Galnevia.Host.Platform.Input;
 
@@ -53,7 +56,6 @@ public sealed class InputGuard : IDisposable
     private const int WhKeyboardLl = 13;
     private const int WhMouseLl = 14;
     private const uint WmQuit = 0x0012;
-    private const uint WmTimer = 0x0113;
     private const uint LlkhfInjected = 0x10;
     private const uint LlmhfInjected = 0x01;
 
@@ -128,26 +130,27 @@ public sealed class InputGuard : IDisposable
         _ready.Dispose();
     }
 
-    private void Run()
+    private unsafe void Run()
     {
-        _threadId = GetCurrentThreadId();
+        _threadId = PInvoke.GetCurrentThreadId();
         try
         {
             Install();
-            var timer = SetTimer(0, 0, (uint)_options.SelfCheckInterval.TotalMilliseconds, 0);
+            var timer = PInvoke.SetTimer(default, 0, (uint)_options.SelfCheckInterval.TotalMilliseconds, null);
             _ready.Set();
-            while (GetMessage(out var message, 0, 0, 0) > 0)
+            MSG message;
+            while (PInvoke.GetMessage(&message, default, 0, 0) is { Value: > 0 })
             {
-                if (message.Message == WmTimer)
+                if (message.message == PInvoke.WM_TIMER)
                 {
                     SelfCheck();
                 }
 
-                TranslateMessage(in message);
-                DispatchMessage(in message);
+                PInvoke.TranslateMessage(&message);
+                PInvoke.DispatchMessage(&message);
             }
 
-            KillTimer(0, timer);
+            PInvoke.KillTimer(default, timer);
         }
         catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException)
         {
@@ -163,7 +166,7 @@ public sealed class InputGuard : IDisposable
 
     private void Install()
     {
-        var module = GetModuleHandle(null);
+        var module = PInvoke.GetModuleHandle(default);
         _keyboardHook = SetWindowsHookEx(WhKeyboardLl, _keyboardProc, module, 0);
         _mouseHook = SetWindowsHookEx(WhMouseLl, _mouseProc, module, 0);
         _running = _keyboardHook != 0 && _mouseHook != 0;
@@ -185,7 +188,7 @@ public sealed class InputGuard : IDisposable
     /// Judges the last self-check and sends the next: a check that was sent and not seen within
     /// the echo timeout puts the hooks in again.
     /// </summary>
-    private void SelfCheck()
+    private unsafe void SelfCheck()
     {
         var sent = Interlocked.Read(ref _checkSentAt);
         var seen = Interlocked.Read(ref _checkSeenAt);
@@ -204,8 +207,12 @@ public sealed class InputGuard : IDisposable
         }
 
         Interlocked.Exchange(ref _checkSentAt, Stopwatch.GetTimestamp());
-        var input = new INPUT { Type = 0, Mouse = new MOUSEINPUT { DwFlags = 0x0001, DwExtraInfo = SelfCheckTag } };
-        SendInput(1, [input], Marshal.SizeOf<INPUT>());
+        var input = new INPUT
+        {
+            type = INPUT_TYPE.INPUT_MOUSE,
+            Anonymous = { mi = new MOUSEINPUT { dwFlags = MOUSE_EVENT_FLAGS.MOUSEEVENTF_MOVE, dwExtraInfo = (nuint)SelfCheckTag } },
+        };
+        PInvoke.SendInput(1, &input, sizeof(INPUT));
     }
 
     private nint KeyboardHook(int code, nint wParam, nint lParam)
@@ -295,29 +302,8 @@ public sealed class InputGuard : IDisposable
     [StructLayout(LayoutKind.Sequential)]
     private struct MSLLHOOKSTRUCT { public int X; public int Y; public uint MouseData; public uint Flags; public uint Time; public nint DwExtraInfo; }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG { public nint Hwnd; public uint Message; public nint WParam; public nint LParam; public uint Time; public int X; public int Y; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MOUSEINPUT { public int Dx; public int Dy; public uint MouseData; public uint DwFlags; public uint Time; public nint DwExtraInfo; }
-
-    [StructLayout(LayoutKind.Explicit)]
-    private struct INPUT
-    {
-        [FieldOffset(0)] public uint Type;
-        [FieldOffset(8)] public MOUSEINPUT Mouse;
-    }
-
-    [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookEx(int idHook, HookProc lpfn, nint hMod, uint dwThreadId);
+    [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookEx(int idHook, HookProc lpfn, HINSTANCE hMod, uint dwThreadId);
     [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hhk);
     [DllImport("user32.dll")] private static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern int GetMessage(out MSG lpMsg, nint hWnd, uint min, uint max);
-    [DllImport("user32.dll")] private static extern bool TranslateMessage(in MSG lpMsg);
-    [DllImport("user32.dll")] private static extern nint DispatchMessage(in MSG lpMsg);
     [DllImport("user32.dll")] private static extern bool PostThreadMessage(uint idThread, uint msg, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern nint SetTimer(nint hWnd, nint id, uint elapse, nint proc);
-    [DllImport("user32.dll")] private static extern bool KillTimer(nint hWnd, nint id);
-    [DllImport("user32.dll", SetLastError = true)] private static extern uint SendInput(uint count, INPUT[] inputs, int size);
-    [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandle(string? name);
 }
