@@ -8,6 +8,10 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Galnevia.Host.Platform.Sessions;
 using Microsoft.Win32.SafeHandles;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Security;
+using Windows.Win32.Storage.FileSystem;
 using static Galnevia.Host.Platform.Processes.TokenProcessStart;
 
 namespace Galnevia.Host.Platform.Processes;
@@ -18,12 +22,9 @@ public static class ConsoleSessionLauncher
     private const int TokenSessionId = 12;
     private const uint CreateNoWindow = 0x08000000;
     private const int StartfUseStdHandles = 0x00000100;
-    private const uint GenericWrite = 0x40000000;
-    private const uint FileShareReadWrite = 0x3;
     private const uint OpenAlways = 4;
     private const uint FileAppendData = 0x4;
     private const uint Synchronize = 0x00100000;
-    private const uint WaitTimeout = 0x102;
     private const uint Infinite = 0xFFFFFFFF;
 
     /// <summary>
@@ -32,7 +33,7 @@ public static class ConsoleSessionLauncher
     /// </summary>
     /// <exception cref="InvalidOperationException">No session is attached to the console.</exception>
     /// <exception cref="Win32Exception">Windows refused a step.</exception>
-    public static LaunchResult RunAsSystem(LaunchRequest request)
+    public static unsafe LaunchResult RunAsSystem(LaunchRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
         var session = ConsoleSession.ActiveSessionId;
@@ -41,12 +42,13 @@ public static class ConsoleSessionLauncher
             throw new InvalidOperationException("No session is attached to the console.");
         }
 
-        if (!OpenProcessToken(GetCurrentProcess(), TokenAllAccess, out var own))
+        HANDLE ownToken;
+        if (!PInvoke.OpenProcessToken(PInvoke.GetCurrentProcess(), (TOKEN_ACCESS_MASK)TokenAllAccess, &ownToken))
         {
             throw new Win32Exception(Marshal.GetLastPInvokeError(), "The token of this process could not be opened");
         }
 
-        using (own)
+        using (var own = new SafeAccessTokenHandle(ownToken.Value))
         {
             if (!DuplicatePrimary(own, out var token))
             {
@@ -65,7 +67,7 @@ public static class ConsoleSessionLauncher
         }
     }
 
-    private static LaunchResult Start(LaunchRequest request, SafeAccessTokenHandle token, uint session)
+    private static unsafe LaunchResult Start(LaunchRequest request, SafeAccessTokenHandle token, uint session)
     {
         using var output = OpenOutput(request.StdOutPath);
         using var error = request.StdErrPath is not null && request.StdErrPath == request.StdOutPath ? null : OpenOutput(request.StdErrPath);
@@ -91,71 +93,51 @@ public static class ConsoleSessionLauncher
         }
 
         using var process = new SafeProcessHandle(information.Process, ownsHandle: true);
-        CloseHandle(information.Thread);
+        var handle = new HANDLE(information.Process);
+        PInvoke.CloseHandle(new HANDLE(information.Thread));
         if (request.WaitTimeout is not { } wait)
         {
             return new LaunchResult(information.ProcessId, session, TimedOut: false, ExitCode: null);
         }
 
         var milliseconds = wait == Timeout.InfiniteTimeSpan ? Infinite : (uint)Math.Clamp(wait.TotalMilliseconds, 0, Infinite - 1);
-        if (WaitForSingleObject(process, milliseconds) == WaitTimeout)
+        if (PInvoke.WaitForSingleObject(handle, milliseconds) == WAIT_EVENT.WAIT_TIMEOUT)
         {
             if (request.KillOnTimeout)
             {
-                TerminateProcess(process, unchecked((uint)-1));
+                PInvoke.TerminateProcess(handle, unchecked((uint)-1));
             }
 
             return new LaunchResult(information.ProcessId, session, TimedOut: true, ExitCode: null);
         }
 
+        uint code;
         return new LaunchResult(information.ProcessId, session, TimedOut: false,
-            GetExitCodeProcess(process, out var code) ? code : null);
+            PInvoke.GetExitCodeProcess(handle, &code) ? code : null);
     }
 
     /// <summary>An inheritable handle appending to the file, or null where none is named.</summary>
-    private static SafeFileHandle? OpenOutput(string? path)
+    private static unsafe SafeFileHandle? OpenOutput(string? path)
     {
         if (path is null)
         {
             return null;
         }
 
-        var attributes = new SecurityAttributes { Length = Marshal.SizeOf<SecurityAttributes>(), Inherit = 1 };
-        var handle = CreateFileW(path, FileAppendData | Synchronize, FileShareReadWrite, ref attributes, OpenAlways, 0, IntPtr.Zero);
+        var attributes = new SECURITY_ATTRIBUTES { nLength = (uint)sizeof(SECURITY_ATTRIBUTES), bInheritHandle = true };
+        HANDLE opened;
+        fixed (char* name = path)
+        {
+            opened = PInvoke.CreateFile(name, FileAppendData | Synchronize, FILE_SHARE_MODE.FILE_SHARE_READ | FILE_SHARE_MODE.FILE_SHARE_WRITE,
+                &attributes, (FILE_CREATION_DISPOSITION)OpenAlways, 0, default);
+        }
+
+        var handle = new SafeFileHandle(opened.Value, ownsHandle: true);
         return handle.IsInvalid ? throw new Win32Exception(Marshal.GetLastPInvokeError(), $"'{path}' could not be opened") : handle;
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct SecurityAttributes
-    {
-        public int Length;
-        public IntPtr Descriptor;
-        public int Inherit;
-    }
-
-    [DllImport("kernel32.dll")]
-    private static extern IntPtr GetCurrentProcess();
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool OpenProcessToken(IntPtr process, uint access, out SafeAccessTokenHandle token);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool SetTokenInformation(SafeAccessTokenHandle token, int informationClass, ref uint information, int length);
 
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern SafeFileHandle CreateFileW(string fileName, uint access, uint share, ref SecurityAttributes attributes,
-        uint disposition, uint flags, IntPtr template);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern uint WaitForSingleObject(SafeProcessHandle handle, uint milliseconds);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool TerminateProcess(SafeProcessHandle process, uint exitCode);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetExitCodeProcess(SafeProcessHandle process, out uint exitCode);
 }

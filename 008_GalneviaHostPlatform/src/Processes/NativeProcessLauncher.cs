@@ -10,6 +10,8 @@ using System.Runtime.InteropServices;
 using Galnevia.Host.Platform.Camera;
 using Galnevia.Host.Platform.Sessions;
 using Microsoft.Win32.SafeHandles;
+using Windows.Win32;
+using Windows.Win32.Foundation;
 using static Galnevia.Host.Platform.Processes.TokenProcessStart;
 
 namespace Galnevia.Host.Platform.Processes;
@@ -62,7 +64,7 @@ public static class NativeProcessLauncher
                     throw new Win32Exception(Marshal.GetLastPInvokeError(), $"'{executable}' could not be started in session {session}");
                 }
 
-                CloseHandle(information.Thread);
+                PInvoke.CloseHandle(new HANDLE(information.Thread));
                 return new StartedProcess(new SafeProcessHandle(information.Process, ownsHandle: true), information.ProcessId);
             }
             finally
@@ -73,11 +75,12 @@ public static class NativeProcessLauncher
     }
 
     /// <summary>The token of the user signed in to the session.</summary>
-    private static SafeAccessTokenHandle UserToken(uint session)
+    private static unsafe SafeAccessTokenHandle UserToken(uint session)
     {
-        if (WTSQueryUserToken(session, out var token))
+        HANDLE token;
+        if (PInvoke.WTSQueryUserToken(session, &token))
         {
-            return token;
+            return new SafeAccessTokenHandle(token.Value);
         }
 
         var error = Marshal.GetLastPInvokeError();
@@ -85,9 +88,9 @@ public static class NativeProcessLauncher
         // the token asked for again, and the retry's error is the one that counts.
         if (error == ErrorPrivilegeNotHeld && VirtualCameraSection.EnablePrivilege("SeTcbPrivilege"))
         {
-            if (WTSQueryUserToken(session, out token))
+            if (PInvoke.WTSQueryUserToken(session, &token))
             {
-                return token;
+                return new SafeAccessTokenHandle(token.Value);
             }
 
             error = Marshal.GetLastPInvokeError();
@@ -97,10 +100,6 @@ public static class NativeProcessLauncher
             ? "Nobody is signed in at the console"
             : "The token of the console's user could not be had");
     }
-
-    [DllImport("wtsapi32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool WTSQueryUserToken(uint sessionId, out SafeAccessTokenHandle token);
 
     [DllImport("userenv.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
