@@ -8,6 +8,10 @@
  */
 using System.Runtime.InteropServices;
 using System.Text;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.System.Threading;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Galnevia.Host.Platform.Displays;
 
@@ -57,9 +61,9 @@ public sealed class DesktopIcons : IDesktopIcons
         var count = (int)SendMessage(view, LvmGetItemCount, 0, 0);
         var spacing = (long)SendMessage(view, LvmGetItemSpacing, 0, 0);
         var origin = VirtualOrigin();
-        GetWindowThreadProcessId(view, out var processId);
-        var process = OpenProcess(ProcessAccess, false, processId);
-        if (process == 0)
+        PInvoke.GetWindowThreadProcessId((HWND)view, out var processId);
+        var process = PInvoke.OpenProcess((PROCESS_ACCESS_RIGHTS)ProcessAccess, false, processId);
+        if (process.IsNull)
         {
             return null;
         }
@@ -93,7 +97,7 @@ public sealed class DesktopIcons : IDesktopIcons
         finally
         {
             VirtualFreeEx(process, remote, 0, 0x8000);
-            CloseHandle(process);
+            PInvoke.CloseHandle(process);
         }
     }
 
@@ -131,9 +135,9 @@ public sealed class DesktopIcons : IDesktopIcons
     private Dictionary<IconKey, int> IndexesByKey(nint view)
     {
         var result = new Dictionary<IconKey, int>();
-        GetWindowThreadProcessId(view, out var processId);
-        var process = OpenProcess(ProcessAccess, false, processId);
-        if (process == 0)
+        PInvoke.GetWindowThreadProcessId((HWND)view, out var processId);
+        var process = PInvoke.OpenProcess((PROCESS_ACCESS_RIGHTS)ProcessAccess, false, processId);
+        if (process.IsNull)
         {
             return result;
         }
@@ -155,14 +159,14 @@ public sealed class DesktopIcons : IDesktopIcons
         finally
         {
             VirtualFreeEx(process, remote, 0, 0x8000);
-            CloseHandle(process);
+            PInvoke.CloseHandle(process);
         }
 
         return result;
     }
 
     /// <summary>The text of one item, read through an LVITEMW placed in Explorer's buffer with its text after it.</summary>
-    private static string ItemText(nint process, nint view, nint remote, int index, byte[] local)
+    private static string ItemText(HANDLE process, nint view, nint remote, int index, byte[] local)
     {
         Array.Clear(local);
         var item = new byte[64];
@@ -203,17 +207,14 @@ public sealed class DesktopIcons : IDesktopIcons
         return FindWindowEx(defView, 0, "SysListView32", null);
     }
 
-    private static PixelPoint VirtualOrigin() => new(GetSystemMetrics(76), GetSystemMetrics(77));
+    private static PixelPoint VirtualOrigin() =>
+        new(PInvoke.GetSystemMetrics(SYSTEM_METRICS_INDEX.SM_XVIRTUALSCREEN), PInvoke.GetSystemMetrics(SYSTEM_METRICS_INDEX.SM_YVIRTUALSCREEN));
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint FindWindow(string? className, string? title);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint FindWindowEx(nint parent, nint after, string? className, string? title);
     [DllImport("user32.dll")] private static extern nint SendMessage(nint window, uint message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
-    [DllImport("user32.dll")] private static extern int GetSystemMetrics(int index);
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern nint OpenProcess(uint access, bool inherit, uint processId);
-    [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
-    [DllImport("kernel32.dll")] private static extern nint VirtualAllocEx(nint process, nint address, nuint size, uint type, uint protect);
-    [DllImport("kernel32.dll")] private static extern bool VirtualFreeEx(nint process, nint address, nuint size, uint type);
-    [DllImport("kernel32.dll")] private static extern bool ReadProcessMemory(nint process, nint address, byte[] buffer, int size, out nint read);
-    [DllImport("kernel32.dll")] private static extern bool WriteProcessMemory(nint process, nint address, byte[] buffer, int size, out nint written);
+    [DllImport("kernel32.dll")] private static extern nint VirtualAllocEx(HANDLE process, nint address, nuint size, uint type, uint protect);
+    [DllImport("kernel32.dll")] private static extern bool VirtualFreeEx(HANDLE process, nint address, nuint size, uint type);
+    [DllImport("kernel32.dll")] private static extern bool ReadProcessMemory(HANDLE process, nint address, byte[] buffer, int size, out nint read);
+    [DllImport("kernel32.dll")] private static extern bool WriteProcessMemory(HANDLE process, nint address, byte[] buffer, int size, out nint written);
 }

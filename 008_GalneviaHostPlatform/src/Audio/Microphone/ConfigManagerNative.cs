@@ -1,9 +1,12 @@
 /*
- * The configuration manager calls PnpDriverDeviceReader makes, declared from cfgmgr32.h with
- * plain integers for device nodes and CONFIGRET results: locating a node, reading its status and
- * a registry property, and listing the device instance ids under an enumerator.
+ * The configuration manager calls PnpDriverDeviceReader makes, with plain integers for device
+ * nodes and CONFIGRET results: locating a node (through PInvoke's CM_Locate_DevNode), and, declared
+ * here from cfgmgr32.h, reading its status and a registry property, and listing the device
+ * instance ids under an enumerator.
  */
 using System.Runtime.InteropServices;
+using Windows.Win32;
+using Windows.Win32.Devices.DeviceAndDriverInstallation;
 
 namespace Galnevia.Host.Platform.Audio.Microphone;
 
@@ -11,8 +14,13 @@ internal static unsafe class ConfigManagerNative
 {
     private const string CfgMgr32 = "cfgmgr32.dll";
 
-    [DllImport(CfgMgr32, EntryPoint = "CM_Locate_DevNodeW", ExactSpelling = true, CharSet = CharSet.Unicode)]
-    public static extern uint LocateDevNode(out uint devInst, string deviceId, uint flags);
+    public static uint LocateDevNode(out uint devInst, string deviceId, uint flags)
+    {
+        fixed (char* id = deviceId)
+        {
+            return (uint)PInvoke.CM_Locate_DevNode(out devInst, id, (CM_LOCATE_DEVNODE_FLAGS)flags);
+        }
+    }
 
     [DllImport(CfgMgr32, EntryPoint = "CM_Get_DevNode_Status", ExactSpelling = true)]
     public static extern uint GetDevNodeStatus(out uint status, out uint problemNumber, uint devInst, uint flags);
