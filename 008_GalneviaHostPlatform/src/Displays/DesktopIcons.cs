@@ -42,6 +42,9 @@ public sealed class DesktopIcons : IDesktopIcons
     private const uint ProcessAccess = 0x0008 | 0x0010 | 0x0020 | 0x0400; // VM_OPERATION, VM_READ, VM_WRITE, QUERY_INFORMATION
     private const int TextChars = 260;
 
+    /// <summary>One buffer in Explorer serves the point, the LVITEM and its text in turn.</summary>
+    private const int BufferBytes = 64 + TextChars * 2;
+
     private readonly IDesktopWindows _windows;
 
     public DesktopIcons(IDesktopWindows? windows = null) => _windows = windows ?? new DesktopWindows();
@@ -61,21 +64,11 @@ public sealed class DesktopIcons : IDesktopIcons
         var count = (int)SendMessage(view, LvmGetItemCount, 0, 0);
         var spacing = (long)SendMessage(view, LvmGetItemSpacing, 0, 0);
         var origin = VirtualOrigin();
-        PInvoke.GetWindowThreadProcessId((HWND)view, out var processId);
-        var process = PInvoke.OpenProcess((PROCESS_ACCESS_RIGHTS)ProcessAccess, false, processId);
-        if (process.IsNull)
-        {
-            return null;
-        }
-
-        // One buffer in Explorer serves the point, the LVITEM and its text in turn.
-        var size = 64 + TextChars * 2;
-        var remote = VirtualAllocEx(process, 0, (nuint)size, 0x1000 | 0x2000, 0x04);
-        try
+        return InExplorer(view, (process, remote) =>
         {
             var icons = new List<DesktopIcon>(count);
             var seen = new Dictionary<string, int>(StringComparer.Ordinal);
-            var local = new byte[size];
+            var local = new byte[BufferBytes];
             for (var index = 0; index < count; index++)
             {
                 if (SendMessage(view, LvmGetItemPosition, index, remote) == 0
@@ -86,19 +79,12 @@ public sealed class DesktopIcons : IDesktopIcons
 
                 var x = BitConverter.ToInt32(local, 0);
                 var y = BitConverter.ToInt32(local, 4);
-                var name = ItemText(process, view, remote, index, local);
-                // Names may repeat; each repeat gets the next occurrence number.
-                seen[name] = seen.TryGetValue(name, out var before) ? before + 1 : 0;
-                icons.Add(new DesktopIcon(new IconKey(name, seen[name]), new PixelPoint(x + origin.X, y + origin.Y)));
+                var key = KeyOf(ItemText(process, view, remote, index, local), seen);
+                icons.Add(new DesktopIcon(key, new PixelPoint(x + origin.X, y + origin.Y)));
             }
 
             return new DesktopIconView(icons, (int)(spacing & 0xFFFF), (int)((spacing >> 16) & 0xFFFF));
-        }
-        finally
-        {
-            VirtualFreeEx(process, remote, 0, 0x8000);
-            PInvoke.CloseHandle(process);
-        }
+        });
     }
 
     public int Apply(IReadOnlyList<IconMove> moves)
@@ -132,37 +118,52 @@ public sealed class DesktopIcons : IDesktopIcons
         return taken;
     }
 
-    private Dictionary<IconKey, int> IndexesByKey(nint view)
-    {
-        var result = new Dictionary<IconKey, int>();
-        PInvoke.GetWindowThreadProcessId((HWND)view, out var processId);
-        var process = PInvoke.OpenProcess((PROCESS_ACCESS_RIGHTS)ProcessAccess, false, processId);
-        if (process.IsNull)
+    private static Dictionary<IconKey, int> IndexesByKey(nint view) =>
+        InExplorer(view, (process, remote) =>
         {
-            return result;
-        }
-
-        var size = 64 + TextChars * 2;
-        var remote = VirtualAllocEx(process, 0, (nuint)size, 0x1000 | 0x2000, 0x04);
-        try
-        {
-            var local = new byte[size];
+            var result = new Dictionary<IconKey, int>();
+            var local = new byte[BufferBytes];
             var seen = new Dictionary<string, int>(StringComparer.Ordinal);
             var count = (int)SendMessage(view, LvmGetItemCount, 0, 0);
             for (var index = 0; index < count; index++)
             {
-                var name = ItemText(process, view, remote, index, local);
-                seen[name] = seen.TryGetValue(name, out var before) ? before + 1 : 0;
-                result[new IconKey(name, seen[name])] = index;
+                result[KeyOf(ItemText(process, view, remote, index, local), seen)] = index;
             }
+
+            return result;
+        }) ?? [];
+
+    /// <summary>
+    /// Runs <paramref name="work"/> with the list view's process (Explorer) opened and a buffer of
+    /// <see cref="BufferBytes"/> in it; null when the process cannot be opened.
+    /// </summary>
+    private static T? InExplorer<T>(nint view, Func<HANDLE, nint, T> work)
+        where T : class
+    {
+        PInvoke.GetWindowThreadProcessId((HWND)view, out var processId);
+        var process = PInvoke.OpenProcess((PROCESS_ACCESS_RIGHTS)ProcessAccess, false, processId);
+        if (process.IsNull)
+        {
+            return null;
+        }
+
+        var remote = VirtualAllocEx(process, 0, BufferBytes, 0x1000 | 0x2000, 0x04);
+        try
+        {
+            return work(process, remote);
         }
         finally
         {
             VirtualFreeEx(process, remote, 0, 0x8000);
             PInvoke.CloseHandle(process);
         }
+    }
 
-        return result;
+    /// <summary>The key of an icon by its name: names may repeat, and each repeat gets the next occurrence number.</summary>
+    private static IconKey KeyOf(string name, Dictionary<string, int> seen)
+    {
+        seen[name] = seen.TryGetValue(name, out var before) ? before + 1 : 0;
+        return new IconKey(name, seen[name]);
     }
 
     /// <summary>The text of one item, read through an LVITEMW placed in Explorer's buffer with its text after it.</summary>
