@@ -17,7 +17,7 @@ public static partial class DisplayConfig
 
     /// <summary>The paths and modes of one query; the topology id is 0 unless the current database was asked.</summary>
     /// <exception cref="Win32Exception">Windows refused the query.</exception>
-    private static unsafe DISPLAYCONFIG_PATH_INFO[] QueryPaths(
+    internal static unsafe DISPLAYCONFIG_PATH_INFO[] QueryPaths(
         QUERY_DISPLAY_CONFIG_FLAGS flags, out DISPLAYCONFIG_MODE_INFO[] modes, out DISPLAYCONFIG_TOPOLOGY_ID topology)
     {
         var withTopology = (flags & QUERY_DISPLAY_CONFIG_FLAGS.QDC_DATABASE_CURRENT) != 0;

@@ -5,6 +5,7 @@
  * switch is verified by reading the topology again until it shows what was asked for, or the time
  * runs out; the change says what was tried and what the station shows after it.
  */
+using System.ComponentModel;
 using System.Diagnostics;
 using Windows.Win32;
 using Windows.Win32.Devices.Display;
@@ -145,7 +146,7 @@ public sealed class DisplayTopology
                 attempts.Add($"{strategy}, modes left to Windows: {result}");
             }
         }
-        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException or InvalidOperationException)
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException or InvalidOperationException or Win32Exception)
         {
             return new TopologyChange(false, strategy, Stopwatch.GetElapsedTime(started), TimeSpan.Zero, error.Message,
                 new DisplaySnapshot([], "unknown", 0), attempts, InputDesktop.CurrentName() ?? string.Empty);
@@ -176,34 +177,14 @@ public sealed class DisplayTopology
     /// <summary>Sets the entries' paths on and every other path off; with exact modes, each source gets its size and place.</summary>
     private static unsafe int Supplied(IReadOnlyList<VirtualOnlyEntry> entries, bool exactModes = true)
     {
-        uint pathCount, modeCount;
-        var flags = QUERY_DISPLAY_CONFIG_FLAGS.QDC_ALL_PATHS;
-        var error = PInvoke.GetDisplayConfigBufferSizes(flags, &pathCount, &modeCount);
-        if (error != WIN32_ERROR.ERROR_SUCCESS)
-        {
-            throw new InvalidOperationException($"GetDisplayConfigBufferSizes gave {error}");
-        }
-
-        var paths = new DISPLAYCONFIG_PATH_INFO[pathCount];
-        var modes = new DISPLAYCONFIG_MODE_INFO[modeCount];
-        fixed (DISPLAYCONFIG_PATH_INFO* pathPointer = paths)
-        fixed (DISPLAYCONFIG_MODE_INFO* modePointer = modes)
-        {
-            error = PInvoke.QueryDisplayConfig(flags, &pathCount, pathPointer, &modeCount, modePointer, null);
-        }
-
-        if (error != WIN32_ERROR.ERROR_SUCCESS)
-        {
-            throw new InvalidOperationException($"QueryDisplayConfig gave {error}");
-        }
-
+        var paths = DisplayConfig.QueryPaths(QUERY_DISPLAY_CONFIG_FLAGS.QDC_ALL_PATHS, out _, out _);
         var chosen = new List<DISPLAYCONFIG_PATH_INFO>();
         var chosenModes = new List<DISPLAYCONFIG_MODE_INFO>();
         var usedSources = new HashSet<(long, uint)>();
         foreach (var entry in entries)
         {
             // The first path to the entry's target whose source is still free on its adapter.
-            for (var index = 0; index < pathCount; index++)
+            for (var index = 0; index < paths.Length; index++)
             {
                 var path = paths[index];
                 var adapter = DisplayConfig.ToLong(path.targetInfo.adapterId);
