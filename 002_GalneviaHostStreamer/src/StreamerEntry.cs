@@ -6,6 +6,7 @@
  * anything of Windows is touched. A good command line serves the session until the supervisor
  * asks it to stop (Stopped) or its pipe breaks (SupervisorLost); anything thrown is Crashed.
  */
+using Galnevia.Diagnostics;
 using Galnevia.Host.Platform.Sessions;
 using Galnevia.Host.Runtime;
 using Galnevia.Host.Runtime.Supervisor;
@@ -59,12 +60,13 @@ public static class StreamerEntry
             return StreamerExitCode.NotEnrolled;
         }
 
-        using var loggers = new ProviderLoggerFactory(LogLevel.Information, new StandardErrorLoggerProvider());
+        var recent = new RecentLogBuffer();
+        using var loggers = new ProviderLoggerFactory(LogLevel.Information, new StandardErrorLoggerProvider(), recent);
         try
         {
             // The session is served by StreamerHost until the supervisor's stop, whose reason
             // becomes the exit code.
-            return ExitOf(StreamerHost.ServeAsync(arguments.PipeName, arguments.DataDirectory, config, loggers)
+            return ExitOf(StreamerHost.ServeAsync(arguments.PipeName, arguments.DataDirectory, config, loggers, recent)
                 .GetAwaiter().GetResult());
         }
         catch (Exception error)

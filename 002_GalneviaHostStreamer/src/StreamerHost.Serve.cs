@@ -30,12 +30,10 @@ internal static partial class StreamerHost
     /// streamer to stop or its pipe breaks; gives the reason of the stop.
     /// </summary>
     internal static async Task<SupervisorStopReason> ServeAsync(string pipeName, string dataDirectory, HostConfig config,
-        ILoggerFactory loggers)
+        ILoggerFactory loggers, RecentLogBuffer recent)
     {
         var log = loggers.CreateLogger("Streamer");
         var ownSession = (int)ConsoleSession.CurrentProcessSessionId;
-        var recent = new RecentLogBuffer();
-        loggers.AddProvider(recent);
         using var diagnostics = new StreamerDiagnostics(config, dataDirectory, ProductVersion.Of(Assembly.GetExecutingAssembly()),
             recent, loggers.CreateLogger("Diagnostics"));
         AppDomain.CurrentDomain.UnhandledException += (_, failure) =>
