@@ -115,6 +115,8 @@ internal static partial class StreamerHost
         await using var runtime = new HostRuntime(platform, new ScreenFrameSourceFactory(loggers.CreateLogger("Capture")),
             supervisor, dataDirectory, options, loggers);
         diagnostics.Attach(runtime, driver.GetDiagnostics);
+        // The presence id the server gives this host goes on to the service, which announces it.
+        runtime.Signaling.PresenceReceived += pipe.ReportPresence;
         using var pulse = new PulseSource(new PulseFacts(runtime, injector, selfCheck).Read, pipe.SendPulse,
             loggers.CreateLogger("Pulse"));
 
