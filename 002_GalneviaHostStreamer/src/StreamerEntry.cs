@@ -60,13 +60,14 @@ public static class StreamerEntry
             return StreamerExitCode.NotEnrolled;
         }
 
+        var printed = new StandardErrorLoggerProvider();
         var recent = new RecentLogBuffer();
-        using var loggers = new ProviderLoggerFactory(LogLevel.Information, new StandardErrorLoggerProvider(), recent);
+        using var loggers = new ProviderLoggerFactory(LogLevel.Information, printed, recent);
         try
         {
             // The session is served by StreamerHost until the supervisor's stop, whose reason
             // becomes the exit code.
-            return ExitOf(StreamerHost.ServeAsync(arguments.PipeName, arguments.DataDirectory, config, loggers, recent)
+            return ExitOf(StreamerHost.ServeAsync(arguments.PipeName, arguments.DataDirectory, config, loggers, recent, printed)
                 .GetAwaiter().GetResult());
         }
         catch (Exception error)

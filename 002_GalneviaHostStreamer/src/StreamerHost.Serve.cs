@@ -16,6 +16,7 @@ using Galnevia.Host.Platform.Sessions;
 using Galnevia.Host.Runtime;
 using Galnevia.Host.Runtime.Supervisor;
 using Galnevia.Host.Streamer.Diagnostics;
+using Galnevia.Host.Streamer.Logging;
 using Galnevia.Host.Streamer.Platform;
 using Galnevia.Media;
 using Galnevia.Protocol.Session;
@@ -30,7 +31,7 @@ internal static partial class StreamerHost
     /// streamer to stop or its pipe breaks; gives the reason of the stop.
     /// </summary>
     internal static async Task<SupervisorStopReason> ServeAsync(string pipeName, string dataDirectory, HostConfig config,
-        ILoggerFactory loggers, RecentLogBuffer recent)
+        ILoggerFactory loggers, RecentLogBuffer recent, StandardErrorLoggerProvider printed)
     {
         var log = loggers.CreateLogger("Streamer");
         var ownSession = (int)ConsoleSession.CurrentProcessSessionId;
@@ -49,6 +50,8 @@ internal static partial class StreamerHost
         var events = new LateBoundSessionEventSink();
         var lockState = new LockStateWatcher(events, WorkstationLock.IsLocked, ownSession, loggers.CreateLogger("Lock"));
         var pipe = new NamedPipeSupervisorLink(pipeName, HeartbeatInterval);
+        // The lines the streamer prints go to the service's log as well.
+        printed.Printed += pipe.SendLog;
         // The supervisor's lock notices go to the lock watcher, which tells the session; a move of
         // the console stops a diagnostic recording; everything else goes on to the runtime.
         await using var supervisor = new FilteringSupervisorLink(pipe, change =>

@@ -1,7 +1,8 @@
 /*
  * Gives each category its own logger that writes one line to the standard error per entry. The
  * line holds the local time, the level, the category and the formatted message. When there is an
- * exception, its full text follows on the lines after.
+ * exception, its full text follows on the lines after. Each line is also handed, with its level, to
+ * whoever listens to Printed (the streamer's supervisor link, so the service logs it too).
  */
 using Microsoft.Extensions.Logging;
 
@@ -10,7 +11,10 @@ namespace Galnevia.Host.Streamer.Logging;
 // Writes warnings and worse to the standard error, formatted in place.
 internal sealed class StandardErrorLoggerProvider : ILoggerProvider
 {
-    public ILogger CreateLogger(string categoryName) => new ErrorLogger(categoryName);
+    /// <summary>Raised with the level and the text of every line printed, before it is written.</summary>
+    public event Action<string, string>? Printed;
+
+    public ILogger CreateLogger(string categoryName) => new ErrorLogger(this, categoryName);
 
     public void Dispose()
     {
@@ -18,9 +22,10 @@ internal sealed class StandardErrorLoggerProvider : ILoggerProvider
 
     private sealed class ErrorLogger : ILogger
     {
+        private readonly StandardErrorLoggerProvider _owner;
         private readonly string _category;
 
-        public ErrorLogger(string category) => _category = category;
+        public ErrorLogger(StandardErrorLoggerProvider owner, string category) => (_owner, _category) = (owner, category);
 
         public IDisposable? BeginScope<TState>(TState state) => null;
 
@@ -41,7 +46,9 @@ internal sealed class StandardErrorLoggerProvider : ILoggerProvider
             {
                 // A line reads, for example, "14:03:07.125 Warning Galnevia.Host: message", with
                 // milliseconds after the dot.
-                Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {logLevel} {_category}: {formatter(state, exception)}");
+                var line = $"{DateTime.Now:HH:mm:ss.fff} {logLevel} {_category}: {formatter(state, exception)}";
+                _owner.Printed?.Invoke(logLevel.ToString(), line);
+                Console.Error.WriteLine(line);
                 if (exception != null)
                 {
                     // The exception's text includes its type, message and stack trace, so one
