@@ -389,9 +389,9 @@ internal sealed partial class ClientShell : ApplicationContext
                 return null;
 
             UpdateInfo build;
-            // The update client uses the options' HTTP handler and build verifier and is disposed
-            // right after the latest build is read.
-            using (var updates = new UpdateClient(server, _options.HttpHandler, _options.BuildVerifier))
+            // The update client uses the options' HTTP handler and build verifier (the built-in
+            // keys when none is given) and is disposed right after the latest build is read.
+            using (var updates = new UpdateClient(server, _options.HttpHandler, _options.BuildVerifier ?? UpdateVerifier.BuiltIn))
             {
                 build = await updates.GetLatestAsync(channel, cancellationToken).ConfigureAwait(true);
             }
