@@ -351,7 +351,7 @@ internal sealed partial class ClientShell : ApplicationContext
         string serverText = _builtInServer.Length == 0 ? _settings.ServerUrl : string.Empty;
         // The own identity service's issuer unless the options name another; ShowMethod refuses
         // every server whose issuer does not match this.
-        _identityIssuer = _options.IdentityIssuer ?? "https://id.example/";
+        _identityIssuer = _options.IdentityIssuer ?? OurIdentityService.Issuer;
         _signIn = new SignInForm(serverText, _builtInServer);
         // The form only raises the request; all validation and the probe happen in SignInAsync.
         _signIn.SignInRequested += OnSignInRequested;

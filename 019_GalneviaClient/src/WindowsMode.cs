@@ -436,6 +436,8 @@ internal static class WindowsMode
                 Restart = () => StartAnew(StartupUpdate.WithTray(forwarded, false)),
                 StartInTray = tray,
                 ConnectOnStart = connectTo,
+                // An empty value counts as unset.
+                IdentityIssuer = Environment.GetEnvironmentVariable(OurIdentityService.IssuerVariable) is { Length: > 0 } issuer ? issuer : null,
             };
             shell = new ClientShell(stateDirectory, options);
             // Set only after construction succeeds, so the bring-forward filter never sees a

@@ -13,6 +13,9 @@ internal static class OurIdentityService
     /// </summary>
     public const string Issuer = "https://id.identity-provider.example/";
 
+    /// <summary>Names another issuer for the windows, e.g. an identity service on this machine, in place of <see cref="Issuer"/>.</summary>
+    public const string IssuerVariable = "GALNEVIA_IDENTITY_ISSUER";
+
     /// <summary>Whether two service addresses name the same service: scheme, host and port compared
     /// case-insensitively, the path compared ordinally with trailing slashes ignored; the query is ignored.</summary>
     public static bool Same(string one, string other) =>
