@@ -482,7 +482,7 @@ internal sealed partial class ClientShell : ApplicationContext
             _screens,
             LoginsShown,
             SshKeysShown,
-            null,
+            SystemGraphicsCatalogue.Instance,
             _log,
             GraphicsDevice.SpatialUpscalersAsync,
             GraphicsDevice.SpatialUpscalerReasonsAsync);
