@@ -329,6 +329,7 @@ internal sealed partial class ClientShell : ApplicationContext
             else
                 await api.RemoveDeviceAsync(device.Id).ConfigureAwait(true);
             _log.LogInformation("{Device} is removed from the list", device.Name);
+            _lastAdded = await ReadAddedPcsAsync(api).ConfigureAwait(true) ?? _lastAdded;
             if (_devices is not null)
                 ApplyDevices(_devices, await api.GetDevicesAsync().ConfigureAwait(true));
         }
