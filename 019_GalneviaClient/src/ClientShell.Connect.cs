@@ -94,6 +94,8 @@ internal sealed partial class ClientShell
                 throw new OperationCanceledException(token);
             }
 
+            // Kept for a return: frames and lent are let go of below, once the controller owns them.
+            var (sink, lends) = (frames, lent);
             var controller = new SessionController(session, frames, plan, device.Name, new SessionControllerOptions
             {
                 Upscaler = VideoUpscalerChoices.Parse(_settings.VideoUpscaler),
@@ -102,6 +104,11 @@ internal sealed partial class ClientShell
                 Target = device.Name,
                 Devices = lent,
                 ShowWindows = _options.ShowWindows,
+                // A session the host moves is connected again on the same plan, as 018's ConnectShell brings one back.
+                ComeBack = async (move, cancellationToken) => new SessionReturned(await SessionReturn.ConnectAsync(move,
+                    attempt => CoreClientSession.ConnectAsync(server, tokens, _identity, ClientName, device.Id, plan, sink, attempt,
+                        SessionOptionsFor(plan), lends?.Options, clipboard, _thisPc?.ThisPcDeviceId, keyboard),
+                    TimeProvider.System, cancellationToken).ConfigureAwait(false), lends),
             });
             controller.Finished += OnSessionFinished;
             _session = controller;
