@@ -207,7 +207,7 @@ internal static partial class StartupUpdate
     /// </summary>
     public static StartupOutcome UpdateRunningWindows(bool inTray, IReadOnlyList<string>? args = null)
     {
-        var next = WithTray(_forwarded.Concat(args ?? []), inTray);
+        IReadOnlyList<string> next = [.. WithTray(_forwarded, inTray), .. args ?? []];
         if (InstalledIfNewer() is { } installed)
         {
             return StartFinishing(installed, next) ? StartupOutcome.HandedOver : StartupOutcome.Continue;
