@@ -859,6 +859,8 @@ internal sealed partial class ClientShell : ApplicationContext
     /// </summary>
     protected override void ExitThreadCore()
     {
+        // Said before the shutdown, which may outlast the watcher's patience with a still pulse.
+        WindowPulseWriter.SayLeaving();
         Shutdown();
         base.ExitThreadCore();
     }
