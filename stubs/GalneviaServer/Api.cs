@@ -1,0 +1,142 @@
+/*
+ * Part of the stand-in for the Galnevia server, which cannot be had: the REST routes of 016's
+ * RestRoutes that the project's code calls (017 GalneviaApi, 012 HostEnrollment, 003
+ * HostLifecyclePublisher, 015 HttpReportTransport), with 016's records as bodies. Calls of an
+ * account carry its access token as their bearer; a host's own calls carry its id and secret in
+ * the device headers. A refusal is an ErrorResponse, whose text the callers show.
+ */
+using System.IO.Compression;
+using System.Text.Json;
+using Galnevia.Crypto;
+using Galnevia.Protocol.Reports;
+using Galnevia.Protocol.Rest;
+
+namespace GalneviaServer;
+
+internal static class Api
+{
+    /// <summary>The name the client is known by at the identity service.</summary>
+    public const string ClientId = "galnevia";
+
+    /// <summary>The loopback ports the window's sign-in listens on for the redirect.</summary>
+    private static readonly int[] RedirectPorts = [53682, 53683, 53684];
+
+    public static void Map(WebApplication app, Settings settings, Accounts accounts, Devices devices)
+    {
+        var log = app.Logger;
+        const string device = RestRoutes.Devices + "/{id}";
+
+        app.MapGet(RestRoutes.Health, () => new HealthResponse("ok"));
+
+        app.MapGet(RestRoutes.AuthConfig, (HttpRequest request) => settings.Mode == AuthModes.Oidc
+            ? new AuthConfigResponse(AuthModes.Oidc, Issuer(request), ClientId, ["openid", "profile", "offline_access"], RedirectPorts)
+            : new AuthConfigResponse(AuthModes.Local));
+
+        if (settings.Mode == AuthModes.Local)
+        {
+            app.MapPost(RestRoutes.Login, (LoginRequest body) => accounts.Check(body.Username, body.Password)
+                ? Results.Ok(new LoginResponse(accounts.Issue(body.Username, Accounts.Access), DateTimeOffset.UtcNow + Accounts.AccessLifetime))
+                : Refuse(StatusCodes.Status401Unauthorized, "The account name or the password is wrong."));
+        }
+
+        app.MapGet(RestRoutes.Devices, (HttpRequest request) =>
+            accounts.Bearer(request) is { } account ? Results.Ok(devices.List(account)) : NotSignedIn());
+
+        app.MapDelete(device, (string id, HttpRequest request) => OfAccount(request, id, (_, found) =>
+        {
+            devices.Remove(found);
+            log.LogInformation("Device {Id} ({Name}) removed by its account", found.Id, found.Name);
+            return Results.NoContent();
+        }));
+
+        app.MapPut(device + "/label", (string id, DeviceLabelRequest body, HttpRequest request) => OfAccount(request, id, (_, found) =>
+        {
+            devices.Change(() => found.Label = string.IsNullOrWhiteSpace(body.Label) ? null : body.Label.Trim());
+            return Results.NoContent();
+        }));
+
+        // Every device here is its owner's alone, and the owner removes a device rather than leaving it.
+        app.MapPost(device + "/leave", (string id, HttpRequest request) => OfAccount(request, id, (_, _) =>
+            Refuse(StatusCodes.Status403Forbidden, "This device is your own: remove it instead.")));
+
+        app.MapPost(RestRoutes.EnrollDevice, (EnrollDeviceRequest body, HttpRequest request) =>
+            accounts.Bearer(request) is { } account ? Enroll(account, body.Name, body.IdentityKey) : NotSignedIn());
+
+        app.MapPost(RestRoutes.EnrollmentCodes, (HttpRequest request) =>
+            accounts.Bearer(request) is { } account ? Results.Ok(devices.NewCode(account)) : NotSignedIn());
+
+        app.MapPost(RestRoutes.EnrollWithCode, (EnrollWithCodeRequest body) =>
+            devices.Spend(body.Code ?? "") is { } account
+                ? Enroll(account, body.Name, body.IdentityKey)
+                : Refuse(StatusCodes.Status403Forbidden, "The code is spent, out of date or not one this server gave."));
+
+        app.MapPost(RestRoutes.HostLifecycle, (HostLifecycleEvent body, HttpRequest request) =>
+        {
+            if (Host(request) is not { } host)
+                return NotSignedIn();
+            log.LogInformation("Host {Name} ({Id}): {Kind} (generation {Generation}, #{Sequence})",
+                host.Name, host.Id, body.Kind, body.Generation, body.Sequence);
+            return Results.NoContent();
+        });
+
+        // Reports are kept in the data directory: the envelope as JSON, its files beside it.
+        var reports = Path.Combine(settings.DataDirectory, "reports");
+        app.MapPost(RestRoutes.Reports, async (HttpRequest request) =>
+        {
+            if (Host(request) is null && accounts.Bearer(request) is null)
+                return NotSignedIn();
+            Stream body = request.Headers.ContentEncoding == "gzip" ? new GZipStream(request.Body, CompressionMode.Decompress) : request.Body;
+            var envelope = await JsonSerializer.DeserializeAsync<ReportEnvelope>(body, ReportJson.Options);
+            if (envelope is null)
+                return Refuse(StatusCodes.Status400BadRequest, "The report is empty.");
+            var id = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(reports, id));
+            await File.WriteAllBytesAsync(Path.Combine(reports, id + ".json"), JsonSerializer.SerializeToUtf8Bytes(envelope, ReportJson.Options));
+            log.LogInformation("Report {Id}: {Kind} from the {Side} {Title}", id, envelope.Kind, envelope.Side, envelope.Title);
+            return Results.Ok(new ReportAccepted(id));
+        });
+
+        app.MapPost(RestRoutes.Reports + "/{id}/file", async (string id, HttpRequest request) =>
+        {
+            if (Host(request) is null && accounts.Bearer(request) is null)
+                return NotSignedIn();
+            var folder = Path.Combine(reports, Path.GetFileName(id));
+            if (!Directory.Exists(folder))
+                return Refuse(StatusCodes.Status404NotFound, "No such report.");
+            var name = Path.GetFileName(request.GetTypedHeaders().ContentDisposition?.FileName.Value?.Trim('"') ?? "file");
+            await using (var file = File.Create(Path.Combine(folder, name)))
+                await request.Body.CopyToAsync(file);
+            return Results.NoContent();
+        });
+
+        // The stand-in keeps no vault: the callers read this answer as a vault turned off.
+        app.MapMethods(RestRoutes.Vault + "/{**rest}", ["GET", "PUT", "DELETE"], VaultOff);
+        app.MapGet(RestRoutes.Vault, VaultOff);
+
+        IResult Enroll(string account, string? name, string? identityKey)
+        {
+            if (string.IsNullOrWhiteSpace(name) || !IdentityPublicKey.TryParse(identityKey!, out var key))
+                return Refuse(StatusCodes.Status400BadRequest, "A device needs a name and an identity key.");
+            var (enrolled, secret) = devices.Enroll(account, name.Trim(), key);
+            log.LogInformation("Device {Id} ({Name}) enrolled for {Account}", enrolled.Id, enrolled.Name, account);
+            return Results.Ok(new EnrollDeviceResponse(enrolled.Id, secret));
+        }
+
+        IResult OfAccount(HttpRequest request, string id, Func<string, Device, IResult> then) =>
+            accounts.Bearer(request) is not { } account ? NotSignedIn()
+            : devices.Of(account, id) is { } found ? then(account, found)
+            : Refuse(StatusCodes.Status404NotFound, "Your account has no such device.");
+
+        Device? Host(HttpRequest request) =>
+            devices.Find(request.Headers[RestRoutes.DeviceIdHeader], request.Headers[RestRoutes.DeviceSecretHeader]);
+    }
+
+    /// <summary>The address of this server as the request reached it: the issuer of its identity service.</summary>
+    public static string Issuer(HttpRequest request) => $"{request.Scheme}://{request.Host}{request.PathBase}";
+
+    public static IResult Refuse(int status, string text) => Results.Json(new ErrorResponse(text), statusCode: status);
+
+    private static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
+
+    private static IResult VaultOff() => Refuse(StatusCodes.Status503ServiceUnavailable, "The vault is off on this server.");
+}
