@@ -3,7 +3,7 @@
  * device of one account, kept in devices.json in the data directory (written whole through 005's
  * AtomicFile) so that a host keeps its identity across a restart; of its secret only the SHA-256
  * is kept. The one-time enrollment codes live in memory: they last minutes. Whether a device is
- * online is the host's signalling connection, which is not kept either.
+ * online is the host's signalling connection (Signaling), which is not kept either.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -30,6 +30,9 @@ internal sealed class Device
     public string? Platform { get; set; }
     public IReadOnlyList<HostMonitor>? Monitors { get; set; }
 
+    /// <summary>The accounts the host says it trusts (host.trust), kept for the device.</summary>
+    public IReadOnlyList<Trusted>? Trusted { get; set; }
+
     /// <summary>Whether the host holds its signalling connection now.</summary>
     [JsonIgnore] public bool Online { get; set; }
 
@@ -37,6 +40,9 @@ internal sealed class Device
     public DeviceInfo Listed() =>
         new(Id, Name, Online, IdentityKey, LastSeenAt, Version, Features, null, Label, Platform ?? "windows-x64", Monitors);
 }
+
+/// <summary>One account a host trusts, as its host.trust said.</summary>
+internal sealed record Trusted(string AccountKey, string Account, string Client, string? Scope);
 
 internal sealed class Devices
 {

@@ -3,11 +3,15 @@
  * own code run against it, written from the calls that code makes. It keeps the accounts given on
  * its command line, signs them in with their password or through its own identity service pages,
  * enrolls hosts and lists them as devices of their account, and keeps in its data directory what
- * must outlive a restart. It listens only where its command line says.
+ * must outlive a restart, brokers sessions from a window to a host over its signalling sockets and
+ * 001's rendezvous relay, and signs their tickets. It listens only where its command line says.
  */
+using System.Net;
 using System.Text.Json.Serialization;
 using Galnevia.Crypto;
+using Galnevia.Crypto.Tickets;
 using Galnevia.Protocol.Rest;
+using Galnevia.Transport.Rendezvous;
 using GalneviaServer;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -28,8 +32,14 @@ Directory.CreateDirectory(settings.DataDirectory);
 using var tokenKey = IdentityKeyFile.LoadOrCreate(Path.Combine(settings.DataDirectory, "token.key"));
 var accounts = new Accounts(settings.Accounts, tokenKey);
 var devices = new Devices(settings.DataDirectory);
+// The tickets' key is made on the first start; a build that carries its public half accepts them.
+using var ticketKey = IdentityKeyFile.LoadOrCreate(Path.Combine(settings.DataDirectory, "ticket.key"));
+using var tickets = TicketSigner.FromPkcs8(ticketKey.ExportPkcs8PrivateKey());
+await using var relay = new UdpRendezvousRelayServer(settings.Udp, log: text => app.Logger.LogInformation("{Relay}", text));
+relay.Start();
 
 Api.Map(app, settings, accounts, devices);
+new Signaling(accounts, devices, tickets, relay, app.Logger).Map(app);
 if (settings.Mode == AuthModes.Oidc)
 {
     Identity.Map(app, accounts);
@@ -37,16 +47,18 @@ if (settings.Mode == AuthModes.Oidc)
 
 app.Logger.LogInformation("Galnevia stand-in server: mode {Mode}, accounts {Accounts}, data in {Data}",
     settings.Mode, string.Join(", ", settings.Accounts.Keys), settings.DataDirectory);
+Console.WriteLine($"Tickets are signed with the key a build takes as: -p:GalneviaTicketKey={tickets.PublicKey.ToBase64()}");
 app.Run();
 return 0;
 
 namespace GalneviaServer
 {
     /// <summary>What the command line gives: where to keep the data, the sign-in mode and the accounts.</summary>
-    internal sealed record Settings(string DataDirectory, string Mode, IReadOnlyDictionary<string, string> Accounts)
+    internal sealed record Settings(string DataDirectory, string Mode, IReadOnlyDictionary<string, string> Accounts, IPEndPoint Udp)
     {
         public const string Usage =
-            "usage: GalneviaServer --urls <http://address:port> --data <directory> --accounts <name:password,...> [--mode local|oidc]\n" +
+            "usage: GalneviaServer --urls <http://address:port> --udp <address:port> --data <directory> --accounts <name:password,...> [--mode local|oidc]\n" +
+            "  --udp: where the rendezvous relay of the sessions listens;\n" +
             "  --mode local (the default): the server keeps the accounts' passwords itself (auth/login, enroll --user);\n" +
             "  --mode oidc: people sign in at this server's own identity service pages; hosts enroll with a code.";
 
@@ -65,8 +77,9 @@ namespace GalneviaServer
 
             return string.IsNullOrEmpty(configuration["urls"]) || configuration["data"] is not { Length: > 0 } data
                 || accounts.Count == 0 || mode is not (AuthModes.Local or AuthModes.Oidc)
+                || !IPEndPoint.TryParse(configuration["udp"] ?? "", out var udp) || udp.Port == 0
                 ? null
-                : new Settings(Path.GetFullPath(data), mode, accounts);
+                : new Settings(Path.GetFullPath(data), mode, accounts, udp);
         }
     }
 }

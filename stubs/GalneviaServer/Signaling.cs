@@ -1,0 +1,266 @@
+/*
+ * Part of the stand-in for the Galnevia server, which cannot be had: the signalling WebSockets of
+ * 016's SignalingRoutes, speaking 016's SignalingJson. A host says hello with its device id and
+ * secret and is online while its socket lasts; a window says hello with its access token and its
+ * identity key. A window's session request for a device of its own account becomes a session: a
+ * session id, a connect key and the two session tokens, registered with 001's own
+ * UdpRendezvousRelayServer, and a ticket signed with 005's TicketSigner over the two identity keys
+ * and the device. The host gets the offer, its answer goes to the window as ready or failed, and
+ * an end from either side, or its socket going away, reaches the other. Only devices of the
+ * window's own account are offered, so no offer asks the person at the PC.
+ */
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using Galnevia.Crypto;
+using Galnevia.Crypto.Tickets;
+using Galnevia.Protocol;
+using Galnevia.Protocol.Signaling;
+using Galnevia.Transport.Rendezvous;
+
+namespace GalneviaServer;
+
+internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner tickets, UdpRendezvousRelayServer relay, ILogger log)
+{
+    /// <summary>How long the relay keeps a session whose peers have not come, as long as a ticket lets them start.</summary>
+    private static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(2);
+
+    private readonly ConcurrentDictionary<string, Peer> _hosts = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<SessionId, Session> _sessions = new();
+
+    /// <summary>A session from its request to its end.</summary>
+    private sealed record Session(string DeviceId, Peer Client, Peer Host, SessionReadySignal Ready);
+
+    public void Map(WebApplication app)
+    {
+        app.UseWebSockets();
+        app.Map(SignalingRoutes.Host, context => ServeAsync(context, ServeHostAsync));
+        app.Map(SignalingRoutes.Client, context => ServeAsync(context, ServeClientAsync));
+    }
+
+    private static async Task ServeAsync(HttpContext context, Func<Peer, HttpRequest, Task> serve)
+    {
+        if (!context.WebSockets.IsWebSocketRequest)
+        {
+            context.Response.StatusCode = StatusCodes.Status400BadRequest;
+            return;
+        }
+        using var socket = await context.WebSockets.AcceptWebSocketAsync();
+        await serve(new Peer(socket), context.Request);
+    }
+
+    private async Task ServeHostAsync(Peer peer, HttpRequest request)
+    {
+        if (await peer.ReceiveAsync() is not HostHelloSignal hello)
+            return;
+        if (devices.Find(hello.DeviceId, hello.DeviceSecret) is not { } device)
+        {
+            await peer.SendAsync(new HostRejectedSignal("This device is not enrolled at this server.", ""));
+            return;
+        }
+
+        devices.Change(() =>
+        {
+            (device.Online, device.LastSeenAt, device.Version, device.Features) = (true, DateTimeOffset.UtcNow, hello.AppVersion, hello.Features);
+            (device.Platform, device.Monitors) = (hello.Platform, hello.Monitors ?? device.Monitors);
+        });
+        _hosts[device.Id] = peer;
+        await peer.SendAsync(new HostWelcomeSignal(UdpEndpoint(request), DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        log.LogInformation("Host {Name} ({Id}) online, version {Version}", device.Name, device.Id, hello.AppVersion);
+        try
+        {
+            while (await peer.ReceiveAsync() is { } message)
+            {
+                switch (message)
+                {
+                    case PingSignal:
+                        await peer.SendAsync(new PongSignal());
+                        break;
+                    case HostMonitorsSignal monitors:
+                        devices.Change(() => device.Monitors = monitors.Monitors);
+                        break;
+                    case HostTrustSignal trust:
+                        devices.Change(() => device.Trusted = [.. (device.Trusted ?? []).Where(kept => (kept.AccountKey, kept.Client) != (trust.AccountKey, trust.Client)),
+                            .. trust.Action == HostTrustActions.Added ? [new Trusted(trust.AccountKey, trust.Account, trust.Client, trust.Scope)] : Array.Empty<Trusted>()]);
+                        break;
+                    case SessionAnswerSignal answer when _sessions.TryGetValue(answer.SessionId, out var session) && session.Host == peer:
+                        if (answer.Accepted)
+                            await session.Client.SendAsync(session.Ready with { Trusted = answer.Trusted, TrustScope = answer.TrustScope });
+                        else if (Forget(answer.SessionId, peer) is { } refused)
+                            await refused.Client.SendAsync(new SessionFailedSignal(refused.Ready.RequestId, answer.Reason ?? SignalingReasons.Declined));
+                        log.LogInformation("Session {Session}: the host {Answer}", answer.SessionId, answer.Accepted ? "accepted" : "refused: " + answer.Reason);
+                        break;
+                    case SessionEndSignal end:
+                        await EndAsync(end.SessionId, end.Reason, peer);
+                        break;
+                }
+            }
+        }
+        finally
+        {
+            if (_hosts.TryRemove(new KeyValuePair<string, Peer>(device.Id, peer)))
+                devices.Change(() => (device.Online, device.LastSeenAt) = (false, DateTimeOffset.UtcNow));
+            await EndAllAsync(peer, "the PC went offline");
+            log.LogInformation("Host {Name} ({Id}) offline", device.Name, device.Id);
+        }
+    }
+
+    private async Task ServeClientAsync(Peer peer, HttpRequest request)
+    {
+        if (await peer.ReceiveAsync() is not ClientHelloSignal hello)
+            return;
+        var account = accounts.Read(hello.AccessToken, Accounts.Access);
+        if (account is null || !IdentityPublicKey.TryParse(hello.IdentityKey, out var clientKey))
+        {
+            await peer.SendAsync(new ClientRejectedSignal(account is null ? SignalingReasons.AccessTokenExpired : "The identity key cannot be used.", ""));
+            return;
+        }
+
+        var token = hello.AccessToken;
+        await peer.SendAsync(new ClientWelcomeSignal(UdpEndpoint(request), DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        try
+        {
+            while (await peer.ReceiveAsync() is { } message)
+            {
+                switch (message)
+                {
+                    case PingSignal:
+                        await peer.SendAsync(new PongSignal());
+                        break;
+                    case TokenRefreshSignal refresh when accounts.Read(refresh.AccessToken, Accounts.Access) == account:
+                        token = refresh.AccessToken;
+                        await peer.SendAsync(new TokenRefreshedSignal());
+                        break;
+                    case TokenRefreshSignal:
+                        await peer.SendAsync(new TokenRejectedSignal("The token is out of date or of another account."));
+                        break;
+                    case SessionRequestSignal asked:
+                        var refusal = accounts.Read(token, Accounts.Access) != account ? SignalingReasons.AccessTokenExpired
+                            : devices.Of(account, asked.DeviceId) is not { } device ? "The PC is not one of your account's devices."
+                            : !_hosts.TryGetValue(device.Id, out var host) ? "The PC is not online."
+                            : await OfferAsync(asked, device, host, peer, hello.ClientName, clientKey, account);
+                        if (refusal is not null)
+                            await peer.SendAsync(new SessionFailedSignal(asked.RequestId, refusal));
+                        break;
+                    case SessionEndSignal end:
+                        await EndAsync(end.SessionId, end.Reason, peer);
+                        break;
+                }
+            }
+        }
+        finally
+        {
+            await EndAllAsync(peer, "the client went away");
+        }
+    }
+
+    /// <summary>Makes the session and offers it to the host; null once offered.</summary>
+    private async Task<string?> OfferAsync(SessionRequestSignal asked, Device device, Peer host, Peer client,
+        string clientName, IdentityPublicKey clientKey, string account)
+    {
+        SessionId.TryParse(Random(), out var id);
+        SessionToken.TryParse(Random(), out var rendezvous);
+        SessionToken.TryParse(Random(), out var relayed);
+        var connectKey = Random();
+        // The ticket carries every grant: the stand-in keeps no plans of its own.
+        var ticket = Convert.ToBase64String(tickets.Issue(id.ToArray(), DateTimeOffset.UtcNow.ToUnixTimeSeconds(), clientKey,
+            IdentityPublicKey.Parse(device.IdentityKey), Convert.FromHexString(device.Id), TicketLimits.Full).Bytes.Span);
+
+        relay.AddSession(id, rendezvous, relayed, SessionLifetime);
+        _sessions[id] = new Session(device.Id, client, host,
+            new SessionReadySignal(asked.RequestId, id, device.IdentityKey, connectKey, rendezvous, relayed, ticket));
+        log.LogInformation("Session {Session}: {Account} ({Client}) asks for {Name}", id, account, clientName, device.Name);
+        await host.SendAsync(new SessionOfferSignal(id, clientName, clientKey.ToBase64(), connectKey, rendezvous, relayed, Ticket: ticket));
+        return null;
+    }
+
+    /// <summary>Ends a session that <paramref name="from"/> takes part in, and tells the other side.</summary>
+    private async Task EndAsync(SessionId id, string? reason, Peer from)
+    {
+        if (Forget(id, from) is { } session)
+        {
+            await (session.Host == from ? session.Client : session.Host).SendAsync(new SessionEndSignal(id, reason));
+            log.LogInformation("Session {Session} ended: {Reason}", id, reason);
+        }
+    }
+
+    private async Task EndAllAsync(Peer gone, string reason)
+    {
+        foreach (var (id, session) in _sessions)
+        {
+            if (session.Host == gone || session.Client == gone)
+                await EndAsync(id, reason, gone);
+        }
+    }
+
+    private Session? Forget(SessionId id, Peer party)
+    {
+        if (!_sessions.TryGetValue(id, out var session) || (session.Host != party && session.Client != party) || !_sessions.TryRemove(id, out _))
+            return null;
+        relay.RemoveSession(id);
+        return session;
+    }
+
+    /// <summary>The relay's UDP endpoint at the host name the request reached this server by.</summary>
+    private string UdpEndpoint(HttpRequest request) => $"{request.Host.Host}:{relay.LocalEndPoint.Port}";
+
+    private static string Random() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+
+    /// <summary>One signalling socket: whole frames in, sends one at a time.</summary>
+    private sealed class Peer(WebSocket socket)
+    {
+        private readonly SemaphoreSlim _sending = new(1, 1);
+
+        public async Task SendAsync(SignalingMessage message)
+        {
+            await _sending.WaitAsync();
+            try
+            {
+                if (socket.State == WebSocketState.Open)
+                    await socket.SendAsync(SignalingJson.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, default);
+            }
+            catch (WebSocketException)
+            {
+            }
+            finally
+            {
+                _sending.Release();
+            }
+        }
+
+        /// <summary>The next frame that reads as a message; null once the socket closes.</summary>
+        public async Task<SignalingMessage?> ReceiveAsync()
+        {
+            var buffer = new byte[16 * 1024];
+            try
+            {
+                while (true)
+                {
+                    var length = 0;
+                    var usable = true;
+                    ValueWebSocketReceiveResult result;
+                    do
+                    {
+                        // A frame larger than the buffer is read to its end and dropped.
+                        result = await socket.ReceiveAsync(usable ? buffer.AsMemory(length) : buffer, default);
+                        length += usable ? result.Count : 0;
+                        usable &= length < buffer.Length || result.EndOfMessage;
+                    }
+                    while (!result.EndOfMessage && result.MessageType != WebSocketMessageType.Close);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                        return null;
+                    if (usable)
+                    {
+                        try { return SignalingJson.Deserialize(buffer.AsMemory(0, length)); }
+                        catch (SignalingFormatException) { }
+                    }
+                }
+            }
+            catch (WebSocketException)
+            {
+                return null;
+            }
+        }
+    }
+}
