@@ -74,8 +74,11 @@ internal static class Api
         {
             if (Host(request) is not { } host)
                 return NotSignedIn();
-            log.LogInformation("Host {Name} ({Id}): {Kind} (generation {Generation}, #{Sequence})",
-                host.Name, host.Id, body.Kind, body.Generation, body.Sequence);
+            // The event names the connection it was seen on by its presence id: one of an earlier
+            // connection arrives late, and says nothing of the one the host holds now.
+            log.LogInformation("Host {Name} ({Id}): {Kind} (generation {Generation}, #{Sequence}), {Of}",
+                host.Name, host.Id, body.Kind, body.Generation, body.Sequence,
+                body.PresenceId is null ? "of no connection" : body.PresenceId == host.Presence ? "of its latest connection" : "of an earlier connection");
             return Results.NoContent();
         });
 

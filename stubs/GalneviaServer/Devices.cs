@@ -36,6 +36,9 @@ internal sealed class Device
     /// <summary>Whether the host holds its signalling connection now.</summary>
     [JsonIgnore] public bool Online { get; set; }
 
+    /// <summary>The presence id given to the host's latest signalling connection (host.welcome).</summary>
+    [JsonIgnore] public string? Presence { get; set; }
+
     /// <summary>The device as the list of its account shows it.</summary>
     public DeviceInfo Listed() =>
         new(Id, Name, Online, IdentityKey, LastSeenAt, Version, Features, null, Label, Platform ?? "windows-x64", Monitors);

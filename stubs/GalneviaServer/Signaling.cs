@@ -1,8 +1,8 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the signalling WebSockets of
  * 016's SignalingRoutes, speaking 016's SignalingJson. A host says hello with its device id and
- * secret and is online while its socket lasts; a window says hello with its access token and its
- * identity key. A window's session request for a device of its own account becomes a session: a
+ * secret, is welcomed with a presence id for this connection and is online while its socket
+ * lasts; a window says hello with its access token and its identity key. A window's session request for a device of its own account becomes a session: a
  * session id, a connect key and the two session tokens, registered with 001's own
  * UdpRendezvousRelayServer, and a ticket signed with 005's TicketSigner over the two identity keys
  * and the device. The host gets the offer, its answer goes to the window as ready or failed, and
@@ -60,13 +60,16 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
             return;
         }
 
+        // Each connection gets a presence id of its own (a GUID in "N" form, as the host's service
+        // takes it), which the host's lifecycle events then name.
+        var presence = Guid.NewGuid().ToString("N");
         devices.Change(() =>
         {
             (device.Online, device.LastSeenAt, device.Version, device.Features) = (true, DateTimeOffset.UtcNow, hello.AppVersion, hello.Features);
-            (device.Platform, device.Monitors) = (hello.Platform, hello.Monitors ?? device.Monitors);
+            (device.Platform, device.Monitors, device.Presence) = (hello.Platform, hello.Monitors ?? device.Monitors, presence);
         });
         _hosts[device.Id] = peer;
-        await peer.SendAsync(new HostWelcomeSignal(UdpEndpoint(request), DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        await peer.SendAsync(new HostWelcomeSignal(UdpEndpoint(request), DateTimeOffset.UtcNow.ToUnixTimeSeconds(), presence));
         log.LogInformation("Host {Name} ({Id}) online, version {Version}", device.Name, device.Id, hello.AppVersion);
         try
         {
