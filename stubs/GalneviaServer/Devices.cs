@@ -1,9 +1,10 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the enrolled hosts, each a
  * device of one account, kept in devices.json in the data directory (written whole through 005's
- * AtomicFile) so that a host keeps its identity across a restart; of its secret only the SHA-256
- * is kept. The one-time enrollment codes live in memory: they last minutes. Whether a device is
- * online is the host's signalling connection (Signaling), which is not kept either.
+ * AtomicFile) so that a host keeps its identity and its nine-digit number across a restart; of
+ * its secret only the SHA-256 is kept. The one-time enrollment codes live in memory: they last
+ * minutes. Whether a device is online is the host's signalling connection (Signaling), which is
+ * not kept either.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -23,6 +24,10 @@ internal sealed class Device
     public required string Owner { get; set; }
     public required string Name { get; set; }
     public required string IdentityKey { get; set; }
+
+    /// <summary>The nine digits (016's DeviceNumber) a person of another account asks for it by.</summary>
+    public string? Number { get; set; }
+
     public string? Label { get; set; }
     public DateTimeOffset? LastSeenAt { get; set; }
     public string? Version { get; set; }
@@ -41,7 +46,7 @@ internal sealed class Device
 
     /// <summary>The device as the list of its account shows it.</summary>
     public DeviceInfo Listed() =>
-        new(Id, Name, Online, IdentityKey, LastSeenAt, Version, Features, null, Label, Platform ?? "windows-x64", Monitors);
+        new(Id, Name, Online, IdentityKey, LastSeenAt, Version, Features, Number, Label, Platform ?? "windows-x64", Monitors);
 }
 
 /// <summary>One account a host trusts, as its host.trust said.</summary>
@@ -74,7 +79,12 @@ internal sealed class Devices
             Id = Guid.NewGuid().ToString("N"), SecretHash = Hash(secret), Owner = owner, Name = name,
             IdentityKey = identityKey.ToBase64(),
         };
-        Change(() => _devices[device.Id] = device);
+        Change(() =>
+        {
+            while (device.Number is null || _devices.Values.Any(other => other.Number == device.Number))
+                device.Number = RandomNumberGenerator.GetInt32(DeviceNumber.Smallest, DeviceNumber.Largest + 1).ToString();
+            _devices[device.Id] = device;
+        });
         return (device, secret);
     }
 
@@ -114,6 +124,13 @@ internal sealed class Devices
     {
         lock (_gate)
             return _devices.TryGetValue(id, out var device) && device.Owner == owner ? device : null;
+    }
+
+    /// <summary>The device with this number, of whichever account, or null.</summary>
+    public Device? Numbered(string number)
+    {
+        lock (_gate)
+            return _devices.Values.FirstOrDefault(device => device.Number == number);
     }
 
     /// <summary>The devices of the account as its list shows them.</summary>

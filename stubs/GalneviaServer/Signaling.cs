@@ -6,16 +6,21 @@
  * session id, a connect key and the two session tokens, registered with 001's own
  * UdpRendezvousRelayServer, and a ticket signed with 005's TicketSigner over the two identity keys
  * and the device. The host gets the offer, its answer goes to the window as ready or failed, and
- * an end from either side, or its socket going away, reaches the other. Only devices of the
- * window's own account are offered, so no offer asks the person at the PC.
+ * an end from either side, or its socket going away, reaches the other. A request may name a
+ * device by its nine-digit number instead: one of another account is offered with a SessionAsk
+ * (the account, the seconds the person at the PC has, the purpose, the SSH key and a key of the
+ * account the host keeps trust under), the window is told session.asking, and the host's answer
+ * goes back as before. Another account's device named by its id is refused.
  */
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
+using System.Text;
 using Galnevia.Crypto;
 using Galnevia.Crypto.Tickets;
 using Galnevia.Protocol;
+using Galnevia.Protocol.Rest;
 using Galnevia.Protocol.Signaling;
 using Galnevia.Transport.Rendezvous;
 
@@ -25,6 +30,9 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
 {
     /// <summary>How long the relay keeps a session whose peers have not come, as long as a ticket lets them start.</summary>
     private static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(2);
+
+    /// <summary>The seconds the person at a PC has to answer: within the 15 s a window's request waits (017 RemoteSessionOptions.RequestTimeout).</summary>
+    private const int AskSeconds = 15;
 
     private readonly ConcurrentDictionary<string, Peer> _hosts = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<SessionId, Session> _sessions = new();
@@ -139,10 +147,18 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
                         await peer.SendAsync(new TokenRejectedSignal("The token is out of date or of another account."));
                         break;
                     case SessionRequestSignal asked:
+                        // A number names a device of any account; the person at one of another account is asked.
+                        var number = DeviceNumber.Normalize(asked.DeviceId);
+                        var device = number is null ? devices.Of(account, asked.DeviceId) : devices.Numbered(number);
+                        var ask = device is not null && device.Owner != account
+                            ? new SessionAsk(account, AskSeconds, asked.Purpose, asked.SshKey, AccountKey(account))
+                            : null;
                         var refusal = accounts.Read(token, Accounts.Access) != account ? SignalingReasons.AccessTokenExpired
-                            : devices.Of(account, asked.DeviceId) is not { } device ? "The PC is not one of your account's devices."
+                            : device is null ? number is null ? "The PC is not one of your account's devices." : SignalingReasons.UnknownNumber
+                            : ask is null && asked.Purpose == SessionPurposes.Trust ? SignalingReasons.TrustOwnPc
                             : !_hosts.TryGetValue(device.Id, out var host) ? "The PC is not online."
-                            : await OfferAsync(asked, device, host, peer, hello.ClientName, clientKey, account);
+                            : (ask is null ? null : CannotAsk(device, asked.Purpose))
+                                ?? await OfferAsync(asked, device, host, peer, hello.ClientName, clientKey, account, ask);
                         if (refusal is not null)
                             await peer.SendAsync(new SessionFailedSignal(asked.RequestId, refusal));
                         break;
@@ -160,7 +176,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
 
     /// <summary>Makes the session and offers it to the host; null once offered.</summary>
     private async Task<string?> OfferAsync(SessionRequestSignal asked, Device device, Peer host, Peer client,
-        string clientName, IdentityPublicKey clientKey, string account)
+        string clientName, IdentityPublicKey clientKey, string account, SessionAsk? ask)
     {
         SessionId.TryParse(Random(), out var id);
         SessionToken.TryParse(Random(), out var rendezvous);
@@ -173,10 +189,25 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
         relay.AddSession(id, rendezvous, relayed, SessionLifetime);
         _sessions[id] = new Session(device.Id, client, host,
             new SessionReadySignal(asked.RequestId, id, device.IdentityKey, connectKey, rendezvous, relayed, ticket));
-        log.LogInformation("Session {Session}: {Account} ({Client}) asks for {Name}", id, account, clientName, device.Name);
-        await host.SendAsync(new SessionOfferSignal(id, clientName, clientKey.ToBase64(), connectKey, rendezvous, relayed, Ticket: ticket));
+        log.LogInformation("Session {Session}: {Account} ({Client}) asks for {Name}{Asked}", id, account, clientName, device.Name,
+            ask is null ? "" : ", by its number: the person at it is asked");
+        if (ask is not null)
+            await client.SendAsync(new SessionAskingSignal(asked.RequestId, ask.Seconds));
+        await host.SendAsync(new SessionOfferSignal(id, clientName, clientKey.ToBase64(), connectKey, rendezvous, relayed, ask, ticket));
         return null;
     }
+
+    /// <summary>Why the host cannot ask about this purpose: it announced no such question in its hello. Null when it can.</summary>
+    private static string? CannotAsk(Device device, string? purpose)
+    {
+        var (feature, reason) = SessionPurposes.IsSsh(purpose) ? (HostCapabilities.AskSsh, SignalingReasons.CannotAskSsh)
+            : purpose == SessionPurposes.Trust ? (HostCapabilities.AskTrust, SignalingReasons.CannotAskTrust)
+            : (HostCapabilities.AskToConnect, SignalingReasons.CannotAsk);
+        return device.Features?.Contains(feature) == true ? null : reason;
+    }
+
+    /// <summary>The key a host keeps trust of the account under: 16 bytes in lower-case hex, as 005's owner proofs carry one, the same every time.</summary>
+    private static string AccountKey(string account) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(account))[..16]);
 
     /// <summary>Ends a session that <paramref name="from"/> takes part in, and tells the other side.</summary>
     private async Task EndAsync(SessionId id, string? reason, Peer from)
