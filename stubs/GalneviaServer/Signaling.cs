@@ -2,8 +2,9 @@
  * Part of the stand-in for the Galnevia server, which cannot be had: the signalling WebSockets of
  * 016's SignalingRoutes, speaking 016's SignalingJson. A host says hello with its device id and
  * secret, is welcomed with a presence id for this connection and is online while its socket
- * lasts; a window says hello with its access token and its identity key. A window's session request for a device of its own account becomes a session: a
- * session id, a connect key and the two session tokens, registered with 001's own
+ * lasts; a window says hello with its access token and its identity key. A window's session
+ * request for a device of its own account becomes a session: a session id, a connect key and the
+ * two session tokens, registered with 001's own
  * UdpRendezvousRelayServer, and a ticket signed with 005's TicketSigner over the two identity keys
  * and the device. The host gets the offer, its answer goes to the window as ready or failed, and
  * an end from either side, or its socket going away, reaches the other. A request may name a
