@@ -1,9 +1,11 @@
 /*
  * The executable's own start, without Windows: the help lists the modes through Program.Main, and
- * the keyboard dump refuses arguments it does not know before it touches a keyboard.
+ * the keyboard dump refuses arguments it does not know before it touches a keyboard, and the
+ * snapshot a line without its file.
  */
 using System.Reflection;
 using Galnevia.Client;
+using Galnevia.Host.Service.Diagnostics;
 
 namespace Galnevia.Tests.Client;
 
@@ -35,6 +37,15 @@ public sealed class ProgramTests
 
         Assert.Equal(2, code);
         Assert.Contains("keyboard-dump --out <dir>", error);
+    }
+
+    [Fact]
+    public void SnapshotWithoutItsFileTakesNoSwitchForTheFile()
+    {
+        var (code, _, error) = ConsoleCapture.Run(() => SnapshotMode.Run(["--snapshot", "--machine"]));
+
+        Assert.Equal(2, code);
+        Assert.Contains("--snapshot <file> [--machine]", error);
     }
 }
 
