@@ -43,8 +43,9 @@ internal static class ProtectedRecordFile
     internal readonly record struct Stamp(long Length, long LastWriteTicks);
 
     /// <summary>
-    /// The access of this process's Windows account: it owns new records, and it, the system and
-    /// the administrators are trusted.
+    /// The access of the data directory (as the service's DataDirectoryAccess gives it): the
+    /// administrators own new records, and the system and the administrators are trusted, so a
+    /// record that an administrator writes is one that the service, running as the system, reads.
     /// </summary>
     [SupportedOSPlatform("windows")]
     internal static Access WindowsAccess => Current.Access;
@@ -265,11 +266,8 @@ internal static class ProtectedRecordFile
 
         private static Access Make()
         {
-            using var identity = WindowsIdentity.GetCurrent();
-            var user = identity.User ?? throw new InvalidOperationException("This process has no Windows account.");
-            return new Access(user, new HashSet<SecurityIdentifier>
+            return new Access(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), new HashSet<SecurityIdentifier>
             {
-                user,
                 new(WellKnownSidType.LocalSystemSid, null),
                 new(WellKnownSidType.BuiltinAdministratorsSid, null),
             });

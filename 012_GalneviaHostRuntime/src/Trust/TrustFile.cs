@@ -185,14 +185,14 @@ public static class TrustFile
     }
 
     /// <summary>
-    /// The access for this process's Windows account, created once on first use.
+    /// The access of the records in the data directory, created once on first use.
     /// </summary>
     [SupportedOSPlatform("windows")]
     private static class WindowsPermissions
     {
         /// <summary>
-        /// Kept in its own nested class so this initializer, which reads this process's Windows
-        /// identity, runs only when WindowsAccess is first used, after an OperatingSystem.IsWindows
+        /// Kept in its own nested class so this initializer, which makes Windows SIDs, runs only
+        /// when WindowsAccess is first used, after an OperatingSystem.IsWindows
         /// check has passed.
         /// </summary>
         internal static readonly Access Access = new(ProtectedRecordFile.WindowsAccess.Owner, ProtectedRecordFile.WindowsAccess.TrustedSids);
