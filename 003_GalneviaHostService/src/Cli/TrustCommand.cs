@@ -8,6 +8,7 @@
 using System.Globalization;
 using System.Security.Principal;
 using Galnevia.Host.Core;
+using Galnevia.Host.Platform.Processes;
 using Galnevia.Host.Platform.Sessions;
 using Galnevia.Host.Runtime;
 using Galnevia.Host.Runtime.Trust;
@@ -247,17 +248,15 @@ internal static class TrustCommand
             : Done(environment, $"No longer trusted: {what}.");
     }
 
-    /// <summary>The account of Windows signed in at the console, or null where nobody is.</summary>
+    /// <summary>
+    /// The account of Windows signed in at the console, or null where nobody is or it cannot be told.
+    /// Read from the session's user and domain names, which an administrator may ask for (the
+    /// session's token is for the system only).
+    /// </summary>
     internal static WindowsAccount ConsoleAccount()
-    {
-        var session = ConsoleSession.ActiveSessionId;
-        if (session == ConsoleSession.NoSession || ConsoleSession.UserSid(session) is not { } sid)
-        {
-            return null!;
-        }
-
-        return WindowsPipeCallers.AccountOf(sid);
-    }
+        => WindowsProcessSystem.ConsoleAccountSid(ConsoleSession.ActiveSessionId) is { } sid
+            ? WindowsPipeCallers.AccountOf(sid)
+            : null!;
 
     /// <summary>Whether the account is in the local Administrators group; null where that cannot be told.</summary>
     internal static bool? IsWindowsAdministrator(string name)

@@ -345,7 +345,7 @@ internal sealed partial class WindowsProcessSystem : IProcessSystem
     /// The account of the user signed in at the console, as a string a program's account is
     /// compared with; null when that is not known, so that every program counts as another
     /// account's.
-    private static string? ConsoleAccountSid(uint session)
+    internal static string? ConsoleAccountSid(uint session)
     {
         if (session == ConsoleSession.NoSession)
         {
