@@ -65,6 +65,12 @@ internal sealed class SetupRun
             {
                 result = Fail(SetupExit.Unsupported, unsupported);
             }
+            else if (!_command.Remove && !Platform.ExecutableIsSingleFile)
+            {
+                // Only the executable is copied: a build whose code lies in files beside it would be installed broken.
+                result = Fail(SetupExit.Unsupported, "this build of Galnevia is not one file, and the service cannot run from a copy "
+                    + "of Galnevia.exe without the files beside it: publish the program as one file (see the README) and set up with that");
+            }
             else if (!Platform.IsElevated)
             {
                 result = Fail(SetupExit.Declined, "the setup needs the rights of an administrator");

@@ -108,6 +108,17 @@ public sealed class SetupPlanTests : IDisposable
     }
 
     [Fact]
+    public async Task ABuildThatIsNotOneFileIsRefusedBeforeAnythingIsCopied()
+    {
+        _platform.ExecutableIsSingleFile = false;
+        var result = await RunAsync(remove: false);
+
+        Assert.Equal(SetupExit.Unsupported, result.Exit);
+        Assert.Contains("not one file", result.Detail);
+        Assert.Equal(["Preflight Running", "Preflight Failed"], Steps);
+    }
+
+    [Fact]
     public async Task AStepThatFailsEndsTheRunThereAndNoServiceIsAdded()
     {
         _driver.Fails = new InvalidOperationException("The virtual display driver was not installed: could not bind it.");
@@ -125,7 +136,7 @@ public sealed class SetupPlanTests : IDisposable
         public bool IsElevated => Elevated;
         public string UnsupportedReason => null!;
         public string ExecutablePath => Path.Combine(root, "downloads", "Galnevia.exe");
-        public bool ExecutableIsSingleFile => true;
+        public bool ExecutableIsSingleFile { get; set; } = true;
         public string ProductVersion => "1.2.3";
         public string MachineName => "BENCH";
         public string InstallDirectory => Path.Combine(root, "install");
