@@ -151,7 +151,7 @@ public static class FfmpegLoader
         return null;
     }
 
-    static string ExpectedRelease => "8.1";
+    static string ExpectedRelease => "7.1";
 
     static string? SafeVersion()
     {
