@@ -8,6 +8,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Galnevia.Crypto;
+using Galnevia.Crypto.Tickets;
 using Galnevia.Protocol.Reports;
 using Galnevia.Protocol.Rest;
 
@@ -21,7 +22,7 @@ internal static class Api
     /// <summary>The loopback ports the window's sign-in listens on for the redirect.</summary>
     private static readonly int[] RedirectPorts = [53682, 53683, 53684];
 
-    public static void Map(WebApplication app, Settings settings, Accounts accounts, Devices devices)
+    public static void Map(WebApplication app, Settings settings, Accounts accounts, Devices devices, TicketSigner tickets)
     {
         var log = app.Logger;
         const string device = RestRoutes.Devices + "/{id}";
@@ -58,6 +59,18 @@ internal static class Api
         // Every device here is its owner's alone, and the owner removes a device rather than leaving it.
         app.MapPost(device + "/leave", (string id, HttpRequest request) => OfAccount(request, id, (_, _) =>
             Refuse(StatusCodes.Status403Forbidden, "This device is your own: remove it instead.")));
+
+        // 019's PairProofRequests: a proof, signed with the tickets' key, that the account pairs with the
+        // account of Windows whose SID hash it sends, at its own device; 003's pipe of pairs checks it.
+        app.MapPost(device + "/windows-pairs", (string id, WindowsPairRequest body, HttpRequest request) => OfAccount(request, id, (account, found) =>
+        {
+            if (Bytes32(body.Nonce) is not { } nonce || Bytes32(body.SidHash) is not { } sidHash)
+                return Refuse(StatusCodes.Status400BadRequest, WindowsPairErrors.BadRequest);
+            var proof = tickets.SignPair(Convert.FromHexString(Signaling.AccountKey(account)), Convert.FromHexString(found.Id), nonce, sidHash,
+                DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            log.LogInformation("Device {Id} ({Name}): a pair proof given to {Account}", found.Id, found.Name, account);
+            return Results.Ok(new WindowsPairResponse(Convert.ToBase64String(proof.Bytes.Span)));
+        }));
 
         app.MapPost(RestRoutes.EnrollDevice, (EnrollDeviceRequest body, HttpRequest request) =>
             accounts.Bearer(request) is { } account ? Enroll(account, body.Name, body.IdentityKey) : NotSignedIn());
@@ -138,6 +151,13 @@ internal static class Api
     public static string Issuer(HttpRequest request) => $"{request.Scheme}://{request.Host}{request.PathBase}";
 
     public static IResult Refuse(int status, string text) => Results.Json(new ErrorResponse(text), statusCode: status);
+
+    /// <summary>The 32 bytes a text holds in standard base64, or null.</summary>
+    private static byte[]? Bytes32(string? text)
+    {
+        var bytes = new byte[32];
+        return Convert.TryFromBase64String(text ?? "", bytes, out var written) && written == bytes.Length ? bytes : null;
+    }
 
     private static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
 

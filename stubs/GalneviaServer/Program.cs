@@ -38,7 +38,7 @@ using var tickets = TicketSigner.FromPkcs8(ticketKey.ExportPkcs8PrivateKey());
 await using var relay = new UdpRendezvousRelayServer(settings.Udp, log: text => app.Logger.LogInformation("{Relay}", text));
 relay.Start();
 
-Api.Map(app, settings, accounts, devices);
+Api.Map(app, settings, accounts, devices, tickets);
 new Signaling(accounts, devices, tickets, relay, app.Logger).Map(app);
 if (settings.Mode == AuthModes.Oidc)
 {
