@@ -112,10 +112,6 @@ internal static class Api
             return Results.NoContent();
         });
 
-        // The stand-in keeps no vault: the callers read this answer as a vault turned off.
-        app.MapMethods(RestRoutes.Vault + "/{**rest}", ["GET", "PUT", "DELETE"], VaultOff);
-        app.MapGet(RestRoutes.Vault, VaultOff);
-
         IResult Enroll(string account, string? name, string? identityKey)
         {
             if (string.IsNullOrWhiteSpace(name) || !IdentityPublicKey.TryParse(identityKey!, out var key))
@@ -139,7 +135,5 @@ internal static class Api
 
     public static IResult Refuse(int status, string text) => Results.Json(new ErrorResponse(text), statusCode: status);
 
-    private static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
-
-    private static IResult VaultOff() => Refuse(StatusCodes.Status503ServiceUnavailable, "The vault is off on this server.");
+    public static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
 }

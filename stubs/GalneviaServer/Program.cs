@@ -39,6 +39,7 @@ await using var relay = new UdpRendezvousRelayServer(settings.Udp, log: text => 
 relay.Start();
 
 Api.Map(app, settings, accounts, devices);
+new Vault(settings.DataDirectory).Map(app, accounts);
 new Signaling(accounts, devices, tickets, relay, app.Logger).Map(app);
 if (settings.Mode == AuthModes.Oidc)
 {
