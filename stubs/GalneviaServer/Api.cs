@@ -128,7 +128,7 @@ internal static class Api
         IResult OfAccount(HttpRequest request, string id, Func<string, Device, IResult> then) =>
             accounts.Bearer(request) is not { } account ? NotSignedIn()
             : devices.Of(account, id) is { } found ? then(account, found)
-            : Refuse(StatusCodes.Status404NotFound, "Your account has no such device.");
+            : NoSuchDevice();
 
         Device? Host(HttpRequest request) =>
             devices.Find(request.Headers[RestRoutes.DeviceIdHeader], request.Headers[RestRoutes.DeviceSecretHeader]);
@@ -139,7 +139,9 @@ internal static class Api
 
     public static IResult Refuse(int status, string text) => Results.Json(new ErrorResponse(text), statusCode: status);
 
-    private static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
+    public static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
+
+    public static IResult NoSuchDevice() => Refuse(StatusCodes.Status404NotFound, "Your account has no such device.");
 
     private static IResult VaultOff() => Refuse(StatusCodes.Status503ServiceUnavailable, "The vault is off on this server.");
 }

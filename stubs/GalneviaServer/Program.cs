@@ -39,7 +39,9 @@ await using var relay = new UdpRendezvousRelayServer(settings.Udp, log: text => 
 relay.Start();
 
 Api.Map(app, settings, accounts, devices);
-new Signaling(accounts, devices, tickets, relay, app.Logger).Map(app);
+var signaling = new Signaling(accounts, devices, tickets, relay, app.Logger);
+signaling.Map(app);
+Updates.Map(app, settings, accounts, devices, tickets, signaling);
 if (settings.Mode == AuthModes.Oidc)
 {
     Identity.Map(app, accounts);
@@ -56,9 +58,13 @@ namespace GalneviaServer
     /// <summary>What the command line gives: where to keep the data, the sign-in mode and the accounts.</summary>
     internal sealed record Settings(string DataDirectory, string Mode, IReadOnlyDictionary<string, string> Accounts, IPEndPoint Udp)
     {
+        /// <summary>The folder of the builds (--updates), one folder per update channel; null when none is named.</summary>
+        public string? Updates { get; init; }
+
         public const string Usage =
-            "usage: GalneviaServer --urls <http://address:port> --udp <address:port> --data <directory> --accounts <name:password,...> [--mode local|oidc]\n" +
+            "usage: GalneviaServer --urls <http://address:port> --udp <address:port> --data <directory> --accounts <name:password,...> [--mode local|oidc] [--updates <directory>]\n" +
             "  --udp: where the rendezvous relay of the sessions listens;\n" +
+            "  --updates: the builds, a folder per channel (stable, dev...) holding files named Galnevia-<version>.exe;\n" +
             "  --mode local (the default): the server keeps the accounts' passwords itself (auth/login, enroll --user);\n" +
             "  --mode oidc: people sign in at this server's own identity service pages; hosts enroll with a code.";
 
@@ -79,7 +85,10 @@ namespace GalneviaServer
                 || accounts.Count == 0 || mode is not (AuthModes.Local or AuthModes.Oidc)
                 || !IPEndPoint.TryParse(configuration["udp"] ?? "", out var udp) || udp.Port == 0
                 ? null
-                : new Settings(Path.GetFullPath(data), mode, accounts, udp);
+                : new Settings(Path.GetFullPath(data), mode, accounts, udp)
+                {
+                    Updates = configuration["updates"] is { Length: > 0 } updates ? Path.GetFullPath(updates) : null,
+                };
         }
     }
 }

@@ -175,6 +175,15 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
         }
     }
 
+    /// <summary>Sends a message to the device's host when it is online; whether it was.</summary>
+    public async Task<bool> SendToHostAsync(string deviceId, SignalingMessage message)
+    {
+        if (!_hosts.TryGetValue(deviceId, out var host))
+            return false;
+        await host.SendAsync(message);
+        return true;
+    }
+
     /// <summary>Makes the session and offers it to the host; null once offered.</summary>
     private async Task<string?> OfferAsync(SessionRequestSignal asked, Device device, Peer host, Peer client,
         string clientName, IdentityPublicKey clientKey, string account, SessionAsk? ask)
