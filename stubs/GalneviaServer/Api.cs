@@ -137,7 +137,7 @@ internal static class Api
         IResult OfAccount(HttpRequest request, string id, Func<string, Device, IResult> then) =>
             accounts.Bearer(request) is not { } account ? NotSignedIn()
             : devices.Of(account, id) is { } found ? then(account, found)
-            : Refuse(StatusCodes.Status404NotFound, "Your account has no such device.");
+            : NoSuchDevice();
 
         Device? Host(HttpRequest request) =>
             devices.Find(request.Headers[RestRoutes.DeviceIdHeader], request.Headers[RestRoutes.DeviceSecretHeader]);
@@ -154,6 +154,8 @@ internal static class Api
         var bytes = new byte[32];
         return Convert.TryFromBase64String(text ?? "", bytes, out var written) && written == bytes.Length ? bytes : null;
     }
+
+    public static IResult NoSuchDevice() => Refuse(StatusCodes.Status404NotFound, "Your account has no such device.");
 
     public static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
 }
