@@ -32,6 +32,7 @@ Directory.CreateDirectory(settings.DataDirectory);
 using var tokenKey = IdentityKeyFile.LoadOrCreate(Path.Combine(settings.DataDirectory, "token.key"));
 var accounts = new Accounts(settings.Accounts, tokenKey);
 var devices = new Devices(settings.DataDirectory);
+var journal = new Journal(settings.DataDirectory);
 // The tickets' key is made on the first start; a build that carries its public half accepts them.
 using var ticketKey = IdentityKeyFile.LoadOrCreate(Path.Combine(settings.DataDirectory, "ticket.key"));
 using var tickets = TicketSigner.FromPkcs8(ticketKey.ExportPkcs8PrivateKey());
@@ -39,7 +40,8 @@ await using var relay = new UdpRendezvousRelayServer(settings.Udp, log: text => 
 relay.Start();
 
 Api.Map(app, settings, accounts, devices);
-new Signaling(accounts, devices, tickets, relay, app.Logger).Map(app);
+journal.Map(app, accounts);
+new Signaling(accounts, devices, tickets, relay, journal, app.Logger).Map(app);
 if (settings.Mode == AuthModes.Oidc)
 {
     Identity.Map(app, accounts);

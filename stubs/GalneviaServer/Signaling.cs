@@ -27,7 +27,7 @@ using Galnevia.Transport.Rendezvous;
 
 namespace GalneviaServer;
 
-internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner tickets, UdpRendezvousRelayServer relay, ILogger log)
+internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner tickets, UdpRendezvousRelayServer relay, Journal journal, ILogger log)
 {
     /// <summary>How long the relay keeps a session whose peers have not come, as long as a ticket lets them start.</summary>
     private static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(2);
@@ -97,6 +97,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
                             .. trust.Action == HostTrustActions.Added ? [new Trusted(trust.AccountKey, trust.Account, trust.Client, trust.Scope)] : Array.Empty<Trusted>()]);
                         break;
                     case SessionAnswerSignal answer when _sessions.TryGetValue(answer.SessionId, out var session) && session.Host == peer:
+                        journal.Answered(answer);
                         if (answer.Accepted)
                             await session.Client.SendAsync(session.Ready with { Trusted = answer.Trusted, TrustScope = answer.TrustScope });
                         else if (Forget(answer.SessionId, peer) is { } refused)
@@ -159,7 +160,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
                             : ask is null && asked.Purpose == SessionPurposes.Trust ? SignalingReasons.TrustOwnPc
                             : !_hosts.TryGetValue(device.Id, out var host) ? "The PC is not online."
                             : (ask is null ? null : CannotAsk(device, asked.Purpose))
-                                ?? await OfferAsync(asked, device, host, peer, hello.ClientName, clientKey, account, ask);
+                                ?? await OfferAsync(asked, device, host, peer, hello.ClientName, clientKey, account, ask, hello.DeviceId);
                         if (refusal is not null)
                             await peer.SendAsync(new SessionFailedSignal(asked.RequestId, refusal));
                         break;
@@ -177,7 +178,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
 
     /// <summary>Makes the session and offers it to the host; null once offered.</summary>
     private async Task<string?> OfferAsync(SessionRequestSignal asked, Device device, Peer host, Peer client,
-        string clientName, IdentityPublicKey clientKey, string account, SessionAsk? ask)
+        string clientName, IdentityPublicKey clientKey, string account, SessionAsk? ask, string? clientDevice)
     {
         SessionId.TryParse(Random(), out var id);
         SessionToken.TryParse(Random(), out var rendezvous);
@@ -190,6 +191,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
         relay.AddSession(id, rendezvous, relayed, SessionLifetime);
         _sessions[id] = new Session(device.Id, client, host,
             new SessionReadySignal(asked.RequestId, id, device.IdentityKey, connectKey, rendezvous, relayed, ticket));
+        journal.Offered(id, account, clientName, clientKey, clientDevice, device, asked.Purpose);
         log.LogInformation("Session {Session}: {Account} ({Client}) asks for {Name}{Asked}", id, account, clientName, device.Name,
             ask is null ? "" : ", by its number: the person at it is asked");
         if (ask is not null)
@@ -211,10 +213,11 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
     private static string AccountKey(string account) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(account))[..16]);
 
     /// <summary>Ends a session that <paramref name="from"/> takes part in, and tells the other side.</summary>
-    private async Task EndAsync(SessionId id, string? reason, Peer from)
+    private async Task EndAsync(SessionId id, string? reason, Peer from, string? by = null)
     {
         if (Forget(id, from) is { } session)
         {
+            journal.Ended(id, by ?? (session.Host == from ? SessionEnders.Host : SessionEnders.Client), reason);
             await (session.Host == from ? session.Client : session.Host).SendAsync(new SessionEndSignal(id, reason));
             log.LogInformation("Session {Session} ended: {Reason}", id, reason);
         }
@@ -225,7 +228,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
         foreach (var (id, session) in _sessions)
         {
             if (session.Host == gone || session.Client == gone)
-                await EndAsync(id, reason, gone);
+                await EndAsync(id, reason, gone, SessionEnders.Server);
         }
     }
 
@@ -233,7 +236,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
     {
         if (!_sessions.TryGetValue(id, out var session) || (session.Host != party && session.Client != party) || !_sessions.TryRemove(id, out _))
             return null;
-        relay.RemoveSession(id);
+        journal.Leave(relay, id);
         return session;
     }
 
