@@ -32,6 +32,7 @@ Directory.CreateDirectory(settings.DataDirectory);
 using var tokenKey = IdentityKeyFile.LoadOrCreate(Path.Combine(settings.DataDirectory, "token.key"));
 var accounts = new Accounts(settings.Accounts, tokenKey);
 var devices = new Devices(settings.DataDirectory);
+var journal = new Journal(settings.DataDirectory);
 // The tickets' key is made on the first start; a build that carries its public half accepts them.
 using var ticketKey = IdentityKeyFile.LoadOrCreate(Path.Combine(settings.DataDirectory, "ticket.key"));
 using var tickets = TicketSigner.FromPkcs8(ticketKey.ExportPkcs8PrivateKey());
@@ -40,7 +41,8 @@ relay.Start();
 
 Api.Map(app, settings, accounts, devices, tickets);
 new Vault(settings.DataDirectory).Map(app, accounts);
-var signaling = new Signaling(accounts, devices, tickets, relay, app.Logger);
+journal.Map(app, accounts);
+var signaling = new Signaling(accounts, devices, tickets, relay, journal, app.Logger);
 signaling.Map(app);
 Updates.Map(app, settings, accounts, devices, tickets, signaling);
 if (settings.Mode == AuthModes.Oidc)
