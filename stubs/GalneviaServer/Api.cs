@@ -139,7 +139,7 @@ internal static class Api
 
     public static IResult Refuse(int status, string text) => Results.Json(new ErrorResponse(text), statusCode: status);
 
-    private static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
+    public static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
 
     private static IResult VaultOff() => Refuse(StatusCodes.Status503ServiceUnavailable, "The vault is off on this server.");
 }

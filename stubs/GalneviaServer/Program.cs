@@ -40,6 +40,7 @@ relay.Start();
 
 Api.Map(app, settings, accounts, devices);
 new Signaling(accounts, devices, tickets, relay, app.Logger).Map(app);
+new AddedPcs(settings.DataDirectory, accounts, devices).Map(app);
 if (settings.Mode == AuthModes.Oidc)
 {
     Identity.Map(app, accounts);

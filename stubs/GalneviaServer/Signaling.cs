@@ -208,7 +208,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
     }
 
     /// <summary>The key a host keeps trust of the account under: 16 bytes in lower-case hex, as 005's owner proofs carry one, the same every time.</summary>
-    private static string AccountKey(string account) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(account))[..16]);
+    internal static string AccountKey(string account) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(account))[..16]);
 
     /// <summary>Ends a session that <paramref name="from"/> takes part in, and tells the other side.</summary>
     private async Task EndAsync(SessionId id, string? reason, Peer from)
