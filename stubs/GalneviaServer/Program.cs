@@ -45,6 +45,7 @@ journal.Map(app, accounts);
 var signaling = new Signaling(accounts, devices, tickets, relay, journal, app.Logger);
 signaling.Map(app);
 Updates.Map(app, settings, accounts, devices, tickets, signaling);
+new AddedPcs(settings.DataDirectory, accounts, devices).Map(app);
 if (settings.Mode == AuthModes.Oidc)
 {
     Identity.Map(app, accounts);
