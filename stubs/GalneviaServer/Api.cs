@@ -1,9 +1,9 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the REST routes of 016's
  * RestRoutes that the project's code calls (017 GalneviaApi, 012 HostEnrollment, 003
- * HostLifecyclePublisher, 015 HttpReportTransport), with 016's records as bodies. Calls of an
- * account carry its access token as their bearer; a host's own calls carry its id and secret in
- * the device headers. A refusal is an ErrorResponse, whose text the callers show.
+ * HostLifecyclePublisher, 015 HttpReportTransport, 019 PairProofRequests), with 016's records as
+ * bodies. Calls of an account carry its access token as their bearer; a host's own calls carry its
+ * id and secret in the device headers. A refusal is an ErrorResponse, whose text the callers show.
  */
 using System.IO.Compression;
 using System.Text.Json;

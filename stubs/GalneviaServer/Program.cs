@@ -4,7 +4,9 @@
  * its command line, signs them in with their password or through its own identity service pages,
  * enrolls hosts and lists them as devices of their account, and keeps in its data directory what
  * must outlive a restart, brokers sessions from a window to a host over its signalling sockets and
- * 001's rendezvous relay, and signs their tickets. It listens only where its command line says.
+ * 001's rendezvous relay, and signs their tickets. It keeps each account's PCs added by number, its
+ * journal of sessions and its vault, signs Windows pair proofs and serves the builds of a folder.
+ * It listens only where its command line says.
  */
 using System.Net;
 using System.Text.Json.Serialization;
