@@ -135,9 +135,7 @@ internal static class Api
         }
 
         IResult OfAccount(HttpRequest request, string id, Func<string, Device, IResult> then) =>
-            accounts.Bearer(request) is not { } account ? NotSignedIn()
-            : devices.Of(account, id) is { } found ? then(account, found)
-            : NoSuchDevice();
+            Unowned(accounts, devices, request, id, out var found) ?? then(found!.Owner, found);
 
         Device? Host(HttpRequest request) =>
             devices.Find(request.Headers[RestRoutes.DeviceIdHeader], request.Headers[RestRoutes.DeviceSecretHeader]);
@@ -155,7 +153,15 @@ internal static class Api
         return Convert.TryFromBase64String(text ?? "", bytes, out var written) && written == bytes.Length ? bytes : null;
     }
 
-    public static IResult NoSuchDevice() => Refuse(StatusCodes.Status404NotFound, "Your account has no such device.");
+    /// <summary>The refusal of a call about the device of this id: no account signed in, or none of its devices has the id; null, with the device, when one has.</summary>
+    public static IResult? Unowned(Accounts accounts, Devices devices, HttpRequest request, string id, out Device? device)
+    {
+        var account = accounts.Bearer(request);
+        device = account is null ? null : devices.Of(account, id);
+        return account is null ? NotSignedIn()
+            : device is null ? Refuse(StatusCodes.Status404NotFound, "Your account has no such device.")
+            : null;
+    }
 
     public static IResult NotSignedIn() => Refuse(StatusCodes.Status401Unauthorized, "Sign in first: the token is missing, out of date or not this server's.");
 }

@@ -58,11 +58,9 @@ internal static class Updates
 
         app.MapPost(RestRoutes.Devices + "/{id}/update", async (string id, HttpRequest request) =>
         {
-            if (accounts.Bearer(request) is not { } account)
-                return Api.NotSignedIn();
-            if (devices.Of(account, id) is not { } device)
-                return Api.NoSuchDevice();
-            var sent = await signaling.SendToHostAsync(device.Id, new HostUpdateSignal(Guid.NewGuid().ToString("N")));
+            if (Api.Unowned(accounts, devices, request, id, out var device) is { } refusal)
+                return refusal;
+            var sent = await signaling.SendToHostAsync(device!.Id, new HostUpdateSignal(Guid.NewGuid().ToString("N")));
             app.Logger.LogInformation("Device {Id} ({Name}) asked to update: {Sent}", device.Id, device.Name,
                 sent ? "host.update sent" : "it is offline");
             return Results.Ok(new DeviceUpdateResponse(sent));
