@@ -6,8 +6,6 @@
  * holds its signalling socket; its name and owner are told once its host trusts the account
  * (host.trust, under the account's key), empty before. Refusals are 016's AddedPcErrors.
  */
-using System.Text.Json;
-using Galnevia.Crypto;
 using Galnevia.Protocol.Rest;
 
 namespace GalneviaServer;
@@ -29,9 +27,7 @@ internal sealed class AddedPcs
     public AddedPcs(string dataDirectory, Accounts accounts, Devices devices)
     {
         (_path, _accounts, _devices) = (Path.Combine(dataDirectory, "added-pcs.json"), accounts, devices);
-        _lists = File.Exists(_path)
-            ? JsonSerializer.Deserialize<Dictionary<string, List<Added>>>(AtomicFile.Read(_path, 64 << 20))!
-            : [];
+        _lists = DataFile.Read<Dictionary<string, List<Added>>>(_path) ?? [];
     }
 
     public void Map(WebApplication app)
@@ -92,7 +88,7 @@ internal sealed class AddedPcs
         {
             var result = change(_lists.TryGetValue(account, out var list) ? list : _lists[account] = []);
             if (keep)
-                AtomicFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(_lists), ownerOnly: true);
+                DataFile.Write(_path, _lists);
             return result;
         }
     }

@@ -8,7 +8,6 @@
  */
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Galnevia.Crypto;
 using Galnevia.Protocol;
@@ -65,9 +64,7 @@ internal sealed class Devices
     public Devices(string dataDirectory)
     {
         _path = Path.Combine(dataDirectory, "devices.json");
-        _devices = File.Exists(_path)
-            ? JsonSerializer.Deserialize<Device[]>(AtomicFile.Read(_path, 64 << 20))!.ToDictionary(device => device.Id)
-            : [];
+        _devices = DataFile.Read<Device[]>(_path)?.ToDictionary(device => device.Id) ?? [];
     }
 
     /// <summary>A new device of the account, and the secret that only the host keeps.</summary>
@@ -148,7 +145,7 @@ internal sealed class Devices
         lock (_gate)
         {
             change();
-            AtomicFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(_devices.Values), ownerOnly: true);
+            DataFile.Write(_path, _devices.Values);
         }
     }
 

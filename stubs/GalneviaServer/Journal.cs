@@ -11,7 +11,6 @@
  * had bound it, direct when both had met at its rendezvous and no more, or when the relay had
  * already let the session go as its two minutes passed with nothing relayed; otherwise not told.
  */
-using System.Text.Json;
 using Galnevia.Crypto;
 using Galnevia.Protocol;
 using Galnevia.Protocol.Rest;
@@ -40,10 +39,8 @@ internal sealed class Journal
     public Journal(string dataDirectory)
     {
         _path = Path.Combine(dataDirectory, "sessions.json");
-        _entries = File.Exists(_path)
-            ? [.. JsonSerializer.Deserialize<Journaled[]>(AtomicFile.Read(_path, 64 << 20))!.Select(kept =>
-                kept.Entry.State == SessionStates.Active ? kept with { Entry = kept.Entry with { State = SessionStates.Unknown } } : kept)]
-            : [];
+        _entries = [.. (DataFile.Read<Journaled[]>(_path) ?? []).Select(kept =>
+            kept.Entry.State == SessionStates.Active ? kept with { Entry = kept.Entry with { State = SessionStates.Unknown } } : kept)];
     }
 
     public void Map(WebApplication app, Accounts accounts) =>
@@ -139,6 +136,6 @@ internal sealed class Journal
             _entries.Add(added);
         if (_entries.Count > Kept)
             _entries.RemoveRange(0, _entries.Count - Kept);
-        AtomicFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(_entries), ownerOnly: true);
+        DataFile.Write(_path, _entries);
     }
 }

@@ -10,7 +10,6 @@
  * 005's AtomicFile as devices.json is.
  */
 using System.Text.Json;
-using Galnevia.Crypto;
 using Galnevia.Protocol.Rest;
 
 namespace GalneviaServer;
@@ -29,9 +28,7 @@ internal sealed class Vault
     public Vault(string dataDirectory)
     {
         _path = Path.Combine(dataDirectory, "vault.json");
-        _vaults = File.Exists(_path)
-            ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, VaultItem>>>(AtomicFile.Read(_path, 64 << 20))!
-            : [];
+        _vaults = DataFile.Read<Dictionary<string, Dictionary<string, VaultItem>>>(_path) ?? [];
     }
 
     public void Map(WebApplication app, Accounts accounts)
@@ -100,7 +97,7 @@ internal sealed class Vault
         item = item with { Version = Newest(items.Values) + 1 };
         items[item.Id] = item;
         _vaults[account] = items;
-        AtomicFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(_vaults), ownerOnly: true);
+        DataFile.Write(_path, _vaults);
         return item;
     }
 
