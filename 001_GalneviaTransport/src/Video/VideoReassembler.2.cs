@@ -690,6 +690,12 @@ public sealed class VideoReassembler : IDisposable
             // Expired frames are finished oldest first, so the floor only rises.
             while (OldestExpired(stream, threshold, oldestAllowed) is { } oldest)
             {
+                // Older frames still in progress are finished first, so frames leave in order.
+                while (OldestOlderThan(stream, oldest) is { } older)
+                {
+                    FinishIncomplete(stream, older, checked((byte)streamId));
+                    dropped++;
+                }
                 // Each FinishIncomplete releases the slot, so the loop ends once no expired slot
                 // remains.
                 FinishIncomplete(stream, oldest, checked((byte)streamId));

@@ -70,6 +70,25 @@ public class VideoChunkTests
     }
 
     [Fact]
+    public void AnOlderPictureStillArrivingLeavesBeforeANewerOneThatStalled()
+    {
+        var packetizer = new VideoPacketizer(streamId: 1);
+        var older = Cut(packetizer, Picture(3000));
+        var newer = Cut(packetizer, Picture(3000));
+        var discarded = new List<uint>();
+        using var reassembler = new VideoReassembler(_ => { });
+        reassembler.FrameDiscarded += frame => discarded.Add(frame.FrameId);
+
+        reassembler.Push(older[0]);
+        reassembler.Push(newer[0]);
+        Thread.Sleep(600);
+        reassembler.Push(older[1]); // the older picture makes progress while the newer one stalls
+        Assert.Equal(2, reassembler.DropIncompleteOlderThan(TimeSpan.FromMilliseconds(400)));
+
+        Assert.Equal([0u, 1u], discarded);
+    }
+
+    [Fact]
     public void CutAtNalUnitsKeepsEachRecordWholeAcrossALostChunk()
     {
         // Three records of 900 bytes each: one chunk apiece, each marked as starting and ending one.
