@@ -297,10 +297,11 @@ internal sealed class DisplayTopologyAdapter : IDisplayTopology
             // A scale Windows refuses is reported, and the monitor is put back at 100 %.
             try
             {
-                if (info.Current != 100)
+                var current = DisplayConfig.GetScale(display.AdapterLuid, display.TargetId);
+                if (current.Current != 100)
                 {
                     DisplayConfig.SetScale(display.AdapterLuid, display.TargetId, 100,
-                        info);
+                        current);
                 }
 
                 _logger.LogWarning("Topology scale not applied: {Problem}; the monitor is at 100 %", failure);
