@@ -49,7 +49,7 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 	/// </summary>
 	private readonly Dictionary<IconKey, PixelPoint> _given = new();
 	/// <summary>
-	/// The last task started by StartPending, which StopPending waits on.
+	/// The last pending task, including the start of the watch after placing, which StopPending waits on.
 	/// </summary>
 	private Task _pending = Task.CompletedTask;
 
@@ -167,7 +167,7 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 	/// Puts the icons into their places in the session, and starts the watch afterwards.
 	/// </summary>
 	public Task PlaceAfterSwitch() =>
-		StartPending("placing the icons", stop =>
+		KeepPending(StartPending("placing the icons", stop =>
 		{
 			// Switching away takes a moment yet,
 			// and Explorer has to be reached on the switched desktop afterwards.
@@ -218,7 +218,7 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 
 			// Runs inside the pending work, so StopPending also cuts the looks short.
 			LookAgain(given, "placed", stop);
-		}).ContinueWith(_ => StartKeeping(), TaskScheduler.Default);
+		}).ContinueWith(_ => StartKeeping(), TaskScheduler.Default));
 
 	/// <summary>
 	/// Stops the watch and any pending work before the switch back.
@@ -509,6 +509,15 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 	}
 
 	/// <summary>
+	/// Makes the given task the one StopPending waits on, and returns it.
+	/// </summary>
+	private Task KeepPending(Task task)
+	{
+		lock (_gate) _pending = task;
+		return task;
+	}
+
+	/// <summary>
 	/// Stops the work the previous switch started, and waits for it to end,
 	/// at most <see cref="PendingWait"/>.
 	/// </summary>
@@ -524,7 +533,8 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 			_pendingStop = null;
 		}
 		stop?.Cancel();
-		if (!pending.Wait(PendingWait)) _logger.LogWarning(
+		if (pending.Wait(PendingWait)) stop?.Dispose();
+		else _logger.LogWarning(
 			"Icons: the placing before has not finished in {Seconds} s; going on without it",
 			PendingWait.TotalSeconds);
 	}
