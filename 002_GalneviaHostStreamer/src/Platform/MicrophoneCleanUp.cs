@@ -221,8 +221,22 @@ internal sealed class MicrophoneCleanUp : IDisposable
             _logger.LogInformation(
                 "Changes of the audio settings are still written down after the microphone ended; the clean-up tries again in the background");
             // Start hands back a loop that is still running instead of launching a second one, and
-            // the task is not awaited here.
-            _ = Start();
+            // the task is not awaited here. Such a loop may be ending after a cancelled attempt, so
+            // another run follows once it has finished.
+            Task<MicrophoneRestoreReport> run = Start();
+
+            if (!run.IsCompleted)
+            {
+                _ = run.ContinueWith(
+                    _ =>
+                    {
+                        if (Volatile.Read(ref _disposed) == 0)
+                        {
+                            _ = Start();
+                        }
+                    },
+                    CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+            }
         }
         catch (Exception exception)
         {
