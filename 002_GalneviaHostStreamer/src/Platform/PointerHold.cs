@@ -240,20 +240,27 @@ internal sealed class PointerHold : IDisposable
     {
         lock (_gate)
         {
-            if (!Holding())
-            {
-                return false;
-            }
-
             // Without a last point there is nothing to move from.
+            (int X, int Y)? moved = null;
             if (_last is { } value)
             {
                 (int X, int Y) next = (Math.Clamp(value.X + dx, short.MinValue, short.MaxValue),
                     Math.Clamp(value.Y + dy, short.MinValue, short.MaxValue));
                 // The coordinates are clamped to the range of a short, so a last point at x 32760
-                // moved by 20 stays at 32767. The clamped point becomes the new last point.
+                // moved by 20 stays at 32767. The clamped point becomes the new last point, even
+                // while the pointer acts.
                 _last = next;
-                _ghost.Show(_guest!, next.X, next.Y);
+                moved = next;
+            }
+
+            if (!Holding())
+            {
+                return false;
+            }
+
+            if (moved is { } point)
+            {
+                _ghost.Show(_guest!, point.X, point.Y);
             }
 
             // Counted even when there was no last point and nothing was drawn.

@@ -77,6 +77,24 @@ public class InputAndCaptureTests
         Assert.False(input.PointerAbsolute(3, 0, 0));
     }
 
+    [Fact]
+    public async Task A_click_on_the_ghost_lands_where_the_clients_relative_moves_took_its_pointer_before_the_hold()
+    {
+        var ghost = new MadeUpGhost();
+        using var hold = new PointerHold(ghost, () => new InputGuardHealth(true, null), NullLogger.Instance);
+        using var injector = new InputInjector();
+        var input = new InputInjectorAdapter(injector, NullLogger.Instance, hold, () => []);
+        var layout = new MonitorLayout([new MonitorDescriptor(1, 1920, 1080, 60, 0, 0, true)]);
+        Assert.Equal(StepStatus.Succeeded, (await input.ConfigureAsync(layout, [], default)).Status);
+
+        input.YieldPointer("Ann");
+        input.PointerAbsolute(1, 100, 100);
+        input.PointerRelative(30, -40);
+        hold.OnPhysical(PhysicalInputObservation.Move(3, 4, TimeSpan.Zero));
+        Assert.True(input.Button(PointerButton.Left, down: true));
+        Assert.Equal([("Ann", 130, 60)], ghost.Shown);
+    }
+
     [Theory]
     // Colour: half alpha mixes the pointer's and the screen's colour.
     [InlineData(2, new byte[] { 200, 100, 0, 128 }, new byte[] { 100, 50, 0 })]
