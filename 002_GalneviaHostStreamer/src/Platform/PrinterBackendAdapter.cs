@@ -416,9 +416,10 @@ public sealed partial class PrinterBackendAdapter : IPrinterBackend, IDisposable
         lock (_gate)
         {
             // ReferenceEquals keeps a newer device that is registered under the same printer id in
-            // the table.
-            if (_devices.TryGetValue(device.PrinterId, out var current) && ReferenceEquals(current, device))
+            // the table and on the server.
+            if (_devices.TryGetValue(device.PrinterId, out var current))
             {
+                if (!ReferenceEquals(current, device)) { return; }
                 _devices.Remove(device.PrinterId);
             }
             server = _server;
