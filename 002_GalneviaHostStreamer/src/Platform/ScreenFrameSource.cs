@@ -927,7 +927,7 @@ internal sealed class ScreenFrameSource : IScalingTextureFrameSource, IPreparedI
     {
         // Converts QPC ticks to microseconds: at 10_000_000 ticks per second, 20_000_000 ticks
         // give 2_000_000 µs.
-        return Stopwatch.GetTimestamp() * 1_000_000 / Stopwatch.Frequency;
+        return Galnevia.Audio.AudioClock.NowMicros();
     }
 
     /// <summary>Tells the failure window that a call succeeded, and says so when capture works again.</summary>
@@ -1165,6 +1165,8 @@ internal sealed class ScreenFrameSource : IScalingTextureFrameSource, IPreparedI
             if (replacement is not ITextureScreenCapturer scales || !scales.TryScaleTextures(_scaledWidth, _scaledHeight))
             {
                 _logger.LogWarning("Monitor {Id}: the capture of the new output does not scale the pictures on the card", _monitorId);
+                _scaledWidth = 0;
+                _scaledHeight = 0;
             }
         }
         _recreations = replacement.Recreations;
