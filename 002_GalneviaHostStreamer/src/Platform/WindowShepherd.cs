@@ -305,7 +305,7 @@ internal sealed class WindowShepherd
             var applied = ApplyAll(moves);
             _logger.LogInformation(
                 "Windows: {Restored} put back, {Placed} placed on {Monitors} monitor(s) ({Layout}), {Applied} taken, {Gone} gone",
-                same ? restore.Count : moves.Count - place.Count, place.Count, monitors.Count, Describe(monitors), applied, (viewers?.Count ?? 0) - present.Count);
+                same ? restore.Count : moves.Count - place.Count, place.Count, monitors.Count, Describe(monitors), applied, viewers?.Count(w => !present.Contains(w.Handle)) ?? 0);
         });
 
         lock (_gate)
