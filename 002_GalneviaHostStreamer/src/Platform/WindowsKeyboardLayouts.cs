@@ -354,18 +354,20 @@ internal sealed class WindowsKeyboardLayouts : IKeyboardLayouts, IDisposable
                 }
             }
             ThrowIfCancelled(preparation);
-            // On the fallback path the unused copy is released without waiting, and any HKL of it
-            // that was loaded is unloaded on the injector thread.
-            if (queuedReleaseKlid is not null)
-            {
-                _ = ReleaseCopyAsync(queuedReleaseKlid);
-                queuedReleaseKlid = null;
-            }
+            // On the fallback path any HKL of the unused copy that was loaded is unloaded on the
+            // injector thread, and the copy is released after that without blocking here.
+            var unloadedCopy = Task.CompletedTask;
             if (copyHkl != 0)
             {
                 // A copy that did not become active is no longer needed.
-                _ = QueueUnload([], copyHkl);
+                unloadedCopy = QueueUnload([], copyHkl);
                 copyHkl = 0;
+            }
+            if (queuedReleaseKlid is not null)
+            {
+                var releaseKlid = queuedReleaseKlid;
+                _ = unloadedCopy.ContinueWith(_ => ReleaseCopyAsync(releaseKlid), TaskScheduler.Default);
+                queuedReleaseKlid = null;
             }
             // If the install succeeded but the copy could not be used, the reason is
             // InstallFailed; otherwise the supervisor's error string decides it.
