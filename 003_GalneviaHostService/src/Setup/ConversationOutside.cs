@@ -294,7 +294,14 @@ internal sealed class PipeOutside : ISetupOutside, IDisposable
 
     public void Dispose()
     {
-        _writer.Dispose();
+        try
+        {
+            _writer.Dispose();
+        }
+        catch (IOException)
+        {
+            // The window already closed its end; the last flush has nowhere to go.
+        }
         _reader.Dispose();
         _pipe.Dispose();
     }

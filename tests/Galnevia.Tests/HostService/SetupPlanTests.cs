@@ -1,3 +1,5 @@
+using System.IO.Pipes;
+
 using Galnevia.Host.Service.Setup;
 using Galnevia.Host.Service.Supervision;
 
@@ -127,6 +129,21 @@ public sealed class SetupPlanTests : IDisposable
         Assert.Equal((SetupExit.Failed, "The virtual display driver was not installed: could not bind it."), (result.Exit, result.Detail));
         Assert.Equal("Display Failed", Steps[^1]);
         Assert.Empty(_registrar.Calls);
+    }
+
+    [Fact]
+    public async Task AWorkerWhoseWindowLeftStillLetsGoOfThePipe()
+    {
+        var name = "galnevia-setup-" + Guid.NewGuid().ToString("N");
+        var window = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var connected = window.WaitForConnectionAsync();
+        var outside = PipeOutside.Connect(name);
+        await connected;
+
+        window.Dispose();
+        outside.Result(new SetupResult(SetupExit.Completed));
+
+        outside.Dispose();
     }
 
     private sealed class FakePlatform(string root) : ISetupPlatform
