@@ -272,6 +272,12 @@ public sealed class DisplayDriverInstaller : IDisplayDriverInstaller
                     // is retried in the same way as one from the first call.
                     _devices.DeleteDriverPackage(published, force: true);
                 }
+                else if (removal is DriverStoreRemoval.InUse)
+                {
+                    // Still bound to a device that stays, so the package stays in the driver store.
+                    throw new InvalidOperationException(
+                        $"the package {published} is still in use by a device");
+                }
                 return;
             }
             catch (DeviceApiException) when (attempt < PackageDeletionAttempts)
