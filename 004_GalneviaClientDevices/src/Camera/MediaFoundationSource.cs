@@ -516,7 +516,10 @@ internal sealed class MediaFoundationSource : ICameraSource
         // Within a fraction of a frame lets the driver's own rounding of the advertised rate stand; the
         // difference that would stop a match is a frame rate missing from the listing altogether.
         if (gap >= 1 || best is null)
+        {
+            best?.Dispose();
             throw new InvalidOperationException($"the camera does not offer {mode} any more");
+        }
 
         // Ownership passes to the caller; Configure disposes it through its using.
         return best;
