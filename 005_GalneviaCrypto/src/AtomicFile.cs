@@ -176,14 +176,15 @@ internal static class AtomicFile
         {
             try
             {
-                // FileShare.None makes the open itself the lock. DeleteOnClose removes the file
-                // when the handle is disposed, so no stale lock file is left behind.
+                // FileShare.None makes the open itself the lock. On Windows, DeleteOnClose removes
+                // the file when the handle is disposed. On Unix the file is kept, so every process
+                // locks the same file rather than one that has already been unlinked.
                 return File.OpenHandle(
                     lockPath,
                     FileMode.OpenOrCreate,
                     FileAccess.ReadWrite,
                     FileShare.None,
-                    FileOptions.DeleteOnClose);
+                    OperatingSystem.IsWindows() ? FileOptions.DeleteOnClose : FileOptions.None);
             }
             catch (IOException ex) when (IsTransient(ex))
             {
