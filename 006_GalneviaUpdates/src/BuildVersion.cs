@@ -143,7 +143,7 @@ public sealed class BuildVersion : IComparable<BuildVersion>, IEquatable<BuildVe
             ?.InformationalVersion;
         // The informational version is preferred because it can carry pre-release and build
         // labels; the assembly version is only a fallback.
-        informational ??= assembly.GetName().Version?.ToString();
+        informational ??= assembly.GetName().Version?.ToString(3);
         return Parse(informational);
     }
 
