@@ -992,6 +992,7 @@ public sealed class AudioJitterBuffer
             // Forgetting the remembered packets lets the next run reuse old numbers and payloads
             // without their being dropped as copies.
             _rememberedCount = 0;
+            _rememberedNext = 0;
             // With no base, the next Push opens a run wherever it lands; the target and the
             // counters are left as they are.
             _hasBase = false;
@@ -2032,7 +2033,7 @@ public sealed class AudioJitterBuffer
         for (int channel = 1; channel <= _channels; channel++)
         {
             int i = channel;
-            if (Math.Abs(frame[frame.Length - i]) > _loudPeak)
+            if (Math.Abs((int)frame[frame.Length - i]) > _loudPeak)
             {
                 return true;
             }

@@ -126,6 +126,27 @@ public class AudioJitterBufferTests
     }
 
     [Fact]
+    public void ClippedAudioPlaysOn()
+    {
+        // A 440 Hz tone clipped to full scale: a decoded frame ends on the most negative sample.
+        var profile = AudioStreamProfile.Sound;
+        using var encoder = OpusCodec.CreateEncoder(profile);
+        var sender = new Galnevia.Audio.Capture.AudioSender(encoder);
+        var buffer = Buffer(profile);
+        var frame = new short[profile.FrameSamples];
+        var packet = new byte[AudioStreamProfile.MaxPacketBytes];
+        for (int n = 0; n < 4; n++)
+        {
+            for (int i = 0; i < frame.Length; i++)
+                frame[i] = Math.Sin(2 * Math.PI * 440 * (n * profile.FrameSamplesPerChannel + i / profile.Format.Channels) / 48000) >= 0 ? short.MaxValue : short.MinValue;
+            var sent = sender.Encode(frame, packet);
+            buffer.Push(sent.Sequence, sent.Discontinuity, packet[..sent.Length], n * Frame);
+        }
+
+        Assert.All(Pull(buffer, 4), k => Assert.Equal(PlayoutFrameKind.Decoded, k));
+    }
+
+    [Fact]
     public void LongHoleIsSkippedOnceConcealmentRunsOut()
     {
         var profile = AudioStreamProfile.Sound;
