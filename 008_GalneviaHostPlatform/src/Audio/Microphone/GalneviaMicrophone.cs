@@ -532,7 +532,7 @@ public sealed class GalneviaMicrophone : IDisposable
 
     /// <summary>
     /// Missing states are checked before switched-off ones, and the feed before the microphone. For
-    /// example, a feed that is active with a microphone that is Disabled gives kind Other with "the
+    /// example, a feed that is active with a microphone that is Disabled gives kind EndpointsSwitchedOff with "the
     /// microphone of … was switched off". A null state counts as gone.
     /// </summary>
     private static MicrophoneFailure? Judge(MicrophoneCable cable, AudioEndpointState? feed, AudioEndpointState? microphone)
@@ -544,9 +544,9 @@ public sealed class GalneviaMicrophone : IDisposable
         if (microphone is AudioEndpointState.NotPresent or AudioEndpointState.Unplugged or null)
             return new MicrophoneFailure(MicrophoneFailureKind.ComponentMissing, subject + " was removed: its microphone endpoint is gone");
         if (feed == AudioEndpointState.Disabled)
-            return new MicrophoneFailure(MicrophoneFailureKind.Other, "the feed endpoint of " + subject + " was switched off");
+            return new MicrophoneFailure(MicrophoneFailureKind.EndpointsSwitchedOff, "the feed endpoint of " + subject + " was switched off");
         if (microphone == AudioEndpointState.Disabled)
-            return new MicrophoneFailure(MicrophoneFailureKind.Other, "the microphone of " + subject + " was switched off");
+            return new MicrophoneFailure(MicrophoneFailureKind.EndpointsSwitchedOff, "the microphone of " + subject + " was switched off");
 
         return null;
     }
