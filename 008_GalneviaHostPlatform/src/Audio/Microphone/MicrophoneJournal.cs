@@ -199,10 +199,11 @@ public sealed class MicrophoneJournal
         catch (JsonException ex)
         {
             // It is moved aside rather than overwritten.
-            MoveAside();
+            var moveFailure = MoveAside();
 
             _problem = $"The microphone journal '{Path}' is not valid ({ex.Message}); " +
-                       $"it was moved aside and its entries are lost";
+                       (moveFailure is null ? "it was moved aside" : $"it could not be moved aside ({moveFailure})") +
+                       " and its entries are lost";
             state = MicrophoneJournalState.Empty;
             // The read still reports success, with an empty state, so a following update may write
             // a fresh file.
@@ -216,16 +217,18 @@ public sealed class MicrophoneJournal
     private static bool IsUnusable(DefaultDeviceRecord? record) =>
         record is null || string.IsNullOrEmpty(record.Role) || string.IsNullOrEmpty(record.OurId);
 
-    private void MoveAside()
+    private string? MoveAside()
     {
         try
         {
             // Overwrites an earlier .bad file, so only the latest damaged copy is kept.
             File.Move(Path, Path + ".bad", overwrite: true);
+            return null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // The problem is what the host logs; the damaged file can stay where it is.
+            // The reason is returned for the caller to report; the damaged file can stay where it is.
+            return ex.Message;
         }
     }
 
