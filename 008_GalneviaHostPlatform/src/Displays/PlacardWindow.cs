@@ -271,6 +271,12 @@ public sealed partial class PlacardWindow : IDisposable
             // picks up these values.
             _text = text;
             _bounds = bounds;
+            if (!Equals(_keepPointerIn, keepPointerIn))
+            {
+                // The old rectangle lets go of the pointer before it is replaced, so a later tick
+                // applies the new one.
+                ReleasePointer();
+            }
             _keepPointerIn = keepPointerIn;
             if (_thread is { IsAlive: true })
             {
