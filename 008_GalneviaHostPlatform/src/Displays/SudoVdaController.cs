@@ -239,7 +239,7 @@ public sealed class SudoVdaController : IVirtualDisplayController
     {
         lock (_gate)
         {
-            if (!IsOpen && !TryOpen())
+            if (_disposed || (!IsOpen && !TryOpen()))
             {
                 _monitors.Clear();
                 return 0;
