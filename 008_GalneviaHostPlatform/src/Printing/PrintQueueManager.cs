@@ -873,6 +873,13 @@ public sealed partial class PrintQueueManager : IDisposable
                 $"Windows made a queue for printer {entry.PrinterUuid:D}, and no queue or port in the lists of the system is tied to it; " +
                 "its entry is kept, and a queue of it may be left on this PC (printer list --all shows every queue and port)");
 
+        // What is left of the removal time at the moment of each call, never below zero.
+        TimeSpan Left()
+        {
+            var left = _options.RemoveTimeout - watch.Elapsed;
+            return left > TimeSpan.Zero ? left : TimeSpan.Zero;
+        }
+
         // Checked once before the loop; a spooler that stops later shows up as failing calls
         // instead.
         var spooler = SafeSpoolerState();
@@ -884,8 +891,8 @@ public sealed partial class PrintQueueManager : IDisposable
         while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // With RemoveTimeout at 30 s and 12 s gone, 18 s are left, and each call below is
-            // limited to the smaller of CallTimeout and those 18 s.
+            // With RemoveTimeout at 30 s and 12 s gone, 18 s are left, and the listing below is
+            // limited to the smaller of CallTimeout and those 18 s; later calls use what is left then.
             var remaining = _options.RemoveTimeout - watch.Elapsed;
             if (remaining <= TimeSpan.Zero)
             {
@@ -983,13 +990,13 @@ public sealed partial class PrintQueueManager : IDisposable
                 if (queue.JobCount > 0 || queue.IsPendingDeletion)
                 {
                     // A failing flush is only logged, and removing the queue is still tried.
-                    var flush = Try(() => _system.RemoveJobs(queue), "removing the jobs of the queue", remaining, cancellationToken);
+                    var flush = Try(() => _system.RemoveJobs(queue), "removing the jobs of the queue", Left(), cancellationToken);
                     if (!flush.Succeeded)
                     {
                         Log($"the jobs of the queue of printer {entry.PrinterUuid:D} could not be removed: {flush.Message}");
                     }
                 }
-                var result = Try(() => _system.RemoveQueue(queue), "removing the print queue", remaining, cancellationToken);
+                var result = Try(() => _system.RemoveQueue(queue), "removing the print queue", Left(), cancellationToken);
                 if (result.Succeeded)
                 {
                     // The system key is preferred over the name, so two queues with the same name
@@ -1033,7 +1040,7 @@ public sealed partial class PrintQueueManager : IDisposable
                 {
                     foreach (var port in portsForEntry)
                     {
-                        var gone = Try(() => _system.RemovePort(port), "removing the print port", remaining, cancellationToken);
+                        var gone = Try(() => _system.RemovePort(port), "removing the print port", Left(), cancellationToken);
                         if (gone.Succeeded)
                         {
                             portsRemoved.Add(port.Name);
