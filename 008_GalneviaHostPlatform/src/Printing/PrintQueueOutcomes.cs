@@ -32,8 +32,8 @@ public static class PrintQueueOutcomes
     private const int WbemTransportFailure = unchecked((int)0x80041015);
     private const int WbemCallCancelled = unchecked((int)0x80041032);
     private const int WbemShuttingDown = unchecked((int)0x80041033);
-    private const int WbemInvalidMethod = unchecked((int)0x80041036);
-    private const int WbemInvalidMethodParameters = unchecked((int)0x80041037);
+    private const int WbemInvalidMethod = unchecked((int)0x8004102E);
+    private const int WbemInvalidMethodParameters = unchecked((int)0x8004102F);
     private const int WbemNotSupported = unchecked((int)0x8004100C);
     /// <summary>
     /// WBEM_S_TIMEDOUT is a success-severity code, so it is positive; at 0x40004 it sits above

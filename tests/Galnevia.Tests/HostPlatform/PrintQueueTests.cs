@@ -140,4 +140,11 @@ public sealed class PrintQueueTests : IDisposable
         Assert.Single(spooler.Ports);
         Assert.Single(manager.Journal.Read());
     }
+
+    [Fact]
+    public void TheInvalidMethodErrorOfWmiMeansAnUnsupportedSystem()
+    {
+        // WBEM_E_INVALID_METHOD: the spooler's WMI class lacks the method asked for.
+        Assert.Equal(PrintQueueOutcome.UnsupportedSystem, PrintQueueOutcomes.Classify(unchecked((int)0x8004102E)));
+    }
 }
