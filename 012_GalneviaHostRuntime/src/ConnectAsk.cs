@@ -73,13 +73,12 @@ public static class ConnectAskWords
         // 30-minute wait becomes 10 minutes; the deadline is now plus that span.
         var clamped = TimeSpan.FromSeconds(Math.Clamp(ask.Wait.TotalSeconds, 1, MaxSeconds));
         var until = (now + clamped).ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
-        // Only the desktop kind passes account and client name uncleaned, while every other kind
-        // cleans each value here; Parse cleans all of them again on the way in.
+        // Every kind cleans each value here; Parse cleans all of them again on the way in.
         var baseArguments = ask.Kind switch
         {
             ConnectAskKind.Desktop => new[]
             {
-                Option, Account, ask.Account, From, ask.ClientName, Until, until
+                Option, Account, Clean(ask.Account), From, Clean(ask.ClientName), Until, until
             },
             ConnectAskKind.Ssh => new[]
             {
