@@ -128,7 +128,11 @@ internal sealed class SpeakerRelay : DeviceRelay
         {
             disposed = _disposed;
             if (!disposed)
+            {
                 _device = device;
+                // Subscribed only once the device is kept; Dispose unsubscribes before disposing it.
+                device.Failed += OnDeviceFailed;
+            }
         }
 
         if (disposed)
@@ -138,8 +142,6 @@ internal sealed class SpeakerRelay : DeviceRelay
             throw new OperationCanceledException("The speaker was removed while it was being created.");
         }
 
-        // Subscribed only once the device is kept; Dispose unsubscribes before disposing it.
-        device.Failed += OnDeviceFailed;
         // A background thread, so it cannot keep the process alive on its own.
         _worker = new Thread(RunWorker) { IsBackground = true, Name = $"Galnevia speaker {RedirectId}" };
         _worker.Start();
