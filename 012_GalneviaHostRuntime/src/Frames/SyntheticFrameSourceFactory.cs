@@ -2,7 +2,8 @@
  * Builds a synthetic source for each requested monitor and keeps every one it created in a list
  * guarded by one lock. A static flag held here is pushed to all listed sources when set and given
  * to each new source at creation. Create drops disposed sources from the list before adding the
- * new one. Sources returns a filtered copy. FailAll poisons each source currently listed.
+ * new one. Sources returns a filtered copy. FailAll poisons each source currently listed and each
+ * one created after it.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +31,7 @@ public sealed class SyntheticFrameSourceFactory : IFrameSourceFactory
     private readonly object _gate = new();
     private readonly List<SyntheticFrameSource> _sources = new();
     private bool _static;
+    private string? _failMessage;
 
     public bool IsStatic
     {
@@ -89,6 +91,11 @@ public sealed class SyntheticFrameSourceFactory : IFrameSourceFactory
             // shape and refresh rate.
             var source = new SyntheticFrameSource(monitor.Id, monitor.Width, monitor.Height, monitor.RefreshHz, _static);
             _sources.Add(source);
+            if (_failMessage is not null)
+            {
+                source.Fail(_failMessage);
+            }
+
             return source;
         }
     }
@@ -102,6 +109,7 @@ public sealed class SyntheticFrameSourceFactory : IFrameSourceFactory
     {
         lock (_gate)
         {
+            _failMessage = message;
             foreach (var source in _sources)
             {
                 source.Fail(message);
