@@ -449,7 +449,17 @@ internal sealed class HostKeyboardLayoutSession(
         {
             await foreach (var operation in _work.Reader.ReadAllAsync().ConfigureAwait(false))
             {
-                operation();
+                // A failing action is logged and the loop moves on to the next one.
+                try
+                {
+                    operation();
+                }
+                catch (Exception)
+                {
+                    logger.LogWarning(
+                        "Session {SessionId}: keyboard layout background work failed",
+                        sessionId);
+                }
             }
 
             // Waits for in-flight preparations and for cancellation before disposing the token
