@@ -111,8 +111,8 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
     /// Builds every part in dependency order: the link first, since streams, devices, the
     /// orchestrator, tunnels and clipboard all take it, and Link.Bind once they all exist. Throws
     /// HostConfigException when the identity key file is missing; if anything after the key is
-    /// loaded throws, the key and any trust store already built are disposed before the exception
-    /// goes on.
+    /// loaded throws, the key and every part already built are disposed before the exception goes
+    /// on.
     /// </summary>
     public HostRuntime(
         HostPlatformServices platform,
@@ -385,9 +385,30 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             // Only the parts made before the failure are disposed here; the identity key is
             // disposed too, since a constructor that throws returns no runtime on which
             // StopCoreAsync could run.
+            _supervisor.SessionEvent -= OnSupervisorSessionEvent;
+            _supervisor.StopRequested -= OnSupervisorStop;
+            if (_monitors is not null)
+                _monitors.Changed -= OnMonitorsChanged;
+            DisposeAfterFailedBuild(Devices);
+            DisposeAfterFailedBuild(Tunnels);
+            DisposeAfterFailedBuild(Clipboard);
+            DisposeAfterFailedBuild(Link);
+            DisposeAfterFailedBuild(Streams);
             trust?.Dispose();
             _identity.Dispose();
             throw;
+        }
+    }
+
+    // Disposes a part built before the constructor threw; a part not yet built is null.
+    private void DisposeAfterFailedBuild(IAsyncDisposable? part)
+    {
+        if (part is null)
+            return;
+        try { part.DisposeAsync().AsTask().GetAwaiter().GetResult(); }
+        catch (Exception exception)
+        {
+            _logger.LogError(exception, "Disposing a part after a failed build failed");
         }
     }
 
