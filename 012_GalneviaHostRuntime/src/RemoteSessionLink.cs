@@ -799,6 +799,12 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
                 return false;
             }
 
+            // A refusal claimed the start state first: the refused offer is not accepted.
+            if (connection.StartRefused)
+            {
+                return false;
+            }
+
             // The start got there after all: the gate is already holding the request for the orchestrator.
             Interlocked.Increment(ref _accepted);
             return true;
@@ -1194,6 +1200,10 @@ public sealed partial class RemoteSessionLink : IClientNotifier, IVideoChunkSink
         /// </summary>
         private bool Started => Volatile.Read(ref _startState) == StartDelivered;
         private bool IsLink => Volatile.Read(ref _startState) == LinkDelivered;
+        /// <summary>
+        /// True once a timeout or a start refusal has claimed the start state.
+        /// </summary>
+        public bool StartRefused => Volatile.Read(ref _startState) == StartTimedOut;
         /// <summary>
         /// Example: a granted SSH link serves while _askedOperation is 0 or AskedOperationSeen. It
         /// stops serving for good once a time limit sets AskedExpired.
