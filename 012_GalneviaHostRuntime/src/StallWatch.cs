@@ -135,7 +135,7 @@ internal sealed class StallWatch
 
             // Newest picture time across all tracks; Judge drops other input once any screen
             // changed after it.
-            var latest = _tracks.Count > 0 ? _tracks.Values.Max(t => t.LastSeen) : 0;
+            var latest = _tracks.Count > 0 ? _tracks.Values.Max(t => t.LastPicture) : 0;
             foreach (var sample in samples)
             {
                 var track = _tracks[sample.StreamId];
@@ -181,6 +181,9 @@ internal sealed class StallWatch
         private long _told;
 
         public long LastSeen { get; private set; }
+
+        /// <summary>Time of the last new picture, or -1 if none was seen yet.</summary>
+        public long LastPicture { get; private set; } = -1;
 
         public Track(StallSample first, long now)
         {
@@ -232,6 +235,7 @@ internal sealed class StallWatch
             // A new picture ends the stall and clears the lost mark and counted input.
             if (sample.Seen != _seen)
             {
+                LastPicture = now;
                 End(sample.StreamId, now, changes);
                 Restart(sample, now);
             }

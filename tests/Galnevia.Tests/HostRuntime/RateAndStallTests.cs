@@ -104,6 +104,22 @@ public class RateAndStallTests
         Assert.Equal(StallStep.Ended, ended.Step);
     }
 
+    [Fact]
+    public void UnansweredTypingStalls_WhileAnotherStreamIsStopped()
+    {
+        var watch = new StallWatch();
+        StallSample[] Samples() => [new(1, Running: true, Seen: 1, Rebuilds: 0, Losses: 0, Sent: 10),
+            new(2, Running: false, Seen: 0, Rebuilds: 0, Losses: 0, Sent: 0)];
+
+        watch.Tick(0, Samples(), guardFailing: false);
+        // Eight keys typed on the first stream, and its screen shows nothing new.
+        for (ushort key = 16; key < 16 + StallWatch.LeastPresses; key++)
+            watch.NoteInput(500, new KeyMessage(key, KeyFlags.None));
+
+        var began = Assert.Single(watch.Tick(4000, Samples(), guardFailing: false));
+        Assert.Equal((StallStep.Began, StreamStallCause.NoAnswer, StallWatch.LeastPresses), (began.Step, began.Cause, began.Inputs));
+    }
+
     [Theory]
     [InlineData(true, false, true, StreamStallCause.CaptureLost)]  // a rebuilt capture ranks first
     [InlineData(false, true, true, StreamStallCause.InputBlind)]   // then hooks that see nothing
