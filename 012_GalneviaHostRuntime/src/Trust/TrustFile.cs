@@ -833,8 +833,9 @@ public static class TrustFile
 
         // What the file holds now was written by this program, so the copy already set
         // aside is the one to keep. This check reads only this version's own markers,
-        // rather than trying to recognise a record of any other shape.
-        if (WrittenByThisVersion(prior))
+        // rather than trying to recognise a record of any other shape; a record with no
+        // trusted rows carries no marker, so it is not kept over an existing copy.
+        if (WrittenByThisVersion(prior) || File.Exists(backup) && HoldsNoTrust(prior))
             return;
 
         // A sibling temporary file receives the copy first, so the move below only ever replaces
@@ -897,6 +898,22 @@ public static class TrustFile
                 && trusted.ValueKind == JsonValueKind.Array
                 && trusted.EnumerateArray().Any(row => row.ValueKind == JsonValueKind.Object
                     && (row.TryGetProperty("windowsSid", out _) || row.TryGetProperty("windowsDomain", out _) || row.TryGetProperty("legacy", out _)));
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
+    private static bool HoldsNoTrust(byte[] content)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(content);
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("trusted", out var trusted)
+                && trusted.ValueKind == JsonValueKind.Array
+                && trusted.GetArrayLength() == 0;
         }
         catch (JsonException)
         {
