@@ -955,6 +955,10 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
                 return TunnelAcceptance.Refuse(TunnelOpenStatus.Refused,
                     "an account of another account needs trust for the PC first");
             }
+            if (owner._ssh is null)
+            {
+                return TunnelAcceptance.Refuse(TunnelOpenStatus.Unreachable, "this PC has no SSH server");
+            }
             // Reached only for sessions created through OnTunnelOpen while tunnels were on. The
             // stream from the server becomes the tunnel's far end.
             var stream = await owner._ssh!.OpenAsync(
