@@ -32,7 +32,7 @@ internal sealed class DiagnosticFileBudget(long remaining)
 
     private sealed class BudgetedFile(Stream file, DiagnosticFileBudget budget) : Stream
     {
-        private long _length;
+        private long _length = file.CanSeek ? file.Length : 0;
 
         public override bool CanRead => false;
 
@@ -41,7 +41,7 @@ internal sealed class DiagnosticFileBudget(long remaining)
         public override bool CanWrite => file.CanWrite;
 
         /// <summary>
-        /// The furthest end written through this wrapper, not the length of the underlying file.
+        /// The furthest end written through this wrapper, or the file's length when it was wrapped if that is further.
         /// </summary>
         public override long Length => _length;
 
