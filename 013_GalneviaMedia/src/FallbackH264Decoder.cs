@@ -186,7 +186,7 @@ public sealed class FallbackH264Decoder : IVideoDecoder
         // A card that already knows it cannot read this stream says so, and that is taken at its word.
         IHardwareH264Decoder? reporting = _hardware as IHardwareH264Decoder;
         if (reporting is not null && reporting.Unsupported)
-            return SwitchToSoftware(
+            return Trouble(
                 reporting.LastError ?? "the graphics card does not decode this stream",
                 accessUnit,
                 captureTimestampMicros);
