@@ -148,6 +148,10 @@ public sealed class ReportOutbox
                 // Pruning after the rename counts the new report with the rest; as the oldest go
                 // first, the new one is the last candidate to be dropped.
                 Prune();
+                // A report larger than the whole byte budget is dropped by its own pruning, and so
+                // was not filed.
+                if (!File.Exists(envelopePath))
+                    return null;
                 Added?.Invoke();
                 return envelopePath;
             }
