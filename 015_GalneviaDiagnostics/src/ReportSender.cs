@@ -285,7 +285,7 @@ public sealed class ReportSender : IAsyncDisposable
                     DrainOutcome.Empty => _options.IdleCheck,
                     DrainOutcome.Disabled => _options.IdleCheck,
                     DrainOutcome.NotAuthorized => _options.NotAuthorizedDelay,
-                    DrainOutcome.RetryLater => _options.RetryDelays[Math.Min(_failures - 1, _options.RetryDelays.Count - 1)],
+                    DrainOutcome.RetryLater => _options.RetryDelays[Math.Clamp(_failures - 1, 0, _options.RetryDelays.Count - 1)],
                     _ => _options.IdleCheck
                 };
 
