@@ -113,7 +113,7 @@ public sealed record ClientRejectedSignal(
 /// </summary>
 public sealed record SessionRequestSignal(
         string DeviceId,
-        string RequestId,
+        string? RequestId = null,
         string? Purpose = null,
         string? SshKey = null) :
     SignalingMessage(SignalingTypes.SessionRequest);
