@@ -73,12 +73,13 @@ public sealed class ClientPointerMotion
         // Exchange returns the old value, so the first call, coming from −1, always restarts, and
         // repeating the current state restarts nothing.
         int next = held ? 1 : 0;
-        if (Interlocked.Exchange(ref _capture, next) != next)
-            // Counters accumulated before the change describe a state that no longer holds.
-            // Restart under the reader lock — the exchange alone left a window where a
-            // reader could snapshot the new state against counts accumulated in the old
-            // one, producing a delta of the two observations' magnitudes.
-            Restart(AudioClock.NowMicros());
+        using (_liveGate.EnterScope())
+            if (Interlocked.Exchange(ref _capture, next) != next)
+                // Counters accumulated before the change describe a state that no longer holds.
+                // Restart under the reader lock — the exchange alone left a window where a
+                // reader could snapshot the new state against counts accumulated in the old
+                // one, producing a delta of the two observations' magnitudes.
+                Restart(AudioClock.NowMicros());
     }
 
     /// <summary>Every display tick of an event ring of this client, correlated or not.</summary>
