@@ -625,6 +625,11 @@ public sealed class ClientSignaling : IAsyncDisposable
             }
         }
 
+        // The close frame does not wait for the server's reply, so the socket is released here
+        // and the pending read ends with it.
+        _socket.Abort();
+        _socket.Dispose();
+
         // The gates are disposed last; a later SendAsync gets ObjectDisposedException from its
         // wait and returns false.
         _sendGate.Dispose();
