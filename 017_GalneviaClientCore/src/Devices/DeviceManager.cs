@@ -251,7 +251,7 @@ internal sealed class DeviceManager
                 {
                     // Not in the accepted ticket: the device is disabled for this session and the host
                     // is never asked for it. The plan reason keeps it out of the problem report.
-                    _options.SessionTrace?.Invoke($"the {device.Kind} {device.RedirectId}: not in the ticket of the session, not offered");
+                    Trace($"the {device.Kind} {device.RedirectId}: not in the ticket of the session, not offered");
                     FinishLocked(device, DeviceState.Unsupported, DeviceFailureCode.None, PlanText, PlanText);
                     continue;
                 }
