@@ -158,7 +158,7 @@ sealed class LiveStreamMeter
         _noPresentSince ??= now;
         _decodedChange = change;
         // Handing off a change resolves any pending delivery for it.
-        _pendingSince = null;
+        if (_aliveChange is null || _aliveChange == change) _pendingSince = null;
     }
 
     public void HandedOff(double? ms, bool failed)
