@@ -342,7 +342,7 @@ internal sealed class PresentedFrameRecorder : IDiagnosticClientCapture
             // Audio must finish before the sink is stopped.
             await _audioWorker.ConfigureAwait(false);
             foreach (var e in _encoders.Values)
-                try { e.Dispose(); } catch (Exception error) when (error is not OutOfMemoryException) { Interlocked.Exchange(ref _reason, (int)DiagnosticStopReason.Error); }
+                try { e.Dispose(); } catch (Exception error) when (error is not OutOfMemoryException) { Interlocked.CompareExchange(ref _reason, (int)DiagnosticStopReason.Error, 0); }
             // StopReason at this point gives the first Close reason, or the sink's reason if none
             // was set.
             await _sink.Stop(StopReason).ConfigureAwait(false);
