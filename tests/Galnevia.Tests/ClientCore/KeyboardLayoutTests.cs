@@ -1,5 +1,6 @@
 using Galnevia.Client.Core;
 using Galnevia.Client.Input;
+using Galnevia.Client.SelfCheck;
 using Galnevia.Protocol.Session;
 using Galnevia.Tests.Diagnostics;
 
@@ -72,5 +73,19 @@ public sealed class KeyboardLayoutTests
         _clock.Advance(KeyboardLayoutSync.AnswerTimeout);
         Assert.Equal("00000407", sync.CurrentNotice?.LayoutName);
         Assert.Null(sync.CurrentNotice?.Result);
+    }
+
+    [Fact]
+    public void A_key_held_into_a_monitor_switch_goes_up_at_the_host_when_it_is_let_go()
+    {
+        var remote = new RecordingRemote();
+        var input = new SessionInput(remote);
+
+        input.Key(new KeyTransition(0x1d, false, false));
+        input.ChangingMonitor = true; // the host switches, nothing released first
+        input.Key(new KeyTransition(0x1d, false, true));
+
+        Assert.Equal(["key 29 down", "key 29 up"], remote.Events);
+        Assert.False(input.IsDown(0x1d));
     }
 }

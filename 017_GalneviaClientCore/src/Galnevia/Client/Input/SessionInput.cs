@@ -88,7 +88,7 @@ public sealed class SessionInput
 
 	/// <summary>Set while the monitor shown is being changed.</summary>
 	/// <remarks>
-	/// While it is set, keys and buttons are only tracked, not sent. A key or button that was held when the switch began keeps being tracked until it
+	/// While it is set, keys and buttons are only tracked, not sent, except the up of one the guest holds. A key or button that was held when the switch began keeps being tracked until it
 	/// is released.
 	/// </remarks>
 	public bool ChangingMonitor
@@ -216,9 +216,13 @@ public sealed class SessionInput
 			// During the switch a key is tracked, not sent.
 			if (_changingMonitor || _heldAcrossSwitch.Contains(id))
 			{
-				// Only this set changes and nothing is sent; the id leaves it on its up, after
-				// which the key's events take the normal path again.
-				if (key.Up) _heldAcrossSwitch.Remove(id);
+				// Only this set changes and nothing is sent, save the up of a key the guest holds;
+				// the id leaves it on its up, after which the key's events take the normal path again.
+				if (key.Up)
+				{
+					_heldAcrossSwitch.Remove(id);
+					if (this._pressed.Remove(id)) { this._pressOrder.Remove(id); Send(() => this._remote.SendKey(key.ScanCode, key.Extended, true)); }
+				}
 				else _heldAcrossSwitch.Add(id);
 				return;
 			}
@@ -344,10 +348,12 @@ public sealed class SessionInput
 		{
 			int bit = 1 << (int)button;
 			// During a switch, or while a button held from before it is still down, only its bit
-			// changes; the up clears the bit and that button's later events are sent normally.
+			// changes, save the up of a button the guest holds; the up clears the bit and that
+			// button's later events are sent normally.
 			if (_changingMonitor || (_heldButtons & bit) != 0)
 			{
 				if (down) _heldButtons |= bit; else _heldButtons &= ~bit;
+				if (!down && _buttons[(int)button]) { _buttons[(int)button] = false; Send(() => this._remote.SendButton(button, false)); }
 				return;
 			}
 
