@@ -88,6 +88,8 @@ public sealed class OidcTokenProvider : IAccessTokenProvider
     /// the renewal finishes, whatever its result.
     /// </summary>
     private Task<RefreshOutcome>? _refreshing;
+    /// <summary>The generation the renewal in <see cref="_refreshing"/> was started for.</summary>
+    private int _refreshingGeneration;
     /// <summary>
     /// What CurrentOrThrow and RefreshAsync report while nobody is signed in; replaced by the
     /// notice of each sign-out.
@@ -493,8 +495,8 @@ public sealed class OidcTokenProvider : IAccessTokenProvider
             }
 
             // Only the first caller of a round creates the task; later callers skip this block and
-            // share it.
-            if (_refreshing is null)
+            // share it. A renewal still running for an earlier sign-in is never shared.
+            if (_refreshing is null || _refreshingGeneration != _generation)
             {
                 var now = _clock.GetUtcNow();
 
@@ -508,6 +510,7 @@ public sealed class OidcTokenProvider : IAccessTokenProvider
                 // Captured under the same lock that compared basis, so the task renews exactly the
                 // sign-in this generation names.
                 generation = _generation;
+                _refreshingGeneration = generation;
 
                 // A refresh that started cannot be withdrawn by a caller: its own
                 // RefreshTimeout bound is the outer limit of this provider.
@@ -541,7 +544,10 @@ public sealed class OidcTokenProvider : IAccessTokenProvider
             {
                 // Cleared in finally so that the next round can start even if the renewal threw;
                 // callers arriving after this see the updated tokens or the cooldown instead.
-                _refreshing = null;
+                if (_refreshingGeneration == generation)
+                {
+                    _refreshing = null;
+                }
             }
         }
     }
@@ -672,10 +678,13 @@ public sealed class OidcTokenProvider : IAccessTokenProvider
         {
             // Every path that reaches this point has set failure, so callers inside the cooldown
             // always get a concrete error.
-            _lastFailure = failure;
-            // With a FailureCooldown of 30 s, renewals asked for within the next 30 s get this
-            // failure at once, without a request.
-            _cooldownUntil = _clock.GetUtcNow() + _options.FailureCooldown;
+            if (_generation == generation)
+            {
+                _lastFailure = failure;
+                // With a FailureCooldown of 30 s, renewals asked for within the next 30 s get this
+                // failure at once, without a request.
+                _cooldownUntil = _clock.GetUtcNow() + _options.FailureCooldown;
+            }
         }
 
         return new RefreshOutcome(null, null, failure);
@@ -783,8 +792,32 @@ public sealed class OidcTokenProvider : IAccessTokenProvider
             _lastFailure = null;
         }
 
-        // Saved outside the lock, after the in-memory tokens have already been switched.
+        // Saved outside the lock, after the in-memory tokens have already been switched; if the
+        // sign-in changed meanwhile, the store is brought in line with the current state again.
         Persist(renewed);
+        OidcTokens? current;
+        while (true)
+        {
+            lock (_gate)
+            {
+                if (_generation == generation)
+                {
+                    break;
+                }
+
+                generation = _generation;
+                current = _tokens;
+            }
+
+            if (current is null)
+            {
+                DeleteFromStore();
+            }
+            else
+            {
+                Persist(current);
+            }
+        }
 
         return renewed;
     }

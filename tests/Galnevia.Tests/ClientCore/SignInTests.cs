@@ -75,6 +75,25 @@ public sealed class SignInTests : IDisposable
         Assert.Equal(TokenLoadStatus.Missing, store.Load().Status);
     }
 
+    [Fact]
+    public async Task A_new_sign_in_is_renewed_on_its_own_while_the_last_one_is_still_renewing()
+    {
+        var held = new HeldFirstRenewal(_identity);
+        var provider = new OidcTokenProvider(Settings(), Store(), held,
+            new OidcTokenProviderOptions { RetryDelays = [], FailureCooldown = TimeSpan.Zero });
+        SignedIn(provider, TimeSpan.FromSeconds(30));
+        var first = provider.GetAccessTokenAsync().AsTask();
+
+        _identity.Issue("refresh-b");
+        provider.SignIn(new OidcTokens("access-b", DateTimeOffset.UtcNow.AddSeconds(30), "refresh-b", null));
+        var second = provider.GetAccessTokenAsync().AsTask();
+        held.Release.SetResult();
+        await first;
+
+        Assert.NotEqual("access-b", await second);
+        Assert.Contains(_identity.TokenRequests, request => request["refresh_token"] == "refresh-b");
+    }
+
     [Theory]
     [InlineData(30, true)]
     [InlineData(2, false)]
@@ -141,6 +160,20 @@ public sealed class SignInTests : IDisposable
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+
+    /// <summary>Holds the first token request until released; the later ones go straight on.</summary>
+    sealed class HeldFirstRenewal(HttpMessageHandler identity) : DelegatingHandler(identity)
+    {
+        int _seen;
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath == "/token" && Interlocked.Increment(ref _seen) == 1)
+                await Release.Task;
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 
     /// <summary>Plays the user: sends a callback of another sign-in first, then its own.</summary>
