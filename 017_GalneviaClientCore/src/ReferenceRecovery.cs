@@ -20,10 +20,12 @@ sealed class ReferenceRecovery(byte streamId)
     public void Suspect(uint frameId)
     {
         NoteFrame(frameId);
-        // At most four suspects are kept. Once damage is confirmed, only CompleteFrame's keyframe
-        // path can clear the state.
+        // At most four suspects are kept, and one past them confirms the damage. Once damage is
+        // confirmed, only CompleteFrame's keyframe path can clear the state.
         if (!_confirmed && _suspected.Count < 4)
             _suspected.Add(frameId);
+        else if (!_suspected.Contains(frameId))
+            _confirmed = true;
     }
 
     /// <summary>Damage or an undecodable independent frame proves at least one failed frame.</summary>
