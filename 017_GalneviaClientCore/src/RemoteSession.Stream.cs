@@ -118,6 +118,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                 // the summed ticks converted to milliseconds and divided by the interval's
                 // decodes, or 0 when there were none. Three latencies summing 90,000 µs average
                 // 90,000 / 1000 / 3 = 30 ms.
+                long pictureSize = Volatile.Read(ref _pictureSize);
                 var value = new RemoteStreamStatistics(
                     Id,
                     Width,
@@ -164,8 +165,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     FramesDamaged = Math.Max(Interlocked.Read(ref _framesDamaged),
                         _session._reassembler.DamagedFrames(Id)),
                     FramesRepaired      = Interlocked.Read(ref _framesRepaired),
-                    PictureWidth        = (int)(Volatile.Read(ref _pictureSize) >> 32),
-                    PictureHeight       = (int)(Volatile.Read(ref _pictureSize) & 0xFFFFFFFF),
+                    PictureWidth        = (int)(pictureSize >> 32),
+                    PictureHeight       = (int)(pictureSize & 0xFFFFFFFF),
                     Decoder             = Decoder.Description,
                     DecoderOnCard       = Decoder.IsHardware,
                     Presentation        = presentation,
@@ -540,8 +541,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
         {
             try
             {
-                // Any exception silently skips the remaining steps, and the outer finally still
-                // runs.
+                // A wait for a task or a disposal that fails is passed over; any other exception
+                // silently skips the remaining steps, and the outer finally still runs.
                 try
                 {
                     // Cancelled first, so work observing _stop starts winding down while the rest
@@ -553,7 +554,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     Task devicesStopped = _devices?.ShutdownAsync(_options.DeviceStopTimeout) ?? Task.CompletedTask;
                     // The latest housekeeping task is read and awaited, so housekeeping is done
                     // before the bye is sent and the socket closes.
-                    await Volatile.Read(ref _housekeeping).ConfigureAwait(false);
+                    try { await Volatile.Read(ref _housekeeping).ConfigureAwait(false); }
+                    catch (Exception) { }
                     // The grace delay is spent only when a bye was asked for and SendControl
                     // reports it was sent.
                     if (sayBye && SendControl(new ByeMessage(EndReason.ClientRequested, string.Empty)))
@@ -569,9 +571,12 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     // Completing the writer lets the pump drain and finish, and the next line
                     // waits for it.
                     _incoming.Writer.TryComplete();
-                    await _pump.ConfigureAwait(false);
-                    await _tunnels.DisposeAsync().ConfigureAwait(false);
-                    await _clipboard.DisposeAsync().ConfigureAwait(false);
+                    try { await _pump.ConfigureAwait(false); }
+                    catch (Exception) { }
+                    try { await _tunnels.DisposeAsync().ConfigureAwait(false); }
+                    catch (Exception) { }
+                    try { await _clipboard.DisposeAsync().ConfigureAwait(false); }
+                    catch (Exception) { }
                     // Pending SSH requests are completed with a remote error; TrySetResult does
                     // nothing if a request was already answered.
                     _sshAccess?.TrySetResult(new TunnelOpenedMessage(0, TunnelOpenStatus.Unreachable, "the session ended"));
@@ -585,9 +590,11 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     }
                     foreach (StreamState stream in _streams)
                     {
-                        await stream.Worker.ConfigureAwait(false);
+                        try { await stream.Worker.ConfigureAwait(false); }
+                        catch (Exception) { }
                     }
-                    await devicesStopped.ConfigureAwait(false);
+                    try { await devicesStopped.ConfigureAwait(false); }
+                    catch (Exception) { }
                     // Held streams are released only after the workers and devices have stopped.
                     foreach (HeldStream held in _held.Values)
                     {
