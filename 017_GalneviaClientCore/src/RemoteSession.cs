@@ -70,8 +70,17 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 			if (previous is not null)
 			{
 				// A timeout here reaches the outer catch, so the new request is refused with the
-				// "no answer" text and never sent.
-				await previous.Answer.Task.WaitAsync(_options.LinkTimeout, cancellationToken).ConfigureAwait(false);
+				// "no answer" text and never sent; the request that got no answer gives up the slot,
+				// so the next call is sent.
+				try
+				{
+					await previous.Answer.Task.WaitAsync(_options.LinkTimeout, cancellationToken).ConfigureAwait(false);
+				}
+				catch (TimeoutException)
+				{
+					Interlocked.CompareExchange(ref _trustReply, null, previous);
+					throw;
+				}
 			}
 
 			// The slot is published before anything is sent, so from here on End can complete it
