@@ -228,6 +228,7 @@ public static class SshClientFiles
         var existing = File.Exists(path) ? File.ReadAllLines(path).ToList() : [];
         var kept = new List<string>(existing.Count + 1);
         var change = KnownHostsChange.Added;
+        var exactKept = false;
         foreach (var line in existing)
         {
             // `host type key [comment]` - OpenSSH's known_hosts layout.
@@ -244,6 +245,7 @@ public static class SshClientFiles
                     // a later line matches exactly.
                     change = change == KnownHostsChange.Added ? KnownHostsChange.Unchanged : change;
                     kept.Add(line);
+                    exactKept = true;
                 }
                 else
                 {
@@ -259,7 +261,11 @@ public static class SshClientFiles
         // When the exact key was already present, the file is not written at all.
         if (change != KnownHostsChange.Unchanged)
         {
-            kept.Add(entry);
+            if (!exactKept)
+            {
+                kept.Add(entry);
+            }
+
             // GetFullPath gives a bare file name a directory, so GetDirectoryName has a parent to
             // create.
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
