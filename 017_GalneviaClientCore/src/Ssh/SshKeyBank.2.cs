@@ -101,6 +101,7 @@ public sealed class SshKeyBank
         // The name is checked before ssh-keygen is looked for, so a bad name throws without
         // starting anything.
         var comment = CleanName(name);
+        if (_entries.Count(entry => IsId(entry.Id)) >= MaxKeys) throw new SshKeyBankException("There are already too many keys to make another.");
         var ssh = _findKeyGenerator() ?? throw new SshKeyBankException("There is no ssh-keygen on this PC to make a key with.");
         string id, path;
         // Draws again while either file already exists or an entry has the kid in any case. The
