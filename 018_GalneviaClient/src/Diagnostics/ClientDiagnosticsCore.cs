@@ -538,7 +538,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
             Directory.CreateDirectory(DiagnosticsLayout.Folder(_stateDirectory));
             archive = Path.Combine(
                 DiagnosticsLayout.Folder(_stateDirectory),
-                $"logs-{DateTime.UtcNow:yyyyMMddHHmmss}.zip");
+                $"logs-{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.zip");
             var created = LogArchive.Create(archive, files);
 
             var report = new LogsReport("sent", created.Files, created.Bytes, created.LeftOut);
@@ -565,6 +565,18 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
         }
         catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
         {
+            try
+            {
+                // The half-written archive is removed on a best-effort basis; a failure to
+                // delete it is ignored.
+                if (archive is not null && File.Exists(archive))
+                {
+                    File.Delete(archive);
+                }
+            }
+            catch (Exception caught2) when (caught2 is IOException or UnauthorizedAccessException)
+            {
+            }
             return Tr.F("The logs could not be put together: {0}", caught.Message);
         }
     }
