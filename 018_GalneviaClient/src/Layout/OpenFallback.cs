@@ -22,10 +22,9 @@ internal static class OpenFallback
     /// <summary>Whether the PC's offer is available at all.</summary>
     public static bool Allowed(OpenModeOffer? offer)
     {
-        // A null offer throws rather than counting as unavailable. Because && short-circuits, the
+        // A null offer counts as unavailable. Because && short-circuits, the
         // callers only reach this check once their other conditions hold.
-        ArgumentNullException.ThrowIfNull(offer);
-        return offer.Available;
+        return offer is { Available: true };
     }
 
     /// <summary>Before connecting: did the plan fail because Shown needs a monitor the PC does not
