@@ -430,9 +430,8 @@ internal sealed class DeviceBoard : IDisposable
         // CanEnd, is spoken as information and raised for the caller. The same answer to a forced
         // request is spoken as a problem.
         var stillThere = result is { Status: DeviceOccupantCloseStatus.StillRunning, Force: false } && stillRunning;
-        // A Failed answer counts as settled, so it is spoken as information rather than as a
-        // problem.
-        var settled = result.Status is DeviceOccupantCloseStatus.Closed or DeviceOccupantCloseStatus.Failed;
+        // A Closed or Gone answer counts as settled; a Failed answer is spoken as a problem.
+        var settled = result.Status is DeviceOccupantCloseStatus.Closed or DeviceOccupantCloseStatus.Gone;
         Noticed?.Invoke(settled || stillThere ? NoticeKind.Info : NoticeKind.Problem,
                         SessionDeviceTexts.OccupantResultText(result, stillRunning));
         if (stillThere)

@@ -1,8 +1,10 @@
 /*
  * Rules of the client the windows rest on, checked without them: the colours of the session bar,
- * which way a session of the journal went, and client.json, which a file that cannot be read keeps
- * from being written over.
+ * how an answer about a program holding a device is spoken, which way a session of the journal went,
+ * and client.json, which a file that cannot be read keeps from being written over.
  */
+using Galnevia.Client.Redirection;
+using Galnevia.Client.SelfCheck;
 using Galnevia.Client.Settings;
 using Galnevia.Client.Sessions;
 using Galnevia.Client.UI;
@@ -33,6 +35,21 @@ public sealed class ClientRulesTests
         Assert.Equal((BarState.Good, BarState.Lowered, BarState.Bad),
             (SessionBarRules.Decode(8, 60), SessionBarRules.Decode(16, 60), SessionBarRules.Decode(17, 60)));
         Assert.Equal(BarState.Bad, SessionBarRules.Worst(BarState.Good, BarState.Bad, BarState.Limited));
+    }
+
+    [Fact]
+    public void AProgramThatCouldNotBeClosedIsSpokenAsAProblem()
+    {
+        var session = new FakeClientSession();
+        session.SetDevices(MadeUpDevices.Occupied(1, DeviceKind.Microphone, MadeUpDevices.Headset.Name, "Made-up cable", MadeUpDevices.Recorder));
+        using var board = new DeviceBoard(session, null, run => run());
+        var kinds = new List<NoticeKind>();
+        board.Noticed += (kind, _) => kinds.Add(kind);
+
+        Assert.True(board.CloseProgram(1, MadeUpDevices.Recorder, force: false));
+        session.RaiseOccupantResult(1, DeviceOccupantCloseStatus.Failed, DeviceFailureCode.AccessDenied, "Windows would not let Galnevia close it");
+
+        Assert.Equal([NoticeKind.Problem], kinds);
     }
 
     [Theory]
