@@ -140,7 +140,7 @@ internal sealed class LiveNetworkMonitor : IDisposable
         /// diagnostics had stalled, not that the link had recovered.
         /// </remarks>
         public LiveNetworkIssue Current(long epochStart, long videoAt, long now) =>
-            epochStart >= 0 && First >= epochStart && Second <= videoAt && videoAt <= now
+            epochStart >= 0 && First >= epochStart && Second <= videoAt && videoAt <= Last
             && now - Last is >= 0 and <= 1_750_000 && now - First <= 4_000_000
             ? Sample.Issue
             : LiveNetworkIssue.None;

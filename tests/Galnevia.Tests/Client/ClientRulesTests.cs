@@ -1,8 +1,10 @@
 /*
  * Rules of the client the windows rest on, checked without them: the colours of the session bar,
- * how an answer about a program holding a device is spoken, which way a session of the journal went,
- * and client.json, which a file that cannot be read keeps from being written over.
+ * what it blames on this PC's network, how an answer about a program holding a device is spoken,
+ * which way a session of the journal went, and client.json, which a file that cannot be read keeps
+ * from being written over.
  */
+using Galnevia.Client.Core.Diagnostics;
 using Galnevia.Client.Redirection;
 using Galnevia.Client.SelfCheck;
 using Galnevia.Client.Settings;
@@ -35,6 +37,26 @@ public sealed class ClientRulesTests
         Assert.Equal((BarState.Good, BarState.Lowered, BarState.Bad),
             (SessionBarRules.Decode(8, 60), SessionBarRules.Decode(16, 60), SessionBarRules.Decode(17, 60)));
         Assert.Equal(BarState.Bad, SessionBarRules.Worst(BarState.Good, BarState.Bad, BarState.Limited));
+    }
+
+    [Fact]
+    public async Task TheNetworkIsBlamedOnlyWithAReadingAfterTheVideoInstant()
+    {
+        long now = 10_000_000;
+        using var folded = new SemaphoreSlim(0);
+        using var next = new SemaphoreSlim(0);
+        using var monitor = new LiveNetworkMonitor(() => new LiveNetworkSample(LiveNetworkIssue.Disconnected), () => Volatile.Read(ref now),
+            async (_, token) => { folded.Release(); await next.WaitAsync(token); });
+        // Three matching readings a second apart, at 10, 11 and 12 s.
+        for (var reading = 0; reading < 3; reading++)
+        {
+            await folded.WaitAsync(TimeSpan.FromSeconds(10));
+            Volatile.Write(ref now, now + (reading < 2 ? 1_000_000 : 600_000));
+            if (reading < 2) next.Release();
+        }
+
+        LiveStreamReading Video(long at) => new(0, 1, 1000, StreamCondition.Unavailable) { StartedAtMicros = 9_000_000, SampledAtMicros = at };
+        Assert.Equal((LiveNetworkIssue.Disconnected, LiveNetworkIssue.None), (monitor.Current(Video(11_500_000)), monitor.Current(Video(12_500_000))));
     }
 
     [Fact]
