@@ -338,7 +338,9 @@ internal sealed class SessionCoordinator : IAsyncDisposable
         {
             case RemoteSessionState.Active:
                 _input.Target = _session;
-                _input.SendKeyboardIndicators(LockKeys.CapsLock, LockKeys.CapsLock);
+                if (OperatingSystem.IsWindows())
+                    _input.SendKeyboardIndicators(LockKeys.CapsLock,
+                                                  Console.CapsLock ? LockKeys.CapsLock : default);
                 if (_paused)
                 {
                     _paused = false;
