@@ -35,9 +35,10 @@ internal static class SessionTarget
         var normalized = DeviceNumber.Normalize(number);
         var formatted = normalized is null ? null : DeviceNumber.Format(normalized);
         var chosen = name?.Trim();
-        // A name equal to the number in either its normalised or its formatted form is dropped, so
-        // the number never appears twice.
-        if (string.IsNullOrEmpty(chosen) || chosen == formatted || chosen == normalized)
+        // A name that is the number in any form, normalised, formatted or otherwise spaced, is
+        // dropped, so the number never appears twice.
+        if (string.IsNullOrEmpty(chosen) || chosen == formatted || chosen == normalized
+            || (normalized is not null && DeviceNumber.Normalize(chosen) == normalized))
         {
             chosen = null;
         }
