@@ -333,7 +333,9 @@ internal sealed class ConnectShell
                 lock (_gate)
                 {
                     // Releasing the claim lets the next attempt start and makes Connecting read
-                    // false.
+                    // false. The countdown is stopped under the same lock, so a late question
+                    // cannot leave a timer running.
+                    StopCountdown();
                     _cancellation = null;
                 }
 
