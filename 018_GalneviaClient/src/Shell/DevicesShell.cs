@@ -91,7 +91,7 @@ internal sealed partial class DevicesShell : IDisposable
     /// </summary>
     private IReadOnlyList<AddedPcInfo> _added = [];
     /// <summary>
-    /// Built only inside Apply from the two lists above, so Rows always hands out a whole snapshot.
+    /// Built only inside Apply or ApplyKnown from the two lists above, so Rows always hands out a whole snapshot.
     /// </summary>
     private IReadOnlyList<DeviceRow> _rows = [];
     private string? _status;
@@ -565,19 +565,22 @@ internal sealed partial class DevicesShell : IDisposable
     /// <summary>Changes the listing the screen keeps and rebuilds what it shows of it at once, so a rename or a removal shows without waiting for the next answer.</summary>
     private void ApplyKnown(Func<IReadOnlyList<DeviceInfo>, IReadOnlyList<DeviceInfo>> change)
     {
-        IReadOnlyList<DeviceInfo> devices;
-        IReadOnlyList<AddedPcInfo> added;
-        string? status;
         lock (_gate)
         {
-            // The change is run on a snapshot taken under the lock; the catalogue and status words
-            // are carried over unchanged.
-            devices = change(_devices ?? []);
-            added = _added;
-            status = _status;
+            // After Dispose nothing is kept and Changed is not raised.
+            if (_disposed)
+            {
+                return;
+            }
+
+            // The change is run and kept under one hold of the lock; the catalogue and status words
+            // are left as they are.
+            _devices = change(_devices ?? []);
+            _rows = RowsOf(_devices, _added, _options.ThisPcDeviceId);
         }
 
-        Apply(devices, added, status);
+        // Raised outside the lock, like in Apply.
+        Changed?.Invoke();
     }
 
     /// <summary>Keeps the answer, rebuilds the rows from it and tells the screen; nothing once the shell is disposed.</summary>
