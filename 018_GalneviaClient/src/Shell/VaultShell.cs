@@ -143,13 +143,19 @@ internal sealed class VaultShell : IDisposable
         }
         try
         {
+            // The linked source adds the optional deadline without ever cancelling `_stop` itself.
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(stop);
+            if (limit is { } cut)
+            {
+                linked.CancelAfter(cut);
+            }
             // The account is read once. Signing in to another server is a different account (its own
             // bank file and its own vault), so within one sign-in the account does not change.
             var account = Volatile.Read(ref _accountKey);
             if (account is null)
             {
                 var url = _account.ServerUrl;
-                var token = await _account.Tokens.GetAccessTokenAsync(cancellationToken: stop).ConfigureAwait(false);
+                var token = await _account.Tokens.GetAccessTokenAsync(cancellationToken: linked.Token).ConfigureAwait(false);
                 // A null key is not cached, so every later run asks again.
                 account = VaultAccount.KeyOf(url, token);
                 if (account is null)
@@ -167,13 +173,7 @@ internal sealed class VaultShell : IDisposable
                 Volatile.Write(ref _accountKey, account);
             }
 
-            // The linked source adds the optional deadline without ever cancelling `_stop` itself.
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(stop);
-            if (limit is { } cut)
-            {
-                linked.CancelAfter(cut);
-            }
-            // The token goes only to SyncAsync, so cancellation is seen inside the sync rather
+            // The token goes to SyncAsync and not to Task.Run, so cancellation is seen inside the sync rather
             // than stopping it from being scheduled.
             var result = await Task.Run(() => _sync.SyncAsync(account, linked.Token), CancellationToken.None)
                 .ConfigureAwait(false);
