@@ -295,12 +295,13 @@ internal sealed class GraphicsDevice : IVideoDeviceSource
             if (!ReferenceEquals(_instance, instance))
                 return;
             _instance = null;
-            // The card is not disposed here. It only moves to _retired, where anything beyond the
-            // newest four leaves the queue.
+            // The card is not disposed here but later through Retire. It also moves to _retired,
+            // where anything beyond the newest four leaves the queue.
             _retired.Enqueue(instance);
             while (_retired.Count > 4)
                 _retired.Dequeue();
         }
+        Retire(instance);
     }
 
     /// <summary>
