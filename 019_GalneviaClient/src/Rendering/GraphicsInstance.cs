@@ -525,8 +525,19 @@ internal sealed class GraphicsInstance
         var factory = adapter.GetParent<IDXGIFactory2>();
         // Each instance gets its own multithreaded Direct2D factory, and its Direct2D device is
         // built on the same DXGI device as the Direct3D device.
-        var direct2D = D2D1.D2D1CreateFactory<ID2D1Factory1>(FactoryType.MultiThreaded);
-        var direct2DDevice = direct2D.CreateDevice(dxgi);
+        ID2D1Factory1? direct2D = null;
+        ID2D1Device direct2DDevice;
+        try
+        {
+            direct2D = D2D1.D2D1CreateFactory<ID2D1Factory1>(FactoryType.MultiThreaded);
+            direct2DDevice = direct2D.CreateDevice(dxgi);
+        }
+        catch
+        {
+            direct2D?.Dispose();
+            factory.Dispose();
+            throw;
+        }
 
         var video = device.QueryInterfaceOrNull<ID3D11VideoDevice>();
         // Software devices skip the checks and get a fixed reason instead.
