@@ -235,7 +235,7 @@ internal sealed class VideoVendorScaler : IDisposable
         // Rejects a format that does not match the parameters, a slice outside the array,
         // multisampled textures, and crops that leave the texture.
         if(inputDescription.Format!=inputFormat||parameters.Slice<0||parameters.Slice>=inputDescription.ArraySize||inputDescription.SampleDescription.Count!=1||parameters.Left<0||parameters.Top<0||(long)parameters.Left+input.Width>inputDescription.Width||(long)parameters.Top+input.Height>inputDescription.Height){reason="the driver video super-resolution input format, slice or crop is invalid";return false;}
-        using var device=((ComObject)source.Device).QueryInterface<ID3D11Device>();
+        using var device=source.Device;
         if(device.NativePointer!=_graphics.DevicePointer){reason="the video super-resolution input belongs to another Direct3D device";return false;}
         // Replays a stored failure for the same sizes, mode and parameters, so a broken
         // configuration is not rebuilt every frame.
