@@ -349,7 +349,7 @@ internal static partial class FormChecks
                 "the settings are kept for the next time");
 
             // A change made to the settings while the view is hidden.
-            connected.Connect.Monitors = 1;
+            connected.Connect.Monitors = 2;
             // A second view built on purpose, to see the window prefer the kept one.
             SettingsView again = new(new ClientSettings(), context, SettingsPage.Connection);
             Stopwatch reopened = Stopwatch.StartNew();
@@ -365,9 +365,9 @@ internal static partial class FormChecks
             // What was chosen while the settings were hidden is on the kept form.
             Expect.True(again.IsDisposed && ReferenceEquals(form.SettingsView, shown),
                 "the kept settings open again");
-            // The kept view shows the single monitor set while it was hidden, so it reads the
+            // The kept view shows the two monitors set while it was hidden, so it reads the
             // settings again when shown.
-            Expect.Equal(1, shown.MonitorSlider.Value, "with what changed while they were hidden");
+            Expect.Equal(2, shown.MonitorSlider.Value, "with what changed while they were hidden");
             // Leaving with Esc brings the list back.
             shown.CloseSettings();
             Expect.True(form.SettingsView is null && ReferenceEquals(form.OpenTab, form.DevicesTab),
