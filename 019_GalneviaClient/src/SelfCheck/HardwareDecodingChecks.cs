@@ -164,7 +164,7 @@ internal static class HardwareDecodingChecks
         using var decoder = new FallbackH264Decoder(GraphicsDevice.Shared, said.Add);
 
         // A picture on the first device, and drawn.
-        var first = decoder.Decode(keyframe, 1) ?? throw new SelfCheckException("the decoder gave no picture for the keyframe");
+        using var first = decoder.Decode(keyframe, 1) ?? throw new SelfCheckException("the decoder gave no picture for the keyframe");
         Expect.True(first.IsTexture && first.Texture!.Device == graphics.DevicePointer,
             "the first picture is on the first device");
         mailbox.Publish(first, Width, Height, 0);
@@ -206,7 +206,7 @@ internal static class HardwareDecodingChecks
         Expect.True(decoder.IsHardware, "the decoder goes on on the card: " + decoder.Description);
 
         // The next one is decoded on the new device, and the log says the decoder opened again.
-        var on = decoder.Decode(keyframe, 3) ??
+        using var on = decoder.Decode(keyframe, 3) ??
                  throw new SelfCheckException($"the decoder gave no picture on the new device: {decoder.Description}");
         Expect.True(on.IsTexture && on.Texture!.Device == replacement.DevicePointer,
             "the picture is on the new device");
