@@ -60,6 +60,11 @@ internal sealed partial class MemoryLoginStore : IWindowsLoginStore
         {
             throw new WindowsLoginStoreException(refusal);
         }
+        // A new login needs a password, as in the client's store.
+        if (id is null && password is null)
+        {
+            throw new ArgumentException("A new login needs a password.", nameof(password));
+        }
         // Editing an id that is not kept is allowed only when a password comes with it.
         if (id is not null && !_logins.ContainsKey(id) && password is null)
         {
