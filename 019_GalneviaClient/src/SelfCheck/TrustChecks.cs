@@ -256,7 +256,7 @@ internal static class TrustChecks
             using var disabled = new TrustedAccountsForm(Pc);
             // Trust switched off but entries present, which separates the switch notice from the
             // signed-in-user notice.
-            disabled.RunAsync(_ => Task.FromResult<ITrustLink>(new Link(string.Empty, TrustUserFlags.None, entries)))
+            disabled.RunAsync(_ => Task.FromResult<ITrustLink>(new Link("user", TrustUserFlags.None, entries)))
                 .GetAwaiter().GetResult();
             Expect.Contains(disabled.StatusText, "Доверие на этом ПК выключено", "the trust switch is explained");
             Expect.True(!disabled.AddEnabled, "trust cannot be given with trust off or nobody signed in");
