@@ -363,7 +363,7 @@ internal sealed partial class SessionController : IDisposable
         // Already gone, or already disposed: either way the session has ended.
         catch (Exception ex)
             when (ex is ObjectDisposedException or InvalidOperationException) { }
-        Post(Close);
+        finally { Post(Close); }
     }
 
     /// <summary>Closes the windows and the session without a disconnect handshake.</summary>
