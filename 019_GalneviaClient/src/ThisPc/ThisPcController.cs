@@ -389,7 +389,7 @@ internal sealed partial class ThisPcController : ISetupObserver, IDisposable
     {
         // Once the engine has passed ConfirmStartAsync, the stop is refused and the caller is told
         // so with false.
-        if (_started)
+        if (IsCommitted)
         {
             return false;
         }
