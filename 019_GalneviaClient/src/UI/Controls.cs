@@ -396,7 +396,7 @@ internal sealed class FieldBox : Panel, IThemed
             _down.SetBounds(LogicalToDeviceUnits(4), LogicalToDeviceUnits(4), buttonSize, buttonSize);
             _up.SetBounds(Width - buttonSize - LogicalToDeviceUnits(4), LogicalToDeviceUnits(4), buttonSize, buttonSize);
             Inner.SetBounds(_down.Right + LogicalToDeviceUnits(2), (Height - innerHeight) / 2,
-                Math.Max(0, _up.Right - _down.Right - LogicalToDeviceUnits(2)), innerHeight);
+                Math.Max(0, _up.Left - _down.Right - LogicalToDeviceUnits(4)), innerHeight);
         }
         else
         {
