@@ -30,6 +30,7 @@ internal static class DialogLayout
         FlowLayoutPanel column = new()
         {
             AutoSize = true,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink,
             FlowDirection = FlowDirection.TopDown,
             WrapContents = false,
             Margin = Padding.Empty,
@@ -40,7 +41,7 @@ internal static class DialogLayout
         // preferred width.
         footer.Dock = DockStyle.Fill;
 
-        TableLayoutPanel layout = new() { AutoSize = true, ColumnCount = 1, RowCount = 2, Margin = Padding.Empty, Padding = Padding.Empty };
+        TableLayoutPanel layout = new() { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, RowCount = 2, Margin = Padding.Empty, Padding = Padding.Empty };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         // The footer row is fixed at 68 units, while the content row takes whatever height the
