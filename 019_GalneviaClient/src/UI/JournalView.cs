@@ -184,6 +184,7 @@ internal sealed class JournalView : UserControl
         if (_list.Items.Count == 0)
         {
             _list.Waiting = Tr.T("Reading the journal...");
+            ShowChosen();
         }
         else
         {
@@ -198,6 +199,7 @@ internal sealed class JournalView : UserControl
         if (_list.Items.Count == 0)
         {
             _list.Waiting = text;
+            ShowChosen();
         }
 
         SetStatus(text, problem: true);
