@@ -20,7 +20,7 @@ namespace Galnevia.Client.UI;
 internal sealed class LoginRow : Panel, IThemed
 {
     /// <summary>
-    /// Fixed height in pixels, not scaled for DPI, while the parts drawn inside it are.
+    /// Fixed height in logical pixels, scaled for DPI like the parts drawn inside it.
     /// </summary>
     private const int RowHeight = 84;
 
@@ -37,7 +37,7 @@ internal sealed class LoginRow : Panel, IThemed
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         _shown = shown;
         BackColor = Theme.Surface;
-        Size = new Size(width, RowHeight);
+        Size = new Size(width, LogicalToDeviceUnits(RowHeight));
         AccessibleRole = AccessibleRole.ListItem;
         AccessibleName = shown.Login.User;
 
