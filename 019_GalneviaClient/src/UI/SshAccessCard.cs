@@ -103,6 +103,9 @@ internal sealed class SshAccessCard
 		{
 			_part.ForeignShown = value;
 			ApplyStates();
+			// The foreign button changes the panel's preferred height, so the parent lays out
+			// again.
+			Card.Parent?.PerformLayout();
 		}
 	}
 
