@@ -61,10 +61,11 @@ internal sealed class SshKeyRow : Panel, IThemed
         Shown = shown;
         _uses = shown.Uses.Select(use => new SshKeyUseRow(use)).ToArray();
         BackColor = Theme.Surface;
-        // The height is in logical units. With no uses it is RowHeight, room for three text lines.
+        // The height is worked out in logical units and scaled to the device. With no uses it is
+        // RowHeight, room for three text lines.
         // Otherwise it is the header strip, then the use rows with one gap between each pair, then
         // BottomPad. With two uses: 62 + (2 × 36 + 6 × 1) + 12 = 152.
-        Size = new Size(width, _uses.Length == 0 ? RowHeight : HeadHeight + (_uses.Length * UseHeight + UseGap * (_uses.Length - 1)) + BottomPad);
+        Size = new Size(width, LogicalToDeviceUnits(_uses.Length == 0 ? RowHeight : HeadHeight + (_uses.Length * UseHeight + UseGap * (_uses.Length - 1)) + BottomPad));
         AccessibleRole = AccessibleRole.ListItem;
         AccessibleName = shown.Key.Name;
         Controls.Add(RenameButton);
