@@ -155,6 +155,14 @@ internal sealed class StepSlider : Control, IThemed
 		base.OnMouseUp(e);
 	}
 
+	protected override void OnMouseCaptureChanged(EventArgs e)
+	{
+		// Losing capture mid-drag ends the drag, as a release would.
+		_dragging = false;
+		Invalidate();
+		base.OnMouseCaptureChanged(e);
+	}
+
 	protected override void OnMouseEnter(EventArgs e)
 	{
 		_hover = true;
