@@ -67,7 +67,7 @@ internal sealed class ThemedButton : Button, IThemed
 	public ButtonKind Kind { get => _kind; set { _kind = value; Invalidate(); } }
 
 	[Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-	public Glyph Glyph { get => _glyph; set { _glyph = value; Invalidate(); } }
+	public Glyph Glyph { get => _glyph; set { _glyph = value; Invalidate(); Parent?.PerformLayout(); } }
 
 	/// <remarks>
 	/// Internal so the layout tests can operate a control the way a user does
