@@ -157,8 +157,10 @@ public sealed class BuildVersion : IComparable<BuildVersion>, IEquatable<BuildVe
                 return null;
             var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
             // ProductVersion is tried first and FileVersion only when that does not parse; a
-            // missing file or a read failure gives null instead of an exception.
-            return Parse(info.ProductVersion) ?? Parse(info.FileVersion);
+            // missing file or a read failure gives null instead of an exception. A four-part
+            // FileVersion such as 1.2.3.0 gives its first three numbers.
+            return Parse(info.ProductVersion) ?? Parse(info.FileVersion)
+                ?? (Version.TryParse(info.FileVersion, out var number) && number.Revision >= 0 ? Parse(number.ToString(3)) : null);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
         {
