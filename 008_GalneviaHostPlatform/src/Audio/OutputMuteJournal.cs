@@ -224,10 +224,12 @@ public sealed class OutputMuteJournal
         catch (JsonException ex)
         {
             // Keeping the evidence and starting clean is better than refusing to start.
-            MoveAside();
+            var moveFailure = MoveAside();
             // Returns true even though entries were lost, so TryAdd and TryRemove go on and write
             // a fresh file at the now-vacant path.
-            _problem = $"The mute journal '{Path}' is not valid ({ex.Message}); it was moved aside and its entries are lost";
+            _problem = $"The mute journal '{Path}' is not valid ({ex.Message}); " +
+                       (moveFailure is null ? "it was moved aside" : $"it could not be moved aside ({moveFailure})") +
+                       " and its entries are lost";
             entries = [];
             return true;
         }
@@ -242,17 +244,19 @@ public sealed class OutputMuteJournal
     /// <summary>
     /// Sets the unreadable file aside so the next write does not silently replace it.
     /// </summary>
-    private void MoveAside()
+    private string? MoveAside()
     {
         try
         {
             // With overwrite set, an earlier ".bad" file is replaced, so only the most recent
             // unreadable copy is kept.
             File.Move(Path, Path + ".bad", overwrite: true);
+            return null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Losing the unreadable copy is acceptable; failing over it is not.
+            return ex.Message;
         }
     }
 
