@@ -134,6 +134,8 @@ internal sealed class MicrophoneRelay : DeviceRelay
             if (!disposed)
             {
                 _device = device;
+                // The failure handler is attached with the store, so Dispose always detaches it.
+                device.Failed += OnDeviceFailed;
             }
         }
 
@@ -143,9 +145,8 @@ internal sealed class MicrophoneRelay : DeviceRelay
             throw new OperationCanceledException("The microphone was removed while it was being created.");
         }
 
-        // The failure handler and the worker are only attached after the device is stored. The
-        // cancelled path above starts no worker.
-        device.Failed += OnDeviceFailed;
+        // The worker is only started after the device is stored. The cancelled path above starts
+        // no worker.
         _worker = new Thread(RunWorker) { IsBackground = true, Name = $"Galnevia microphone {RedirectId}" };
         _worker.Start();
     }
