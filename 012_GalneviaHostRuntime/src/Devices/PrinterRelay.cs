@@ -86,6 +86,10 @@ internal sealed class PrinterRelay : DeviceRelay
             if (!disposed)
             {
                 _device = device;
+                // Handlers are attached only after the device is stored, so no job arrives before
+                // disposal can find the device, and under the lock, so Dispose always detaches them.
+                device.JobSpooled += OnJobSpooled;
+                device.Failed += OnDeviceFailed;
             }
         }
 
@@ -95,11 +99,6 @@ internal sealed class PrinterRelay : DeviceRelay
             DisposeQuietly(device);
             throw new OperationCanceledException("The printer was removed while it was being created.");
         }
-
-        // Handlers are attached only after the device is stored, so no job arrives before disposal
-        // can find the device.
-        device.JobSpooled += OnJobSpooled;
-        device.Failed += OnDeviceFailed;
     }
 
     /// <summary>Starts handling what the native side spooled while the client was being waited for.</summary>
