@@ -426,7 +426,7 @@ internal sealed partial class DevicesShell : IDisposable
             // The number is left out when the row is already named by it, so the number does not
             // show twice. Example: a row named "Desk" with an owner shows the formatted number, "
             // · ", and the owner; one named by its number with no owner gives an empty string.
-            var joined = string.Join(" · ", new[] { device.Name == numbered ? null : numbered, device.Owner }.Where(part => !string.IsNullOrEmpty(part)));
+            var joined = string.Join(" · ", new[] { DeviceNumber.Format(device.Name) == numbered ? null : numbered, device.Owner }.Where(part => !string.IsNullOrEmpty(part)));
             // With neither part to show, the line falls back to online or offline.
             return joined.Length == 0 ? Tr.T(device.Online ? "Online" : "Offline") : joined;
         }
