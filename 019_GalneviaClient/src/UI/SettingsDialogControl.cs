@@ -204,7 +204,7 @@ namespace Galnevia.Client.UI;
             Text = text;
             _keys = keys;
             Font = Theme.Font(9.75f);
-            Size = new Size(width, 40);
+            Size = new Size(width, LogicalToDeviceUnits(40));
             Margin = Padding.Empty;
         }
 
