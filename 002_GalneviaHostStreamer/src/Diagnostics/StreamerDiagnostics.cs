@@ -481,6 +481,7 @@ internal sealed class StreamerDiagnostics : IDisposable
     /// </summary>
     public void CollectLogs(string requestId, string reason)
     {
+        string? archive = null;
         try
         {
             // The daily files of the last days: what happened around the question is in them.
@@ -503,7 +504,7 @@ internal sealed class StreamerDiagnostics : IDisposable
 
             Directory.CreateDirectory(DiagnosticsLayout.Folder(_dataDirectory));
 
-            string archive = Path.Combine(
+            archive = Path.Combine(
                 DiagnosticsLayout.Folder(_dataDirectory), $"logs-{_clock.GetUtcNow():yyyyMMddHHmmss}.zip");
 
             // Files that do not fit the 32 MiB cap end up in LeftOut, and that list goes into both
@@ -529,6 +530,18 @@ internal sealed class StreamerDiagnostics : IDisposable
             // Only IO and access errors are caught here; the request is then left unanswered until
             // the server asks again.
             _logger.LogWarning(e, "The logs could not be put together for the server");
+            try
+            {
+                // A half-written archive is removed on a best-effort basis; a failure to delete
+                // it is ignored.
+                if (archive is not null && File.Exists(archive))
+                {
+                    File.Delete(archive);
+                }
+            }
+            catch (Exception again) when (again is IOException or UnauthorizedAccessException)
+            {
+            }
         }
     }
 
