@@ -275,10 +275,16 @@ internal sealed partial class ClientShell : ApplicationContext
         }
         var stop = cancellation.Token;
         try {
+            // The linked source lets both StopVault and the optional limit cancel the sync and the
+            // token fetch before it.
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(stop);
+            if (limit is { } within) {
+                linked.CancelAfter(within);
+            }
             var account = _vaultAccount;
             if (account is null) {
                 // The account key is worked out once per vault and cached in _vaultAccount.
-                var accessToken = await tokens.GetAccessTokenAsync(TimeSpan.Zero, stop).ConfigureAwait(true);
+                var accessToken = await tokens.GetAccessTokenAsync(TimeSpan.Zero, linked.Token).ConfigureAwait(true);
                 account = VaultAccount.KeyOf(serverUrl, accessToken);
                 if (!ReferenceEquals(vault, _vault)) {
                     return null;
@@ -293,11 +299,6 @@ internal sealed partial class ClientShell : ApplicationContext
                     return null;
                 }
                 _vaultAccount = account;
-            }
-            // The linked source lets both StopVault and the optional limit cancel the sync.
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(stop);
-            if (limit is { } within) {
-                linked.CancelAfter(within);
             }
             // CancellationToken.None ensures the task starts; cancellation reaches the sync only
             // through linked.Token.
