@@ -256,7 +256,7 @@ sealed class DeviceSidebar : Panel, IThemed
 			// equal to the formatted number and no owner, no parts remain and the line falls back
 			// to Online or Offline.
 			string number = device.Number is { Length: > 0 } value ? DeviceNumber.Format(value) : device.Id;
-			string[] parts = new[] { device.Name == number ? null : number, device.Owner }
+			string[] parts = new[] { DeviceNumber.Format(device.Name) == number ? null : number, device.Owner }
 				.Where(part => !string.IsNullOrEmpty(part)).ToArray();
 			return parts.Length == 0
 				? device.Online ? Client.Localization.Tr.T("Online") : Client.Localization.Tr.T("Offline")
