@@ -104,7 +104,7 @@ internal sealed partial class ClientShell
                 Target = device.Name,
                 Devices = lent,
                 ShowWindows = _options.ShowWindows,
-                // A session the host moves is connected again on the same plan, as 018's ConnectShell brings one back.
+                // A session the host moves is connected again on the same plan, as Galnevia's ConnectShell brings one back.
                 ComeBack = async (move, cancellationToken) => new SessionReturned(await SessionReturn.ConnectAsync(move,
                     attempt => CoreClientSession.ConnectAsync(server, tokens, _identity, ClientName, device.Id, plan, sink, attempt,
                         SessionOptionsFor(plan), lends?.Options, clipboard, _thisPc?.ThisPcDeviceId, keyboard),

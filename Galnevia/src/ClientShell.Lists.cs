@@ -1,5 +1,5 @@
 /*
- * Reads the lists the device window shows through 018's shells of the signed-in account: the
+ * Reads the lists the device window shows through Galnevia's shells of the signed-in account: the
  * account's devices with the PCs added by number (DevicesShell, made anew for each sign-in), and
  * the journal of connections (JournalShell). Each read runs once at a time; a second request
  * while one runs is dropped, since the one running brings the same answer. A device read that
@@ -86,7 +86,7 @@ internal sealed partial class ClientShell
         VaultAfterTheList();
     }
 
-    /// <summary>The signed-in account as 018's shells take it; null while signed out.</summary>
+    /// <summary>The signed-in account as Galnevia's shells take it; null while signed out.</summary>
     private ShellAccount? SignedInAccount() => _api is { } api && _serverUrl is { } server && _tokens is { } tokens
         ? new ShellAccount(server, api, tokens, _userName)
         : null;

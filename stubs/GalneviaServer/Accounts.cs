@@ -1,7 +1,7 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the accounts given on the
  * command line and the tokens issued to them. A token is a JSON Web Token signed ES256 with the
- * stand-in's own 005 IdentityKey (kept in its data directory), so tokens outlive a restart. Its
+ * stand-in's own IdentityKey (Galnevia.Crypto) (kept in its data directory), so tokens outlive a restart. Its
  * claims are the ones the client reads (sub, preferred_username, exp) and a "use" that keeps an
  * access token, a refresh token and an identity token apart.
  */

@@ -1,10 +1,10 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the PCs an account added by
- * their nine-digit number (016's AddedPcs routes, read by 017 GalneviaApi for the window's list),
- * kept per account in added-pcs.json in the data directory (written whole through 005's
+ * their nine-digit number (Galnevia.Protocol's AddedPcs routes, read by Galnevia.Client.Core's GalneviaApi for the window's list),
+ * kept per account in added-pcs.json in the data directory (written whole through Galnevia.Crypto's
  * AtomicFile). Adding one already on the list renames it. A PC is listed online while its host
  * holds its signalling socket; its name and owner are told once its host trusts the account
- * (host.trust, under the account's key), empty before. Refusals are 016's AddedPcErrors.
+ * (host.trust, under the account's key), empty before. Refusals are Galnevia.Protocol's AddedPcErrors.
  */
 using Galnevia.Protocol.Rest;
 

@@ -1,7 +1,7 @@
 /*
- * Part of the stand-in for the Galnevia server, which cannot be had: the REST routes of 016's
- * RestRoutes that the project's code calls (017 GalneviaApi, 012 HostEnrollment, 003
- * HostLifecyclePublisher, 015 HttpReportTransport, 019 PairProofRequests), with 016's records as
+ * Part of the stand-in for the Galnevia server, which cannot be had: the REST routes of Galnevia.Protocol's
+ * RestRoutes that the project's code calls (Galnevia.Client.Core's GalneviaApi, Galnevia.Host.Runtime's HostEnrollment, Galnevia.Host.Service's
+ * HostLifecyclePublisher, Galnevia.Diagnostics's HttpReportTransport, Galnevia's PairProofRequests), with Galnevia.Protocol's records as
  * bodies. Calls of an account carry its access token as their bearer; a host's own calls carry its
  * id and secret in the device headers. A refusal is an ErrorResponse, whose text the callers show.
  */
@@ -60,8 +60,8 @@ internal static class Api
         app.MapPost(device + "/leave", (string id, HttpRequest request) => OfAccount(request, id, (_, _) =>
             Refuse(StatusCodes.Status403Forbidden, "This device is your own: remove it instead.")));
 
-        // 019's PairProofRequests: a proof, signed with the tickets' key, that the account pairs with the
-        // account of Windows whose SID hash it sends, at its own device; 003's pipe of pairs checks it.
+        // Galnevia's PairProofRequests: a proof, signed with the tickets' key, that the account pairs with the
+        // account of Windows whose SID hash it sends, at its own device; Galnevia.Host.Service's pipe of pairs checks it.
         app.MapPost(device + "/windows-pairs", (string id, WindowsPairRequest body, HttpRequest request) => OfAccount(request, id, (account, found) =>
         {
             if (Bytes32(body.Nonce) is not { } nonce || Bytes32(body.SidHash) is not { } sidHash)

@@ -1,7 +1,7 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: a file of its data directory
  * that holds one value as JSON (the devices, the added PCs, the journal, the vaults), read whole
- * under one size cap and written whole through 005's AtomicFile, for the server's account alone.
+ * under one size cap and written whole through Galnevia.Crypto's AtomicFile, for the server's account alone.
  */
 using System.Text.Json;
 using Galnevia.Crypto;

@@ -1,6 +1,6 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the enrolled hosts, each a
- * device of one account, kept in devices.json in the data directory (written whole through 005's
+ * device of one account, kept in devices.json in the data directory (written whole through Galnevia.Crypto's
  * AtomicFile) so that a host keeps its identity and its nine-digit number across a restart; of
  * its secret only the SHA-256 is kept. The one-time enrollment codes live in memory: they last
  * minutes. Whether a device is online is the host's signalling connection (Signaling), which is
@@ -24,7 +24,7 @@ internal sealed class Device
     public required string Name { get; set; }
     public required string IdentityKey { get; set; }
 
-    /// <summary>The nine digits (016's DeviceNumber) a person of another account asks for it by.</summary>
+    /// <summary>The nine digits (Galnevia.Protocol's DeviceNumber) a person of another account asks for it by.</summary>
     public string? Number { get; set; }
 
     public string? Label { get; set; }

@@ -1,6 +1,6 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: in the OIDC mode, the
- * identity service that 017's IdentityServiceClient and OidcAuthentication call, served by the
+ * identity service that Galnevia.Client.Core's IdentityServiceClient and OidcAuthentication call, served by the
  * stand-in itself at its own address. The discovery document names the pages; the authorization
  * page is a plain form for an account name and password that sends the browser back to the
  * loopback redirect with a one-time code; the token endpoint redeems that code (its PKCE verifier

@@ -1,12 +1,12 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the journal of the sessions
- * it brokered, 016's SessionJournalEntry, served newest first at RestRoutes.Sessions to the
+ * it brokered, Galnevia.Protocol's SessionJournalEntry, served newest first at RestRoutes.Sessions to the
  * account of the window and to the owner of the PC, and kept in sessions.json in the data
- * directory (written whole through 005's AtomicFile, as devices.json is). A session is listed once
+ * directory (written whole through Galnevia.Crypto's AtomicFile, as devices.json is). A session is listed once
  * the host answers: failed when it refused, active when it accepted, ended when either side ends
  * it (client or host) or the stand-in does as a socket goes away (server); one asked for and not
  * answered yet lives in memory only. An active one found on a restart was never told its end:
- * unknown. Of the parameters only the path is known here, read from 001's relay's counters as the
+ * unknown. Of the parameters only the path is known here, read from Galnevia.Transport's relay's counters as the
  * session leaves it (the relay tells no more of one session): through the relay when both peers
  * had bound it, direct when both had met at its rendezvous and no more, or when the relay had
  * already let the session go as its two minutes passed with nothing relayed; otherwise not told.
@@ -27,7 +27,7 @@ internal sealed class Journal
     /// <summary>How many of the newest entries are kept.</summary>
     private const int Kept = 1000;
 
-    /// <summary>The most entries one page gives, as many as 018's JournalShell asks at most.</summary>
+    /// <summary>The most entries one page gives, as many as Galnevia's JournalShell asks at most.</summary>
     private const int Page = 500;
 
     private readonly object _gate = new();
@@ -80,7 +80,7 @@ internal sealed class Journal
         }
     }
 
-    /// <summary>The end of a session, by one of 016's SessionEnders: one not answered yet failed.</summary>
+    /// <summary>The end of a session, by one of Galnevia.Protocol's SessionEnders: one not answered yet failed.</summary>
     public void Ended(SessionId id, string by, string? reason)
     {
         var now = DateTimeOffset.UtcNow;

@@ -4,7 +4,7 @@
  * its command line, signs them in with their password or through its own identity service pages,
  * enrolls hosts and lists them as devices of their account, and keeps in its data directory what
  * must outlive a restart, brokers sessions from a window to a host over its signalling sockets and
- * 001's rendezvous relay, and signs their tickets. It keeps each account's PCs added by number, its
+ * Galnevia.Transport's rendezvous relay, and signs their tickets. It keeps each account's PCs added by number, its
  * journal of sessions and its vault, signs Windows pair proofs and serves the builds of a folder.
  * It listens only where its command line says.
  */
@@ -25,7 +25,7 @@ if (settings is null)
 }
 
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
-// The answers are written as 016's RestJson writes them: web names, null fields left out.
+// The answers are written as Galnevia.Protocol's RestJson writes them: web names, null fields left out.
 builder.Services.ConfigureHttpJsonOptions(options =>
     options.SerializerOptions.DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull);
 var app = builder.Build();

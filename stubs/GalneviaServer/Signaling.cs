@@ -1,11 +1,11 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the signalling WebSockets of
- * 016's SignalingRoutes, speaking 016's SignalingJson. A host says hello with its device id and
+ * Galnevia.Protocol's SignalingRoutes, speaking Galnevia.Protocol's SignalingJson. A host says hello with its device id and
  * secret, is welcomed with a presence id for this connection and is online while its socket
  * lasts; a window says hello with its access token and its identity key. A window's session
  * request for a device of its own account becomes a session: a session id, a connect key and the
- * two session tokens, registered with 001's own
- * UdpRendezvousRelayServer, and a ticket signed with 005's TicketSigner over the two identity keys
+ * two session tokens, registered with Galnevia.Transport's own
+ * UdpRendezvousRelayServer, and a ticket signed with Galnevia.Crypto's TicketSigner over the two identity keys
  * and the device. The host gets the offer, its answer goes to the window as ready or failed, and
  * an end from either side, or its socket going away, reaches the other. A request may name a
  * device by its nine-digit number instead: one of another account is offered with a SessionAsk
@@ -32,7 +32,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
     /// <summary>How long the relay keeps a session whose peers have not come, as long as a ticket lets them start.</summary>
     private static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(2);
 
-    /// <summary>The seconds the person at a PC has to answer: within the 15 s a window's request waits (017 RemoteSessionOptions.RequestTimeout).</summary>
+    /// <summary>The seconds the person at a PC has to answer: within the 15 s a window's request waits (Galnevia.Client.Core's RemoteSessionOptions.RequestTimeout).</summary>
     private const int AskSeconds = 15;
 
     private readonly ConcurrentDictionary<string, Peer> _hosts = new(StringComparer.Ordinal);
@@ -218,7 +218,7 @@ internal sealed class Signaling(Accounts accounts, Devices devices, TicketSigner
         return device.Features?.Contains(feature) == true ? null : reason;
     }
 
-    /// <summary>The key a host keeps trust and pairs of the account under: 16 bytes in lower-case hex, as 005's owner and pair proofs carry one, the same every time.</summary>
+    /// <summary>The key a host keeps trust and pairs of the account under: 16 bytes in lower-case hex, as Galnevia.Crypto's owner and pair proofs carry one, the same every time.</summary>
     internal static string AccountKey(string account) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(account))[..16]);
 
     /// <summary>Ends a session that <paramref name="from"/> takes part in, and tells the other side.</summary>

@@ -1,15 +1,15 @@
 /*
- * Part of the stand-in for the Galnevia server, which cannot be had: the builds that 006's
+ * Part of the stand-in for the Galnevia server, which cannot be had: the builds that Galnevia.Updates's
  * UpdateClient asks for (the window's start-up update and its update signal, the host's updater,
  * the window before it connects to an older PC), served from the folder named by --updates, one
- * folder per channel as 016's UpdateChannels names them ("stable", "dev", "stable-mac-arm64"...).
- * A build is a file named Galnevia-<version>.exe, the name 019's StartupUpdate takes a build by;
+ * folder per channel as Galnevia.Protocol's UpdateChannels names them ("stable", "dev", "stable-mac-arm64"...).
+ * A build is a file named Galnevia-<version>.exe, the name Galnevia's StartupUpdate takes a build by;
  * the version in its name is the one its UpdateInfo gives, and the latest is the build whose
- * version 006's BuildVersion orders last. The UpdateInfo carries the file's size and SHA-256,
- * computed when asked, and 005's TicketSigner.SignBuild over the version and that hash. No folder
+ * version Galnevia.Updates's BuildVersion orders last. The UpdateInfo carries the file's size and SHA-256,
+ * computed when asked, and Galnevia.Crypto's TicketSigner.SignBuild over the version and that hash. No folder
  * or no build is a 404, which the callers read as no newer build. A request with a wait (the
  * update signal's) is held until a build other than the one it knows is out, or the wait ends.
- * Also: an account asks a host of its own to update now (017 GalneviaApi.RequestHostUpdateAsync),
+ * Also: an account asks a host of its own to update now (Galnevia.Client.Core's GalneviaApi.RequestHostUpdateAsync),
  * which is a host.update on the host's socket when it is online.
  */
 using System.Security.Cryptography;

@@ -1,13 +1,13 @@
 /*
  * Part of the stand-in for the Galnevia server, which cannot be had: the vault of each account,
- * which 017's VaultSync keeps in step with a PC over GalneviaApi. Every write to an account's
+ * which Galnevia.Client.Core's VaultSync keeps in step with a PC over GalneviaApi. Every write to an account's
  * vault takes the next version of that vault; a read since a version gives the newest version and
  * every item written after it, a deleted item as a tombstone (kept, so that another PC learns of
  * the deletion). A put names the version it was made from, 0 for a new id, and one that is not the
  * version kept is refused with a VaultConflict holding the item as kept, which the client merges
- * with; the other refusals are 016's VaultErrors. The data are the client's own and are only
+ * with; the other refusals are Galnevia.Protocol's VaultErrors. The data are the client's own and are only
  * checked to be JSON objects. Kept in vault.json in the data directory, written whole through
- * 005's AtomicFile as devices.json is.
+ * Galnevia.Crypto's AtomicFile as devices.json is.
  */
 using System.Text.Json;
 using Galnevia.Protocol.Rest;
@@ -16,7 +16,7 @@ namespace GalneviaServer;
 
 internal sealed class Vault
 {
-    /// <summary>The items an account's vault holds at most, tombstones not counted (016's VaultErrors.Full).</summary>
+    /// <summary>The items an account's vault holds at most, tombstones not counted (Galnevia.Protocol's VaultErrors.Full).</summary>
     private const int MaxItems = 500;
 
     private readonly object _gate = new();
