@@ -26,8 +26,8 @@ namespace Galnevia.Host.Core;
 /// single-threaded loop - a request racing a disconnect arrives second
 /// and is refused.
 ///
-/// The sequence being what it is, a failure anywhere runs what AC-1 asks
-/// for and nothing more: notify the client on both channels, put the
+/// The sequence being what it is, a failure anywhere runs a rollback
+/// and nothing more: notify the client on both channels, put the
 /// console back, drop the video encoding, remove the traffic filter and
 /// only then destroy the virtual display, because a display still driven
 /// at removal fails in ways no cleanup code papers over. A step that also
@@ -46,7 +46,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     private const string MonitorsChangedDetail = "the monitors of the PC changed";
     internal const string LocalDisconnectDetail = "the person at the PC ended the connection";
     private const int MaxPanelReshows = 3;
-    // YYA-320: the remote connection keeps only the virtual display, so the
+    // The remote connection keeps only the virtual display, so the
     // Windows account and its password go untouched and Windows answers a
     // local unlock with them. Other unlock attempts are cut off here.
     internal const string OpenLocalSignInDetail = "another account of Windows was unlocked at the PC";
@@ -121,7 +121,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     // Set with the session, cleared when it ends and on rollback.
     private SessionId? _inputSession;
 
-    // YYA-350: positioned input - done by the operator and, where the monitor
+    // Positioned input - done by the operator and, where the monitor
     // lies, the session owner - is for the shown frame of one monitor and falls
     // between monitors or off a movable window; the host names the monitor and
     // the position within it and the OS maps it by that target's own DPI.
@@ -339,9 +339,9 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
             // of idleness only - read on the receive loop, costing no queue
             // slot or wake-up, and the unlock wait not at all. Releases do not
             // count: a press observed just before the switch has its key-up
-            // consumed here, but each of the two directions sets the cooldown
-            // (YYA-327). A release counting would again keep the wait on the
-            // loop after use stopped - the CPU-board screen of the same ticket
+            // consumed here, but each of the two directions sets the cooldown.
+            // A release counting would again keep the wait on the
+            // loop after use stopped - in the CPU-board case the input
             // was a release, and it let through a logon overtaking its own
             // lock event. A heartbeat or device-status message is not input;
             // counting it would hold the unlock wait past the end of the
@@ -389,17 +389,17 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// <summary>
     /// Called when Windows' current ("active") console session changes - a
     /// user switch. A session whose console stops being the active one must
-    /// be cut off (YYA-188); the event arrives from the host once it observes
+    /// be cut off; the event arrives from the host once it observes
     /// the session switch away instead of being polled for.
     /// </summary>
     public void OnConsoleSessionChanged() => Enqueue(ConsoleChangedEvent.Instance);
 
     /// <summary>
     /// Called by the app's frame source when capturing or encoding a frame
-    /// fails, so the session ends by AC-1 - the viewer is told why on both
+    /// fails, so the session ends by the rollback - the viewer is told why on both
     /// channels and the video channel is stopped - instead of silently
-    /// stopping the stream while the sign-in stays in front of the operator
-    /// (YYA-66). The message is plain text ("Capture failed with code 5"),
+    /// stopping the stream while the sign-in stays in front of the operator.
+    /// The message is plain text ("Capture failed with code 5"),
     /// naming only the local step that failed.
     /// </summary>
     public void OnStreamFailed(string error)
@@ -413,10 +413,10 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
         Enqueue(report);
     }
 
-    /// YYA-246: a stream resize, signalled by the capture source, as an
+    /// A stream resize, signalled by the capture source, as an
     /// orchestrator event - served on the single-threaded loop through the
     /// same handling as every other signal, so there is no second mutation
-    /// path and the result is logged (YYA-386). <paramref name="monitor"/>
+    /// path and the result is logged. <paramref name="monitor"/>
     /// carries what the driver now reports for the monitor being served.
     public void OnStreamResized(StartedMonitor monitor)
         => Enqueue(new StreamResizedEvent(monitor, Volatile.Read(ref _streamEpoch)));
@@ -428,14 +428,14 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     public void OnPointerStateChanged(PointerState pointer)
         => Enqueue(new PointerEvent(pointer, Volatile.Read(ref _pointerEpoch)));
 
-    /// YYA-353: a change of the shown cursor's image.
+    /// A change of the shown cursor's image.
     public void OnPointerShapeChanged(PointerShapeMessage shape)
         => Enqueue(new PointerShapeEvent(shape, Volatile.Read(ref _streamEpoch)));
 
-    /// YYA-360: the picture scale, signalled by whoever minted the capture
+    /// The picture scale, signalled by whoever minted the capture
     /// texture (the app), as an orchestrator event - served on the
     /// single-threaded loop through the same signal path as the display shape
-    /// rather than a direct call across threads (YYA-386 logs the event).
+    /// rather than a direct call across threads; the event is logged.
     public void OnStreamScaled(StartedMonitor picture)
         => Enqueue(new StreamScaledEvent(picture, Volatile.Read(ref _streamEpoch)));
 
@@ -446,7 +446,7 @@ public sealed partial class SessionOrchestrator : ISessionEventSink, IAsyncDispo
     /// <paramref name="since"/> is the time of the last frame served. A
     /// remounting display brings the panel back; one that does not is the
     /// adapter's state going with the monitor, evidenced in the device error,
-    /// and is the only direction the stall suspends toward (YYA-352) - and
+    /// and is the only direction the stall suspends toward - and
     /// that only once the Video Out exists again to carry the word
     /// (<see cref="StreamLostRetry"/>). Today a started output's own driver
     /// state may be available before the next production open and is evidence
