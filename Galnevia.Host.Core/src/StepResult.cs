@@ -9,7 +9,7 @@ using Galnevia.Protocol;
 /// <param name="Status">What happened.</param>
 /// <param name="Error">The reason, for <c>Failed</c>.</param>
 [SuppressMessage("Naming", "CA1724:Type names should not match namespaces",
-    Justification = "Reads as the plan states (StepResult<T>, .Value); there is no .NET type it collides with.")]
+    Justification = "Reads as the steps use it (StepResult<T>, .Value); there is no .NET type it collides with.")]
 public readonly record struct StepResult(StepStatus Status, string? Error = null)
 {
     /// <summary>The step completed.</summary>
