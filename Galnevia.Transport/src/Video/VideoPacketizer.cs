@@ -354,12 +354,12 @@ public sealed class VideoPacketizer {
     internal static int NextNalStart(ReadOnlySpan<byte> frame, int from) {
         // Clamped so a search near the end of the frame starts at its end and finds nothing,
         // rather than slicing past it.
-        var from4 = Math.Min(frame.Length, from + 3);
-        var offset = frame[from4..].IndexOf(StartCode);
+        var searchFrom = Math.Min(frame.Length, from + 3);
+        var offset = frame[searchFrom..].IndexOf(StartCode);
         if (offset < 0) return frame.Length;
-        var start = from4 + offset;
+        var start = searchFrom + offset;
         // A four-byte start code's zero belongs to whichever unit follows it.
-        while (start > from4 && frame[start - 1] == 0) start--;
+        while (start > searchFrom && frame[start - 1] == 0) start--;
         return start;
     }
 
