@@ -100,7 +100,7 @@ internal static class RemoteKeys
         if (string.IsNullOrEmpty(text))
             return TypingEffect.None;
 
-        bool more = false;
+        bool visible = false;
         foreach (var rune in text.EnumerateRunes())
         {
             switch (rune.Value)
@@ -112,9 +112,9 @@ internal static class RemoteKeys
             }
             // The loop continues after a visible rune so that a later erasing control can still
             // win.
-            more |= IsSeen(rune);
+            visible |= IsSeen(rune);
         }
-        return more ? TypingEffect.Types : TypingEffect.None;
+        return visible ? TypingEffect.Types : TypingEffect.None;
     }
 
     /// <summary>
