@@ -599,12 +599,12 @@ public sealed class AudioJitterBuffer
 
         // Distance from the window start with wraparound; negative means behind. Example: _base
         // 1000 and sequence 995 give -5.
-        int automatic = (int)((uint)sequence - _base);
+        int distance = (int)((uint)sequence - _base);
 
         // Just behind the window is not necessarily too far behind it: while
         // the window may still move back, a flagged straggler moves it back
         // and becomes a barrier there.
-        if (automatic < 0 && (uint)(_newest - sequence) <= HistoryFrames)
+        if (distance < 0 && (uint)(_newest - sequence) <= HistoryFrames)
         {
             if (WasReceived(sequence))
             {
@@ -630,7 +630,7 @@ public sealed class AudioJitterBuffer
 
         // Inside the window a flagged packet becomes a barrier and everything
         // already queued keeps its place.
-        if (_count > 0 && (uint)automatic < WindowFrames)
+        if (_count > 0 && (uint)distance < WindowFrames)
         {
             return AddBarrier(sequence, payload, arrivalMicros);
         }
