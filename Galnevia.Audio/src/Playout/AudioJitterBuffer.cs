@@ -599,7 +599,7 @@ public sealed class AudioJitterBuffer
 
         // Distance from the window start with wraparound; negative means behind. Example: _base
         // 1000 and sequence 995 give -5.
-        int distance = (int)((uint)sequence - _base);
+        int distance = (int)(sequence - _base);
 
         // Just behind the window is not necessarily too far behind it: while
         // the window may still move back, a flagged straggler moves it back
