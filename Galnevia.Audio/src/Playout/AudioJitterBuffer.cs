@@ -904,7 +904,7 @@ public sealed class AudioJitterBuffer
 
         // Moves of 64 or more are cleared explicitly, because C# uses only the low six bits of a
         // ulong shift count, so a shift by 64 would leave the history unchanged.
-        if (shift >= HistoryFrames || shift <= -64)
+        if (shift >= HistoryFrames || shift <= -HistoryFrames)
         {
             _history = 0;
         }
