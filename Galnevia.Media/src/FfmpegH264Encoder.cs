@@ -990,7 +990,7 @@ public sealed unsafe partial class FfmpegH264Encoder : ITextureVideoEncoder, IAd
 
     /// <summary>Buffer in bits: the explicit size, or else 150 ms at the bitrate.</summary>
     internal static int BufferBits(int bitrateKbps, int bufferKbits) =>
-        (int)Math.Min(int.MaxValue, bufferKbits > 0 ? bufferKbits * 1_000L : bitrateKbps * 1_000L * 150 / 1_000);
+        (int)Math.Min(int.MaxValue, bufferKbits > 0 ? bufferKbits * 1_000L : bitrateKbps * 1_000L * VbvMilliseconds / 1_000);
 
     /// <summary>
     /// Half the logical processors, kept between 1 and 8: 12 gives 6, 2 gives 1, 32 gives 8.
