@@ -77,7 +77,7 @@ public sealed class StreamDumpWriter : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
 
         // ReadNext enforces the same 64 MiB limit, so anything accepted here can be read back.
-        if (accessUnit.Length > 64 * 1024 * 1024)
+        if (accessUnit.Length > StreamDump.MaxRecordBytes)
         {
             throw new ArgumentOutOfRangeException(nameof(accessUnit), accessUnit.Length, "The access unit is too large for the format.");
         }
@@ -245,9 +245,9 @@ public sealed partial class StreamDumpReader : IDisposable
         }
         var length = BinaryPrimitives.ReadUInt32LittleEndian(four);
         // Keeps the allocation at 64 MiB or less, whatever the length field holds.
-        if (length > 64 * 1024 * 1024)
+        if (length > StreamDump.MaxRecordBytes)
         {
-            throw new InvalidDataException($"A record is {length} bytes long, more than the {64 * 1024 * 1024} the format allows.");
+            throw new InvalidDataException($"A record is {length} bytes long, more than the {StreamDump.MaxRecordBytes} the format allows.");
         }
 
         var data = new byte[(int)length];
