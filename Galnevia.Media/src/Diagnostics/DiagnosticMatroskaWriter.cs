@@ -233,7 +233,7 @@ internal sealed class DiagnosticMatroskaWriter : IDisposable
     internal static List<byte[]> ParseAnnexB(ReadOnlySpan<byte> data)
     {
         // Input of 5 bytes to 8 MiB is accepted, and it must begin with a start code at offset 0.
-        if (data.Length is < 5 or > 8 * 1024 * 1024)
+        if (data.Length is < 5 or > DiagnosticRecordingOptions.MaximumAccessUnitBytes)
         {
             throw new InvalidDataException("Invalid AVC access-unit size.");
         }

@@ -156,7 +156,7 @@ public sealed class DiagnosticMediaRecorder : IAsyncDisposable
         if (captureMicros < 0 || observedMicros < _options.ClockOriginMicros)
             return Fail("invalid-timestamp", DiagnosticMediaStopReason.Error);
         // Access units shorter than 5 bytes or longer than 8 MiB stop the recording.
-        if (annexB.Length is < 5 or > 8 * 1024 * 1024)
+        if (annexB.Length is < 5 or > DiagnosticRecordingOptions.MaximumAccessUnitBytes)
             return Fail("invalid-access-unit-size", DiagnosticMediaStopReason.Error);
         // Bytes are reserved before the copy, so the queue budget is checked without allocating;
         // every path that returns false afterwards gives the reservation back.
