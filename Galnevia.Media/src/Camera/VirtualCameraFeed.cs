@@ -1,4 +1,0 @@
-using System.Buffers.Binary;
-using System.IO.MemoryMappedFiles;
-
-namespace Galnevia.Media.Camera;
