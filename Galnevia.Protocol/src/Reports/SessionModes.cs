@@ -6,7 +6,7 @@ using Galnevia.Protocol.Session;
 
 namespace Galnevia.Protocol.Reports;
 
-/// <summary>The wire values of <see cref="SessionReport.Mode"/> (Phase 13B). The strings are
+/// <summary>The wire values of <see cref="SessionReport.Mode"/>. The strings are
 /// frozen; <see cref="Of"/> guards against a renamed enum drifting from the wire.</summary>
 public static class SessionModes
 {

@@ -11,7 +11,7 @@ namespace Galnevia.Protocol.Reports;
 
 /// <summary>One peer's end-of-session facts — the body of a <c>SessionReportFrame</c>.
 /// Field names, value conventions, and the rules the protocol tests pin are specified in
-/// SessionReports.md (Phase 11 §3A.8); both apps' collectors build one of these at session
+/// SessionReports.md; both apps' collectors build one of these at session
 /// end. Counters are cumulative; a value <see cref="Notes"/> explains why it is what it is
 /// iff it is null or under-reports.</summary>
 public sealed record SessionReport(
@@ -30,14 +30,14 @@ public sealed record SessionReport(
     /// <summary>The client's connect-time path kind — "lan", "wan", "loopback", "debug", or
     /// "unknown" (classification happens app-side).</summary>
     string Path,
-    /// <summary>The effective pipeline profile (Phase 12) — "latency", "balanced", or
+    /// <summary>The effective pipeline profile — "latency", "balanced", or
     /// "bitrate"; absent in version-1 reports.</summary>
     string? Profile,
-    /// <summary>The client's configured visual-quality preference (Phase 12.1a) — "Fast",
+    /// <summary>The client's configured visual-quality preference — "Fast",
     /// "Balanced", or "Best"; drives the static base bitrate/min/max the adaptive controller
     /// works within. Absent in version-1 reports.</summary>
     string? Quality,
-    /// <summary>The shared frame-rate goal in fps (Phase 12) — the effective host cap when
+    /// <summary>The shared frame-rate goal in fps — the effective host cap when
     /// known, the client's requested cap otherwise; absent in version-1 reports.</summary>
     int? TargetFps,
     /// <summary>Per-stream, per-direction facts over the session's union of channels.</summary>
@@ -64,7 +64,7 @@ public sealed record SessionReport(
     IReadOnlyList<string> Notes,
     /// <summary>Names of the sub-apps that opened this session.</summary>
     IReadOnlyList<string>? Shared = null,
-    /// <summary>Worst-case gaps in extended-display frame delivery (Phase 11.3 AG-4.4):
+    /// <summary>Worst-case gaps in extended-display frame delivery:
     /// gaps at or above the collector's 250 ms reporting floor, worst ten by duration.
     /// Empty on a healthy extended-display session; absent on non-extended sessions and on
     /// the host side of a screen share. An absent array does not distinguish "no stalls"
@@ -72,13 +72,13 @@ public sealed record SessionReport(
     IReadOnlyList<StallReport>? Stalls = null,
     /// <summary>Endpoint-neutral session id from discovery/token, when the connect path
     /// carried one. Peer-reported; may be absent or mismatched. Join/diagnostic only —
-    /// never storage, auth, or decrypt state (Phase 12 12.1).</summary>
+    /// never storage, auth, or decrypt state.</summary>
     string? CanonicalSessionId = null,
     /// <summary>What the host mapped its keyboard to at each handshake. The WHY behind
-    /// Typing quality's "host cannot type" (12.1c). Absent on prebuilt reports and on
+    /// Typing quality's "host cannot type". Absent on prebuilt reports and on
     /// apps that predate layout transport.</summary>
     IReadOnlyList<KeyboardLayoutReport>? Keyboard = null,
-    /// <summary>How the session reached its remote endpoint (Phase 13B). A
+    /// <summary>How the session reached its remote endpoint. A
     /// <see cref="SessionModes"/> wire value: "hidden" or "open". Distinct from
     /// <see cref="Role"/> — which side is describing, vs which direction it came from.
     /// Absent on version-1 reports.</summary>

@@ -13,9 +13,9 @@ namespace Galnevia.Protocol.Signaling;
 /// <param name="Features">Optional behaviours the host supports.</param>
 /// <param name="Platform">Optional friendly platform descriptor, e.g. "Windows 11.0.26100".</param>
 /// <param name="Monitors">
-/// The host's current monitor topology — index, name and pixel geometry per display
-/// (roadmap multi-monitor phase 3). The relay stores it so a session request can carry
-/// the display list before the streaming path is live (phase 4).
+/// The host's current monitor topology — index, name and pixel geometry per display.
+/// The relay stores it so a session request can carry
+/// the display list before the streaming path is live.
 /// </param>
 public sealed record HostHelloSignal(
     string? DeviceId,
@@ -31,7 +31,7 @@ public sealed record HostHelloSignal(
 }
 
 /// <summary>A continuing host's current monitor topology, re-announced on a display
-/// change (roadmap multi-monitor phase 5).</summary>
+/// change.</summary>
 /// <param name="Monitors">The full current monitor list.</param>
 /// <remarks>
 /// Fire-and-forget: the relay merges it into the control registration for request
@@ -49,7 +49,7 @@ public sealed record HostMonitorsSignal(IReadOnlyList<HostMonitor> Monitors)
 /// <param name="UdpEndpoint">
 /// The relay's Galnevia UDP-path rendezvous, e.g. <c>udp://relay.example:4877</c> — a
 /// connection offer's component. Present on whichever host connection the relay has
-/// bound (QUIC or WebSocket) — roadmap §11.5 phase 4. A host holding both connections
+/// bound (QUIC or WebSocket). A host holding both connections
 /// at once prefers the QUIC one's endpoint.
 /// </param>
 /// <param name="Now">The server clock in Unix milliseconds, for replay protection and skew diagnosis.</param>
