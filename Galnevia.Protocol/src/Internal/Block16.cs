@@ -96,7 +96,7 @@ internal readonly record struct Block16(ulong High, ulong Low)
 
         // the last character may carry unused bits; encoding again rejects any text but the canonical one
         Span<char> spelt = stackalloc char[TextLength];
-        if (!Base64Url.TryEncodeToChars(octets[..Size], spelt, out var written2) || written2 != TextLength
+        if (!Base64Url.TryEncodeToChars(octets[..Size], spelt, out var charsWritten) || charsWritten != TextLength
             || !spelt.SequenceEqual(text))
         {
             return false;
