@@ -223,13 +223,13 @@ public readonly record struct CameraAnswerParameters(
         }
 
         // Flags is set through its initializer because it is not a positional parameter.
-        var value2 = new CameraAnswerParameters((VideoCodec)codec, width, height, fps, bitrate, interval) { Flags = flags };
-        if (value2.Error is not null)
+        var parsed = new CameraAnswerParameters((VideoCodec)codec, width, height, fps, bitrate, interval) { Flags = flags };
+        if (parsed.Error is not null)
         {
             return false;
         }
 
-        answer = value2;
+        answer = parsed;
         return true;
     }
 
