@@ -94,7 +94,7 @@ internal sealed class HttpBodyStream : Stream
                     // A read never asks for more than is left in the body or the current chunk.
                     // For example, with Content-Length 10 and a 4-byte buffer, the reads return at
                     // most 4, 4 and 2, then 0.
-                    var want = (int)Math.Min((long)buffer.Length, _remaining);
+                    var want = (int)Math.Min(buffer.Length, _remaining);
                     var read = await _connection
                         .ReadBodyBytesAsync(buffer[..want], _idleTimeout, cancellationToken)
                         .ConfigureAwait(false);
