@@ -220,12 +220,12 @@ public readonly record struct PrintJobParameters(
 
     private bool PrintMembers(System.Text.StringBuilder builder)
     {
-        builder.Append($"{nameof(Paper)} = {(object?)Paper}");
-        builder.Append($", {nameof(Sides)} = {(object?)Sides}");
-        builder.Append($", {nameof(Orientation)} = {(object?)Orientation}");
-        builder.Append($", {nameof(Resolution)} = {(object?)Resolution}");
-        builder.Append($", {nameof(Quality)} = {(object?)Quality}");
-        builder.Append($", {nameof(ColourMode)} = {(object?)ColourMode}");
+        builder.Append($"{nameof(Paper)} = {Paper}");
+        builder.Append($", {nameof(Sides)} = {Sides}");
+        builder.Append($", {nameof(Orientation)} = {Orientation}");
+        builder.Append($", {nameof(Resolution)} = {Resolution}");
+        builder.Append($", {nameof(Quality)} = {Quality}");
+        builder.Append($", {nameof(ColourMode)} = {ColourMode}");
         return true;
     }
 }
