@@ -75,8 +75,8 @@ public static class QualityStrategies
         foreach (var monitor in layout.Monitors)
         {
             // A monitor reporting a non-positive refresh rate keeps the requested rate. Otherwise
-            // its refresh rate, truncated to int, caps the rate.
-            compatible = Math.Max(compatible, CeilingKbps(strategy, monitor.Width, monitor.Height, monitor.RefreshHz > 0 ? Math.Min(rate, (int)monitor.RefreshHz) : rate));
+            // its refresh rate caps the rate.
+            compatible = Math.Max(compatible, CeilingKbps(strategy, monitor.Width, monitor.Height, monitor.RefreshHz > 0 ? Math.Min(rate, monitor.RefreshHz) : rate));
         }
         return compatible;
     }
