@@ -41,7 +41,7 @@ public class ID2D1Bitmap : ID2D1Image
             throw Direct2DResults.Failure(Result.InvalidArg, "The pixels to copy are not given.");
 
         for (var y = 0; y < Surface.Height; y++)
-            Marshal.Copy(sourceData + (nint)(y * (long)pitch), Surface.Pixels, y * Surface.Stride, row);
+            Marshal.Copy(sourceData + (nint)(y * pitch), Surface.Pixels, y * Surface.Stride, row);
     }
 }
 
