@@ -73,9 +73,9 @@ public readonly record struct MonitorScale(byte Id, ushort Percent)
             return "The list of scales is missing.";
         }
 
-        if (scales.Count is < 1 or > 16)
+        if (scales.Count is < 1 or > MonitorLayout.MaxMonitors)
         {
-            return $"A session has 1 to {16} monitors.";
+            return $"A session has 1 to {MonitorLayout.MaxMonitors} monitors.";
         }
 
         // Each entry is range-checked and then compared with every earlier entry, so the first
