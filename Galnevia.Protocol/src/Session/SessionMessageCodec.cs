@@ -1284,7 +1284,7 @@ public static class SessionMessageCodec
         if (!reader.TryU16(out var serial) ||
             !reader.TryU8(out var wireFlags) ||
             !IsKeyboardLayoutHeaderValid(serial, (KeyboardLayoutFlags)wireFlags) ||
-            !reader.TryBlob(1, 1024, out var table))
+            !reader.TryBlob(1, KeyboardLayoutTable.MaxBytes, out var table))
         {
             return null;
         }
@@ -1679,7 +1679,7 @@ public static class SessionMessageCodec
             throw new ArgumentException("Invalid keyboard layout serial, flags or empty table.", nameof(message));
         }
 
-        return CheckedParametersLength(message.Table, 1024);
+        return CheckedParametersLength(message.Table, KeyboardLayoutTable.MaxBytes);
     }
 
     private static int CheckedHashLength(ReadOnlyMemory<byte> hash)
