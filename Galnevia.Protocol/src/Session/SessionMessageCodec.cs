@@ -865,21 +865,21 @@ public static class SessionMessageCodec
                 writer.U16((ushort)close.Detail);
                 writer.String(close.Text);
                 break;
-            case DeviceOccupantCloseMessage unmount:
-                writer.U8(unmount.RedirectId);
+            case DeviceOccupantCloseMessage occupantClose:
+                writer.U8(occupantClose.RedirectId);
                 // The token is an opaque 32-bit value that both sides copy unchanged. The flags
                 // byte follows it.
-                writer.U32(unmount.Token);
-                writer.U8((byte)unmount.Flags);
+                writer.U32(occupantClose.Token);
+                writer.U8((byte)occupantClose.Flags);
                 break;
-            case DeviceOccupantResultMessage unmounted:
-                writer.U8(unmounted.RedirectId);
-                writer.U32(unmounted.Token);
-                writer.U8((byte)unmounted.Status);
-                writer.U16((ushort)unmounted.Detail);
+            case DeviceOccupantResultMessage occupantResult:
+                writer.U8(occupantResult.RedirectId);
+                writer.U32(occupantResult.Token);
+                writer.U8((byte)occupantResult.Status);
+                writer.U16((ushort)occupantResult.Detail);
                 // The text is limited to MaxNameBytes by GetSize, matching
                 // ReadDeviceOccupantResult.
-                writer.String(unmounted.Text);
+                writer.String(occupantResult.Text);
                 break;
             case DeviceDemandMessage demand:
                 writer.U8(demand.RedirectId);
