@@ -31,7 +31,7 @@ public sealed record VaultBase(string Id, string Kind, long Version, bool Delete
 /// <summary>
 /// What is known about one account's vault: the current version of every item this client has carried over, what
 /// each of those items was last changed to, and whether the obsolete client data has been cleared once. An item
-/// given to a <b>different</b> account is not kept in this state: such an item is kept apart, <b>#197</b>.
+/// given to a <b>different</b> account is not kept in this state: such an item is kept apart.
 /// </summary>
 public sealed class VaultCacheState
 {
@@ -78,7 +78,7 @@ public readonly record struct VaultCacheLoad(VaultCacheStatus Status, VaultCache
 
 /// <summary>
 /// One item the client is <b>currently the author of</b> that has nothing to do with the account the file is
-/// named for, kept apart, <b>#197</b>.
+/// named for, kept apart.
 /// </summary>
 public sealed record VaultLeftItem(string Id, string Kind, JsonElement Data, VaultBase Base)
 {
@@ -90,7 +90,7 @@ public sealed record VaultLeftItem(string Id, string Kind, JsonElement Data, Vau
 
 /// <summary>
 /// What <see cref="VaultCache.LoadLeft" /> saw on disk. The same split as the rest of the knowledge: an account with
-/// nothing kept apart for it is not the same answer as an unreadable file, <b>#197</b>.
+/// nothing kept apart for it is not the same answer as an unreadable file.
 /// </summary>
 public readonly record struct VaultLeftLoad(VaultCacheStatus Status, IReadOnlyList<VaultLeftItem> Items);
 
@@ -98,7 +98,7 @@ public readonly record struct VaultLeftLoad(VaultCacheStatus Status, IReadOnlyLi
 /// What <b>this client</b> knows of the vault, kept in a protected file beside the client's identity. It holds
 /// every item this client has carried over for the account the file is named for, and the <b>current</b> document
 /// of each of them. An item that has nothing to do with that account is kept apart, in its own file per account,
-/// because an item given to one account proves nothing about another, <b>#197</b>.
+/// because an item given to one account proves nothing about another.
 /// </summary>
 public sealed partial class VaultCache
 {
@@ -109,7 +109,7 @@ public sealed partial class VaultCache
     public const string DefaultFileName = "vault.bin";
 
     /// <summary>
-    /// The scope the cache's bytes are sealed to. fv-99 #117.
+    /// The scope the cache's bytes are sealed to.
     /// </summary>
     public const string Entropy = "Galnevia.Vault.v1";
 
@@ -134,7 +134,7 @@ public sealed partial class VaultCache
 
     private static readonly TimeSpan ReplaceTimeout = TimeSpan.FromSeconds(2);
 
-    /// <summary>The delay between attempts to read a cache that cannot be opened. <b>#214</b></summary>
+    /// <summary>The delay between attempts to read a cache that cannot be opened.</summary>
     private static readonly TimeSpan ReadRetryTime = TimeSpan.FromSeconds(1);
 
     /// <summary>
@@ -165,7 +165,7 @@ public sealed partial class VaultCache
     /// <see cref="Entropy" />, with its key kept in the cache's folder.
     /// </param>
     /// <param name="warn">
-    /// What to say about each cache that was there but could not be used. Null says nothing. <b>#195</b>
+    /// What to say about each cache that was there but could not be used. Null says nothing.
     /// </param>
     public VaultCache(string? path = null, ISecretProtector? protector = null, Action<string>? warn = null)
     {
@@ -210,7 +210,7 @@ public sealed partial class VaultCache
     /// <summary>
     /// What this client knows of the vault. A cache that is missing, of another version, or cannot be opened gives
     /// <b>no state</b>, and every caller must treat that as a client with nothing. The status is there so the
-    /// caller knows whether it can say <b>why</b>; it is never anything to <i>proceed</i> on. fv-99 #81.
+    /// caller knows whether it can say <b>why</b>; it is never anything to <i>proceed</i> on.
     /// </summary>
     public VaultCacheLoad Load()
     {
@@ -308,11 +308,11 @@ public sealed partial class VaultCache
 
         // The cache before the account, and this order is DELIBERATE. The two cannot be written together
         // atomically - a shutdown between the two calls separates them whichever order they are in. The order
-        // decides which of the two can say TOO MUCH afterwards. fv-99 #126.
+        // decides which of the two can say TOO MUCH afterwards.
         WriteProtected(FilePath, document);
 
         // Written only AFTER the cache it speaks for has gone down: a shutdown between the two then leaves the
-        // account still naming something already true. fv-99 #106.
+        // account still naming something already true.
         using Lock.Scope _ = _gate.EnterScope();
         // Encoding.UTF8.GetBytes writes no byte-order mark, and ReadAccount reads the text back
         // with Trim. _gate is taken only after WriteProtected has returned, so the two writes are
@@ -325,7 +325,7 @@ public sealed partial class VaultCache
     /// one's: the same folder, the same protection, the same atomic replace.
     /// <para>
     /// There is no lock here, and there must not be one: <see cref="WriteProtected" /> takes it itself, and the
-    /// lock is not reentrant. fv-99 #182.
+    /// lock is not reentrant.
     /// </para>
     /// </summary>
     public void SaveLeft(string account, IReadOnlyList<VaultLeftItem> items)
