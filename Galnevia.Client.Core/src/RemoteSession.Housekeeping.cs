@@ -779,9 +779,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 
             RemoteSessionState state = State;
             bool isPaused = state == RemoteSessionState.Paused;
-            // The flag stores whether this sample saw the session paused. resumed is true when the
+            // The flag stores whether this sample saw the session paused. countable is true when the
             // previous sample had not stored paused and the session is now active.
-            bool resumed = Interlocked.Exchange(ref _pausedSinceSample, isPaused ? 1 : 0) == 0 &&
+            bool countable = Interlocked.Exchange(ref _pausedSinceSample, isPaused ? 1 : 0) == 0 &&
                            state == RemoteSessionState.Active;
             long lastPong = Volatile.Read(ref _lastPongAt);
             // A pong is overdue after 2.5 ping intervals, for example 2.5 s with a 1 s interval;
@@ -823,7 +823,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
             var samples = new RemoteStreamStatistics[streams.Length];
             for (int index = 0; index < streams.Length; index++)
             {
-                samples[index] = streams[index].Sample(elapsedSeconds, isPaused, resumed, pongOverdue, probe);
+                samples[index] = streams[index].Sample(elapsedSeconds, isPaused, countable, pongOverdue, probe);
             }
 
             long framesDropped = 0;
