@@ -52,11 +52,11 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                 var liveMeter = Live;
                 // This snapshot feeds the rate sample and also supplies the epoch that SampleLive
                 // checks the live meter against.
-                var handedO = _handedOver.Snapshot();
-                ChangeTallySnapshot? screenO = null;
-                // A sink that throws leaves screenO null, and the rate sample goes on without the
+                var handed = _handedOver.Snapshot();
+                ChangeTallySnapshot? screen = null;
+                // A sink that throws leaves screen null, and the rate sample goes on without the
                 // shown-changes tally rather than failing the whole sample.
-                try { screenO = _session._sink.ShownChanges(Id); }
+                try { screen = _session._sink.ShownChanges(Id); }
                 catch (Exception) { }
                 // _target is read once, so the rate sample, the live reading and TargetRate all
                 // report the same value even if it changes mid-sample.
@@ -69,7 +69,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                 // tracker, the two loss counters and the current keyframe wait. It produces the
                 // frame-rate, missed-change, silence and stall figures copied into the record
                 // below.
-                var rate = _rateInterval.Sample(handedO, screenO, Silence,
+                var rate = _rateInterval.Sample(handed, screen, Silence,
                     Stopwatch.GetTimestamp(), seconds, rateNow, paused, countable, linkSilent,
                     Interlocked.Read(ref _lostOnTheWay), Interlocked.Read(ref _lostByDecoder),
                     (KeyframeWait)Volatile.Read(ref _keyframeWait));
@@ -138,7 +138,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
                     latencyCount > 0
                         ? latencyMicros / 1000.0 / latencyCount : null)
                 {
-                    Live = SampleLive(liveMeter, handedO.Epoch, screenO, presentation, liveLink,
+                    Live = SampleLive(liveMeter, handed.Epoch, screen, presentation, liveLink,
                         rateNow, reasonNow),
                     LatencyLastMilliseconds     = lastLatency,
                     TargetRate                  = rateNow,
