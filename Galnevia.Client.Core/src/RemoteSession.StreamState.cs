@@ -40,21 +40,21 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
     internal readonly partial record struct RateSample
     {
         /// <summary>The running total, taken from the record's last parameter.</summary>
-        private readonly long avz = ChangesMissedTotal;
+        private readonly long _changesMissedTotal = ChangesMissedTotal;
 
         /// <summary>
-        /// Backed by avz and init-only, so a sample's running total cannot change after it is
+        /// Backed by _changesMissedTotal and init-only, so a sample's running total cannot change after it is
         /// built.
         /// </summary>
         public long ChangesMissedTotal
         {
             readonly get
             {
-                return this.avz;
+                return this._changesMissedTotal;
             }
             init
             {
-                this.avz = value;
+                this._changesMissedTotal = value;
             }
         }
     }
