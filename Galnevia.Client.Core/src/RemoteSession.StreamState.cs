@@ -697,9 +697,9 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             {
                 _firstChunkAge.Observe(ms);
             }
-            if (timing.ReassemblyMs is { } ms2)
+            if (timing.ReassemblyMs is { } reassemblyMs)
             {
-                _reassemblyTime.Observe(ms2);
+                _reassemblyTime.Observe(reassemblyMs);
             }
         }
 
@@ -826,8 +826,8 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             int frameCount = count - 1;
             // The new frame is left out, and the backlog time is scaled to depth: with queueFrames
             // 4 and a count of 7, frameCount is 6 and the allowance is backlog × 1.5.
-            DecodeLagCause judgement = this._lag.Judge(this.Id, Stopwatch.GetTimestamp(), frameCount, backlog * (frameCount / (double)queueFrames), out string trace2);
-            this.Trace(trace2);
+            DecodeLagCause judgement = this._lag.Judge(this.Id, Stopwatch.GetTimestamp(), frameCount, backlog * (frameCount / (double)queueFrames), out string line);
+            this.Trace(line);
 
             // One new waiting spell: when the lag is judged to be caught up, the spell is a
             // burst; otherwise the stream falls behind and waits for a keyframe.
