@@ -23,7 +23,7 @@ internal sealed class StreamSilence(long frequency)
     public static readonly TimeSpan Threshold = TimeSpan.FromMilliseconds(500);
 
     private readonly System.Threading.Lock _gate = new();
-    private readonly long _tw = frequency;
+    private readonly long _frequency = frequency;
     /// <summary>
     /// The threshold in ticks; for example, a frequency of 10,000,000 gives 5,000,000 ticks.
     /// </summary>
@@ -127,9 +127,9 @@ internal sealed class StreamSilence(long frequency)
     public long Settle(long gap, ushort? lastShown, long now)
     {
         using var _ = _gate.EnterScope();
-        // 15 * _tw is 15 s in ticks: the episode closes 15 s after its silence ended, or 3 s after
+        // 15 * _frequency is 15 s in ticks: the episode closes 15 s after its silence ended, or 3 s after
         // the screen moved past that silence.
-        if (_episode && _episodeEnded is { } ended && ((now - ended) > 15 * _tw || (_episodeShown is { } shown && (now - shown) > 3 * _tw)))
+        if (_episode && _episodeEnded is { } ended && ((now - ended) > 15 * _frequency || (_episodeShown is { } shown && (now - shown) > 3 * _frequency)))
             CloseEpisode();
         // Example: gap 10 with prepaid 4 settles 4, returns 6 and leaves prepaid at 0.
         var settled = Math.Min(gap, _prepaid);
@@ -263,7 +263,7 @@ internal sealed class StreamSilence(long frequency)
     /// Ticks times rate divided by frequency, truncated; a negative span gives 0. Example: 0.75 s
     /// at rate 60 gives 45 slots.
     /// </summary>
-    private long Slots(long to, long from, int rate) => Math.Max(0, to - from) * rate / _tw;
+    private long Slots(long to, long from, int rate) => Math.Max(0, to - from) * rate / _frequency;
 
     private static bool Newer(ushort change, ushort than)
     {
