@@ -241,7 +241,7 @@ public sealed class ClientPointerMotion
     {
         using (_liveGate.EnterScope())
         {
-            Counts now2 = ReadCounts();
+            Counts current = ReadCounts();
             Counts was = _previous;
             // _since is null until the first Restart or Live, and then falls back to now, giving a
             // zero interval. Microseconds divided by 1000 give milliseconds: a since of 1_000 and
@@ -249,7 +249,7 @@ public sealed class ClientPointerMotion
             double interval = ((now - _since.GetValueOrDefault(now)) / 1_000.0);
             // The baseline advances even when the reading is rejected below, so counts from a
             // paused or bad interval are dropped, not carried into the next one.
-            _previous = now2;
+            _previous = current;
             _since = now;
             // −1 maps to null (unknown), 0 maps to false and 1 maps to true.
             bool? capturedNow = _capture >= 0 ? _capture != 0 : null;
@@ -260,12 +260,12 @@ public sealed class ClientPointerMotion
             // Paused, so its condition reads Paused or Unavailable.
             LiveMouseReading reading = bad ? new(0, null, 0, 0, 0, 0, 0, 0, paused)
                 : new(interval, capturedNow,
-                    now2.Ticks - was.Ticks,
-                    now2.Elsewhere - was.Elsewhere,
-                    now2.Filtered - was.Filtered,
-                    now2.Ready - was.Ready,
-                    now2.Sent - was.Sent,
-                    now2.Refused - was.Refused, false);
+                    current.Ticks - was.Ticks,
+                    current.Elsewhere - was.Elsewhere,
+                    current.Filtered - was.Filtered,
+                    current.Ready - was.Ready,
+                    current.Sent - was.Sent,
+                    current.Refused - was.Refused, false);
             // The current epoch goes out with the reading, so a later Restart invalidates it.
             return new(_life, now, reading);
         }
