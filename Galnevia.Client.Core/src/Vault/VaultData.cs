@@ -123,10 +123,10 @@ internal static class VaultData
     /// that changed them.</summary>
     private static VaultPcLinks MergeLinks(VaultPcLinks local, VaultPcLinks remote, VaultPcLinks? ancestor)
     {
-        var base_ = ancestor is not null;
+        var hasAncestor = ancestor is not null;
         // With an ancestor, the side that changed the login wins. Without one, a set login
         // beats an empty one, the remote first.
-        string? login = base_
+        string? login = hasAncestor
             ? string.Equals(local.Login, ancestor!.Login, StringComparison.Ordinal) ? remote.Login : local.Login
             : string.IsNullOrEmpty(remote.Login) ? local.Login : remote.Login;
         // A missing ancestor acts as an empty one, so every item on either side counts as added
@@ -134,7 +134,7 @@ internal static class VaultData
         var before = ancestor ?? new(null, null, [], []);
         // A standing refusal merges like login: the side that changed it wins; with no ancestor
         // the remote's refusal wins when it has one.
-        var refusal = base_
+        var refusal = hasAncestor
             ? Equals(local.Refused, before.Refused) ? remote.Refused : local.Refused
             : remote.Refused ?? local.Refused;
         return Normalize(new VaultPcLinks(
