@@ -138,22 +138,22 @@ internal sealed class DeviceManager
         byte next = 1;
         if (choice.Microphone is { } microphone)
         {
-            Add(new MicrophoneRedirection((byte)next++, microphone, session, counters));
+            Add(new MicrophoneRedirection(next++, microphone, session, counters));
         }
 
         if (choice.Camera is { } camera)
         {
-            Add(new CameraRedirection((byte)next++, camera, session, counters, options));
+            Add(new CameraRedirection(next++, camera, session, counters, options));
         }
 
         if (choice.Speaker is { } speaker)
         {
-            Add(new SpeakerRedirection((byte)next++, speaker, counters, session));
+            Add(new SpeakerRedirection(next++, speaker, counters, session));
         }
 
         foreach (IPrinterDevice printer in choice.Printers)
         {
-            Add(new PrinterRedirection((byte)next++, printer, choice.MaxCopies));
+            Add(new PrinterRedirection(next++, printer, choice.MaxCopies));
         }
 
         // The print receiver finds its printer through the id table and replies through the
