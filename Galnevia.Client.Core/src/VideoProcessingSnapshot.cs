@@ -55,7 +55,7 @@ public sealed record VideoProcessingSnapshot(
         // Computed first so that GpuTimingScope is kept only when a valid GPU time exists. If
         // GpuMs is NaN, the scope becomes null and prints as "unmeasured".
         var gpu = FiniteTime(GpuMs);
-        var copy = this with
+        return this with
         {
             Requested = Enum.IsDefined(Requested) ? Requested : VideoUpscaler.Linear,
             Active = Enum.IsDefined(Active) && Active != VideoUpscaler.Auto ? Active : VideoUpscaler.Linear,
@@ -75,7 +75,6 @@ public sealed record VideoProcessingSnapshot(
             BypassedFrames = Math.Max(0, BypassedFrames),
             Fallbacks = Math.Max(0, Fallbacks),
         };
-        return copy;
     }
 
     /// <summary>
