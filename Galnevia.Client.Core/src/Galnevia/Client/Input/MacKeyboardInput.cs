@@ -66,7 +66,7 @@ public sealed partial class MacKeyboardInput
     [
         new(MacModifierFlags.Shift, 0x38, MacModifierFlags.DeviceLeftShift, 0x3C, MacModifierFlags.DeviceRightShift),
         new(MacModifierFlags.Control, 0x3B, MacModifierFlags.DeviceLeftControl, 0x3E, MacModifierFlags.DeviceRightControl),
-        new(MacModifierFlags.Option, 0x3A, MacModifierFlags.DeviceLeftOption, 0x3D, MacModifierFlags.DeviceRightOption),
+        new(MacModifierFlags.Option, LeftOption, MacModifierFlags.DeviceLeftOption, RightOption, MacModifierFlags.DeviceRightOption),
         new(MacModifierFlags.Command, 0x37, MacModifierFlags.DeviceLeftCommand, 0x36, MacModifierFlags.DeviceRightCommand),
     ];
 
