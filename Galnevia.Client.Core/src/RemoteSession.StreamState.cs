@@ -423,7 +423,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             // Capacity is three times the larger queue length. Enqueue checks its own limit first,
             // and with FullMode Wait, TryWrite returns false at capacity instead of evicting an
             // older frame.
-            this.Queue = Channel.CreateBounded<RemoteSession.QueuedFrame>(new BoundedChannelOptions(Math.Max(stillQueueLength, movingQueueLength) * 3)
+            this.Queue = Channel.CreateBounded<RemoteSession.QueuedFrame>(new BoundedChannelOptions(Math.Max(stillQueueLength, movingQueueLength) * BurstRoom)
             {
                 SingleReader = true,
                 SingleWriter = true,
@@ -788,7 +788,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, Galnevia.Client.Co
             int queueFrames = DecodeQueueFrames(this._session._options, this._session._parameters, this.Id, moving, rate);
             TimeSpan backlog = DecodeQueueTime(this._session._options, this._session._parameters, this.Id, moving, rate);
 
-            int queueLimit = queueFrames * 3;
+            int queueLimit = queueFrames * BurstRoom;
             if (this.Queue.Reader.Count >= queueLimit || !this.Queue.Writer.TryWrite(frame))
             {
                 ArrayPool<byte>.Shared.Return(frame.Buffer);
