@@ -505,7 +505,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
                         File.Delete(archive);
                     }
                 }
-                catch (Exception caught2) when (caught2 is IOException or UnauthorizedAccessException)
+                catch (Exception deleteFailure) when (deleteFailure is IOException or UnauthorizedAccessException)
                 {
                 }
             }
@@ -574,7 +574,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
                     File.Delete(archive);
                 }
             }
-            catch (Exception caught2) when (caught2 is IOException or UnauthorizedAccessException)
+            catch (Exception deleteFailure) when (deleteFailure is IOException or UnauthorizedAccessException)
             {
             }
             return Tr.F("The logs could not be put together: {0}", caught.Message);
