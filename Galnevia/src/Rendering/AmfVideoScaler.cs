@@ -139,7 +139,7 @@ internal sealed class AmfVideoScaler : IDisposable
         if (_disposed) return Unavailable("The AMF scaler has been disposed.", out reason);
         // A stored failure belongs to _dimensions, and a request with other sizes clears it. For
         // example, a failure at 1280x720→2560x1440 does not block 1920x1080→3840x2160.
-        if (_failure is not null) { var current0 = _dimensions; if (current0.Input != input || current0.Output != output) _failure = null; }
+        if (_failure is not null) { var current = _dimensions; if (current.Input != input || current.Output != output) _failure = null; }
         if (_failure is not null) return Unavailable(_failure, out reason);
         // ValidSize is the only size gate before native code; a null source is refused here as
         // well.
