@@ -645,10 +645,10 @@ internal static class LayoutPlanner
         // The first x, X or × splits width from height, and there must be something on both sides
         // of it. NumberStyles.None allows no sign or spaces, so "+1920x1080" fails. Example:
         // "2560X1440@144" gives 2560, 1440 and 144.
-        var o = size.IndexOfAny(['x', 'X', '×']);
-        if (o <= 0 || o == size.Length - 1
-            || !int.TryParse(size.AsSpan(0, o), NumberStyles.None, CultureInfo.InvariantCulture, out var width)
-            || !int.TryParse(size.AsSpan(o + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var height))
+        var x = size.IndexOfAny(['x', 'X', '×']);
+        if (x <= 0 || x == size.Length - 1
+            || !int.TryParse(size.AsSpan(0, x), NumberStyles.None, CultureInfo.InvariantCulture, out var width)
+            || !int.TryParse(size.AsSpan(x + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var height))
         {
             error = Tr.F("\"{0}\" is not a monitor. Write it as 1920x1080@60.", part);
             return false;
