@@ -28,7 +28,7 @@ namespace Galnevia.Client.Layout;
 /// </summary>
 internal static class LayoutPlanner
 {
-    /// <summary>The smallest width or height of a remote monitor, and the most monitors a layout may have.</summary>
+    /// <summary>The smallest width or height of a remote monitor.</summary>
     public const int MinDimension = 16;
 
     /// <summary>The largest width or height of a remote monitor.</summary>
@@ -63,11 +63,11 @@ internal static class LayoutPlanner
             return false;
         }
 
-        // MinDimension also serves as the monitor-count limit, so a seventeenth part is refused
+        // MonitorLayout.MaxMonitors is the monitor-count limit, so a seventeenth part is refused
         // before any part is parsed.
-        if (parts.Length > MinDimension)
+        if (parts.Length > MonitorLayout.MaxMonitors)
         {
-            error = Tr.F("At most {0} monitors are possible.", MinDimension);
+            error = Tr.F("At most {0} monitors are possible.", MonitorLayout.MaxMonitors);
             return false;
         }
 
@@ -113,11 +113,11 @@ internal static class LayoutPlanner
     {
         // Descending order on a bool puts the primary first. Ties break by left edge, then by top
         // edge, so the result does not depend on the order the screens were listed in. Only the
-        // first MinDimension screens are kept, to match the monitor limit.
+        // first MonitorLayout.MaxMonitors screens are kept, to match the monitor limit.
         return screens.OrderByDescending(screen => screen.Primary)
             .ThenBy(screen => screen.Bounds.X)
             .ThenBy(screen => screen.Bounds.Y)
-            .Take(MinDimension)
+            .Take(MonitorLayout.MaxMonitors)
             .ToArray();
     }
 
