@@ -251,35 +251,35 @@ internal static partial class DeviceChecks
             Camera = new CameraChoiceSettings { Enabled = true, Id = MadeUpDevices.Camera.Id, Name = MadeUpDevices.Camera.Name },
             Printers = new PrinterChoiceSettings { Enabled = true, Names = [MadeUpDevices.Office.Name, MadeUpDevices.BackRoom.Name] },
         };
-        using var toWhat = DevicesWith(new FakeCatalogues
+        using var fourth = DevicesWith(new FakeCatalogues
         {
             Playback = [MadeUpDevices.Speakers],
             CameraList = [MadeUpDevices.Camera],
             PrintersPending = never2,
         }, remembered);
-        var fourthPart = toWhat.DevicesPart;
+        var fourthPart = fourth.DevicesPart;
         Pump.Until(() => fourthPart.StateOf(Camera) == Galnevia.Client.UI.DevicesSection.ListState.Ready
                       && fourthPart.StateOf(Sound) == Galnevia.Client.UI.DevicesSection.ListState.Ready,
             "the quick lists of the fourth dialog");
         // Only the quick lists have answered here, and the printers are remembered on, so Connect
         // is held back by them.
-        Expect.True(!toWhat.CanConnect, "the printers are remembered on and have not answered: Connect waits");
+        Expect.True(!fourth.CanConnect, "the printers are remembered on and have not answered: Connect waits");
 
         fourthPart.Tick(Printers, false);
-        Expect.True(toWhat.CanConnect, "the user does not want them: Connect does not wait");
+        Expect.True(fourth.CanConnect, "the user does not want them: Connect does not wait");
         // Unticking turns the printers off in the settings but leaves the remembered names as they
         // were, in the same order.
-        var kept = toWhat.DeviceSettings.Printers;
+        var kept = fourth.DeviceSettings.Printers;
         Expect.True(kept is { Enabled: false } && (kept.Names ?? []).SequenceEqual([MadeUpDevices.Office.Name, MadeUpDevices.BackRoom.Name]),
             "the printers are off in the settings, and which they were is kept");
 
         fourthPart.Tick(Camera, false);
         // An unticked camera keeps its Id and only Enabled changes, unlike the microphone that was
         // gone in the first check.
-        Expect.True(toWhat.DeviceSettings.Camera is { Enabled: false } && toWhat.DeviceSettings.Camera.Id == MadeUpDevices.Camera.Id, "a camera that is unticked is remembered as off");
+        Expect.True(fourth.DeviceSettings.Camera is { Enabled: false } && fourth.DeviceSettings.Camera.Id == MadeUpDevices.Camera.Id, "a camera that is unticked is remembered as off");
 
         // never2 is completed only after every check, so the pending printer task is finished
-        // before toWhat is disposed by its using.
+        // before fourth is disposed by its using.
         never2.SetResult([MadeUpDevices.Office]);
     }
 
