@@ -865,9 +865,9 @@ static class LogicChecks
         var hook = new KeyboardHook(input, () => foreground);
 
         // A hook event as Windows delivers it: the structure in unmanaged memory.
-        bool C(uint vk, uint scan, uint flags)
+        bool Swallowed(uint vk, uint scan, uint flags)
         {
-            // C builds a KBDLLHOOKSTRUCT, copies it into unmanaged memory and calls Handle with
+            // Swallowed builds a KBDLLHOOKSTRUCT, copies it into unmanaged memory and calls Handle with
             // code 0 as Windows would; true means the event is swallowed. The memory is freed in
             // finally whether Handle returns or throws.
             var data = new NativeMethods.KBDLLHOOKSTRUCT { VkCode = vk, ScanCode = scan, Flags = flags };
@@ -884,19 +884,19 @@ static class LogicChecks
         }
 
         // With our window in charge, Win is swallowed and sent to the remote PC, its release too.
-        Expect.True(C(VkLeftWin, 0x5B, 1), "the Windows key is taken while a session window has the focus");
-        Expect.True(C(VkLeftWin, 0x5B, 0x81), "and so is its release");
+        Expect.True(Swallowed(VkLeftWin, 0x5B, 1), "the Windows key is taken while a session window has the focus");
+        Expect.True(Swallowed(VkLeftWin, 0x5B, 0x81), "and so is its release");
 
         // Alt+Tab is taken: Tab goes to the remote session, never to the Alt+Tab of this PC.
-        Expect.True(C(VkTab, 0x0F, 0x20), "Alt+Tab is taken");
+        Expect.True(Swallowed(VkTab, 0x0F, 0x20), "Alt+Tab is taken");
         // The Tab release arrives without the Alt bit yet is still taken, because its press was,
         // so the remote PC gets both halves.
-        Expect.True(C(VkTab, 0x0F, 0x80), "and the release of its Tab, even after Alt came up first");
+        Expect.True(Swallowed(VkTab, 0x0F, 0x80), "and the release of its Tab, even after Alt came up first");
 
         // Ordinary keys are not the hook's to take: they reach the window as WM_KEYDOWN.
-        Expect.True(!C(VkA, 0x1E, 0), "an ordinary key goes on to the shell");
+        Expect.True(!Swallowed(VkA, 0x1E, 0), "an ordinary key goes on to the shell");
         // Keys the hook passes on return false and add no events.
-        Expect.True(!C(VkTab, 0x0F, 0), "a plain Tab goes on to the shell");
+        Expect.True(!Swallowed(VkTab, 0x0F, 0), "a plain Tab goes on to the shell");
 
         Expect.Same(new[] { "key 91e down", "key 91e up", "key 15 down", "key 15 up" }, remote.Events,
             "what the remote PC got");
@@ -912,9 +912,9 @@ static class LogicChecks
             // path is played by calling input.Key; the events show each transition once, so the
             // hook and the window do not both forward a key. 0xA0 and 0xA2 are the left Shift and
             // left Ctrl virtual keys.
-            Expect.True(!C(vk, scan, 0), $"the press of {name} goes on to the shell");
+            Expect.True(!Swallowed(vk, scan, 0), $"the press of {name} goes on to the shell");
             input.Key(new KeyTransition((ushort)scan, false, false, (int)vk));
-            Expect.True(!C(vk, scan, 0x80), $"and so does the release of {name}, which the window has sent as down");
+            Expect.True(!Swallowed(vk, scan, 0x80), $"and so does the release of {name}, which the window has sent as down");
             input.Key(new KeyTransition((ushort)scan, false, true, (int)vk));
         }
 
@@ -922,13 +922,13 @@ static class LogicChecks
             "the remote PC got each press and each release once");
 
         // A Windows key taken with the focus; pressed again without it, it is the shell's.
-        Expect.True(C(VkLeftWin, 0x5B, 1), "the Windows key is taken");
+        Expect.True(Swallowed(VkLeftWin, 0x5B, 1), "the Windows key is taken");
         // A press taken while in front is remembered by the hook; with foreground false a new
         // press is passed on and so is its release. ReleaseAll then clears what the first,
         // captured press left held.
         foreground = false;
-        Expect.True(!C(VkLeftWin, 0x5B, 1), "pressed again without the focus, it is the shell's");
-        Expect.True(!C(VkLeftWin, 0x5B, 0x81), "and so is the release of that press");
+        Expect.True(!Swallowed(VkLeftWin, 0x5B, 1), "pressed again without the focus, it is the shell's");
+        Expect.True(!Swallowed(VkLeftWin, 0x5B, 0x81), "and so is the release of that press");
         input.ReleaseAll();
 
         // Without our window in charge the Windows key is the shell's: not swallowed, not forwarded.
@@ -936,8 +936,8 @@ static class LogicChecks
         // The section sets foreground again and clears the recorder so it stands on its own: the
         // Windows key and its release are passed on and nothing is recorded.
         remote.Clear();
-        Expect.True(!C(VkLeftWin, 0x5B, 1), "the Windows key stays with the shell when no session window has the focus");
-        Expect.True(!C(VkLeftWin, 0x5B, 0x81), "and its release");
+        Expect.True(!Swallowed(VkLeftWin, 0x5B, 1), "the Windows key stays with the shell when no session window has the focus");
+        Expect.True(!Swallowed(VkLeftWin, 0x5B, 0x81), "and its release");
         Expect.Equal(0, remote.Events.Count, "nothing was sent");
         // Handle is only called directly, so nothing here puts a hook into the system chain.
         Expect.True(!hook.IsInstalled, "this check never touched the real hook chain");
