@@ -32,8 +32,8 @@ internal static class TrustChecks
     internal const string Pc = "Офисный ПК";
 
     /// A device list: "trust this device" is offered only on an online Windows
-    /// PC reached by its number that does not trust us yet (7.1), and
-    /// "Доверие…" — the trust list — only on one of own devices (7.3).
+    /// PC reached by its number that does not trust us yet, and
+    /// "Доверие…" — the trust list — only on one of own devices.
     public static void CardsInRussian()
         => InRussian(() =>
         {
@@ -105,7 +105,7 @@ internal static class TrustChecks
             }
         });
 
-    /// The form that asks someone at a PC (7.1): its title, the countdown
+    /// The form that asks someone at a PC: its title, the countdown
     /// that moves while the person decides, and each outcome named in
     /// Russian; closing the form cancels a pending request.
     public static void RequestInRussian()
@@ -180,7 +180,7 @@ internal static class TrustChecks
 
     /// The list of trusted accounts and of those seen at a PC reads in
     /// Russian, and giving trust asks with both scopes explained and neither
-    /// the default (7.3). With nobody signed in at the PC or trust switched
+    /// the default. With nobody signed in at the PC or trust switched
     /// off, adding is refused and the notices say which. An older host only
     /// shows the update notice.
     public static void AccountsInRussian()
@@ -213,7 +213,7 @@ internal static class TrustChecks
             Expect.Contains(question, "Только этому устройству — доверие только компьютеру Рабочий ПК: с других компьютеров этой учётной записи снова будет вопрос.", "the question explains device trust");
             Expect.Contains(question, "Всей учётной записи — всем её компьютерам, в том числе новым. Если её пароль Galnevia украдут, вор тоже подключится без вопроса.", "the question explains account trust");
 
-            // The choice is one of two — a button each (7.3) — and neither
+            // The choice is one of two — a button each — and neither
             // button is the default: Enter leaves the question open.
             const int WmKeyDown = 0x0100;
             const int VkReturn = 0x0D;
