@@ -125,7 +125,7 @@ internal static class HardwareDecodingChecks
     }
 
     /// <summary>
-    /// The two demands of section 7, all at once: a device that has been replaced does
+    /// The two demands, all at once: a device that has been replaced does
     /// not leave the window with nothing to draw on, and the decoder follows to the new
     /// device and says so on its log.
     /// </summary>
@@ -223,7 +223,7 @@ internal static class HardwareDecodingChecks
     }
 
     /// <summary>
-    /// What the section 7 ending looks like from the window's side: a window that cannot
+    /// What the ending looks like from the window's side: a window that cannot
     /// show the pictures of the card any more ends the decoding on it, a decoder that is
     /// already running goes on in software with its reason, and a decoder opened while
     /// the card is withdrawn is not offered it.
