@@ -233,7 +233,7 @@ internal static class TrustChecks
                 // means Enter picks no scope.
                 Expect.True(confirmation.AcceptButton == null && confirmation.CancelButton == buttons[2],
                     "neither choice is the default");
-                var enter = Message.Create(confirmation.Handle, WmKeyDown, (nint)VkReturn, 0);
+                var enter = Message.Create(confirmation.Handle, WmKeyDown, VkReturn, 0);
                 // True means the dialog consumed Enter; Scope staying null shows no choice was
                 // made by it.
                 Expect.True(confirmation.PreProcessMessage(ref enter), "the dialog consumes Enter");
