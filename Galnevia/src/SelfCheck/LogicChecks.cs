@@ -435,17 +435,17 @@ static class LogicChecks
     public static void KeyMessages()
     {
         // "A" down: the scan code from the lParam, no extended bit.
-        var aDown = KeyTransitionMessages.FromMessage(0x0100, new IntPtr(0x1E0001), 0x41);
+        var aDown = KeyTransitionMessages.FromMessage(0x0100, new IntPtr(0x1E0001), VkA);
         // The arguments are the message, its lParam and the virtual key. In a keystroke lParam
         // bits 16–23 hold the scan code and bit 24 the extended flag, so 0x1E0001 is scan code
         // 0x1E with a repeat count of 1 and no extension.
-        Expect.Equal(new KeyTransition(0x1E, false, false, 0x41), aDown, "A down");
+        Expect.Equal(new KeyTransition(0x1E, false, false, VkA), aDown, "A down");
 
         // A comes up: transition flag and the "previous state" bit both set.
-        var aUp = KeyTransitionMessages.FromMessage(0x0101, new IntPtr(unchecked((int)0xC01E0001)), 0x41);
+        var aUp = KeyTransitionMessages.FromMessage(0x0101, new IntPtr(unchecked((int)0xC01E0001)), VkA);
         // 0xC01E0001 sets bits 31 and 30 on top of the same scan code; unchecked is needed because
         // the value is above int.MaxValue.
-        Expect.Equal(new KeyTransition(0x1E, false, true, 0x41), aUp, "A up");
+        Expect.Equal(new KeyTransition(0x1E, false, true, VkA), aUp, "A up");
 
         // An arrow key with the extended bit goes out on its scan code, extended.
         var down = KeyTransitionMessages.FromMessage(0x0100, new IntPtr(0x014D0001), 0x27);
@@ -463,11 +463,11 @@ static class LogicChecks
         Expect.True(KeyTransitionMessages.FromMessage(0x0105, new IntPtr(unchecked((int)0x80380001)), 0x12).Up, "Alt up");
 
         // A message without a scan code of its own gets the one of its key.
-        var esc = KeyTransitionMessages.FromMessage(0x0100, IntPtr.Zero, 0x1B);
+        var esc = KeyTransitionMessages.FromMessage(0x0100, IntPtr.Zero, VkEsc);
         // An lParam of zero carries no scan code, so it is taken from the virtual key: Escape gets
         // 0x01 and is not extended, the left Windows key gets 0x5B and is extended.
         Expect.True(esc.ScanCode == 0x01 && !esc.Extended, "scan code of a synthetic Escape");
-        var win = KeyTransitionMessages.FromMessage(0x0100, IntPtr.Zero, 0x5B);
+        var win = KeyTransitionMessages.FromMessage(0x0100, IntPtr.Zero, VkLeftWin);
         Expect.True(win.ScanCode == 0x5B && win.Extended, "scan code of a synthetic Windows key is extended");
     }
 
@@ -504,7 +504,7 @@ static class LogicChecks
 
         // An extended Windows key, an arrow pressed twice and a mouse button all come back as releases:
         // the button first, the arrow only once.
-        input.Key(new KeyTransition(0x5B, true, false, 0x5B));
+        input.Key(new KeyTransition(0x5B, true, false, VkLeftWin));
         // The arrow is pressed twice, as autorepeat does, and both presses are sent; an e after
         // the number marks an extended key (0x5B is 91, 0x4D is 77). ReleaseAll sends the held
         // button up first, then the keys up in the reverse order of pressing, each key once.
@@ -572,7 +572,7 @@ static class LogicChecks
         // With Enabled false every entry point returns without sending, SendSas and a non-zero
         // wheel delta included.
         input.Enabled = false;
-        input.Key(new KeyTransition(0x1E, false, false, 0x41));
+        input.Key(new KeyTransition(0x1E, false, false, VkA));
         input.PointerMoved(0, 1, 1);
         input.Button(PointerButton.Right, down: true);
         input.Wheel(5, horizontal: false);
