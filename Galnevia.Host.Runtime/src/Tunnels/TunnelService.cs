@@ -388,7 +388,7 @@ public sealed class TunnelService : ITunnelHandler, IAsyncDisposable
     private async Task<TunnelOpenedMessage> MakeSshAccessAnswerAsync(SshAccessMessage access,
         AskedGrant? grant)
     {
-        // The same null gives NoDestination whether tunnels are off or the server is missing.
+        // The same null gives Unreachable whether tunnels are off or the server is missing.
         var info = _options.Enabled ? _ssh?.Query() : null;
         if (info is null)
         {
