@@ -17,7 +17,7 @@ namespace Galnevia.Host.Runtime.Tunnels;
 /// or still loading); the page's address bar decides what to say then. HostKey rides along so the
 /// viewer can pin it on first connection, the same way it pins the control host's fingerprint.
 /// AskedPort is what the host *asked* for (0 = any); when a fixed port was taken and another was
-/// handed out instead, the difference is the asymmetry #150 is worth shouting about.
+/// handed out instead, the difference is an asymmetry worth shouting about.
 /// </summary>
 public sealed record SshServerInfo(int Port, string HostKey, string User, int AskedPort = 0);
 
@@ -25,14 +25,14 @@ public sealed record SshServerInfo(int Port, string HostKey, string User, int As
 /// Where an account's marked ssh key came from, as much as the host has recorded: the account it
 /// belongs to, which client minted it, and when it landed. AttachedAt survives the mark being used
 /// to vouch for a later connection; the entry itself is refreshed to "now" each time, so "after
-/// the previous connection" stays true (#153/#154).
+/// the previous connection" stays true.
 ///
 /// ByTrust marks a key that got in without a per-connection request because a *live* device-trust
 /// window covered this account: the host wrote it there and will take it away again when the
-/// window closes (#160). TrustScope and ClientKey record *which* window - the account's or that
+/// window closes. TrustScope and ClientKey record *which* window - the account's or that
 /// one device's own - and TrustAccount the trust account that paid for it, because a key minted
-/// under one account's trust is not vouched for while another account is the one connecting
-/// (#162). All three are optional so a mark an older host wrote still reads.
+/// under one account's trust is not vouched for while another account is the one connecting.
+/// All three are optional so a mark an older host wrote still reads.
 /// </summary>
 public sealed record SshKeyMark(string AccountKey, string Account, string Client, System.DateTimeOffset AttachedAt)
 {
@@ -73,7 +73,7 @@ public sealed record SshKeyMark(string AccountKey, string Account, string Client
 
 /// <summary>
 /// One account's effective key as the host put it there: the key line and the mark beside it. This
-/// is the inventory's unit (#156); the plain display listing is the same set of keys re-rendered as
+/// is the inventory's unit; the plain display listing is the same set of keys re-rendered as
 /// text.
 /// </summary>
 public sealed record SshMarkedKey(string User, SshPublicKeyLine Key, SshKeyMark Mark);
@@ -92,7 +92,7 @@ public sealed record SshKeyInstallResult(SshKeyInstallOutcome Outcome, string Us
 
     /// <summary>
     /// The keys the managed block now holds, account by account - the very block Text is the text
-    /// of, in file order and each account's keys together - as exact lines (#154). Empty for
+    /// of, in file order and each account's keys together - as exact lines. Empty for
     /// requests that predate it.
     /// </summary>
     public IReadOnlyList<string> Keys { get; init; } = [];
@@ -102,7 +102,7 @@ public sealed record SshKeyInstallResult(SshKeyInstallOutcome Outcome, string Us
 /// What managed-ssh-key REMOVE did. Text is in here too, but for a remove the page's own read is
 /// the account's whole authorized_keys - never the block, which is this host's literally - so
 /// Changed and Unchanged have nothing to say in Text; the rest of the authorized_keys warranty is
-/// remove's whole warranty, since a host file cannot be locked any better than that file (#163).
+/// remove's whole warranty, since a host file cannot be locked any better than that file.
 /// </summary>
 public sealed record SshKeyRemoveResult(SshKeyRemoveOutcome Outcome, string User, string Text)
 {
@@ -110,6 +110,6 @@ public sealed record SshKeyRemoveResult(SshKeyRemoveOutcome Outcome, string User
     public bool IsGone => Outcome is SshKeyRemoveOutcome.Removed or SshKeyRemoveOutcome.NotThere;
 
     /// <summary>As on SshKeyInstallResult: the keys the account's authorized_keys still holds - after
-    /// a Changed, minus this request's lines by construction (#154/#164). Empty for older requests.</summary>
+    /// a Changed, minus this request's lines by construction. Empty for older requests.</summary>
     public IReadOnlyList<string> Keys { get; init; } = [];
 }
