@@ -98,7 +98,7 @@ public sealed record StreamerPulse(
 
     /// <summary>
     /// The exact string the supervisor logs and carries into a recovery event:
-    /// the Slice 13 wording, extended with the picture age (platform §13.1).
+    /// the earlier wording, extended with the picture age (platform §13.1).
     /// </summary>
     public string Describe()
     {
