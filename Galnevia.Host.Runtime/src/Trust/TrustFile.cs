@@ -461,20 +461,20 @@ public static class TrustFile
 
             // Any deviceId that is not a string or null reaches this point, and deserializing it
             // into the string property fails as a JsonException.
-            var document2 = JsonSerializer.Deserialize<Document>(root, Json);
+            var parsed = JsonSerializer.Deserialize<Document>(root, Json);
             // Null rows are rejected, as are times with no zone. Those deserialize with an
             // unspecified kind, and ToUniversalTime below would treat them as local time.
-            if (document2 is null || document2.Trusted.Any(entry => entry is null || entry.GivenUtc.Kind == DateTimeKind.Unspecified) || document2.Seen.Any(entry => entry is null || entry.AtUtc.Kind == DateTimeKind.Unspecified))
+            if (parsed is null || parsed.Trusted.Any(entry => entry is null || entry.GivenUtc.Kind == DateTimeKind.Unspecified) || parsed.Seen.Any(entry => entry is null || entry.AtUtc.Kind == DateTimeKind.Unspecified))
                 return Broken("the record of trust cannot be read", stamp, digest);
 
             // Times are converted to UTC before TrustEntry gets them; each row's own Legacy, SID
             // and domain are carried over unchanged for Bind to check.
-            var entries = document2.Trusted.Select(entry => new TrustEntry(entry.AccountKey, entry.Account, entry.Client, entry.ClientKey, entry.WindowsUser, entry.How, entry.GivenUtc.ToUniversalTime(), entry.Scope, entry.WindowsSid, entry.WindowsDomain, entry.Legacy)).ToArray();
+            var entries = parsed.Trusted.Select(entry => new TrustEntry(entry.AccountKey, entry.Account, entry.Client, entry.ClientKey, entry.WindowsUser, entry.How, entry.GivenUtc.ToUniversalTime(), entry.Scope, entry.WindowsSid, entry.WindowsDomain, entry.Legacy)).ToArray();
             // Bind rewrites entries in place, so the snapshot built below already holds the
             // resolved SIDs and legacy marks.
             var binding = Bind(entries, (access ?? WindowsAccess).FindLocalAccount);
 
-            var seen = document2.Seen.Select(entry => new TrustSeen(entry.AccountKey, entry.Account, entry.Client, entry.ClientKey, entry.Purpose, entry.Outcome, entry.AtUtc.ToUniversalTime())).ToArray();
+            var seen = parsed.Seen.Select(entry => new TrustSeen(entry.AccountKey, entry.Account, entry.Client, entry.ClientKey, entry.Purpose, entry.Outcome, entry.AtUtc.ToUniversalTime())).ToArray();
             var whole = new TrustSnapshot(Array.AsReadOnly(entries), Array.AsReadOnly(seen), false);
             // Validation comes after binding, so an entry without a SID passes HasValidAccount
             // only because Bind has marked it legacy; a domain left on such an entry still fails.
