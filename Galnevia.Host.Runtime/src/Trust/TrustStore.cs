@@ -308,7 +308,7 @@ public sealed class TrustStore : IDisposable
   {
     TrustFile.Mutation<T> mutation;
     Change? applied;
-    Change? applied2;
+    Change? appliedWrite;
     // The writer is always taken before _gate and released after it, and every edit follows that
     // order.
     using (var writer = TrustFile.TryAcquire(_directory, _access, out var acquireProblem, out var unprotected))
@@ -335,7 +335,7 @@ public sealed class TrustStore : IDisposable
         }
 
         // Own writes go in with external false, so SetState reports at most their removals.
-        applied2 = mutation.Written is { } written ? SetState(written, external: false) : null;
+        appliedWrite = mutation.Written is { } written ? SetState(written, external: false) : null;
         if (mutation.Written is not null && mutation.Before?.Binding is { } binding)
         {
           foreach (var stillUnresolved in binding.Unresolved)
@@ -367,12 +367,12 @@ public sealed class TrustStore : IDisposable
     // first.
     Complete(applied);
     // Runs only if the write revoked something, and before those sources are cancelled.
-    if (applied2?.Revoked is { Count: > 0 })
+    if (appliedWrite?.Revoked is { Count: > 0 })
     {
       beforeRevoke?.Invoke(mutation.Result);
     }
 
-    Complete(applied2);
+    Complete(appliedWrite);
     return mutation.Result;
   }
 
