@@ -643,13 +643,13 @@ internal sealed class SessionWindow : Form, ICaptureWindow
     internal void AskToClose(DeviceLine line, OccupyingProgram program)
     {
         // Nothing happens without a board and a redirect id. A program that cannot close on
-        // request gets the end question instead, and finally_ asks the board to end it.
+        // request gets the end question instead, and force asks the board to end it.
         if (_devices is not { } board || line.RedirectId is not { } id) return;
-        bool finally_ = !program.CanClose;
-        var question = finally_ ? SessionDeviceTexts.EndProgramQuestion(line, program, false, null)
+        bool force = !program.CanClose;
+        var question = force ? SessionDeviceTexts.EndProgramQuestion(line, program, false, null)
             : SessionDeviceTexts.CloseProgramQuestion(line, program);
         if (Confirm(question, QuestionBox.AfterAClick))
-            board.CloseProgram(id, program, finally_);
+            board.CloseProgram(id, program, force);
     }
 
     /// <summary>Offers to end a remote program that would not close on request;
