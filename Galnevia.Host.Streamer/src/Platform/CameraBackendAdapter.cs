@@ -772,14 +772,14 @@ internal sealed class CameraBackendAdapter : ICameraBackend
                 VirtualCameraUse use = watch.Current;
                 // Names are only taken for the use they were found for; otherwise the names
                 // already published are kept while the camera stays in use.
-                CameraUse use2 = !use.InUse
+                CameraUse next = !use.InUse
                     ? CameraUse.None
                     : new CameraUse(
                         true, use.Equals(seen) && names.Length > 0 ? names : _use.InUse ? _use.By : string.Empty);
                 // Equal to what was last published, so no log and no event.
-                if (use2 == _use) return;
-                _use = use2;
-                published = use2;
+                if (next == _use) return;
+                _use = next;
+                published = next;
             }
 
             _owner._logger.LogInformation(
