@@ -242,20 +242,20 @@ internal sealed class SshAccessCard
 			Margin = global::System.Windows.Forms.Padding.Empty,
 			Padding = global::System.Windows.Forms.Padding.Empty
 		};
-		ToolStripDropDown drop2 = new ToolStripDropDown
+		ToolStripDropDown drop = new ToolStripDropDown
 		{
 			Padding = new global::System.Windows.Forms.Padding(1),
 			Renderer = Theme.MenuRenderer,
 			DropShadowEnabled = false,
 			AutoClose = true
 		};
-		drop2.Items.Add(host);
-		_drop = drop2;
+		drop.Items.Add(host);
+		_drop = drop;
 		// The drop-down closes first and Pick is posted with BeginInvoke, so the owner's handler
 		// runs after the list's event has returned and the drop-down has closed.
 		list.Picked += delegate(object? _, global::Galnevia.Client.UI.SshKeyListItem item)
 		{
-			drop2.Close(global::System.Windows.Forms.ToolStripDropDownCloseReason.ItemClicked);
+			drop.Close(global::System.Windows.Forms.ToolStripDropDownCloseReason.ItemClicked);
 			_part.BeginInvoke(delegate
 			{
 				Pick(item);
@@ -263,17 +263,17 @@ internal sealed class SshAccessCard
 		};
 		list.Dismissed += delegate
 		{
-			drop2.Close(global::System.Windows.Forms.ToolStripDropDownCloseReason.CloseCalled);
+			drop.Close(global::System.Windows.Forms.ToolStripDropDownCloseReason.CloseCalled);
 		};
 		// Closed fires on every way out: a pick, a dismiss, a click elsewhere, Show or Available.
 		// Clearing _drop allows the next open, and disposal is posted so the drop-down is not
 		// disposed inside its own Closed event.
-		drop2.Closed += delegate
+		drop.Closed += delegate
 		{
 			_drop = null;
-			_part.BeginInvoke(drop2.Dispose);
+			_part.BeginInvoke(drop.Dispose);
 		};
-		drop2.Show(_part.AttachButton, ListOffset(list.Width));
+		drop.Show(_part.AttachButton, ListOffset(list.Width));
 		list.Focus();
 	}
 
