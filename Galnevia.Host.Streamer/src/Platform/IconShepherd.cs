@@ -548,8 +548,7 @@ internal sealed class IconShepherd(IDesktopIcons desktop, ILogger logger, TimeSp
 		foreach (var move in moves)
 			_logger.LogDebug("Icon {Icon}: {From} -> {To} ({Why})", move.Icon.Key, move.Icon.At, move.To, move.Why);
 		// The shell may take fewer moves than it was given, and the count it reports is returned.
-		var taken = _desktop.Apply(moves);
-		return taken;
+		return _desktop.Apply(moves);
 	}
 
 	private async Task Run(string what, Action work)
