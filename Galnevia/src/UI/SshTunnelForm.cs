@@ -81,7 +81,7 @@ internal sealed class SshTunnelForm : Form
 
 	public SshTunnelForm(string deviceName)
 	{
-		_status = DialogText.Hint(string.Empty, 520);
+		_status = DialogText.Hint(string.Empty, ContentWidth);
 		_command = new TextBox
 		{
 			ReadOnly = true
@@ -91,8 +91,8 @@ internal sealed class SshTunnelForm : Form
 			Enabled = false,
 			Margin = new global::System.Windows.Forms.Padding(8, 0, 0, 0)
 		};
-		_details = DialogText.Hint(string.Empty, 520);
-		_connections = DialogText.Hint(string.Empty, 520);
+		_details = DialogText.Hint(string.Empty, ContentWidth);
+		_connections = DialogText.Hint(string.Empty, ContentWidth);
 		_close = new ThemedButton(global::Galnevia.Client.Localization.Tr.T("Close"), ButtonKind.Secondary);
 		base.Text = global::Galnevia.Client.Localization.Tr.F("Galnevia - SSH to {0}", deviceName);
 		base.StartPosition = FormStartPosition.CenterParent;
@@ -109,7 +109,7 @@ internal sealed class SshTunnelForm : Form
 		// The command box gets the content width minus the copy button and its 8-unit left margin,
 		// so the row spans 520 units: with a 70-unit button the box is 442 wide.
 		int copyWidth = _copy.GetPreferredSize(global::System.Drawing.Size.Empty).Width;
-		FieldBox commandBox = new FieldBox(_command, 520 - copyWidth - 8)
+		FieldBox commandBox = new FieldBox(_command, ContentWidth - copyWidth - 8)
 		{
 			Margin = global::System.Windows.Forms.Padding.Empty
 		};
@@ -125,7 +125,7 @@ internal sealed class SshTunnelForm : Form
 		commandRow.Controls.Add(_copy);
 		_status.Font = Theme.Font(9.75f);
 		_details.Font = Theme.Font(9f);
-		DialogLayout.Build(this, new DialogFooter(_close), DialogText.Title(global::Galnevia.Client.Localization.Tr.F("SSH to {0}", deviceName), 520), _status, DialogText.Section(global::Galnevia.Client.Localization.Tr.T("Command")), commandRow, _details, _connections);
+		DialogLayout.Build(this, new DialogFooter(_close), DialogText.Title(global::Galnevia.Client.Localization.Tr.F("SSH to {0}", deviceName), ContentWidth), _status, DialogText.Section(global::Galnevia.Client.Localization.Tr.T("Command")), commandRow, _details, _connections);
 		_copy.Click += delegate
 		{
 			CopyCommand();
