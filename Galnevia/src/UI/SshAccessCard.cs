@@ -174,7 +174,7 @@ internal sealed class SshAccessCard
 		global::Galnevia.Client.UI.SshKeyList sshKeyList = new global::Galnevia.Client.UI.SshKeyList([.. global::System.Linq.Enumerable.Where(_bank, (global::Galnevia.Client.Core.Ssh.SshKey key) => !global::System.Linq.Enumerable.Any(_attached, (global::Galnevia.Client.UI.SshAttachedKey one) => string.Equals(one.Key.Id, key.Id, global::System.StringComparison.OrdinalIgnoreCase)))]);
 		// The width is 340 logical units scaled for the button's DPI; the list supplies its own
 		// height.
-		sshKeyList.Size = new global::System.Drawing.Size(_part.AttachButton.LogicalToDeviceUnits(340), sshKeyList.HeightNeeded);
+		sshKeyList.Size = new global::System.Drawing.Size(_part.AttachButton.LogicalToDeviceUnits(ListWidth), sshKeyList.HeightNeeded);
 		return sshKeyList;
 	}
 
