@@ -135,9 +135,9 @@ internal sealed class StatisticsTip : IDisposable
             height += font.Height + 4;
             if (row.Caption is not null)
             {
-                // The 8 matches CaptionIndent. Small makes captions 8/9 the size, so a 9 pt font
+                // Small makes captions 8/9 the size, so a 9 pt font
                 // gives 8 pt captions.
-                width = Math.Max(width, 8 + Width("└ " + row.Caption, small));
+                width = Math.Max(width, CaptionIndent + Width("└ " + row.Caption, small));
                 height += small.Height + 3;
             }
             foreach (BarValue badge in row.Badges ?? Array.Empty<BarValue>())
