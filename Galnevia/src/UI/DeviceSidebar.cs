@@ -696,8 +696,8 @@ sealed class DeviceSidebar : Panel, IThemed
 		List<DeviceRow> shown = _devices.Where(device => _filter.Length == 0
 			|| device.Name.Contains(_filter, StringComparison.OrdinalIgnoreCase)
 			|| (device.PcName?.Contains(_filter, StringComparison.OrdinalIgnoreCase) ?? false)).ToList();
-		int y = LogicalToDeviceUnits(8);
-		int left = LogicalToDeviceUnits(8);
+		int y = LogicalToDeviceUnits(TopGap);
+		int left = LogicalToDeviceUnits(SideGap);
 		int width = Math.Max(0, ClientSize.Width - left * 2);
 		// Only one box: the first non-added this-PC row. Any further this-PC rows fall into My
 		// devices.
