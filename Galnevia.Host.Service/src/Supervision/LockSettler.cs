@@ -140,9 +140,9 @@ internal sealed class LockSettler {
                     // A lock that lay earlier stays on record whatever this attempt does.
                     // Otherwise only a lock that reports locked sets lockLay, so a failed attempt
                     // cannot make a later open read count as the sign-in.
-                    var attempted = lockLay;
+                    var lockLayBefore = lockLay;
                     var landed = await LockAgainAsync(session, why, at, read).ConfigureAwait(false);
-                    lockLay = attempted || landed;
+                    lockLay = lockLayBefore || landed;
                     continue;
                 }
 
