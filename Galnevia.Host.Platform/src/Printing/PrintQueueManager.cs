@@ -784,7 +784,7 @@ public sealed partial class PrintQueueManager : IDisposable
         // Port names compare case-insensitively, so the same port listed in another case is still
         // claimed.
         var claimed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var enteries = new List<PrintQueueInspectionEntry>();
+        var entries = new List<PrintQueueInspectionEntry>();
         foreach (var entry in journal)
         {
             var portsOfEntry = PrintQueueMatching.PortsOf(ports, entry);
@@ -792,7 +792,7 @@ public sealed partial class PrintQueueManager : IDisposable
             {
                 claimed.Add(port.Name);
             }
-            enteries.Add(new PrintQueueInspectionEntry(
+            entries.Add(new PrintQueueInspectionEntry(
                 entry,
                 portsOfEntry,
                 PrintQueueMatching.QueuesOf(queues, portsOfEntry, entry),
@@ -809,7 +809,7 @@ public sealed partial class PrintQueueManager : IDisposable
         // entry can be seen too.
         return new PrintQueueInspection(
             spooler,
-            enteries,
+            entries,
             leaked,
             PrintQueueMatching.QueuesOn(queues, leaked))
         {
