@@ -44,7 +44,7 @@ public sealed class StartedProcess : IDisposable
             true);
         try
         {
-            using var registration2 = cancellationToken.Register(
+            using var cancellation = cancellationToken.Register(
                 () => ended.TrySetCanceled(cancellationToken));
             // Cancellation makes this await throw instead; false means the timeout elapsed, which
             // is returned as null.
