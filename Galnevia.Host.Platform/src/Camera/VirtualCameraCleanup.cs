@@ -474,18 +474,18 @@ public static class VirtualCameraCleanup
 
             // The bytes are read as UTF-16 chars and the trailing NULs are trimmed. For example,
             // 36 bytes give 18 chars, and dropping the final NUL leaves a 17-char id.
-            string value2 = MemoryMarshal.Cast<byte, char>(buffer.AsSpan(0, (int)size))
+            string instanceId = MemoryMarshal.Cast<byte, char>(buffer.AsSpan(0, (int)size))
                 .TrimEnd('\0').ToString();
             // An id that is empty or blank after trimming is treated like a failed read. Scan then
             // records the interface without an instance id.
-            if (string.IsNullOrWhiteSpace(value2))
+            if (string.IsNullOrWhiteSpace(instanceId))
             {
                 problem = "the device instance of the interface is empty";
                 return null;
             }
 
             problem = null;
-            return value2;
+            return instanceId;
         }
     }
 }
