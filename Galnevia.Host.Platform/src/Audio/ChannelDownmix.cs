@@ -23,8 +23,8 @@ internal static class ChannelDownmix
     /// <summary>
     /// Front centre at this gain in both sides keeps its power: 0.5 + 0.5 = 1.
     /// </summary>
-    private const float Half = 0.70710677f; // 1/sqrt(2): the constant-power crossfeed
-    private const float Quarter = 0.5f;     // 1/2: a centre speaker's share in each side
+    private const float EqualPower = 0.70710677f; // 1/sqrt(2): the constant-power crossfeed
+    private const float Half = 0.5f;              // 1/2: a centre speaker's share in each side
 
     /// <summary>
     /// For each input channel, its gain in the left output and in the right output.
@@ -104,24 +104,24 @@ internal static class ChannelDownmix
     /// <summary>A speaker's gain in each side, BY CHANNEL POSITION, wherever it sits.</summary>
     private static (float ToLeft, float ToRight) PositionGains(int position) => position switch
     {
-        0 => (1f, 0f),            // FRONT_LEFT
-        1 => (0f, 1f),            // FRONT_RIGHT
-        2 => (Half, Half),        // FRONT_CENTER
-        3 => (0f, 0f),            // LOW_FREQUENCY: neither side
-        4 => (Half, 0f),          // BACK_LEFT
-        5 => (0f, Half),          // BACK_RIGHT
-        6 => (Half, 0f),          // FRONT_LEFT_OF_CENTER
-        7 => (0f, Half),          // FRONT_RIGHT_OF_CENTER
-        8 => (Quarter, Quarter),  // BACK_CENTER
-        9 => (Half, 0f),          // SIDE_LEFT
-        10 => (0f, Half),         // SIDE_RIGHT
-        11 => (Quarter, Quarter), // TOP_CENTER
-        12 => (Half, 0f),         // TOP_FRONT_LEFT
-        13 => (Quarter, Quarter), // TOP_FRONT_CENTER
-        14 => (0f, Half),         // TOP_FRONT_RIGHT
-        15 => (Half, 0f),         // TOP_BACK_LEFT
-        16 => (Quarter, Quarter), // TOP_BACK_CENTER
-        17 => (0f, Half),         // TOP_BACK_RIGHT
-        _ => (0f, 0f),            // positions with no side
+        0 => (1f, 0f),                 // FRONT_LEFT
+        1 => (0f, 1f),                 // FRONT_RIGHT
+        2 => (EqualPower, EqualPower), // FRONT_CENTER
+        3 => (0f, 0f),                 // LOW_FREQUENCY: neither side
+        4 => (EqualPower, 0f),         // BACK_LEFT
+        5 => (0f, EqualPower),         // BACK_RIGHT
+        6 => (EqualPower, 0f),         // FRONT_LEFT_OF_CENTER
+        7 => (0f, EqualPower),         // FRONT_RIGHT_OF_CENTER
+        8 => (Half, Half),             // BACK_CENTER
+        9 => (EqualPower, 0f),         // SIDE_LEFT
+        10 => (0f, EqualPower),        // SIDE_RIGHT
+        11 => (Half, Half),            // TOP_CENTER
+        12 => (EqualPower, 0f),        // TOP_FRONT_LEFT
+        13 => (Half, Half),            // TOP_FRONT_CENTER
+        14 => (0f, EqualPower),        // TOP_FRONT_RIGHT
+        15 => (EqualPower, 0f),        // TOP_BACK_LEFT
+        16 => (Half, Half),            // TOP_BACK_CENTER
+        17 => (0f, EqualPower),        // TOP_BACK_RIGHT
+        _ => (0f, 0f),                 // positions with no side
     };
 }
