@@ -213,8 +213,8 @@ public sealed partial class WindowsLayoutReader : IWindowsLayoutReader
             // id TryParseKlid derives from the subkey's name. A missing value, another value type,
             // or an unparsable name gives false.
             bool is_source = key.GetValue("GalneviaId") is int id &&
-                             GalneviaKeyboardIds.TryParseKlid(klid, out int hkl_id, out _) &&
-                             id == hkl_id;
+                             GalneviaKeyboardIds.TryParseKlid(klid, out int number, out _) &&
+                             id == number;
             // Layout Id and Layout File become null when they are missing or not string values.
             registered.Add((klid, key.GetValue("Layout Id") as string, key.GetValue("Layout File") as string, is_source));
         }
