@@ -201,7 +201,7 @@ internal static class PixelConversion
 
         // Like RequiredLength, the last row needs only its own pixels. For 640x480 with a
         // destination stride of 2560 that is 479*2560 + 2560 = 1228800 bytes.
-        if (destinationStride < width * 4 || destination.Length < (long)(height - 1) * destinationStride + (long)(width * 4))
+        if (destinationStride < width * 4 || destination.Length < (long)(height - 1) * destinationStride + width * 4)
             throw new ArgumentException($"A destination of {destination.Length} bytes with a stride of "
                 + $"{destinationStride} cannot hold {width}x{height} pixels.");
 
