@@ -208,7 +208,7 @@ public static class VirtualCameraCleanup
         {
             CONFIGRET.CR_SUCCESS => true,
             CONFIGRET.CR_NO_SUCH_DEVNODE => false,
-            _ => (bool?)null
+            _ => null
         };
     }
 
