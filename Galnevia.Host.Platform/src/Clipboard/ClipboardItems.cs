@@ -10,7 +10,7 @@ public sealed record ClipboardItems(string? Text, byte[]? Image, bool TooLarge =
     /// <summary>
     /// Shared empty value: no text, no image, not refused.
     /// </summary>
-    public static ClipboardItems Nothing { get; } = new((string?)null, null);
+    public static ClipboardItems Nothing { get; } = new(null, null);
 
     /// <summary>Equality the wire can answer: same text, same image, same refusal.</summary>
     public bool SameAs(ClipboardItems? other) =>
