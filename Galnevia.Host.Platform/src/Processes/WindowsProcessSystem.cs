@@ -242,8 +242,7 @@ internal sealed partial class WindowsProcessSystem : IProcessSystem
             // Windows is queried and messaged on the same desktop. From the service those
             // desktops are different places, so the window list is asked for from the desktop
             // that is shown: a selection made on it names windows that exist on it.
-            var askedAction = InputDesktop.RunAttached(_ => PostCloseToWindowsOf(owners));
-            return askedAction;
+            return InputDesktop.RunAttached(_ => PostCloseToWindowsOf(owners));
         }
         finally
         {
