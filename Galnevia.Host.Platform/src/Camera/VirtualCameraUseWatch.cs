@@ -277,8 +277,7 @@ public sealed class VirtualCameraUseWatch : IDisposable
         uint ownProcessId, out int hresult, out string? detail)
     {
         // Without listener options of its own, the listener writes to the watch's Log sink.
-        var listenerOptionsPass = listenerOptions ?? new DirectShowUseListenerOptions { Log = options?.Log };
-        var listened = DirectShowUseListener.TryStart(listenerOptionsPass, out hresult, out detail);
+        var listened = DirectShowUseListener.TryStart(listenerOptions ?? new DirectShowUseListenerOptions { Log = options?.Log }, out hresult, out detail);
         if (listened == null)
             return null;
 
