@@ -16,7 +16,7 @@ using Galnevia.Audio;
 internal sealed class CaptureConverter
 {
     /// <summary>The 48 kHz mono 16-bit format this converter produces.</summary>
-    public static readonly PcmFormat OutputFormat = new(48000, 1);
+    public static readonly PcmFormat OutputFormat = new(OutputRate, 1);
 
     /// <summary>The rate of the converted stream, in Hz.</summary>
     public const int OutputRate = 48000;
