@@ -604,7 +604,7 @@ public sealed class AudioJitterBuffer
         // Just behind the window is not necessarily too far behind it: while
         // the window may still move back, a flagged straggler moves it back
         // and becomes a barrier there.
-        if (distance < 0 && (uint)(_newest - sequence) <= HistoryFrames)
+        if (distance < 0 && _newest - sequence <= HistoryFrames)
         {
             if (WasReceived(sequence))
             {
@@ -700,7 +700,7 @@ public sealed class AudioJitterBuffer
 
         // An empty window whose numbers have moved on: a packet just after
         // the newest one anchors the window there.
-        if (_count == 0 && (uint)(sequence - _newest) - 1u < WindowFrames)
+        if (_count == 0 && sequence - _newest - 1u < WindowFrames)
         {
             // Example: _newest 100, the cursor concealed forward to _base 105, queue empty; packet
             // 103 gives 3 - 1 = 2 < 32, so the window re-anchors at 103 with _floor 101, and 101
@@ -712,7 +712,7 @@ public sealed class AudioJitterBuffer
 
         // Far behind the newest packet it cannot be trusted and is counted
         // as an outlier.
-        if ((uint)(_newest - sequence) > HistoryFrames)
+        if (_newest - sequence > HistoryFrames)
         {
             return Outlier(sequence, payload, arrivalMicros, outliers);
         }
@@ -1050,7 +1050,7 @@ public sealed class AudioJitterBuffer
 
                 // Every stored packet must lie in the window and in its own slot, and the highest
                 // must match _newest; the later checks cover the count, the floor and the cursor.
-                if ((uint)(slot.Sequence - _base) >= WindowFrames)
+                if (slot.Sequence - _base >= WindowFrames)
                 {
                     return $"packet {slot.Sequence} is outside the window that starts at {_base}";
                 }
@@ -1170,7 +1170,7 @@ public sealed class AudioJitterBuffer
 
             // Unsigned distance: packets before the new origin wrap to huge values and are flushed
             // together with those 32 or more past it.
-            if ((uint)(slot.Sequence - sequence) >= WindowFrames)
+            if (slot.Sequence - sequence >= WindowFrames)
             {
                 // Outside the new window.
                 slot.Occupied = false;
