@@ -352,7 +352,7 @@ internal sealed class CameraRedirection : RedirectedDevice
             // encoder is built here, on the worker thread.
             var factory = _options.CameraEncoderFactory ?? CreateFfmpegEncoder;
             encoder = factory(new VideoEncoderOptions(
-                _mode.Width, _mode.Height, (int)_mode.Fps, _bitrateKbps));
+                _mode.Width, _mode.Height, _mode.Fps, _bitrateKbps));
 
             var packetizer = new VideoPacketizer(RedirectId);
             var reader = queue.Reader;
