@@ -109,7 +109,7 @@ public sealed class MarkerCamera : ICameraDevice, IDisposable
             onFrame = _onFrame;
             // With no handler nothing is rendered and the counter does not advance.
             if (onFrame == null) return false;
-            (width, height) = sizeOverride ?? ((int)_mode.Width, (int)_mode.Height);
+            (width, height) = sizeOverride ?? (_mode.Width, _mode.Height);
             frame = VideoFramePool.Shared.Rent(width, height);
             SyntheticFrame.Render(frame,
                 new SyntheticFrameInfo(_markerId, _counter++, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
