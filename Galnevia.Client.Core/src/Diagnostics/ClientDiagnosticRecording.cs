@@ -212,7 +212,7 @@ public sealed class ClientDiagnosticRecording
             // the start is abandoned.
             long elapsed = _clock() - run.CommitSent;
             if (elapsed is < 0
-                || elapsed >= (long)seconds * 1_000_000L)
+                || elapsed >= seconds * 1_000_000L)
             {
                 throw new OperationCanceledException();
             }
@@ -401,7 +401,7 @@ public sealed class ClientDiagnosticRecording
     static bool Expired(Run run, long now) =>
         now < run.CommitSent
         || now - run.CommitSent >=
-            (long)run.Seconds * 1_000_000L;
+            run.Seconds * 1_000_000L;
 
     // Called on receive/audio threads; teardown stays asynchronous.
     bool Admit(Run run, long now)
