@@ -324,7 +324,7 @@ public sealed partial class RemoteSession : IAsyncDisposable,
         // frame rate, and QualityMessage goes out before the start.
         if (_parameters.Quality is { } strategy)
         {
-            bitrate = (uint)QualityStrategies.CompatibleKbps(strategy, _parameters.Layout, (int)_parameters.Fps);
+            bitrate = (uint)QualityStrategies.CompatibleKbps(strategy, _parameters.Layout, _parameters.Fps);
             SendControl(new QualityMessage(strategy));
         }
         var start = new StartSessionMessage(_parameters.Profile, _parameters.Fps, bitrate,
