@@ -574,7 +574,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         // cap. For example, Fps 60 with 144 Hz gives 60, and both zero gives 0.
         return parameters.Fps == 0 ? refresh
             : refresh <= 0 ? parameters.Fps
-            : Math.Min((int)parameters.Fps, refresh);
+            : Math.Min(parameters.Fps, refresh);
     }
 
     /// <summary>
@@ -629,7 +629,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
         {
             // The state is published before Start. Until this line, IsMonitorStream rejects its
             // packets, because _startReceived is already set.
-            _streamsById[(int)state.Id] = state;
+            _streamsById[state.Id] = state;
             state.Silence.Reset(now);
             state.Start();
 
