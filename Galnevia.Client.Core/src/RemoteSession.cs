@@ -39,7 +39,7 @@ public sealed partial class RemoteSession : IAsyncDisposable, IDeviceSession, IT
 		var (reply, refusal) = await RequestTrustAsync(request, SessionMessageType.TrustResult, cancellationToken)
 			.ConfigureAwait(false);
 		return reply is TrustResultMessage result
-			? new TrustChangeResult(KnownTrustStatus(result.Status), result.Text, result.Account, (int)result.Closed, (int)result.Keys)
+			? new TrustChangeResult(KnownTrustStatus(result.Status), result.Text, result.Account, result.Closed, result.Keys)
 			: new TrustChangeResult(TrustStatus.Failed, refusal, string.Empty, 0, 0);
 	}
 
