@@ -139,13 +139,13 @@ internal sealed class StreamSilence(long frequency)
         {
             // Records the first moment after the silence that the screen shows a change different
             // from the one remembered when the episode began.
-            if (_episodeShown is null && lastShown is not null && (int?)_episodeLastShown != lastShown) _episodeShown = now;
+            if (_episodeShown is null && lastShown is not null && _episodeLastShown != lastShown) _episodeShown = now;
             // A ring can move and an exchange count without the pictures going faster than they arrived - the pictures
             // change only if fewer than half the ring's sequence numbers were lost in between, so anything closer means
             // the next change is back in the band and counting stops. 32768 bounds the distance: right at half, which a
             // periodic-IDR fill could top by a few, the test would never become true and every later stall would count
             // from the old point.
-            if (lastShown is { } shownNow && (ushort)(shownNow - (_episodeFrom + Math.Min(_episodeSlots, (long)short.MaxValue))) < 32768) CloseEpisode();
+            if (lastShown is { } shownNow && (ushort)(shownNow - (_episodeFrom + Math.Min(_episodeSlots, short.MaxValue))) < 32768) CloseEpisode();
         }
         return gap - settled;
     }
