@@ -45,7 +45,7 @@ public static class RefreshCap
     {
         if (mostHz <= 0 || layout.Monitors.All(m => m.RefreshHz <= mostHz)) return layout;
         return new MonitorLayout(layout.Monitors.Select(m =>
-            m with { RefreshHz = (ushort)Math.Min((int)m.RefreshHz, mostHz) }).ToArray());
+            m with { RefreshHz = (ushort)Math.Min(m.RefreshHz, mostHz) }).ToArray());
     }
 }
 
