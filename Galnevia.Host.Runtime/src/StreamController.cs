@@ -1854,7 +1854,7 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             _profile = profile;
             // The rate never exceeds the monitor's refresh: 144 asked for on a 60 Hz monitor gives
             // 60, and a monitor reporting 0 Hz keeps the asked rate.
-            _fps = monitor.RefreshHz > 0 ? Math.Min(fps, (int)monitor.RefreshHz) : fps;
+            _fps = monitor.RefreshHz > 0 ? Math.Min(fps, monitor.RefreshHz) : fps;
             _askedFps = _fps;
             _rate = _fps;
             // The change sequencer starts at the stream's rate and counts in Stopwatch ticks.
