@@ -145,6 +145,6 @@ internal sealed class PointerWatchAdapter : IPointerWatch, IDisposable
             return true;
         }
 
-        public void Dispose() => ((IDisposable)_inner).Dispose();
+        public void Dispose() => _inner.Dispose();
     }
 }
