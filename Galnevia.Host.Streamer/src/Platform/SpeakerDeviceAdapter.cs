@@ -226,7 +226,7 @@ internal sealed partial class SpeakerDeviceAdapter : ISpeakerDevice, IRedirected
         catch (AggregateException error)
         {
             _logger.LogWarning(
-                error.InnerException ?? (Exception)error,
+                error.InnerException ?? error,
                 "Giving the output its sound back failed");
             return;
         }
