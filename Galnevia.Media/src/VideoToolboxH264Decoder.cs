@@ -208,7 +208,7 @@ public sealed partial class VideoToolboxH264Decoder : IHardwareH264Decoder
 
             var result = ffmpeg.av_new_packet(_packet, accessUnit.Length);
             Ff.Check(result, "av_new_packet");
-            accessUnit.CopyTo(new Span<byte>((void*)_packet->data, accessUnit.Length));
+            accessUnit.CopyTo(new Span<byte>(_packet->data, accessUnit.Length));
             // The capture timestamp goes in as both pts and dts, so it stays attached to the
             // picture this unit completes.
             _packet->pts = captureTimestampMicros;
