@@ -531,7 +531,7 @@ internal static class LayoutPlanner
         // full asks for half as much.
         var ceilings = plan.Layout.Monitors
             .Select(monitor => QualityStrategies.StartKbps(plan.Quality, monitor.Width, monitor.Height,
-                Math.Min((ushort)plan.Fps, monitor.RefreshHz)))
+                Math.Min(plan.Fps, monitor.RefreshHz)))
             .Select(kbps => Written((kbps / 1000.0).ToString(kbps >= 10000 ? "0" : "0.0", CultureInfo.InvariantCulture)))
             .ToArray();
         // Whether this quality's bitrate moves decides between the "starts at" and the "up to"
