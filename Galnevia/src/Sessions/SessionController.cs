@@ -244,7 +244,7 @@ internal sealed partial class SessionController : IDisposable
         foreach (var monitor in _session.Monitors.OrderBy(monitor => monitor.Id))
         {
             var window = new SessionWindow(_options.Target ?? _deviceName, monitor.Id,
-                new Size((int)monitor.Width, (int)monitor.Height), _frames.MailboxOf(monitor.Id), input, true, keyboard);
+                new Size(monitor.Width, monitor.Height), _frames.MailboxOf(monitor.Id), input, true, keyboard);
             window.View.Upscaler = _upscaler;
             // A monitor the plan maps to a local screen fills that screen; any other is laid out
             // in the work area.
