@@ -25,6 +25,6 @@ internal static class TestStatistics
             0L,
             0L,
             default(SessionSocketStatistics),
-            (DeviceStatistics?)null);
+            null);
     }
 }
