@@ -142,7 +142,7 @@ internal static partial class DeviceChecks
         // single item whose text starts with "microphone", compared ordinally; `Single` throws
         // when there is no such item or more than one. A null text counts as empty.
         harness.Window.Bar.PressDevices();
-        ToolStripMenuItem microphone = ((ToolStrip)harness.TakeMenu()).Items.OfType<ToolStripMenuItem>().Single(item => (item.Text ?? string.Empty).StartsWith("microphone", StringComparison.Ordinal));
+        ToolStripMenuItem microphone = harness.TakeMenu().Items.OfType<ToolStripMenuItem>().Single(item => (item.Text ?? string.Empty).StartsWith("microphone", StringComparison.Ordinal));
         // The spread copies the drop-down items into a new list, so later changes to the menu do
         // not alter what the caller holds.
         return [.. microphone.DropDownItems.Cast<ToolStripItem>()];
@@ -186,7 +186,7 @@ internal static partial class DeviceChecks
         Expect.Equal("recorder.exe, process 4242 on the remote PC", items[0].ToolTipText, "the tip says which program it is");
 
         // A device that waits for nothing has no such item however it is in use.
-        ToolStripMenuItem speakers = ((ToolStrip)harness.TakeMenu()).Items.OfType<ToolStripMenuItem>().Single(item => (item.Text ?? string.Empty).StartsWith(@"sound", StringComparison.Ordinal));
+        ToolStripMenuItem speakers = harness.TakeMenu().Items.OfType<ToolStripMenuItem>().Single(item => (item.Text ?? string.Empty).StartsWith(@"sound", StringComparison.Ordinal));
         // The way to switch it off is its only item.
         Expect.Same([SessionDeviceTexts.SwitchOffDevice], speakers.DropDownItems.Cast<ToolStripItem>().Select(item => item.Text ?? string.Empty), "a device that waits for nothing has no such item");
 
