@@ -71,12 +71,12 @@ internal static partial class DeviceChecks
             [SessionDeviceTexts.DevicesMenuTitle, string.Empty,
                 "sound: playing the sound of the remote PC", "microphone: in use by the remote PC",
                 "camera: the remote PC is setting it up", "printer Office laser: the remote PC is still removing the one before; trying again"],
-            ((ToolStrip)menu).Items.Cast<ToolStripItem>().Select(item => item is ToolStripSeparator ? string.Empty : item.Text ?? string.Empty),
+            menu.Items.Cast<ToolStripItem>().Select(item => item is ToolStripSeparator ? string.Empty : item.Text ?? string.Empty),
             "the menu has a title, and a line for each device");
         // The title is not a ToolStripMenuItem, so it drops out here, and the options line up with
         // the devices: index 0 is the sound and index 1 is the microphone, which the tooltip check
         // confirms.
-        var options = ((ToolStrip)menu).Items.OfType<ToolStripMenuItem>().ToList();
+        var options = menu.Items.OfType<ToolStripMenuItem>().ToList();
         // Every device gets the switch-off sub-item, even the waiting camera and the printer that
         // is still being removed.
         Expect.True(options.All(item => item.DropDownItems.Count == 1 && item.DropDownItems[0].Text == SessionDeviceTexts.SwitchOffDevice),
@@ -118,7 +118,7 @@ internal static partial class DeviceChecks
         var back = harness.TakeMenu();
         // The item is found by the start of its text because the menu was rebuilt; comparison is
         // ordinal so the test does not depend on culture.
-        var first = ((ToolStrip)back).Items.OfType<ToolStripMenuItem>().First(item => (item.Text ?? string.Empty).StartsWith("microphone", StringComparison.Ordinal));
+        var first = back.Items.OfType<ToolStripMenuItem>().First(item => (item.Text ?? string.Empty).StartsWith("microphone", StringComparison.Ordinal));
         Expect.True(first.DropDownItems.Count == 0, "a device that is over has nothing to switch off");
 
         // No notice: the user knows what was asked.
@@ -164,14 +164,14 @@ internal static partial class DeviceChecks
             "printer Q&A printer: ready for the remote PC", DeviceLevel.Working, true, null)], _ => true, null);
         // Windows Forms reads a single ampersand as an access-key marker, so the name "Q&A" must
         // appear as "Q&&A" to be shown as typed.
-        Expect.Equal("printer Q&&A printer: ready for the remote PC", ((ToolStripItem)((ToolStrip)ampersandMenu).Items.OfType<ToolStripMenuItem>().Single()).Text,
+        Expect.Equal("printer Q&&A printer: ready for the remote PC", ampersandMenu.Items.OfType<ToolStripMenuItem>().Single().Text,
             "an ampersand is doubled in the menu");
 
         // And the user opens the list once more: the line of what is not lent is there, and the button shows it.
         window.Bar.PressDevices();
         var again = harness.TakeMenu();
         Expect.Same([SessionDeviceTexts.DevicesMenuTitle, string.Empty, SessionDeviceTexts.DevicesUnsupported],
-            ((ToolStrip)again).Items.Cast<ToolStripItem>().Select(item => item is ToolStripSeparator ? string.Empty : item.Text ?? string.Empty),
+            again.Items.Cast<ToolStripItem>().Select(item => item is ToolStripSeparator ? string.Empty : item.Text ?? string.Empty),
             "the menu says that and nothing else");
         Expect.True(window.Notices.Lines.Contains(SessionDeviceTexts.DevicesUnsupported), "and it is said once for a moment");
         // Counting the exact text proves the unsupported notice was not added twice, once for each
