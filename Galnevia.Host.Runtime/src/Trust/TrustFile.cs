@@ -884,28 +884,22 @@ public static class TrustFile
     internal static string? DescriptorIssue(RawSecurityDescriptor descriptor, IReadOnlySet<SecurityIdentifier> trustedSids, bool directory)
         => ProtectedRecordFile.DescriptorIssue(descriptor, trustedSids, directory);
 
+    // Only a trusted row carrying windowsSid, windowsDomain or legacy counts as a marker.
+    // After Load's binding, every entry has a SID or has Legacy set, so each row Write
+    // emits carries one of them. Content that is not JSON counts as another shape, and
+    // that content is kept.
     private static bool WrittenByThisVersion(byte[] content)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(content);
-            // Only a trusted row carrying windowsSid, windowsDomain or legacy counts as a marker.
-            // After Load's binding, every entry has a SID or has Legacy set, so each row Write
-            // emits carries one of them. Content that is not JSON counts as another shape, and
-            // that content is kept.
-            return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("trusted", out var trusted)
-                && trusted.ValueKind == JsonValueKind.Array
-                && trusted.EnumerateArray().Any(row => row.ValueKind == JsonValueKind.Object
-                    && (row.TryGetProperty("windowsSid", out _) || row.TryGetProperty("windowsDomain", out _) || row.TryGetProperty("legacy", out _)));
-        }
-        catch (JsonException)
-        {
-            return false;
-        }
-    }
+        => TrustedRowsAre(content, trusted => trusted.EnumerateArray().Any(row => row.ValueKind == JsonValueKind.Object
+            && (row.TryGetProperty("windowsSid", out _) || row.TryGetProperty("windowsDomain", out _) || row.TryGetProperty("legacy", out _))));
 
     private static bool HoldsNoTrust(byte[] content)
+        => TrustedRowsAre(content, trusted => trusted.GetArrayLength() == 0);
+
+    /// <summary>
+    /// Whether the content is a JSON object whose "trusted" array passes the test; false for any
+    /// other content.
+    /// </summary>
+    private static bool TrustedRowsAre(byte[] content, Func<JsonElement, bool> test)
     {
         try
         {
@@ -913,7 +907,7 @@ public static class TrustFile
             return document.RootElement.ValueKind == JsonValueKind.Object
                 && document.RootElement.TryGetProperty("trusted", out var trusted)
                 && trusted.ValueKind == JsonValueKind.Array
-                && trusted.GetArrayLength() == 0;
+                && test(trusted);
         }
         catch (JsonException)
         {
