@@ -389,27 +389,23 @@ public sealed partial class HostRuntime : IAsyncDisposable, ITrustHandler
             _supervisor.StopRequested -= OnSupervisorStop;
             if (_monitors is not null)
                 _monitors.Changed -= OnMonitorsChanged;
-            DisposeAfterFailedBuild(Devices);
-            DisposeAfterFailedBuild(Tunnels);
-            DisposeAfterFailedBuild(Clipboard);
-            DisposeAfterFailedBuild(Link);
-            DisposeAfterFailedBuild(Streams);
+            DisposeAfterFailedBuild("devices", Devices);
+            DisposeAfterFailedBuild("tunnels", Tunnels);
+            DisposeAfterFailedBuild("clipboard", Clipboard);
+            DisposeAfterFailedBuild("connections", Link);
+            DisposeAfterFailedBuild("streams", Streams);
             trust?.Dispose();
             _identity.Dispose();
             throw;
         }
     }
 
-    // Disposes a part built before the constructor threw; a part not yet built is null.
-    private void DisposeAfterFailedBuild(IAsyncDisposable? part)
+    // Disposes a part built before the constructor threw, as StopCoreAsync stops it; a part not
+    // yet built is null.
+    private void DisposeAfterFailedBuild(string name, IAsyncDisposable? part)
     {
-        if (part is null)
-            return;
-        try { part.DisposeAsync().AsTask().GetAwaiter().GetResult(); }
-        catch (Exception exception)
-        {
-            _logger.LogError(exception, "Disposing a part after a failed build failed");
-        }
+        if (part is not null)
+            StopPartAsync(name, () => part.DisposeAsync().AsTask()).GetAwaiter().GetResult();
     }
 
     public HostConfig Config { get; }
