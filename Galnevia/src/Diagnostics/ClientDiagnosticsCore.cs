@@ -496,18 +496,7 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
                 // Logged at Information only: a failed log archive does not count as a failure of
                 // the program.
                 Logger.LogInformation("The new part of the log could not be put together: {Message}", caught.Message);
-                try
-                {
-                    // The half-written archive is removed on a best-effort basis; a failure to
-                    // delete it is ignored.
-                    if (archive is not null && File.Exists(archive))
-                    {
-                        File.Delete(archive);
-                    }
-                }
-                catch (Exception deleteFailure) when (deleteFailure is IOException or UnauthorizedAccessException)
-                {
-                }
+                DeleteHalfWritten(archive);
             }
         }
     }
@@ -565,19 +554,25 @@ internal class ClientDiagnosticsCore : IAsyncDisposable
         }
         catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
         {
-            try
-            {
-                // The half-written archive is removed on a best-effort basis; a failure to
-                // delete it is ignored.
-                if (archive is not null && File.Exists(archive))
-                {
-                    File.Delete(archive);
-                }
-            }
-            catch (Exception deleteFailure) when (deleteFailure is IOException or UnauthorizedAccessException)
-            {
-            }
+            DeleteHalfWritten(archive);
             return Tr.F("The logs could not be put together: {0}", caught.Message);
+        }
+    }
+
+    /// <summary>
+    /// Removes a half-written archive on a best-effort basis; a failure to delete it is ignored.
+    /// </summary>
+    private static void DeleteHalfWritten(string? archive)
+    {
+        try
+        {
+            if (archive is not null && File.Exists(archive))
+            {
+                File.Delete(archive);
+            }
+        }
+        catch (Exception deleteFailure) when (deleteFailure is IOException or UnauthorizedAccessException)
+        {
         }
     }
 
