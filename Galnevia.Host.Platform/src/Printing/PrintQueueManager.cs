@@ -893,7 +893,7 @@ public sealed partial class PrintQueueManager : IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             // With RemoveTimeout at 30 s and 12 s gone, 18 s are left, and the listing below is
             // limited to the smaller of CallTimeout and those 18 s; later calls use what is left then.
-            var remaining = _options.RemoveTimeout - watch.Elapsed;
+            var remaining = Left();
             if (remaining <= TimeSpan.Zero)
             {
                 return Ended(
