@@ -839,7 +839,7 @@ public sealed class TunnelMultiplexer : IAsyncDisposable
                     {
                         read = await stream.ReadAsync(buffer.AsMemory(TunnelDataHeader.Size, granted), cancellationToken).ConfigureAwait(false);
                     }
-                    catch (Exception ex) when (ex is IOException or ObjectDisposedException or System.Net.Sockets.SocketException)
+                    catch (Exception ex) when (ex is IOException or ObjectDisposedException or System.Net.Sockets.SocketException or OperationCanceledException)
                     {
                         // Nothing was sent, so the whole grant goes back; when the token is
                         // cancelled, whoever cancelled it does the close.

@@ -66,6 +66,25 @@ public class TunnelWindowTests
     }
 
     [Fact]
+    public async Task ATunnelClosedWhileItsReadWaitsGivesItsBudgetBack()
+    {
+        // The budget holds one message: the first tunnel takes all of it and waits in its read.
+        var idle = new EndStream([], endAfterData: false);
+        var busy = new EndStream(new byte[1000], endAfterData: false);
+        var sent = new Recorder();
+        await using var host = new TunnelMultiplexer(sent, new Acceptor(idle, busy), new TunnelMultiplexerOptions { MaxOutstandingBytes = 16 * 1024 });
+        host.OnOpen(new TunnelOpenMessage(1, TunnelKind.Address, "localhost", 22, default));
+        Assert.True(SpinWait.SpinUntil(() => sent.Any(m => m is TunnelOpenedMessage { TunnelId: 1 }), 5000));
+        await Task.Delay(200);
+        host.OnClose(new TunnelCloseMessage(1, TunnelCloseReason.Closed, ""));
+
+        host.OnOpen(new TunnelOpenMessage(2, TunnelKind.Address, "localhost", 22, default));
+
+        Assert.True(SpinWait.SpinUntil(() => host.Statistics.BytesSent == 1000, 5000));
+        busy.Dispose();
+    }
+
+    [Fact]
     public async Task ASideWithoutAcceptorRefusesAndTheOpenerDisposesItsStream()
     {
         await using var link = new Link(acceptor: null);
@@ -78,10 +97,13 @@ public class TunnelWindowTests
         Assert.Equal(0, link.Client.Count);
     }
 
-    sealed class Acceptor(Stream stream) : ITunnelAcceptor
+    /// <summary>Takes each open on the next of <c>streams</c>.</summary>
+    sealed class Acceptor(params Stream[] streams) : ITunnelAcceptor
     {
+        readonly ConcurrentQueue<Stream> _next = new(streams);
+
         public ValueTask<TunnelAcceptance> AcceptAsync(TunnelOpenMessage open, CancellationToken cancellationToken)
-            => ValueTask.FromResult(TunnelAcceptance.Accept(stream));
+            => ValueTask.FromResult(TunnelAcceptance.Accept(_next.TryDequeue(out var stream) ? stream : streams[^1]));
     }
 
     sealed class Recorder : ConcurrentQueue<SessionMessage>, ITunnelPort
