@@ -74,17 +74,22 @@ public sealed class SavingPrinter : IPrinterDevice
 
     public async Task<PrintOutcome> PrintAsync(string documentPath, PrintJobFormat format, PrintJobParameters settings, string title, int copies, CancellationToken cancellationToken)
     {
-        lock (_gate) { if (_disposed) return PrintOutcome.Failure("device_removed"); }
         string path;
-        // Picks the next unused six-digit name. With _counter at 41 and document-000042.pdf
-        // already present, the loop ends on document-000043.pdf.
-        do
+        int number;
+        lock (_gate)
         {
-            _counter++;
-            path = IOPath.Combine(_directory, $"document-{_counter:000000}{ExtensionOf(format)}");
-        } while (File.Exists(path));
+            if (_disposed) return PrintOutcome.Failure("device_removed");
+            // Picks the next unused six-digit name, under the lock so that two jobs never take the
+            // same one. With _counter at 41 and document-000042.pdf already present, the loop ends
+            // on document-000043.pdf.
+            do
+            {
+                number = ++_counter;
+                path = IOPath.Combine(_directory, $"document-{number:000000}{ExtensionOf(format)}");
+            } while (File.Exists(path));
+        }
         // Writes go to a .copy file first, so a partial job never shows under its final name.
-        var copyPath = IOPath.Combine(_directory, $"document-{_counter:000000}.copy{ExtensionOf(format)}");
+        var copyPath = IOPath.Combine(_directory, $"document-{number:000000}.copy{ExtensionOf(format)}");
         long written = 0;
         try
         {
