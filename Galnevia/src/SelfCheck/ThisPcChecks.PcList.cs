@@ -265,7 +265,7 @@ internal static partial class ThisPcChecks
             Pump.Until(() => h.Server.UpdateRequests.Length > 0,
                        "the service of this PC to be asked to update");
             Await(h.Shell.SetupRun);
-            Expect.Same(new[] { "" }, h.Server.UpdateRequests, "the request names this PC, once");
+            Expect.Same(new[] { Harness.ThisDevice }, h.Server.UpdateRequests, "the request names this PC, once");
             Expect.True(h.Launcher.Requests.Count == 0,
                 "and no setup was started: Windows asks nothing");
         }
