@@ -27,10 +27,11 @@ internal static partial class ThisPcChecks
     {
         using var h = Harness.Start();
         h.Server.Add("office-id", "Office PC", online: true);
+        h.Server.Add("lab-id", "Lab VM", online: false);
         h.SignIn();
 
         var list = h.Shell.DeviceList;
-        Pump.Until(() => list.Devices.Count == 1, "the list with the office PC");
+        Pump.Until(() => list.Devices.Count == 2, "the list with the office PC and the lab VM");
 
         list.Choose("office-id");
         var devicesPart = list.ChoicesPart.DevicesPart;
