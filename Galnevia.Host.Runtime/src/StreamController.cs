@@ -1351,10 +1351,10 @@ public sealed partial class StreamController : IStreamController, IAsyncDisposab
             catch (Exception error)
             {
                 // The replacement is stopped and awaited before the boundary is remembered; that
-                // wait uses the same token, and running out of it leads to the outer timeout.
+                // wait takes no token, since a cancelled start comes here with it already run out.
                 if (!replacement.HasExited)
                     replacement.RequestStop();
-                await replacement.Exited.WaitAsync(cancellationToken).ConfigureAwait(false);
+                await replacement.Exited.ConfigureAwait(false);
                 lock (_gate)
                 {
                     // The boundary is kept for a retry only while this replacement is still the

@@ -1,9 +1,13 @@
+using Galnevia.Host.Core;
 using Galnevia.Host.Runtime;
+using Galnevia.Host.Runtime.Frames;
+using Galnevia.Media;
+using Galnevia.Protocol;
 using Galnevia.Protocol.Session;
 
 namespace Galnevia.Tests.HostRuntime;
 
-/// <summary>The stream controller's rate steps on a made-up link, and the watch of still streams.</summary>
+/// <summary>The stream controller's rate steps on a made-up link, the watch of still streams, and a source switch cut short.</summary>
 public class RateAndStallTests
 {
     // Shares and times short enough to walk the ladder in a few one-second periods.
@@ -139,5 +143,70 @@ public class RateAndStallTests
         var changes = watch.Tick(StallWatch.AfterMs + 100, [new StallSample(1, true, 1, rebuilt ? 1 : 0, 0, 0)], guardFailing);
 
         Assert.Equal(cause, changes.Select(change => (StreamStallCause?)change.Cause).SingleOrDefault());
+    }
+
+    [Fact]
+    public async Task ASwitchCancelledWhileTheNewCaptureOpens_StopsItAndLetsTheMachineSleep()
+    {
+        var sources = new SecondSourceHeld();
+        var awake = new AwakeSeen();
+        await using var streams = new StreamController(sources, new ChunksDropped(), new LateBoundSessionEventSink(),
+            new() { EncoderFactory = options => new EncoderOfNothing(options) }, awake);
+        var request = new StreamStartRequest(default, SessionProfile.Work, 30, 2000,
+            new MonitorLayout([new MonitorDescriptor(1, 640, 480, 60, 0, 0, true)]), [new VirtualDisplay(1, 0, 0, "", Physical: true)]);
+        Assert.True((await streams.StartAsync(request, default)).Succeeded);
+        Assert.True((await streams.PauseAsync(default)).Succeeded);
+
+        using var cancel = new CancellationTokenSource();
+        var switching = streams.SwitchSourceAsync(request, cancel.Token).AsTask();
+        await sources.Opening.Task;
+        cancel.Cancel();
+        sources.Open.Set();
+        var switched = await switching;
+
+        Assert.Equal(StepStatus.TimedOut, switched.Status);
+        Assert.False(streams.IsRunning);
+        Assert.False(awake.Required);
+    }
+
+    // Synthetic captures, of which the second opens only when the test lets it.
+    sealed class SecondSourceHeld : IFrameSourceFactory
+    {
+        readonly SyntheticFrameSourceFactory _synthetic = new();
+        int _made;
+        public readonly TaskCompletionSource Opening = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly ManualResetEventSlim Open = new();
+
+        public IFrameSource Create(MonitorDescriptor monitor, VirtualDisplay display)
+        {
+            if (Interlocked.Increment(ref _made) == 2)
+            {
+                Opening.SetResult();
+                Open.Wait();
+            }
+            return _synthetic.Create(monitor, display);
+        }
+    }
+
+    sealed class AwakeSeen : ISystemAwakeRequest
+    {
+        public volatile bool Required;
+        public void SetRequired(bool required) => Required = required;
+    }
+
+    sealed class ChunksDropped : IVideoChunkSink
+    {
+        public bool SendVideoChunk(SessionId sessionId, ReadOnlySpan<byte> chunkMessage) => true;
+    }
+
+    sealed class EncoderOfNothing(VideoEncoderOptions options) : IVideoEncoder
+    {
+        public string EncoderName => "none";
+        public int Width => options.Width;
+        public int Height => options.Height;
+        public int CodedWidth => options.Width;
+        public int CodedHeight => options.Height;
+        public EncodedAccessUnit? Encode(VideoFrame frame, bool forceKeyframe) => null;
+        public void Dispose() { }
     }
 }
