@@ -11,9 +11,11 @@ using System.Diagnostics;
 public static class AudioClock
 {
     /// <summary>Current monotonic time in microseconds.</summary>
-    public static long NowMicros()
+    public static long NowMicros() => Micros(Stopwatch.GetTimestamp());
+
+    /// <summary>A Stopwatch timestamp in microseconds.</summary>
+    public static long Micros(long ticks)
     {
-        long ticks = Stopwatch.GetTimestamp();
         long freq = Stopwatch.Frequency;
         // Whole seconds and the leftover ticks are scaled separately, so multiplying ticks by a
         // million cannot overflow a long.
