@@ -241,7 +241,6 @@ internal sealed class PointerHold : IDisposable
         lock (_gate)
         {
             // Without a last point there is nothing to move from.
-            (int X, int Y)? moved = null;
             if (_last is { } value)
             {
                 (int X, int Y) next = (Math.Clamp(value.X + dx, short.MinValue, short.MaxValue),
@@ -250,7 +249,6 @@ internal sealed class PointerHold : IDisposable
                 // moved by 20 stays at 32767. The clamped point becomes the new last point, even
                 // while the pointer acts.
                 _last = next;
-                moved = next;
             }
 
             if (!Holding())
@@ -258,7 +256,7 @@ internal sealed class PointerHold : IDisposable
                 return false;
             }
 
-            if (moved is { } point)
+            if (_last is { } point)
             {
                 _ghost.Show(_guest!, point.X, point.Y);
             }
