@@ -37,8 +37,7 @@ internal static class SessionTarget
         var chosen = name?.Trim();
         // A name that is the number in any form, normalised, formatted or otherwise spaced, is
         // dropped, so the number never appears twice.
-        if (string.IsNullOrEmpty(chosen) || chosen == formatted || chosen == normalized
-            || (normalized is not null && DeviceNumber.Normalize(chosen) == normalized))
+        if (string.IsNullOrEmpty(chosen) || (normalized is not null && DeviceNumber.Normalize(chosen) == normalized))
         {
             chosen = null;
         }
